@@ -1,0 +1,20 @@
+namespace TorlaRia_Processor.Properties {
+    
+    
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "15.9.0.0")]
+    internal sealed class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        /// <summary>
+        /// Synchronized wraps the single shared instance so that property access from several
+        /// threads is serialized. Default always hands out this same object.
+        /// </summary>
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TorlaRiaControlPanel.Maps
+{
+    enum InterceptorRecordMap
+    {
+        Server = 3,
+    }
+}

@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace TorlaRiaControlPanel.Specifications
+{
+    public interface PageWrapper
+    {
+        PageWrapper ShowAsWizardPage();
+    }
+}

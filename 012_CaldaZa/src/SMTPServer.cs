@@ -1,0 +1,19 @@
+using Rebex.Net;
+
+namespace CaldaZa
+{
+    public class SMTPServer
+    {
+        public string serverName;
+        public string sUserName;
+        public string sPassword;
+        public string sPersonName;
+        /// <summary>
+        /// -1 stands for no port chosen; authentication starts at 4.
+        /// </summary>
+        public int port = -1;
+        public SslMode ssl;
+        public int authentication = 4;
+        public string m_sAccessToken;
+    }
+}

@@ -1,0 +1,16 @@
+using HotFolders;
+
+[assembly: AssemblyUiMajor(5)]
+[assembly: AssemblyUiMinor(2)]
+[assembly: AssemblyUiBuild(0)]
+[assembly: AssemblyUiRevision(2)]
+[assembly: AssemblyNativeMajor(11)]
+[assembly: AssemblyNativeMinor(0)]
+[assembly: AssemblyNativeBuild(0)]
+[assembly: AssemblyNativeRevision(5)]
+[assembly: AssemblyHfToolkitMajor(1)]
+[assembly: AssemblyHfToolkitMinor(1)]
+[assembly: AssemblyHfToolkitBuild(0)]
+[assembly: AssemblyHfToolkitRevision(2)]
+[assembly: AssemblyHfCheckLevel(Major = 5)]
+[assembly: AssemblyProjectGuid("850C3D6A - E3C3 - 41F3 - 95A5 - 19EB313AF682")]
