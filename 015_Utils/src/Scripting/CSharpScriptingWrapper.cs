@@ -17,6 +17,8 @@ public class CSharpScriptingWrapper {
 		ScriptFileIOError,
 		CompilationError,
 		ReadyForExecution,
+		CompileReleaseError,
+		CompileDebugError,
 		Undefined = -1
 	}
 
