@@ -28,7 +28,6 @@ namespace Patagames.Pdf
         // ---- library, documents
         [DllImport(Lib)] internal static extern void FPDF_InitLibrary();
         [DllImport(Lib)] internal static extern uint FPDF_GetLastError();
-        [DllImport(Lib)] internal static extern IntPtr FPDF_LoadDocument([MarshalAs(UnmanagedType.LPStr)] string path, [MarshalAs(UnmanagedType.LPStr)] string password);
         [DllImport(Lib)] internal static extern IntPtr FPDF_LoadMemDocument64(IntPtr data, UIntPtr size, [MarshalAs(UnmanagedType.LPStr)] string password);
         [DllImport(Lib)] internal static extern IntPtr FPDF_CreateNewDocument();
         [DllImport(Lib)] internal static extern void FPDF_CloseDocument(IntPtr doc);

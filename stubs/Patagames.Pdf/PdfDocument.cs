@@ -1,6 +1,6 @@
 // Replaces Patagames Pdfium.Net SDK (PdfCommon, PdfForms, PdfDocument of namespace Patagames.Pdf.Net),
 // written from the engine's callers, not from the maker's code. Hands on to PDFium's C API:
-// FPDF_LoadDocument / FPDF_LoadMemDocument64 / FPDF_CreateNewDocument, FPDF_GetMetaText,
+// FPDF_LoadMemDocument64 / FPDF_CreateNewDocument, FPDF_GetMetaText,
 // FPDF_GetFileVersion, FPDF_SaveWithVersion, the attachment functions (FPDFDoc_*, FPDFAttachment_*)
 // and the form-fill environment (FPDFDOC_InitFormFillEnvironment).
 using System;
@@ -79,14 +79,15 @@ namespace Patagames.Pdf.Net
             return new PdfDocument(Native.FPDF_CreateNewDocument(), forms);
         }
 
+        /// <summary>
+        /// The file is read into memory through .NET (so MONO_IOMAP applies to the path and the file
+        /// is not kept open) and handed to FPDF_LoadMemDocument64.
+        /// </summary>
         public static PdfDocument Load(string path, PdfForms forms = null, string password = null)
         {
-            Native.EnsureInit();
             if (!File.Exists(path))
                 throw new FileNotFoundException("File not found", path);
-            var h = Native.FPDF_LoadDocument(path, password);
-            if (h == IntPtr.Zero) ThrowLoadError(path);
-            return new PdfDocument(h, forms);
+            return Load(File.ReadAllBytes(path), forms, password);
         }
 
         /// <summary>The stream is read to its end; the document keeps its own copy of the bytes.</summary>
@@ -102,16 +103,16 @@ namespace Patagames.Pdf.Net
             Native.EnsureInit();
             var pin = GCHandle.Alloc(data, GCHandleType.Pinned);
             var h = Native.FPDF_LoadMemDocument64(pin.AddrOfPinnedObject(), (UIntPtr)data.Length, password);
-            if (h == IntPtr.Zero) { pin.Free(); ThrowLoadError(null); }
+            if (h == IntPtr.Zero) { pin.Free(); ThrowLoadError(); }
             return new PdfDocument(h, forms) { _pinned = pin };
         }
 
-        static void ThrowLoadError(string path)
+        static void ThrowLoadError()
         {
             switch (Native.FPDF_GetLastError())
             {
                 case 4: throw new InvalidPasswordException();
-                case 2: throw new IOException("Cannot open file '" + path + "'");
+                case 2: throw new IOException("Cannot read the document");
                 case 5: throw new UnsupportedSecuritySchemeException();
                 default: throw new BadFormatException();
             }

@@ -125,7 +125,8 @@ namespace Utils.Gfx
 	public static class Rgb
 	{
 		/// <summary>
-		/// 0xAABBGGRR with 8 bits per channel to the same layout with 16 bits per channel (each v becomes v*257).
+		/// A 32-bit colour (4 channels of 8 bits, e.g. 0xAARRGGBB) as 64 bits: each channel widened to 16 bits (v*257) in
+		/// the same position, so 0xFF102030 gives 0xFFFF101020203030.
 		/// </summary>
 		public static ulong RGBA32_2_RGBA64(uint color)
 		{

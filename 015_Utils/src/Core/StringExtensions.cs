@@ -7,7 +7,7 @@ namespace Utils
 	/// <summary>
 	/// Extension methods on string and on the byte arrays that carry text.
 	/// </summary>
-	public static class StringExtensions
+	public static partial class StringExtensions
 	{
 		public static bool IsNullOrEmpty(this string s) => string.IsNullOrEmpty(s);
 

@@ -19,10 +19,7 @@ namespace Utils
 			if (string.IsNullOrEmpty(filepath))
 				return false;
 
-			string name = filepath.Substring(filepath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
-			int dot = name.LastIndexOf('.');
-			if (dot > 0)
-				name = name.Substring(0, dot);
+			string name = LongPath.GetFileNameWithoutExtension(filepath);
 
 			int start = -1;
 			for (int i = 0; i < name.Length; i++)

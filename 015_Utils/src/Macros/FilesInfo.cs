@@ -26,7 +26,7 @@ namespace Utils
 			if (string.IsNullOrEmpty(filepath))
 				return RC.FileNotFound;
 
-			FileTypeExtensions.TryGetFileTypeByExtension(Extension(filepath), out FileType byExt);
+			FileTypeExtensions.TryGetFileTypeByExtension(LongPath.GetExtension(filepath), out FileType byExt);
 			if (byContent)
 			{
 				byte[] header;
@@ -137,13 +137,6 @@ namespace Utils
 					return true;
 			}
 			return false;
-		}
-
-		static string Extension(string filepath)
-		{
-			string name = filepath.Substring(filepath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
-			int dot = name.LastIndexOf('.');
-			return dot > 0 ? name.Substring(dot + 1) : "";
 		}
 
 		static byte[] ReadHeader(string filepath)

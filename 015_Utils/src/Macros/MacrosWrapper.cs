@@ -134,20 +134,22 @@ namespace Utils
 
 		string GetBuiltInValue(string name, string param)
 		{
+			string path = srcFilepath ?? "";
 			switch (name)
 			{
 				case "srcfilename":
-					return param.Length == 0 ? FileNameWithoutExt(srcFilepath) : ApplyRegex(FileNameWithoutExt(srcFilepath), param);
+					string fileName = LongPath.GetFileNameWithoutExtension(path);
+					return param.Length == 0 ? fileName : ApplyRegex(fileName, param);
 				case "srcfileext":
-					return Ext(srcFilepath);
+					return LongPath.GetExtension(path).TrimStart('.');
 				case "srcfiletype":
-					return Ext(srcFilepath).ToUpperInvariant();
+					return LongPath.GetExtension(path).TrimStart('.').ToUpperInvariant();
 				case "srcfilefolder":
-					return FolderOf(srcFilepath);
+					return LongPath.GetDirectoryName(path) ?? "";
 				case "srcfilefoldername":
-					return FileName(FolderOf(srcFilepath));
+					return LongPath.GetFileName(LongPath.GetDirectoryName(path) ?? "");
 				case "srcfilefullpath":
-					return param.Length == 0 ? (srcFilepath ?? "") : PathPart(srcFilepath, param);
+					return param.Length == 0 ? path : PathPart(path, param);
 				case "srcfiledate":
 					return FileTime(param.Length == 0 ? DefDateFormat : param);
 				case "srcfiletime":
@@ -241,43 +243,12 @@ namespace Utils
 			return string.Join(rexpDelimiterString ?? "", parts);
 		}
 
-		static readonly char[] separators = { '\\', '/' };
-
-		static string FileName(string path)
-		{
-			if (string.IsNullOrEmpty(path))
-				return "";
-			return path.Substring(path.LastIndexOfAny(separators) + 1);
-		}
-
-		static string FileNameWithoutExt(string path)
-		{
-			string name = FileName(path);
-			int dot = name.LastIndexOf('.');
-			return dot > 0 ? name.Substring(0, dot) : name;
-		}
-
-		static string Ext(string path)
-		{
-			string name = FileName(path);
-			int dot = name.LastIndexOf('.');
-			return dot > 0 ? name.Substring(dot + 1) : "";
-		}
-
-		static string FolderOf(string path)
-		{
-			if (string.IsNullOrEmpty(path))
-				return "";
-			int p = path.LastIndexOfAny(separators);
-			return p < 0 ? "" : path.Substring(0, p);
-		}
-
 		/// <summary>The n-th (1-based) part of the path, the drive or server being the first.</summary>
 		static string PathPart(string path, string param)
 		{
 			if (string.IsNullOrEmpty(path) || !int.TryParse(param, out int n))
 				return "";
-			var parts = path.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+			var parts = path.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
 			return n >= 1 && n <= parts.Length ? parts[n - 1] : "";
 		}
 

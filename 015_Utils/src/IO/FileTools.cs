@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
 using System.IO;
-using ITaskProc;
-using Utils;
 
 
-namespace CaldaZa
+namespace Utils
 {
     public static class FileTools
     {

@@ -1,9 +1,8 @@
 using System;
 using System.Linq;
-using Utils;
 using System.Threading;
 
-namespace CaldaZa
+namespace Utils
 {
     class LongFilePathIO
     {
@@ -55,14 +54,14 @@ namespace CaldaZa
             String sWinPath = GetLongWin32Path(src);
             String dWinPath = GetLongWin32Path(dst);
 
-            bool bCopyed = NativeMethods.CopyFileW(sWinPath, dWinPath, false);
+            bool bCopyed = src.CopyFile(dst, FSExtensions.CopyFileMode.Overwrite);
             if (!bCopyed)
             {
                 // создан костыль на случай, если файл можно открыть только
                 // на чтение и с каким-то явно большим для Word-а временным интервалом
                 Thread.Sleep(200);
 
-                bCopyed = NativeMethods.CopyFileW(sWinPath, dWinPath, false);
+                bCopyed = src.CopyFile(dst, FSExtensions.CopyFileMode.Overwrite);
             }
 
             if (!bCopyed)

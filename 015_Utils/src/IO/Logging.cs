@@ -1,9 +1,8 @@
 using System;
 using System.Text;
 using System.IO;
-using Utils;
 
-namespace CaldaZa
+namespace Utils
 {
     /// <summary>
     /// Static helpers that append one record per call to a log file; every writer here reopens the

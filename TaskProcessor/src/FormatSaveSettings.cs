@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using Utils;
+using Utils.Gfx;
+
+namespace TaskProcessor.Communicator
+{
+	/// <summary>
+	/// Output format settings: the [OutFormat_&lt;Name&gt;] section of a request (Converter.S_Pdf, S_Tiff …) and
+	/// the engine's save settings of that format.
+	/// </summary>
+	public class FormatSaveSettings
+	{
+		/// <summary> The engine may use ABCpdf-based helpers. </summary>
+		public static bool useABC;
+
+		/// <summary> Format name of the section: "OutFormat_" + Name. </summary>
+		public virtual string Name => GetType().Name.Replace("_SaveSettings", "");
+
+		public PixelType PixelType = PixelType.RGB24;
+		public bool? Dithering;
+		public int HorResolution = -1;
+		public int VerResolution = -1;
+		/// <summary> null: as the job decides. </summary>
+		public MultipageType? MultipageType;
+		/// <summary> Name of the file the pages are combined into (appended to, or inserted into at InsertTo). </summary>
+		public string CombineFile;
+		/// <summary> Page index the pages are inserted at in CombineFile; -1: appended. </summary>
+		public int InsertTo = -1;
+
+		public virtual void Get(IniFile ini, string section)
+		{
+			this.PixelType = (PixelType)(uint)ini.GetInt(section, "PixelType", (int)(uint)this.PixelType);
+			if (ini.EntryExists(section, "Dithering"))
+				this.Dithering = ini.GetBool(section, "Dithering");
+			this.HorResolution = ini.GetInt(section, "HorResolution", this.HorResolution);
+			this.VerResolution = ini.GetInt(section, "VerResolution", this.VerResolution);
+			if (ini.EntryExists(section, "MultipageType"))
+				this.MultipageType = (MultipageType)ini.GetInt(section, "MultipageType");
+			this.CombineFile = ini.GetString(section, "CombineFile", this.CombineFile);
+			this.InsertTo = ini.GetInt(section, "InsertTo", this.InsertTo);
+		}
+
+		public virtual void Set(IniFile ini, string section)
+		{
+			ini.SetInt(section, "PixelType", (int)(uint)this.PixelType);
+			if (this.Dithering.HasValue)
+				ini.SetBool(section, "Dithering", this.Dithering.Value);
+			ini.SetInt(section, "HorResolution", this.HorResolution);
+			ini.SetInt(section, "VerResolution", this.VerResolution);
+			if (this.MultipageType.HasValue)
+				ini.SetInt(section, "MultipageType", (int)this.MultipageType.Value);
+			if (!this.CombineFile.IsNullOrEmpty())
+				ini.SetString(section, "CombineFile", this.CombineFile);
+			if (this.InsertTo != -1)
+				ini.SetInt(section, "InsertTo", this.InsertTo);
+		}
+	}
+
+	public class Pdf_SaveSettings : FormatSaveSettings
+	{
+		/// <summary> Text recognition of raster pages. </summary>
+		public bool? Ocr;
+		public SplitMode SplitMode = SplitMode.ByPage;
+		public int SplitStep = 1;
+		public bool Rasterize;
+		public bool RemoveUnusedObjects = true;
+		public int? FlateCompressionLevel;
+		public int ImageQuality = 75;
+		public int MaxResolution = 300;
+		/// <summary> Raster image encoding of the PDF saver (engine value). </summary>
+		public int RasterImageEncoding;
+		/// <summary> Document properties written into the PDF (name, value). </summary>
+		public List<Tuple<string, string>> Metadata = new List<Tuple<string, string>>();
+
+		public override void Get(IniFile ini, string section)
+		{
+			base.Get(ini, section);
+			if (ini.EntryExists(section, "Ocr"))
+				this.Ocr = ini.GetBool(section, "Ocr");
+			this.SplitMode = (SplitMode)ini.GetInt(section, "SplitMode", (int)this.SplitMode);
+			this.SplitStep = ini.GetInt(section, "SplitStep", this.SplitStep);
+			this.Rasterize = ini.GetBool(section, "Rasterize", this.Rasterize);
+			this.RemoveUnusedObjects = ini.GetBool(section, "RemoveUnusedObjects", this.RemoveUnusedObjects);
+		}
+
+		public override void Set(IniFile ini, string section)
+		{
+			base.Set(ini, section);
+			if (this.Ocr.HasValue)
+				ini.SetBool(section, "Ocr", this.Ocr.Value);
+			ini.SetInt(section, "SplitMode", (int)this.SplitMode);
+			ini.SetInt(section, "SplitStep", this.SplitStep);
+			ini.SetBool(section, "Rasterize", this.Rasterize);
+			ini.SetBool(section, "RemoveUnusedObjects", this.RemoveUnusedObjects);
+		}
+	}
+
+	public class Tiff_SaveSettings : FormatSaveSettings
+	{
+		public TiffCompression Compression = TiffCompression.LZW;
+		public int? FlateCompressionLevel;
+		public int FillOrder = 1;
+		public bool IsBigTIFF;
+		public int JpegQuality = 75;
+		public int JpegSampling;
+		public bool Littleendian = true;
+		public bool LZW_Flate_Predictor;
+		public bool LeaveSrcColorspaceAsIs;
+		public bool MultiStrip;
+		public int PhotometricMono;
+		public bool Tiled;
+
+		public override void Get(IniFile ini, string section)
+		{
+			base.Get(ini, section);
+			this.Compression = (TiffCompression)ini.GetInt(section, "Compression", (int)this.Compression);
+		}
+
+		public override void Set(IniFile ini, string section)
+		{
+			base.Set(ini, section);
+			ini.SetInt(section, "Compression", (int)this.Compression);
+		}
+	}
+
+	public class Jpeg_SaveSettings : FormatSaveSettings
+	{
+		public int Quality = 75;
+		public int Mode;
+		public int Sampling;
+		public bool Interleaved;
+		public bool Opthuff;
+		public bool? CreateThumbnail;
+
+		public override void Get(IniFile ini, string section)
+		{
+			base.Get(ini, section);
+			this.Quality = ini.GetInt(section, "Quality", this.Quality);
+		}
+
+		public override void Set(IniFile ini, string section)
+		{
+			base.Set(ini, section);
+			ini.SetInt(section, "Quality", this.Quality);
+		}
+	}
+
+	public class Png_SaveSettings : FormatSaveSettings
+	{
+		public int? FlateCompressionLevel;
+	}
+
+	public class Bmp_SaveSettings : FormatSaveSettings { }
+
+	public class Gif_SaveSettings : FormatSaveSettings
+	{
+		public int Colors = 256;
+		public bool CreateGlobalPalette;
+		public bool Interlace;
+		public bool NearbyFramesInterpolation;
+	}
+
+	public class Text_SaveSettings : FormatSaveSettings
+	{
+		/// <summary> 1200 UTF-16 LE, 65001 UTF-8 … </summary>
+		public int CodePage = 65001;
+
+		public override void Get(IniFile ini, string section)
+		{
+			base.Get(ini, section);
+			this.CodePage = ini.GetInt(section, "CodePage", this.CodePage);
+		}
+
+		public override void Set(IniFile ini, string section)
+		{
+			base.Set(ini, section);
+			ini.SetInt(section, "CodePage", this.CodePage);
+		}
+	}
+
+	public class Xps_SaveSettings : FormatSaveSettings { }
+	public class Dxf_SaveSettings : FormatSaveSettings { }
+	public class DocX_SaveSettings : FormatSaveSettings { }
+	public class Ods_SaveSettings : FormatSaveSettings { }
+	public class XlsX_SaveSettings : FormatSaveSettings { }
+}

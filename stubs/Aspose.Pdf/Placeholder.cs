@@ -1,0 +1,1 @@
+namespace Aspose.Pdf { internal class _Placeholder {} }
