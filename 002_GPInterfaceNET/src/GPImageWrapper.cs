@@ -1,7 +1,7 @@
 using System;
 using Utils;
 using Utils.Gfx;
-using static GPInterface;
+using static GPInterfaceNET.GPInterface;
 using System.Drawing;
 using System.Runtime.InteropServices;
 

@@ -1,4 +1,4 @@
-using static GPInterface;
+using static GPInterfaceNET.GPInterface;
 using Utils;
 using Utils.Gfx;
 using System.Drawing;

@@ -103,6 +103,14 @@ namespace TaskProcessor.Communicator
 			}
 		}
 
+		public override void SaveSettings(IniFile ini)
+		{
+			base.SaveSettings(ini);
+			SaveConvertSetting(ini, IniSection_Convert);
+			SaveAdditionalSettings(ini);
+			SaveFileInfoSetting(ini, IniSection_FileInfo);
+		}
+
 		public void SaveAdditionalSettings(IniFile ini)
 		{
 			CopySection(this.settings, IniSection_Additional, ini, IniSection_Additional);

@@ -128,37 +128,33 @@ namespace TaskProcessor.Communicator
 
 		static IEnumerable<string> EnumTemplates(params string[] masks)
 		{
-			if (!LongDirectory.Exists(CoverPagesFolder))
+			if (!CoverPagesFolder.FolderExists())
 				return Enumerable.Empty<string>();
 			return masks.SelectMany(m => System.IO.Directory.GetFiles(CoverPagesFolder, m))
 				.Select(f => System.IO.Path.GetFileNameWithoutExtension(f)).Distinct().OrderBy(n => n).ToList();
 		}
 
 		/// <summary> File types the engine prints directly (without converting them first). </summary>
-		public static bool CanPrintViaDirectPrintHelper(FileType ft) => ft == FileType.TextFile || ft.IsOfficeDocument();
+		public static bool CanPrintViaDirectPrintHelper(FileType ft) => DirectPrintTypes.Contains(ft);
 
-		/// <summary> Formats TaskLauncher can print: source format → the formats it is printed through. </summary>
-		public Dictionary<FileType, List<FileType>> AvailablePrintFormats
+		static readonly HashSet<FileType> DirectPrintTypes = new HashSet<FileType>
+		{
+			FileType.Doc, FileType.Xls, FileType.Ppt, FileType.Pub, FileType.Vsd, FileType.Wps,
+			FileType.DocX, FileType.XlsX, FileType.PptX, FileType.VsdX,
+			FileType.Odt, FileType.Ods, FileType.Odp, FileType.Odg, FileType.Odf,
+			FileType.Rtf, FileType.Wpd, FileType.Text, FileType.Csv,
+		};
+
+		/// <summary> Formats TaskLauncher can print ([Result] F_n = FileType). </summary>
+		public List<FileType> AvailablePrintFormats
 		{
 			get
 			{
-				var ini = NewRequest(Tags.Verb.GetConversionsForFormat);
-				ini.SetInt(Tags.Ini.Query, "DstFormat_0", (int)FileType.Printer);
-				var d = new Dictionary<FileType, List<FileType>>();
-				if (Execute(ini) == RC.Success)
-				{
-					for (int i = 0; ini.SectionExists($"SrcFormat_{i}"); i++)
-					{
-						var sn = $"SrcFormat_{i}";
-						foreach (var key in ini.EnumNames(sn))
-						{
-							var ft = (FileType)ini.GetInt(sn, key, (int)FileType.Undefined, 0);
-							if (!d.ContainsKey(ft))
-								d[ft] = new List<FileType>();
-						}
-					}
-				}
-				return d;
+				var ini = NewRequest(Tags.Verb.GetPrintFormats);
+				if (Execute(ini) != RC.Success)
+					return new List<FileType>();
+				return GetResultFiles(ini).Select(f => int.TryParse(f, out int n) ? (FileType)n : FileType.Unknown)
+					.Where(f => f != FileType.Unknown).ToList();
 			}
 		}
 

@@ -57,6 +57,7 @@ namespace TaskProcessor.Communicator
 			public const string AppendPDFToPDFViaAcrobat = "AppendPDFToPDFViaAcrobat";
 			public const string Convert2CMYK = "Convert2CMYK";
 			public const string GetResolvedPrintSettings = "GetResolvedPrintSettings";
+			public const string GetPrintFormats = "GetPrintFormats";
 		}
 	}
 }

@@ -12,7 +12,7 @@ namespace TaskProcessor.Communicator
 	/// written into the temp folder given to Setup; TaskLauncher.exe (beside the calling program's exe) is
 	/// started with that file's path and writes [Result] (Retcode, F_n, ErrorDetails…) back into the same file.
 	/// </summary>
-	public class TaskInvoker
+	public class TaskInvoker : Communicator
 	{
 		/// <summary> CAD drawings: what is printed/converted (engine key CAD.PrintModelView). </summary>
 		public enum CadPrintModelView
@@ -43,18 +43,10 @@ namespace TaskProcessor.Communicator
 		/// <summary> Folder of this client's requests, made by Setup inside the caller's temp folder. </summary>
 		public string TempFolderPath { get; protected set; }
 
-		/// <summary> Settings sent with every request: [General], [Convert], [FileInfo], [Print], … </summary>
-		protected IniFile settings = new IniFile();
-
 		internal string TaskLauncherPath = LongPath.Combine(AppDomain.CurrentDomain.BaseDirectory, "TaskLauncher.exe");
 
 		bool dumpScript;
 		int requestNo;
-
-		public TaskInvoker()
-		{
-			this.ApplyDefaults();
-		}
 
 		#region setup
 		/// <summary>
@@ -73,7 +65,7 @@ namespace TaskProcessor.Communicator
 					return false;
 				}
 				this.TempFolderPath = FSExtensions.GetUniqueFolder(tempFolder, prefix ?? "", true);
-				if (this.TempFolderPath.IsNullOrEmpty() || !LongDirectory.Exists(this.TempFolderPath))
+				if (this.TempFolderPath.IsNullOrEmpty() || !this.TempFolderPath.FolderExists())
 				{
 					message = $"Cannot create a folder in \"{tempFolder}\"";
 					return false;
@@ -122,10 +114,6 @@ namespace TaskProcessor.Communicator
 		#endregion
 
 		#region settings
-		protected virtual void ApplyDefaults()
-		{
-		}
-
 		/// <summary> Reads [General] keys: page range, passwords, timeouts, engine flags. readenOk false: defaults. </summary>
 		public void LoadCommunicatorSetting(IniFile ini, string section, bool readenOk)
 		{
@@ -145,10 +133,7 @@ namespace TaskProcessor.Communicator
 			var pwd = ini.GetEncryptedStringList(section, "SrcPwd");
 			if (!pwd.IsNullOrEmpty())
 				this.srcPwd = pwd;
-			this.OnLoadCommunicatorSetting(ini, section);
 		}
-
-		protected virtual void OnLoadCommunicatorSetting(IniFile ini, string section) { }
 
 		public void SaveCommunicatorSetting(IniFile ini, string section)
 		{
@@ -156,21 +141,12 @@ namespace TaskProcessor.Communicator
 			ini.SetFloats(section, "Timeout", (decimal)this.responseTimeout.TotalMinutes, (decimal)this.taskProcessingTimeout.TotalMinutes);
 			if (!this.srcPwd.IsNullOrEmpty())
 				ini.SetEncryptedStringList(section, "SrcPwd", this.srcPwd);
-			this.OnSaveCommunicatorSetting(ini, section);
 		}
-
-		protected virtual void OnSaveCommunicatorSetting(IniFile ini, string section) { }
 
 		public const string IniSection_General = "General";
 		public const string IniSection_Query = "Query";
 
-		protected static void CopySection(IniFile from, string fromSection, IniFile to, string toSection)
-		{
-			if (from == null || !from.SectionExists(fromSection))
-				return;
-			foreach (var key in from.EnumNames(fromSection))
-				to.CopyEntryFrom(from, fromSection, key, toSection, key);
-		}
+		public override void SaveSettings(IniFile ini) => SaveCommunicatorSetting(ini, IniSection_General);
 		#endregion
 
 		#region transport

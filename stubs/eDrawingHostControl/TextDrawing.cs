@@ -78,19 +78,21 @@ namespace CadStandIn
             }
         }
 
-        void DrawSheet(Graphics g, int n, Rectangle area, bool color, bool fit)
+        void DrawSheet(Graphics g, int n, Rectangle margins, bool color, bool fit)
         {
-            // Graphics units of a printed page are 1/100 inch; the sheet is measured in points.
-            float scale = 100f / 72f;
+            // The sheet is measured in points; the margin bounds come in 1/100 inch.
+            g.PageUnit = GraphicsUnit.Point;
+            RectangleF area = new RectangleF(margins.Left * 0.72f, margins.Top * 0.72f, margins.Width * 0.72f, margins.Height * 0.72f);
+            float scale = 1;
             if (fit)
                 scale = (float)Math.Min(area.Width / SheetWidth(n), area.Height / SheetHeight(n));
-            using (Font font = new Font(FontFamily.GenericMonospace, FontSize * scale, GraphicsUnit.World))
-            using (Pen frame = new Pen(color ? Color.Blue : Color.Black))
+            using (Font font = new Font(FontFamily.GenericMonospace, FontSize * scale, GraphicsUnit.Point))
+            using (Pen frame = new Pen(color ? Color.Blue : Color.Black, 0.5f))
             {
                 g.DrawRectangle(frame, area.Left, area.Top, (float)SheetWidth(n) * scale, (float)SheetHeight(n) * scale);
                 string[] lines = Sheets[n - 1];
                 for (int i = 0; i < lines.Length; i++)
-                    g.DrawString(lines[i], font, Brushes.Black, area.Left, area.Top + i * CellHeight * scale);
+                    g.DrawString(lines[i], font, Brushes.Black, area.Left, area.Top + i * CellHeight * scale, StringFormat.GenericTypographic);
             }
         }
 

@@ -57,7 +57,7 @@ namespace Utils
 		}
 
 		/// <summary>Picture format of a raster file type (JPEG, TIFF, PNG, BMP, GIF); TIFF for any other.</summary>
-		public static Gfx.PictureFormat ToPictureFormat(FileType ft)
+		public static Gfx.PictureFormat ToPictureFormat(this FileType ft)
 		{
 			switch (ft)
 			{
@@ -70,7 +70,7 @@ namespace Utils
 		}
 
 		/// <summary>An 0xAARRGGBB value as a System.Drawing colour.</summary>
-		public static Color ToSystemDrawingColor(uint argb) => Color.FromArgb(unchecked((int)argb));
+		public static Color ToSystemDrawingColor(this uint argb) => Color.FromArgb(unchecked((int)argb));
 
 		/// <summary>The output file type stored in the INI (see IniFile.GetFileType); def if missing.</summary>
 		public static FileType GetFileType(IniFile ini, string section, string key, FilesInfo fileInfo, int index = 0, FileType def = FileType.Unknown)

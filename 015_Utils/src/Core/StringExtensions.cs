@@ -7,7 +7,7 @@ namespace Utils
 	/// <summary>
 	/// Extension methods on string and on the byte arrays that carry text.
 	/// </summary>
-	public static partial class StringExtensions
+	public static class StringExtensions
 	{
 		public static bool IsNullOrEmpty(this string s) => string.IsNullOrEmpty(s);
 
@@ -212,5 +212,19 @@ namespace Utils
 		/// Translation of the text in the given context (T._(text, context)).
 		/// </summary>
 		public static string Context(this string text, string context) => Localization.T._(text, context);
+
+		/// <summary>Removes value from both ends of s: one occurrence at each end when once, else every repeat.</summary>
+		public static string Trim(this string s, string value, bool once, StringComparison comparison = StringComparison.Ordinal)
+		{
+			if (s == null || string.IsNullOrEmpty(value)) return s;
+			do
+			{
+				bool cut = false;
+				if (s.StartsWith(value, comparison)) { s = s.Substring(value.Length); cut = true; }
+				if (s.EndsWith(value, comparison)) { s = s.Substring(0, s.Length - value.Length); cut = true; }
+				if (!cut) break;
+			} while (!once);
+			return s;
+		}
 	}
 }

@@ -1,0 +1,167 @@
+// Replaces ABCpdf 10's XRendering (Doc.Rendering), written from the engine's callers, not from the maker's
+// code. The current page is rendered by PDFium through ../Patagames.Pdf (bblanchon.PDFium.Linux) and
+// encoded with System.Drawing (BMP, PNG, JPEG, GIF, TIFF with appending). CMYK and ICC output are not
+// available there: such renders are written as RGB.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using Patagames.Pdf;
+using Patagames.Pdf.Net;
+using Patagames.Pdf.Enums;
+
+namespace WebSupergoo.ABCpdf10
+{
+    public class XRendering
+    {
+        public enum ColorSpaceType { Rgb, Gray, CMYK, Lab }
+        public enum Compression { Default, None, Deflate, Lzw, G3, G4, Jpeg, PackBits, Jpeg2000 }
+
+        readonly Doc _doc;
+        internal XRendering(Doc doc) { _doc = doc; }
+
+        public double DotsPerInch { get => DotsPerInchX; set { DotsPerInchX = value; DotsPerInchY = value; } }
+        public double DotsPerInchX { get; set; } = 72;
+        public double DotsPerInchY { get; set; } = 72;
+        public ColorSpaceType ColorSpace { get; set; } = ColorSpaceType.Rgb;
+        public int BitsPerChannel { get; set; } = 8;
+        public bool DrawAnnotations { get; set; } = true;
+        public bool AntiAliasImages { get; set; } = true;
+        public bool AntiAliasPolygons { get; set; } = true;
+        public bool AntiAliasScene { get; set; }
+        public bool AntiAliasText { get; set; } = true;
+        public bool AutoRotate { get; set; } = true;
+        public bool Overprint { get; set; }
+        public bool SaveAppend { get; set; }
+        public bool SaveAlpha { get; set; }
+        public Compression SaveCompression { get; set; }
+        public string IccOutput { get; set; }
+
+        /// <summary>Renders the current page to a bitmap at the set resolution.</summary>
+        internal Bitmap Render()
+        {
+            int n = _doc.PageNumber;
+            if (n <= 0) throw new InvalidOperationException("No current page to render.");
+            var data = _doc.Bytes();
+            using (var pdf = Patagames.Pdf.Net.PdfDocument.Load(data))
+            {
+                var page = pdf.Pages[n - 1];
+                int w = Math.Max(1, (int)Math.Round(page.Width * DotsPerInchX / 72.0));
+                int h = Math.Max(1, (int)Math.Round(page.Height * DotsPerInchY / 72.0));
+                var flags = RenderFlags.None;
+                if (DrawAnnotations) flags |= RenderFlags.FPDF_ANNOT;
+                if (ColorSpace == ColorSpaceType.Gray) flags |= RenderFlags.FPDF_GRAYSCALE;
+                if (!AntiAliasText) flags |= RenderFlags.FPDF_RENDER_NO_SMOOTHTEXT;
+                if (!AntiAliasImages) flags |= RenderFlags.FPDF_RENDER_NO_SMOOTHIMAGE;
+                if (!AntiAliasPolygons) flags |= RenderFlags.FPDF_RENDER_NO_SMOOTHPATH;
+                using (var bmp = new PdfBitmap(w, h, true))
+                {
+                    if (!SaveAlpha) bmp.FillRect(0, 0, w, h, new FS_COLOR(255, 255, 255, 255));
+                    page.Render(bmp, 0, 0, w, h, PageRotate.Normal, flags);
+                    var copy = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                    using (var g = Graphics.FromImage(copy)) g.DrawImageUnscaled(bmp.Image, 0, 0);
+                    copy.SetResolution((float)DotsPerInchX, (float)DotsPerInchY);
+                    if (ColorSpace == ColorSpaceType.Gray) ToGray(copy);
+                    return copy;
+                }
+            }
+        }
+
+        static void ToGray(Bitmap b)
+        {
+            var r = new Rectangle(0, 0, b.Width, b.Height);
+            var d = b.LockBits(r, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+            var px = new byte[d.Stride * b.Height];
+            System.Runtime.InteropServices.Marshal.Copy(d.Scan0, px, 0, px.Length);
+            for (int i = 0; i + 3 < px.Length; i += 4)
+            {
+                byte g = (byte)((px[i] * 114 + px[i + 1] * 587 + px[i + 2] * 299) / 1000);
+                px[i] = px[i + 1] = px[i + 2] = g;
+            }
+            System.Runtime.InteropServices.Marshal.Copy(px, 0, d.Scan0, px.Length);
+            b.UnlockBits(d);
+        }
+
+        static ImageFormat FormatOf(string ext)
+        {
+            switch ((ext ?? "").TrimStart('.').ToLowerInvariant())
+            {
+                case "bmp": return ImageFormat.Bmp;
+                case "jpg": case "jpeg": case "jpe": return ImageFormat.Jpeg;
+                case "gif": return ImageFormat.Gif;
+                case "tif": case "tiff": return ImageFormat.Tiff;
+                default: return ImageFormat.Png;   // png; emf and others are given as PNG (no metafile encoder here)
+            }
+        }
+
+        /// <summary>The rendered current page encoded as the format named by the extension (".bmp", ".png", ...).</summary>
+        public byte[] GetData(string type)
+        {
+            using (var bmp = Render())
+            using (var ms = new MemoryStream())
+            {
+                Encode(bmp, ms, FormatOf(Path.GetExtension(type).Length > 0 ? Path.GetExtension(type) : type));
+                return ms.ToArray();
+            }
+        }
+
+        void Encode(Bitmap bmp, Stream s, ImageFormat fmt)
+        {
+            if (fmt.Equals(ImageFormat.Jpeg) || fmt.Equals(ImageFormat.Bmp))
+            {
+                using (var rgb = new Bitmap(bmp.Width, bmp.Height, PixelFormat.Format24bppRgb))
+                {
+                    rgb.SetResolution(bmp.HorizontalResolution, bmp.VerticalResolution);
+                    using (var g = Graphics.FromImage(rgb)) { g.Clear(System.Drawing.Color.White); g.DrawImageUnscaled(bmp, 0, 0); }
+                    rgb.Save(s, fmt);
+                }
+            }
+            else bmp.Save(s, fmt);
+        }
+
+        /// <summary>Renders the current page to a file; with SaveAppend a TIFF file gets the page as one more frame.</summary>
+        public void Save(string path)
+        {
+            var fmt = FormatOf(Path.GetExtension(path));
+            using (var bmp = Render())
+            {
+                if (fmt.Equals(ImageFormat.Tiff) && SaveAppend && File.Exists(path))
+                {
+                    var frames = new List<Bitmap>();
+                    using (var old = Image.FromStream(new MemoryStream(File.ReadAllBytes(path))))
+                    {
+                        int count = old.GetFrameCount(FrameDimension.Page);
+                        for (int i = 0; i < count; i++) { old.SelectActiveFrame(FrameDimension.Page, i); frames.Add(new Bitmap(old)); }
+                    }
+                    frames.Add(new Bitmap(bmp));
+                    WriteTiff(frames, path);
+                    frames.ForEach(f => f.Dispose());
+                }
+                else
+                {
+                    using (var fs = File.Create(path)) Encode(bmp, fs, fmt);
+                }
+            }
+        }
+
+        internal static void WriteTiff(IList<Bitmap> frames, string path)
+        {
+            var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Tiff.Guid);
+            var ps = new EncoderParameters(1);
+            ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
+            using (var fs = File.Create(path))
+            {
+                frames[0].Save(fs, codec, ps);
+                for (int i = 1; i < frames.Count; i++)
+                {
+                    ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+                    frames[0].SaveAdd(frames[i], ps);
+                }
+                ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
+                frames[0].SaveAdd(ps);
+            }
+        }
+    }
+}
