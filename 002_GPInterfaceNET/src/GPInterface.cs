@@ -63,7 +63,30 @@ namespace GPInterfaceNET
 			Gamma,
 			Brightness,
 			SmoothingNoise,
-			Opaque
+			Opaque,
+
+			//names of the newer interface (012 GPHelper)
+			TID_GET_INFO = GetInfo,
+			TID_SET_IMAGE_SETTING = SetImageSettings,
+			TID_LOAD_FROM_FILE = LoadFromFile,
+			TID_WORK_PAGE = SeekToPage,
+			TID_SAVE_PAGE_TO_FILE = SaveToFile,
+			TID_ROTATE = Rotate,
+			TID_MIRROR = Mirror,
+			TID_CROP_SIZETO = CropSizeTo,
+			TID_REPLACE_COLOR = ReplaceColor,
+			TID_ADD_WATERMARK = AddWatermark,
+			TID_SET_CALLBACK = SetCallback,
+			TID_PAINTER = Painter,
+			TID_GRAYSCALE = Grayscale,
+			TID_BINARY_THRESHOLD = BinaryThreshold,
+			TID_AUTO_CROP = AutoCrop,
+			TID_SHARPEN = Sharpen,
+			TID_LEVELS = Levels,
+			TID_CONTRAST = Contrast,
+			TID_GAMMA = Gamma,
+			TID_BRIGHTNESS = Brightness,
+			TID_SMOOTH_NOISE = SmoothingNoise
 		}
 
 		[StructLayout (LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]

@@ -33,6 +33,9 @@ namespace GPInterfaceNET
 
 		public Int32 Bpp => Type.PT_BitsPerPixel ();
 
+		/// <summary>A copy that shares the pixels (for other resolutions).</summary>
+		public GPPage Shallow () => (GPPage)MemberwiseClone ();
+
 		public static Boolean IsPaletted (PixelType pt) => pt == PixelType.PT_1BPP || pt == PixelType.PT_4BPP || pt == PixelType.PT_8BPP_INDEXED
 			|| pt == PixelType.PT_1BPP_GRAY || pt == PixelType.PT_8BPP_GRAY;
 

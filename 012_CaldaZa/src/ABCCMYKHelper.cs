@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Utils;
 using Utils.Gfx;
-using WebSupergoo;
+using ABCpdf10 = WebSupergoo.ABCpdf10;
 
 namespace CaldaZa
 {

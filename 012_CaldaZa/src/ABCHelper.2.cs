@@ -14,9 +14,8 @@ namespace CaldaZa {
     using System.Xml.Serialization;
 
     using System.Runtime;
-    using ShellLib;
     using ZXing;
-    using WebSupergoo;
+    using ABCpdf10 = WebSupergoo.ABCpdf10;
     using WebSupergoo.ABCpdf10;
 
     internal partial class ABCHelper : CPrintingBase {

@@ -1,9 +1,8 @@
-using FCUtils;
 using System;
 using System.Drawing.Printing;
 using System.IO;
 using WebSupergoo.ABCpdf10;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 //
 namespace CaldaZa {
     //================== PRINT ==================

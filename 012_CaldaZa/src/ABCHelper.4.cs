@@ -10,9 +10,7 @@ using WebSupergoo.ABCpdf10.Objects;
 using WebSupergoo.ABCpdf10.Atoms;
 using WebSupergoo.ABCpdf10.Drawing;
 using Utils;
-using Docs;
-using Settings;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using System.Drawing.Text;
 
 namespace CaldaZa

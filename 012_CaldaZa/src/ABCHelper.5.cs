@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Linq;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using WebSupergoo.ABCpdf10;
 
 namespace CaldaZa

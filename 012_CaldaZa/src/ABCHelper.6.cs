@@ -1,6 +1,5 @@
 using System.Drawing.Printing;
 
-using FCUtils;
 
 using WebSupergoo.ABCpdf10;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Utils;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using System.Linq;
 using WebSupergoo.ABCpdf10;
 using System.Drawing.Imaging;

@@ -5,8 +5,7 @@ using System.IO;
 using System.Linq;
 
 using Utils;
-using ITaskProc;
-using Utils.Exceptions;
+using static CaldaZa.ITaskProc;
 
 using WebSupergoo.ABCpdf10;
 using WebSupergoo.ABCpdf10.Objects;

@@ -8,7 +8,7 @@ namespace CaldaZa
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.IO;
-    using ITaskProc;
+    using static CaldaZa.ITaskProc;
     using Utils;
     using GPInterfaceNET;
     using System.Linq;

@@ -1,4 +1,4 @@
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Collections;

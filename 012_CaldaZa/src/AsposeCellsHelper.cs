@@ -1,6 +1,5 @@
 using Aspose.Cells;
 using Aspose.Cells.Rendering;
-using GalleNor;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;

@@ -7,7 +7,6 @@ using Aspose.Pdf;
 using Aspose.Pdf.Text;
 
 using FileFormatPDF = Utils.FileFormat.PDF;
-using ITaskProc = global::ITaskProc;
 using StringExts = Utils.StringExtensions;
 using PageOrder = TaskProcessor.Communicator.Tp_PagesCollage.PageOrder;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
 
 namespace CaldaZa

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using Utils;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using TaskProcessor.Communicator;
 
 namespace CaldaZa

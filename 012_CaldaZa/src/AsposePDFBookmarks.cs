@@ -6,6 +6,7 @@ using Aspose.Pdf.Annotations;
 using Aspose.Pdf;
 
 using Utils;
+using FileFormat = Utils.FileFormat;
 
 namespace CaldaZa
 {

@@ -10,14 +10,12 @@ using System.Xml; // for XmlTextReader, for inifile parsing
 
 using System.Drawing.Printing;
 using System.Drawing;
-using Independentsoft.Email.Pst;
 using System.Drawing.Imaging;
 
 using Utils;
 
 using System.Linq;
 using System.Data;
-using IScan = ESKDProcessor.IScan;
 using Aspose.Cells;
 
 namespace CaldaZa

@@ -9,7 +9,7 @@ using System.Linq;
 using System.Text;
 using CommonStringExtensions = Utils.StringExtensions;
 using CommonFSExtensions = Utils.FSExtensions;
-using TP = ITaskProc;
+using TP = CaldaZa.ITaskProc;
 using TSP = TaskProcessor.Communicator.Tp_InsertPageFromFile;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;

@@ -6,8 +6,7 @@ using Aspose.Pdf;
 using Aspose.Pdf.Annotations;
 using Aspose.Pdf.Facades;
 using Aspose.Pdf.Text;
-using BarcodeUtil;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
 using ZXing;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Utils;
-using FCUtils;
-using FCUtils.IO;
 
 
 using Aspose.Pdf;

@@ -7,7 +7,7 @@ using System.Linq;
 using Aspose.Pdf;
 using Aspose.Pdf.Annotations;
 using Aspose.Pdf.Text;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using GPInterfaceNET;
 using Utils;
 using Color = System.Drawing.Color;

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Text;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
 using ZXing;
 using ZXing.Common;

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing.Printing;
 using System.Text.RegularExpressions;
-using ITaskProc;
-using TaskProcessor.Communicator.TaskInvoker;
+using static CaldaZa.ITaskProc;
+using static TaskProcessor.Communicator.TaskInvoker;
 using Utils;
 
 namespace CaldaZa {

@@ -1,6 +1,5 @@
 using System.Net.Mail;
 
-using EngineNG;
 using Utils;
 
 namespace CaldaZa

@@ -1,5 +1,4 @@
 using System;
-using EngineNG;
 using Utils;
 
 namespace CaldaZa

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

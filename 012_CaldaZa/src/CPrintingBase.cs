@@ -10,10 +10,7 @@ using System.Drawing.Printing;
 
 using System.Windows.Xps;
 
-using CAuxInformer;
-using ITaskProc;
-using Print;
-using Print.Drawing;
+using static CaldaZa.ITaskProc;
 using GPInterfaceNET;
 using Utils;
 

@@ -1,4 +1,3 @@
-using FCUtils;
 using System;
 
 namespace CaldaZa

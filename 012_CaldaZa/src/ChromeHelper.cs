@@ -2,7 +2,7 @@ using System;
 
 using Utils;
 
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Utils;
 
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using GPInterfaceNET;
 using System.Linq;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using GalleNor;
 
 namespace CaldaZa
 {
@@ -26,6 +25,7 @@ namespace CaldaZa
         /// </summary>
         private Dictionary<ITaskProc.EHelperID, CHelperBase> m_HelpersDict;
         public ITaskProc.CGlobalSettings m_gs;
+        public Func<ITaskProc.EHelperID, string, ITaskProc.CGlobalSettings, CPrintersAbilities, CHelperBase> m_AddNGHelper;
 
         /// <summary>
         /// Uses m_gs.m_sTempFolderPath when it is set and falls back to the system temp path

@@ -10,7 +10,7 @@ using EO.Pdf.Contents;
 using EO.WebBrowser;
 using EO.WebBrowser.DOM;
 using EO.WebEngine;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
 
 

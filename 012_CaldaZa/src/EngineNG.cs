@@ -1,3 +1,4 @@
+global using Utils;
 namespace CaldaZa
 {
 	public class EngineNG

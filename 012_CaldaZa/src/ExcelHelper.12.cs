@@ -4,16 +4,14 @@ using System; // Type
 
 using System.Collections.Generic;
 
-using FCUtils;
 
 // FC stuff
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 using CaldaZa;
 
 using Utils;
 
-using DataExchange;
 
 #if OFFICE64
 using Excel = Microsoft.Office.Interop.Excel;
@@ -21,7 +19,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 using Excel = Microsoft.Office.Interop.Excel;
 #endif
 
-using DriverConst = Drivers.DriverConst.CDriverConst;
 
 #endregion
 

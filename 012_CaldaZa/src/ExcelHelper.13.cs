@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Utils;
 using ExcelNG = Microsoft.Office.Interop.Excel;
-using GPBaseNet;
 using Excel = Microsoft.Office.Interop.Excel;
-using GdPicture14;
 using System.Drawing.Printing;
 
 namespace CaldaZa

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using Converter = Utils.Converter;
-using FCUtils;
 
 namespace CaldaZa
 {

@@ -1,11 +1,9 @@
-using EngineNG;
-using FCUtils;
 using GPInterfaceNET;
 using System;
 using System.Collections.Generic;
 
 using Utils;
-using static ITaskProc;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

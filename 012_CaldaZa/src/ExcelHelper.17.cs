@@ -1,5 +1,4 @@
-using HelpersInterfaces;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
 using Microsoft.CSharp.RuntimeBinder;
 

@@ -4,8 +4,6 @@ using System.Threading;
 using System.Runtime.ConstrainedExecution;
 using System.Globalization;
 
-using FCCoreNET;
-using EngineNG.Properties;
 using Microsoft.Win32;
 using System.Printing;
 using System.Drawing.Printing;

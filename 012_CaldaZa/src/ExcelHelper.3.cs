@@ -1,21 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FCUtils;
 using Utils;
-using BarcodeReader;
 using System.Windows.Xps.Packaging;
 using System.Printing;
 using System.Windows.Controls;
 using System.Net.Mail;
 using System.Windows.Forms;
-using ImageMagick.Formats;
 
-using FCUtils.DocConverter;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.Drawing.Imaging;
-using DocConverter;
 using System.Reflection;
 using Word = Microsoft.Office.Interop.Word;
 

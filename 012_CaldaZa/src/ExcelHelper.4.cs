@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ITaskProc;
-using AsyncRunnerLib;
+using static CaldaZa.ITaskProc;
 using System.Printing;
 using Utils;
 

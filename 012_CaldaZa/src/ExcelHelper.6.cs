@@ -10,7 +10,6 @@ namespace CaldaZa
     using Dic = System.Collections.Generic.Dictionary<string, string>;
     using DicObj = System.Collections.Generic.Dictionary<string, object>;
     using List = System.Collections.Generic.List<string>;
-    using Evaluate;
     using Aspose.Cells;
 
 

@@ -7,7 +7,6 @@ using Patagames.Pdf.Net;
 using Patagames.Pdf.Licensing;
 using PdfSharp.Pdf;
 using PdfSharp.Xps;
-using FCUtils;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Policy;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
 
 

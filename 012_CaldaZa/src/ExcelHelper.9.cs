@@ -1,9 +1,5 @@
 using System;
-using ITaskProc;
-using SASetting;
-using ModelPaper;
-using Drawing_Printing_Part;
-using PdfConvert;
+using static CaldaZa.ITaskProc;
 using System.Drawing.Printing;
 
 namespace CaldaZa

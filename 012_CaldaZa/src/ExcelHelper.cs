@@ -2,9 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Utils;
-using ITaskProc;
-using GpInterface;
-using GpInterface.Converters.Excel;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

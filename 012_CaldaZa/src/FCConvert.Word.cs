@@ -13,11 +13,7 @@ using System.ServiceProcess;
 using System.Xml.Serialization;
 using System.Windows.Controls;
 using EO.Pdf;
-using EO.Internal;
-using MetafileExtractor;
 using Microsoft.Win32;
-using FCUtils;
-using SMT;
 
 namespace CaldaZa {
     partial class WordHelper : CPrintingBase {

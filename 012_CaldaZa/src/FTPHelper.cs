@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HelpersInterfaces;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
 using Rebex;
 using Rebex.IO;

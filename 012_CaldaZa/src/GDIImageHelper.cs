@@ -1,5 +1,3 @@
-using ABCpdf;
-using ArxSoft.Common.Logging;
 using GPInterfaceNET;
 using Patagames.Pdf.Net;
 using PdfSharp.Pdf;
@@ -10,10 +8,6 @@ using System.Drawing.Printing;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
-using FileRepairerGUI;
-using MonitoringProject;
-using PDFWriterNS;
-using FCLibraryWraps;
 using System.Linq;
 
 using TaskProcessor.Communicator;

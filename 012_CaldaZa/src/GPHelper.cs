@@ -6,10 +6,9 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.Runtime.InteropServices;
 using System.Reflection;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using GPInterfaceNET;
 using Utils;
-using VSOptions_0;
 using Utils.Gfx;
 using TaskProcessor.Communicator;
 

@@ -1,6 +1,5 @@
 using System;
 using Utils;
-using EngineNG;
 
 namespace CaldaZa
 {

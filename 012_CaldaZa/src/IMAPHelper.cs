@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CaldaZa;
-using EvviriaCommonNG;
 using Rebex.Mail;
 using Rebex.Net;
 

@@ -1,5 +1,4 @@
-using AsposePDFSigner;
-using FFilesCompare;
+using static CaldaZa.AsposePDFSigner;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -12,9 +11,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using TaskProcessor.Communicator;
 using Utils;
-using Utils.FileFormat.PDF;
+using static Utils.FileFormat.PDF;
 using Utils.Gfx;
-using WindowsProcess;
 
 namespace CaldaZa
 {
@@ -2124,7 +2122,23 @@ namespace CaldaZa
 	        smtpHelper = 1112,
 	        httpHelper = 1113,
 
-            xRechnung   = 1120
+            xRechnung   = 1120,
+
+            // other spellings used by callers
+            FCTP_UNDEFINED_HELPER = Unknown,
+            PPTHelper       = PowerPoint,
+            GDIImageHelper  = GDIImage,
+            GhostscriptPlugin = GhostScript,
+            GPInterfaceHelper = GPHelper,
+            MsgExtractAttachments = Rebex,
+            MiscBased_fume_ExtractEMbedded = Rebex,
+            EML_Retriever   = Rebex,
+            mutoolToText    = PatagamesPdfium,
+            Helper_SaveFiles = AsposePDF,
+            ehFlooProc      = PatagamesPdfiumList,
+            TlPrintFilesHelper = PatagamesPdfiumCombineAndPrintList,
+            TlPrintFilesHelperSimple = PatagamesPdfiumCombineAndPrintList,
+            TagLibMp3_ExtractCoverArt_AndMuDeobfusc = 1130
         }
 
         /// <summary>
@@ -2146,6 +2160,18 @@ namespace CaldaZa
             RemovingUnusedPages             = 8,
             FindingPagesToOCR               = 9,
             SignFile                        = 10,   // sign file
+            BasePreview                     = 11,
+            ViewFile                        = 12,
+            FillFormFields                  = 13,
+            None                            = Undefined,
+            GetInfo                         = GetDocInfo,
+            eGetInfo                        = GetDocInfo,
+            GetInfo_GetPageCount            = GetDocInfo,
+            CalculateTotalPagesQuantity     = GetDocInfo,
+            Convert                         = ConvertFile,
+            eConvert                        = ConvertFile,
+            FCTP_CONVERTFILE                = ConvertFile,
+            PrintFile                       = Print,
 
 	        PageAutoRotate                  = 100,
 	        PageSplit                       = 101,
@@ -2243,6 +2269,8 @@ namespace CaldaZa
             KOMPAS              = 222,
             ImageMagick         = 223,
             GhostXPS            = 224,
+            Html2Pdf            = QT,
+            WBPrint             = IExplorer,
         }
 
         public enum ETransferMethod
@@ -2298,8 +2326,10 @@ namespace CaldaZa
 
 		    Ofd                 = 320,
 		    Pdf                 = 401, // *.PDF
+		    PDF                 = Pdf,
 
 		    Html                = 402, // *.HTM or *.HTML
+		    HTM                 = Html,
 		    Xml                 = 403, // *.XML
 		    Mht                 = 404, // *.MHT
 		    Rtf                 = 405, // *.RTF
@@ -2349,6 +2379,7 @@ namespace CaldaZa
 
 		    Pcl                 = 806,
 		    Prn                 = 807,
+		    RPrinter            = 808,
 
 		    Jpeg                = 900, // *.JPG *.JPEG
 		    Tiff                = 901, // *.TIF *.TIFF
@@ -2550,7 +2581,13 @@ namespace CaldaZa
         {
             ByPages         =   0,
             ByDocuments     =   1,
-            AsInPrinter     =   -1
+            AsInPrinter     =   -1,
+            BySheets        =   ByPages,
+            Uncollated      =   ByPages,
+            NoCollation     =   ByPages,
+            Off             =   ByPages,
+            Collated        =   ByDocuments,
+            niCollate       =   ByDocuments
         }
         public enum EPrintOrder
         {
@@ -2564,13 +2601,17 @@ namespace CaldaZa
             Simplex     =   1,
             Vertical    =   2,
             Horizontal  =   3,
+            FromPrinterSettings = AsInPrinter,
+            never       =   Simplex,
         }
         public enum EPageOrientation
         {
             Portrait            =   1,
             Landscape           =   2,
             AsInDocument        =   3,
-            AsInPrinter         =   -1
+            AsInPrinter         =   -1,
+            PORTRAIT = Portrait, portrait = Portrait,
+            LANDSCAPE = Landscape, landscape = Landscape
         }
         public enum EPageMediaType
         {
@@ -2616,6 +2657,7 @@ namespace CaldaZa
             AsInPrinter     = -1,
             PageSizeBased   = -2,
             AsInDocument    = -3,
+            DefaultFromSettings = AsInDocument,
         }
         public enum EAutoRotation : int
         {
@@ -2669,7 +2711,12 @@ namespace CaldaZa
         {
             Split   =   1,
             AsIs    =   2,
-            Append  =   3
+            Append  =   3,
+            Single  =   AsIs,
+            Merge   =   Append,
+            OneFilePerDoc       = Split,
+            OneFilePerPageRange = AsIs,
+            OneFilePerAllDocs   = Append
         }
 
         /// <summary>

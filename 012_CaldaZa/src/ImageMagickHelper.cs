@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing.Imaging;
 
-using EngineNG;
 using Utils;
 
 namespace CaldaZa

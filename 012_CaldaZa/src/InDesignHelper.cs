@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Collections.Generic;
 using System.IO;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Constants = Microsoft.Office.Interop.InDesign.Constants;
 using Utils;
 

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
-using FCUtils;
 using Utils;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

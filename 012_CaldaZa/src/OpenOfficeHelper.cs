@@ -17,11 +17,6 @@ namespace CaldaZa
     using System.Xml.XPath;
     using System.Xml.Xsl;
 
-    using EngLoggingLib;
-    using FCEnums;
-    using FCPluginLib;
-    using FCPluginManager;
-    using FCUtils;
     using Rebex.Mime.Headers;
     using Utils;
 

@@ -1,8 +1,5 @@
-using EngineNG;
-using CaldaZa.Tp_PrintPreferences;
 using GPInterfaceNET;
-using ITaskProc;
-using ITaskProc.Tp_IniEnums;
+using static CaldaZa.ITaskProc;
 using Patagames.Pdf;
 using Patagames.Pdf.Enums;
 using Patagames.Pdf.Net;
@@ -18,7 +15,7 @@ using System.Drawing.Printing;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using TaskProcessor.Communicator.Tp_PagesCollage;
+using static TaskProcessor.Communicator.Tp_PagesCollage;
 using Utils;
 using Utils.Gfx;
 

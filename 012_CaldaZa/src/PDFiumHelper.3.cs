@@ -8,7 +8,7 @@ using Patagames.Pdf.Enums;
 using Patagames.Pdf.Net;
 using Patagames.Pdf.Net.Annotations;
 using Utils;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

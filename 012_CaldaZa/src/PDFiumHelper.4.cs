@@ -13,7 +13,7 @@ using Patagames.Pdf.Net.Actions;
 using Patagames.Pdf.Net.BasicTypes;
 using Utils;
 
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

@@ -2,11 +2,10 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Windows.Forms;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Patagames.Pdf;
 using Patagames.Pdf.Enums;
 using Patagames.Pdf.Net;
-using GPInterface;
 
 namespace CaldaZa
 {

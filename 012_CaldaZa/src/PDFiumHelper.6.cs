@@ -11,9 +11,8 @@ using System.Drawing.Imaging;
 using System.IO;
 using Microsoft.Win32.SafeHandles;
 
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
-using PDFCommon;
 
 using Patagames.Pdf;
 using Patagames.Pdf.Net;

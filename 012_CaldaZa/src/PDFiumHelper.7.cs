@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using GalleNor;
 
 using Patagames.Pdf.Net;
 
-using static GalleNor.Utils;
-using static ITaskProc.ITaskProc;
+using Utils;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Patagames.Pdf.Enums;
 using Patagames.Pdf.Net;
 using Utils;

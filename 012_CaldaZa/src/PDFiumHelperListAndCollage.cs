@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using GPInterfaceNET;
 using Patagames.Pdf.Net;
 using Utils;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

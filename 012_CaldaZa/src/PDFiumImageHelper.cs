@@ -5,8 +5,8 @@ using GPInterfaceNET;
 using Patagames.Pdf;
 using Patagames.Pdf.Net;
 using Utils;
-using Utils.FileFormat.PDF;
-using ITaskProc;
+using static Utils.FileFormat.PDF;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

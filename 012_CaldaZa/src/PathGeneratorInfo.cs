@@ -1,7 +1,7 @@
 using System;
 using Utils;
 
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using System.IO;
 
 namespace CaldaZa

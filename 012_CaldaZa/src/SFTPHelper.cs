@@ -4,7 +4,7 @@ using System.Threading;
 using System.Collections.Generic;
 
 using Utils;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Rebex.IO;
 using Rebex.Net;
 

@@ -5,11 +5,8 @@ namespace CaldaZa
     using System.Text;
 
     using Utils;
-    using ITaskProc;
-    using GPInterface;
+    using static CaldaZa.ITaskProc;
 
-    using EOPdfHelper = Utils.PDFHelperEO;
-    using TEXTHelper = Utils.BaseTextHelper;
 
     internal class SMTPHelper : CHelperCallbackBase
     {

@@ -12,7 +12,7 @@ using SharpCompress.Compressors.BZip2;
 using SharpCompress.Readers;
 using Utils;
 using ArchiveEncoding = SharpCompress.Common.ArchiveEncoding;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using System.Collections.Generic;
 
 namespace CaldaZa

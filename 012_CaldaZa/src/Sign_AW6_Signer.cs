@@ -1,4 +1,3 @@
-using FC.Tasks.CAD.Interop;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,13 +8,8 @@ using System.Drawing.Imaging;
 using System.Security.Cryptography;
 using AsposeLib = Aspose.Pdf;
 using Utils;
-using CaldaZa.Utils.PDFExplode;
-using BlockProcessorSpace;
-using EngineNG.CAD.AutocadAPI;
 using Microsoft.Win32.SafeHandles;
 using Utils.Security;
-using CaldaZa.Utils.SecurityEngine;
-using Utils.Pdf;
 using Aspose.Pdf.Forms;
 
 namespace CaldaZa

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using FCUtils;
 using Patagames.Pdf.Net;
 using Patagames.Pdf;
 using Patagames.Pdf.Enums;

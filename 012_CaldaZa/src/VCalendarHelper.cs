@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FCUtils;
 using System.IO;
 using Utils;
 using Aspose.Words;

@@ -9,12 +9,10 @@ using Aspose.Words;
 
 using CaldaZa;
 
-using ITaskProc;
-using ITaskProc.Interfaces;
+using static CaldaZa.ITaskProc;
 
 using Utils;
 
-using Tools = Utils.Tools;
 
 namespace CaldaZa
 {

@@ -5,7 +5,7 @@ using Utils;
 
 namespace CaldaZa
 {
-    class WordHelper : CPrintingBase
+    partial class WordHelper : CPrintingBase
     {
         /// <summary>
         /// Extracts the text of the _dlc_DocId element inside the documentManagement block of a

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using ABCpdf;
 using Utils;
-using ITaskProc;
-using FCUtils;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

@@ -6,7 +6,6 @@ namespace CaldaZa
   using System.Reflection;
   using System.Runtime.InteropServices;
   using System.Threading;
-  using FCUtils;
   using Utils;
 
   #endregion

@@ -5,8 +5,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
-using WW.Cad.Base;
-using WW.Cad.Drawing;
 
 namespace CaldaZa
 {

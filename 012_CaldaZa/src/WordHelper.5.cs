@@ -5,8 +5,6 @@ using System.IO.Compression;
 using System.IO.Pipes;
 using System.Runtime.CompilerServices;
 using System.Drawing.Printing;
-using Schema;
-using ITaskProc = Utils.CWordDLLExchange.ITaskProc;
 
 namespace CaldaZa
 {

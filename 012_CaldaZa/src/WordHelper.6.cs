@@ -1,4 +1,3 @@
-using TalteRex.Common;
 using System;
 using System.Linq;
 using System.Reflection.Emit;

@@ -4,7 +4,7 @@ namespace CaldaZa
 	/// <summary>
 	/// Field locking for Word documents driven through late-bound COM automation.
 	/// </summary>
-	internal class WordHelper : CPrintingBase
+	internal partial class WordHelper : CPrintingBase
 	{
 		private void LockAllFieldsInDocument(dynamic wordDoc, bool pbLock = true)
 		{

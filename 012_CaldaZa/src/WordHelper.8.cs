@@ -1,13 +1,13 @@
 using Utils;
 using System;
 using System.IO;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 using WORD = Microsoft.Office.Interop.Word;
 
 namespace CaldaZa
 {
-    internal class WordHelper : CPrintingBase
+    internal partial class WordHelper : CPrintingBase
     {
         private RC ConvertFileInternal(dynamic wordDoc, Convert_DataExchange dataExchange)
         {

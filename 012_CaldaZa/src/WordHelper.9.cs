@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Globalization;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Patagames.Pdf.Net;
 using Microsoft.Win32;
 using Utils;

@@ -1,5 +1,6 @@
 using System;
 using Utils;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 
-using ABCpdf;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 using Utils;
 
 namespace CaldaZa

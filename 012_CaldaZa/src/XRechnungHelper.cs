@@ -5,9 +5,8 @@ using System.Text;
 using System.Collections.Generic;
 
 using Saxon.Api;
-using GPInterface;
 using Utils;
-using ITaskProc;
+using static CaldaZa.ITaskProc;
 
 namespace CaldaZa
 {

@@ -60,6 +60,9 @@ namespace TaskProcessor.Communicator
 		}
 
 		#region settings
+		protected override void ReadGeneral(IniFile ini, string section) => this.pageRange = ini.GetString(section, "PageRange", this.pageRange);
+		protected override void WriteGeneral(IniFile ini, string section) => ini.SetString(section, "PageRange", this.pageRange);
+
 		/// <summary> [Convert]: existing file mode, restore subfolders, password of the made files … </summary>
 		public void LoadConvertSetting(IniFile ini, string section)
 		{
@@ -67,7 +70,7 @@ namespace TaskProcessor.Communicator
 			CopySection(ini, section, this.settings, IniSection_Convert);
 			this.existingFileActions = (ExistingFileMode)ini.GetInt(section, "ExistingFileActions", (int)this.existingFileActions);
 			this.restoreSubfolders = ini.GetBool(section, "RestoreSubfolders", this.restoreSubfolders);
-			this.dstPwd = ini.GetString(section, "DstPwd", this.dstPwd);
+			this.dstPwd = ini.GetEncryptedString(section, "DstPwd", this.dstPwd);
 		}
 
 		public void SaveConvertSetting(IniFile ini, string section)
@@ -76,7 +79,7 @@ namespace TaskProcessor.Communicator
 			ini.SetInt(section, "ExistingFileActions", (int)this.existingFileActions);
 			ini.SetBool(section, "RestoreSubfolders", this.restoreSubfolders);
 			if (this.dstPwd != null)
-				ini.SetString(section, "DstPwd", this.dstPwd);
+				ini.SetEncryptedString(section, "DstPwd", this.dstPwd);
 		}
 
 		/// <summary> [FileInfo]: how file types and page colours are told apart. </summary>
@@ -160,20 +163,6 @@ namespace TaskProcessor.Communicator
 		{
 			result = NewConvertRequest(fs, outFolder, dstf, additionalIni);
 			return Execute(result);
-		}
-
-		/// <summary> As ConvertFile; outFile is the first file made. </summary>
-		public RC ConvertFileTo(string filepath, string outFolder, IniFile additionalIni, FileType dstf, out string outFile)
-		{
-			outFile = null;
-			RC rc = ConvertFile(new FileSource(filepath), outFolder, dstf, out var result, additionalIni);
-			if (rc == RC.Success)
-			{
-				outFile = GetResultFiles(result).FirstOrDefault();
-				if (outFile == null)
-					rc = RC.ReturnedFileNotFound;
-			}
-			return rc;
 		}
 
 		/// <summary> As ConvertFile with the settings of cfg laid over this client's ones. </summary>

@@ -172,6 +172,12 @@ namespace TaskProcessor.Communicator
 			this.PrintServicePagesOnly.enabled = ini.GetBool(IniSection_Interface, "PrintServicePagesOnly", this.PrintServicePagesOnly.enabled);
 		}
 
+		public override void SaveSettings(IniFile ini)
+		{
+			base.SaveSettings(ini);
+			SavePrintSetting(ini, IniSection_Print);
+		}
+
 		public void SavePrintSetting(IniFile ini, string section)
 		{
 			CopySection(this.settings, IniSection_Print, ini, section);

@@ -133,7 +133,12 @@ namespace TaskProcessor.Communicator
 			var pwd = ini.GetEncryptedStringList(section, "SrcPwd");
 			if (!pwd.IsNullOrEmpty())
 				this.srcPwd = pwd;
+			this.ReadGeneral(ini, section);
 		}
+
+		/// <summary> [General] keys of the derived clients. </summary>
+		protected virtual void ReadGeneral(IniFile ini, string section) { }
+		protected virtual void WriteGeneral(IniFile ini, string section) { }
 
 		public void SaveCommunicatorSetting(IniFile ini, string section)
 		{
@@ -141,6 +146,7 @@ namespace TaskProcessor.Communicator
 			ini.SetFloats(section, "Timeout", (decimal)this.responseTimeout.TotalMinutes, (decimal)this.taskProcessingTimeout.TotalMinutes);
 			if (!this.srcPwd.IsNullOrEmpty())
 				ini.SetEncryptedStringList(section, "SrcPwd", this.srcPwd);
+			this.WriteGeneral(ini, section);
 		}
 
 		public const string IniSection_General = "General";
@@ -206,7 +212,7 @@ namespace TaskProcessor.Communicator
 				return rc;
 			}
 
-			string filepath = LongPath.Combine(this.TempFolderPath, $"tl_{++this.requestNo}.ini");
+			string filepath = LongPath.Combine(this.TempFolderPath, $"tl_{System.Threading.Interlocked.Increment(ref this.requestNo)}.ini");
 			Process process = null;
 			try
 			{

@@ -9,10 +9,14 @@ namespace TaskProcessor.Communicator
 	/// <summary> Page resize (EditOper_n_PageResize / fmExec_scale, the imaging library's resize). </summary>
 	public class Tp_Scale : Tp_Base
 	{
-		public Measurement.Unit def_units = Measurement.Unit.Pixel;
-		public FitMode def_fitMode = FitMode.PRESERVE_ASPECT_FIT;
-		public Measurement.Unit units;
-		public FitMode fitMode;
+		/// <summary> Default of units (and units itself until set otherwise). </summary>
+		public Measurement.Unit def_units { get => this._def_units; set => this.units = this._def_units = value; }
+		/// <summary> Default of fitMode (and fitMode itself until set otherwise). </summary>
+		public FitMode def_fitMode { get => this._def_fitMode; set => this.fitMode = this._def_fitMode = value; }
+		Measurement.Unit _def_units = Measurement.Unit.Pixel;
+		FitMode _def_fitMode = FitMode.PRESERVE_ASPECT_FIT;
+		public Measurement.Unit units = Measurement.Unit.Pixel;
+		public FitMode fitMode = FitMode.PRESERVE_ASPECT_FIT;
 		/// <summary> 0 and 0: the size is kept. </summary>
 		public decimal width;
 		public decimal height;
@@ -24,12 +28,6 @@ namespace TaskProcessor.Communicator
 		/// <summary> Pages smaller than the size are not enlarged. </summary>
 		public bool nozoom;
 		public ScaleType scaleType;
-
-		public Tp_Scale()
-		{
-			this.units = this.def_units;
-			this.fitMode = this.def_fitMode;
-		}
 
 		public static Tp_Scale FromIni(IniFile ini, string section) => FromIni<Tp_Scale>(ini, section);
 
@@ -69,8 +67,10 @@ namespace TaskProcessor.Communicator
 		/// <summary> Engine's EProcID.PageCanvasRectangle. </summary>
 		public const int GlobalId = 122;
 
-		public Measurement.Unit def_units = Measurement.Unit.Point;
-		public Measurement.Unit units;
+		/// <summary> Default of units (and units itself until set otherwise). </summary>
+		public Measurement.Unit def_units { get => this._def_units; set => this.units = this._def_units = value; }
+		Measurement.Unit _def_units = Measurement.Unit.Point;
+		public Measurement.Unit units = Measurement.Unit.Point;
 		public bool marginsMode;
 		public decimal left, top, width, height, right, bottom;
 		public decimal dpi = 300;
@@ -78,11 +78,6 @@ namespace TaskProcessor.Communicator
 		/// <summary> ARGB of the area outside the page. </summary>
 		public uint backgroundColor = 0xFFFFFFFF;
 		public decimal tolerance;
-
-		public Tp_CropSizeto()
-		{
-			this.units = this.def_units;
-		}
 
 		public static Tp_CropSizeto FromIni(IniFile ini, string section) => FromIni<Tp_CropSizeto>(ini, section);
 

@@ -5,23 +5,29 @@ using Utils;
 
 namespace TaskProcessor.Communicator
 {
+	/// <summary> None, Implicit, Explicit have the numbers of Rebex.Net.SslMode (and the engine's ITaskProc.SslMode). </summary>
 	public enum SslMode
 	{
 		None = 0,
-		/// <summary> Implicit on the SSL ports (465, 990, 993, 995), else explicit (STARTTLS). </summary>
-		Auto = 1,
+		Implicit = 1,
 		Explicit = 2,
-		Implicit = 3,
+		/// <summary> Implicit on the SSL ports (465, 990, 993, 995), else explicit (STARTTLS). </summary>
+		Auto = 3,
+		/// <summary> The name 005 uses. </summary>
+		none = None,
 	}
 
 	public enum Authentication
 	{
 		None = 0,
 		Basic = 1,
-		/// <summary> TaskLauncher gets an access token from norralix.exe. </summary>
+		/// <summary>
+		/// Exchange Online modern authentication: TaskLauncher gets an access token from norralix.exe (TLCore asks for it
+		/// on OAuth20, NorraLix accepts ExchangeOnlineModernAuthentication: one value).
+		/// </summary>
 		OAuth20 = 2,
+		ExchangeOnlineModernAuthentication = OAuth20,
 		OAuthWeb = 3,
-		ExchangeOnlineModernAuthentication = 4,
 	}
 
 	/// <summary> A server account and how it authenticates. </summary>
@@ -67,7 +73,7 @@ namespace TaskProcessor.Communicator
 			io.SetEn("SslMode", this.sslMode);
 			io.Set("UserName", this.userName);
 			io.SetSecret("Password", this.password);
-			if (this.authentication == Authentication.OAuth20 || this.authentication == Authentication.ExchangeOnlineModernAuthentication)
+			if (this.authentication == Authentication.OAuth20)
 			{
 				io.Set("ClientId", this.clientId);
 				io.SetSecret("ClientSecretValue", this.clientSecretValue);

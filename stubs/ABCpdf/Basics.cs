@@ -25,12 +25,13 @@ namespace WebSupergoo.ABCpdf10
         public XRect() { }
         public XRect(string rect) { String = rect; }
 
-        public double Left { get => _l; set { _l = value; Fire(); } }
-        public double Bottom { get => _b; set { _b = value; Fire(); } }
-        public double Right { get => _r; set { _r = value; Fire(); } }
-        public double Top { get => _t; set { _t = value; Fire(); } }
-        public double Width { get => _r - _l; set { _r = _l + value; Fire(); } }
-        public double Height { get => _t - _b; set { _t = _b + value; Fire(); } }
+        // The engine assigns these from double and from decimal values and reads them as double.
+        public XNumber Left { get => _l; set { _l = value; Fire(); } }
+        public XNumber Bottom { get => _b; set { _b = value; Fire(); } }
+        public XNumber Right { get => _r; set { _r = value; Fire(); } }
+        public XNumber Top { get => _t; set { _t = value; Fire(); } }
+        public XNumber Width { get => _r - _l; set { _r = _l + value; Fire(); } }
+        public XNumber Height { get => _t - _b; set { _t = _b + value; Fire(); } }
 
         /// <summary>"left bottom right top" (commas or spaces).</summary>
         public string String
@@ -76,6 +77,24 @@ namespace WebSupergoo.ABCpdf10
 
         internal XRect Clone() { var r = new XRect(); r.SetSilently(_l, _b, _r, _t); return r; }
         public override string ToString() => String;
+    }
+
+    /// <summary>A coordinate of XRect: a double that can also be assigned from a decimal.</summary>
+    public struct XNumber
+    {
+        readonly double _v;
+        XNumber(double v) { _v = v; }
+        public static implicit operator double(XNumber n) => n._v;
+        public static explicit operator decimal(XNumber n) => (decimal)n._v;
+        public static explicit operator float(XNumber n) => (float)n._v;
+        public static explicit operator int(XNumber n) => (int)n._v;
+        public static implicit operator XNumber(double v) => new XNumber(v);
+        public static implicit operator XNumber(float v) => new XNumber(v);
+        public static implicit operator XNumber(int v) => new XNumber(v);
+        public static implicit operator XNumber(long v) => new XNumber(v);
+        public static implicit operator XNumber(decimal v) => new XNumber((double)v);
+        public override string ToString() => _v.ToString();
+        public string ToString(string format) => _v.ToString(format);
     }
 
     public class XPoint

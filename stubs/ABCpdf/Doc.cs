@@ -150,6 +150,39 @@ namespace WebSupergoo.ABCpdf10
             Pdf = dst; _ids.Clear(); _ids.AddRange(ids); _page = 0; Touch();
         }
 
+        internal void RemoveField(Objects.Field f)
+        {
+            if (f.Dict == null) { if (Pending?.Field == f) Pending = null; return; }
+            var widgets = new List<PdfItem> { f.Dict };
+            var kids = f.Dict.Elements.GetArray("/Kids");
+            if (kids != null) foreach (var k in kids.Elements) widgets.Add(k is PdfReference kr ? kr.Value : k);
+            foreach (var page in Pdf.Pages)
+            {
+                var annots = page.Elements.GetArray("/Annots");
+                if (annots == null) continue;
+                for (int i = annots.Elements.Count - 1; i >= 0; i--)
+                {
+                    var a = annots.Elements[i]; var v = a is PdfReference r ? r.Value : a;
+                    if (widgets.Contains(v)) annots.Elements.RemoveAt(i);
+                }
+            }
+            var fields = Pdf.Internals.Catalog.Elements.GetDictionary("/AcroForm")?.Elements.GetArray("/Fields");
+            if (fields != null)
+                for (int i = fields.Elements.Count - 1; i >= 0; i--)
+                {
+                    var a = fields.Elements[i];
+                    if ((a is PdfReference r ? r.Value : a) == f.Dict) fields.Elements.RemoveAt(i);
+                }
+            var parentKids = f.Dict.Elements.GetDictionary("/Parent")?.Elements.GetArray("/Kids");
+            if (parentKids != null)
+                for (int i = parentKids.Elements.Count - 1; i >= 0; i--)
+                {
+                    var a = parentKids.Elements[i];
+                    if ((a is PdfReference r ? r.Value : a) == f.Dict) parentKids.Elements.RemoveAt(i);
+                }
+            Touch();
+        }
+
         // ---- reading and saving ------------------------------------------------------------------
         public void Read(string path) => Read(path, null);
 
@@ -210,7 +243,18 @@ namespace WebSupergoo.ABCpdf10
         {
             if (string.Equals(Path.GetExtension(path), ".xps", StringComparison.OrdinalIgnoreCase))
             {
-                XpsWriter.Write(this, path);
+                // Pages rendered by PDFium, placed as images in an XPS package.
+                var data = Bytes();
+                var pages = new List<(byte[], double, double)>();
+                for (int i = 0; i < PageCount; i++)
+                    using (var bmp = StubSupport.PdfiumRender.Render(data, i, 150, 150))
+                    using (var ms = new MemoryStream())
+                    {
+                        bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                        var size = StubSupport.PdfiumRender.PageSize(data, i);
+                        pages.Add((ms.ToArray(), size.Width, size.Height));
+                    }
+                StubSupport.XpsPackage.Write(path, pages);
                 return;
             }
             using (var fs = File.Create(path)) Save(fs);

@@ -31,6 +31,13 @@ namespace WebSupergoo.ABCpdf10.Objects
         public IndirectObject this[int id] => _doc.IndexOf(id) >= 0 ? new Page(_doc, id) : (IndirectObject)new IndirectObject(id);
         public int Count => _doc.PageCount;
         public void Remove(int id) => _doc.Delete(id);
+
+        /// <summary>Removes a page, or a form field together with its widgets.</summary>
+        public void Remove(IndirectObject obj)
+        {
+            if (obj is Field f) { _doc.RemoveField(f); return; }
+            _doc.Delete(obj.ID);
+        }
     }
 
     public class Catalog : IndirectObject

@@ -8,9 +8,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using Patagames.Pdf;
-using Patagames.Pdf.Net;
-using Patagames.Pdf.Enums;
 
 namespace WebSupergoo.ABCpdf10
 {
@@ -44,29 +41,9 @@ namespace WebSupergoo.ABCpdf10
         {
             int n = _doc.PageNumber;
             if (n <= 0) throw new InvalidOperationException("No current page to render.");
-            var data = _doc.Bytes();
-            using (var pdf = Patagames.Pdf.Net.PdfDocument.Load(data))
-            {
-                var page = pdf.Pages[n - 1];
-                int w = Math.Max(1, (int)Math.Round(page.Width * DotsPerInchX / 72.0));
-                int h = Math.Max(1, (int)Math.Round(page.Height * DotsPerInchY / 72.0));
-                var flags = RenderFlags.None;
-                if (DrawAnnotations) flags |= RenderFlags.FPDF_ANNOT;
-                if (ColorSpace == ColorSpaceType.Gray) flags |= RenderFlags.FPDF_GRAYSCALE;
-                if (!AntiAliasText) flags |= RenderFlags.FPDF_RENDER_NO_SMOOTHTEXT;
-                if (!AntiAliasImages) flags |= RenderFlags.FPDF_RENDER_NO_SMOOTHIMAGE;
-                if (!AntiAliasPolygons) flags |= RenderFlags.FPDF_RENDER_NO_SMOOTHPATH;
-                using (var bmp = new PdfBitmap(w, h, true))
-                {
-                    if (!SaveAlpha) bmp.FillRect(0, 0, w, h, new FS_COLOR(255, 255, 255, 255));
-                    page.Render(bmp, 0, 0, w, h, PageRotate.Normal, flags);
-                    var copy = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-                    using (var g = Graphics.FromImage(copy)) g.DrawImageUnscaled(bmp.Image, 0, 0);
-                    copy.SetResolution((float)DotsPerInchX, (float)DotsPerInchY);
-                    if (ColorSpace == ColorSpaceType.Gray) ToGray(copy);
-                    return copy;
-                }
-            }
+            var copy = StubSupport.PdfiumRender.Render(_doc.Bytes(), n - 1, DotsPerInchX, DotsPerInchY, DrawAnnotations, ColorSpace == ColorSpaceType.Gray, SaveAlpha);
+            if (ColorSpace == ColorSpaceType.Gray) ToGray(copy);
+            return copy;
         }
 
         static void ToGray(Bitmap b)

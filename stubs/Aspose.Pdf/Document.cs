@@ -111,6 +111,7 @@ namespace Aspose.Pdf
         Document(byte[] data, string password) : this()
         {
             _password = password;
+            OriginalBytes = data;
             Pdf = Open(data, password);
             if (Pdf.SecuritySettings.IsEncrypted)
             {
@@ -155,6 +156,9 @@ namespace Aspose.Pdf
         static string VersionString(int v) => v <= 0 ? "1.4" : (v / 10) + "." + (v % 10);
 
         internal void Touch() => _changes++;
+
+        /// <summary>The file as it was opened (signatures are checked over these bytes).</summary>
+        internal byte[] OriginalBytes;
 
         internal IList<Page> PageList => _pages;
 

@@ -278,7 +278,7 @@ namespace Aspose.Pdf
             Stream s = img.ImageStream ?? (img.File != null ? new MemoryStream(System.IO.File.ReadAllBytes(img.File)) : null);
             if (s == null || s.Length == 0) return;
             s.Position = 0;
-            using (var xi = XImage.FromStream(s))
+            using (var xi = PdfSharp.Drawing.XImage.FromStream(s))
             {
                 var mb = MediaBox;
                 var m = PageInfo.Margin;

@@ -1,32 +1,38 @@
+using System;
 using System.IO;
 using Xunit;
 
 namespace CadHelpers.Tests
 {
     /// <summary>006 CIVProcessor, with the arguments 012 InventorViewHelper passes.</summary>
-    public class CIVProcessorTests
+    public class CIVProcessorTests : IDisposable
     {
+        readonly string dir = Helpers.NewFolder();
+
+        public void Dispose() { Directory.Delete(dir, true); }
+
         [Fact]
         public void PrintDrawing_SendsOneJobPerSheetRange()
         {
             Helpers.RequireQueue();
-            string dir = Helpers.NewFolder();
             string drawing = Helpers.WriteDrawing(dir, "frame.idw", "SHEET A", "SHEET B", "SHEET C", "SHEET D");
             string log = Path.Combine(dir, "civ.log");
-            var before = Helpers.QueueFiles();
+            using (Helpers.LockQueue())
+            {
+                var before = Helpers.QueueFiles();
 
-            int exit = Helpers.Run(Helpers.CIVProcessor,
-                "print \"" + drawing + "\" \"" + Helpers.Queue + "\" 1 1 \"1-2,4\" \"" + log + "\"");
+                int exit = Helpers.Run(Helpers.CIVProcessor,
+                    "print \"" + drawing + "\" \"" + Helpers.Queue + "\" 1 1 \"1-2,4\" \"" + log + "\"");
 
-            Assert.Equal(0, exit);
-            Assert.Equal(new[] { 2, 1 }, Helpers.WaitForJobs(before, 2));
+                Assert.Equal(0, exit);
+                Assert.Equal(new[] { 2, 1 }, Helpers.WaitForJobs(before, 2));
+            }
             Assert.Contains("<span>CloseApp(success)</span>", File.ReadAllText(log)); // UTF-16 with BOM
         }
 
         [Fact]
         public void Print_MissingFileExits1()
         {
-            string dir = Helpers.NewFolder();
             string log = Path.Combine(dir, "civ.log");
 
             int exit = Helpers.Run(Helpers.CIVProcessor,

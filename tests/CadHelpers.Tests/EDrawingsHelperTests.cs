@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -5,12 +6,15 @@ using Xunit;
 namespace CadHelpers.Tests
 {
     /// <summary>001 eDrawingsX64Helper, with the arguments 012 EDrawingsHelper passes.</summary>
-    public class EDrawingsHelperTests
+    public class EDrawingsHelperTests : IDisposable
     {
+        readonly string dir = Helpers.NewFolder();
+
+        public void Dispose() { Directory.Delete(dir, true); }
+
         [Fact]
         public void Convert_WritesThePdfFromTheDrawing()
         {
-            string dir = Helpers.NewFolder();
             string drawing = Helpers.WriteDrawing(dir, "part.edrw", "FIRST SHEET\nrow two", "SECOND SHEET", "THIRD (3)");
             string output = Path.Combine(dir, "part.pdf");
             string log = Path.Combine(dir, "helper.log");
@@ -31,7 +35,6 @@ namespace CadHelpers.Tests
         [Fact]
         public void Convert_RefusesAnExistingOutputWithExit1()
         {
-            string dir = Helpers.NewFolder();
             string drawing = Helpers.WriteDrawing(dir, "part.edrw", "ONLY SHEET");
             string output = Path.Combine(dir, "part.pdf");
             File.WriteAllText(output, "already here");
@@ -49,23 +52,24 @@ namespace CadHelpers.Tests
         public void Print_SendsOneJobPerPageRange()
         {
             Helpers.RequireQueue();
-            string dir = Helpers.NewFolder();
             string drawing = Helpers.WriteDrawing(dir, "assembly drawing.edrw", "SHEET 1", "SHEET 2", "SHEET 3", "SHEET 4");
             string log = Path.Combine(dir, "helper.log");
-            var before = Helpers.QueueFiles();
+            using (Helpers.LockQueue())
+            {
+                var before = Helpers.QueueFiles();
 
-            int exit = Helpers.Run(Helpers.EDrawingsHelper,
-                "print \"" + drawing + "\" \"" + Helpers.Queue + "\" 1 0 \"1-2,4\" \"" + log + "\" -1 0");
+                int exit = Helpers.Run(Helpers.EDrawingsHelper,
+                    "print \"" + drawing + "\" \"" + Helpers.Queue + "\" 1 0 \"1-2,4\" \"" + log + "\" -1 0");
 
-            Assert.Equal(0, exit);
-            // One job for sheets 1-2 and one for sheet 4.
-            Assert.Equal(new[] { 2, 1 }, Helpers.WaitForJobs(before, 2));
+                Assert.Equal(0, exit);
+                // One job for sheets 1-2 and one for sheet 4.
+                Assert.Equal(new[] { 2, 1 }, Helpers.WaitForJobs(before, 2));
+            }
         }
 
         [Fact]
         public void Print_MissingDrawingExits1()
         {
-            string dir = Helpers.NewFolder();
             string log = Path.Combine(dir, "helper.log");
 
             int exit = Helpers.Run(Helpers.EDrawingsHelper,

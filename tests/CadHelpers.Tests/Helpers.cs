@@ -67,6 +67,37 @@ namespace CadHelpers.Tests
             Assert.True(Directory.Exists(QueueOutput), QueueOutput + " is missing: run tests/CadHelpers.Tests/cups.sh start first.");
         }
 
+        /// <summary>
+        /// Holds the queue for one test across processes (another test run on the same machine prints to the same
+        /// queue): an exclusively created lock file, taken over when older than three minutes.
+        /// </summary>
+        public static IDisposable LockQueue()
+        {
+            string path = Path.Combine(Path.GetDirectoryName(QueueOutput), "tests.lock");
+            DateTime end = DateTime.Now.AddMinutes(4);
+            while (true)
+            {
+                try
+                {
+                    new FileStream(path, FileMode.CreateNew, FileAccess.Write).Dispose();
+                    return new Unlock(path);
+                }
+                catch (IOException) when (DateTime.Now < end)
+                {
+                    if (File.Exists(path) && File.GetLastWriteTime(path) < DateTime.Now.AddMinutes(-3))
+                        File.Delete(path);
+                    Thread.Sleep(200);
+                }
+            }
+        }
+
+        sealed class Unlock : IDisposable
+        {
+            readonly string path;
+            public Unlock(string path) { this.path = path; }
+            public void Dispose() { File.Delete(path); }
+        }
+
         public static HashSet<string> QueueFiles()
         {
             return new HashSet<string>(Directory.GetFiles(QueueOutput));

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Test printer for CadHelpers.Tests: `cups.sh start` installs Debian's CUPS and cups-pdf when missing, starts cupsd
 # in the background (its PID in $DIR/cupsd.pid) and adds the cups-pdf queue CadTestPDF, which writes one PDF per
-# job into $DIR/out; `cups.sh stop` removes the queue and ends that cupsd by its PID. Run as root.
+# job into $DIR/out; `cups.sh stop` removes the queue and its files and ends that cupsd by its PID (a cupsd that was
+# already running is left alone). Run as root.
 set -uo pipefail
 QUEUE=CadTestPDF
 DIR=/tmp/cadhelpers-cups
@@ -30,6 +31,7 @@ start() {
 stop() {
 	lpadmin -x "$QUEUE" 2>/dev/null
 	rm -f /etc/cups/cups-pdf-$QUEUE.conf
+	rm -rf "$DIR/out"
 	if [ -f "$PIDFILE" ]; then
 		pid=$(cat "$PIDFILE")
 		kill "$pid" 2>/dev/null

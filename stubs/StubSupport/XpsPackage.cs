@@ -1,21 +1,26 @@
-// Part of the ABCpdf 10 replacement (Doc.Save to a .xps file), written for this stub: ABCpdf writes XPS
-// through its own engine; here each page is rendered by PDFium (../Patagames.Pdf) and placed as an image
-// on a FixedPage of a minimal XPS package (System.IO.Compression), page size kept.
-using System.Drawing.Imaging;
+// Part of the stand-ins in stubs/ (see README.md here): writes a minimal XPS package (FixedDocumentSequence,
+// one FixedDocument, one FixedPage per page showing a PNG image of the page) with System.IO.Compression.
+// Written for these stubs.
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
 
-namespace WebSupergoo.ABCpdf10
+namespace StubSupport
 {
-    internal static class XpsWriter
+    internal static class XpsPackage
     {
-        public static void Write(Doc doc, string path)
+        /// <summary>pages: PNG bytes and the page size in points.</summary>
+        public static void Write(string path, IEnumerable<(byte[] png, double widthPt, double heightPt)> pages)
         {
             if (File.Exists(path)) File.Delete(path);
-            int saved = doc.PageNumber;
-            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (var fs = File.Create(path)) Write(fs, pages);
+        }
+
+        public static void Write(Stream stream, IEnumerable<(byte[] png, double widthPt, double heightPt)> pages)
+        {
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
             {
                 Put(zip, "[Content_Types].xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">" +
                     "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>" +
@@ -27,29 +32,21 @@ namespace WebSupergoo.ABCpdf10
                     "<Relationship Id=\"R0\" Type=\"http://schemas.microsoft.com/xps/2005/06/fixedrepresentation\" Target=\"/FixedDocSeq.fdseq\"/></Relationships>");
                 Put(zip, "FixedDocSeq.fdseq", "<FixedDocumentSequence xmlns=\"http://schemas.microsoft.com/xps/2005/06\"><DocumentReference Source=\"/Documents/1/FixedDoc.fdoc\"/></FixedDocumentSequence>");
                 var fdoc = new StringBuilder("<FixedDocument xmlns=\"http://schemas.microsoft.com/xps/2005/06\">");
-                double dpi = 150;
-                var r = doc.Rendering;
-                double ox = r.DotsPerInchX, oy = r.DotsPerInchY;
-                r.DotsPerInch = dpi;
-                for (int i = 1; i <= doc.PageCount; i++)
+                int i = 0;
+                foreach (var p in pages)
                 {
-                    doc.PageNumber = i;
-                    var mb = doc.MediaBox;
-                    string w = (mb.Width * 96 / 72).ToString("0.##", CultureInfo.InvariantCulture), h = (mb.Height * 96 / 72).ToString("0.##", CultureInfo.InvariantCulture);
-                    using (var bmp = r.Render())
-                    {
-                        var e = zip.CreateEntry("Documents/1/Resources/Images/" + i + ".png");
-                        using (var s = e.Open()) bmp.Save(s, ImageFormat.Png);
-                    }
+                    i++;
+                    string w = (p.widthPt * 96 / 72).ToString("0.##", CultureInfo.InvariantCulture), h = (p.heightPt * 96 / 72).ToString("0.##", CultureInfo.InvariantCulture);
+                    var e = zip.CreateEntry("Documents/1/Resources/Images/" + i + ".png");
+                    using (var s = e.Open()) s.Write(p.png, 0, p.png.Length);
                     Put(zip, "Documents/1/Pages/" + i + ".fpage", "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"" + w + "\" Height=\"" + h + "\" xml:lang=\"und\">" +
-                        "<Path Data=\"M 0,0 L " + w + ",0 " + w + "," + h + " 0," + h + " z\"><Path.Fill><ImageBrush ImageSource=\"/Documents/1/Resources/Images/" + i + ".png\" Viewbox=\"0,0," + w + "," + h + "\" ViewboxUnits=\"Absolute\" Viewport=\"0,0," + w + "," + h + "\" ViewportUnits=\"Absolute\"/></Path.Fill></Path></FixedPage>");
+                        "<Path Data=\"M 0,0 L " + w + ",0 " + w + "," + h + " 0," + h + " z\"><Path.Fill><ImageBrush ImageSource=\"/Documents/1/Resources/Images/" + i + ".png\" Viewbox=\"0,0," + w + "," + h +
+                        "\" ViewboxUnits=\"Absolute\" Viewport=\"0,0," + w + "," + h + "\" ViewportUnits=\"Absolute\"/></Path.Fill></Path></FixedPage>");
                     fdoc.Append("<PageContent Source=\"/Documents/1/Pages/" + i + ".fpage\" Width=\"" + w + "\" Height=\"" + h + "\"/>");
                 }
                 fdoc.Append("</FixedDocument>");
                 Put(zip, "Documents/1/FixedDoc.fdoc", fdoc.ToString());
-                r.DotsPerInchX = ox; r.DotsPerInchY = oy;
             }
-            if (saved > 0) doc.PageNumber = saved;
         }
 
         static void Put(ZipArchive zip, string name, string text)

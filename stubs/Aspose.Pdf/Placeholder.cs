@@ -1,1 +1,0 @@
-namespace Aspose.Pdf { internal class _Placeholder {} }
