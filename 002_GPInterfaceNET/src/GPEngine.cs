@@ -25,7 +25,8 @@ namespace GPInterfaceNET
 		public Int32 Orientation = 1;
 		public GPCallback Callback;
 		public IntPtr CallbackParam;
-		public String SpoolPath;
+		/// <summary>The text Data_LoadFromFile.lastError points to (freed with the image).</summary>
+		public IntPtr LastError;
 
 		public void Dispose ()
 		{
@@ -39,7 +40,7 @@ namespace GPInterfaceNET
 		public void Open (Byte[] bytes, Boolean autoRotate)
 		{
 			Dispose ();
-			Stream = new MemoryStream (bytes);
+			Stream = new MemoryStream (bytes, 0, bytes.Length, false, true);
 			Src = Image.FromStream (Stream);
 
 			Guid[] dims = Src.FrameDimensionsList;
@@ -82,6 +83,21 @@ namespace GPInterfaceNET
 			GPPage p = GPPage.FromBitmap ((Bitmap)Src);
 			if(p.XRes <= 0 || p.YRes <= 0)
 				p.XRes = p.YRes = 0;
+
+			// libgdiplus hands every TIFF page over as RGB: bilevel, gray and palette pages get their type back
+			if(Format == PictureFormat.PF_TIFF && TiffWriter.ReadPageTags (Stream.GetBuffer (), idx, out Int32 ph, out Int32 bps, out Int32 spp)) {
+				PixelType pt = p.Type;
+				if((ph == 0 || ph == 1) && spp == 1)
+					pt = bps == 1 ? PixelType.PT_1BPP_GRAY : PixelType.PT_8BPP_GRAY;
+				else if(ph == 3 && bps <= 8)
+					pt = bps == 1 ? PixelType.PT_1BPP : bps <= 4 ? PixelType.PT_4BPP : PixelType.PT_8BPP_INDEXED;
+
+				if(pt != p.Type)
+					p = p.ConvertTo (pt);
+				p.Photometric = ph;
+				p.BitsPerSample = bps;
+				p.SamplesPerPixel = spp;
+			}
 			return p;
 		}
 
@@ -124,6 +140,8 @@ namespace GPInterfaceNET
 
 				if(tid == TaskId.DestroyImage) {
 					img.Dispose ();
+					if(img.LastError != IntPtr.Zero)
+						Marshal.FreeCoTaskMem (img.LastError);
 					h.Free ();
 					return (Int32)RC.OK;
 				}
@@ -150,8 +168,7 @@ namespace GPInterfaceNET
 						img.CallbackParam = sc.clbParam;
 						return RC.OK;
 					}
-				case TaskId.SetImageSettings:
-					img.SpoolPath = Read<Data_ImageSettings> (data).spoolFilePath;
+				case TaskId.SetImageSettings:     //the spool folder: pages are kept in memory
 					return RC.OK;
 				case TaskId.LoadFromFile: return Load (img, data);
 				case TaskId.CreateFromMemoryPixmap: return Create (img, data);
@@ -245,7 +262,10 @@ namespace GPInterfaceNET
 				img.Dispose ();
 				img.Page = null;
 				img.Pages = 0;
-				Marshal.WriteIntPtr (data, (Int32)Marshal.OffsetOf (typeof (Data_LoadFromFile), "lastError"), Marshal.StringToCoTaskMemUni (err));
+				if(img.LastError != IntPtr.Zero)
+					Marshal.FreeCoTaskMem (img.LastError);
+				img.LastError = Marshal.StringToCoTaskMemUni (err);
+				Marshal.WriteIntPtr (data, (Int32)Marshal.OffsetOf (typeof (Data_LoadFromFile), "lastError"), img.LastError);
 				return rc;
 			}
 
@@ -341,9 +361,9 @@ namespace GPInterfaceNET
 				Array.Copy (p.Palette, gi.pal, Math.Min (256, p.Palette.Length));
 
 			UInt32 cs = ((UInt32)p.Type >> 24) & 0x3F;
-			gi.photometricInterpretation = cs == 1 ? 1 : cs == 2 ? 3 : cs == 5 ? 5 : 2;
-			gi.bitsPerSample = p.Type.PT_BitsPerSample ();
-			gi.samplesPerPixel = p.Type.PT_SamplesPerPixel ();
+			gi.photometricInterpretation = p.Photometric >= 0 ? p.Photometric : cs == 1 ? 1 : cs == 2 ? 3 : cs == 5 ? 5 : 2;
+			gi.bitsPerSample = p.Photometric >= 0 ? p.BitsPerSample : p.Type.PT_BitsPerSample ();
+			gi.samplesPerPixel = p.Photometric >= 0 ? p.SamplesPerPixel : p.Type.PT_SamplesPerPixel ();
 		}
 
 		/// <summary>Info of the current page (pageIdx -1 or the current index) or of another page of the file.</summary>
@@ -473,7 +493,8 @@ namespace GPInterfaceNET
 
 		/// <summary>
 		/// Writes pages firstPage.. (pagesNumber of them; the current page with its changes, the others as in the
-		/// file) as TIFF, appending to the file with appendToFile; the other formats take the current page.
+		/// file) as TIFF, appending to the file with appendToFile; the other formats take the current page (GIF
+		/// appends it as a frame with appendToFile).
 		/// </summary>
 		static RC Save (GPImage img, IntPtr data)
 		{
@@ -526,11 +547,13 @@ namespace GPInterfaceNET
 								bmp.Save (path, Encoder (ImageFormat.Jpeg), ep);
 							break;
 						}
+					case PictureFormat.PF_GIF:
+						GifWriter.Write (path, outPages[0], s.appendToFile != 0);
+						break;
 					case PictureFormat.PF_PNG:
 					case PictureFormat.PF_BMP:
-					case PictureFormat.PF_GIF:
 						using(Bitmap bmp = outPages[0].ToBitmap ())
-							bmp.Save (path, pf == PictureFormat.PF_PNG ? ImageFormat.Png : pf == PictureFormat.PF_BMP ? ImageFormat.Bmp : ImageFormat.Gif);
+							bmp.Save (path, pf == PictureFormat.PF_PNG ? ImageFormat.Png : ImageFormat.Bmp);
 						break;
 					default:
 						return RC.FileFormatNotSupported;

@@ -394,8 +394,8 @@ namespace GPInterfaceNET
 
 
     //Note that allocates as GCHandle.Alloc
-    public Utils.RC GetPageBitmapData(out GpBitmapData pageBd, bool gap)
-    { pageBd = null;
+    public Utils.RC GetPageBitmapData(out GpBitmapData pageBd, bool lockBits)
+    { pageBd = null; bool gap = lockBits; //012 names it lockBits: rows aligned as in locked GDI bits
       // On success the caller owns the returned pin and must Dispose pageBd. On failure the pin is
       // freed here and pageBd stays null. Example: stride 400 and height 100 allocate 40,000
       // bytes.

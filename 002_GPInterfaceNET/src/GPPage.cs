@@ -14,11 +14,13 @@ namespace GPInterfaceNET
 	/// </summary>
 	internal sealed class GPPage
 	{
-		public int Width, Height, Stride;
+		public Int32 Width, Height, Stride;
 		public PixelType Type;
-		public byte[] Data;
+		public Byte[] Data;
 		public uint[] Palette;
-		public float XRes, YRes;
+		public Single XRes, YRes;
+		/// <summary>As in the file the page was read from (TIFF tags); -1 when not known.</summary>
+		public Int32 Photometric = -1, BitsPerSample, SamplesPerPixel;
 
 		public GPPage (int width, int height, PixelType pt, uint[] palette = null)
 		{

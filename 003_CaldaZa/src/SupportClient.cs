@@ -10,13 +10,16 @@ using Utils;
 
 public class SupportClient
 {
-    private const string ServerUrl = "https://support.example/api/send-report.php";
+    private const string DefaultServerUrl = "https://support.example/api/send-report.php";
     private const long MaxFileSize = 15 * 1024 * 1024;
     private const int Timeout = 60000;                  // 1 minute
     private readonly HttpRequestCreator _http;
+    private readonly string ServerUrl;
 
-    public SupportClient()
+    /// <summary>A blank serverUrl gives the default support server.</summary>
+    public SupportClient(string serverUrl)
     {
+        ServerUrl = serverUrl.IsNullOrWhiteSpace() ? DefaultServerUrl : serverUrl;
         Licensing.Key = @"YOUR_REBEX_LICENSE_KEY";
 
         _http = new HttpRequestCreator();

@@ -6,7 +6,6 @@ using TaskProcessor.Communicator;
 using CaldaZa;
 using System.Linq;
 using System.Drawing.Imaging;
-using Utils.PerformanceAndDiagnostics;
 
 namespace TaskLauncher {
   /// <summary>

@@ -5,16 +5,13 @@ using System.Diagnostics;
 using System.Reflection;
 using Utils;
 using Utils.Scripting;
-using static fumeTool.LogHistory;
 using TaskProcessor.Communicator;
-using CaldaZa.ITaskProc;
+using static CaldaZa.ITaskProc;
 using System.Reflection.Emit;
 using System.Net.NetworkInformation;
 using System.Xml.Serialization;
 using System.ComponentModel.Design.Serialization;
 using System.Xml.Schema;
-using CaldaZa.ITaskProc.EMMiscHelpers;
-using CaldaZa.LocStrings;
 using CaldaZa;
 using System.Security.Policy;
 

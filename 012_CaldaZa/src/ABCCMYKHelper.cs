@@ -62,10 +62,10 @@ namespace CaldaZa
 
                 ABCpdf10.Doc doc = new ABCpdf10.Doc();
                 doc.Read(fromPdf);
-                List<Tuple<int, int>> pages;
+                List<Tuple<int, int>> pages = null;
                 // A page range that cannot be parsed against the document's page count is reported
                 // as a corrupted file.
-                if (!PageRangeWrapper.FromString(pageRange, doc.PageCount, out pages))
+                if (!PageRangeWrapper.FromString(pageRange, doc.PageCount, ref pages))
                 {
                     return RC.eCorruptedFile;
                 }

@@ -7,8 +7,6 @@ using System.Drawing.Printing;
 using System.Drawing.Drawing2D;
 using WebSupergoo.ABCpdf10;
 using WebSupergoo.ABCpdf10.Objects;
-using WebSupergoo.ABCpdf10.Atoms;
-using WebSupergoo.ABCpdf10.Drawing;
 using Utils;
 using static CaldaZa.ITaskProc;
 using System.Drawing.Text;

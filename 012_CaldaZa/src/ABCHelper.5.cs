@@ -76,7 +76,7 @@ namespace CaldaZa
 					&& dataExchange.PrintSettings.PagesCollage.printInWatermarks.Count > 0)
 			{
 				wmCollage = (CTextOnPageWatermark)dataExchange.PrintSettings.PagesCollage.printInWatermarks[0];
-				wmCollageColor = wmCollage.fontColor;
+				wmCollageColor = (Color)wmCollage.fontColor;
 				wmCollgageFont = Common.GetPNFont(wmCollage, new RectangleF((float)outABCpdfDoc.Rect.Left, (float)outABCpdfDoc.Rect.Bottom, (float)outABCpdfDoc.Rect.Width, (float)outABCpdfDoc.Rect.Height));
 			}
 			if (wmCollgageFont != null)
@@ -269,7 +269,7 @@ namespace CaldaZa
 					string sFullNewTempPath = FileTools.CombinePath(m_helperFolder, FileTools.GetFileName(dataExchange.sFile) + ".pdf");
 					// A unique name in the helper folder keeps existing files there from being
 					// overwritten.
-					string sAvailFreeFileName = CaldaZa.FileTools.CreateUnicueFileName(ref sFullNewTempPath, false, 218);
+					string sAvailFreeFileName = FileTools.CreateUnicueFileName(ref sFullNewTempPath, false, 218);
 					abcDoc.Save(sAvailFreeFileName);
 					abcDoc.Dispose();
 					abcDoc = null;

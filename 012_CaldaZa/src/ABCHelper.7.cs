@@ -14,7 +14,6 @@ using WpfXpsConvert = System.Windows.Xps;
 using Tesseract;
 using WebSupergoo.ABCpdf10.Objects;
 using ABCAnnotations = WebSupergoo.ABCpdf10.Objects.Annotations;
-using WebSupergoo.ABCpdf10.Atoms;
 using WebSupergoo.ABCpdf10.Operations;
 
 

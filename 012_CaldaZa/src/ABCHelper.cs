@@ -58,7 +58,7 @@ namespace CaldaZa
       }
       #endregion
       #region Internal Service Methods
-      private Object m_PRN_abcDoc;
+      private dynamic m_PRN_abcDoc;
       private string m_sSrcPwdValue;
       private Utils.MacrosWrapper m_MacrosWrapper0;
       internal DIHelper m_cdiHelper;

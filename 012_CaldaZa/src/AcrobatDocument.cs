@@ -255,7 +255,7 @@ namespace CaldaZa
 
 					object font = GetPDFFont(jsObj, ptw.sFontName); //Helv
 					double fontSize = (double)ptw.fontSize;
-					object fontColor = CreatePDFColor(ptw.fontColor);
+					object fontColor = CreatePDFColor((Color)ptw.fontColor);
 
 					object hAlign = GetPDFAlign(jsObj, ptw.nHorPosition);
 					object vAlign = GetPDFAlign(jsObj, ptw.nVertPosition);

@@ -466,10 +466,10 @@ namespace CaldaZa
                         pdfSaveOptions.Compliance = Aspose.Cells.Rendering.PdfCompliance.None;
                         switch (pdfFormat)
                         {
-                            case Utils.FileFormat.PDF.Format.PDFA_1A:
+                            case Utils.FileFormat.PDF.Format.PDF_A_1A:
                                 pdfSaveOptions.Compliance = Aspose.Cells.Rendering.PdfCompliance.PdfA1a;
                                 break;
-                            case Utils.FileFormat.PDF.Format.PDFA_1B:
+                            case Utils.FileFormat.PDF.Format.PDF_A_1B:
                                 pdfSaveOptions.Compliance = Aspose.Cells.Rendering.PdfCompliance.PdfA1b;
                                 break;
                         }

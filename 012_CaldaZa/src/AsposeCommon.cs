@@ -416,7 +416,7 @@ namespace CaldaZa
         {
             string strPDFVersion = pdfDocument?.Version;
             if (string.IsNullOrEmpty(strPDFVersion))
-                return FileFormatPDF.FileVersion.FILE_VERSION_ERROR;
+                return FileFormatPDF.FileVersion.Unknown;
 
             // The version is taken from PdfFileInfo, not from the Version string. That string is
             // only used to reject documents without a version.
@@ -553,25 +553,25 @@ namespace CaldaZa
             switch (dstPDFVerAspose)
             {
                 case PdfFormat.v_1_3:
-                    return FileFormatPDF.FileVersion.FILE_VERSION_1_3;
+                    return FileFormatPDF.FileVersion.v13;
 
                 case PdfFormat.v_1_4:
-                    return FileFormatPDF.FileVersion.FILE_VERSION_1_4;
+                    return FileFormatPDF.FileVersion.v14;
 
                 case PdfFormat.v_1_5:
-                    return FileFormatPDF.FileVersion.FILE_VERSION_1_5;
+                    return FileFormatPDF.FileVersion.v15;
 
                 case PdfFormat.v_1_6:
-                    return FileFormatPDF.FileVersion.FILE_VERSION_1_6;
+                    return FileFormatPDF.FileVersion.v16;
 
                 case PdfFormat.v_1_7:
-                    return FileFormatPDF.FileVersion.FILE_VERSION_1_7;
+                    return FileFormatPDF.FileVersion.v17;
 
                 case PdfFormat.v_2_0:
-                    return FileFormatPDF.FileVersion.FILE_VERSION_2_0;
+                    return FileFormatPDF.FileVersion.v20;
 
                 default:
-                    return FileFormatPDF.FileVersion.FILE_VERSION_ERROR;
+                    return FileFormatPDF.FileVersion.Unknown;
             }
         }
 

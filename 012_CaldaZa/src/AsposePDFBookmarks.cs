@@ -354,15 +354,15 @@ namespace CaldaZa
       {
          switch (pdfVer)
          {
-            case FileFormat.PDF.FileVersion.Version10: return PdfFormat.v_1_0;
-            case FileFormat.PDF.FileVersion.Version11: return PdfFormat.v_1_1;
-            case FileFormat.PDF.FileVersion.Version12: return PdfFormat.v_1_2;
-            case FileFormat.PDF.FileVersion.Version13: return PdfFormat.v_1_3;
-            case FileFormat.PDF.FileVersion.Version14: return PdfFormat.v_1_4;
-            case FileFormat.PDF.FileVersion.Version15: return PdfFormat.v_1_5;
-            case FileFormat.PDF.FileVersion.Version16: return PdfFormat.v_1_6;
-            case FileFormat.PDF.FileVersion.Version17: return PdfFormat.v_1_7;
-            case FileFormat.PDF.FileVersion.Version20: return PdfFormat.v_2_0;
+            case FileFormat.PDF.FileVersion.v10: return PdfFormat.v_1_0;
+            case FileFormat.PDF.FileVersion.v11: return PdfFormat.v_1_1;
+            case FileFormat.PDF.FileVersion.v12: return PdfFormat.v_1_2;
+            case FileFormat.PDF.FileVersion.v13: return PdfFormat.v_1_3;
+            case FileFormat.PDF.FileVersion.v14: return PdfFormat.v_1_4;
+            case FileFormat.PDF.FileVersion.v15: return PdfFormat.v_1_5;
+            case FileFormat.PDF.FileVersion.v16: return PdfFormat.v_1_6;
+            case FileFormat.PDF.FileVersion.v17: return PdfFormat.v_1_7;
+            case FileFormat.PDF.FileVersion.v20: return PdfFormat.v_2_0;
             // Unlisted versions map to 1.7.
             default: return PdfFormat.v_1_7;
          }
@@ -419,7 +419,7 @@ namespace CaldaZa
          }
          switch (pdfFormat)
          {
-            case FileFormat.PDF.Format.Original:
+            case FileFormat.PDF.Format.PDF_Regular:
                // With the Original format, only the version changes, and only when the requested
                // version is known and differs from the document's.
                if (pdfVer != FileFormat.PDF.FileVersion.Unknown)
@@ -437,13 +437,13 @@ namespace CaldaZa
                   }
                }
                break;
-            case FileFormat.PDF.Format.PDF1A:
-            case FileFormat.PDF.Format.PDF1B:
-            case FileFormat.PDF.Format.PDF2A:
-            case FileFormat.PDF.Format.PDF3A:
-            case FileFormat.PDF.Format.PDF2B:
-            case FileFormat.PDF.Format.PDF3B:
-            case FileFormat.PDF.Format.PDF2U:
+            case FileFormat.PDF.Format.PDF_A_1A:
+            case FileFormat.PDF.Format.PDF_A_1B:
+            case FileFormat.PDF.Format.PDF_A_2A:
+            case FileFormat.PDF.Format.PDF_A_3A:
+            case FileFormat.PDF.Format.PDF_A_2B:
+            case FileFormat.PDF.Format.PDF_A_3B:
+            case FileFormat.PDF.Format.PDF_A_2U:
                using (var pRes = new System.IO.MemoryStream())
                {
                   // The cast relies on FileFormat.PDF.Format values matching PdfFormat for these
@@ -455,9 +455,9 @@ namespace CaldaZa
                   }
                }
                break;
-            case FileFormat.PDF.Format.PDF4:
-            case FileFormat.PDF.Format.PDF4E:
-            case FileFormat.PDF.Format.PDF4F:
+            case FileFormat.PDF.Format.PDF_A_4:
+            case FileFormat.PDF.Format.PDF_A_4E:
+            case FileFormat.PDF.Format.PDF_A_4F:
                using (var pRes = new System.IO.MemoryStream())
                {
                   // PDF/4 targets are first brought to PDF 2.0 and then converted to the
@@ -477,12 +477,12 @@ namespace CaldaZa
                   }
                }
                break;
-            case FileFormat.PDF.Format.PDFUA1:
-            case FileFormat.PDF.Format.PDFX1A2001:
-            case FileFormat.PDF.Format.PDFX1A:
+            case FileFormat.PDF.Format.PDF_UA_1:
+            case FileFormat.PDF.Format.PDF_X_1A_2001:
+            case FileFormat.PDF.Format.PDF_X_1A:
                return RC.NOT_IMPLEMENTED;
-            case FileFormat.PDF.Format.PDFX3:
-            case FileFormat.PDF.Format.PDFX4:
+            case FileFormat.PDF.Format.PDF_X_3:
+            case FileFormat.PDF.Format.PDF_X_4:
                using (var pRes = new System.IO.MemoryStream())
                {
                   if (!pdfDoc.Convert(pRes, (PdfFormat)pdfFormat, ea))

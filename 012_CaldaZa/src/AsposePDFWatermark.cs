@@ -13,6 +13,7 @@ using Utils;
 using Color = System.Drawing.Color;
 using Font = System.Drawing.Font;
 using Rectangle = Aspose.Pdf.Rectangle;
+using Position = Aspose.Pdf.Text.Position;
 
 namespace CaldaZa
 {
@@ -563,8 +564,8 @@ namespace CaldaZa
 
                 fontSizePoints = Common.GetFontSize(action, pgWidth, pgHeight);
 
-                fontColor = ctptsi.fontColor;
-                backColor = ctptsi.backColor;
+                fontColor = (Color)ctptsi.fontColor;
+                backColor = (Color)ctptsi.backColor;
             }
             else return RC.InternalProgramError;
             if (sTemplate.IsNullOrEmpty()) return RC.WatermarkIsNotSet;

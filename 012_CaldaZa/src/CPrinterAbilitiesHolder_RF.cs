@@ -594,7 +594,7 @@ namespace CaldaZa
             if (String.IsNullOrEmpty((string)sPrintJobName) || String.IsNullOrEmpty((string)sTempXpsFile))
                 return Utils.RC.CTP_eInvalidJobData;
 
-            if (!CaldaZa.FileTools.IsFileExists((string)sTempXpsFile))
+            if (!FileTools.IsFileExists((string)sTempXpsFile))
                 return Utils.RC.CTP_eTemporalFileNA;
 
             // Needs a connected queue; m_PrintQueue is null unless ConnectToPrinter has already

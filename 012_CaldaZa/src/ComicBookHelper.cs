@@ -67,8 +67,8 @@ namespace CaldaZa
                     LongDirectory.GetFiles(tempFolder, "*.*", SearchOption.AllDirectories, null,
                         filepath =>
                         {
-                            FileType ft;
-                            if (m_FileInfo.GetFileType(filepath, out ft) == RC.Ok && ft.IsRaster())
+                            FileType ft = default;
+                            if (m_FileInfo.GetFileType(filepath, ref ft) == RC.Ok && ft.IsRaster())
                                 return true;
                             return false;
                         });
@@ -102,8 +102,8 @@ namespace CaldaZa
 
                         // The return code is ignored; an undetected type simply takes the non-JPEG
                         // compression branch.
-                        FileType ft;
-                        m_FileInfo.GetFileType(sFilename, out ft);
+                        FileType ft = default;
+                        m_FileInfo.GetFileType(sFilename, ref ft);
 
                         IniFile iniFile = new IniFile();
                         iniFile.SetString("Image", "OutFilepath", sOutFilepath);
@@ -144,11 +144,11 @@ namespace CaldaZa
                             // Each image becomes its own single-page document, then its pages are
                             // copied to the end of pdfDoc.
                             var imageDoc = Patagames.Pdf.Net.PdfDocument.CreateNew(new Patagames.Pdf.Net.PdfForms());
-                            FileType ft;
-                            m_FileInfo.GetFileType(sFilename, out ft);
+                            FileType ft = default;
+                            m_FileInfo.GetFileType(sFilename, ref ft);
                             if (ft == FileType.JPEG)
                                 rc = PDFiumImageHelper.Image2PDF(sFilename, ref imageDoc,
-                                    Utils.FileFormat.PDF.FileVersion._1_7, m_helperFolder, m_logFilepath,
+                                    Utils.FileFormat.PDF.FileVersion.v17, m_helperFolder, m_logFilepath,
                                     dataExchange.mw.Clone(), null, quality);
                             else
                                 rc = PDFiumHelper.ImageToPDF(sFilename, true, loadingSettings, FileTools.GetFileExt(sFilename).ToLower(), ref imageDoc, null,

@@ -3,11 +3,6 @@ using Utils;
 
 namespace CaldaZa
 {
-    public static class _3rdParityLicenses
-    {
-        public const string sRebexLicenseKey = "REBEX_LICENSE_KEY_PLACEHOLDER";
-        public const string sPDFiumLicenseKey = "PDFIUM_LICENSE_KEY_PLACEHOLDER";
-    }
     /// <summary>
     /// Creates an XPS file for printing from the given ticket and capabilities, returning its path
     /// through sOutXPSFile.

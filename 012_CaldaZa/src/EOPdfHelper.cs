@@ -216,10 +216,10 @@ namespace CaldaZa
 
             loadingSettings = ls;
 
-            FileType srcFileType;
+            FileType srcFileType = default;
             SetCacheFolderPath(m_helperFolder);
             SetLicense();
-            if (m_FileInfo.GetFileType(dataExchange.sFile, out srcFileType, false) == RC.ok)
+            if (m_FileInfo.GetFileType(dataExchange.sFile, ref srcFileType, false) == RC.ok)
             {
                 bool bPdf = false, bSvg = false, bHtml = false;
                 switch (srcFileType)
@@ -574,8 +574,8 @@ namespace CaldaZa
             webView.AfterPrint += new EO.WebBrowser.AfterPrintHandler(WebView_AfterPrint);
 
             //If there's a document.title, then Chrome-like pdf prints utilize it, else 'pageNameAndJobName' is used.
-            FileType type;
-            RC rc = CHelperBase.m_FileInfo.GetFileType(dataExchange.sFile, out type);
+            FileType type = default;
+            RC rc = CHelperBase.m_FileInfo.GetFileType(dataExchange.sFile, ref type);
             if (rc == RC.ok && type != (FileType)FileFormat.FileType.ODFileHtmlHyperlink)
             {
                 EO.WebBrowser.DOM.Document document = webView.GetDOMWindow()?.document;

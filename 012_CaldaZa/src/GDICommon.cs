@@ -444,7 +444,7 @@ namespace CaldaZa
                     return (RC_GET_CR_BY_CONTENT_UNEXPECTED_RESOLUTION_UNITS_OF_MEASURE);
             }
 
-            return (Utils.RC_OK);
+            return (Utils.RC.OK);
         }
         #endregion // #region GDI+ helper functions
     }

@@ -30,7 +30,7 @@ namespace CaldaZa
                     case PixelFormat.Format16bppGrayScale:
                         {
                             bIsColor = false;
-                            return (Utils.RC_OK);
+                            return (Utils.RC.OK);
                         }
                     case PixelFormat.Format8bppIndexed:
                     case PixelFormat.Format4bppIndexed:
@@ -47,11 +47,11 @@ namespace CaldaZa
                                     if ((clr.R != clr.B) || (clr.B != clr.G))
                                     {
                                         bIsColor = true;
-                                        return (Utils.RC_OK);
+                                        return (Utils.RC.OK);
                                     }
                                 }
                                 bIsColor = false;
-                                return (Utils.RC_OK);
+                                return (Utils.RC.OK);
                             }
                             // With no palette, the page falls through to the thumbnail scan.
                             break;
@@ -68,7 +68,7 @@ namespace CaldaZa
                     }
                 }
 
-                return(Utils.RC_OK);
+                return(Utils.RC.OK);
             }
             catch (Exception e)
             {

@@ -389,7 +389,7 @@ namespace CaldaZa
 				            // The subject becomes the file name, so two messages with equal
 				            // subjects depend on the overwrite mode of the path generator to avoid
 				            // colliding.
-				            string sOutFile = EvviriaCommonNG.Utils.FSExtensions.MakeSafeFilename(msg.Subject);
+				            string sOutFile = Utils.FSExtensions.MakeSafeFilename(msg.Subject);
 
 				            PathGeneratorInfo outFilepath_gen_info = new PathGeneratorInfo(
 				                            dataExchange.nOverwriteExistingFile

@@ -113,13 +113,13 @@ namespace CaldaZa
         }
         public class CPDFSaveSettings : CRasterSaveSettings
         {
-            public Utils.FileFormat.PDF.Format pdfFormat = Utils.FileFormat.PDF.Format.PDF_1_4;
+            public Utils.FileFormat.PDF.Format pdfFormat = Utils.FileFormat.PDF.Format.v_1_4;
             public Boolean cnv2PDFA_InsidePatagamesPDFium;
 
             public Boolean bKeepBookmarks = true;
 
             public Boolean bText2Curves;
-            public Utils.FileFormat.PDF.FileVersion nPDFFileVersion = Utils.FileFormat.PDF.FileVersion.PDF_1_5;
+            public Utils.FileFormat.PDF.FileVersion nPDFFileVersion = Utils.FileFormat.PDF.FileVersion.v15;
 
             public Boolean bMinimumFileSize;
 
@@ -2650,7 +2650,9 @@ namespace CaldaZa
         public enum EPaperSizeId : int
         {
             AsInPrinter     = -1,
-            PageSizeBased   = -2
+            PageSizeBased   = -2,
+            DRIVER = AsInPrinter, PaperSize_NoPageSpecialHandling = AsInPrinter,
+            RAW = PageSizeBased, AsInDocument = PageSizeBased, PaperSize_BySourceDocument = PageSizeBased
         }
         public enum ESourceTrayId : int
         {

@@ -1404,7 +1404,7 @@ namespace CaldaZa
             Color frameRectColor = Color.Empty;
             if (printSettings.PagesCollage.printInWatermarks != null && printSettings.PagesCollage.printInWatermarks.Count > 0)
             {
-                pageCollageWatermark = printSettings.PagesCollage.printInWatermarks[0];
+                pageCollageWatermark = (CTextOnPageWatermarkBase)printSettings.PagesCollage.printInWatermarks[0];
                 frameRectColor = (Color)pageCollageWatermark.fontColor;
             }
             Color borderColor = printSettings.PagesCollage.sbFrameRectBrush.Color;

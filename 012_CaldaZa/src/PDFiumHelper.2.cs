@@ -246,11 +246,11 @@ namespace CaldaZa
 
                 switch (pdfFormat)
                 {
-                    case PDF.Format.A1B:
+                    case PDF.Format.PDF_A_1B:
                         standard = EO.Pdf.PdfStandard.PdfA1b;
                         break;
 
-                    case PDF.Format.PDF_A1A:
+                    case PDF.Format.PDF_A_1A:
                         standard = EO.Pdf.PdfStandard.PdfA1a;
                         break;
 
@@ -283,11 +283,11 @@ namespace CaldaZa
 
                 switch (pdfFormat)
                 {
-                    case PDF.Format.A1B:
+                    case PDF.Format.PDF_A_1B:
                         standard = WebSupergoo.ABCpdf10.Operations.PdfConformance.PdfA1b;
                         break;
 
-                    case PDF.Format.PDF_A1A:
+                    case PDF.Format.PDF_A_1A:
                         standard = WebSupergoo.ABCpdf10.Operations.PdfConformance.PdfA1a;
                         break;
 
@@ -347,11 +347,11 @@ namespace CaldaZa
 
         /// <summary>
         /// Maps PDFium's integer version, such as 17 for 1.7, to the file version enum. Any other
-        /// value maps to Default, so it never equals a specific requested version.
+        /// value maps to Unknown, so it never equals a specific requested version.
         /// </summary>
         private static PDF.FileVersion GetVersion(int nPdfiumPDFVer)
         {
-            PDF.FileVersion nVer = PDF.FileVersion.Default;
+            PDF.FileVersion nVer = PDF.FileVersion.Unknown;
 
             switch (nPdfiumPDFVer)
             {

@@ -60,8 +60,8 @@ public override void Dispose()
 
 private UnmanagedCallbackHolder<GPInterfaceNET.GPInterface.GPCallback> m_gch;
 
-private object m_PRN_pdfiumDoc;
-private object m_PRN_pdfiumPage;
+private dynamic m_PRN_pdfiumDoc;
+private dynamic m_PRN_pdfiumPage;
 private string m_sSrcPwdValue;
 
 private MacrosWrapper	m_MacrosWrapper;

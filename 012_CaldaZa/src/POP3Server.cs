@@ -1,4 +1,5 @@
 using Rebex.Net;
+using SslMode = Rebex.Net.SslMode;
 
 namespace CaldaZa
 {

@@ -22,7 +22,7 @@ namespace CaldaZa
         }
 
         /// <summary>
-        /// Reads the ID from the open document's XML; an empty ID yields EmptyMetadata, and
+        /// Reads the ID from the open document's XML; an empty ID yields EXITCODE_ERROR_DOCID_METADATA_IS_MISSING, and
         /// metadataList is left unchanged on any failure.
         /// </summary>
         Utils.RC GetDocumentIdMetadataInternal(dynamic wordDoc, ITaskProc.GetInfo_DataExchange dataExchange)
@@ -36,13 +36,13 @@ namespace CaldaZa
                 sID = GetSharePointID(wordDoc.WordOpenXML);
                 if (sID.IsNullOrEmpty())
                 {
-                    return Utils.RC.GetInfo.EmptyMetadata;
+                    return Utils.RC.EXITCODE_ERROR_DOCID_METADATA_IS_MISSING;
                 }
             }
             catch (Exception ex)
             {
                 LogException(ex);
-                return Utils.RC.GetInfo.UnknownError;
+                return Utils.RC.UnknownError;
             }
             // The result replaces any existing metadata list with a single DocX entry keyed
             // "SharePointID".

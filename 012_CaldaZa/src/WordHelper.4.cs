@@ -41,7 +41,7 @@ namespace CaldaZa
                     break;
             }
 
-            var res = openFileFuncAddress(sFileToOpen, saPassword, out wordDoc, nEncoding, bReadOnly);
+            var res = openFileFuncAddress(sFileToOpen, saPassword, ref wordDoc, nEncoding, bReadOnly);
             if (res != Utils.RC.S_OK)
                 return res;
             else

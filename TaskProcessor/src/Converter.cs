@@ -204,6 +204,18 @@ namespace TaskProcessor.Communicator
 			return rc;
 		}
 
+		/// <summary> As GetPagesCount, counting the pages of pageRange (null: all); pagesCount is set on success only. </summary>
+		public RC GetPagesCount(string filepath, string pageRange, ref int pagesCount, bool readFromCache, bool setCache, List<string> srcPwd)
+		{
+			var ini = NewFileRequest(Tags.Verb.GetPagesCount, filepath, null, pageRange, srcPwd);
+			ini.SetBool(Tags.Ini.Query, "ReadFromCache", readFromCache);
+			ini.SetBool(Tags.Ini.Query, "SetCache", setCache);
+			RC rc = Execute(ini);
+			if (rc == RC.Success)
+				pagesCount = ini.GetInt(Tags.Ini.Result, "PagesCount");
+			return rc;
+		}
+
 		/// <summary> (page index, width, height) of the pages in pageRange, in unit. </summary>
 		public RC GetPageSizes(string filepath, IniFile additionalIni, string pageRange, bool readFromCache, List<string> srcPwd,
 			out List<Tuple<int, decimal, decimal>> pageSizes, out Measurement.Unit unit)

@@ -86,12 +86,13 @@ namespace TaskProcessor.Communicator
 		public string family = "Arial";
 		public decimal size = 12;
 		public Measurement.Unit sizeUnit = Measurement.Unit.Point;
-		public bool bold;
+		bool bold;
 		public bool italic;
 		public bool underline;
 		/// <summary> ARGB. </summary>
 		public uint color = 0xFF000000;
 
+		public bool IsBold => this.bold;
 		public void SetBold(bool bold) => this.bold = bold;
 
 		internal void Read(IniFile ini, string section, string prefix)

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Utils;
 
-namespace TaskProcessor.Communicator
+// The plug-ins and HotFolders use SslMode and Authentication with "using Utils" only.
+namespace Utils
 {
 	/// <summary> None, Implicit, Explicit have the numbers of Rebex.Net.SslMode (and the engine's ITaskProc.SslMode). </summary>
 	public enum SslMode
@@ -29,7 +30,10 @@ namespace TaskProcessor.Communicator
 		ExchangeOnlineModernAuthentication = OAuth20,
 		OAuthWeb = 3,
 	}
+}
 
+namespace TaskProcessor.Communicator
+{
 	/// <summary> A server account and how it authenticates. </summary>
 	public abstract class AuthenticationData : Tp_Base
 	{

@@ -181,7 +181,22 @@ namespace Aspose.Pdf.Devices
                     comp = EncoderValue.CompressionLZW;
                 var ep = new EncoderParameters(1);
                 ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)comp);
-                img.Save(output, Codec(ImageFormat.Tiff), ep);
+                long start = output.CanSeek ? output.Position : 0;
+                try { img.Save(output, Codec(ImageFormat.Tiff), ep); }
+                catch (NotImplementedException) when (output.CanSeek)
+                {
+                    // libgdiplus (Mono) writes TIFF with its own compression only, and no 1- or
+                    // 8-bit indexed TIFF: the (already reduced) image is then written as 24-bit.
+                    output.Position = start;
+                    output.SetLength(start);
+                    try { img.Save(output, ImageFormat.Tiff); }
+                    catch (NotImplementedException)
+                    {
+                        output.Position = start;
+                        output.SetLength(start);
+                        using (var b24 = To24(img)) b24.Save(output, ImageFormat.Tiff);
+                    }
+                }
             }
         }
 

@@ -120,6 +120,7 @@ namespace Aspose.Pdf
                 Pdf.SecurityHandler.SetEncryptionToNoneAndResetPasswords();
             }
             Version = VersionString(Pdf.Version);
+            _claim = Xmp.Claim(Xmp.Read(Pdf));
             foreach (PsPage p in Pdf.Pages)
                 _pages.Add(new Page(this, p));
             Outlines.Load();
@@ -139,9 +140,18 @@ namespace Aspose.Pdf
         {
             try
             {
-                return string.IsNullOrEmpty(password)
-                    ? PdfReader.Open(new MemoryStream(data), PdfDocumentOpenMode.Modify)
-                    : PdfReader.Open(new MemoryStream(data), password, PdfDocumentOpenMode.Modify);
+                try
+                {
+                    return string.IsNullOrEmpty(password)
+                        ? PdfReader.Open(new MemoryStream(data), PdfDocumentOpenMode.Modify)
+                        : PdfReader.Open(new MemoryStream(data), password, PdfDocumentOpenMode.Modify);
+                }
+                catch (PdfReaderException ex) when (!string.IsNullOrEmpty(password) && ex.Message.IndexOf("owner password", StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    // PDFsharp modifies only with the owner password; with the user password PDFium
+                    // opens the file and writes it without its encryption.
+                    return PdfReader.Open(new MemoryStream(RemoveSecurity(data, password)), PdfDocumentOpenMode.Modify);
+                }
             }
             catch (Exception ex) when (ex.Message.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0)
             {
@@ -150,6 +160,17 @@ namespace Aspose.Pdf
             catch (Exception ex) when (!(ex is InvalidPasswordException))
             {
                 throw new InvalidPdfFileFormatException(ex.Message, ex);
+            }
+        }
+
+        static byte[] RemoveSecurity(byte[] data, string password)
+        {
+            Patagames.Pdf.Net.PdfCommon.Initialize();
+            using (var doc = Patagames.Pdf.Net.PdfDocument.Load(data, null, password))
+            using (var ms = new MemoryStream())
+            {
+                doc.Save(ms, Patagames.Pdf.Enums.SaveFlags.RemoveSecurity);
+                return ms.ToArray();
             }
         }
 
@@ -165,14 +186,12 @@ namespace Aspose.Pdf
         /// <summary>The PDF version as "major.minor".</summary>
         public string Version { get; private set; } = "1.4";
 
-        /// <summary>The PDF/A or PDF/UA claim read from the XMP metadata, else the plain version.</summary>
+        /// <summary>The PDF/A, /UA, /X or /E claim of the XMP metadata, else the plain version.</summary>
         public PdfFormat PdfFormat
         {
             get
             {
-                string xmp = Xmp.Read(Pdf);
-                var claimed = Xmp.Claim(xmp);
-                if (claimed.HasValue) return claimed.Value;
+                if (_claim.HasValue) return _claim.Value;
                 switch (Version)
                 {
                     case "1.0": return PdfFormat.v_1_0;
@@ -224,7 +243,7 @@ namespace Aspose.Pdf
         {
             byte[] data = Snapshot();
             if (_encryption == null && _targetVersion == 0)
-                return data;
+                return _claim.HasValue ? Xmp.AddClaim(data, _claim.Value) : data;
             var copy = PdfReader.Open(new MemoryStream(data), PdfDocumentOpenMode.Modify);
             if (_targetVersion != 0)
                 copy.Version = _targetVersion;
@@ -252,11 +271,12 @@ namespace Aspose.Pdf
             using (var ms = new MemoryStream())
             {
                 copy.Save(ms, false);
-                return ms.ToArray();
+                return _claim.HasValue && _encryption == null ? Xmp.AddClaim(ms.ToArray(), _claim.Value) : ms.ToArray();
             }
         }
 
         int _targetVersion;
+        PdfFormat? _claim;
 
         public void Save(string outputFileName) => File.WriteAllBytes(outputFileName, Output());
 
@@ -285,7 +305,7 @@ namespace Aspose.Pdf
                 case PdfFormat.v_1_7: _targetVersion = 17; break;
                 case PdfFormat.v_2_0: _targetVersion = 20; break;
                 default:
-                    Xmp.WriteClaim(Pdf, format);
+                    _claim = format;
                     _targetVersion = format >= PdfFormat.PDF_A_4 && format <= PdfFormat.PDF_A_4F ? 20 : Math.Max(Pdf.Version, 14);
                     var note = System.Text.Encoding.UTF8.GetBytes("Conformance to " + format + " is declared, not checked: no validator is available here.\n");
                     outputLog?.Write(note, 0, note.Length);
@@ -301,9 +321,9 @@ namespace Aspose.Pdf
 
         public bool Validate(Stream outputLogStream, PdfFormat format) => PdfFormat == format;
 
-        public void RemovePdfaCompliance() { Xmp.RemoveClaim(Pdf, "pdfaid"); Touch(); }
+        public void RemovePdfaCompliance() { if (_claim.HasValue && _claim.Value.ToString().StartsWith("PDF_A")) _claim = null; }
 
-        public void RemovePdfUaCompliance() { Xmp.RemoveClaim(Pdf, "pdfuaid"); Touch(); }
+        public void RemovePdfUaCompliance() { if (_claim == PdfFormat.PDF_UA_1) _claim = null; }
 
         public void Encrypt(string userPassword, string ownerPassword, Permissions permissions, CryptoAlgorithm cryptoAlgorithm)
         {

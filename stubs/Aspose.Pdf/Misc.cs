@@ -131,52 +131,71 @@ namespace Aspose.Pdf
             return null;
         }
 
-        static void Write(PsDocument pdf, string xmp)
-        {
-            var catalog = pdf.Internals.Catalog;
-            var meta = new PsDictionary(pdf);
-            meta.Elements.SetName("/Type", "/Metadata");
-            meta.Elements.SetName("/Subtype", "/XML");
-            meta.CreateStream(Encoding.UTF8.GetBytes(xmp));
-            pdf.Internals.AddObject(meta);
-            catalog.Elements["/Metadata"] = meta.Reference;
-        }
-
-        static string Packet(string body) =>
-            "<?xpacket begin=\"\ufeff\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>\n<x:xmpmeta xmlns:x=\"adobe:ns:meta/\">\n<rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">\n" +
-            body + "</rdf:RDF>\n</x:xmpmeta>\n<?xpacket end=\"w\"?>";
-
-        public static void WriteClaim(PsDocument pdf, PdfFormat f)
+        static string Description(PdfFormat f)
         {
             string s = f.ToString();
-            string body;
             if (s.StartsWith("PDF_A_"))
             {
                 string pc = s.Substring(6);
                 string part = pc.Substring(0, 1), conf = pc.Length > 1 ? pc.Substring(1) : "";
-                body = "<rdf:Description rdf:about=\"\" xmlns:pdfaid=\"http://www.aiim.org/pdfa/ns/id/\" pdfaid:part=\"" + part + "\"" +
-                       (conf.Length > 0 ? " pdfaid:conformance=\"" + conf + "\"" : "") + "/>\n";
+                return "<rdf:Description rdf:about=\"\" xmlns:pdfaid=\"http://www.aiim.org/pdfa/ns/id/\"><pdfaid:part>" + part + "</pdfaid:part>" +
+                       (conf.Length > 0 ? "<pdfaid:conformance>" + conf + "</pdfaid:conformance>" : "") + "</rdf:Description>\n";
             }
-            else if (f == PdfFormat.PDF_UA_1)
-                body = "<rdf:Description rdf:about=\"\" xmlns:pdfuaid=\"http://www.aiim.org/pdfua/ns/id/\" pdfuaid:part=\"1\"/>\n";
-            else if (s.StartsWith("PDF_X_"))
+            if (f == PdfFormat.PDF_UA_1)
+                return "<rdf:Description rdf:about=\"\" xmlns:pdfuaid=\"http://www.aiim.org/pdfua/ns/id/\"><pdfuaid:part>1</pdfuaid:part></rdf:Description>\n";
+            if (s.StartsWith("PDF_X_"))
             {
                 string v = f == PdfFormat.PDF_X_4 ? "PDF/X-4" : f == PdfFormat.PDF_X_3 ? "PDF/X-3:2003" : f == PdfFormat.PDF_X_1A_2001 ? "PDF/X-1a:2001" : "PDF/X-1a:2003";
-                body = "<rdf:Description rdf:about=\"\" xmlns:pdfxid=\"http://www.npes.org/pdfx/ns/id/\" pdfxid:GTS_PDFXVersion=\"" + v + "\"/>\n";
+                return "<rdf:Description rdf:about=\"\" xmlns:pdfxid=\"http://www.npes.org/pdfx/ns/id/\"><pdfxid:GTS_PDFXVersion>" + v + "</pdfxid:GTS_PDFXVersion></rdf:Description>\n";
             }
-            else if (f == PdfFormat.PDF_E_1)
-                body = "<rdf:Description rdf:about=\"\" xmlns:pdfe=\"http://www.aiim.org/pdfe/ns/id/\" pdfe:ISO_PDFEVersion=\"PDF/E-1\"/>\n";
-            else return;
-            Write(pdf, Packet(body));
+            if (f == PdfFormat.PDF_E_1)
+                return "<rdf:Description rdf:about=\"\" xmlns:pdfe=\"http://www.aiim.org/pdfe/ns/id/\"><pdfe:ISO_PDFEVersion>PDF/E-1</pdfe:ISO_PDFEVersion></rdf:Description>\n";
+            return null;
         }
 
-        public static void RemoveClaim(PsDocument pdf, string ns)
+        /// <summary>
+        /// PDFsharp writes its own XMP packet on every save; the claim is added afterwards by an
+        /// incremental update that replaces the catalog's metadata stream object. Unencrypted files only.
+        /// </summary>
+        public static byte[] AddClaim(byte[] pdf, PdfFormat claim)
         {
-            string xmp = Read(pdf);
-            if (string.IsNullOrEmpty(xmp) || !xmp.Contains(ns + ":")) return;
-            xmp = Regex.Replace(xmp, "\\s" + ns + ":[A-Za-z_]+\\s*=\\s*\"[^\"]*\"", "");
-            xmp = Regex.Replace(xmp, "<" + ns + ":([A-Za-z_]+)>[^<]*</" + ns + ":\\1>", "");
-            Write(pdf, xmp);
+            string desc = Description(claim);
+            if (desc == null) return pdf;
+            string text = Encoding.GetEncoding(28591).GetString(pdf);
+            var sx = Regex.Match(text, @"startxref\s+(\d+)\s+%%EOF\s*$");
+            int trailerAt = text.LastIndexOf("trailer", StringComparison.Ordinal);
+            if (!sx.Success || trailerAt < 0 || text.Contains("/Encrypt")) return pdf;
+            string trailer = text.Substring(trailerAt, sx.Index - trailerAt);
+            var root = Regex.Match(trailer, @"/Root\s+(\d+)\s+(\d+)\s+R");
+            if (!root.Success) return pdf;
+            var cat = Regex.Match(text, @"(?<![0-9])" + root.Groups[1].Value + @"\s+" + root.Groups[2].Value + @"\s+obj(.*?)endobj", RegexOptions.Singleline);
+            var metaRef = cat.Success ? Regex.Match(cat.Groups[1].Value, @"/Metadata\s+(\d+)\s+(\d+)\s+R") : Match.Empty;
+            if (!metaRef.Success) return pdf;
+            var meta = Regex.Match(text, @"(?<![0-9])" + metaRef.Groups[1].Value + @"\s+" + metaRef.Groups[2].Value + @"\s+obj.*?stream\r?\n(.*?)\r?\nendstream", RegexOptions.Singleline);
+            if (!meta.Success || !meta.Groups[1].Value.Contains("</rdf:RDF>")) return pdf;
+            string xmp = Encoding.UTF8.GetString(Encoding.GetEncoding(28591).GetBytes(meta.Groups[1].Value));
+            xmp = xmp.Replace("</rdf:RDF>", desc + "</rdf:RDF>");
+            byte[] xmpBytes = Encoding.UTF8.GetBytes(xmp);
+            var size = Regex.Match(trailer, @"/Size\s+(\d+)");
+            string newTrailer = Regex.Replace(trailer.Substring("trailer".Length).Trim(), @"/Prev\s+\d+", "");
+            newTrailer = newTrailer.Substring(0, newTrailer.LastIndexOf(">>", StringComparison.Ordinal)) + "/Prev " + sx.Groups[1].Value + ">>";
+            using (var ms = new MemoryStream())
+            {
+                ms.Write(pdf, 0, pdf.Length);
+                if (pdf[pdf.Length - 1] != (byte)'\n') ms.WriteByte((byte)'\n');
+                long objAt = ms.Position;
+                var head = Encoding.ASCII.GetBytes(metaRef.Groups[1].Value + " " + metaRef.Groups[2].Value + " obj\n<</Type/Metadata/Subtype/XML/Length " + xmpBytes.Length + ">>\nstream\n");
+                ms.Write(head, 0, head.Length);
+                ms.Write(xmpBytes, 0, xmpBytes.Length);
+                var tail = Encoding.ASCII.GetBytes("\nendstream\nendobj\n");
+                ms.Write(tail, 0, tail.Length);
+                long xrefAt = ms.Position;
+                string gen = metaRef.Groups[2].Value.PadLeft(5, '0');
+                var xref = Encoding.ASCII.GetBytes("xref\n0 1\n0000000000 65535 f \n" + metaRef.Groups[1].Value + " 1\n" + objAt.ToString("D10") + " " + gen + " n \ntrailer\n" +
+                    newTrailer + "\nstartxref\n" + xrefAt + "\n%%EOF\n");
+                ms.Write(xref, 0, xref.Length);
+                return ms.ToArray();
+            }
         }
     }
 }

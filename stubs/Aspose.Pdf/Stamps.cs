@@ -93,10 +93,21 @@ namespace Aspose.Pdf
             Height = turned ? b.Width : b.Height;
         }
 
+        int _rotate;
+
+        /// <summary>
+        /// Takes the source page as it is now, with its /Rotate set to 0 (the rotation is applied when
+        /// drawing, so that the page appears as it is shown).
+        /// </summary>
         internal override void Prepare(Page page)
         {
-            _data = _source.Document.Snapshot();
+            byte[] data = _source.Document.Snapshot();
             _number = _source.Number;
+            var copy = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(data), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+            var p = copy.Pages[_number - 1];
+            _rotate = ((p.Rotate % 360) + 360) % 360;
+            p.Rotate = 0;
+            using (var ms = new MemoryStream()) { copy.Save(ms, false); _data = ms.ToArray(); }
             page.Drawings.Add(this);
         }
 
@@ -104,7 +115,14 @@ namespace Aspose.Pdf
         {
             var form = XPdfForm.FromStream(new MemoryStream(_data));
             form.PageNumber = _number;
-            gfx.DrawImage(form, XIndent, pageHeight - YIndent - Height, Width, Height);
+            double x = XIndent, top = pageHeight - YIndent - Height, w = Width, h = Height;
+            var state = gfx.Save();
+            gfx.TranslateTransform(x + w / 2, top + h / 2);
+            if (_rotate != 0) gfx.RotateTransform(_rotate);
+            bool turned = _rotate == 90 || _rotate == 270;
+            double fw = turned ? h : w, fh = turned ? w : h;
+            gfx.DrawImage(form, -fw / 2, -fh / 2, fw, fh);
+            gfx.Restore(state);
         }
     }
 }

@@ -228,7 +228,7 @@ namespace Aspose.Words
         public bool ShowSpellingErrors { get; set; }
 
         /// <summary>Pages of the simple layout (Layout.cs).</summary>
-        public int PageCount => new Layout.Layouter(this).Run(null);
+        public int PageCount => new Layouter(this).Run(null);
 
         public void UpdatePageLayout() { }
         /// <summary>Field results are kept as they were read; merge fields are filled by MailMerge.</summary>

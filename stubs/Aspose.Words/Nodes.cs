@@ -262,6 +262,7 @@ namespace Aspose.Words.Tables
         public override NodeType NodeType => NodeType.Table;
         public IEnumerable<Row> Rows => Children.OfType<Row>().ToList();
         public TextWrapping TextWrapping { get; set; }
+        public bool AllowAutoFit { get; set; } = true;
         internal bool Borders = true;
         /// <summary>Columns share the text width (the layout does so for every table).</summary>
         public void AutoFit(AutoFitBehavior behavior) { }

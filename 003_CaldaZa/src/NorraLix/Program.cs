@@ -105,7 +105,8 @@ namespace NorraLix
 			{
 				var dataExchange = DataExchange.FromIni(ini, "General");
 
-				var supportClient = new SupportClient();
+				// [General] ServerUrl, when given, replaces the default support server.
+				var supportClient = new SupportClient(ini.GetString("General", "ServerUrl", ""));
 
 				var result = supportClient.SendTicket(
 					dataExchange.subject,

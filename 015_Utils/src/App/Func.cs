@@ -30,7 +30,7 @@ namespace Utils
 		}
 
 		/// <summary>Copies the struct to newly allocated unmanaged memory (free it with Marshal.FreeHGlobal).</summary>
-		public static IntPtr StructToPtr<T>(T value) where T : struct
+		public static IntPtr StructToPtr<T>(this T value) where T : struct
 		{
 			IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(T)));
 			Marshal.StructureToPtr(value, p, false);

@@ -56,11 +56,12 @@ namespace Utils.Gfx
 	public enum PictureFormat
 	{
 		PF_UNDEF = 0,
-		PF_BMP = 1,
-		PF_GIF = 2,
-		PF_JPEG = 3,
-		PF_XNG = 4,
-		PF_TIFF = 5,
+		// four-character codes, as the engine compares them ('JPEG')
+		PF_BMP = 0x424D5020,
+		PF_GIF = 0x47494620,
+		PF_JPEG = 0x4A504547,
+		PF_XNG = 0x504E4720,
+		PF_TIFF = 0x54494646,
 
 		PF_PNG = PF_XNG,
 		JPEG = PF_JPEG,

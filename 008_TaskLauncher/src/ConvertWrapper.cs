@@ -1,0 +1,322 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using CaldaZa;
+using TaskProcessor.Communicator;
+using Utils;
+
+namespace TaskLauncher
+{
+    /// <summary> A source format a target format can be made from ([Result] SrcFormat_i F_j of GetConversionsForFormat). </summary>
+    internal class SupportedFormat
+    {
+        internal FileType fileType;
+        internal ITaskProc.EHelperID helperID;
+
+        internal void Set(IniFile ini, string section, string key)
+        {
+            ini.SetInt(section, key, (int)fileType, 0);
+            ini.SetInt(section, key, (int)helperID, 1);
+        }
+    }
+
+    /// <summary>
+    /// Conversions: the format → helper choice (the helpers' own FillHelperInfo lists, in the order of Preferred)
+    /// and the fallback to the next helper while the engine allows it (bCanTryAnotherHelper).
+    /// </summary>
+    internal class ConvertWrapper
+    {
+        readonly TLCore tlc;
+        readonly Dictionary<(ITaskProc.EProcID, ITaskProc.EHelperID), ITaskProc.CHelperInfo> helperInfos = new Dictionary<(ITaskProc.EProcID, ITaskProc.EHelperID), ITaskProc.CHelperInfo>();
+
+        /// <summary> Helpers tried first, in this order (internal engines before the Office/CAD hosts); the others follow. </summary>
+        static readonly ITaskProc.EHelperID[] Preferred =
+        {
+            ITaskProc.EHelperID.PatagamesPdfium, ITaskProc.EHelperID.GDIImage, ITaskProc.EHelperID.GPHelper,
+            ITaskProc.EHelperID.TEXT, ITaskProc.EHelperID.XML, ITaskProc.EHelperID.PdfSharpHelper, ITaskProc.EHelperID.XPSHelper,
+            ITaskProc.EHelperID.ComicBookHelper, ITaskProc.EHelperID.CADHelper, ITaskProc.EHelperID.ImageMagickHelper,
+            ITaskProc.EHelperID.AsposePDF, ITaskProc.EHelperID.AsposeWords, ITaskProc.EHelperID.AsposeCells,
+            ITaskProc.EHelperID.ABCPDF, ITaskProc.EHelperID.ABCImageHelper, ITaskProc.EHelperID.EOPdf,
+            ITaskProc.EHelperID.Rebex, ITaskProc.EHelperID.VCardHelper, ITaskProc.EHelperID.VCalHelper,
+            ITaskProc.EHelperID.ZplHelper, ITaskProc.EHelperID.ZebraHelper, ITaskProc.EHelperID.GhostScript,
+            ITaskProc.EHelperID.GhostPCL, ITaskProc.EHelperID.GhostXPS, ITaskProc.EHelperID.ChromeHelper,
+            ITaskProc.EHelperID.OpenOffice, ITaskProc.EHelperID.Word, ITaskProc.EHelperID.Excel, ITaskProc.EHelperID.PowerPoint,
+        };
+
+        internal ConvertWrapper(TLCore tlc)
+        {
+            this.tlc = tlc;
+        }
+
+        /// <summary> The helpers, in the order they are tried. </summary>
+        IEnumerable<ITaskProc.EHelperID> AllHelpers()
+        {
+            var all = Enum.GetValues(typeof(ITaskProc.EHelperID)).Cast<ITaskProc.EHelperID>().Where(h => h != ITaskProc.EHelperID.Unknown && (int)h < 1000);
+            return Preferred.Concat(all.Except(Preferred));
+        }
+
+        ITaskProc.CHelperInfo GetHelperInfo(ITaskProc.EProcID procID, ITaskProc.EHelperID helperID)
+        {
+            if (this.helperInfos.TryGetValue((procID, helperID), out var hinfo))
+                return hinfo;
+            hinfo = new ITaskProc.CHelperInfo { procedureID = procID };
+            try
+            {
+                if (this.tlc.tpImpl.GetHelperInfo(helperID, ref hinfo) != RC.Success)
+                    hinfo = null;
+            }
+            catch (Exception ex)
+            {
+                this.tlc.log.Debug($"GetHelperInfo({helperID}): {ex.Message}");
+                hinfo = null;
+            }
+            return this.helperInfos[(procID, helperID)] = hinfo;
+        }
+
+        /// <summary> Helpers that convert srcf into dstf, in the order they are tried. </summary>
+        internal List<ITaskProc.EHelperID> GetHelpers(FileType srcf, FileType dstf, ICollection<int> disabled = null)
+        {
+            return GetHelpers(ITaskProc.EProcID.ConvertFile, srcf, dstf, disabled);
+        }
+
+        /// <summary> Helpers that run procID on srcf (making dstf, unless it is Unknown), in the order they are tried. </summary>
+        internal List<ITaskProc.EHelperID> GetHelpers(ITaskProc.EProcID procID, FileType srcf, FileType dstf, ICollection<int> disabled)
+        {
+            var src = (ITaskProc.EFileType)(int)srcf;
+            var dst = (ITaskProc.EFileType)(int)dstf;
+            var list = new List<ITaskProc.EHelperID>();
+            foreach (var h in AllHelpers())
+            {
+                if (disabled != null && disabled.Contains((int)h))
+                    continue;
+                var hinfo = GetHelperInfo(procID, h);
+                if (hinfo?.srcFilesList != null && hinfo.srcFilesList.Contains(src)
+                    && (dstf == FileType.Unknown || (hinfo.dstFilesList != null && hinfo.dstFilesList.Contains(dst))))
+                    list.Add(h);
+            }
+            return list;
+        }
+
+        internal bool CanConvert(FileType srcf, FileType dstf, out ITaskProc.EHelperID helperID)
+        {
+            helperID = GetHelpers(srcf, dstf).DefaultIfEmpty(ITaskProc.EHelperID.Unknown).First();
+            return helperID != ITaskProc.EHelperID.Unknown;
+        }
+
+        /// <summary> For each target format, the source formats it can be made from. </summary>
+        internal RC GetConversionsForFormatList(List<FileType> dstFormats, out List<List<SupportedFormat>> conversionsList)
+        {
+            conversionsList = new List<List<SupportedFormat>>();
+            var srcFormats = Enum.GetValues(typeof(FileType)).Cast<FileType>().Distinct().Where(f => f != FileType.Unknown).ToList();
+            foreach (var dstf in dstFormats)
+            {
+                var list = new List<SupportedFormat>();
+                foreach (var srcf in srcFormats)
+                    if (CanConvert(srcf, dstf, out var helperID))
+                        list.Add(new SupportedFormat { fileType = srcf, helperID = helperID });
+                conversionsList.Add(list);
+            }
+            return RC.Success;
+        }
+
+        /// <summary>
+        /// Converts filepath into [Query] OutFolder as [Query] OutFormat ([OutFormat_&lt;Name&gt;] settings, the
+        /// EditOper_&lt;n&gt;_&lt;ProcId&gt; sections, [General] PageRange, [Convert] ExistingFileActions).
+        /// </summary>
+        internal RC Convert(IniFile ini, string filepath, ref string errorDetails, List<Tp_ConvertedFile> outFiles, out List<Archive.Entry> extractedFiles)
+        {
+            extractedFiles = null;
+            RC rc = this.tlc.GetFileType(filepath, out FileType srcf, out _);
+            if (rc != RC.Success)
+            {
+                errorDetails = $"Unknown type of \"{filepath}\"";
+                return rc;
+            }
+            var dstf = Func.GetFileType(ini, Tags.Ini.Query, Tags.Ini.OutFormat, this.tlc.fileInfo);
+            // "apply the edit operations, keep the format"
+            if (dstf == FileType.SCRIPT_Common_File || dstf == FileType.SCRIPT_Common_Raster)
+                dstf = srcf;
+
+            var saveSettings = MakeSaveSettings(ini, dstf);
+            if (saveSettings == null)
+            {
+                errorDetails = $"Cannot convert to {dstf}";
+                return RC.FileFormatNotSupported;
+            }
+
+            var dx = new ITaskProc.Convert_DataExchange
+            {
+                sFile = filepath,
+                jobIniFile = ini,
+                SaveSettings = saveSettings,
+                EditOperationsList = GetEditOperations(ini),
+            };
+            dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
+            dx.mw.outFileNameTemplate = ini.GetString(Tags.Ini.Query, "OutFileNameTemplate", "{*SrcFilename}{*WorksheetName}{*SrcFileMPageNo}.{*DstFileExt}");
+            var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");
+            if (pwd != null)
+                dx.saPassword.UnionWith(pwd);
+
+            var helpers = GetHelpers(srcf, dstf, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            if (helpers.Count == 0)
+            {
+                errorDetails = $"No helper converts {srcf} to {dstf}";
+                return RC.FileFormatNotSupported;
+            }
+
+            foreach (var helperID in helpers)
+            {
+                dx.helperID = helperID;
+                dx.bCanTryAnotherHelper = true;
+                dx.saOutFilesList.Clear();
+                this.tlc.log.ClearTPHelperLog();
+                this.tlc.log.Info($"Convert {srcf} → {dstf} with {helperID}");
+                rc = this.tlc.tpImpl.ConvertFile(ref dx);
+                this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
+                if (rc == RC.Success || !dx.bCanTryAnotherHelper)
+                    break;
+                this.tlc.log.Warning($"{helperID}: {rc.GetDescription()} {dx.lastError}");
+            }
+
+            if (rc == RC.Success)
+                outFiles.AddRange(dx.saOutFilesList.Select(f => new Tp_ConvertedFile { filepath = f.m_sFileName, fileType = dstf }));
+            else if (!dx.lastError.IsNullOrEmpty())
+                errorDetails = dx.lastError;
+            return rc;
+        }
+
+        /// <summary> The engine's save settings of the target format; null when the engine makes no such files. </summary>
+        internal static ITaskProc.CSaveSettings MakeSaveSettings(IniFile ini, FileType dstf)
+        {
+            ITaskProc.CSaveSettings ss;
+            switch (dstf)
+            {
+                case FileType.Pdf: ss = new ITaskProc.CPDFSaveSettings(); break;
+                case FileType.Png: ss = new ITaskProc.CPNGSaveSettings(); break;
+                case FileType.Jpeg: ss = new ITaskProc.CJPEGSaveSettings(); break;
+                case FileType.Tiff: ss = new ITaskProc.CTIFFSaveSettings(); break;
+                case FileType.Bmp: ss = new ITaskProc.CBMPSaveSettings(); break;
+                case FileType.Gif: ss = new ITaskProc.CGIFSaveSettings(); break;
+                case FileType.Text: ss = new ITaskProc.CTEXTSaveSettings(); break;
+                case FileType.Xps: ss = new ITaskProc.CXPSSaveSettings(); break;
+                case FileType.DocX: ss = new ITaskProc.CDOCXSaveSettings(); break;
+                case FileType.XlsX: ss = new ITaskProc.CXLSXSaveSettings(); break;
+                case FileType.Ods: ss = new ITaskProc.CODSSaveSettings(); break;
+                case FileType.PptX: ss = new ITaskProc.CPPTXSaveSettings(); break;
+                case FileType.Rtf: ss = new ITaskProc.CRTFSaveSettings(); break;
+                case FileType.Xml: ss = new ITaskProc.CXMLSaveSettings(); break;
+                case FileType.Html: ss = new ITaskProc.CHTMLSaveSettings(); break;
+                case FileType.Csv: ss = new ITaskProc.CCSVSaveSettings(); break;
+                case FileType.Msg: ss = new ITaskProc.CMSGSaveSettings(); break;
+                default: return null;
+            }
+            ss.sOutFolder = ini.GetString(Tags.Ini.Query, Tags.Ini.OutFolder);
+            ss.sPageRange = ini.GetString(Tags.Ini.Query, "PageRange", ini.GetString(TaskInvoker.IniSection_General, "PageRange", "all"));
+            ss.nOverwriteExistingFile = (ITaskProc.ExistingFileActions)ini.GetInt(Converter.IniSection_Convert, "ExistingFileActions", (int)ITaskProc.ExistingFileActions.Overwrite);
+
+            var section = $"{Converter.IniSection_OutFormat}_{FormatName(dstf)}";
+            if (ss is ITaskProc.CMultipageSaveSettings ms && ini.EntryExists(section, "MultipageType"))
+                ms.nMultipageMode = (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
+            if (ss is ITaskProc.CRasterSaveSettings rs)
+            {
+                var dpi = ini.GetInt(section, "HorResolution", -1);
+                if (dpi > 0)
+                    rs.nResolution = dpi;
+            }
+            switch (ss)
+            {
+                case ITaskProc.CPDFSaveSettings p: p.ps.Get(ini, section); p.sDstPassword = ini.GetEncryptedString(Converter.IniSection_Convert, "DstPwd", null); break;
+                case ITaskProc.CPNGSaveSettings p: p.ps.Get(ini, section); break;
+                case ITaskProc.CJPEGSaveSettings j: j.js.Get(ini, section); break;
+                case ITaskProc.CTIFFSaveSettings t: t.ts.Get(ini, section); break;
+                case ITaskProc.CTEXTSaveSettings t: t.ts.Get(ini, section); break;
+                case ITaskProc.CXPSSaveSettings x: x.xs.Get(ini, section); break;
+            }
+            return ss;
+        }
+
+        /// <summary> Name of the client's [OutFormat_&lt;Name&gt;] section of a format. </summary>
+        static string FormatName(FileType ft)
+        {
+            switch (ft)
+            {
+                case FileType.Pdf: return "Pdf";
+                case FileType.Png: return "Png";
+                case FileType.Jpeg: return "Jpeg";
+                case FileType.Tiff: return "Tiff";
+                case FileType.Text: return "Text";
+                case FileType.Xps: return "Xps";
+                default: return ft.ToString();
+            }
+        }
+
+        /// <summary> The per-page operations of the EditOper_&lt;n&gt;_&lt;ProcId&gt; sections, in the order of n. </summary>
+        internal List<ITaskProc.CPerPageAction> GetEditOperations(IniFile ini)
+        {
+            var list = new List<ITaskProc.CPerPageAction>();
+            EditOperationsHelper.EnumAllEditOperations(ini, (pid, section, n, data) =>
+            {
+                switch (data)
+                {
+                    case Tp_WatermarkBase w:
+                        if (w.enabled && !w.forPrinting)
+                            list.Add(w.To_CPerPageWatermark((iw, mw) => this.tlc.PrepareImageWatermark(iw, mw)));
+                        break;
+                    case Tp_RotatePages r:
+                        list.Add(new ITaskProc.CPageRotate { sPageRange = r.pageRange, angle = r.angle, bClockwiseRotation = r.rotationClockwise });
+                        break;
+                    default:
+                        this.tlc.log.Warning($"Edit operation \"{section}\" is not supported here; skipped");
+                        break;
+                }
+                return true;
+            }, true);
+            return list;
+        }
+
+        /// <summary> Appends (or inserts) one PDF to another with Acrobat ([Query] Filepath into DstFilepath). </summary>
+        internal RC AppendPDFToPDFViaAcrobat(IniFile ini, ref string errorDetails)
+        {
+            var src = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
+            var dst = ini.GetString(Tags.Ini.Query, "DstFilepath");
+            var outFilepath = ini.GetString(Tags.Ini.Query, "OutFilepath", dst);
+            var dx = new ITaskProc.Combine_DataExchange
+            {
+                helperID = ITaskProc.EHelperID.Acrobat,
+                sFile = dst,
+                jobIniFile = ini,
+                saFilesList = new List<ITaskProc.Combine_DataExchange.InputFileInfo>
+                {
+                    new ITaskProc.Combine_DataExchange.InputFileInfo { filepath = dst, pages = -1 },
+                    new ITaskProc.Combine_DataExchange.InputFileInfo { filepath = src, pages = -1 },
+                },
+                SaveSettings = new ITaskProc.CPDFSaveSettings
+                {
+                    sOutFolder = ini.GetBool(Tags.Ini.Query, "ToSourceFileFolder") ? LongPath.GetDirectoryName(src) : LongPath.GetDirectoryName(outFilepath),
+                    sPageRange = ini.GetString(Tags.Ini.Query, "PageRange", "all"),
+                    nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite,
+                },
+            };
+            dx.mw.srcFilepath = dst;
+            dx.mw.outFileNameTemplate = LongPath.GetFileName(outFilepath);
+            RC rc = this.tlc.tpImpl.CombineFilesList(ref dx);
+            this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
+            if (rc == RC.Success)
+                TLCore.SetResultFiles(ini, dx.saOutFilesList.Select(f => f.m_sFileName));
+            return rc;
+        }
+
+        /// <summary> Converts the pages of a PDF to CMYK into [Query] OutFilepath. </summary>
+        internal RC Convert2CMYK(IniFile ini, ref string errorDetails)
+        {
+            var outFilepath = ini.GetString(Tags.Ini.Query, "OutFilepath");
+            RC rc = ABCCMYKHelper.PDFToCMYK(ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath), outFilepath,
+                ini.GetString(Tags.Ini.Query, "PageRange", "all"), ini.GetInt(Tags.Ini.Query, "Resolution", 300),
+                ini.GetBool(Tags.Ini.Query, "SaveAlpha"), ini.GetString(Tags.Ini.Query, "IccProfile"), this.tlc.log, this.tlc.tempFolderPath);
+            if (rc == RC.Success)
+                TLCore.SetResultFiles(ini, new[] { outFilepath });
+            return rc;
+        }
+    }
+}

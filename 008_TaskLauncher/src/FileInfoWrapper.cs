@@ -1,0 +1,192 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+using CaldaZa;
+using TaskProcessor.Communicator;
+using Utils;
+
+namespace TaskLauncher
+{
+    /// <summary>
+    /// File information jobs (GetDocInfo of the engine): type, pages, page sizes, colour, blank pages, barcodes, metadata.
+    /// Answers go into [Result] of the request.
+    /// </summary>
+    internal class FileInfoWrapper
+    {
+        readonly TLCore tlc;
+
+        internal FileInfoWrapper(TLCore tlc)
+        {
+            this.tlc = tlc;
+        }
+
+        /// <summary> A GetDocInfo request for [Query] Filepath (PageRange, passwords of [General] SrcPwd). </summary>
+        ITaskProc.GetInfo_DataExchange NewRequest(IniFile ini, ITaskProc.EGetInfoMode mode)
+        {
+            var filepath = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
+            var dx = new ITaskProc.GetInfo_DataExchange
+            {
+                sFile = filepath,
+                jobIniFile = ini,
+                nMode = mode,
+                sPageRange = ini.GetString(Tags.Ini.Query, "PageRange", "all"),
+            };
+            dx.mw.srcFilepath = filepath;
+            var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");
+            if (pwd != null)
+                dx.saPassword.UnionWith(pwd);
+            return dx;
+        }
+
+        RC Run(ref ITaskProc.GetInfo_DataExchange dx, ref string errorDetails)
+        {
+            this.tlc.log.ClearTPHelperLog();
+            RC rc = this.tlc.tpImpl.GetDocInfo(ref dx);
+            this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
+            if (rc == RC.Success)
+                this.tlc.con.Ok(" Ok \n");
+            else
+            {
+                errorDetails = $"{dx.nMode} of \"{dx.sFile}\": {rc.GetDescription()}";
+                this.tlc.con.Error($"Error: {errorDetails}\n");
+            }
+            return rc;
+        }
+
+        /// <summary> Number of pages of a file; -1 when it cannot be told. </summary>
+        internal int FastGetPagesCount(string filepath)
+        {
+            var dx = new ITaskProc.GetInfo_DataExchange { sFile = filepath, nMode = ITaskProc.EGetInfoMode.GetPages, sPageRange = "all" };
+            dx.mw.srcFilepath = filepath;
+            this.tlc.log.ClearTPHelperLog();
+            RC rc = this.tlc.tpImpl.GetDocInfo(ref dx);
+            this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
+            return rc == RC.Success ? dx.nPages : -1;
+        }
+
+        internal RC GetFileType(IniFile ini, ref string errorDetails)
+        {
+            var filepath = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
+            RC rc = this.tlc.GetFileType(filepath, out FileType ft, out _);
+            if (rc == RC.Success)
+                ini.SetInt(Tags.Ini.Result, "FileType", (int)ft);
+            else
+                errorDetails = $"Unknown type of \"{filepath}\"";
+            return rc;
+        }
+
+        internal RC GetPagesCount(IniFile ini, ref string errorDetails)
+        {
+            var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetPages);
+            RC rc = Run(ref dx, ref errorDetails);
+            if (rc == RC.Success)
+                ini.SetInt(Tags.Ini.Result, "PagesCount", dx.nPages);
+            return rc;
+        }
+
+        /// <summary> [Result] Unit (points), Pages, P_i = page index, width, height. </summary>
+        internal RC GetPageSizes(IniFile ini, ref string errorDetails)
+        {
+            var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetPageSizes);
+            dx.getPageSizeUnits = ITaskProc.EUnitMeasure.points72;
+            RC rc = Run(ref dx, ref errorDetails);
+            if (rc == RC.Success)
+            {
+                var sizes = dx.pageSizesList ?? new List<Tuple<int, System.Drawing.SizeF>>();
+                ini.SetInt(Tags.Ini.Result, "Unit", (int)Measurement.Unit.Point);
+                ini.SetInt(Tags.Ini.Result, "Pages", sizes.Count);
+                for (int i = 0; i < sizes.Count; i++)
+                {
+                    var key = $"P_{i}";
+                    ini.SetInt(Tags.Ini.Result, key, sizes[i].Item1, 0);
+                    ini.SetFloat(Tags.Ini.Result, key, (decimal)sizes[i].Item2.Width, 1);
+                    ini.SetFloat(Tags.Ini.Result, key, (decimal)sizes[i].Item2.Height, 2);
+                }
+            }
+            return rc;
+        }
+
+        /// <summary> [Result] Pages, P_i = page number, is colour. </summary>
+        internal RC GetColorInfoPageList(IniFile ini, ref string errorDetails)
+        {
+            var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetColorInfoPageList);
+            RC rc = Run(ref dx, ref errorDetails);
+            if (rc == RC.Success)
+            {
+                var list = dx.colorInfoPageList ?? new List<Tuple<int, bool>>();
+                ini.SetInt(Tags.Ini.Result, "Pages", list.Count);
+                for (int i = 0; i < list.Count; i++)
+                {
+                    ini.SetInt(Tags.Ini.Result, $"P_{i}", list[i].Item1, 0);
+                    ini.SetBool(Tags.Ini.Result, $"P_{i}", list[i].Item2, 1);
+                }
+            }
+            return rc;
+        }
+
+        /// <summary> [Result] PageRange of the pages that are not blank, PagesCount. </summary>
+        internal RC GetNotEmptyPages(IniFile ini, ref string errorDetails)
+        {
+            var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetNotEmptyPages | ITaskProc.EGetInfoMode.GetPages);
+            RC rc = Run(ref dx, ref errorDetails);
+            ini.SetInt(Tags.Ini.Result, "PagesCount", dx.nPages);
+            if (rc == RC.Success)
+                ini.SetString(Tags.Ini.Result, "PageRange", dx.sNotEmptyPages ?? "");
+            return rc;
+        }
+
+        /// <summary> [Result] Pages, PagesCount; sections P_i: Page, Barcodes. </summary>
+        internal RC GetPagesWithBarcodes(IniFile ini, ref string errorDetails)
+        {
+            var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetBarcodes | ITaskProc.EGetInfoMode.GetPages);
+            var formats = ini.GetIntList(Tags.Ini.Query, "BarcodeFormats");
+            if (!formats.IsNullOrEmpty())
+                dx.naAcceptableBarcodeFormats = formats;
+            RC rc = Run(ref dx, ref errorDetails);
+            ini.SetInt(Tags.Ini.Result, "PagesCount", dx.nPages);
+            if (rc == RC.Success)
+            {
+                var pages = dx.saPagesWithBarcodes ?? new List<Tuple<int, List<string>>>();
+                ini.SetInt(Tags.Ini.Result, "Pages", pages.Count);
+                for (int i = 0; i < pages.Count; i++)
+                {
+                    ini.SetInt($"P_{i}", "Page", pages[i].Item1);
+                    ini.SetStringList($"P_{i}", "Barcodes", pages[i].Item2 ?? new List<string>());
+                }
+            }
+            return rc;
+        }
+
+        /// <summary> [Metadata] name = value of the metadata the engine reads; [Result] BadNames of those it cannot show. </summary>
+        internal RC GetFileMetadata(IniFile ini, ref string errorDetails)
+        {
+            var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetFileMetadata);
+            RC rc = Run(ref dx, ref errorDetails);
+            if (rc == RC.Success)
+            {
+                var kind = ini.GetString(Tags.Ini.Query, "MetadataType", "");
+                var badNames = new List<string>();
+                foreach (var md in dx.metadataList ?? new List<ITaskProc.FileMetadataBase>())
+                {
+                    if (!kind.IsNullOrEmpty() && md.GetType().Name.IndexOf(kind, StringComparison.OrdinalIgnoreCase) < 0)
+                        continue;
+                    var info = md.GetType().GetField("info")?.GetValue(md) as IDictionary;
+                    if (info != null)
+                        foreach (DictionaryEntry e in info)
+                            ini.SetString("Metadata", e.Key.ToString(), e.Value?.ToString() ?? "");
+                    else if (md.binaryData != null)
+                    {
+                        if (ini.GetBool(Tags.Ini.Query, "ExpandBinaryToReadable"))
+                            ini.SetString("Metadata", md.GetType().Name, BitConverter.ToString(md.binaryData));
+                        else
+                            badNames.Add(md.GetType().Name);
+                    }
+                }
+                ini.SetStringList(Tags.Ini.Result, "BadNames", badNames);
+            }
+            return rc;
+        }
+    }
+}

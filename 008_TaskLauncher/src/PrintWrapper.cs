@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using CaldaZa;
+using TaskProcessor.Communicator;
+using Utils;
+
+namespace TaskLauncher
+{
+    /// <summary> Printing of one file, and the print settings of a request ([Print] written by the client's Tp_PrintSettings). </summary>
+    internal class PrintWrapper
+    {
+        readonly TLCore tlc = TLCore.Instance;
+
+        /// <summary> The engine's print settings of the request: [Print] (printer, copies, duplex…) and [General] PageRange. </summary>
+        internal static ITaskProc.CPrintSettings GetPrintSettingsFromIni(IniFile ini)
+        {
+            const string section = Printer.IniSection_Print;
+            var ps = new ITaskProc.CPrintSettings
+            {
+                sPrinterName = ini.GetString(section, "PrinterName", ""),
+                nCopies = ini.GetInt(section, "Copies", 1),
+                sPageRange = ini.GetString(TaskInvoker.IniSection_General, "PageRange", "all"),
+            };
+            if (ini.EntryExists(section, "DuplexMode"))
+                ps.nDuplexMode = (ITaskProc.EDuplexMode)ini.GetInt(section, "DuplexMode");
+            if (ini.EntryExists(section, "ColorMode"))
+                ps.nColorMode = (ITaskProc.EPrinterColorMode)ini.GetInt(section, "ColorMode");
+            if (ini.EntryExists(section, "PageOrientation"))
+                ps.nPageOrientation = (ITaskProc.EPageOrientation)ini.GetInt(section, "PageOrientation");
+            if (ini.EntryExists(section, "PaperSizeID"))
+                ps.nPaperSizeID = ini.GetInt(section, "PaperSizeID");
+            if (ini.EntryExists(section, "SourceTrayID"))
+                ps.nSourceTrayID = ini.GetInt(section, "SourceTrayID");
+            var printToFile = Tp_PrintToFile.FromIni(ini, "PrintToFile");
+            if (printToFile.enabled)
+            {
+                ps.bPrintToFile = true;
+                ps.sPrintoutFilePath = printToFile.folder;
+            }
+            return ps;
+        }
+
+        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it). </summary>
+        internal RC PrintFile(IniFile ini, ref string errorDetails)
+        {
+            var filepath = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
+            RC rc = tlc.GetFileType(filepath, out FileType ft, out _);
+            if (rc != RC.Success)
+            {
+                errorDetails = $"Unknown type of \"{filepath}\"";
+                return rc;
+            }
+            var dx = new ITaskProc.Print_DataExchange
+            {
+                sFile = filepath,
+                jobIniFile = ini,
+                PrintSettings = GetPrintSettingsFromIni(ini),
+            };
+            dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
+            dx.PrintSettings.printInWatermarks = tlc.Cfw.GetEditOperations(ini).OfType<ITaskProc.CPerPageWatermark>().ToList();
+            if (string.IsNullOrEmpty(dx.PrintSettings.sPrinterName))
+            {
+                errorDetails = "No printer given";
+                return RC.EPP_BadPrinterNameParam;
+            }
+
+            var helpers = tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, ft, FileType.Unknown, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            if (helpers.Count == 0)
+            {
+                errorDetails = $"No helper prints {ft}";
+                return RC.FileFormatNotSupported;
+            }
+            foreach (var helperID in helpers)
+            {
+                dx.helperID = helperID;
+                dx.bCanTryAnotherHelper = true;
+                tlc.log.ClearTPHelperLog();
+                rc = tlc.tpImpl.PrintFile(ref dx);
+                tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
+                if (rc == RC.Success || !dx.bCanTryAnotherHelper)
+                    break;
+            }
+            if (rc == RC.Success)
+            {
+                tlc.con.Ok($"Printed {dx.nPrintedPages} page(s)\n");
+                ini.SetInt(Tags.Ini.Result, "PrintedPages", dx.nPrintedPages);
+            }
+            tlc.tlapp.ForceRefreshUI();
+            return rc;
+        }
+
+        /// <summary> [Result] HelperId that would print [Query] Filepath, HelperFlag: another helper may follow. </summary>
+        internal RC GetResolvedPrintSettings(IniFile ini, ref string errorDetails)
+        {
+            var filepath = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
+            RC rc = tlc.GetFileType(filepath, out FileType ft, out _);
+            if (rc != RC.Success)
+                return rc;
+            var helpers = tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, ft, FileType.Unknown, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            ini.SetInt(Tags.Ini.Result, "HelperId", helpers.Count > 0 ? (int)helpers[0] : (int)HelperId.Unknown);
+            ini.SetBool(Tags.Ini.Result, "HelperFlag", helpers.Count > 1);
+            return helpers.Count > 0 ? RC.Success : RC.FileFormatNotSupported;
+        }
+
+        /// <summary> [Result] F_n = the file types some helper prints. </summary>
+        internal RC GetPrintFormats(IniFile ini)
+        {
+            var formats = Enum.GetValues(typeof(FileType)).Cast<FileType>().Distinct()
+                .Where(f => f != FileType.Unknown && tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, f, FileType.Unknown, null).Count > 0);
+            TLCore.SetResultFiles(ini, formats.Select(f => ((int)f).ToString()));
+            return RC.Success;
+        }
+    }
+}
