@@ -222,7 +222,7 @@ namespace TaskLauncher {
             // The script sees the fully built job and may change it. A missing script result
             // counts as a failure, just like a non-OK code, and stops the print.
             var res = tlc.TryRunScript("TP.OnStartSPJFileListPrinting", printListData);
-            if (!res.hasResult || res.rc != RC.OK) {
+            if (!res.Executed || res.rc != RC.OK) {
               return RC.TL_ScriptError;
             }
           }

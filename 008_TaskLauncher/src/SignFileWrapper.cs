@@ -44,8 +44,8 @@ namespace TaskLauncher
         /// </summary>
         internal RC SignFile(IniFile ini, ref string errorDetails)
         {
-            FileType ft;
-            List<int> pages;
+            FileType ft = 0;
+            List<int> pages = null;
 
             RC rc = RC.SignFile_UnkError;
             try
@@ -56,7 +56,7 @@ namespace TaskLauncher
 
                 // I. Validate/process input data
 
-                if (tlc.fileInfo.GetFileType(filepath, out ft) != RC.GetFileType_OK || ft != FileType.FileTypePDF)
+                if (tlc.fileInfo.GetFileType(filepath, ref ft) != RC.GetFileType_OK || ft != FileType.FileTypePDF)
                 {
                     log.Warning(errorDetails = "You can only sign PDF files!");
                     return RC.SignFile_ShallOnlySignPDF;
@@ -118,7 +118,7 @@ namespace TaskLauncher
 
                     // Out-of-range or empty page lists reject the request instead of being
                     // skipped.
-                    if (!PageRangeWrapper.FromStringToIndexes(sd.pageRange, pagesCount, out pages, true) || pages.IsNullOrEmpty())
+                    if (!PageRangeWrapper.FromStringToIndexes(sd.pageRange, pagesCount, ref pages, true) || pages.IsNullOrEmpty())
                     {
                         log.Error(errorDetails = "Invalid page range: \"" + sd.pageRange + "\"");
                         return RC.SignFile_InvalidPageRange;

@@ -189,6 +189,12 @@ namespace TaskLauncher
             return w.sImageFilePath.FileExists();
         }
 
+        /// <summary> The access token of the mailbox (empty unless it uses OAuth 2.0), for the transfer jobs. </summary>
+        internal RC GetOAuth20Token(AuthenticationData adata, ref string errorDetails, out string accessToken)
+        {
+            return this.TryGenerateOAuth20Token(adata, ref errorDetails, out accessToken);
+        }
+
         /// <summary> GenerateOAuth20Token as a verb: [MailBox] (or [IncomingEMail]) in, [Result] Token out. </summary>
         RC GenerateOAuth20Token(IniFile ini, ref string errorDetails)
         {

@@ -107,7 +107,7 @@ namespace TaskLauncher
                             if (hinfo.externalAppsIDs == null)
                                 continue;
                             foreach (ITaskProc.EAppID aid in hinfo.externalAppsIDs)
-                                appIds.Add(aid);
+                                appIds.Add((AppId)aid);
                         }
                     } 
                     catch (Exception ex) { this.log?.Error(ex.ToString()); }
@@ -276,13 +276,13 @@ namespace TaskLauncher
                 {
                     var dx = new ITaskProc.POP3_CheckMailBoxSettings_DataExchange
                     {
-                        authentication = imailboxSettings.authentication,
+                        authentication = imailboxSettings.authentication.ToImapAuth(),
                         sAccessToken = accessToken,
                         sUserName = imailboxSettings.userName,
                         sPassword = imailboxSettings.password,
                         sHostName = imailboxSettings.server,
                         nServerPort = imailboxSettings.port,
-                        ssl = imailboxSettings.ResolveAutoSsl(),
+                        ssl = (ITaskProc.SslMode)imailboxSettings.ResolveAutoSsl(),
                     };
                     rc = this.tpImpl.CheckPOP3MailBoxSettings(ref dx);
                     if (rc == RC.FCSUCCESS)
@@ -298,14 +298,14 @@ namespace TaskLauncher
                 {
                     imapDX = new ITaskProc.IMAP_CheckConnection_DataExchange
                     {
-                        authentication = imailboxSettings.authentication,
+                        authentication = imailboxSettings.authentication.ToImapAuth(),
                         sAccessToken = accessToken,
                         sUserName = imailboxSettings.userName,
                         sPassword = imailboxSettings.password,
                         sImapSrv = imailboxSettings.server,
                         nServerPort = imailboxSettings.port,
                         sImapStartFolder = imailboxSettings.startFolder,
-                        ssl = imailboxSettings.ResolveAutoSsl(),
+                        ssl = (ITaskProc.SslMode)imailboxSettings.ResolveAutoSsl(),
                         ims = imailboxSettings,
                     };
                     rc = this.tpImpl.CheckIMAPConnection(ref imapDX);
@@ -370,7 +370,7 @@ namespace TaskLauncher
                     // addLogException is set only by the catch. That catch has already appended
                     // the helper log, so this check stops it being appended twice.
                     if (!addLogException)
-                        this.log.TryAppendFromTPHelperLog_IfVerbose(rc, forceAddOnErr:true);
+                        this.log.TryAppendFromTPHelperLog_IfVerbose(rc, tpLogMustExists:true);
                     con.Error($"Error: {rc.GetDescription()}\n");
                 }
                 this.tlapp.ForceRefreshUI();

@@ -25,7 +25,7 @@ namespace TaskLauncher
                     {
                         sTemplate = t.template,
                         sFontName = t.font.family,
-                        lFont = new CLogFont { sFaceName = t.font.family, nWeight = t.font.bold ? 700 : 400 },
+                        lFont = new CLogFont { sFaceName = t.font.family, nWeight = t.font.IsBold ? 700 : 400 },
                         fontSize = t.font.size,
                         fontSizeUnit = (ITaskProc.EUnitMeasure)(int)t.font.sizeUnit,
                         fontColor = t.font.color.ToSystemDrawingColor(),
@@ -93,6 +93,20 @@ namespace TaskLauncher
             ps.PagesCollage.bDrawFrameRect = pc.drawFrame;
             ps.PagesCollage.pageOrder = pc.pageOrder;
             ps.PagesCollage.tp = pc;
+        }
+
+        /// <summary> Authentication of the client's mailbox settings as the engine's IMAP/POP3 helpers take it. </summary>
+        internal static ITaskProc.EImapAuthentication ToImapAuth(this Authentication a)
+        {
+            return a == Authentication.None ? ITaskProc.EImapAuthentication.None
+                : a == Authentication.OAuth20 ? ITaskProc.EImapAuthentication.OAuth20 : ITaskProc.EImapAuthentication.Login;
+        }
+
+        /// <summary> Authentication of the client's SMTP settings as the engine's SMTP helper takes it. </summary>
+        internal static ITaskProc.ESmtpAuthentication ToSmtpAuth(this Authentication a)
+        {
+            return a == Authentication.None ? ITaskProc.ESmtpAuthentication.None
+                : a == Authentication.OAuth20 ? ITaskProc.ESmtpAuthentication.OAuth20 : ITaskProc.ESmtpAuthentication.Login;
         }
 
         /// <summary> The list as a set; an empty set for null. </summary>

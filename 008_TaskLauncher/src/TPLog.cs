@@ -45,7 +45,7 @@ namespace TaskLauncher
         /// Merges the helper's XML log body as a sub-record titled with its source path. The helper
         /// log file is always deleted afterwards, whether or not the merge succeeded.
         /// </summary>
-        internal bool TryAppendFromTPHelperLog(RC rc, bool tpLogMustExists, string titleText = null)
+        internal bool TryAppendFromTPHelperLog(RC rc, bool tpLogMustExists = false, string titleText = null)
         {
             string content;
             string errDetails;

@@ -476,7 +476,7 @@ namespace CaldaZa
         /// </summary>
         public override Utils.RC FillHelperInfo(Utils.AppsInfo appInfo, CHelperInfo dataExchange, CLoadingSettings ls)
         {
-            if (dataExchange.procedureID == EProcedureID.eGetInfo)
+            if (dataExchange.procedureID == EProcID.eGetInfo)
             {
                 dataExchange.srcFilesList = new List<EFileType>()
                 {

@@ -301,7 +301,7 @@ namespace CaldaZa {
           }
 
           switch (saveSettings.splitMode) {
-            case ESplitFileByPagesMode.NoSplit: {
+            case ESplitMode.ByPages: {
               // Every chunk gets a new empty document, which is closed after it is saved. rc is
               // overwritten on each pass, so a failed chunk does not stop the later ones, and the
               // method returns only the last chunk's result.
@@ -342,11 +342,11 @@ namespace CaldaZa {
               }
               break;
             }
-            case ESplitFileByPagesMode.MaxPagesPerFile: {
+            case ESplitMode.ByBookmarks: {
               rc = RC.kProcIDNotImplementedByThisHelper;
               break;
             }
-            case ESplitFileByPagesMode.FilesQuantity: {
+            default: {
               rc = RC.kProcIDNotImplementedByThisHelper;
               break;
             }
@@ -615,8 +615,8 @@ namespace CaldaZa {
         // before the bit operations. Every write converts it back to double.
         int lFlags = (int)(double)COMHelper.GetData(printParams, "flags");
         int lMask = (int)(double)COMHelper.GetData(flagValsConst, "suppressCenter");
-        if (dataExchange.PrintSettings.nHorAlign == EHorizontalAlignment.Keep && dataExchange.PrintSettings.nVerAlign == EVerticalAlignment.Keep) {
-          // When both alignments are Keep, the suppressCenter bit is cleared and centering is left
+        if (dataExchange.PrintSettings.nHorAlign == EHAlign.Center && dataExchange.PrintSettings.nVerAlign == EVAlign.Center) {
+          // When both alignments are Center, the suppressCenter bit is cleared and centering is left
           // on. Any other alignment sets the bit.
           COMHelper.SetData(printParams, "flags", (double)(lFlags & ~lMask));
         } else {
@@ -627,7 +627,7 @@ namespace CaldaZa {
         // for rotation, and reset the flag
         lFlags = (int)(double)COMHelper.GetData(printParams, "flags");
         lMask = (int)(double)COMHelper.GetData(flagValsConst, "suppressRotate");
-        if (dataExchange.PrintSettings.nAutoRotate != EAutoRotation.NotRotate) {
+        if (dataExchange.PrintSettings.nAutoRotate != EAutoRotation.None) {
           COMHelper.SetData(printParams, "flags", (double)(lFlags & ~lMask));
           COMHelper.SetData(printParams, "nUpAutoRotate", true);
         } else {
@@ -696,7 +696,7 @@ namespace CaldaZa {
 
       /////////////////////////////////////////////////////////////////////
       // Set Collate PrintParams
-      if (dataExchange.PrintSettings.nCollate != ECollateMode.Uncollated) {
+      if (dataExchange.PrintSettings.nCollate != ECollationMode.Uncollated) {
         // Collated, call Print method once
         COMHelper.SetData(printParams, "NumCopies", dataExchange.PrintSettings.nCopies);
         for (int i = 0; i < nRangesQuantity; i++) {

@@ -265,7 +265,7 @@ namespace CaldaZa
         public static Utils.RC DoPageAutoCrop(Aspose.Pdf.Page pdfPage, ITaskProc.CPageAutoCrop action, ITaskProc.CDataCallback cbData)
         {
             // Support for page rotation flattening
-            AsposePDFAnnotations.FlattenPageRotation(pdfPage);
+            AsposePDFAnnotations.FlattenPageRotation(pdfPage, null);
             decimal nWidth = AsposeCommon.GetPageWidth(pdfPage);
             decimal nHeigth = AsposeCommon.GetPageHeight(pdfPage);
             int nResolution = action.nPDFPageRenderResolution;

@@ -2209,7 +2209,7 @@ namespace CaldaZa
 							),
 							m_logFilepath,
 							dataExchange.mw,
-							out newFilePath,
+							ref newFilePath,
 							Common.m_nMaxFilePathLen)
 						)
 						{
@@ -2240,7 +2240,7 @@ namespace CaldaZa
 							),
 							m_logFilepath,
 							dataExchange.mw,
-							out newFilePath,
+							ref newFilePath,
 							Common.m_nMaxFilePathLen)
 						)
 						{
@@ -2339,7 +2339,7 @@ namespace CaldaZa
 										string sOutFile = null;
 										// When a file name cannot be generated, the path is
 										// recorded with size 0 and that chunk is skipped.
-										if(!Common.GenerateFilePath(pgi, m_logFilepath, dataExchange.mw, out sOutFile, Common.m_nMaxFilePathLen))
+										if(!Common.GenerateFilePath(pgi, m_logFilepath, dataExchange.mw, ref sOutFile, Common.m_nMaxFilePathLen))
 										{
 											// Save only those file names that we succeeded to form
 											ret = RC.Ok;
@@ -2497,7 +2497,7 @@ namespace CaldaZa
 												sBookmarkText
 											);
 											string sBookmarkFilePath = null;
-											if(!Common.GenerateFilePath(bookmarkPGI, m_logFilepath, dataExchange.mw, out sBookmarkFilePath, Common.m_nMaxFilePathLen))
+											if(!Common.GenerateFilePath(bookmarkPGI, m_logFilepath, dataExchange.mw, ref sBookmarkFilePath, Common.m_nMaxFilePathLen))
 											{
 												// Save only those file names that we succeeded to form
 												ret = RC.Ok;
@@ -2648,7 +2648,7 @@ namespace CaldaZa
 								ss.sOutFolder,
 								0
 							);
-							if(!Common.GenerateFilePath(pgi, m_logFilepath, dataExchange.mw, out sDstFilePath, Common.m_nMaxFilePathLen))
+							if(!Common.GenerateFilePath(pgi, m_logFilepath, dataExchange.mw, ref sDstFilePath, Common.m_nMaxFilePathLen))
 							{
 								// Save only those file names that we succeeded to form
 								dataExchange.saOutFilesList.Add(new TP.CFileData(sDstFilePath, 0, default(DateTime), dataExchange.mw.Clone(), 0, default(DateTime)));

@@ -72,7 +72,7 @@ namespace CaldaZa
                 string sOutFilepath = null;
                 // A false result still reports Ok with a zero-length entry, so the existing-file
                 // policy can skip work without failing the task.
-                if (!Common.GenerateFilePath(i, m_logFilepath, dataExchange.mw, out sOutFilepath))
+                if (!Common.GenerateFilePath(i, m_logFilepath, dataExchange.mw, ref sOutFilepath))
                 {
                     dataExchange.saOutFilesList.Add(new CFileData(sOutFilepath, 0, new DateTime(), dataExchange.mw.Clone()));
                     return RC.Ok;

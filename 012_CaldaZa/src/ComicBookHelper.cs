@@ -53,7 +53,7 @@ namespace CaldaZa
             PathGeneratorInfo i = new PathGeneratorInfo(settings.nOverwriteExistingFile, dataExchange.sFile, sOutExt, 0, settings.sOutFolder);
 
             string sOutFilepath = null;
-            if (!Common.GenerateFilePath(i, m_logFilepath, dataExchange.mw, out sOutFilepath))
+            if (!Common.GenerateFilePath(i, m_logFilepath, dataExchange.mw, ref sOutFilepath))
             {
                 dataExchange.saOutFilesList.Add(new CFileData(sOutFilepath, 0, new DateTime(), dataExchange.mw.Clone()));
                 return RC.Ok;

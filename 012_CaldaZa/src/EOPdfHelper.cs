@@ -271,8 +271,8 @@ namespace CaldaZa
                                                                                 0,
                                                                                 "",
                                                                                 "");
-                        string sOutFile;
-                        if (Common.GenerateFilePath(pgi, this.m_logFilepath, dataExchange.mw, out sOutFile) == false)
+                        string sOutFile = null;
+                        if (Common.GenerateFilePath(pgi, this.m_logFilepath, dataExchange.mw, ref sOutFile) == false)
                             return RC.ffProcessingFailed;
 
                         InfoLog("sOutFile = " + sOutFile);
@@ -412,10 +412,10 @@ namespace CaldaZa
                                                                                 0,
                                                                                 "",
                                                                                 "");
-                        string sOutFile;
+                        string sOutFile = null;
                         // When no output path can be generated, an entry with length 0 is still
                         // recorded and the method still returns ok.
-                        if (Common.GenerateFilePath(pgi, this.m_logFilepath, dataExchange.mw, out sOutFile))
+                        if (Common.GenerateFilePath(pgi, this.m_logFilepath, dataExchange.mw, ref sOutFile))
                         {
                             InfoLog("sOutFile = " + sOutFile);
 

@@ -53,7 +53,7 @@ namespace CaldaZa
                 // When GenerateFilePath returns false, the path is still recorded with a zero
                 // length and the call counts as success. No export happens, so existing-file
                 // handling can skip a sheet without failing the task.
-                if ( !Common.GenerateFilePath( pathGenerator, m_logFilepath, dataExchange.mw, out outFilepath, 218
+                if ( !Common.GenerateFilePath( pathGenerator, m_logFilepath, dataExchange.mw, ref outFilepath, 218
                     ) 
                     )
                 {
@@ -101,7 +101,7 @@ namespace CaldaZa
 
 
                         PathGeneratorInfo pathGenerator = new PathGeneratorInfo (saveSettings.nOverwriteExistingFile, dataExchange.sFile, sOutFileExt, sOutFolderPath: saveSettings.sOutFolder, sWorksheetName: each.Name );
-                        if( !Common.GenerateFilePath(pathGenerator, m_logFilepath, dataExchange.mw, out outFilepath, 218 )
+                        if( !Common.GenerateFilePath(pathGenerator, m_logFilepath, dataExchange.mw, ref outFilepath, 218 )
                             )
                         {
                             dataExchange.saOutFilesList.Add (new CFileData (outFilepath, 0, new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
@@ -190,7 +190,7 @@ namespace CaldaZa
                             "ExcelHelper.DoExport() attempts to process worksheet {0}", each.Name ) );
                         
                         PathGeneratorInfo pathGenerator = new PathGeneratorInfo (saveSettings.nOverwriteExistingFile, dataExchange.sFile, sOutFileExt, sOutFolderPath: saveSettings.sOutFolder, sWorksheetName: each.Name );
-                        if( !Common.GenerateFilePath(pathGenerator, m_logFilepath, dataExchange.mw, out outFilepath, 218
+                        if( !Common.GenerateFilePath(pathGenerator, m_logFilepath, dataExchange.mw, ref outFilepath, 218
                                  ) 
                             )
                         {
@@ -223,7 +223,7 @@ namespace CaldaZa
                 // With no worksheet name, the whole workbook goes into one file named after the
                 // source.
                 PathGeneratorInfo pathGenerator = new PathGeneratorInfo (saveSettings.nOverwriteExistingFile, dataExchange.sFile, sOutFileExt, 0, saveSettings.sOutFolder, 0, String.Empty, String.Empty );
-                if ( Common.GenerateFilePath( pathGenerator, m_logFilepath, dataExchange.mw, out outFilepath, 218
+                if ( Common.GenerateFilePath( pathGenerator, m_logFilepath, dataExchange.mw, ref outFilepath, 218
                     ) 
                     )
                 {

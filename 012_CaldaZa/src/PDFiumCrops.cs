@@ -9,7 +9,7 @@ namespace CaldaZa
 {
 	public class PDFiumCrops
 	{
-		static public decimal		Units2PDF(decimal x, ITaskProc.EUnitMeasure u, decimal dpi)
+		static public decimal		Units2PDF(decimal x, ITaskProc.EUnitMeasure u, decimal dpi = 72)
 		{
 			switch (u)
 			{

@@ -154,7 +154,7 @@ namespace CaldaZa
 
 					// When no output path is produced, the result is reported with zero length and
 					// Success, and nothing is saved.
-					if (!Common.GenerateFilePath(pi, m_logFilepath: m_logFilepath, mw: dataExchange.mw, sFilepath: out sOutFile))
+					if (!Common.GenerateFilePath(pi, m_logFilepath, dataExchange.mw, ref sOutFile))
 					{
 						dataExchange.saOutFilesList.Add(new CFileData(sOutFile, 0, default, dataExchange.mw.Clone(), 0, default, -1));
 						return RC.Success;

@@ -110,6 +110,8 @@ namespace TaskProcessor.Communicator
 		public bool MultiStrip;
 		public int PhotometricMono;
 		public bool Tiled;
+		/// <summary> T4Options of CCITT fax compression. </summary>
+		public int T4Options;
 
 		public override void Get(IniFile ini, string section)
 		{
@@ -165,17 +167,20 @@ namespace TaskProcessor.Communicator
 	{
 		/// <summary> 1200 UTF-16 LE, 65001 UTF-8 … </summary>
 		public int CodePage = 65001;
+		public bool WriteBOM = true;
 
 		public override void Get(IniFile ini, string section)
 		{
 			base.Get(ini, section);
 			this.CodePage = ini.GetInt(section, "CodePage", this.CodePage);
+			this.WriteBOM = ini.GetBool(section, "WriteBOM", this.WriteBOM);
 		}
 
 		public override void Set(IniFile ini, string section)
 		{
 			base.Set(ini, section);
 			ini.SetInt(section, "CodePage", this.CodePage);
+			ini.SetBool(section, "WriteBOM", this.WriteBOM);
 		}
 	}
 

@@ -134,17 +134,19 @@ namespace TaskProcessor.Communicator
 		}
 	}
 
-	/// <summary> Two lists of a picker: the items offered and those chosen. </summary>
+	/// <summary> Two lists of a picker: the items offered and those chosen, each (text, user data). </summary>
 	public class Tp_Sublist
 	{
-		public List<string> available = new List<string>();
-		public List<string> selected = new List<string>();
+		public List<Tuple<string, object>> available = new List<Tuple<string, object>>();
+		public List<Tuple<string, object>> selected = new List<Tuple<string, object>>();
 
-		/// <summary> Copies the lists of rhs; available from availableOverride when given. </summary>
-		public void Assign(List<string> availableOverride, Tp_Sublist rhs)
+		/// <summary> Copies the given lists in; a null list leaves that list as it is. </summary>
+		public void Assign(List<Tuple<string, object>> available, List<Tuple<string, object>> selected)
 		{
-			this.available = new List<string>(availableOverride ?? rhs.available);
-			this.selected = new List<string>(rhs.selected);
+			if (available != null)
+				this.available = new List<Tuple<string, object>>(available);
+			if (selected != null)
+				this.selected = new List<Tuple<string, object>>(selected);
 		}
 	}
 

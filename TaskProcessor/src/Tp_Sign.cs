@@ -81,6 +81,8 @@ namespace TaskProcessor.Communicator
 		public string reasonLabel = "Reason:";
 		public string locationLabel = "Location:";
 		public string contactInfoLabel = "Contact:";
+		/// <summary> The signature shows its properties (signer, date, reason …). </summary>
+		public bool showProperties = true;
 
 		public static Tp_SignerCustomAppearance FromIni(IniFile ini, string section) => FromIni<Tp_SignerCustomAppearance>(ini, section, "Appearance");
 
@@ -98,6 +100,7 @@ namespace TaskProcessor.Communicator
 			this.reasonLabel = io.Str("ReasonLabel", this.reasonLabel);
 			this.locationLabel = io.Str("LocationLabel", this.locationLabel);
 			this.contactInfoLabel = io.Str("ContactInfoLabel", this.contactInfoLabel);
+			this.showProperties = io.Bool("ShowProperties", this.showProperties);
 		}
 
 		protected override void Write(Io io)
@@ -108,6 +111,7 @@ namespace TaskProcessor.Communicator
 			io.Set("ReasonLabel", this.reasonLabel);
 			io.Set("LocationLabel", this.locationLabel);
 			io.Set("ContactInfoLabel", this.contactInfoLabel);
+			io.Set("ShowProperties", this.showProperties);
 		}
 	}
 }

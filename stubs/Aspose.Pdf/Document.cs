@@ -112,12 +112,13 @@ namespace Aspose.Pdf
         {
             _password = password;
             OriginalBytes = data;
-            Pdf = Open(data, password);
-            if (Pdf.SecuritySettings.IsEncrypted)
+            Pdf = Open(data, password, out bool encrypted);
+            if (encrypted)
             {
                 // The document stays encrypted on saving, as it came, unless Decrypt is called.
                 _encryption = Tuple.Create(password ?? "", password ?? "", Permissions.PrintDocument, CryptoAlgorithm.AESx128);
-                Pdf.SecurityHandler.SetEncryptionToNoneAndResetPasswords();
+                if (Pdf.SecuritySettings.IsEncrypted)
+                    Pdf.SecurityHandler.SetEncryptionToNoneAndResetPasswords();
             }
             Version = VersionString(Pdf.Version);
             _claim = Xmp.Claim(Xmp.Read(Pdf));
@@ -136,34 +137,48 @@ namespace Aspose.Pdf
             }
         }
 
-        static PsDocument Open(byte[] data, string password)
+        /// <summary>
+        /// Opens with PDFsharp. With only the user password, or when PDFsharp cannot parse the file,
+        /// PDFium (which repairs damaged files) writes it anew, without its encryption, and PDFsharp
+        /// opens that.
+        /// </summary>
+        static PsDocument Open(byte[] data, string password, out bool encrypted)
         {
+            encrypted = false;
             try
             {
+                var doc = string.IsNullOrEmpty(password)
+                    ? PdfReader.Open(new MemoryStream(data), PdfDocumentOpenMode.Modify)
+                    : PdfReader.Open(new MemoryStream(data), password, PdfDocumentOpenMode.Modify);
+                encrypted = doc.SecuritySettings.IsEncrypted;
+                return doc;
+            }
+            catch (Exception first)
+            {
+                bool pwd = first.Message.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool ownerOnly = pwd && !string.IsNullOrEmpty(password) && first.Message.IndexOf("owner password", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (pwd && !ownerOnly)
+                    throw new InvalidPasswordException(first.Message, first);
+                byte[] rewritten;
+                try { rewritten = Rewrite(data, password); }
+                catch (Exception) { throw pwd ? (Exception)new InvalidPasswordException(first.Message, first) : new InvalidPdfFileFormatException(first.Message, first); }
+                encrypted = ownerOnly;
+                try { return PdfReader.Open(new MemoryStream(rewritten), PdfDocumentOpenMode.Modify); }
+                catch (Exception) { }
                 try
                 {
-                    return string.IsNullOrEmpty(password)
-                        ? PdfReader.Open(new MemoryStream(data), PdfDocumentOpenMode.Modify)
-                        : PdfReader.Open(new MemoryStream(data), password, PdfDocumentOpenMode.Modify);
+                    // A repaired file may name an /Info object that was lost: the entry is dropped.
+                    string text = System.Text.Encoding.GetEncoding(28591).GetString(rewritten);
+                    int t = text.LastIndexOf("trailer", StringComparison.Ordinal);
+                    if (t >= 0)
+                        text = text.Substring(0, t) + System.Text.RegularExpressions.Regex.Replace(text.Substring(t), @"/Info\s+\d+\s+\d+\s+R", "");
+                    return PdfReader.Open(new MemoryStream(System.Text.Encoding.GetEncoding(28591).GetBytes(text)), PdfDocumentOpenMode.Modify);
                 }
-                catch (PdfReaderException ex) when (!string.IsNullOrEmpty(password) && ex.Message.IndexOf("owner password", StringComparison.OrdinalIgnoreCase) >= 0)
-                {
-                    // PDFsharp modifies only with the owner password; with the user password PDFium
-                    // opens the file and writes it without its encryption.
-                    return PdfReader.Open(new MemoryStream(RemoveSecurity(data, password)), PdfDocumentOpenMode.Modify);
-                }
-            }
-            catch (Exception ex) when (ex.Message.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0)
-            {
-                throw new InvalidPasswordException(ex.Message, ex);
-            }
-            catch (Exception ex) when (!(ex is InvalidPasswordException))
-            {
-                throw new InvalidPdfFileFormatException(ex.Message, ex);
+                catch (Exception ex) { throw new InvalidPdfFileFormatException(ex.Message, ex); }
             }
         }
 
-        static byte[] RemoveSecurity(byte[] data, string password)
+        static byte[] Rewrite(byte[] data, string password)
         {
             Patagames.Pdf.Net.PdfCommon.Initialize();
             using (var doc = Patagames.Pdf.Net.PdfDocument.Load(data, null, password))

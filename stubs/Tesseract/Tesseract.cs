@@ -62,7 +62,6 @@ namespace Tesseract
         }
 
         public Page Process(Pix image, string inputName, PageSegMode pageSegMode) => new Page(this, image, inputName, pageSegMode);
-        public Page Process(Pix image, PageSegMode pageSegMode) => Process(image, null, pageSegMode);
         public void Dispose() { }
     }
 
@@ -76,8 +75,6 @@ namespace Tesseract
         {
             using (var img = Image.FromStream(new MemoryStream(bytes))) return FromImage(img);
         }
-
-        public static Pix LoadFromFile(string filename) => LoadFromMemory(File.ReadAllBytes(filename));
 
         static Pix FromImage(Image img)
         {
@@ -126,18 +123,6 @@ namespace Tesseract
 
         public PageIterator AnalyseLayout() => new PageIterator(this);
 
-        /// <summary>The recognised text.</summary>
-        public string GetText()
-        {
-            var tmp = Path.GetTempFileName() + ".png";
-            try
-            {
-                File.WriteAllBytes(tmp, Image.Png);
-                return Cli.Run(new[] { tmp, "stdout", "-l", Engine.Language, "--oem", ((int)Engine.Mode).ToString(), "--psm", ((int)Mode).ToString() }, Engine.DataPath);
-            }
-            finally { File.Delete(tmp); }
-        }
-
         public void Dispose() { }
     }
 
@@ -183,7 +168,6 @@ namespace Tesseract
     {
         IDisposable BeginDocument(string title);
         bool AddPage(Page page);
-        int PageNumber { get; }
     }
 
     public static class ResultRenderer
@@ -196,7 +180,6 @@ namespace Tesseract
             readonly string _out; readonly bool _textOnly;
             readonly List<Page> _pages = new List<Page>();
             public PdfRenderer(string outputbase, bool textOnly) { _out = outputbase; _textOnly = textOnly; }
-            public int PageNumber => _pages.Count - 1;
 
             public IDisposable BeginDocument(string title) { _pages.Clear(); return new End(this); }
             public bool AddPage(Page page) { _pages.Add(page); return true; }

@@ -172,7 +172,7 @@ namespace NorraLix.Tests
             var result = IniFile.FromFile(path);
             AssertResult(RC.Error, exit, output, result);
             Assert.Null(result.GetString("Result", "Token"));
-            Assert.Contains("Microsoft.Identity.Client", result.GetString("Result", "ErrorDetails"));
+            Assert.Contains("HttpRequestException", result.GetString("Result", "ErrorDetails"));
         }
 
         [Fact]
