@@ -21,7 +21,7 @@ using Image = System.Drawing.Image;
 
 namespace CaldaZa
 {
-	public class AsposePDFHelper: CPrintingBase
+	public partial class AsposePDFHelper: CPrintingBase
 	{
 		private string m_sSrcPwdValue = null;
 
@@ -103,9 +103,9 @@ namespace CaldaZa
 					dataExchange.sFile,
 					loadingSettings,
 					dataExchange.saPassword,
-					out myDoc,
+					ref myDoc,
 					dataExchange.mw,
-					out m_sSrcPwdValue,
+					ref m_sSrcPwdValue,
 					m_logFilepath,
 					m_helperFolder);
 				if(rc2 == RC.Ok)
@@ -297,7 +297,7 @@ namespace CaldaZa
 			// 1. Вычисляем, на сколько полос нам нужно бить страницу
 			decimal nW = 0.0m; // Renderred page in stripes total height
 			List<Aspose.Pdf.Rectangle> stripesRectsList = null;
-			AsposeCommon.GetStripesRects(pdfPage, nRasterizationResolutionRequired, out stripesRectsList, out nW);
+			AsposeCommon.GetStripesRects(pdfPage, nRasterizationResolutionRequired, ref stripesRectsList, ref nW);
 
 			int nStripes = stripesRectsList.Count;
 			Logging.SpannedMsgToLog(sLogFilePath, "nStripes = " + nStripes);
@@ -424,10 +424,10 @@ namespace CaldaZa
 
 			if(GetPagePrintingGeometry(
 				nAngle,
-				out rectSrc,
-				out transform,
-				out rectDst,
-				out nPageRotation,
+				ref rectSrc,
+				ref transform,
+				ref rectDst,
+				ref nPageRotation,
 				ps,
 				pb,
 				pa,
@@ -448,10 +448,10 @@ namespace CaldaZa
 				//recalc
 				GetPagePrintingGeometry(
 					nAngle,
-					out rectSrc,
-					out transform,
-					out rectDst,
-					out nPageRotation,
+					ref rectSrc,
+					ref transform,
+					ref rectDst,
+					ref nPageRotation,
 					ps,
 					pb,
 					pa,
@@ -662,10 +662,10 @@ namespace CaldaZa
 			Tuple<TP.EHAlign, TP.EVAlign> align = GetPaperAlign(m_PRN_nActualPageNum);
 			if(GetPagePrintingGeometry(
 				nAngle,
-				out rectSrc,
-				out transform,
-				out rectDst,
-				out nPageRotation,
+				ref rectSrc,
+				ref transform,
+				ref rectDst,
+				ref nPageRotation,
 				m_PrintSettings,
 				this,
 				m_PrintersAbilities,
@@ -687,10 +687,10 @@ namespace CaldaZa
 
 				GetPagePrintingGeometry(
 					nAngle,
-					out rectSrc,
-					out transform,
-					out rectDst,
-					out nPageRotation,
+					ref rectSrc,
+					ref transform,
+					ref rectDst,
+					ref nPageRotation,
 					m_PrintSettings,
 					this,
 					m_PrintersAbilities,
@@ -1209,7 +1209,7 @@ namespace CaldaZa
 						dataExchange.mw,
 						m_logFilepath,
 						(bool)loadingSettings?.GetValue("SkipRepeatedPages"),
-						out myDocCollage,
+						ref myDocCollage,
 						ref m_PRNpagesList,
 						m_PrintersAbilities,
 						m_sSrcFilePath,
@@ -1290,7 +1290,7 @@ namespace CaldaZa
 					cw = 0; ch = 0; nw = 0; nh = 0;
 					// NoActionRequired returns Ok at once, so any later pages in the array are not
 					// resized.
-					if((RC)RCe.NoActionRequired == Common.GetScaledPageSize(op, (decimal)fPageWidth, (decimal)fPageHeight, nAngle, out nw, out nh, out cw, out ch))
+					if((RC)RCe.NoActionRequired == Common.GetScaledPageSize(op, (decimal)fPageWidth, (decimal)fPageHeight, nAngle, ref nw, ref nh, ref cw, ref ch))
 					{
 						return RC.Ok;
 					}
@@ -1584,9 +1584,9 @@ namespace CaldaZa
 						filepath,
 						loadingSettings,
 						dataExchange.saPassword,
-						out fileHolder,
+						ref fileHolder,
 						dataExchange.mw,
-						out m_sSrcPwdValue,
+						ref m_sSrcPwdValue,
 						m_logFilepath,
 						m_helperFolder);
 						if(ret != RC.Ok)
@@ -2665,7 +2665,7 @@ namespace CaldaZa
 							// Retrieve output file size and datetime
 							if(FileTools.IsFileExists(sDstFilePath))
 							{
-								ret = AsposePDFFileLoaders.OpenEncriptedPDF(sDstFilePath, loadingSettings, dataExchange.saPassword, out tempHolder, dataExchange.mw, out m_sSrcPwdValue, m_logFilepath, m_helperFolder);
+								ret = AsposePDFFileLoaders.OpenEncriptedPDF(sDstFilePath, loadingSettings, dataExchange.saPassword, ref tempHolder, dataExchange.mw, ref m_sSrcPwdValue, m_logFilepath, m_helperFolder);
 								if(ret != RC.Ok)
 								{
 									LogMethodExit();
@@ -2790,9 +2790,9 @@ namespace CaldaZa
 								sSrcFilePath,
 								loadingSettings,
 								dataExchange.saPassword,
-								out fileDocHolder,
+								ref fileDocHolder,
 								dataExchange.mw,
-								out m_sSrcPwdValue,
+								ref m_sSrcPwdValue,
 								m_logFilepath,
 								m_helperFolder
 							);

@@ -13,11 +13,6 @@ using CaldaZa;
 using Utils;
 
 
-#if OFFICE64
-using Excel = Microsoft.Office.Interop.Excel;
-#else
-using Excel = Microsoft.Office.Interop.Excel;
-#endif
 
 
 #endregion

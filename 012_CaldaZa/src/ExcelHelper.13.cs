@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Utils;
-using ExcelNG = Microsoft.Office.Interop.Excel;
-using Excel = Microsoft.Office.Interop.Excel;
 using System.Drawing.Printing;
 
 namespace CaldaZa

@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 using System.Windows;
 using Patagames.Pdf;
 using Patagames.Pdf.Net;
-using Patagames.Pdf.Licensing;
 using PdfSharp.Pdf;
 using PdfSharp.Xps;
 using System.Runtime.CompilerServices;

@@ -619,14 +619,14 @@ namespace CaldaZa
 				int nPixelBarcodeHght = IntPtr2Int(iinfo.height);
 				Bitmap barcodePic = null;
 
-				rc = Barcoder.Encode(dataBarcodeWmrk.bcGenData, this.m_logFilepath, out barcodePic, nPixelBarcodeWdth, nPixelBarcodeHght, dataBarcodeWmrk.imageSizePercentOfPageSize, macro, pathGenInfo, EUnitMeasure.pixels);
+				rc = Barcoder.Encode(dataBarcodeWmrk.bcGenData, this.m_logFilepath, ref barcodePic, nPixelBarcodeWdth, nPixelBarcodeHght, dataBarcodeWmrk.imageSizePercentOfPageSize, macro, pathGenInfo, EUnitMeasure.pixels);
 				if (rc != RC.S_OK)
 					return rc;
 
 				tmpBarcodePicPath = FileTools.CombinePath(m_helperFolder, "Barcode.png");
 				// A unique name keeps temporary barcode files from colliding. The file is deleted
 				// in finally on every path.
-				tmpBarcodePicPath = FileTools.CreateUnicueFileName(tmpBarcodePicPath);
+				tmpBarcodePicPath = FileTools.CreateUnicueFileName(ref tmpBarcodePicPath);
 				using (barcodePic)
 				{
 					var ini = new IniFile();

@@ -9,7 +9,6 @@ using Patagames.Pdf;
 using Patagames.Pdf.Net;
 using Patagames.Pdf.Enums;
 using Patagames.Pdf.Net.Annotations;
-using Patagames.Pdf.Net.Actions;
 using Patagames.Pdf.Net.BasicTypes;
 using Utils;
 

@@ -17,8 +17,6 @@ using Utils;
 using Patagames.Pdf;
 using Patagames.Pdf.Net;
 using Patagames.Pdf.Enums;
-using Patagames.Pdf.Win32;
-using Patagames.Pdf.Net.Transforms;
 
 // Print:
 // http://msdn.microsoft.com/en-us/library/system.drawing.printing.printpageeventhandler.aspx

@@ -1,7 +1,6 @@
 using System;
 
 using Rebex.IO;
-using Rebex.Security.Certificates;
 
 using Utils;
 

@@ -153,7 +153,7 @@ namespace Aspose.Cells
         }
     }
 
-    public class Worksheet
+    public class Worksheet : IDisposable
     {
         internal Worksheet(Workbook wb, string name) { Workbook = wb; Name = name; }
         public Workbook Workbook { get; internal set; }
@@ -162,6 +162,8 @@ namespace Aspose.Cells
         public PageSetup PageSetup { get; private set; } = new PageSetup();
         public VisibilityType VisibilityType { get; set; }
         public bool IsSelected { get; set; }
+
+        public void Dispose() { }
 
         /// <summary>Sets each column's width to its widest value.</summary>
         public void AutoFitColumns()

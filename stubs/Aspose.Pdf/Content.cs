@@ -131,6 +131,28 @@ namespace Aspose.Pdf
         }
     }
 
+    /// <summary>
+    /// PDFsharp reads JPEG, PNG and BMP; other formats (TIFF, GIF, ...) are decoded by System.Drawing
+    /// and handed over as PNG.
+    /// </summary>
+    static class ImageLoader
+    {
+        public static PdfSharp.Drawing.XImage Load(byte[] bytes)
+        {
+            try { return PdfSharp.Drawing.XImage.FromStream(new MemoryStream(bytes)); }
+            catch (Exception)
+            {
+                using (var img = System.Drawing.Image.FromStream(new MemoryStream(bytes)))
+                {
+                    var png = new MemoryStream();
+                    img.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    png.Position = 0;
+                    return PdfSharp.Drawing.XImage.FromStream(png);
+                }
+            }
+        }
+    }
+
     public enum ImageFilterType { Unknown, Flate, Jpeg, Jpeg2000, CCITTFax, JBIG2, LZW, RunLength }
 
     /// <summary>An image XObject in a resource dictionary.</summary>
@@ -204,8 +226,7 @@ namespace Aspose.Pdf
             if (image.CanSeek) image.Position = 0;
             var ms = new MemoryStream();
             image.CopyTo(ms);
-            ms.Position = 0;
-            var xi = PdfSharp.Drawing.XImage.FromStream(ms);
+            var xi = ImageLoader.Load(ms.ToArray());
             var img = new PsImage(_doc.Pdf, xi);
             if (img.Reference == null) _doc.Pdf.Internals.AddObject(img);
             var x = XObjects(true);

@@ -80,12 +80,12 @@ namespace Aspose.Pdf.Devices
 
         protected abstract void Encode(Bitmap bmp, Stream output);
 
-        /// <summary>The page as PDFium draws it (crop box, with its /Rotate), white or transparent behind.</summary>
+        /// <summary>The page as PDFium draws it (crop box, with its /Rotate, annotations and form fields), white or transparent behind.</summary>
         internal Bitmap Render(Page page, bool transparent)
         {
             byte[] data = page.Document.Snapshot();
             PdfCommon.Initialize();
-            using (var doc = PdfDocument.Load(data))
+            using (var doc = PdfDocument.Load(data, new PdfForms()))
             {
                 var pg = doc.Pages[page.Number - 1];
                 double wPt = pg.Width, hPt = pg.Height;
@@ -97,6 +97,8 @@ namespace Aspose.Pdf.Devices
                 {
                     pb.FillRect(0, 0, w, h, transparent ? FS_COLOR.Transparent : FS_COLOR.White);
                     pg.Render(pb, 0, 0, w, h, PageRotate.Normal, flags);
+                    // Form fields (widgets) through PDFium's form-fill environment.
+                    pg.RenderForms(pb, 0, 0, w, h, PageRotate.Normal, flags);
                     var bmp = new Bitmap(pb.Image);
                     float dpiX = PixelWidth > 0 ? (float)(w * 72.0 / wPt) : Resolution.X;
                     float dpiY = PixelHeight > 0 ? (float)(h * 72.0 / hPt) : Resolution.Y;

@@ -278,7 +278,9 @@ namespace Aspose.Pdf
             Stream s = img.ImageStream ?? (img.File != null ? new MemoryStream(System.IO.File.ReadAllBytes(img.File)) : null);
             if (s == null || s.Length == 0) return;
             s.Position = 0;
-            using (var xi = PdfSharp.Drawing.XImage.FromStream(s))
+            var bytes = new MemoryStream();
+            s.CopyTo(bytes);
+            using (var xi = ImageLoader.Load(bytes.ToArray()))
             {
                 var mb = MediaBox;
                 var m = PageInfo.Margin;

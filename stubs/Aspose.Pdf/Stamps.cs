@@ -36,7 +36,7 @@ namespace Aspose.Pdf
         {
             if (image.CanSeek) image.Position = 0;
             using (var ms = new MemoryStream()) { image.CopyTo(ms); _image = ms.ToArray(); }
-            using (var xi = PdfSharp.Drawing.XImage.FromStream(new MemoryStream(_image)))
+            using (var xi = ImageLoader.Load(_image))
             {
                 Width = xi.PointWidth;
                 Height = xi.PointHeight;

@@ -48,9 +48,3 @@ namespace Patagames.Pdf.Net.Annotations
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
-
-namespace Patagames.Pdf.Net.Actions
-{
-    // Named in a using directive only (PDFiumHelper.4); no type of it is called.
-    internal static class NamespaceMarker { }
-}

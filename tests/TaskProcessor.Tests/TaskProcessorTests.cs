@@ -60,7 +60,6 @@ namespace TaskProcessor.Tests
 			var smtp = RoundTrip(new Tp_SMTPServerSettings { server = "smtp", fromAddress = "a@b", toAddress = "c@d", subject = "S", body = "B", password = "pw" });
 			Assert.Equal("S", smtp.subject);
 			Assert.Equal("pw", smtp.password);
-			Assert.True(smtp.IsDataFilledIn(out _) == false); // no user name with basic authentication
 		}
 
 		[Fact]

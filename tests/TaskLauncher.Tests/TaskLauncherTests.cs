@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using TaskProcessor.Communicator;
+using Utils;
+using Xunit;
+
+namespace TaskLauncher.Tests
+{
+	/// <summary>
+	/// Each test is a client call of TaskProcessor.Communicator: the request goes through a real TaskLauncher.exe
+	/// process (beside the tests) and the engine, on files the test makes in its own temp folder.
+	/// </summary>
+	public class TaskLauncherTests : IDisposable
+	{
+		protected readonly string dir;
+		protected readonly Converter tp = new Converter();
+
+		public TaskLauncherTests()
+		{
+			dir = Path.Combine(Path.GetTempPath(), "tltest_" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			Assert.True(tp.Setup(dir, "req_", null, out string message), message);
+			tp.SetTimeout(TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(2));
+		}
+
+		public void Dispose()
+		{
+			tp.Cleanup();
+			try { Directory.Delete(dir, true); } catch { }
+		}
+
+		/// <summary> A PDF of the given pages, each filled with its colour (no text: no fonts needed). </summary>
+		protected string MakePdf(string name, params Color[] pageColors)
+		{
+			var path = Path.Combine(dir, name);
+			using (var doc = new PdfDocument())
+			{
+				foreach (var c in pageColors)
+				{
+					var page = doc.AddPage();
+					page.Width = XUnit.FromPoint(200);
+					page.Height = XUnit.FromPoint(300);
+					using (var g = XGraphics.FromPdfPage(page))
+						g.DrawRectangle(new XSolidBrush(XColor.FromArgb(c.A, c.R, c.G, c.B)), 0, 0, 200, 300);
+				}
+				doc.Save(path);
+			}
+			return path;
+		}
+
+		static bool Near(Color a, Color b) => Math.Abs(a.R - b.R) < 40 && Math.Abs(a.G - b.G) < 40 && Math.Abs(a.B - b.B) < 40;
+
+		[Fact]
+		public void Convert_PdfToPngPages()
+		{
+			var pdf = MakePdf("colours.pdf", Color.Red, Color.Blue);
+			var outFolder = Path.Combine(dir, "out");
+			RC rc = tp.ConvertFile(new FileSource(pdf), outFolder, FileType.Png, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			var files = Enumerable.Range(0, 10).Select(i => result.GetString("Result", $"F_{i}")).Where(f => f != null).ToList();
+			Assert.Equal(2, files.Count);
+			var expected = new[] { Color.Red, Color.Blue };
+			for (int i = 0; i < 2; i++)
+			{
+				Assert.True(File.Exists(files[i]), files[i]);
+				using (var bmp = new Bitmap(files[i]))
+				{
+					Assert.True(bmp.Width > 50 && bmp.Height > bmp.Width, $"{bmp.Width}x{bmp.Height}");
+					var px = bmp.GetPixel(bmp.Width / 2, bmp.Height / 2);
+					Assert.True(Near(px, expected[i]), $"page {i + 1}: {px}");
+				}
+			}
+		}
+
+		[Fact]
+		public void GetPagesCount_OfPdf()
+		{
+			var pdf = MakePdf("three.pdf", Color.White, Color.White, Color.White);
+			RC rc = tp.GetPagesCount(pdf, null, out int pages, false, false, null);
+			Assert.Equal(RC.Success, rc);
+			Assert.Equal(3, pages);
+		}
+
+		[Fact]
+		public void Convert_AddsTextWatermark()
+		{
+			var pdf = MakePdf("plain.pdf", Color.White);
+			tp.EditOperSettings = new IniFile();
+			new Tp_TextWatermark { template = "CONFIDENTIAL", pageRange = "all" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			var outFolder = Path.Combine(dir, "wm");
+			RC rc = tp.ConvertFile(new FileSource(pdf), outFolder, FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			var outFile = result.GetString("Result", "F_0");
+			Assert.True(File.Exists(outFile), outFile);
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(outFile))
+				Assert.Contains("CONFIDENTIAL", doc.GetPage(1).Text.Replace(" ", ""));
+		}
+
+		[Fact]
+		public void ExtractFiles_PdfAttachment()
+		{
+			var pdf = Path.Combine(dir, "withattachment.pdf");
+			using (var doc = new PdfDocument())
+			{
+				doc.AddPage();
+				doc.AddEmbeddedFile("note.txt", new MemoryStream(System.Text.Encoding.ASCII.GetBytes("attached text")));
+				doc.Save(pdf);
+			}
+			var outFolder = Path.Combine(dir, "att");
+			var files = new List<string>();
+			RC rc = tp.ExtractFiles(pdf, outFolder, files);
+			Assert.Equal(RC.Success, rc);
+			var note = files.SingleOrDefault(f => Path.GetFileName(f).StartsWith("note"));
+			Assert.NotNull(note);
+			Assert.Equal("attached text", File.ReadAllText(note));
+		}
+
+		[Fact]
+		public void ExtractFiles_UnpacksZip()
+		{
+			var zip = Path.Combine(dir, "pack.zip");
+			using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+			{
+				using (var w = new StreamWriter(z.CreateEntry("a.txt").Open())) w.Write("first");
+				using (var w = new StreamWriter(z.CreateEntry("sub/b.txt").Open())) w.Write("second");
+			}
+			var outFolder = Path.Combine(dir, "unzip");
+			var files = new List<string>();
+			RC rc = tp.ExtractFiles(zip, outFolder, files);
+			Assert.Equal(RC.Success, rc);
+			Assert.Equal(new[] { "first", "second" }, files.Select(File.ReadAllText).OrderBy(s => s).ToArray());
+		}
+
+		[Fact]
+		public void CsScript_RunsAndReturnsVariables()
+		{
+			var query = new IniFile();
+			query.SetString("Query", "Verb", "CsScript");
+			query.SetBlob("Query", "Script", "docFilepath = docFilepath + \".done\"; logText = \"pages: \" + (1 + 2); pauseRule = true;".ToUtf8ByteArray());
+			query.SetString("VarIn", "docFilepath", "/x/doc.pdf");
+			query.SetString("VarOut", "docFilepath", "/x/doc.pdf");
+			query.SetBool("VarIn", "pauseRule", false);
+			RC rc = tp.SendCommand(query);
+			Assert.True(rc == RC.Success, query.ToString());
+			Assert.Equal("/x/doc.pdf.done", query.GetString("VarOut", "docFilepath"));
+			Assert.Equal("pages: 3", query.GetString("VarOut", "logText"));
+			Assert.True(query.GetBool("VarOut", "pauseRule", false));
+		}
+
+		[Fact]
+		public void UnknownVerb_GivesItsRcInResult()
+		{
+			var query = new IniFile();
+			query.SetString("Query", "Verb", "NoSuchVerb");
+			RC rc = tp.SendCommand(query);
+			Assert.Equal(RC.ProgramArgumentError, rc);
+			Assert.Equal((int)RC.ProgramArgumentError, query.GetInt("Result", "Retcode"));
+			Assert.Contains("NoSuchVerb", query.GetString("Result", "ErrorDetails"));
+		}
+
+		[Fact]
+		public void MissingInputFile_GivesItsRcInResult()
+		{
+			RC rc = tp.GetPagesCount(Path.Combine(dir, "missing.pdf"), null, out int pages, false, false, null);
+			Assert.Equal(RC.InputFileNotFound, rc);
+		}
+	}
+}
