@@ -66,9 +66,9 @@ namespace TaskLauncher
                 if (this.tlc.tpImpl.GetHelperInfo(helperID, ref hinfo) != RC.Success)
                     hinfo = null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                this.tlc.log.Debug($"GetHelperInfo({helperID}): {ex.Message}");
+                // a helper whose host cannot be started here
                 hinfo = null;
             }
             return this.helperInfos[(procID, helperID)] = hinfo;
@@ -141,7 +141,7 @@ namespace TaskLauncher
             var saveSettings = MakeSaveSettings(ini, dstf);
             if (saveSettings == null)
             {
-                errorDetails = $"Cannot convert to {dstf}";
+                errorDetails = $"Cannot convert to {Name(dstf)}";
                 return RC.FileFormatNotSupported;
             }
 
@@ -161,7 +161,7 @@ namespace TaskLauncher
             var helpers = GetHelpers(srcf, dstf, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
             if (helpers.Count == 0)
             {
-                errorDetails = $"No helper converts {srcf} to {dstf}";
+                errorDetails = $"No helper converts {Name(srcf)} to {Name(dstf)}";
                 return RC.FileFormatNotSupported;
             }
 
@@ -171,7 +171,7 @@ namespace TaskLauncher
                 dx.bCanTryAnotherHelper = true;
                 dx.saOutFilesList.Clear();
                 this.tlc.log.ClearTPHelperLog();
-                this.tlc.log.Info($"Convert {srcf} → {dstf} with {helperID}");
+                this.tlc.log.Info($"Convert {Name(srcf)} → {Name(dstf)} with {helperID}");
                 rc = this.tlc.tpImpl.ConvertFile(ref dx);
                 this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
                 if (rc == RC.Success || !dx.bCanTryAnotherHelper)
@@ -185,6 +185,9 @@ namespace TaskLauncher
                 errorDetails = dx.lastError;
             return rc;
         }
+
+        /// <summary> The extension that names a file type in messages. </summary>
+        string Name(FileType ft) => this.tlc.fileInfo.GetFileExtensionByType(ft, ft.ToString());
 
         /// <summary> The engine's save settings of the target format; null when the engine makes no such files. </summary>
         internal static ITaskProc.CSaveSettings MakeSaveSettings(IniFile ini, FileType dstf)

@@ -39,7 +39,7 @@ namespace TaskLauncher
             RC rc;
             try
             {
-                rc = tlc.Setup(ini, ref errorDetails);
+                rc = tlc.Setup(ini, iniPath, ref errorDetails);
                 if (rc == RC.Success)
                     rc = tlc.RunVerb(ini, ref result, ref errorDetails);
             }

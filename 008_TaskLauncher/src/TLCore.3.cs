@@ -39,9 +39,10 @@ namespace TaskLauncher
         }
 
         /// <summary>
-        /// Makes the temp folder and the logs and starts the engine with the request's [General] settings.
+        /// Makes the temp folder and the logs (the job's log beside the request: &lt;request&gt;.log.xml) and starts the
+        /// engine with the request's [General] settings.
         /// </summary>
-        internal RC Setup(IniFile ini, ref string errorDetails)
+        internal RC Setup(IniFile ini, string iniPath, ref string errorDetails)
         {
             this.IsStandalone = ini.GetString(Tags.Ini.Query, Tags.Ini.OwnerId).IsNullOrEmpty();
             this.tempFolderPath = FSExtensions.GetUniqueFolder(Path.GetTempPath(), "TL_", true);
@@ -51,7 +52,7 @@ namespace TaskLauncher
                 return RC.TPERR_LOCAL;
             }
 
-            this.log.TPPath = LongPath.Combine(this.tempFolderPath, "TaskLauncher.log.xml");
+            this.log.TPPath = iniPath + ".log.xml";
             this.log.HelperLogPath = LongPath.Combine(this.tempFolderPath, "TPHelper.log.xml");
             if (!this.log.Setup(out string logError, out _))
                 this.con.Warning($"Log: {logError}\n");

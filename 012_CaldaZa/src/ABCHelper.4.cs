@@ -84,7 +84,7 @@ namespace CaldaZa
 
             // Watermarks drawn before the page lie underneath it. They are drawn before the clip
             // is set, so they may cover totalArea rather than only the printable area.
-            this.DrawInPrintWatermarks(gr, m_PRN_nActualPageNum, m_PRN_abcDoc.PageCount, m_sSrcFilePath, m_PrintSettings.printInWatermarks, totalArea, m_MacrosWrapper0, hardMargins, false, m_logFilepath);
+            DrawInPrintWatermarks(gr, m_PRN_nActualPageNum, m_PRN_abcDoc.PageCount, m_sSrcFilePath, m_PrintSettings.printInWatermarks, totalArea, m_MacrosWrapper0, hardMargins, false, m_logFilepath);
             // Clip to the printable area so the rendered page cannot spill into the hard margins.
             gr.SetClip(printableArea);
 
@@ -127,7 +127,7 @@ namespace CaldaZa
             // Lift the clip so the later watermarks, frames and cut marks can reach outside the
             // printable area.
             gr.ResetClip();
-            this.DrawInPrintWatermarks(gr, m_PRN_nActualPageNum, m_PRN_abcDoc.PageCount, m_sSrcFilePath, m_PrintSettings.printInWatermarks, totalArea, m_MacrosWrapper0, hardMargins, true, m_logFilepath);
+            DrawInPrintWatermarks(gr, m_PRN_nActualPageNum, m_PRN_abcDoc.PageCount, m_sSrcFilePath, m_PrintSettings.printInWatermarks, totalArea, m_MacrosWrapper0, hardMargins, true, m_logFilepath);
 
             // Debug frames: blue marks the printable area and red marks the total area.
             if (m_PrintSettings.bDisplayPrintArea)

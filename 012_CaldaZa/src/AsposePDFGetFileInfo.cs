@@ -31,7 +31,7 @@ namespace CaldaZa
             {
                 // Counts pages in the range without opening any page. Any exception, for example
                 // from the range or the settings cast, is reported as eFailureDoc.
-                dataExchange.nPages = Common.CalculateTotalPagesQuantity(myDoc.m_PdfDoc.Pages.Count, dataExchange.sPageRange, ITaskProc.EDuplexType.SinglePage, (bool)ls.GetValue("SkipRepeatedPages"));
+                dataExchange.nPages = Common.CalculateTotalPagesQuantity(myDoc.m_PdfDoc.Pages.Count, dataExchange.sPageRange, 1, (bool)ls.GetValue("SkipRepeatedPages"));
             }
             catch
             {
@@ -45,7 +45,7 @@ namespace CaldaZa
                                                          ITaskProc.CLoadingSettings ls)
         {
             List<int> iaPagesToProcess = Common.GetPagesListFromRanges(myDoc.m_PdfDoc.Pages.Count, dataExchange.sPageRange,
-                                                            false, ITaskProc.EPageRangeSelection.All, ITaskProc.EDuplexType.SinglePage, (bool)ls.GetValue("SkipRepeatedPages"), false, ITaskProc.EBookletBinding.Left, Duplex.Simplex, 0);
+                                                            false, ITaskProc.EPageRangeSelection.All, 1, (bool)ls.GetValue("SkipRepeatedPages"), false, ITaskProc.EBookletBinding.Left, Duplex.Simplex, 0);
             // A null list means the range could not be resolved against the document's page count.
             if (iaPagesToProcess == null) return RC.eIncorrectPageNumber;
 
@@ -78,7 +78,7 @@ namespace CaldaZa
                                                                         ITaskProc.CLoadingSettings ls)
         {
             List<int> iaPagesToProcess = Common.GetPagesListFromRanges(myDoc.m_PdfDoc.Pages.Count, sPageRange,
-                                                            false, ITaskProc.EPageRangeSelection.All, ITaskProc.EDuplexType.SinglePage, (bool)ls.GetValue("SkipRepeatedPages"), false, ITaskProc.EBookletBinding.Left, Duplex.Simplex, 0);
+                                                            false, ITaskProc.EPageRangeSelection.All, 1, (bool)ls.GetValue("SkipRepeatedPages"), false, ITaskProc.EBookletBinding.Left, Duplex.Simplex, 0);
             if (iaPagesToProcess == null) return RC.eIncorrectPageNumber;
 
             nColorPages = 0;
@@ -132,7 +132,7 @@ namespace CaldaZa
                                                                         decimal minColorChannelsDifferencePercentThresold, ITaskProc.CLoadingSettings ls)
         {
             List<int> iaPagesToProcess = Common.GetPagesListFromRanges(myDoc.m_PdfDoc.Pages.Count, sPageRange,
-                                                            false, ITaskProc.EPageRangeSelection.All, ITaskProc.EDuplexType.SinglePage, (bool)ls.GetValue("SkipRepeatedPages"), false, ITaskProc.EBookletBinding.Left, Duplex.Simplex, 0);
+                                                            false, ITaskProc.EPageRangeSelection.All, 1, (bool)ls.GetValue("SkipRepeatedPages"), false, ITaskProc.EBookletBinding.Left, Duplex.Simplex, 0);
             if (iaPagesToProcess == null) return RC.eIncorrectPageNumber;
 
             // Per-page cache of the emptiness test, so repeated page numbers are checked once.
@@ -218,7 +218,7 @@ namespace CaldaZa
                                                                         ITaskProc.CLoadingSettings ls)
         {
             List<int> iaPagesToProcess = Common.GetPagesListFromRanges(myDoc.m_PdfDoc.Pages.Count, sPageRange,
-                                                            false, ITaskProc.EPageRangeSelection.All, ITaskProc.EDuplexType.SinglePage, (bool)ls.GetValue("SkipRepeatedPages"), false, ITaskProc.EBookletBinding.Left, Duplex.Simplex, 0);
+                                                            false, ITaskProc.EPageRangeSelection.All, 1, (bool)ls.GetValue("SkipRepeatedPages"), false, ITaskProc.EBookletBinding.Left, Duplex.Simplex, 0);
             if (iaPagesToProcess == null) return RC.eIncorrectPageNumber;
 
             // Reset before the page loop, so this method's early return on a bad range leaves the

@@ -442,7 +442,7 @@ namespace CaldaZa
 			// The result of this second call is not checked.
 			if(0 != nPageRotation)
 			{
-				AsposeCommon.RotatePage((Aspose.Pdf.Page)pdfPage, nPageRotation);
+				AsposeCommon.RotatePage((Aspose.Pdf.Page)pdfPage, nPageRotation, true);
 				AsposePDFAnnotations.FlattenPageRotation(pdfPage, sLogFilePath);
 
 				//recalc
@@ -678,7 +678,7 @@ namespace CaldaZa
 			}
 			if(0 != nPageRotation)
 			{
-				AsposeCommon.RotatePage((Aspose.Pdf.Page)m_PRN_pdfPage, nPageRotation);
+				AsposeCommon.RotatePage((Aspose.Pdf.Page)m_PRN_pdfPage, nPageRotation, true);
 				AsposePDFAnnotations.FlattenPageRotation(m_PRN_pdfPage, m_logFilepath);
 				// Rotating swaps the effective width and height, so the size and the geometry are
 				// recomputed before scaling.
@@ -934,7 +934,7 @@ namespace CaldaZa
 			{
 				return (RC)RCe.UnsupportedPrinter;
 			}
-			pah.ChangePrinterSettings(ps, sPrintJobName);
+			pah.ChangePrinterSettings(ps, sPrintJobName, null);
 
 			Aspose.Pdf.Printing.PageSettings pageSettings = new Aspose.Pdf.Printing.PageSettings();
 			Aspose.Pdf.Printing.PrinterSettings printerSettings = new Aspose.Pdf.Printing.PrinterSettings();
@@ -1888,13 +1888,13 @@ namespace CaldaZa
 			// returns.
 			if(!dataExchange.EditOperationsList.Any())
 			{
-				CHelperCallbackBase.StartGrainCallback(m_Callback, cbData, grainEstimatedProgress: 0);
+				CHelperCallbackBase.StartGrainCallback(m_Callback, cbData, nTotal: 0);
 				LogMethodExit();
 				return RC.Ok;
 			}
 
 			// Progress is estimated as the page count times the number of operations.
-			if(!StartGrainCallback(m_Callback, cbData, grainEstimatedProgress: myDoc.m_PdfDoc.Pages.Count * dataExchange.EditOperationsList.Count))
+			if(!StartGrainCallback(m_Callback, cbData, nTotal: myDoc.m_PdfDoc.Pages.Count * dataExchange.EditOperationsList.Count))
 			{
 				LogMethodExit();
 				return RC.Cancel;
@@ -2440,7 +2440,7 @@ namespace CaldaZa
 										}
 										foreach(Aspose.Pdf.OutlineItemCollection ret_x in myDoc.m_PdfDoc.Outlines)
 										{
-											AsposePDFBookmarks.CreateBookmarksList(myDoc.m_PdfDoc.Pages, m_PRNpagesList, ret_x, ref bookmarkList);
+											AsposePDFBookmarks.CreateBookmarksList(myDoc.m_PdfDoc.Pages, m_PRNpagesList, ret_x, ref bookmarkList, 0);
 										}
 									}
 									bookmarkList = AsposePDFBookmarks.SortByPageIndex(bookmarkList, m_logFilepath);

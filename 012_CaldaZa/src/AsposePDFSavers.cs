@@ -36,7 +36,7 @@ namespace CaldaZa
             oo.ImageCompressionOptions.ImageQuality =  ss.ps.ImageQuality;
             oo.ImageCompressionOptions.CompressImages = true;
             oo.ImageCompressionOptions.ResizeImages = true;
-            oo.ImageCompressionOptions.Encoding = ss.ps.RasterImageEncoding;
+            oo.ImageCompressionOptions.Encoding = (ImageEncoding)ss.ps.RasterImageEncoding;
 
             return oo;
         }

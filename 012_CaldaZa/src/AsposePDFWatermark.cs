@@ -510,7 +510,7 @@ namespace CaldaZa
                     
                     var rct_ = obj.GetRectangle(null);
 
-                    if (action.bDrawRectangleBorder) AsposeCommon.DrawRectangle(pdfPage.Contents, action.StrokingColor, 1, rct_.ToRect(), true);
+                    if (action.bDrawRectangleBorder) AsposeCommon.DrawRectangle(pdfPage.Contents, action.StrokingColor, 1, rct_.ToRect(), true, 0, Color.Transparent);
 
                     if (!string.IsNullOrEmpty(action.sURL))
                     {

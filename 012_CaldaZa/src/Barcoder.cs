@@ -12,6 +12,7 @@ using ZXing.Datamatrix.Encoder;
 using ZXing.QrCode;
 using ZXing.QrCode.Internal;
 using ZXing.Rendering;
+using BarcodeFormat = ZXing.BarcodeFormat;
 
 namespace CaldaZa {
     public class Barcoder {
@@ -76,7 +77,7 @@ namespace CaldaZa {
             float fontSize = (float) (data.fontSize*cyBarcode/100);
 
             BarcodeWriter writer = new BarcodeWriter {
-                Format = data.fmt,
+                Format = (BarcodeFormat)data.fmt,
                 Options = new EncodingOptions {
                     Width = (int)Math.Round(cxBarcode),
                     Height = (int)Math.Round(cyBarcode),

@@ -194,7 +194,7 @@ namespace CaldaZa {
                 args += $" --default-lineweight {defaultLineWeight}";
 
             if (displayLineWeight != EDisplayLineWeight.AsInDocument)
-                args += displayLineWeight == EDisplayLineWeight.Show ? " --lineweights yes" : " --lineweights no";
+                args += displayLineWeight == EDisplayLineWeight.Yes ? " --lineweights yes" : " --lineweights no";
 
             if (fontsToBold)
                 args += " --bold-fonts";

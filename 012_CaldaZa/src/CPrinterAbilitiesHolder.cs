@@ -200,7 +200,7 @@ namespace CaldaZa
 			float height = Math.Max(size.Width, size.Height);
 
 			PaperSize paperSize = GetDefaultPaperSize();
-			int tolerance = Utils.Common.GetPageFormatTolerance(new SizeF(width, height));
+			int tolerance = Common.GetPageFormatTolerance(new SizeF(width, height));
 
 			int w = Math.Min(paperSize.Width, paperSize.Height);
 			int h = Math.Max(paperSize.Width, paperSize.Height);

@@ -555,12 +555,12 @@ namespace CaldaZa
             // AsInPrinter leaves the ticket's own stapling unchanged. The stapling and media-type
             // values are used directly as System.Printing values.
             if (ITaskProc.EStapling.AsInPrinter != prnSettings.m_nStaplingMode
-                && m_prnCap.StaplingCapability.Contains(prnSettings.m_nStaplingMode))
-                m_prnTicket.Stapling = prnSettings.m_nStaplingMode;
+                && m_prnCap.StaplingCapability.Contains((Stapling)prnSettings.m_nStaplingMode))
+                m_prnTicket.Stapling = (Stapling)prnSettings.m_nStaplingMode;
 
             if (ITaskProc.EPageMediaType.AsInPrinter != prnSettings.m_nPageMediaType
-                && m_prnCap.PageMediaTypeCapability.Contains(prnSettings.m_nPageMediaType))
-                m_prnTicket.PageMediaType = prnSettings.m_nPageMediaType;
+                && m_prnCap.PageMediaTypeCapability.Contains((PageMediaType)prnSettings.m_nPageMediaType))
+                m_prnTicket.PageMediaType = (PageMediaType)prnSettings.m_nPageMediaType;
 
             switch (prnSettings.nColorMode)
             {
@@ -580,7 +580,7 @@ namespace CaldaZa
             // The handler gets the ticket and capabilities by ref and may replace them, so the
             // fields hold whatever it leaves. It runs last so that its paper-source choice sees
             // all the settings above.
-            setPageSourceHandlers.Invoke(ref m_prnTicket, ref m_prnCap, m_PrintQueue);
+            setPageSourceHandlers?.Invoke(ref m_prnTicket, ref m_prnCap, m_PrintQueue);
 
         }
 

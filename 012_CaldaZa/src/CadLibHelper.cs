@@ -97,7 +97,7 @@ namespace CaldaZa
             {
                 LogException(e, dataExchange.sFile);
                 dataExchange.bCanTryAnotherHelper = true;
-                return RC.FileReadError;
+                return RC.InputFileReadError;
             }
         }
 

@@ -49,10 +49,16 @@ namespace CaldaZa
         /// </summary>
         public static bool GenerateFilePath(PathGeneratorInfo pgi, string sLogFilePath, MacrosWrapper mw, ref string sOutFilePath, int nMaxPathLen = m_nMaxFilePathLen)
         {
+            return GenerateFilePath(mw?.outFileNameTemplate, pgi, sLogFilePath, mw, ref sOutFilePath, nMaxPathLen);
+        }
+
+        /// <summary>As GenerateFilePath, with the name template sFileNameTemplate.</summary>
+        public static bool GenerateFilePath(string sFileNameTemplate, PathGeneratorInfo pgi, string sLogFilePath, MacrosWrapper mw, ref string sOutFilePath, int nMaxPathLen = m_nMaxFilePathLen)
+        {
             try
             {
                 MacrosWrapper mwCopy = PrepareMacros(pgi, mw);
-                string sTemplate = string.IsNullOrEmpty(mwCopy.outFileNameTemplate) ? sDefOutFileNameTemplate : mwCopy.outFileNameTemplate;
+                string sTemplate = string.IsNullOrEmpty(sFileNameTemplate) ? sDefOutFileNameTemplate : sFileNameTemplate;
                 string sName = mwCopy.Expand(sTemplate, null, true).Replace('/', '\\');
                 // Sub-folders of the template stay; each part is made a valid file name.
                 sName = string.Join("\\", sName.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.MakeSafeFilename()));
@@ -250,21 +256,23 @@ namespace CaldaZa
 
         /// <summary>
         /// 1-based page numbers of the range, taking only even or odd pages as nPageRangeSelection
-        /// says, reversed with bReverseOrder. In booklet mode they are put in the order of the
+        /// says, reversed with bGetReversedOrder. In booklet mode they are put in the order of the
         /// booklet sheets (4 pages a sheet, blank pages past the end given as 0). Null when the
         /// range is not valid.
         /// </summary>
-        public static List<int> GetPagesListFromRanges(int nTotalPages, string sPageRange, bool bReverseOrder, ITaskProc.EPageRangeSelection nPageRangeSelection,
-            int nStartValue, bool bSkipRepeatedPages, bool bBookletMode = false, ITaskProc.EBookletBinding bookletBinding = ITaskProc.EBookletBinding.Left,
-            Duplex duplex = Duplex.Simplex, int nFirstPageOffset = 0)
+        public static List<int> GetPagesListFromRanges(int nTotalPages, string sPageRange, bool bGetReversedOrder, ITaskProc.EPageRangeSelection nPageRangeSelection,
+            int nStartValue = 1, bool bSkipRepeatedPages = false, bool bKeepEmptiesInTheList = false, ITaskProc.EBookletBinding nBookletBinding = ITaskProc.EBookletBinding.Left,
+            Duplex Duplexing = Duplex.Simplex, int nBookletImposition = 0)
         {
             List<int> indexes = GetPagesIndexes(sPageRange, nTotalPages, bSkipRepeatedPages);
             if (indexes == null)
                 return null;
-            List<int> pages = indexes.Select(i => i + nStartValue + nFirstPageOffset).ToList();
-            pages = SelectPages(pages, bReverseOrder, nPageRangeSelection, nStartValue);
-            if (bBookletMode)
-                pages = ToBookletOrder(pages, bookletBinding);
+            List<int> pages = indexes.Select(i => i + nStartValue).ToList();
+            pages = SelectPages(pages, bGetReversedOrder, nPageRangeSelection, nStartValue);
+            // Callers pass the booklet mode here: the pages go in booklet order, with the blank
+            // pages (0) kept in the list.
+            if (bKeepEmptiesInTheList)
+                pages = ToBookletOrder(pages, nBookletBinding);
             return pages;
         }
 
@@ -310,12 +318,12 @@ namespace CaldaZa
         }
 
         /// <summary>
-        /// Number of pages the range takes of a document of nPages pages (all when the range is
+        /// Number of pages the range takes of a document of nDocPages pages (all when the range is
         /// empty); 0 for an invalid range.
         /// </summary>
-        public static int CalculateTotalPagesQuantity(int nPages, string sPageRange, int nStartValue = 1, bool bSkipRepeatedPages = false)
+        public static int CalculateTotalPagesQuantity(int nDocPages, string sPageRange, int nBegPage = 1, bool bSkipRepeatedPages = false)
         {
-            List<int> indexes = GetPagesIndexes(sPageRange, nPages, bSkipRepeatedPages);
+            List<int> indexes = GetPagesIndexes(sPageRange, nDocPages, bSkipRepeatedPages);
             return indexes == null ? 0 : indexes.Count;
         }
 
@@ -403,7 +411,9 @@ namespace CaldaZa
         public static decimal Points2PDF(decimal x) { return x; }
         public static decimal PDF2Points(decimal x) { return x; }
         public static decimal RF2Points(decimal x) { return x * 72 / 96; }
-        public static decimal Pixels2PDF(decimal x, decimal dpi) { return x * 72 / dpi; }
+        public static decimal Pixels2PDF(decimal x, decimal dpi = 96) { return x * 72 / dpi; }
+        public static decimal Pixels2PDF(decimal x, int dpi) { return Pixels2PDF(x, (decimal)dpi); }
+        public static decimal Pixels2PDF(decimal x, float dpi) { return Pixels2PDF(x, (decimal)dpi); }
         public static decimal PDF2Pixels(decimal x, decimal dpi) { return x * dpi / 72; }
         public static decimal Inches2PDF(decimal x) { return x * 72; }
         public static decimal MM2PDF(decimal x) { return x * 72 / 25.4m; }

@@ -108,7 +108,7 @@ namespace CaldaZa
         public override Utils.RC ConvertFile(ref ITaskProc.Convert_DataExchange dataExchange, ITaskProc.CLoadingSettings ls)
         {
             LogMethodEntry();
-            System.Collections.Generic.List<string> drivers = m_PrintersAbilities.GetInstalledPrinters();
+            System.Collections.Generic.List<string> drivers = m_PrintersAbilities.GetInstalledPrinters(false);
             if (drivers == null || !drivers.Any())
             {
                 ErrorLog("No printers are installed");

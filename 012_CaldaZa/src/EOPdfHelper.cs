@@ -12,11 +12,12 @@ using EO.WebBrowser.DOM;
 using EO.WebEngine;
 using static CaldaZa.ITaskProc;
 using Utils;
+using FileFormat = Utils.FileFormat;
 
 
 namespace CaldaZa
 {
-    public class EOPdfHelper : CPrintingBase
+    public partial class EOPdfHelper : CPrintingBase
     {
         private bool m_bInitialized;
         private dynamic m_ThreadRunner;
@@ -530,16 +531,16 @@ namespace CaldaZa
 
             switch (m_PrintersAbilities.GetDuplex(dataExchange.PrintSettings.sPrinterName, dataExchange.PrintSettings.nDuplexMode))
             {
-                case EDuplexMode.Horizontal:
+                case System.Drawing.Printing.Duplex.Horizontal:
                     printerSettings.Duplex = System.Drawing.Printing.Duplex.Horizontal;
                     break;
-                case EDuplexMode.Vertical:
+                case System.Drawing.Printing.Duplex.Vertical:
                     printerSettings.Duplex = System.Drawing.Printing.Duplex.Vertical;
                     break;
-                case EDuplexMode.Simplex:
+                case System.Drawing.Printing.Duplex.Simplex:
                     printerSettings.Duplex = System.Drawing.Printing.Duplex.Simplex;
                     break;
-                case EDuplexMode.FromPrinterSettings:
+                case System.Drawing.Printing.Duplex.Default:
                     printerSettings.Duplex = System.Drawing.Printing.Duplex.Default;
                     break;
             }

@@ -1,7 +1,7 @@
 global using Utils;
 namespace CaldaZa
 {
-	public class EngineNG
+	public partial class EngineNG
 	{
 		public static CTaskProc Init(CTaskProc tpImpl, ITaskProc.CGlobalSettings gs)
 		{

@@ -95,7 +95,7 @@ namespace CaldaZa
 				excelDoc.Application.PrintCommunication = false;
 				foreach (dynamic wsheet in excelDoc.Worksheets)
 					// Invisible Worksheet's are (seemingly?) removed when converting!
-					if (wsheet.Visible == xlSheetVisible)
+					if (wsheet.Visible == -1 /* xlSheetVisible */)
 						ChangeWSPageSetup(
 							wsheet,
 							sPrinterName,

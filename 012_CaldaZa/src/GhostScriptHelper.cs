@@ -32,7 +32,7 @@ namespace CaldaZa
 
 			// Uninstall strings are often quoted; the quotes must go before the last backslash is
 			// searched, or the trailing quote would end up in the folder part.
-			sUninstallString = sUninstallString.Trim("\"");
+			sUninstallString = sUninstallString.Trim('"');
 
 			String sRes = sUninstallString.Substring(0, sUninstallString.LastIndexOf("\\")) + "\\" + sExecFileNmae;
 
@@ -87,7 +87,7 @@ namespace CaldaZa
 
 				ITaskProc.CPDFSaveSettings pdfSaveSettings = (ITaskProc.CPDFSaveSettings)dataExchange.SaveSettings;
 				// PDF/A output adds -dPDFA to the same pdfwrite device.
-				if (FileFormat.PDF.IsPDFA(pdfSaveSettings.pdfFormat))
+				if (Utils.FileFormat.PDF.IsPDFA(pdfSaveSettings.pdfFormat))
 					arg1 += " -dPDFA";
 
 				string ext = Common.GetFileExt(dataExchange.SaveSettings);

@@ -885,7 +885,7 @@ namespace CaldaZa
             public EHelperID helperID = EHelperID.Unknown;
 
             public List<CFileData> saEmbeddedFilesList = new List<CFileData>();
-            public EFileType nFileType = EFileType.unknown;
+            public Utils.FileType nFileType = Utils.FileType.Unknown;
 
             public EUnitMeasure getPageSizeUnits = EUnitMeasure.inches;
 
@@ -1901,7 +1901,7 @@ namespace CaldaZa
 
                 return m_HelperSettingsDict.TryGetValue(key, out o) && o is Decimal ? (Decimal)o : defValue;
             }
-            public String GetStringDefaulted (String key, String defValue)
+            public String GetStringDefaulted (String key, String defValue = null)
             {
                 Object o;
                 
@@ -1911,7 +1911,7 @@ namespace CaldaZa
             /// The boxed type must match T exactly; no conversion is attempted. If the stored value
             /// is null, "o is T" is false, so the default is returned.
             /// </summary>
-            public T GetValueDefaulted<T> (String key, T defValue)
+            public T GetValueDefaulted<T> (String key, T defValue = default)
             {
                 Object o;
 
@@ -1984,7 +1984,7 @@ namespace CaldaZa
             /// <summary>
             /// duplicateIndex -1 is the default used when no duplicate index is given.
             /// </summary>
-            public CFileData (String sFile, Int64 nSize, DateTime nLastModifiedTime, MacrosWrapper mw, Int32 nPortfolioIndex = 0, DateTime MessageDeliveryTime = default(DateTime), Int32 di = -1)
+            public CFileData (String sFile, Int64 nSize = 0, DateTime nLastModifiedTime = default(DateTime), MacrosWrapper mw = null, Int32 nPortfolioIndex = 0, DateTime MessageDeliveryTime = default(DateTime), Int32 di = -1)
             {
                 m_sFileName = sFile;
                 m_nFileSize = nSize;

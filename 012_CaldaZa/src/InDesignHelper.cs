@@ -5,7 +5,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.IO;
 using static CaldaZa.ITaskProc;
-using Constants = Microsoft.Office.Interop.InDesign.Constants;
+using IdConstants = Microsoft.Office.Interop.InDesign.Constants;
 using Utils;
 
 namespace CaldaZa 
@@ -34,7 +34,7 @@ namespace CaldaZa
             {
                 m_COMSrv.CancelAllTasks();
                 // Quits without saving; any failure is only logged, so Dispose never throws.
-                m_COMSrv.Quit(Constants.idSaveOptions.idNo);
+                m_COMSrv.Quit(IdConstants.idSaveOptions.idNo);
                 COMHelper.ReleaseCOMServer(ref m_COMSrv);
             }
             catch (Exception e)
@@ -253,7 +253,7 @@ namespace CaldaZa
                 // Exact type comparison, so a subclass of CPDFSaveSettings is not exported here.
                 if (dataExchange.SaveSettings.GetType() == typeof(CPDFSaveSettings))
                 {
-                    inDesignDoc.Export(Constants.idExportFormat.idPDFType, sRenderizedDocFile, false);
+                    inDesignDoc.Export(IdConstants.idExportFormat.idPDFType, sRenderizedDocFile, false);
                     // The size is read after Export returns; the output is listed only on success.
                     dataExchange.saOutFilesList.Add(new CFileData(sRenderizedDocFile, FileTools.GetFileLength(sRenderizedDocFile), new System.DateTime(), dataExchange.mw.Clone() as MessagesWrapper));
                     rc = RC.OK;
@@ -280,7 +280,7 @@ namespace CaldaZa
             try
             {
                 // Opens the original file rather than a copy, with no document window shown.
-                inDesignDoc = m_COMSrv.Open(sFile, false, Constants.idOpenOptions.idOpenOriginal);
+                inDesignDoc = m_COMSrv.Open(sFile, false, IdConstants.idOpenOptions.idOpenOriginal);
             }
             catch(Exception e)
             {
@@ -308,7 +308,7 @@ namespace CaldaZa
 
             try
             {
-                inDesignDoc.Close(Constants.idSaveOptions.idNo);
+                inDesignDoc.Close(IdConstants.idSaveOptions.idNo);
                 // Forces release of the COM wrappers before the handle is dropped, so the
                 // document's references do not linger in the long-lived server.
                 GC.Collect();

@@ -122,7 +122,7 @@ namespace CaldaZa
             if (doc == null)
             {
                 dataExchange.bCanTryAnotherHelper = true;
-                return RC.FileOpenError;
+                return RC.FileOpenUnableOpen;
             }
             try
             {
@@ -173,7 +173,7 @@ namespace CaldaZa
             if (doc == null)
             {
                 dataExchange.bCanTryAnotherHelper = true;
-                return RC.FileOpenError;
+                return RC.FileOpenUnableOpen;
             }
             try
             {

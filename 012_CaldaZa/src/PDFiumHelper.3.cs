@@ -51,7 +51,7 @@ namespace CaldaZa
 
             bool bSkipRepeatedPages = (bool)(loadingSettings?.GetValue("SkipRepeatedPages") ?? false);
             List<int> saPagesIndices = Common.GetPagesListFromRanges(
-                nPagesCount, sPageRange, bReverseOrder, nPageRangeSelection, skipRepeatedPages: bSkipRepeatedPages);
+                nPagesCount, sPageRange, bReverseOrder, nPageRangeSelection, bSkipRepeatedPages: bSkipRepeatedPages);
             if (saPagesIndices == null)
                 return Utils.RC.PRINT_FILE_FORMAT_ERROR;
 

@@ -414,14 +414,14 @@ public static RC OpenFile(
 			{
 				int nJpgQ = (int)loadingSettings.GetValue("PDF.LoadImageAsJPEGQuality");
 				rc = PDFiumImageHelper.Image2PDF(
-					sImgFile	: sFile, 
-					pdfiumDoc	: ref pdfiumDoc, 
-					for_version	: FileFormat.PDF.FileVersion.v1_7, 
-					sHelperFolder: sHelperFolder, 
-					sLogFilePath: sLogFilePath, 
-					mw			: mw, 
-					gccb		: gccb, 
-					nJpgQuality	: nJpgQ);
+					sFile, 
+					ref pdfiumDoc, 
+					Utils.FileFormat.PDF.FileVersion.v17, 
+					sHelperFolder, 
+					sLogFilePath, 
+					mw, 
+					gccb, 
+					nJpgQ);
 			}
 			else
 			{
@@ -522,10 +522,10 @@ private RC CalculateTotalPagesQuantityInternal(PdfDocument pdfiumDoc, GetInfo_Da
 	try
 	{
 		dataExchange.nPages=Common.CalculateTotalPagesQuantity(
-			nDocPages			: pdfiumDoc.Pages.Count	,
-			sPageRange			: dataExchange.sPageRange,
-			nBegPage			: 1,
-			bReverseOrder		: false);
+			pdfiumDoc.Pages.Count	,
+			dataExchange.sPageRange,
+			1,
+			false);
 		rc = RC.Success;
 	}
 	catch(System.Exception e)
@@ -668,7 +668,7 @@ private RC RenderPagesGP(PdfDocument pdfiumDoc, Convert_DataExchange dataExchang
 				gpcSS.SetInt("Image", "Width", wImg, 0);
 				gpcSS.SetInt("Image", "Height", hImg, 0);
 				gpcSS.SetInt("Image", "StripeHeight", nMaxStripeHeight, 0);
-				gpcSS.SetInt("Image", "StripePixelFormat", (int)EGPPixelFormat.PIXEL_FORMAT_32BPP_ARGB, 0);
+				gpcSS.SetInt("Image", "StripePixelFormat", (int)PixelFormat.Format32bppArgb, 0);
 				gpcSS.SetFloat("Image", "XRes", ss.nResolution, 0);
 				gpcSS.SetFloat("Image", "YRes", ss.nResolution, 0);
 				using(var bm=new GPInterfaceNET.StrippedImage())

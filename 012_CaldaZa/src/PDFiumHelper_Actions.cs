@@ -171,6 +171,27 @@ namespace CaldaZa
         }
 
         /// <summary>
+        /// Title of the first bookmark (depth first) that points at page nPage (1-based) of pdfiumDoc.
+        /// </summary>
+        bool FindPositionoftheBookmarkTitle(int nPage, out string sTitle, ref PdfDocument pdfiumDoc)
+        {
+            PdfBookmark Find(IEnumerable<PdfBookmark> bookmarks)
+            {
+                foreach (var bm in bookmarks)
+                {
+                    if (bm.Destination != null && bm.Destination.PageIndex + 1 == nPage)
+                        return bm;
+                    var child = Find(bm.Childs);
+                    if (child != null)
+                        return child;
+                }
+                return null;
+            }
+            sTitle = Find(pdfiumDoc.Bookmarks)?.Title;
+            return sTitle != null;
+        }
+
+        /// <summary>
         /// Executes PagePainter
         /// </summary>
         /// <param name="pdfiumPage">
@@ -271,10 +292,10 @@ namespace CaldaZa
                     var pdfiumupside = (float)p.Y + (float)orgPDFHeight - (float)starty;
                     var pdfiumdownside = (float)p.Y + (float)orgPDFHeight - (float)endy;
 
-                    pdfiumPage.InsertRoundRect(
+                    PDFiumCommon.InsertRoundRect(pdfiumPage,
                         pdfiumx, pdfiumdownside, pdfiumy, pdfiumupside,
-                        action.brushColor.ToSystemDrawingColor().Color2FSColor(),
-                        (float)penwidth, action.penColor.ToSystemDrawingColor().Color2FSColor(),
+                        PDFiumCommon.Color2FSColor(action.brushColor.ToSystemDrawingColor()),
+                        (float)penwidth, PDFiumCommon.Color2FSColor(action.penColor.ToSystemDrawingColor()),
                         (float)roundradius,
                         action.bZOrderForeground);
                     // The content stream is regenerated so the inserted rectangle is written into

@@ -89,7 +89,7 @@ namespace CaldaZa
             try
             {
                 if (!(bool)m_COMSrv.FileOpenEx(sFile, true))
-                    return RC.FileOpenError;
+                    return RC.FileOpenUnableOpen;
                 m_COMSrv.DocumentExport(sOutFile, nExportType);
                 return sOutFile.FileExists() ? RC.Success : RC.ConvertFailed;
             }

@@ -214,12 +214,3 @@ namespace CaldaZa
         }
     }
 }
-
-namespace EngineNG
-{
-    /// <summary>Engine error codes as RC values.</summary>
-    public static class FCEErr
-    {
-        public const Utils.RC FCERR_SOURCEDOC_INVALID = Utils.RC.InvalidParameter;
-    }
-}

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Utils;
-using Constants = Interop.SolidEdgeFrameworkSupport.Constants;
+using SeConstants = Interop.SolidEdgeFrameworkSupport.Constants;
 
 namespace CaldaZa
 {
@@ -137,10 +137,10 @@ namespace CaldaZa
 				switch ((string)loadingSettings.GetValue("CAD.WorksheetName")) // для PDF требуется явное указание листа
 				{
 					case "*all*": m_COMSrv.SetGlobalParameter(m_nPDFSheetOptionsParameter,
-						Constants.SEDraftSaveAsPDFSheetOptionsConstants.seDraftSaveAsPDFSheetOptionsConstantsAllSheets);
+						SeConstants.SEDraftSaveAsPDFSheetOptionsConstants.seDraftSaveAsPDFSheetOptionsConstantsAllSheets);
 						break;
 					case "*default*": m_COMSrv.SetGlobalParameter(m_nPDFSheetOptionsParameter,
-						Constants.SEDraftSaveAsPDFSheetOptionsConstants.seDraftSaveAsPDFSheetOptionsConstantsActiveSheet);
+						SeConstants.SEDraftSaveAsPDFSheetOptionsConstants.seDraftSaveAsPDFSheetOptionsConstantsActiveSheet);
 						break;
 					default: break;
 				}
@@ -234,7 +234,7 @@ namespace CaldaZa
 				abstractSaveSettings.nOverwriteExistingFile,
 				dataExchange.sFile,
 				outExt,
-				nInputPagesQuantity: 0,
+				nSrcPagesQty: 0,
 				sOutFolderPath: abstractSaveSettings.sOutFolder
 			);
 

@@ -281,7 +281,7 @@ namespace CaldaZa
             if (!Common.GenerateFilePath(pathGeneratorInfo, this.m_logFilepath, dataExchange.mw, ref sNewFileName, 218))
             {
                 dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(
-                    sNewFileName, FSExtensions.GetFileLength(sNewFileName), DateTime.MinValue, dataExchange.mw.Clone() as ITaskProc.CMediaWidthData, 0, DateTime.MinValue));
+                    sNewFileName, FSExtensions.GetFileLength(sNewFileName), DateTime.MinValue, dataExchange.mw.Clone(), 0, DateTime.MinValue));
                 this.ErrorLog("GenerateFilePath() failed");
                 return null;
             }
@@ -712,7 +712,7 @@ namespace CaldaZa
             }
             File.WriteAllBytes(outFile, toSave);
             dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(
-                outFile, FSExtensions.GetFileLength(outFile), DateTime.MinValue, dataExchange.mw.Clone() as ITaskProc.CMediaWidthData, 0, DateTime.MinValue));
+                outFile, FSExtensions.GetFileLength(outFile), DateTime.MinValue, dataExchange.mw.Clone(), 0, DateTime.MinValue));
 
             return RC.cSUCCESS;
         }
@@ -748,7 +748,7 @@ namespace CaldaZa
             }
             File.WriteAllBytes(outFile, toSave);
             dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(
-                outFile, FSExtensions.GetFileLength(outFile), DateTime.MinValue, dataExchange.mw.Clone() as ITaskProc.CMediaWidthData, 0, DateTime.MinValue));
+                outFile, FSExtensions.GetFileLength(outFile), DateTime.MinValue, dataExchange.mw.Clone(), 0, DateTime.MinValue));
 
             return RC.cSUCCESS;
         }

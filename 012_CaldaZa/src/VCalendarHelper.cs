@@ -276,7 +276,7 @@ namespace CaldaZa
                         if (!string.IsNullOrEmpty(sParam) && sParam.StartsWith(sIDSign, StringComparison.CurrentCultureIgnoreCase))
                         {
                             sParamVal = sParam.Substring(sIDSign.Length);
-                            sParamVal = sParamVal.Trim("\"");
+                            sParamVal = sParamVal.Trim('"');
                             break;
                         }
                     }
@@ -335,7 +335,7 @@ namespace CaldaZa
                             sItemNameUp += ":";
                         if (!string.IsNullOrEmpty(sVal) && sVal.Any())
                         {
-                            sVal = sVal.Trim(";");
+                            sVal = sVal.Trim(';');
                             // The value is encoded before "<br>" is inserted, so the inserted tag
                             // is not escaped. Spaces become &nbsp; so that the cells keep their
                             // spacing.

@@ -387,7 +387,7 @@ namespace CaldaZa
 						visioDoc.PrintOut(1, rng.m_nFirst, rng.m_nLast, visioDoc.PrintFitOnPages, visioDoc.Printer, System.Reflection.Missing.Value, System.Reflection.Missing.Value, dataExchange.PrintSettings.nCopies, dataExchange.PrintSettings.nCollate != ITaskProc.ECollationMode.NoCollation, dataExchange.PrintSettings.nColorMode == ITaskProc.EPrinterColorMode.Grayscale);
 				}
 
-				var pagesNumbers = Common.GetPagesListFromRanges(nTotalPages, sPages, dataExchange.PrintSettings.nReverseOrder == ITaskProc.EReverseOrdermMode.Reverse, dataExchange.PrintSettings.nPageRangeSelection, 1, (bool)loadingSettings.GetValue("SkipRepeatedPages"));
+				var pagesNumbers = Common.GetPagesListFromRanges(nTotalPages, sPages, dataExchange.PrintSettings.nReverseOrder == ITaskProc.EPrintOrder.Reverse, dataExchange.PrintSettings.nPageRangeSelection, 1, (bool)loadingSettings.GetValue("SkipRepeatedPages"));
 				dataExchange.nPrintedPages = pagesNumbers == null ? 1 : pagesNumbers.Count;
 				dataExchange.nPrintedPages *= dataExchange.PrintSettings.nCopies;
 

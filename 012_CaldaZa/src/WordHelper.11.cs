@@ -107,7 +107,7 @@ namespace CaldaZa
                         // A missing or not-installed Word ends the call before the format lists
                         // are set.
                         if (apII == null || apII.status != Utils.AppStatus.Installed)
-                            return Utils.RC.HelperInfo.NoAppSpecified;
+                            return Utils.RC.TP_E_AppNotInstalled;
                         dataExchange.srcFilesList = new List<ITaskProc.EFileType>()
                         {
                             ITaskProc.EFileType.Doc,
@@ -170,7 +170,7 @@ namespace CaldaZa
                     };
                     return Utils.RC.Ok;
                 default:
-                    return Utils.RC.HelperInfo.ProcNotIncluded;
+                    return Utils.RC.WrongProc;
             }
         }
     }

@@ -9,6 +9,7 @@ using System.Windows.Xps.Packaging;
 using GPInterfaceNET;
 using CaldaZa;
 using Utils;
+using PageOrientation = System.Printing.PageOrientation;
 
 
 namespace CaldaZa
@@ -205,7 +206,7 @@ namespace CaldaZa
               // A single selected page, or the Split mode, writes one file per page even for TIFF.
               multipageTIFF = pagesList.Count > 1 && ts.nMultipageMode != ITaskProc.EMultipageMode.Split;
               iniParams.SetInt ("Image", "PixelType", (int)ts.ts.PixelType);
-              iniParams.SetInt ("Image", "PictureFormat", (int)ITaskProc.ERasterFileType.Tiff);
+              iniParams.SetInt ("Image", "PictureFormat", (int)ITaskProc.EFileType.Tiff);
               iniParams.SetInt ("Image", "TiffCompression", (int)ts.ts.Compression);
             }
             else if (sssType == typeof(ITaskProc.CJPEGSaveSettings))
@@ -214,7 +215,7 @@ namespace CaldaZa
               dpi = (decimal) ts.nResolution;
               shrinkFactor = (decimal) (dpi / 96m); // value to convert dip (device independent pixel) to pixels
               iniParams.SetInt ("Image", "PixelType", (int)ts.js.PixelType);
-              iniParams.SetInt ("Image", "PictureFormat", (int)ITaskProc.ERasterFileType.Jpeg);
+              iniParams.SetInt ("Image", "PictureFormat", (int)ITaskProc.EFileType.Jpeg);
               iniParams.SetInt ("Image", "JpegQuality", ts.js.Quality);
             }
             else if (sssType == typeof(ITaskProc.CPNGSaveSettings))
@@ -223,7 +224,7 @@ namespace CaldaZa
               dpi = (decimal) ts.nResolution;
               shrinkFactor = (decimal) (dpi / 96m); // value to convert dip (device independent pixel) to pixels
               iniParams.SetInt ("Image", "PixelType", (int)ts.ps.PixelType);
-              iniParams.SetInt ("Image", "PictureFormat", (int)ITaskProc.ERasterFileType.Png);
+              iniParams.SetInt ("Image", "PictureFormat", (int)ITaskProc.EFileType.Png);
             }
             else
               return RC.IPUnsupportedSourceFileFormat;
@@ -477,7 +478,7 @@ namespace CaldaZa
 
         switch (dataExchange.PrintSettings.nReverseOrder)
         {
-          case ITaskProc.EReverseOrder.Reverse:
+          case ITaskProc.EPrintOrder.Reverse:
             if (capab.PageOrderCapability.Contains (PageOrder.Reverse))
               pt.PageOrder = PageOrder.Reverse;
             break;

@@ -54,7 +54,6 @@ namespace WebSupergoo.ABCpdf10
         public void SetRect(string rect) => String = rect;
         public void SetRect(double x, double y, double width, double height) => Set(x, y, x + width, y + height);
         public void Position(double x, double y) => Set(x, y, x + Width, y + Height);
-        public void Move(double dx, double dy) => Set(_l + dx, _b + dy, _r + dx, _t + dy);
         public void Resize(double width, double height) => Set(_l, _b, _l + width, _b + height);
         public void Inset(double x, double y) => Set(_l + x, _b + y, _r - x, _t - y);
         public void Magnify(double x, double y) => Set(_l, _b, _l + Width * x, _b + Height * y);
@@ -101,8 +100,6 @@ namespace WebSupergoo.ABCpdf10
     {
         public double X { get; set; }
         public double Y { get; set; }
-        public string String { get => X.ToString(CultureInfo.InvariantCulture) + " " + Y.ToString(CultureInfo.InvariantCulture); }
-        public override string ToString() => String;
     }
 
     /// <summary>A colour given as "r g b" (0-255) or through its channels.</summary>
@@ -111,7 +108,6 @@ namespace WebSupergoo.ABCpdf10
         public int Red { get; set; }
         public int Green { get; set; }
         public int Blue { get; set; }
-        public int Alpha { get; set; } = 255;
         public string String
         {
             get => Red + " " + Green + " " + Blue;
@@ -131,17 +127,14 @@ namespace WebSupergoo.ABCpdf10
     {
         public bool Italic { get; set; }
         public bool Bold { get; set; }
-        public bool Underline { get; set; }
     }
 
     /// <summary>The transform applied to what is added next, in PDF coordinates.</summary>
     public class XTransform
     {
         internal PdfSharp.Drawing.XMatrix Matrix = PdfSharp.Drawing.XMatrix.Identity;
-        public void Reset() => Matrix = PdfSharp.Drawing.XMatrix.Identity;
         public void Rotate(double angle, double x, double y) => Matrix.RotateAt(angle, new PdfSharp.Drawing.XPoint(x, y), PdfSharp.Drawing.XMatrixOrder.Append);
         public void Translate(double x, double y) => Matrix.Translate(x, y, PdfSharp.Drawing.XMatrixOrder.Append);
-        public void Magnify(double x, double y, double cx, double cy) { Matrix.Translate(-cx, -cy, PdfSharp.Drawing.XMatrixOrder.Append); Matrix.Scale(x, y, PdfSharp.Drawing.XMatrixOrder.Append); Matrix.Translate(cx, cy, PdfSharp.Drawing.XMatrixOrder.Append); }
     }
 
     public class XReadOptions
@@ -176,6 +169,5 @@ namespace WebSupergoo.ABCpdf10
         public string OwnerPassword { get; set; } = "";
         internal CryptMethodType Method = CryptMethodType.None;
         public void SetCryptMethods(CryptMethodType method) => Method = method;
-        public void SetCryptMethods(CryptMethodType streams, CryptMethodType strings) => Method = streams;
     }
 }

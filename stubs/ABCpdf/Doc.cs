@@ -26,7 +26,7 @@ namespace WebSupergoo.ABCpdf10
         int _nextId = 100, _page;
         readonly XRect _mediaBox = new XRect(), _rect = new XRect();
         readonly List<string> _fonts = new List<string> { "Helvetica" };
-        readonly Dictionary<string, string> _docInfo = new Dictionary<string, string>();
+        readonly Dictionary<string, string> _docInfo = new Dictionary<string, string>();   // settings of object 0 (e.g. RenderTextAsText): kept, not written
         internal Objects.Annotations.PendingSignature Pending;
         readonly Dictionary<int, HtmlChain> _chains = new Dictionary<int, HtmlChain>();
 
@@ -192,12 +192,7 @@ namespace WebSupergoo.ABCpdf10
             Read(data, options);
         }
 
-        public void Read(Stream stream, XReadOptions options = null)
-        {
-            var ms = new MemoryStream(); stream.CopyTo(ms); Read(ms.ToArray(), options);
-        }
-
-        public void Read(byte[] data, XReadOptions options = null)
+        void Read(byte[] data, XReadOptions options)
         {
             string pwd = options?.Password ?? "";
             PdfDocument doc;
@@ -260,11 +255,10 @@ namespace WebSupergoo.ABCpdf10
             using (var fs = File.Create(path)) Save(fs);
         }
 
-        public void Save(Stream stream)
+        internal void Save(Stream stream)
         {
             // Saving consumes the PdfDocument: it is saved from a fresh copy of the current state.
             var doc = PdfReader.Open(new MemoryStream(Bytes()), PdfDocumentOpenMode.Modify);
-            foreach (var kv in _docInfo) doc.Info.Elements.SetString("/" + kv.Key.TrimStart('/'), kv.Value);
             if (Encryption.Type != 0 && (!string.IsNullOrEmpty(Encryption.Password) || !string.IsNullOrEmpty(Encryption.OwnerPassword)))
             {
                 doc.SecuritySettings.UserPassword = Encryption.Password ?? "";
@@ -277,14 +271,9 @@ namespace WebSupergoo.ABCpdf10
             doc.Save(stream, false);
         }
 
-        public byte[] GetData()
+        internal byte[] GetData()
         {
             var ms = new MemoryStream(); Save(ms); return ms.ToArray();
-        }
-
-        public void Clear()
-        {
-            Pdf = new PdfDocument(); _ids.Clear(); _page = 0; _bytes = null; SourceBytes = null; Pending = null;
         }
 
         public void Dispose() { Pdf = null; _bytes = null; SourceBytes = null; }
@@ -292,9 +281,9 @@ namespace WebSupergoo.ABCpdf10
         // ---- object information ----------------------------------------------------------------------
         internal PdfDictionary DictOf(string id)
         {
-            if (int.TryParse(id, out int n)) return DictOf(n);
             var f = Form.Find(id);
-            return f?.Dict;
+            if (f?.Dict != null) return f.Dict;
+            return int.TryParse(id, out int n) ? DictOf(n) : null;
         }
 
         internal PdfDictionary DictOf(int id)
@@ -342,8 +331,6 @@ namespace WebSupergoo.ABCpdf10
             var v = GetInfo(dict, type);
             return int.TryParse(v, out int n) ? n : double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? (int)d : 0;
         }
-
-        public double GetInfoDouble(int id, string type) { double.TryParse(GetInfo(id, type), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d); return d; }
 
         public void SetInfo(int id, string type, int value) { var d = DictOf(id); if (d == null) { _docInfo[type] = value.ToString(); return; } d.Elements.SetInteger(Key(type), value); Touch(); }
         public void SetInfo(int id, string type, double value) { var d = DictOf(id); if (d == null) { _docInfo[type] = value.ToString(); return; } d.Elements.SetReal(Key(type), value); Touch(); }
@@ -431,11 +418,6 @@ namespace WebSupergoo.ABCpdf10
             return _nextId++;
         }
 
-        public int AddImageFile(string path, int frame = 1)
-        {
-            using (var xi = new XImage()) { xi.SetFile(path); xi.Frame = frame; return AddImageObject(xi, true); }
-        }
-
         public int AddFont(string name)
         {
             int i = _fonts.FindIndex(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase));
@@ -451,7 +433,7 @@ namespace WebSupergoo.ABCpdf10
             return new XFont(name, FontSize <= 0 ? 10 : FontSize, style);
         }
 
-        XBrush Brush() => new XSolidBrush(PdfSharp.Drawing.XColor.FromArgb(Color.Alpha, Clamp(Color.Red), Clamp(Color.Green), Clamp(Color.Blue)));
+        XBrush Brush() => new XSolidBrush(PdfSharp.Drawing.XColor.FromArgb(Clamp(Color.Red), Clamp(Color.Green), Clamp(Color.Blue)));
         static int Clamp(int v) => Math.Max(0, Math.Min(255, v));
 
         public double MeasureText(string text)
@@ -541,9 +523,7 @@ namespace WebSupergoo.ABCpdf10
         // ---- HTML (no browser engine here: its text is laid out in pages) ---------------------------
         class HtmlChain { public List<string> Lines; public int Next; }
 
-        public int AddImageUrl(string url) => AddImageUrl(url, true, 0, true);
-
-        public int AddImageUrl(string url, bool paged, int width, bool disableCache)
+        public int AddImageUrl(string url)
         {
             string html;
             if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsFile) html = File.ReadAllText(uri.LocalPath);
@@ -552,7 +532,7 @@ namespace WebSupergoo.ABCpdf10
             return AddImageHtml(html);
         }
 
-        public int AddImageHtml(string html)
+        int AddImageHtml(string html)
         {
             var font = CurrentFont();
             var chain = new HtmlChain { Lines = Wrap(HtmlText(html), font, Math.Max(1, _rect.Width)) };

@@ -19,7 +19,7 @@ namespace WebSupergoo.ABCpdf10
             var ms = new MemoryStream(); stream.CopyTo(ms); SetData(ms.ToArray());
         }
 
-        public void SetData(byte[] data)
+        void SetData(byte[] data)
         {
             _image?.Dispose();
             _image = Image.FromStream(new MemoryStream(data));
@@ -55,7 +55,6 @@ namespace WebSupergoo.ABCpdf10
             }
         }
 
-        public void Clear() { _image?.Dispose(); _image = null; }
-        public void Dispose() => Clear();
+        public void Dispose() { _image?.Dispose(); _image = null; }
     }
 }

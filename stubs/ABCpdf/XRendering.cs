@@ -1,6 +1,6 @@
 // Replaces ABCpdf 10's XRendering (Doc.Rendering), written from the engine's callers, not from the maker's
 // code. The current page is rendered by PDFium through ../Patagames.Pdf (bblanchon.PDFium.Linux) and
-// encoded with System.Drawing (BMP, PNG, JPEG, GIF, TIFF with appending). CMYK and ICC output are not
+// encoded with System.Drawing (BMP, PNG, JPEG, GIF) or StubSupport/TiffWriter (TIFF, with appending). CMYK and ICC output are not
 // available there: such renders are written as RGB.
 using System;
 using System.Collections.Generic;
@@ -104,40 +104,18 @@ namespace WebSupergoo.ABCpdf10
             var fmt = FormatOf(Path.GetExtension(path));
             using (var bmp = Render())
             {
-                if (fmt.Equals(ImageFormat.Tiff) && SaveAppend && File.Exists(path))
+                if (fmt.Equals(ImageFormat.Tiff))
                 {
-                    var frames = new List<Bitmap>();
-                    using (var old = Image.FromStream(new MemoryStream(File.ReadAllBytes(path))))
-                    {
-                        int count = old.GetFrameCount(FrameDimension.Page);
-                        for (int i = 0; i < count; i++) { old.SelectActiveFrame(FrameDimension.Page, i); frames.Add(new Bitmap(old)); }
-                    }
+                    // With SaveAppend the page becomes one more frame of the existing file.
+                    var frames = SaveAppend && File.Exists(path) ? StubSupport.TiffWriter.ReadFrames(File.ReadAllBytes(path)) : new List<Bitmap>();
                     frames.Add(new Bitmap(bmp));
-                    WriteTiff(frames, path);
+                    using (var fs = File.Create(path)) StubSupport.TiffWriter.Write(fs, frames);
                     frames.ForEach(f => f.Dispose());
                 }
                 else
                 {
                     using (var fs = File.Create(path)) Encode(bmp, fs, fmt);
                 }
-            }
-        }
-
-        internal static void WriteTiff(IList<Bitmap> frames, string path)
-        {
-            var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Tiff.Guid);
-            var ps = new EncoderParameters(1);
-            ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-            using (var fs = File.Create(path))
-            {
-                frames[0].Save(fs, codec, ps);
-                for (int i = 1; i < frames.Count; i++)
-                {
-                    ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
-                    frames[0].SaveAdd(frames[i], ps);
-                }
-                ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
-                frames[0].SaveAdd(ps);
             }
         }
     }

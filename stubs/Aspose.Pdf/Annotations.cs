@@ -47,17 +47,16 @@ namespace Aspose.Pdf.Annotations
 
     public sealed class GoToURIAction : PdfAction
     {
-        public string URI { get; set; }
+        internal string URI { get; }
         public GoToURIAction(string uri) { URI = uri; }
     }
 
     public sealed class DefaultAppearance
     {
-        public Text.Font Font { get; }
-        public double FontSize { get; }
-        public System.Drawing.Color TextColor { get; }
+        internal Text.Font Font { get; }
+        internal double FontSize { get; }
+        internal System.Drawing.Color TextColor { get; }
         public DefaultAppearance(Text.Font font, double fontSize, System.Drawing.Color textColor) { Font = font; FontSize = fontSize; TextColor = textColor; }
-        public DefaultAppearance(string fontName, double fontSize, System.Drawing.Color textColor) : this(Text.FontRepository.FindFont(fontName), fontSize, textColor) { }
     }
 
     public sealed class Border
@@ -195,6 +194,9 @@ namespace Aspose.Pdf.Annotations
 
         public Characteristics Characteristics => new Characteristics(this);
 
+        /// <summary>Called when the annotation is put on a page.</summary>
+        internal virtual void Prepare() { }
+
         internal PsArray Reals(params double[] v) => new PsArray(Dict.Owner, v.Select(x => (PdfItem)new PdfReal(x)).ToArray());
 
         internal Point[] GetPoints(string key)
@@ -219,11 +221,51 @@ namespace Aspose.Pdf.Annotations
     {
         internal FreeTextAnnotation(Page page, PsDictionary d) : base(page, d) { }
 
+        readonly DefaultAppearance _appearance;
+
         public FreeTextAnnotation(Page page, Rectangle rect, DefaultAppearance appearance) : base(page, "/FreeText", rect)
         {
+            _appearance = appearance;
             var c = appearance.TextColor;
             Dict.Elements.SetString("/DA", string.Format(CultureInfo.InvariantCulture, "/Helv {0} Tf {1} {2} {3} rg",
                 appearance.FontSize, c.R / 255.0, c.G / 255.0, c.B / 255.0));
+        }
+
+        /// <summary>
+        /// Viewers (and PDFium) draw a free-text annotation from its appearance stream: one is made
+        /// with the text in Helvetica (a standard font, WinAnsi) at the size and colour asked for.
+        /// </summary>
+        internal override void Prepare()
+        {
+            if (_appearance == null || Dict.Elements.ContainsKey("/AP")) return;
+            var r = Rect;
+            var c = _appearance.TextColor;
+            double size = _appearance.FontSize > 0 ? _appearance.FontSize : 10;
+            string text = (Contents ?? "").Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").Replace("\r", " ").Replace("\n", " ");
+            bool italic = _appearance.Font?.Italic ?? false, bold = _appearance.Font?.Bold ?? false;
+            string baseFont = "Helvetica" + (bold && italic ? "-BoldOblique" : bold ? "-Bold" : italic ? "-Oblique" : "");
+            string ops = string.Format(CultureInfo.InvariantCulture, "BT /Helv {0} Tf {1} {2} {3} rg 1 {4} Td ({5}) Tj ET",
+                size, c.R / 255.0, c.G / 255.0, c.B / 255.0, Math.Max(1, (r.Height - size) / 2 + size * 0.22), text);
+            var doc = Page.Document.Pdf;
+            var font = new PsDictionary(doc);
+            font.Elements.SetName("/Type", "/Font");
+            font.Elements.SetName("/Subtype", "/Type1");
+            font.Elements.SetName("/BaseFont", "/" + baseFont);
+            font.Elements.SetName("/Encoding", "/WinAnsiEncoding");
+            var fonts = new PsDictionary(doc);
+            fonts.Elements["/Helv"] = font;
+            var res = new PsDictionary(doc);
+            res.Elements["/Font"] = fonts;
+            var form = new PsDictionary(doc);
+            form.Elements.SetName("/Type", "/XObject");
+            form.Elements.SetName("/Subtype", "/Form");
+            form.Elements["/BBox"] = Reals(0, 0, r.Width, r.Height);
+            form.Elements["/Resources"] = res;
+            form.CreateStream(System.Text.Encoding.GetEncoding(1252).GetBytes(ops));
+            doc.Internals.AddObject(form);
+            var ap = new PsDictionary(doc);
+            ap.Elements["/N"] = form.Reference;
+            Dict.Elements["/AP"] = ap;
         }
     }
 
@@ -344,12 +386,9 @@ namespace Aspose.Pdf.Annotations
             return list;
         }
 
-        public int Count => List().Count;
-
-        public Annotation this[int index] => List()[index - 1];
-
         public void Add(Annotation annotation)
         {
+            annotation.Prepare();
             annotation.Dict.Elements["/P"] = _page.PsPage.Reference;
             Annots(true).Elements.Add(annotation.Dict.Reference ?? (PdfItem)annotation.Dict);
             _page.Touch();
@@ -362,12 +401,6 @@ namespace Aspose.Pdf.Annotations
             for (int i = a.Elements.Count - 1; i >= 0; i--)
                 if (ReferenceEquals(EmbeddedFileCollection.Resolve(a.Elements[i]), annotation.Dict))
                     a.Elements.RemoveAt(i);
-            _page.Touch();
-        }
-
-        public void Delete(int index)
-        {
-            Annots(false)?.Elements.RemoveAt(index - 1);
             _page.Touch();
         }
 

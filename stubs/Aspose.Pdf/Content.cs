@@ -51,13 +51,9 @@ namespace Aspose.Pdf
 
         internal bool HasPending => _before.Count > 0 || _after.Count > 0;
 
-        public int Count => _before.Count + _after.Count;
-
         public void Add(Operator op) { _after.Add(op); Changed(); }
 
         public void Add(Operator[] ops) { _after.AddRange(ops); Changed(); }
-
-        public void Add(ICollection<Operator> ops) { _after.AddRange(ops); Changed(); }
 
         internal void AddRaw(string text) => Add(new RawOperator(text));
 
@@ -65,8 +61,6 @@ namespace Aspose.Pdf
         public void Insert(int index, Operator op) { _before.Insert(Math.Max(0, Math.Min(index - 1, _before.Count)), op); Changed(); }
 
         public void Insert(int index, Operator[] ops) { _before.InsertRange(Math.Max(0, Math.Min(index - 1, _before.Count)), ops); Changed(); }
-
-        public void Insert(int index, IList<Operator> ops) => Insert(index, ops.ToArray());
 
         public void Clear()
         {
@@ -163,9 +157,6 @@ namespace Aspose.Pdf
 
         /// <summary>The resource name without the slash, as written after Do.</summary>
         public string Name { get; }
-
-        public int Width => Dict.Elements.GetInteger("/Width");
-        public int Height => Dict.Elements.GetInteger("/Height");
 
         public ImageFilterType FilterType
         {
@@ -342,7 +333,6 @@ namespace Aspose.Pdf.Operators
     {
         readonly Matrix _m;
         public ConcatenateMatrix(Matrix matrix) { _m = matrix; }
-        public ConcatenateMatrix(double a, double b, double c, double d, double e, double f) { _m = new Matrix(a, b, c, d, e, f); }
         internal override string Pdf => string.Join(" ", _m.Data.Select(Operator.N)) + " cm";
     }
 
@@ -386,7 +376,6 @@ namespace Aspose.Pdf.Operators
     {
         readonly System.Drawing.Color _c;
         public SetRGBColor(System.Drawing.Color color) { _c = color; }
-        public SetRGBColor(double r, double g, double b) { _c = System.Drawing.Color.FromArgb((int)(r * 255), (int)(g * 255), (int)(b * 255)); }
         internal bool Transparent => _c.A == 0;
         internal override string Pdf => _c.A == 0 ? "" : Rgb(_c) + " rg";
     }
@@ -395,7 +384,6 @@ namespace Aspose.Pdf.Operators
     {
         readonly System.Drawing.Color _c;
         public SetRGBColorStroke(System.Drawing.Color color) { _c = color; }
-        public SetRGBColorStroke(double r, double g, double b) { _c = System.Drawing.Color.FromArgb((int)(r * 255), (int)(g * 255), (int)(b * 255)); }
         internal override string Pdf => _c.A == 0 ? "" : Rgb(_c) + " RG";
     }
 }

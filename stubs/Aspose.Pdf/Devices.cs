@@ -29,15 +29,14 @@ namespace Aspose.Pdf.Devices
         public int X { get; set; }
         public int Y { get; set; }
         public Resolution(int value) { X = Y = value; }
-        public Resolution(int x, int y) { X = x; Y = y; }
     }
 
     public sealed class Margins
     {
-        public int Left { get; set; }
-        public int Right { get; set; }
-        public int Top { get; set; }
-        public int Bottom { get; set; }
+        internal int Left { get; }
+        internal int Right { get; }
+        internal int Top { get; }
+        internal int Bottom { get; }
         public Margins() { }
         public Margins(int left, int right, int top, int bottom) { Left = left; Right = right; Top = top; Bottom = bottom; }
     }
@@ -49,9 +48,8 @@ namespace Aspose.Pdf.Devices
     public sealed class TiffSettings
     {
         public CompressionType Compression { get; set; } = CompressionType.LZW;
-        public ColorDepth Depth { get; set; } = ColorDepth.Default;
-        public Margins Margins { get; set; } = new Margins();
-        public TiffSettings() { }
+        internal ColorDepth Depth { get; } = ColorDepth.Default;
+        internal Margins Margins { get; } = new Margins();
         public TiffSettings(ColorDepth colorDepth) { Depth = colorDepth; }
         public TiffSettings(CompressionType compressionType, ColorDepth colorDepth, Margins margins) { Compression = compressionType; Depth = colorDepth; Margins = margins ?? new Margins(); }
     }
@@ -123,7 +121,6 @@ namespace Aspose.Pdf.Devices
     public sealed class BmpDevice : PageDevice
     {
         public BmpDevice(Resolution resolution) : base(resolution) { }
-        public BmpDevice(int width, int height) : base(width, height) { }
         protected override void Encode(Bitmap bmp, Stream output)
         {
             using (var b = To24(bmp)) b.Save(output, ImageFormat.Bmp);
@@ -134,7 +131,6 @@ namespace Aspose.Pdf.Devices
     {
         public PngDevice(Resolution resolution) : base(resolution) { }
         public PngDevice(int width, int height) : base(width, height) { }
-        public PngDevice(int width, int height, Resolution resolution) : base(resolution) { PixelWidth = width; PixelHeight = height; }
         public bool TransparentBackground { get => Transparent; set => Transparent = value; }
         protected override void Encode(Bitmap bmp, Stream output) => bmp.Save(output, ImageFormat.Png);
     }
@@ -142,9 +138,7 @@ namespace Aspose.Pdf.Devices
     public sealed class JpegDevice : PageDevice
     {
         readonly int _quality;
-        public JpegDevice(Resolution resolution) : this(resolution, 100) { }
         public JpegDevice(Resolution resolution, int quality) : base(resolution) { _quality = quality; }
-        public JpegDevice(int width, int height) : base(width, height) { _quality = 100; }
         protected override void Encode(Bitmap bmp, Stream output)
         {
             var ep = new EncoderParameters(1);
@@ -156,8 +150,7 @@ namespace Aspose.Pdf.Devices
     public sealed class TiffDevice : PageDevice
     {
         readonly TiffSettings _settings;
-        public TiffDevice(Resolution resolution) : this(resolution, new TiffSettings()) { }
-        public TiffDevice(Resolution resolution, TiffSettings settings) : base(resolution) { _settings = settings ?? new TiffSettings(); }
+        public TiffDevice(Resolution resolution, TiffSettings settings) : base(resolution) { _settings = settings ?? new TiffSettings(ColorDepth.Default); }
 
         protected override void Encode(Bitmap bmp, Stream output)
         {

@@ -66,7 +66,6 @@ namespace Aspose.Pdf
     {
         internal PsDocument Pdf;
         readonly List<Page> _pages = new List<Page>();
-        string _password;
         internal Tuple<string, string, Permissions, CryptoAlgorithm> _encryption;
         int _changes;
         byte[] _snapshot;
@@ -88,12 +87,6 @@ namespace Aspose.Pdf
 
         public Document(string fileName) : this(File.ReadAllBytes(fileName), null) { }
 
-        public Document(string fileName, string password) : this(File.ReadAllBytes(fileName), password) { }
-
-        public Document(Stream stream) : this(ReadAll(stream), null) { }
-
-        public Document(Stream stream, string password) : this(ReadAll(stream), password) { }
-
         /// <summary>The engine keeps the stream itself; its bytes are read at once.</summary>
         public Document(Stream stream, string password, bool isManagedStream) : this(ReadAll(stream), password) { }
 
@@ -110,7 +103,6 @@ namespace Aspose.Pdf
 
         Document(byte[] data, string password) : this()
         {
-            _password = password;
             OriginalBytes = data;
             Pdf = Open(data, password, out bool encrypted);
             if (encrypted)
@@ -244,14 +236,6 @@ namespace Aspose.Pdf
                 _pages[i].Bind(Pdf.Pages[i]);
             _snapshotAt = _changes;
             return _snapshot;
-        }
-
-        internal void Refresh(byte[] data)
-        {
-            Pdf = PdfReader.Open(new MemoryStream(data), PdfDocumentOpenMode.Modify);
-            for (int i = 0; i < _pages.Count; i++)
-                _pages[i].Bind(Pdf.Pages[i]);
-            Touch();
         }
 
         byte[] Output()
@@ -413,8 +397,6 @@ namespace Aspose.Pdf
             return Insert(Count + 1, w, h);
         }
 
-        public Page Add(Page page) => Insert(Count + 1, page);
-
         /// <summary>Inserts a blank page of the size of the page before it (A4 for the first).</summary>
         public Page Insert(int pageNumber)
         {
@@ -443,19 +425,12 @@ namespace Aspose.Pdf
             return copy;
         }
 
-        public void Delete(int index)
-        {
-            _doc.Pdf.Pages.RemoveAt(index - 1);
-            _doc.PageList.RemoveAt(index - 1);
-            _doc.Touch();
-        }
-
         public IEnumerator<Page> GetEnumerator() => _doc.PageList.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>The document information dictionary (/Info), keys without the leading slash.</summary>
-    public sealed class DocumentInfo : IEnumerable<KeyValuePair<string, string>>
+    public sealed class DocumentInfo
     {
         readonly Document _doc;
         public DocumentInfo(Document document) { _doc = document; }
@@ -489,27 +464,17 @@ namespace Aspose.Pdf
             if (ContainsKey(key)) throw new ArgumentException("An item with the same key has already been added: " + key);
             this[key] = value;
         }
-
-        public IEnumerator<KeyValuePair<string, string>> GetEnumerator()
-        {
-            foreach (var k in Info.Elements.Keys)
-                yield return new KeyValuePair<string, string>(k.TrimStart('/'), Info.Elements.GetString(k));
-        }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public sealed class FileParams
     {
         public DateTime ModDate { get; set; }
-        public DateTime CreationDate { get; set; }
-        public int Size { get; set; }
     }
 
     /// <summary>An embedded file: its name, its bytes and its parameters.</summary>
     public class FileSpecification
     {
         public string Name { get; set; }
-        public string Description { get; set; }
         public Stream Contents { get; set; }
         public FileParams Params { get; set; } = new FileParams();
 
@@ -518,10 +483,7 @@ namespace Aspose.Pdf
             Contents = contents;
             Name = name;
             Params.ModDate = DateTime.Now;
-            Params.CreationDate = DateTime.Now;
         }
-
-        public FileSpecification(string file) : this(new MemoryStream(File.ReadAllBytes(file)), Path.GetFileName(file)) { }
 
         /// <summary>Reads a /Filespec dictionary and its /EF /F stream.</summary>
         internal static FileSpecification FromPdf(PsDictionary spec, string fallbackName)
@@ -530,7 +492,7 @@ namespace Aspose.Pdf
             if (string.IsNullOrEmpty(name)) name = spec.Elements.GetString("/F");
             if (string.IsNullOrEmpty(name)) name = fallbackName;
             byte[] bytes = new byte[0];
-            var fs = new FileSpecification(new MemoryStream(bytes), name) { Description = spec.Elements.GetString("/Desc") };
+            var fs = new FileSpecification(new MemoryStream(bytes), name);
             var ef = spec.Elements.GetDictionary("/EF");
             var stream = ef?.Elements.GetDictionary("/F") ?? ef?.Elements.GetDictionary("/UF");
             if (stream?.Stream != null)
@@ -539,9 +501,7 @@ namespace Aspose.Pdf
                 bytes = stream.Stream.Value ?? new byte[0];
                 fs.Contents = new MemoryStream(bytes);
                 var prm = stream.Elements.GetDictionary("/Params");
-                fs.Params.Size = bytes.Length;
                 fs.Params.ModDate = PdfDate(prm?.Elements.GetString("/ModDate"));
-                fs.Params.CreationDate = PdfDate(prm?.Elements.GetString("/CreationDate"));
             }
             return fs;
         }
@@ -567,8 +527,6 @@ namespace Aspose.Pdf
 
         PsDictionary Names => _doc.Pdf.Internals.Catalog.Elements.GetDictionary("/Names");
 
-        public int Count => this.Count();
-
         public void Add(FileSpecification file)
         {
             var ms = new MemoryStream();
@@ -578,8 +536,6 @@ namespace Aspose.Pdf
             _doc.Pdf.AddEmbeddedFile(file.Name, ms);
             _doc.Touch();
         }
-
-        public void Add(string key, FileSpecification file) => Add(file);
 
         /// <summary>Removes all document-level attachments.</summary>
         public void Delete()

@@ -27,7 +27,7 @@ namespace Aspose.Pdf.Forms
         internal readonly PsDictionary Dict;
         internal Field(Document doc, PsDictionary dict) { Doc = doc; Dict = dict; }
 
-        public string PartialName => Dict.Elements.GetString("/T");
+        internal string PartialName => Dict.Elements.GetString("/T");
 
         public string FullName
         {
@@ -160,7 +160,6 @@ namespace Aspose.Pdf.Forms
         /// <summary>The field by its full (or partial) name.</summary>
         public Field this[string name] => Fields.FirstOrDefault(f => f.FullName == name) ?? Fields.FirstOrDefault(f => f.PartialName == name);
 
-        public int Count => Fields.Count();
     }
 
     public sealed class SignatureCustomAppearance
@@ -195,7 +194,7 @@ namespace Aspose.Pdf.Security
 
     public enum ValidationMode { None, OnlyCheck, Strict }
 
-    public enum ValidationStatus { Valid, Invalid, Undefined }
+    enum ValidationStatus { Valid, Invalid, Undefined }
 
     public sealed class ValidationOptions
     {
@@ -206,7 +205,7 @@ namespace Aspose.Pdf.Security
 
     public sealed class ValidationResult
     {
-        public ValidationStatus Status { get; internal set; }
+        internal ValidationStatus Status { get; set; }
         public string Message { get; internal set; }
     }
 }
@@ -222,7 +221,7 @@ namespace Aspose.Pdf.Facades
     }
 
     /// <summary>Lists and checks the signatures of a document opened from a file or stream.</summary>
-    public sealed class PdfFileSignature : IDisposable
+    public sealed class PdfFileSignature
     {
         readonly Document _doc;
         public PdfFileSignature(Document document) { _doc = document; }
@@ -292,8 +291,6 @@ namespace Aspose.Pdf.Facades
             }
         }
 
-        public bool VerifySignature(SignatureName signatureName) => VerifySignature(signatureName, null, out _);
-
         /// <summary>The signer's certificate (DER), or null.</summary>
         public Stream ExtractCertificate(SignatureName signatureName)
         {
@@ -302,16 +299,14 @@ namespace Aspose.Pdf.Facades
             return cert == null ? null : new MemoryStream(cert.RawData);
         }
 
-        public void Dispose() { }
     }
 
-    public sealed class PdfFileInfo : IDisposable
+    public sealed class PdfFileInfo
     {
         readonly Document _doc;
         public PdfFileInfo(Document document) { _doc = document; }
         /// <summary>The version as "major.minor".</summary>
         public string GetPdfVersion() => _doc.Version;
-        public void Dispose() { }
     }
 
     /// <summary>Page content resizing.</summary>
@@ -320,10 +315,8 @@ namespace Aspose.Pdf.Facades
         public sealed class ContentsResizeValue
         {
             internal double Value;
-            internal bool Percent;
             public static ContentsResizeValue Units(double value) => new ContentsResizeValue { Value = value };
-            public static ContentsResizeValue Percents(double value) => new ContentsResizeValue { Value = value, Percent = true };
-            internal double Of(double whole) => Percent ? whole * Value / 100 : Value;
+            internal double Of(double whole) => Value;
         }
 
         public sealed class ContentsResizeParameters

@@ -17,13 +17,11 @@ namespace Aspose.Pdf
     /// <summary>The licence object; SetLicense accepts any licence and needs no key.</summary>
     public sealed class License
     {
-        public void SetLicense(string licenseName) { }
         public void SetLicense(Stream licenseStream) { }
-        public bool Embedded { get; set; }
     }
 
     public abstract class LoadOptions { }
-    public sealed class HtmlLoadOptions : LoadOptions { public PageInfo PageInfo { get; set; } = new PageInfo(); public string BasePath { get; set; } }
+    public sealed class HtmlLoadOptions : LoadOptions { public PageInfo PageInfo { get; set; } = new PageInfo(); }
     public sealed class XpsLoadOptions : LoadOptions { }
     public sealed class DjvuLoadOptions : LoadOptions { }
     public sealed class EpubLoadOptions : LoadOptions { }
@@ -43,10 +41,9 @@ namespace Aspose.Pdf
 
     public sealed class TimestampSettings
     {
-        public string ServerUrl { get; }
-        public string BasicAuthCredentials { get; }
-        public DigestHashAlgorithm DigestHashAlgorithm { get; }
-        public TimestampSettings(string serverUrl, string basicAuthCredentials) : this(serverUrl, basicAuthCredentials, DigestHashAlgorithm.Sha256) { }
+        internal string ServerUrl { get; }
+        internal string BasicAuthCredentials { get; }
+        internal DigestHashAlgorithm DigestHashAlgorithm { get; }
         public TimestampSettings(string serverUrl, string basicAuthCredentials, DigestHashAlgorithm digestHashAlgorithm)
         {
             ServerUrl = serverUrl; BasicAuthCredentials = basicAuthCredentials; DigestHashAlgorithm = digestHashAlgorithm;
@@ -209,7 +206,7 @@ namespace Aspose.Pdf.Optimization
         public bool CompressImages { get; set; }
         public int ImageQuality { get; set; } = 100;
         public bool ResizeImages { get; set; }
-        public int MaxResolution { get; set; } = 300;
+        internal int MaxResolution { get; set; } = 300;
         public ImageEncoding Encoding { get; set; }
     }
 
@@ -220,7 +217,6 @@ namespace Aspose.Pdf.Optimization
         public bool LinkDuplicateStreams { get; set; }
         public bool RemoveUnusedObjects { get; set; }
         public bool RemoveUnusedStreams { get; set; }
-        public bool UnembedFonts { get; set; }
         /// <summary>The engine's spelling of the maximum image resolution.</summary>
         public int MaxResoultion { get => ImageCompressionOptions.MaxResolution; set => ImageCompressionOptions.MaxResolution = value; }
         public ImageCompressionOptions ImageCompressionOptions { get; } = new ImageCompressionOptions();

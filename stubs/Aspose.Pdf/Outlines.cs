@@ -16,22 +16,22 @@ namespace Aspose.Pdf
     public sealed class OutlineItemCollection : IEnumerable<OutlineItemCollection>
     {
         internal readonly List<OutlineItemCollection> Items = new List<OutlineItemCollection>();
+        readonly OutlineCollection _outlines;
+        string _title;
+        IAppointment _destination;
+        bool _open;
 
-        public OutlineItemCollection(OutlineCollection outlines) { }
+        public OutlineItemCollection(OutlineCollection outlines) { _outlines = outlines; }
 
-        public string Title { get; set; }
-        public IAppointment Destination { get; set; }
-        public bool Open { get; set; }
+        void Touch() => _outlines?.Touch();
+
+        public string Title { get => _title; set { _title = value; Touch(); } }
+        public IAppointment Destination { get => _destination; set { _destination = value; Touch(); } }
+        internal bool Open { get => _open; set { _open = value; Touch(); } }
 
         public int Count => Items.Count;
 
-        public void Add(OutlineItemCollection item) => Items.Add(item);
-
-        public void Insert(int index, OutlineItemCollection item) => Items.Insert(index - 1, item);
-
-        public void Delete() => Items.Clear();
-
-        public OutlineItemCollection this[int index] => Items[index - 1];
+        public void Add(OutlineItemCollection item) { Items.Add(item); Touch(); }
 
         public IEnumerator<OutlineItemCollection> GetEnumerator() => Items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -45,13 +45,11 @@ namespace Aspose.Pdf
 
         internal OutlineCollection(Document doc) { _doc = doc; }
 
+        internal void Touch() => _doc.Touch();
+
         public int Count => _items.Count;
 
-        public OutlineItemCollection this[int index] => _items[index - 1];
-
         public void Add(OutlineItemCollection item) { _items.Add(item); _doc.Touch(); }
-
-        public void Delete() { _items.Clear(); _doc.Touch(); }
 
         public IEnumerator<OutlineItemCollection> GetEnumerator() => _items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

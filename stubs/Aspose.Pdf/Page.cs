@@ -68,7 +68,7 @@ namespace Aspose.Pdf
 
         public Matrix(double[] m) : this(m[0], m[1], m[2], m[3], m[4], m[5]) { }
 
-        public double[] Data => new[] { A, B, C, D, E, F };
+        internal double[] Data => new[] { A, B, C, D, E, F };
 
         public Point Transform(Point p) => new Point(A * p.X + C * p.Y + E, B * p.X + D * p.Y + F);
 
@@ -86,7 +86,6 @@ namespace Aspose.Pdf
         public double Bottom { get; set; }
         public double Right { get; set; }
         public double Top { get; set; }
-        public MarginInfo() { }
         public MarginInfo(double left, double bottom, double right, double top) { Left = left; Bottom = bottom; Right = right; Top = top; }
     }
 
@@ -96,7 +95,7 @@ namespace Aspose.Pdf
         readonly Page _page;
         double _w = 595, _h = 842;
         internal PageInfo(Page page) { _page = page; }
-        public PageInfo() { }
+        internal PageInfo() { }
 
         public MarginInfo Margin { get; set; } = new MarginInfo(90, 72, 90, 72);
 
@@ -119,7 +118,7 @@ namespace Aspose.Pdf
     public class Image : BaseParagraph
     {
         public Stream ImageStream { get; set; }
-        public string File { get; set; }
+
     }
 
     public sealed class Paragraphs
@@ -127,7 +126,6 @@ namespace Aspose.Pdf
         readonly Page _page;
         internal readonly List<BaseParagraph> Items = new List<BaseParagraph>();
         internal Paragraphs(Page page) { _page = page; }
-        public int Count => Items.Count;
         public void Add(BaseParagraph paragraph) { Items.Add(paragraph); _page.Touch(); }
     }
 
@@ -176,8 +174,6 @@ namespace Aspose.Pdf
             get => Rectangle.From(PsPage.HasArtBox ? PsPage.ArtBox : (PsPage.HasCropBox ? PsPage.CropBox : PsPage.MediaBox));
             set { PsPage.ArtBox = value.ToPs(); Touch(); }
         }
-
-        public Rectangle Rect => CropBox;
 
         public Rotation Rotate
         {
@@ -275,7 +271,7 @@ namespace Aspose.Pdf
 
         void DrawParagraphImage(XGraphics gfx, Image img, double h)
         {
-            Stream s = img.ImageStream ?? (img.File != null ? new MemoryStream(System.IO.File.ReadAllBytes(img.File)) : null);
+            Stream s = img.ImageStream;
             if (s == null || s.Length == 0) return;
             s.Position = 0;
             var bytes = new MemoryStream();

@@ -13,7 +13,7 @@ using SDP = System.Drawing.Printing;
 
 namespace Aspose.Pdf.Printing
 {
-    public enum PrintRange { AllPages, SomePages, Selection, CurrentPage }
+    public enum PrintRange { AllPages, SomePages }
 
     public enum Duplex { Default = -1, Simplex = 1, Vertical = 2, Horizontal = 3 }
 

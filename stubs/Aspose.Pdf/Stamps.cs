@@ -21,8 +21,6 @@ namespace Aspose.Pdf
         public double Opacity { get; set; } = 1;
         /// <summary>Degrees, counter-clockwise.</summary>
         public double RotateAngle { get; set; }
-        public HorizontalAlignment HorizontalAlignment { get; set; }
-        public VerticalAlignment VerticalAlignment { get; set; }
 
         internal virtual void Prepare(Page page) { }
         internal virtual void Draw(Page page, XGraphics gfx, double pageHeight) { }
@@ -42,8 +40,6 @@ namespace Aspose.Pdf
                 Height = xi.PointHeight;
             }
         }
-
-        public ImageStamp(string file) : this(new MemoryStream(File.ReadAllBytes(file))) { }
 
         /// <summary>
         /// Writes the image as operators: the image is scaled to Width x Height, rotated about its

@@ -16,15 +16,12 @@ namespace Aspose.Pdf
         Color(System.Drawing.Color c) { Value = c; }
 
         public static Color FromRgb(System.Drawing.Color color) => new Color(color);
-        public static Color FromRgb(double r, double g, double b) => new Color(System.Drawing.Color.FromArgb(Clamp(r), Clamp(g), Clamp(b)));
-        public static Color FromArgb(int a, int r, int g, int b) => new Color(System.Drawing.Color.FromArgb(a, r, g, b));
+        internal static Color FromRgb(double r, double g, double b) => new Color(System.Drawing.Color.FromArgb(Clamp(r), Clamp(g), Clamp(b)));
         public static Color Transparent => new Color(System.Drawing.Color.Transparent);
-        public static Color Black => new Color(System.Drawing.Color.Black);
-        public static Color White => new Color(System.Drawing.Color.White);
+        internal static Color Black => new Color(System.Drawing.Color.Black);
 
         static int Clamp(double v) => Math.Max(0, Math.Min(255, (int)Math.Round(v * 255)));
 
-        public System.Drawing.Color ToRgb() => Value;
         internal bool IsTransparent => Value.A == 0;
         internal XColor X => XColor.FromArgb(Value.A, Value.R, Value.G, Value.B);
     }
@@ -33,7 +30,7 @@ namespace Aspose.Pdf
 
     public sealed class WebHyperlink : Hyperlink
     {
-        public string Url { get; set; }
+        internal string Url { get; }
         public WebHyperlink(string url) { Url = url; }
     }
 }
@@ -51,7 +48,6 @@ namespace Aspose.Pdf.Text
 
         internal Font(string name)
         {
-            FontName = name;
             string n = name ?? "Arial";
             string lower = n.ToLowerInvariant();
             Bold = lower.Contains("bold");
@@ -63,8 +59,6 @@ namespace Aspose.Pdf.Text
             }
             Family = n.Trim();
         }
-
-        public string FontName { get; }
 
         internal XFont XFont(double size, FontStyles style = FontStyles.Regular)
         {
@@ -92,7 +86,6 @@ namespace Aspose.Pdf.Text
     public static class FontRepository
     {
         public static Font FindFont(string fontName) => new Font(string.IsNullOrEmpty(fontName) ? "Arial" : fontName);
-        public static Font FindFont(string fontName, FontStyles style) => FindFont(fontName);
     }
 
     public sealed class Position
@@ -122,7 +115,6 @@ namespace Aspose.Pdf.Text
     /// <summary>One line of text at a position (its lower-left corner) on a page.</summary>
     public class TextFragment : BaseParagraph
     {
-        public TextFragment() : this("") { }
         public TextFragment(string text) { Text = text; }
 
         public string Text { get; set; }

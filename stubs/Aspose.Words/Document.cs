@@ -355,9 +355,18 @@ namespace Aspose.Words
             tmp.Children.Clear();
             Readers.ReadHtml(tmp, html, null);
             var blocks = tmp.FirstSection.Body.Children.ToList();
+            bool first = true;
             foreach (var b in blocks)
             {
                 var n = _doc.ImportNode(b, true);
+                if (first && n is Paragraph fp)
+                {
+                    // The first paragraph's content goes in at the cursor, as inline HTML does.
+                    foreach (var c in ((CompositeNode)fp).ToList()) _para.AppendChild(c);
+                    first = false;
+                    continue;
+                }
+                first = false;
                 Container.InsertAfter(n, _para);
                 if (n is Paragraph p) _para = p; else NewParagraph();
             }

@@ -116,17 +116,7 @@ namespace Aspose.Words
             try
             {
                 if (bitmaps.Count == 0) throw new InvalidOperationException("No page to save.");
-                if (tiff && bitmaps.Count > 1)
-                {
-                    var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Tiff.Guid);
-                    var ps = new EncoderParameters(1);
-                    ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-                    bitmaps[0].Save(s, codec, ps);
-                    for (int i = 1; i < bitmaps.Count; i++) { ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage); bitmaps[0].SaveAdd(bitmaps[i], ps); }
-                    ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
-                    bitmaps[0].SaveAdd(ps);
-                    return;
-                }
+                if (tiff) { StubSupport.TiffWriter.Write(s, bitmaps); return; }   // libgdiplus cannot add TIFF frames
                 var fmt = o.SaveFormat == SaveFormat.Bmp ? ImageFormat.Bmp : o.SaveFormat == SaveFormat.Jpeg ? ImageFormat.Jpeg : o.SaveFormat == SaveFormat.Gif ? ImageFormat.Gif : tiff ? ImageFormat.Tiff : ImageFormat.Png;
                 if (fmt.Equals(ImageFormat.Bmp) || fmt.Equals(ImageFormat.Jpeg))
                     using (var rgb = new Bitmap(bitmaps[0].Width, bitmaps[0].Height, PixelFormat.Format24bppRgb))

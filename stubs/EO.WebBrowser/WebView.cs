@@ -10,7 +10,8 @@ using System.Net;
 
 namespace EO.WebBrowser
 {
-    public enum PrintResult { Unknown = 0, OK = 1, Canceled = 2, Failed = 3 }
+    /// <summary>The outcome of Print (the engine casts it to its own EPrintResult: OK 0, Canceled 1, Failed 2).</summary>
+    public enum PrintResult { OK = 0, Canceled = 1, Failed = 2 }
 
     public static class Runtime
     {

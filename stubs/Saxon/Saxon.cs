@@ -56,8 +56,10 @@ namespace Saxon.Api
         /// <summary>Transforms the XML read from input and writes the result to the serializer's stream.</summary>
         public void Transform(Stream input, Serializer destination)
         {
+            var settings = _xslt.OutputSettings.Clone();
+            if (settings.Encoding is System.Text.UTF8Encoding) settings.Encoding = new System.Text.UTF8Encoding(false);   // no byte order mark
             using (var reader = XmlReader.Create(input, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }))
-            using (var writer = XmlWriter.Create(destination.Output, _xslt.OutputSettings))
+            using (var writer = XmlWriter.Create(destination.Output, settings))
                 _xslt.Transform(reader, null, writer, _resolver);
         }
     }

@@ -16,12 +16,12 @@ namespace TaskLauncher.Tests
 	/// Each test is a client call of TaskProcessor.Communicator: the request goes through a real TaskLauncher.exe
 	/// process (beside the tests) and the engine, on files the test makes in its own temp folder.
 	/// </summary>
-	public class TaskLauncherTests : IDisposable
+	public abstract class TaskLauncherTestBase : IDisposable
 	{
 		protected readonly string dir;
 		protected readonly Converter tp = new Converter();
 
-		public TaskLauncherTests()
+		protected TaskLauncherTestBase()
 		{
 			dir = Path.Combine(Path.GetTempPath(), "tltest_" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
@@ -54,6 +54,10 @@ namespace TaskLauncher.Tests
 			return path;
 		}
 
+	}
+
+	public class TaskLauncherTests : TaskLauncherTestBase
+	{
 		static bool Near(Color a, Color b) => Math.Abs(a.R - b.R) < 40 && Math.Abs(a.G - b.G) < 40 && Math.Abs(a.B - b.B) < 40;
 
 		[Fact]
@@ -169,6 +173,90 @@ namespace TaskLauncher.Tests
 		{
 			RC rc = tp.GetPagesCount(Path.Combine(dir, "missing.pdf"), null, out int pages, false, false, null);
 			Assert.Equal(RC.InputFileNotFound, rc);
+		}
+	}
+}
+
+namespace TaskLauncher.Tests
+{
+	/// <summary>
+	/// Transfer jobs against the servers that servers.sh starts on 127.0.0.1 (FTP 2121, SFTP 2222, SMTP 2525,
+	/// IMAP 1143, POP3 1110; user tluser/tlpass; data under $TL_SERVERS_DIR or /tmp/tl_servers).
+	/// </summary>
+	public class TaskLauncherServerTests : TaskLauncherTestBase
+	{
+		const string Host = "127.0.0.1", User = "tluser", Pass = "tlpass";
+		static readonly string ServersDir = Environment.GetEnvironmentVariable("TL_SERVERS_DIR") ?? "/tmp/tl_servers";
+		static string Maildir => Path.Combine(ServersDir, "home", User, "Maildir");
+
+		string MakeTextFile(string name, string text)
+		{
+			var path = Path.Combine(dir, name);
+			File.WriteAllText(path, text);
+			return path;
+		}
+
+		void Upload(Tp_FtpSettings.ProtocolType type, int port, string root)
+		{
+			var name = $"up_{Guid.NewGuid():N}.txt";
+			var files = new List<FtpFileSource> { new FtpFileSource { filepath = MakeTextFile(name, "uploaded " + type), subfolder = "" } };
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = "/", sslMode = SslMode.None };
+			RC rc = tp.UploadFilesToFtp(ftp, ref files);
+			Assert.Equal(RC.Success, rc);
+			var uploaded = Path.Combine(ServersDir, root, name);
+			Assert.True(File.Exists(uploaded), uploaded);
+			Assert.Equal("uploaded " + type, File.ReadAllText(uploaded));
+		}
+
+		[Fact]
+		public void Ftp_UploadsFile() => Upload(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121, "ftp");
+
+		[Fact]
+		public void Sftp_UploadsFile() => Upload(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222, "sftp");
+
+		[Fact]
+		public void Smtp_SendsMessage()
+		{
+			var subject = "TL test " + Guid.NewGuid().ToString("N");
+			var mail = new Tp_SMTPServerSettings
+			{
+				server = Host, port = 2525, sslMode = SslMode.None, authentication = Authentication.Basic, userName = User, password = Pass,
+				fromAddress = "sender@example.org", toAddress = User + "@example.org", subject = subject, body = "Hello from TaskLauncher",
+			};
+			var attachments = new List<string> { MakeTextFile("attachment.txt", "attachment") };
+			RC rc = tp.SendEMail(mail, ref attachments);
+			Assert.Equal(RC.Success, rc);
+			Assert.Contains(Directory.GetFiles(Path.Combine(Maildir, "new")).Concat(Directory.GetFiles(Path.Combine(Maildir, "cur"))),
+				f => File.ReadAllText(f).Contains(subject));
+		}
+
+		Tp_IncomingEMailSettings Mailbox(Tp_IncomingEMailSettings.ServerType type, int port) => new Tp_IncomingEMailSettings
+		{
+			serverType = type, server = Host, port = port, sslMode = SslMode.None, authentication = Authentication.Basic,
+			userName = User, password = Pass, startFolder = "INBOX", getOnlyUnreadMessages = false,
+		};
+
+		[Fact]
+		public void Imap_ListsMailbox()
+		{
+			var query = new IniFile();
+			query.SetString("Query", "Verb", "CheckMailBoxSettings");
+			Mailbox(Tp_IncomingEMailSettings.ServerType.IMAP, 1143).Set(query, "IncomingEMail", "");
+			RC rc = tp.SendCommand(query);
+			Assert.True(rc == RC.Success, query.ToString());
+			Assert.True(query.GetInt("Result", "MsgCount") >= 2, query.ToString());
+			Assert.True(query.GetInt("Result", "Folders") >= 1, query.ToString());
+		}
+
+		[Fact]
+		public void Pop3_ListsAndGetsMessages()
+		{
+			var outFolder = Path.Combine(dir, "pop3");
+			RC rc = tp.GetEMailMessages(Mailbox(Tp_IncomingEMailSettings.ServerType.POP3, 1110), outFolder, out var files);
+			Assert.Equal(RC.Success, rc);
+			Assert.True(files.Count >= 2, string.Join("\n", files));
+			Assert.All(files, f => Assert.True(File.Exists(f.Item1), f.Item1));
+			Assert.Contains(files, f => File.ReadAllText(f.Item1).Contains("Test message 1"));
 		}
 	}
 }
