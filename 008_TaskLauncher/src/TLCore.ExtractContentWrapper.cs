@@ -43,7 +43,11 @@ namespace TaskLauncher
 					return rc;
 				}
 
-				var param = new Archive.ExtractFilesParam { srcPwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd") };
+				var param = new Archive.ExtractFilesParam
+				{
+					extractIncludeMask = new List<string> { "*" },
+					srcPwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd"),
+				};
 				var file = new Archive.Entry { path = filepath, duplicateIndex = -1 };
 				List<Archive.Entry> filesList;
 				if (FilesInfo.IsArchive(filepath))

@@ -931,6 +931,77 @@ namespace CaldaZa
             return RC.EXITCODE_ERROR_OPEN;
         }
 
+        /// <summary>
+        /// Saves the pages of the save settings' range as PDF, XPS or TIFF (Split: one file per
+        /// splitStep pages, otherwise one file), or the whole document as DOCX or text.
+        /// </summary>
+        RC ConvertFileInternal(Document myDoc, Convert_DataExchange dataExchange)
+        {
+            LogMethodEntry();
+            // A null extension means no output filter matches these save settings.
+            string sOutFileExt = Common.GetFileExt(dataExchange.SaveSettings);
+            if (sOutFileExt == null)
+                return RC.OutFiltersNotFound;
+            CMultipageSaveSettings ss = (CMultipageSaveSettings)dataExchange.SaveSettings;
+            try
+            {
+                SaveOptions so;
+                if (ss is CPDFSaveSettings pdfSS)
+                {
+                    so = new PdfSaveOptions
+                    {
+                        Compliance = Utils.FileFormat.PDF.IsPDFA(pdfSS.pdfFormat) ? PdfCompliance.PdfA1b : PdfCompliance.Pdf17,
+                        EncryptionDetails = pdfSS.sDstPassword.IsNullOrEmpty() ? null : new PdfEncryptionDetails(pdfSS.sDstPassword, pdfSS.sDstPassword)
+                    };
+                }
+                else if (ss is CTIFFSaveSettings tiffSS)
+                    so = new ImageSaveOptions(SaveFormat.Tiff) { Resolution = tiffSS.nResolution, ImageColorMode = tiffSS.bGrayScale ? ImageColorMode.Grayscale : ImageColorMode.None };
+                else if (ss is CXPSSaveSettings)
+                    so = SaveOptions.CreateSaveOptions(SaveFormat.Xps);
+                else if (ss is CDOCXSaveSettings)
+                    so = SaveOptions.CreateSaveOptions(SaveFormat.Docx);
+                else if (ss is CTEXTSaveSettings)
+                    so = SaveOptions.CreateSaveOptions(SaveFormat.Text);
+                else
+                    return RC.BadFileType;
+
+                myDoc.UpdatePageLayout();
+                int nTotalPages = myDoc.PageCount;
+                // Zero-based pages of the range; DOCX and text keep the whole document.
+                bool bPaged = so is PdfSaveOptions || so is ImageSaveOptions || ss is CXPSSaveSettings;
+                List<int> pages = bPaged
+                    ? Common.GetPagesListFromRanges(nTotalPages, ss.sPageRange.IsNullOrEmpty() ? "all" : ss.sPageRange, ss.bReverseOrder, ss.nPageRangeSelection, 0, (bool)loadingSettings.GetValue("SkipRepeatedPages"))
+                    : Enumerable.Range(0, nTotalPages).ToList();
+                if (pages == null || pages.Count == 0)
+                    return RC.EXITCODE_ERROR_NO_PAGES_RECOGNIZED;
+
+                int nStep = bPaged && ss.nMultipageMode == EMultipageMode.Split ? Math.Max(1, ss.splitStep) : pages.Count;
+                for (int i = 0; i < pages.Count; i += nStep)
+                {
+                    List<int> part = pages.Skip(i).Take(nStep).ToList();
+                    PathGeneratorInfo pgi = new PathGeneratorInfo(ss.nOverwriteExistingFile, dataExchange.sFile, sOutFileExt, nStep < pages.Count ? part[0] + 1 : 0, ss.sOutFolder, nTotalPages);
+                    string sOutFile = null;
+                    if (!Common.GenerateFilePath(pgi, m_logFilepath, dataExchange.mw, ref sOutFile))
+                    {
+                        // The file exists and is to be kept.
+                        dataExchange.saOutFilesList.Add(new CFileData(sOutFile, 0, default(DateTime), dataExchange.mw.Clone()));
+                        continue;
+                    }
+                    InfoLog("sOutFile = " + sOutFile);
+                    if (bPaged)
+                        so.PageSet = new PageSet(part.ToArray());
+                    myDoc.Save(sOutFile, so);
+                    dataExchange.saOutFilesList.Add(new CFileData(sOutFile, FileTools.GetFileLength(sOutFile), default(DateTime), dataExchange.mw.Clone()));
+                }
+                return RC.EXITCODE_SUCCESS;
+            }
+            catch (Exception exc)
+            {
+                LogException(exc, dataExchange.sFile);
+            }
+            return RC.ConvertFile_Failed;
+        }
+
         public override RC ConvertFile(ref Convert_DataExchange dataExchange, CLoadingSettings ls)
         {
             loadingSettings = ls;

@@ -228,8 +228,8 @@ namespace CaldaZa
 
         /// <summary>
         /// The range written as plain page numbers "1,2,5" (1-based when nStartValue is 1):
-        /// macros and "all", "last", "n-" are expanded against nTotalPages, repeats are dropped
-        /// with bSkipRepeatedPages. Null or empty means all pages; null for an invalid range.
+        /// "all", "last", "n-" are expanded against nTotalPages, repeats are dropped with
+        /// bSkipRepeatedPages. Null or empty means all pages; null for an invalid range.
         /// </summary>
         public static string GetAdoptedPageRange(string sPageRange, int nTotalPages, int nStartValue, bool bSkipRepeatedPages)
         {
@@ -239,16 +239,24 @@ namespace CaldaZa
             return string.Join(",", pages.Select(i => (i + nStartValue).ToString()));
         }
 
-        /// <summary>Zero-based indexes of the range's pages, in the order written; null if invalid.</summary>
+        /// <summary>
+        /// Zero-based indexes of the range's pages, in the order written and with repeats; pages
+        /// past the end are left out. Null if the range is invalid.
+        /// </summary>
         static List<int> GetPagesIndexes(string sPageRange, int nTotalPages, bool bSkipRepeatedPages)
         {
-            if (string.IsNullOrWhiteSpace(sPageRange))
-                sPageRange = Range.sALL;
-            List<int> indexes = null;
-            string sExpanded;
-            if (!PageRangeWrapper.TryExpandPageRangeMacros(sPageRange, nTotalPages, out sExpanded, out indexes, null) &&
-                !PageRangeWrapper.FromStringToIndexes(sPageRange, nTotalPages, ref indexes, false))
-                return null;
+            var indexes = new List<int>();
+            string[] parts = (sPageRange ?? "").Split(new char[] { ',', ';' }).Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
+            if (parts.Length == 0)
+                parts = new string[] { Range.sALL };
+            // Each part is parsed alone, so that a page named twice stays twice in the list.
+            foreach (string part in parts)
+            {
+                List<int> partIndexes = null;
+                if (!PageRangeWrapper.FromStringToIndexes(part, nTotalPages, ref partIndexes, false))
+                    return null;
+                indexes.AddRange(partIndexes);
+            }
             if (bSkipRepeatedPages)
                 indexes = indexes.Distinct().ToList();
             return indexes;
@@ -995,71 +1003,40 @@ namespace CaldaZa
         #region TIFF
 
         /// <summary>
-        /// Writes the pages of the files into one multi-page TIFF (the compression of the
-        /// settings; CCITT for 1-bit pages); the source files are deleted with
-        /// deleteOriginalFiles. An existing target is appended to.
+        /// Writes the pages of the files into one multi-page TIFF through the imaging library
+        /// (002), with the compression of the settings (LZW when none is set); 1-bit pages stay
+        /// 1-bit. An existing target is appended to; the source files are deleted with
+        /// deleteOriginalFiles.
         /// </summary>
         public static RC CombineTIFFFiles(List<ITaskProc.CFileData> files, string sOutFilePath, ITaskProc.CTIFFSaveSettings ss, bool deleteOriginalFiles)
         {
             if (files == null || files.Count == 0 || string.IsNullOrEmpty(sOutFilePath))
                 return RC.InvalidParameter;
-            var frames = new List<Image>();
-            var images = new List<Image>();
-            string sTmp = sOutFilePath + ".tmp";
-            try
+            TiffCompression compression = ss?.ts?.Compression ?? TiffCompression.LZW;
+            var ini = new IniFile();
+            ini.SetInt("Image", "PictureFormat", (int)FileType.Tiff, 0);
+            ini.SetInt("Image", "TiffCompression", (int)(compression == TiffCompression.Undefined ? TiffCompression.LZW : compression), 0);
+            foreach (ITaskProc.CFileData f in files)
             {
-                var sources = new List<string>();
-                if (sOutFilePath.FileExists())
-                    sources.Add(sOutFilePath);
-                sources.AddRange(files.Select(f => f.m_sFileName));
-                foreach (string sFile in sources)
+                if (f.m_sFileName.IsPathEquals(sOutFilePath))
+                    continue;
+                try
                 {
-                    Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(sFile)));
-                    images.Add(img);
-                    int nFrames = img.GetFrameCount(FrameDimension.Page);
-                    for (int i = 0; i < nFrames; i++)
+                    using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(f.m_sFileName))))
                     {
-                        img.SelectActiveFrame(FrameDimension.Page, i);
-                        frames.Add(new Bitmap(img));
-                        if (img.PixelFormat == PixelFormat.Format1bppIndexed)
-                            frames[frames.Count - 1] = ((Bitmap)frames[frames.Count - 1]).Clone(new Rectangle(0, 0, img.Width, img.Height), PixelFormat.Format1bppIndexed);
+                        ini.SetBool("Image", "Append", true, 0);
+                        ini.SetInt("Image", "PixelType", (int)(img.PixelFormat == PixelFormat.Format1bppIndexed ? PixelType.BW : PixelType.RGB24), 0);
+                        RC rc = GPInterfaceNET.GPInterface.SaveToFileViaGP(img, sOutFilePath, ini);
+                        if (rc != RC.OK)
+                            return rc;
                     }
                 }
-
-                ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Tiff.Guid);
-                using (var first = new EncoderParameters(2))
-                using (var next = new EncoderParameters(2))
-                using (var flush = new EncoderParameters(1))
+                catch (Exception ex)
                 {
-                    first.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-                    next.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
-                    flush.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush);
-                    for (int i = 0; i < frames.Count; i++)
-                    {
-                        EncoderParameters ep = i == 0 ? first : next;
-                        ep.Param[1] = new EncoderParameter(Encoder.Compression, (long)GetTiffCompression(ss, frames[i]));
-                        if (i == 0)
-                            frames[0].Save(sTmp, codec, ep);
-                        else
-                            frames[0].SaveAdd(frames[i], ep);
-                    }
-                    frames[0].SaveAdd(flush);
+                    Logging.ErrorMsgToLog(null, "CombineTIFFFiles() failed on '" + f.m_sFileName + "': " + ex.Message);
+                    return RC.eConversionFailed;
                 }
             }
-            catch (Exception ex)
-            {
-                Logging.ErrorMsgToLog(null, "CombineTIFFFiles() failed: " + ex.Message);
-                sTmp.DeleteFile();
-                return RC.eConversionFailed;
-            }
-            finally
-            {
-                frames.ForEach(f => f.Dispose());
-                images.ForEach(f => f.Dispose());
-            }
-
-            if (!FSExtensions.MoveFile(sTmp, sOutFilePath))
-                return RC.eAccessingFileError;
             if (deleteOriginalFiles)
                 foreach (ITaskProc.CFileData f in files)
                     if (!f.m_sFileName.IsPathEquals(sOutFilePath))
@@ -1067,22 +1044,11 @@ namespace CaldaZa
             return RC.Ok;
         }
 
-        static EncoderValue GetTiffCompression(ITaskProc.CTIFFSaveSettings ss, Image frame)
-        {
-            bool bBW = frame.PixelFormat == PixelFormat.Format1bppIndexed;
-            switch (ss?.ts?.Compression ?? TiffCompression.LZW)
-            {
-                case TiffCompression.tcNone: return EncoderValue.CompressionNone;
-                case TiffCompression.Rle: return bBW ? EncoderValue.CompressionRle : EncoderValue.CompressionLZW;
-                case TiffCompression.Fax3: return bBW ? EncoderValue.CompressionCCITT3 : EncoderValue.CompressionLZW;
-                case TiffCompression.Fax4: return bBW ? EncoderValue.CompressionCCITT4 : EncoderValue.CompressionLZW;
-                default: return EncoderValue.CompressionLZW;
-            }
-        }
-
         /// <summary>
-        /// CCITT Group 4 (T.6) coding of an 8-bit gray pixmap, pixels below 128 black, as the
-        /// data of a CCITTFaxDecode stream with K -1, BlackIs1 and Columns = width.
+        /// CCITT Group 4 (T.6) coding of an 8-bit gray pixmap as the data of a CCITTFaxDecode
+        /// stream with K -1, Columns = width, BlackIs1 true and Decode [0 1]: the pixels of 128
+        /// and above are coded as 1 bits, which that dictionary shows white, so the pixels below
+        /// 128 come out black.
         /// </summary>
         public static bool TryEncodeBWBytesToFaxGroup4(MemoryPixmap mp, out byte[] encoded)
         {
@@ -1098,7 +1064,7 @@ namespace CaldaZa
             {
                 System.Runtime.InteropServices.Marshal.Copy(mp.Scan0 + y * mp.Stride, row, 0, row.Length);
                 for (int x = 0; x < width; x++)
-                    curLine[x] = row[x] < 128;
+                    curLine[x] = row[x] >= 128;
                 EncodeG4Line(bw, refLine, curLine, width);
                 var t = refLine; refLine = curLine; curLine = t;
             }

@@ -264,7 +264,7 @@ namespace CaldaZa
                     // rasterized. No HTML conversion takes place for it.
                     if (bPdf)
                     {
-                        PathGeneratorInfo pgi = new PathGeneratorInfo((int)(ODFile.EAction)saveSettings.nOverwriteExistingFile,
+                        PathGeneratorInfo pgi = new PathGeneratorInfo(saveSettings.nOverwriteExistingFile,
                                                                                 dataExchange.sFile,
                                                                                 sOutExt,
                                                                                 0,
@@ -405,7 +405,7 @@ namespace CaldaZa
                             }
                         }
 
-                        PathGeneratorInfo pgi = new PathGeneratorInfo((int)(ODFile.EAction)saveSettings.nOverwriteExistingFile,
+                        PathGeneratorInfo pgi = new PathGeneratorInfo(saveSettings.nOverwriteExistingFile,
                                                                                 dataExchange.sFile,
                                                                                 sOutExt,
                                                                                 0,
@@ -577,7 +577,7 @@ namespace CaldaZa
             //If there's a document.title, then Chrome-like pdf prints utilize it, else 'pageNameAndJobName' is used.
             FileType type = default;
             RC rc = CHelperBase.m_FileInfo.GetFileType(dataExchange.sFile, ref type);
-            if (rc == RC.ok && type != (FileType)FileFormat.FileType.ODFileHtmlHyperlink)
+            if (rc == RC.ok && type != FileType.Html)
             {
                 EO.WebBrowser.DOM.Document document = webView.GetDOMWindow()?.document;
                 if (document != null)

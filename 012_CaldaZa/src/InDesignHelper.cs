@@ -244,7 +244,7 @@ namespace CaldaZa
             // is returned, without exporting.
             if (!Common.GenerateFilePath(pgi, m_logFilepath, dataExchange.mw, ref sRenderizedDocFile, 218))
             {
-                dataExchange.saOutFilesList.Add(new CFileData(sRenderizedDocFile, 0, new System.DateTime(), dataExchange.mw.Clone() as MessagesWrapper));
+                dataExchange.saOutFilesList.Add(new CFileData(sRenderizedDocFile, 0, new System.DateTime(), dataExchange.mw.Clone()));
                 return RC.OK;
             }
 
@@ -255,7 +255,7 @@ namespace CaldaZa
                 {
                     inDesignDoc.Export(IdConstants.idExportFormat.idPDFType, sRenderizedDocFile, false);
                     // The size is read after Export returns; the output is listed only on success.
-                    dataExchange.saOutFilesList.Add(new CFileData(sRenderizedDocFile, FileTools.GetFileLength(sRenderizedDocFile), new System.DateTime(), dataExchange.mw.Clone() as MessagesWrapper));
+                    dataExchange.saOutFilesList.Add(new CFileData(sRenderizedDocFile, FileTools.GetFileLength(sRenderizedDocFile), new System.DateTime(), dataExchange.mw.Clone()));
                     rc = RC.OK;
                 }
                 else

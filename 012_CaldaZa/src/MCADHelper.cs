@@ -52,9 +52,9 @@ namespace CaldaZa
             string str2 = null;
             // When path generation returns false, the expected output path is still recorded with
             // zero length and reported as success, without saving anything.
-            if (!Common.GenerateFilePath(info, this.m_logFilepath, (ManualWaitings) dataExchange.mw, ref str2, 0xda))
+            if (!Common.GenerateFilePath(info, this.m_logFilepath, dataExchange.mw, ref str2, 0xda))
             {
-                dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(str2, 0L, new DateTime(), (ManualWaitings) dataExchange.mw.Clone(), 0, new DateTime(), -1));
+                dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(str2, 0L, new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
                 return RC.cSuccess;
             }
             try
@@ -68,7 +68,7 @@ namespace CaldaZa
                 mcadWorksheet.SaveAs(str2);
                 // Waits one second after SaveAs before reading the file length.
                 Thread.Sleep(0x3e8);
-                dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(str2, FileTools.GetFileLength(str2), new DateTime(), (ManualWaitings) dataExchange.mw.Clone(), 0, new DateTime(), -1));
+                dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(str2, FileTools.GetFileLength(str2), new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
                 rc = RC.cSuccess;
             }
             catch (Exception exception)

@@ -653,7 +653,7 @@ namespace CaldaZa
                         Utils.AppsInfo.AppItemInfo appItemInfo = appInfo.GetAppInfo(Utils.AppId.OpenOffice);
 
                         if((appItemInfo == null) || (appItemInfo.status != Utils.AppStatus.Healthy))
-                            return Utils.ErrorCodes.ERROR_OPENOFFICEHELPER_MISSING_EXTERNAL_DEPENDENCIES;
+                            return (RC)Utils.ErrorCodes.ERROR_OPENOFFICEHELPER_MISSING_EXTERNAL_DEPENDENCIES;
                     }
 
                     dataExchange.srcFilesList = new List<ITaskProc.EFileType>(26) {

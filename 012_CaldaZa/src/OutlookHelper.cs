@@ -136,7 +136,7 @@ namespace CaldaZa
             }
             try
             {
-                var pdfInfo = new ITaskProc.GetInfo_DataExchange(dataExchange) { sFile = sPdf, sPageRange = dataExchange.sPageRange, nMode = dataExchange.nMode };
+                var pdfInfo = new ITaskProc.GetInfo_DataExchange(dataExchange) { sFile = sPdf, nFileType = FileType.Pdf };
                 rc = run(helper, pdfInfo);
                 if (rc == RC.Success)
                     takeResult(pdfInfo);

@@ -407,7 +407,7 @@ public partial class PDFiumHelper : CPrintingBase
              decimal step = 0;
              if (Common.IsPagesCollageConfigured(dxPrint.PrintSettings))
                 {
-                 if (Common.GetFileType(dataExchange.sFile) != EFileType.RPrinter)
+                 if ((EFileType)Common.GetFileType(dataExchange.sFile) != EFileType.RPrinter)
                     {
                      step = 333.0M / 1000;
                      m_cbData.grains.Add(new CDataCallback.CGrain() { pid = EProcID.ConvertFile, duration = step }); // m_nTotalPagesToProcess
@@ -423,7 +423,7 @@ public partial class PDFiumHelper : CPrintingBase
                 }
              else
                 {
-                 if (Common.GetFileType(dataExchange.sFile) != EFileType.RPrinter)
+                 if ((EFileType)Common.GetFileType(dataExchange.sFile) != EFileType.RPrinter)
                     {
                      step = 5.0M / 10;
                      m_cbData.grains.Add(new CDataCallback.CGrain() { pid = EProcID.ConvertFile, duration = step }); // m_nTotalPagesToProcess

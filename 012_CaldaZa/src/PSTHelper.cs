@@ -220,8 +220,8 @@ namespace CaldaZa
 
                 AddLineToVCard("FN:", oContact.GivenName, ref sVCard);
 
-                AddLineToVCard("ADR;HOME:", oContact.HomeAddress.ReturnEmptyIfNull().Replace("\r\n", "=0D=0A") + ";" + oContact.HomeAddressCity.ReturnEmptyIfNull().Replace("\r\n", "=0D=0A") + ";" + oContact.HomeAddressCountry.ReturnEmptyIfNull().Replace("\r\n", "=0D=0A"), ref sVCard);
-                AddLineToVCard("ADR;WORK:", oContact.BusinessAddress.ReturnEmptyIfNull().Replace("\r\n", "=0D=0A") + ";" + oContact.BusinessAddressCity.ReturnEmptyIfNull().Replace("\r\n", "=0D=0A") + ";" + oContact.BusinessAddressCountry.ReturnEmptyIfNull().Replace("\r\n", "=0D=0A"), ref sVCard);
+                AddLineToVCard("ADR;HOME:", (oContact.HomeAddress ?? "").Replace("\r\n", "=0D=0A") + ";" + (oContact.HomeAddressCity ?? "").Replace("\r\n", "=0D=0A") + ";" + (oContact.HomeAddressCountry ?? "").Replace("\r\n", "=0D=0A"), ref sVCard);
+                AddLineToVCard("ADR;WORK:", (oContact.BusinessAddress ?? "").Replace("\r\n", "=0D=0A") + ";" + (oContact.BusinessAddressCity ?? "").Replace("\r\n", "=0D=0A") + ";" + (oContact.BusinessAddressCountry ?? "").Replace("\r\n", "=0D=0A"), ref sVCard);
                 AddLineToVCard("EMAIL;PREF:", oContact.Email1Address, ref sVCard);
                 AddLineToVCard("EMAIL:", oContact.Email2Address, ref sVCard);
                 AddLineToVCard("ORG:", oContact.CompanyName + ";" + oContact.DepartmentName, ref sVCard);

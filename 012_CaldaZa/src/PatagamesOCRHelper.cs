@@ -413,7 +413,7 @@ namespace CaldaZa {
                         }
 
                         int _nDummy = 0;
-                        PDFiumCommon.RemoveUnusedObjects(doc2, ref _nDummy);
+                        PDFiumCommon.RemoveUnusedObjects000(doc2, ref _nDummy);
 
                         // Stick temporal file to the destination
                         if ( doc2.Pages.Count > 0 )

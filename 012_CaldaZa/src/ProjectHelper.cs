@@ -126,7 +126,7 @@ namespace CaldaZa
             }
             try
             {
-                var pdfInfo = new ITaskProc.GetInfo_DataExchange(dataExchange) { sFile = sPdf, sPageRange = dataExchange.sPageRange };
+                var pdfInfo = new ITaskProc.GetInfo_DataExchange(dataExchange) { sFile = sPdf, nFileType = FileType.Pdf };
                 rc = m_PDFHelper.CalculateTotalPagesQuantity(ref pdfInfo, ls);
                 if (rc == RC.Success)
                     dataExchange.nPages = pdfInfo.nPages;

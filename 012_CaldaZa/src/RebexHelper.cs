@@ -807,7 +807,7 @@ namespace CaldaZa
 
             // The MSG is written straight to the output folder under the source name with a .msg
             // extension, made unique when a file of that name exists.
-            string sMSGFileOut = FileTools.CombinePath(dataExchange.SaveSettings.sOutFolder, FileTools.GetFileName(dataExchange.sFile) + ".msg");
+            string sMSGFileOut = FileTools.CombinePath(((ITaskProc.CSaveSettings)dataExchange.SaveSettings).sOutFolder, FileTools.GetFileName(dataExchange.sFile) + ".msg");
             string sMSGFileOut2 = FileTools.CreateUnicueFileName(ref sMSGFileOut, false);
             try
             {
@@ -997,7 +997,7 @@ namespace CaldaZa
         {
             // An output folder is required for every target format, so it is checked before
             // choosing the format.
-            if (dataExchange.SaveSettings.sOutFolder.IsNullOrEmpty())
+            if (((ITaskProc.CSaveSettings)dataExchange.SaveSettings).sOutFolder.IsNullOrEmpty())
             { 
                 return Utils.RC.OutFolderNotSpecified;
             }

@@ -439,6 +439,7 @@ namespace CaldaZa
                         duration = 1.0m
                     });
 
+            RC rc = RC.InOutResourceNotConnected;
             using (new CHelperCallbackBase.CDocumentCallbackHolder(m_Callback, m_cbData))
             {
                 if (!CHelperCallbackBase.StartGrainCallback(m_Callback, m_cbData, dataExchange.itemsList.Count))
@@ -487,7 +488,7 @@ namespace CaldaZa
 
                 // rc follows the current stage so an exception caught below returns the code of
                 // the step that failed. While Upload is running it is FtpUploadFailed.
-                RC rc = RC.InOutResourceNotConnected;
+                rc = RC.InOutResourceNotConnected;
                 try
                 {
                     rc = Connect(dataExchange, out sftpClient);

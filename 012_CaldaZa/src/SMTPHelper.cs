@@ -62,7 +62,7 @@ namespace CaldaZa
                     {
                         // The timeout is given in minutes and converted to milliseconds, e.g. 2
                         // minutes becomes 120000.
-                        smtp.Timeout = (int)TimeSpan.FromMinutes(dataExchange.timeout).TotalMilliseconds;
+                        smtp.Timeout = (int)TimeSpan.FromMinutes((double)dataExchange.timeout).TotalMilliseconds;
                         // rc is set before each stage so the catch block can report which stage
                         // threw: connect, login, send or disconnect.
                         rc = RC.SMTP_CONNECT_FAILED;
@@ -223,7 +223,7 @@ namespace CaldaZa
             {
                 using (Rebex.Net.Smtp smtp = new Rebex.Net.Smtp())
                 {
-                    smtp.Timeout = (int)TimeSpan.FromMinutes(dataExchange.timeout).TotalMilliseconds;
+                    smtp.Timeout = (int)TimeSpan.FromMinutes((double)dataExchange.timeout).TotalMilliseconds;
                     smtp.Connect(dataExchange.sServerName, nPort, dataExchange.ssl);
                     // Unlike SendSMTPMessages, any authentication value other than None and
                     // OAuth20 signs in with the password.

@@ -382,7 +382,7 @@ namespace CaldaZa
             
             Logging.SpannedMsgToLog(sLogFilePath, "AsposePDFSigner.DoSignPDF() entry point");
             // Succeed
-            return (global::Utils.RC) FCApi.SystemFuncs.RC.RC_TASKSIGN_COMPLETE;
+            return global::Utils.RC.SignFile_OK;
         
         }// !DoSignPDF
 

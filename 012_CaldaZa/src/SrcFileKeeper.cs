@@ -66,7 +66,7 @@ namespace CaldaZa
 			}
 
 			// check file access
-			bool bCanOpenRead = FileTools.CanOpenFile( sFile, FileAccess.Read );
+			bool bCanOpenRead = FileTools.CanOpenFile( sFile, (int)FileAccess.Read );
 
 			Logging.SpannedMsgToLog( m_sLogFilePath,
 				"bUseCopyOfTheSourceFile = " + bUseCopyOfTheSourceFile );

@@ -22,7 +22,7 @@ namespace CaldaZa
 
             LogMethodEntry();
 
-            CSaveSettings oSaveSettings = dataExchange.SaveSettings;
+            CSaveSettings oSaveSettings = (CSaveSettings)dataExchange.SaveSettings;
             string strOutputExtension = Common.GetFileExt(dataExchange.SaveSettings);
             if (strOutputExtension == null)
                 return RC.UnexpectedFormatAssignment;

@@ -103,19 +103,24 @@ namespace WebSupergoo.ABCpdf10.Objects
             int saved = _doc.Page;
             _doc.Page = ID;
             var r = _doc.Rendering;
-            double dpi = r.DotsPerInch;
+            double dpiX = r.DotsPerInchX, dpiY = r.DotsPerInchY;
             r.DotsPerInch = 300;
             byte[] png = r.GetData(".png");
-            r.DotsPerInch = dpi;
+            r.DotsPerInchX = dpiX; r.DotsPerInchY = dpiY;
             var page = _doc.PageOf(ID);
-            page.Contents.Elements.Clear();
-            page.Elements.Remove("/Contents");
-            var res = page.Elements.GetDictionary("/Resources");
-            res?.Elements.Remove("/Font");
             using (var ms = new MemoryStream(png))
             using (var xi = PdfSharp.Drawing.XImage.FromStream(ms))
-            using (var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page, PdfSharp.Drawing.XGraphicsPdfPageOptions.Replace))
-                gfx.DrawImage(xi, 0, 0, page.Width.Point, page.Height.Point);
+            {
+                // The rendered image is upright and covers the visible (crop) area: the page becomes that size, unrotated.
+                double w = xi.PixelWidth * 72.0 / 300, h = xi.PixelHeight * 72.0 / 300;
+                page.Contents.Elements.Clear();
+                page.Elements.Remove("/Rotate");
+                page.Elements.Remove("/CropBox");
+                page.MediaBox = new PdfRectangle(new PdfSharp.Drawing.XPoint(0, 0), new PdfSharp.Drawing.XPoint(w, h));
+                page.Elements.GetDictionary("/Resources")?.Elements.Remove("/Font");
+                using (var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page, PdfSharp.Drawing.XGraphicsPdfPageOptions.Append))
+                    gfx.DrawImage(xi, 0, 0, w, h);
+            }
             _doc.Touch();
             _doc.Page = saved;
         }

@@ -314,11 +314,36 @@ namespace Aspose.Words
 
         CompositeNode Container => _para.ParentNode;
 
-        void NewParagraph()
+        void NewParagraph() => NewParagraphAfter(_para);
+
+        void NewParagraphAfter(Node node)
         {
             var p = new Paragraph(_doc) { ParagraphFormat = ParagraphFormat.Clone() };
-            Container.InsertAfter(p, _para);
+            node.ParentNode.InsertAfter(p, node);
             _para = p;
+        }
+
+        /// <summary>Puts blocks (paragraphs, tables) after the cursor's paragraph; the cursor ends in the last paragraph, or in a new one after a last table.</summary>
+        void InsertBlocks(IEnumerable<Node> blocks, bool firstInline)
+        {
+            Node last = _para;
+            bool first = firstInline;
+            foreach (var b in blocks)
+            {
+                var n = _doc.ImportNode(b, true);
+                if (first && n is Paragraph fp)
+                {
+                    // The first paragraph's content goes in at the cursor, as inline HTML does.
+                    foreach (var c in ((CompositeNode)fp).ToList()) _para.AppendChild(c);
+                    first = false;
+                    continue;
+                }
+                first = false;
+                last.ParentNode.InsertAfter(n, last);
+                last = n;
+                if (n is Paragraph p) _para = p;
+            }
+            if (!(last is Paragraph)) NewParagraphAfter(last);
         }
 
         public void Write(string text)
@@ -343,7 +368,7 @@ namespace Aspose.Words
 
         public Node InsertNode(Node node)
         {
-            if (node is Table || node is Paragraph) { Container.InsertAfter(node, _para); NewParagraph(); }
+            if (node is Table || node is Paragraph) { Container.InsertAfter(node, _para); NewParagraphAfter(node); }
             else _para.AppendChild(node);
             return node;
         }
@@ -354,22 +379,7 @@ namespace Aspose.Words
             var tmp = new Document();
             tmp.Children.Clear();
             Readers.ReadHtml(tmp, html, null);
-            var blocks = tmp.FirstSection.Body.Children.ToList();
-            bool first = true;
-            foreach (var b in blocks)
-            {
-                var n = _doc.ImportNode(b, true);
-                if (first && n is Paragraph fp)
-                {
-                    // The first paragraph's content goes in at the cursor, as inline HTML does.
-                    foreach (var c in ((CompositeNode)fp).ToList()) _para.AppendChild(c);
-                    first = false;
-                    continue;
-                }
-                first = false;
-                Container.InsertAfter(n, _para);
-                if (n is Paragraph p) _para = p; else NewParagraph();
-            }
+            InsertBlocks(tmp.FirstSection.Body.Children.ToList(), true);
         }
 
         public Shape InsertImage(Image image, double width, double height)
@@ -426,13 +436,7 @@ namespace Aspose.Words
         /// <summary>Inserts the blocks of another document at the cursor.</summary>
         public void InsertDocument(Document srcDoc, ImportFormatMode importFormatMode)
         {
-            foreach (var s in srcDoc.Sections)
-                foreach (var b in s.Body.Children.ToList())
-                {
-                    var n = _doc.ImportNode(b, true);
-                    Container.InsertAfter(n, _para);
-                    if (n is Paragraph p) _para = p; else NewParagraph();
-                }
+            InsertBlocks(srcDoc.Sections.SelectMany(sec => sec.Body.Children).ToList(), false);
         }
     }
 }

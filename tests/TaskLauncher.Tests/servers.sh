@@ -2,7 +2,7 @@
 # Test servers of the TaskLauncher tests on 127.0.0.1, from Debian's packages
 # (python3-pyftpdlib python3-asyncssh python3-aiosmtpd dovecot-imapd dovecot-pop3d):
 #   FTP 2121 (pyftpdlib), SFTP 2222 (asyncssh), SMTP 2525 (aiosmtpd, delivers into the mailbox),
-#   IMAP 1143 and POP3 1110 (dovecot, one Maildir).
+#   IMAP 1143 and POP3 1110 (dovecot, one Maildir). The packages are installed when missing (run as root).
 # User "tluser", password "tlpass" on all of them. Data under $TL_SERVERS_DIR (default /tmp/tl_servers):
 #   ftp/ and sftp/ are the server roots, home/tluser/Maildir the mailbox (two messages at start).
 # Usage: servers.sh start|stop
@@ -14,6 +14,10 @@ PY=/usr/bin/python3
 
 start() {
 	stop >/dev/null 2>&1
+	if ! command -v dovecot >/dev/null || ! $PY -c "import pyftpdlib, asyncssh, aiosmtpd" 2>/dev/null; then
+		apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq \
+			python3-pyftpdlib python3-asyncssh python3-aiosmtpd dovecot-imapd dovecot-pop3d >/dev/null || return 1
+	fi
 	rm -rf "$D"; mkdir -p "$D/ftp" "$D/sftp" "$D/run" "$D/home/$U/Maildir/"{new,cur,tmp}
 	for i in 1 2; do
 		printf 'From: sender@example.org\r\nTo: %s@example.org\r\nSubject: Test message %s\r\nMessage-ID: <m%s@example.org>\r\nDate: Mon, 1 Jan 2024 10:00:0%s +0000\r\n\r\nBody %s\r\n' \

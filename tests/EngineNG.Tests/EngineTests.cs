@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using CaldaZa;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf.IO;
+using Utils;
+using Xunit;
+
+namespace CaldaZa.Tests
+{
+	/// <summary>
+	/// The engine through CTaskProc, as TaskLauncher calls it, on files the tests make themselves.
+	/// </summary>
+	public class EngineTests : IDisposable
+	{
+		readonly string dir;
+		readonly CTaskProc tp;
+
+		public EngineTests()
+		{
+			dir = Path.Combine(Path.GetTempPath(), "EngineNG.Tests." + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			tp = CaldaZa.EngineNG.Init(new CTaskProc(), new ITaskProc.CGlobalSettings
+			{
+				m_sTempFolderPath = Path.Combine(dir, "temp"),
+				m_sLogFilePath = Path.Combine(dir, "engine.log")
+			});
+		}
+
+		public void Dispose()
+		{
+			tp.Release();
+			try { Directory.Delete(dir, true); } catch (IOException) { }
+		}
+
+		/// <summary>A PDF with one page per size (in points), each with a black square on it.</summary>
+		string MakePdf(string name, params (double w, double h)[] sizes)
+		{
+			string path = Path.Combine(dir, name);
+			using (var doc = new PdfSharp.Pdf.PdfDocument())
+			{
+				foreach (var (w, h) in sizes)
+				{
+					var page = doc.AddPage();
+					page.Width = XUnit.FromPoint(w);
+					page.Height = XUnit.FromPoint(h);
+					using (var g = XGraphics.FromPdfPage(page))
+						g.DrawRectangle(XBrushes.Black, 20, 20, 100, 100);
+				}
+				doc.Save(path);
+			}
+			return path;
+		}
+
+		string OutFolder(string name)
+		{
+			string path = Path.Combine(dir, name);
+			Directory.CreateDirectory(path);
+			return path;
+		}
+
+		[Fact]
+		public void GetDocInfo_PdfGivesPageCountAndPageSizes()
+		{
+			string pdf = MakePdf("three.pdf", (612, 792), (842, 595), (300, 400));
+			var gi = new ITaskProc.GetInfo_DataExchange
+			{
+				sFile = pdf,
+				sPageRange = "all",
+				nMode = ITaskProc.EGetInfoMode.GetPages | ITaskProc.EGetInfoMode.GetPageSizes
+			};
+
+			Assert.Equal(RC.Success, tp.GetDocInfo(ref gi));
+
+			Assert.Equal(3, gi.nPages);
+			Assert.Equal(new[] { 1, 2, 3 }, gi.pageSizesList.Select(p => p.Item1));
+			// Sizes come in inches.
+			var expected = new[] { new SizeF(8.5f, 11f), new SizeF(842 / 72f, 595 / 72f), new SizeF(300 / 72f, 400 / 72f) };
+			for (int i = 0; i < 3; i++)
+			{
+				Assert.Equal(expected[i].Width, gi.pageSizesList[i].Item2.Width, 2);
+				Assert.Equal(expected[i].Height, gi.pageSizesList[i].Item2.Height, 2);
+			}
+		}
+
+		[Fact]
+		public void ConvertFile_PdfToPngGivesOneImagePerPage()
+		{
+			string pdf = MakePdf("pages.pdf", (144, 72), (72, 144));
+			string outFolder = OutFolder("png");
+			var cd = new ITaskProc.Convert_DataExchange
+			{
+				sFile = pdf,
+				helperID = ITaskProc.EHelperID.PatagamesPdfium,
+				SaveSettings = new ITaskProc.CPNGSaveSettings
+				{
+					sOutFolder = outFolder,
+					sPageRange = "all",
+					nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite,
+					nMultipageMode = ITaskProc.EMultipageMode.Split,
+					nResolution = 72
+				}
+			};
+
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+
+			var files = cd.saOutFilesList.Select(f => f.m_sFileName).ToList();
+			Assert.Equal(2, files.Count);
+			var sizes = new List<Size>();
+			foreach (var f in files)
+			{
+				Assert.True(File.Exists(f), f);
+				using (var img = Image.FromFile(f))
+				{
+					Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, img.RawFormat.Guid);
+					sizes.Add(img.Size);
+				}
+			}
+			// 2 x 1 inch and 1 x 2 inches at 72 dpi.
+			Assert.Contains(new Size(144, 72), sizes);
+			Assert.Contains(new Size(72, 144), sizes);
+		}
+
+		[Fact]
+		public void ConvertFile_TextFileToPdf()
+		{
+			string txt = Path.Combine(dir, "notes.txt");
+			File.WriteAllLines(txt, Enumerable.Range(1, 5).Select(i => "Line number " + i), Encoding.UTF8);
+			string outFolder = OutFolder("txt2pdf");
+			var cd = new ITaskProc.Convert_DataExchange
+			{
+				sFile = txt,
+				helperID = ITaskProc.EHelperID.TEXT,
+				SaveSettings = new ITaskProc.CPDFSaveSettings
+				{
+					sOutFolder = outFolder,
+					sPageRange = "all",
+					nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite
+				}
+			};
+
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+
+			string pdf = Assert.Single(cd.saOutFilesList).m_sFileName;
+			Assert.Equal(".pdf", Path.GetExtension(pdf).ToLowerInvariant());
+			using (var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
+				Assert.True(doc.PageCount >= 1);
+			// The text is in the PDF: the engine reads it back.
+			var gi = new ITaskProc.GetInfo_DataExchange { sFile = pdf, sPageRange = "all", nMode = ITaskProc.EGetInfoMode.GetPages };
+			Assert.Equal(RC.Success, tp.GetDocInfo(ref gi));
+			Assert.True(gi.nPages >= 1);
+		}
+
+		[Fact]
+		public void ExtractEmbeddedFiles_ZipEntriesAreExtracted()
+		{
+			string zip = Path.Combine(dir, "bundle.zip");
+			using (var za = ZipFile.Open(zip, ZipArchiveMode.Create))
+			{
+				using (var w = new StreamWriter(za.CreateEntry("a.txt").Open()))
+					w.Write("first");
+				using (var w = new StreamWriter(za.CreateEntry("sub/b.txt").Open()))
+					w.Write("second");
+			}
+			string outFolder = OutFolder("unzipped");
+			var ed = new ITaskProc.Extract_DataExchange
+			{
+				sFile = zip,
+				sOutFolder = outFolder,
+				helperID = ITaskProc.EHelperID.SharpCompress
+			};
+
+			Assert.Equal(RC.Success, tp.ExtractEmbeddedFiles(ref ed));
+
+			var extracted = ed.saExtractedFilesList.Select(f => f.m_sFileName).ToList();
+			Assert.Equal(2, extracted.Count);
+			Assert.Equal("first", File.ReadAllText(extracted.Single(f => Path.GetFileName(f) == "a.txt")));
+			Assert.Equal("second", File.ReadAllText(extracted.Single(f => Path.GetFileName(f) == "b.txt")));
+		}
+
+		[Fact]
+		public void ConvertFile_PdfPagesRotated()
+		{
+			string pdf = MakePdf("portrait.pdf", (200, 300), (200, 300));
+			string outFolder = OutFolder("rotated");
+			var cd = new ITaskProc.Convert_DataExchange
+			{
+				sFile = pdf,
+				helperID = ITaskProc.EHelperID.PatagamesPdfium,
+				SaveSettings = new ITaskProc.CPDFSaveSettings
+				{
+					sOutFolder = outFolder,
+					sPageRange = "all",
+					nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite
+				},
+				EditOperationsList = { new ITaskProc.CPageRotate { angle = 90, sPageRange = "1" } }
+			};
+
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+
+			string outPdf = Assert.Single(cd.saOutFilesList).m_sFileName;
+			var gi = new ITaskProc.GetInfo_DataExchange { sFile = outPdf, sPageRange = "all", nMode = ITaskProc.EGetInfoMode.GetPages | ITaskProc.EGetInfoMode.GetPageSizes };
+			Assert.Equal(RC.Success, tp.GetDocInfo(ref gi));
+			Assert.Equal(2, gi.nPages);
+			// Page 1 is turned to landscape, page 2 stays portrait.
+			Assert.True(gi.pageSizesList[0].Item2.Width > gi.pageSizesList[0].Item2.Height);
+			Assert.True(gi.pageSizesList[1].Item2.Width < gi.pageSizesList[1].Item2.Height);
+		}
+
+		[Fact]
+		public void ConvertFile_MissingInputFileGivesFileNotFound()
+		{
+			var cd = new ITaskProc.Convert_DataExchange
+			{
+				sFile = Path.Combine(dir, "does-not-exist.pdf"),
+				helperID = ITaskProc.EHelperID.PatagamesPdfium,
+				SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = OutFolder("none"), sPageRange = "all" }
+			};
+
+			Assert.Equal(RC.FileNotFound, tp.ConvertFile(ref cd));
+			Assert.Empty(cd.saOutFilesList);
+		}
+	}
+}
