@@ -153,7 +153,8 @@ namespace TaskLauncher
                 EditOperationsList = GetEditOperations(ini),
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
-            dx.mw.outFileNameTemplate = ini.GetString(Tags.Ini.Query, "OutFileNameTemplate", "{*SrcFilename}{*WorksheetName}{*SrcFileMPageNo}.{*DstFileExt}");
+            // no template: the engine's own names
+            dx.mw.outFileNameTemplate = ini.GetString(Tags.Ini.Query, "OutFileNameTemplate");
             var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");
             if (pwd != null)
                 dx.saPassword.UnionWith(pwd);
@@ -219,8 +220,14 @@ namespace TaskLauncher
             ss.nOverwriteExistingFile = (ITaskProc.ExistingFileActions)ini.GetInt(Converter.IniSection_Convert, "ExistingFileActions", (int)ITaskProc.ExistingFileActions.Overwrite);
 
             var section = $"{Converter.IniSection_OutFormat}_{FormatName(dstf)}";
-            if (ss is ITaskProc.CMultipageSaveSettings ms && ini.EntryExists(section, "MultipageType"))
-                ms.nMultipageMode = (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
+            if (ss is ITaskProc.CMultipageSaveSettings ms)
+            {
+                // PNG, JPEG, BMP and GIF hold one page: one file per page unless the request says otherwise.
+                if (ini.EntryExists(section, "MultipageType"))
+                    ms.nMultipageMode = (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
+                else if (dstf == FileType.Png || dstf == FileType.Jpeg || dstf == FileType.Bmp || dstf == FileType.Gif)
+                    ms.nMultipageMode = ITaskProc.EMultipageMode.Split;
+            }
             if (ss is ITaskProc.CRasterSaveSettings rs)
             {
                 var dpi = ini.GetInt(section, "HorResolution", -1);

@@ -86,16 +86,15 @@ namespace TaskLauncher
             return rc;
         }
 
-        /// <summary> [Result] Unit (points), Pages, P_i = page index, width, height. </summary>
+        /// <summary> [Result] Unit (the engine's: inches), Pages, P_i = page number, width, height. </summary>
         internal RC GetPageSizes(IniFile ini, ref string errorDetails)
         {
             var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetPageSizes);
-            dx.getPageSizeUnits = ITaskProc.EUnitMeasure.points72;
             RC rc = Run(ref dx, ref errorDetails);
             if (rc == RC.Success)
             {
                 var sizes = dx.pageSizesList ?? new List<Tuple<int, System.Drawing.SizeF>>();
-                ini.SetInt(Tags.Ini.Result, "Unit", (int)Measurement.Unit.Point);
+                ini.SetInt(Tags.Ini.Result, "Unit", (int)dx.getPageSizeUnits);
                 ini.SetInt(Tags.Ini.Result, "Pages", sizes.Count);
                 for (int i = 0; i < sizes.Count; i++)
                 {

@@ -80,8 +80,8 @@ namespace TaskLauncher
 					jobIniFile = ini,
 				};
 				dx.mw.srcFilepath = file.path;
-				dx.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate", "{*SrcFilename}{*WorksheetName}{*SrcFileMPageNo}.{*DstFileExt}");
-				dx.mw.attachmentFileNameTemplate = ini.GetString("Query", "AttachedFilenameTemplate", "{*SrcFilename}.{*DstFileExt}");
+				dx.mw.outFileNameTemplate = ini.GetString("Query", "OutFileNameTemplate");
+				dx.mw.attachmentFileNameTemplate = ini.GetString("Query", "AttachedFilenameTemplate");
 				dx.saPassword.UnionWithCheckNull(param.srcPwd);
 				log.ClearTPHelperLog();
 				RC rc = tlc.tpImpl.ExtractEmbeddedFiles(ref dx);

@@ -53,6 +53,12 @@ namespace CaldaZa
         }
 
         /// <summary>As GenerateFilePath, with the name template sFileNameTemplate.</summary>
+        /// <summary>The output path of a file that the external application app writes.</summary>
+        public static bool GenerateFilePath(PathGeneratorInfo pgi, string sLogFilePath, MacrosWrapper mw, ref string sOutFilePath, AppId app)
+        {
+            return GenerateFilePath(pgi, sLogFilePath, mw, ref sOutFilePath);
+        }
+
         public static bool GenerateFilePath(string sFileNameTemplate, PathGeneratorInfo pgi, string sLogFilePath, MacrosWrapper mw, ref string sOutFilePath, int nMaxPathLen = m_nMaxFilePathLen)
         {
             try
@@ -335,11 +341,25 @@ namespace CaldaZa
             return indexes == null ? 0 : indexes.Count;
         }
 
-        /// <summary>Parses the adopted range into a RangesCollection.</summary>
+        /// <summary>
+        /// The range as a RangesCollection: the pages in the order written, runs of following
+        /// pages joined ("1,2,3,7" gives 1-3 and 7). Empty for an invalid range.
+        /// </summary>
         public static RangesCollection GetRange(string sPageRange, int nTotalPages, int nStartValue, bool bSkipRepeatedPages)
         {
             var rc = new RangesCollection();
-            rc.Add(GetAdoptedPageRange(sPageRange, nTotalPages, nStartValue, bSkipRepeatedPages));
+            List<int> indexes = GetPagesIndexes(sPageRange, nTotalPages, bSkipRepeatedPages);
+            if (indexes == null || indexes.Count == 0)
+                return rc;
+            var runs = new List<string>();
+            for (int i = 0; i < indexes.Count; i++)
+            {
+                int first = indexes[i];
+                while (i + 1 < indexes.Count && indexes[i + 1] == indexes[i] + 1)
+                    i++;
+                runs.Add(first == indexes[i] ? (first + nStartValue).ToString() : (first + nStartValue) + "-" + (indexes[i] + nStartValue));
+            }
+            rc.Add(string.Join(",", runs));
             return rc;
         }
 
@@ -658,46 +678,54 @@ namespace CaldaZa
         }
 
         /// <summary>
-        /// Page size and margins for text-like sources from the loading settings of the source
-        /// type (TEXT.*, HTML.*, MSG.*, CAD.* by extension), in PDF units; the page creation size
-        /// of the save settings (pixels at 96 dpi) wins when it is given.
+        /// Page size and margins (in PDF units) for sources that have no page of their own, from
+        /// the loading settings of the source type: plain text TEXT.PaperSize (millimetres) and
+        /// TEXT.PageMargins, HTML PDF.FromHtmlPageSize (inches) and HTML.PageMargins, mail
+        /// PDF.FromMailPageSize (inches) and MSG.PageMargins; margins are in hundredths of an
+        /// inch. The page creation size of the save settings (pixels at 96 dpi) wins when it is
+        /// given. Sizes not given are left as they are (0: the document's own).
         /// </summary>
         public static void FillPageCofiguration(ITaskProc.CMultipageSaveSettings ss, ITaskProc.EHelperID helperID, string sFile, ITaskProc.CLoadingSettings ls,
             ref decimal nWidth, ref decimal nHeight, ref ITaskProc.CPageMargins pm)
         {
-            string sPrefix;
+            string sSizeKey = null, sMarginsKey = null;
+            bool bSizeInMM = false;
             switch (LongPath.GetExtension(sFile ?? "").TrimStart('.').ToLowerInvariant())
             {
+                case "txt":
+                case "text":
+                case "log":
+                case "csv":
+                    sSizeKey = "TEXT.PaperSize";
+                    sMarginsKey = "TEXT.PageMargins";
+                    bSizeInMM = true;
+                    break;
                 case "htm":
                 case "html":
                 case "mht":
                 case "mhtml":
-                    sPrefix = "HTML";
+                    sSizeKey = "PDF.FromHtmlPageSize";
+                    sMarginsKey = "HTML.PageMargins";
                     break;
                 case "msg":
                 case "eml":
                 case "emlx":
-                    sPrefix = "MSG";
-                    break;
-                default:
-                    sPrefix = "TEXT";
+                    sSizeKey = "PDF.FromMailPageSize";
+                    sMarginsKey = "MSG.PageMargins";
                     break;
             }
-            object size = ls?.GetValue(sPrefix + ".PaperSize") ?? ls?.GetValue("TEXT.PaperSize");
-            if (size is ITaskProc.CPageSize pageSize)
+            if (sSizeKey != null && ls?.GetValue(sSizeKey) is ITaskProc.CPageSize pageSize)
             {
-                // TEXT.PaperSize is in millimetres.
                 if (pageSize.width > 0)
-                    nWidth = MM2PDF(pageSize.width);
+                    nWidth = bSizeInMM ? MM2PDF(pageSize.width) : Inches2PDF(pageSize.width);
                 if (pageSize.height > 0)
-                    nHeight = MM2PDF(pageSize.height);
+                    nHeight = bSizeInMM ? MM2PDF(pageSize.height) : Inches2PDF(pageSize.height);
             }
             if (ss != null && ss.pageCreationWidth > 0)
                 nWidth = Pixels2PDF(ss.pageCreationWidth, 96);
             if (ss != null && ss.pageCreationHeight > 0)
                 nHeight = Pixels2PDF(ss.pageCreationHeight, 96);
-            // Margins are kept in hundredths of an inch.
-            if (ls?.GetValue(sPrefix + ".PageMargins") is ITaskProc.CPageMargins margins)
+            if (sMarginsKey != null && ls?.GetValue(sMarginsKey) is ITaskProc.CPageMargins margins)
                 pm = new ITaskProc.CPageMargins(margins.left * 72 / 100, margins.top * 72 / 100, margins.right * 72 / 100, margins.bottom * 72 / 100);
         }
 

@@ -135,7 +135,7 @@ namespace CaldaZa.Tests
 			var cd = new ITaskProc.Convert_DataExchange
 			{
 				sFile = txt,
-				helperID = ITaskProc.EHelperID.TEXT,
+				helperID = ITaskProc.EHelperID.AsposeWords,
 				SaveSettings = new ITaskProc.CPDFSaveSettings
 				{
 					sOutFolder = outFolder,
@@ -150,10 +150,22 @@ namespace CaldaZa.Tests
 			Assert.Equal(".pdf", Path.GetExtension(pdf).ToLowerInvariant());
 			using (var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
 				Assert.True(doc.PageCount >= 1);
-			// The text is in the PDF: the engine reads it back.
-			var gi = new ITaskProc.GetInfo_DataExchange { sFile = pdf, sPageRange = "all", nMode = ITaskProc.EGetInfoMode.GetPages };
-			Assert.Equal(RC.Success, tp.GetDocInfo(ref gi));
-			Assert.True(gi.nPages >= 1);
+			// The text is in the PDF: the engine reads it back out as text.
+			var back = new ITaskProc.Convert_DataExchange
+			{
+				sFile = pdf,
+				helperID = ITaskProc.EHelperID.PatagamesPdfium,
+				SaveSettings = new ITaskProc.CTEXTSaveSettings
+				{
+					sOutFolder = OutFolder("pdf2txt"),
+					sPageRange = "all",
+					nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite
+				}
+			};
+			Assert.Equal(RC.Success, tp.ConvertFile(ref back));
+			string text = File.ReadAllText(Assert.Single(back.saOutFilesList).m_sFileName);
+			Assert.Contains("Line number 1", text);
+			Assert.Contains("Line number 5", text);
 		}
 
 		[Fact]

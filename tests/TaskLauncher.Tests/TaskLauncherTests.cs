@@ -180,14 +180,15 @@ namespace TaskLauncher.Tests
 namespace TaskLauncher.Tests
 {
 	/// <summary>
-	/// Transfer jobs against the servers that servers.sh starts on 127.0.0.1 (FTP 2121, SFTP 2222, SMTP 2525,
-	/// IMAP 1143, POP3 1110; user tluser/tlpass; data under $TL_SERVERS_DIR or /tmp/tl_servers).
+	/// Transfer jobs against the servers that tests/servers/servers.sh starts on 127.0.0.1 (FTP 2121, SFTP 2222,
+	/// SMTP 2525, IMAP 1143, POP3 1110; user tluser/tlpass, whose home holds upload/ and the Maildir; the SMTP sink
+	/// writes the messages it receives into $TL_SERVERS_STATE/smtp-out, by default /tmp/torlaria-servers).
 	/// </summary>
 	public class TaskLauncherServerTests : TaskLauncherTestBase
 	{
 		const string Host = "127.0.0.1", User = "tluser", Pass = "tlpass";
-		static readonly string ServersDir = Environment.GetEnvironmentVariable("TL_SERVERS_DIR") ?? "/tmp/tl_servers";
-		static string Maildir => Path.Combine(ServersDir, "home", User, "Maildir");
+		static readonly string State = Environment.GetEnvironmentVariable("TL_SERVERS_STATE") ?? "/tmp/torlaria-servers";
+		static string Home => File.ReadAllLines("/etc/passwd").Select(l => l.Split(':')).First(f => f[0] == User)[5];
 
 		string MakeTextFile(string name, string text)
 		{
@@ -196,23 +197,24 @@ namespace TaskLauncher.Tests
 			return path;
 		}
 
-		void Upload(Tp_FtpSettings.ProtocolType type, int port, string root)
+		void Upload(Tp_FtpSettings.ProtocolType type, int port)
 		{
 			var name = $"up_{Guid.NewGuid():N}.txt";
+			var upload = Path.Combine(Home, "upload");
 			var files = new List<FtpFileSource> { new FtpFileSource { filepath = MakeTextFile(name, "uploaded " + type), subfolder = "" } };
-			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = "/", sslMode = SslMode.None };
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = upload, sslMode = SslMode.None };
 			RC rc = tp.UploadFilesToFtp(ftp, ref files);
 			Assert.Equal(RC.Success, rc);
-			var uploaded = Path.Combine(ServersDir, root, name);
+			var uploaded = Path.Combine(upload, name);
 			Assert.True(File.Exists(uploaded), uploaded);
 			Assert.Equal("uploaded " + type, File.ReadAllText(uploaded));
 		}
 
 		[Fact]
-		public void Ftp_UploadsFile() => Upload(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121, "ftp");
+		public void Ftp_UploadsFile() => Upload(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121);
 
 		[Fact]
-		public void Sftp_UploadsFile() => Upload(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222, "sftp");
+		public void Sftp_UploadsFile() => Upload(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222);
 
 		[Fact]
 		public void Smtp_SendsMessage()
@@ -226,8 +228,9 @@ namespace TaskLauncher.Tests
 			var attachments = new List<string> { MakeTextFile("attachment.txt", "attachment") };
 			RC rc = tp.SendEMail(mail, ref attachments);
 			Assert.Equal(RC.Success, rc);
-			Assert.Contains(Directory.GetFiles(Path.Combine(Maildir, "new")).Concat(Directory.GetFiles(Path.Combine(Maildir, "cur"))),
-				f => File.ReadAllText(f).Contains(subject));
+			var sent = Directory.GetFiles(Path.Combine(State, "smtp-out"), "*.eml").Select(File.ReadAllText).FirstOrDefault(t => t.Contains(subject));
+			Assert.NotNull(sent);
+			Assert.Contains("attachment.txt", sent);
 		}
 
 		Tp_IncomingEMailSettings Mailbox(Tp_IncomingEMailSettings.ServerType type, int port) => new Tp_IncomingEMailSettings

@@ -8,7 +8,8 @@
 #               $STATE/smtp-out/NNNNNN.eml, its envelope to NNNNNN.env
 # One user for all: tluser / tlpass (a system user, made with useradd when missing). Its home is the FTP and
 # SFTP start folder and holds, after each start: download/hello.txt, an empty upload/, and Maildir/ with two
-# messages ("Test message 1", plain; "Test message 2", with an attachment hello.txt), unread.
+# messages in INBOX ("Test message 1", plain; "Test message 2", with an attachment hello.txt), unread, and an
+# empty subscribed folder Archive.
 # Usage (as root): servers.sh start | stop
 #   start installs the missing packages (apt-get), starts each daemon in its foreground mode as a background
 #   process with its own configuration in $STATE, saves its PID there and prints "NAME PORT ready|failed";
@@ -82,7 +83,8 @@ message() { # NUMBER: one message of the seeded mailbox, CRLF line ends
 
 seed_home() { # the user's files and mailbox, as new at every start
 	find "$H" -mindepth 1 -maxdepth 1 ! -name '.*' -exec rm -rf {} +
-	mkdir -p "$H/download" "$H/upload" "$H/Maildir/cur" "$H/Maildir/new" "$H/Maildir/tmp"
+	mkdir -p "$H/download" "$H/upload" "$H/Maildir/"{cur,new,tmp} "$H/Maildir/.Archive/"{cur,new,tmp}
+	printf 'INBOX\nArchive\n' > "$H/Maildir/subscriptions"
 	printf 'Hello from the test server.\n' > "$H/download/hello.txt"
 	local n now
 	now=$(date +%s)
@@ -142,6 +144,7 @@ force_local_logins_ssl=NO
 force_local_data_ssl=NO
 allow_anon_ssl=NO
 require_ssl_reuse=NO
+strict_ssl_read_eof=NO
 ssl_tlsv1=NO
 ssl_sslv2=NO
 ssl_sslv3=NO

@@ -377,6 +377,10 @@ namespace Rebex.Mail
 
         public string FileName => Entity.FileName;
 
+        public string ContentId => Entity.ContentId;
+
+        public string MediaType => Entity.ContentType.MimeType;
+
         public long GetContentLength() => Parts.Length(Entity);
 
         public void Save(string path) => Parts.Save(Entity, path);
