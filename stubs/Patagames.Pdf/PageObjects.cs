@@ -184,9 +184,12 @@ namespace Patagames.Pdf.Net
             var o = new PdfTextObject { Document = font.Document };
             o.Handle = Native.FPDFPageObj_CreateTextObj(font.Document.Handle, font.Handle, fontSize);
             Native.FPDFText_SetText(o.Handle, text ?? "");
+            o._text = text ?? "";
             o.Transform(1, 0, 0, 1, x, y);
             return o;
         }
+
+        string _text;         // the text set here: PDFium reads a text object's text only through a page
 
         float _scale = 1;     // PDFium cannot change a text object's font size: a new size scales the text matrix
 
@@ -219,7 +222,9 @@ namespace Patagames.Pdf.Net
         {
             get
             {
-                IntPtr textPage = Page != null ? Page.Text.Handle : IntPtr.Zero;
+                if (Page == null)
+                    return _text ?? "";
+                IntPtr textPage = Page.Text.Handle;
                 return Native.GetUtf16((b, l) => Native.FPDFTextObj_GetText(Handle, textPage, b, l));
             }
         }
@@ -230,7 +235,7 @@ namespace Patagames.Pdf.Net
             var o = new PdfTextObject { Document = doc };
             o.Handle = Native.FPDFPageObj_CreateTextObj(doc.Handle, Native.FPDFTextObj_GetFont(Handle), NativeFontSize);
             o._scale = _scale;
-            Native.FPDFText_SetText(o.Handle, TextUnicode);
+            Native.FPDFText_SetText(o.Handle, o._text = TextUnicode);
             o.SetMatrix(GetMatrix());
             o.FillColor = FillColor;
             o.StrokeColor = StrokeColor;

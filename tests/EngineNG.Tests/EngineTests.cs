@@ -135,7 +135,7 @@ namespace CaldaZa.Tests
 			var cd = new ITaskProc.Convert_DataExchange
 			{
 				sFile = txt,
-				helperID = ITaskProc.EHelperID.AsposeWords,
+				helperID = ITaskProc.EHelperID.TEXT,
 				SaveSettings = new ITaskProc.CPDFSaveSettings
 				{
 					sOutFolder = outFolder,
