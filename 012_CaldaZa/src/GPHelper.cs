@@ -1164,7 +1164,7 @@ namespace CaldaZa
 						stf.yres = (float)pngss.ps.VerResolution;
 
 					// The flate level is held as a percentage; the library takes 0–9.
-					GPInterface.XNG_Details details = new GPInterface.XNG_Details(PercentTo0_9((int)pngss.ps.FlateCompressionLevel.Value));
+					GPInterface.XNG_Details details = new GPInterface.XNG_Details(pngss.ps.FlateCompressionLevel is int pfl ? PercentTo0_9(pfl) : -1); // null: the library's default level
 					stf.formatDetails = Marshal.AllocHGlobal(Marshal.SizeOf(details));
 					Marshal.StructureToPtr(details, stf.formatDetails, false);
 				}
@@ -1205,7 +1205,7 @@ namespace CaldaZa
 					}
 					GPInterface.TIFF_Details details = new GPInterface.TIFF_Details((int)tiffss.ts.Compression)
 					{
-						flateCompressionLevel = PercentTo0_9((int)tiffss.ts.FlateCompressionLevel.Value),
+						flateCompressionLevel = tiffss.ts.FlateCompressionLevel is int tfl ? PercentTo0_9(tfl) : -1,
 						jpegQuality = tiffss.ts.JpegQuality,
 						jpegSampling = (int)tiffss.ts.JpegSampling,
 						fillOrder = (int)tiffss.ts.FillOrder,
