@@ -98,6 +98,17 @@ namespace TaskLauncher
             return list;
         }
 
+        /// <summary> Helpers that tell mode (blank pages, barcodes…) of a srcf file, in the order they are tried. </summary>
+        internal List<ITaskProc.EHelperID> GetInfoHelpers(FileType srcf, ITaskProc.EGetInfoMode mode)
+        {
+            var src = (ITaskProc.EFileType)(int)srcf;
+            return AllHelpers().Where(h =>
+            {
+                var hinfo = GetHelperInfo(ITaskProc.EProcID.GetDocInfo, h);
+                return hinfo?.srcFilesList != null && hinfo.getInfoMode != null && hinfo.srcFilesList.Contains(src) && hinfo.getInfoMode.Contains(mode);
+            }).ToList();
+        }
+
         internal bool CanConvert(FileType srcf, FileType dstf, out ITaskProc.EHelperID helperID)
         {
             helperID = GetHelpers(srcf, dstf).DefaultIfEmpty(ITaskProc.EHelperID.Unknown).First();
@@ -172,12 +183,12 @@ namespace TaskLauncher
                 dx.bCanTryAnotherHelper = true;
                 dx.saOutFilesList.Clear();
                 this.tlc.log.ClearTPHelperLog();
-                this.tlc.log.Info($"Convert {Name(srcf)} → {Name(dstf)} with {helperID}");
+                this.tlc.log.Info($"Convert {Name(srcf)} → {Name(dstf)} with {HelperName(helperID)}");
                 rc = this.tlc.tpImpl.ConvertFile(ref dx);
                 this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
                 if (rc == RC.Success || !dx.bCanTryAnotherHelper)
                     break;
-                this.tlc.log.Warning($"{helperID}: {rc.GetDescription()} {dx.lastError}");
+                this.tlc.log.Warning($"{HelperName(helperID)}: {rc.GetDescription()} {dx.lastError}");
             }
 
             if (rc == RC.Success)
@@ -185,6 +196,14 @@ namespace TaskLauncher
             else if (!dx.lastError.IsNullOrEmpty())
                 errorDetails = dx.lastError;
             return rc;
+        }
+
+        /// <summary> The first declared name of a helper id (EHelperID has other spellings as aliases). </summary>
+        internal static string HelperName(ITaskProc.EHelperID h)
+        {
+            var f = typeof(ITaskProc.EHelperID).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+                .FirstOrDefault(x => (ITaskProc.EHelperID)x.GetValue(null) == h);
+            return f?.Name ?? ((int)h).ToString();
         }
 
         /// <summary> The extension that names a file type in messages. </summary>

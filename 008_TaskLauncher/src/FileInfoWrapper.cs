@@ -55,6 +55,44 @@ namespace TaskLauncher
             return rc;
         }
 
+        /// <summary>
+        /// The jobs the engine runs with a given helper (GetFileInfo): the first helper that tells mode of the file's
+        /// type, the next one while the engine allows it.
+        /// </summary>
+        RC RunWithHelper(ref ITaskProc.GetInfo_DataExchange dx, ITaskProc.EGetInfoMode mode, ref string errorDetails)
+        {
+            RC rc = this.tlc.GetFileType(dx.sFile, out FileType ft, out _);
+            if (rc != RC.Success)
+            {
+                errorDetails = $"Unknown type of \"{dx.sFile}\"";
+                return rc;
+            }
+            var helpers = this.tlc.Cfw.GetInfoHelpers(ft, mode);
+            if (helpers.Count == 0)
+            {
+                errorDetails = $"No helper gives {mode} of \"{dx.sFile}\"";
+                return RC.FileFormatNotSupported;
+            }
+            foreach (var helperID in helpers)
+            {
+                dx.helperID = helperID;
+                dx.bCanTryAnotherHelper = true;
+                this.tlc.log.ClearTPHelperLog();
+                rc = this.tlc.tpImpl.GetFileInfo(ref dx);
+                this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
+                if (rc == RC.Success || !dx.bCanTryAnotherHelper)
+                    break;
+            }
+            if (rc == RC.Success)
+                this.tlc.con.Ok(" Ok \n");
+            else
+            {
+                errorDetails = $"{mode} of \"{dx.sFile}\": {rc.GetDescription()}";
+                this.tlc.con.Error($"Error: {errorDetails}\n");
+            }
+            return rc;
+        }
+
         /// <summary> Number of pages of a file; -1 when it cannot be told. </summary>
         internal int FastGetPagesCount(string filepath)
         {
@@ -129,7 +167,7 @@ namespace TaskLauncher
         internal RC GetNotEmptyPages(IniFile ini, ref string errorDetails)
         {
             var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetNotEmptyPages | ITaskProc.EGetInfoMode.GetPages);
-            RC rc = Run(ref dx, ref errorDetails);
+            RC rc = RunWithHelper(ref dx, ITaskProc.EGetInfoMode.GetNotEmptyPages, ref errorDetails);
             ini.SetInt(Tags.Ini.Result, "PagesCount", dx.nPages);
             if (rc == RC.Success)
                 ini.SetString(Tags.Ini.Result, "PageRange", dx.sNotEmptyPages ?? "");
@@ -143,7 +181,7 @@ namespace TaskLauncher
             var formats = ini.GetIntList(Tags.Ini.Query, "BarcodeFormats");
             if (!formats.IsNullOrEmpty())
                 dx.naAcceptableBarcodeFormats = formats;
-            RC rc = Run(ref dx, ref errorDetails);
+            RC rc = RunWithHelper(ref dx, ITaskProc.EGetInfoMode.GetBarcodes, ref errorDetails);
             ini.SetInt(Tags.Ini.Result, "PagesCount", dx.nPages);
             if (rc == RC.Success)
             {

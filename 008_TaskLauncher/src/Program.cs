@@ -41,7 +41,10 @@ namespace TaskLauncher
             {
                 rc = tlc.Setup(ini, iniPath, ref errorDetails);
                 if (rc == RC.Success)
+                {
+                    SetTitle(ini.GetString(Tags.Ini.Query, Tags.Ini.OwnerId));
                     rc = tlc.RunVerb(ini, ref result, ref errorDetails);
+                }
             }
             catch (Exception ex)
             {
@@ -62,6 +65,18 @@ namespace TaskLauncher
                 tlc.con.Error($"Cannot write the result into \"{iniPath}\"\n");
             tlc.con.Print($"Result: {rc.GetDescription()}\n", rc == RC.Success ? 0xFF00FF00 : 0xFFFF0000, 0xFF000000);
             return rc;
+        }
+
+        /// <summary>
+        /// The console window's title names the client ("TaskLauncher … ownerId:FM-…"): the Processor ends the
+        /// TaskLauncher windows its rules left behind by it. Only for a console of its own (not when the output goes
+        /// to a client or a file).
+        /// </summary>
+        static void SetTitle(string ownerId)
+        {
+            if (ownerId.IsNullOrEmpty() || Console.IsOutputRedirected)
+                return;
+            try { Console.Title = $"{TLCore.AppName} ownerId:{ownerId}"; } catch (Exception) { }
         }
 
         /// <summary> Output written so far is shown at once (the console is the UI of TaskLauncher). </summary>

@@ -191,10 +191,14 @@ namespace TaskLauncher
             }
             else
             {
-                var list = new ITaskProc.IMAP_MessagesList_DataExchange { bOnlyUnreadMessages = ims.getOnlyUnreadMessages };
+                // arrivedSince: how long ago (ticks), with a day's margin as the engine's mailbox check; 0: no limit
+                var list = new ITaskProc.IMAP_MessagesList_DataExchange
+                {
+                    bOnlyUnreadMessages = ims.getOnlyUnreadMessages,
+                    arrivedSince = ims.arrivedSince > 0 ? DateTime.Now - TimeSpan.FromTicks(ims.arrivedSince) - TimeSpan.FromDays(1) : new DateTime(1980, 1, 1),
+                    arrivedBefore = DateTime.Now.AddDays(1),
+                };
                 FillImap(list, ims, token);
-                if (ims.arrivedSince > 0)
-                    list.arrivedSince = DateTime.FromBinary(ims.arrivedSince);
                 rc = this.tlc.tpImpl.GetIMAPMessagesList(ref list);
                 var dx = new ITaskProc.IMAP_Messages_DataExchange { sOutFolder = outFolder, nOverwriteExistingFile = ITaskProc.ExistingFileActions.CreateNewFile, bKeepMessageUnread = true };
                 FillImap(dx, ims, token);

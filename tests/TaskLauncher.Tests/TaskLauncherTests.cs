@@ -216,6 +216,20 @@ namespace TaskLauncher.Tests
 		[Fact]
 		public void Sftp_UploadsFile() => Upload(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222);
 
+		[Theory]
+		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
+		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
+		public void FtpAndSftp_DownloadFiles(Tp_FtpSettings.ProtocolType type, int port)
+		{
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.Combine(Home, "download"), sslMode = SslMode.None };
+			var outFolder = Path.Combine(dir, "download");
+			RC rc = tp.GetFtpFiles(ftp, outFolder, out var files);
+			Assert.Equal(RC.Success, rc);
+			var hello = files.SingleOrDefault(f => Path.GetFileName(f) == "hello.txt");
+			Assert.NotNull(hello);
+			Assert.Equal("Hello from the test server.\n", File.ReadAllText(hello));
+		}
+
 		[Fact]
 		public void Smtp_SendsMessage()
 		{
@@ -249,6 +263,24 @@ namespace TaskLauncher.Tests
 			Assert.True(rc == RC.Success, query.ToString());
 			Assert.True(query.GetInt("Result", "MsgCount") >= 2, query.ToString());
 			Assert.True(query.GetInt("Result", "Folders") >= 1, query.ToString());
+		}
+
+		[Fact]
+		public void Imap_GetsMessagesAndMarksThemRead()
+		{
+			var mailbox = Mailbox(Tp_IncomingEMailSettings.ServerType.IMAP, 1143);
+			RC rc = tp.GetEMailMessages(mailbox, Path.Combine(dir, "imap"), out var files);
+			Assert.Equal(RC.Success, rc);
+			Assert.True(files.Count >= 2, string.Join("\n", files));
+			Assert.Contains(files, f => File.ReadAllText(f.Item1).Contains("Test message 2"));
+
+			var actions = files.Select(f => new Tp_EMailPostProcess { uid = f.Item2, action = Tp_IncomingEMailSettings.PostProcessAction.Bypass, markAsRead = true }).ToList();
+			Assert.Equal(RC.Success, tp.DoEMailMessagesAction(mailbox, actions));
+
+			// only unread messages: none left
+			mailbox.getOnlyUnreadMessages = true;
+			Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "imap2"), out var unread));
+			Assert.Empty(unread);
 		}
 
 		[Fact]
