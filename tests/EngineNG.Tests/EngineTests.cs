@@ -16,28 +16,8 @@ namespace CaldaZa.Tests
 	/// <summary>
 	/// The engine through CTaskProc, as TaskLauncher calls it, on files the tests make themselves.
 	/// </summary>
-	public class EngineTests : IDisposable
+	public class EngineTests : EngineTestBase
 	{
-		readonly string dir;
-		readonly CTaskProc tp;
-
-		public EngineTests()
-		{
-			dir = Path.Combine(Path.GetTempPath(), "EngineNG.Tests." + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			tp = CaldaZa.EngineNG.Init(new CTaskProc(), new ITaskProc.CGlobalSettings
-			{
-				m_sTempFolderPath = Path.Combine(dir, "temp"),
-				m_sLogFilePath = Path.Combine(dir, "engine.log")
-			});
-		}
-
-		public void Dispose()
-		{
-			tp.Release();
-			try { Directory.Delete(dir, true); } catch (IOException) { }
-		}
-
 		/// <summary>A PDF with one page per size (in points), each with a black square on it.</summary>
 		string MakePdf(string name, params (double w, double h)[] sizes)
 		{

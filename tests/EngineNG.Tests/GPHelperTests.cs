@@ -15,28 +15,8 @@ namespace CaldaZa.Tests
 	/// <summary>
 	/// The imaging engine (GPInterfaceNET) through CTaskProc and GPHelper, on images the tests make themselves.
 	/// </summary>
-	public class GPHelperTests : IDisposable
+	public class GPHelperTests : EngineTestBase
 	{
-		readonly string dir;
-		readonly CTaskProc tp;
-
-		public GPHelperTests()
-		{
-			dir = Path.Combine(Path.GetTempPath(), "GPHelper.Tests." + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			tp = CaldaZa.EngineNG.Init(new CTaskProc(), new ITaskProc.CGlobalSettings
-			{
-				m_sTempFolderPath = Path.Combine(dir, "temp"),
-				m_sLogFilePath = Path.Combine(dir, "engine.log")
-			});
-		}
-
-		public void Dispose()
-		{
-			tp.Release();
-			try { Directory.Delete(dir, true); } catch (IOException) { }
-		}
-
 		/// <summary>
 		/// A minimal uncompressed little-endian RGB TIFF, one page (IFD) per entry, each page filled with its colour.
 		/// (System.Drawing under Mono cannot write multi-page TIFF.)
