@@ -200,7 +200,7 @@ namespace TaskLauncher
                     smtps.Set(obuffer, Tags.Ini.MailBox, "");
                 obuffer.SaveToFile(filepath);
                 process = Process.Start(
-                    new ProcessStartInfo(LongPath.Combine(AppContext.BaseDirectory, "norralix.exe"), $"\"{filepath}\"")
+                    new ProcessStartInfo(LongPath.Combine(AppContext.BaseDirectory, "NorraLix.exe"), $"\"{filepath}\"")
                     {
                         WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
                     });
