@@ -142,7 +142,6 @@ namespace Rebex.Net
     {
         readonly ImapClient _client = new ImapClient();
         MkFolder _folder;
-        int _unread;
 
         internal static SecureSocketOptions Socket(SslMode mode) =>
             mode == SslMode.Implicit ? SecureSocketOptions.SslOnConnect
@@ -177,13 +176,12 @@ namespace Rebex.Net
             }
         }
 
-        public ImapFolder CurrentFolder => _folder == null ? null : new ImapFolder(_folder, _unread);
+        public ImapFolder CurrentFolder => _folder == null ? null : new ImapFolder(_folder, _folder.Search(SearchQuery.NotSeen).Count);
 
         public void SelectFolder(string folderName)
         {
             MkFolder folder = Find(folderName);
             folder.Open(FolderAccess.ReadWrite);
-            _unread = folder.Search(SearchQuery.NotSeen).Count;
             _folder = folder;
         }
 
