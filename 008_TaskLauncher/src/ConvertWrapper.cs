@@ -98,6 +98,25 @@ namespace TaskLauncher
             return list;
         }
 
+        /// <summary>
+        /// Runs the job with each helper in turn until one succeeds or the engine says that no other helper
+        /// may try (dx.bCanTryAnotherHelper); run sets the helper into the job's data and runs it.
+        /// </summary>
+        internal RC TryHelpers(List<ITaskProc.EHelperID> helpers, ITaskProc.CDataExchange dx, Func<ITaskProc.EHelperID, RC> run)
+        {
+            RC rc = RC.FileFormatNotSupported;
+            foreach (var helperID in helpers)
+            {
+                dx.bCanTryAnotherHelper = true;
+                this.tlc.log.ClearTPHelperLog();
+                rc = run(helperID);
+                this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
+                if (rc == RC.Success || !dx.bCanTryAnotherHelper)
+                    break;
+            }
+            return rc;
+        }
+
         /// <summary> Helpers that tell mode (blank pages, barcodes…) of a srcf file, in the order they are tried. </summary>
         internal List<ITaskProc.EHelperID> GetInfoHelpers(FileType srcf, ITaskProc.EGetInfoMode mode)
         {
@@ -177,19 +196,16 @@ namespace TaskLauncher
                 return RC.FileFormatNotSupported;
             }
 
-            foreach (var helperID in helpers)
+            rc = TryHelpers(helpers, dx, helperID =>
             {
                 dx.helperID = helperID;
-                dx.bCanTryAnotherHelper = true;
                 dx.saOutFilesList.Clear();
-                this.tlc.log.ClearTPHelperLog();
                 this.tlc.log.Info($"Convert {Name(srcf)} → {Name(dstf)} with {HelperName(helperID)}");
-                rc = this.tlc.tpImpl.ConvertFile(ref dx);
-                this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
-                if (rc == RC.Success || !dx.bCanTryAnotherHelper)
-                    break;
-                this.tlc.log.Warning($"{HelperName(helperID)}: {rc.GetDescription()} {dx.lastError}");
-            }
+                RC hrc = this.tlc.tpImpl.ConvertFile(ref dx);
+                if (hrc != RC.Success && dx.bCanTryAnotherHelper)
+                    this.tlc.log.Warning($"{HelperName(helperID)}: {hrc.GetDescription()} {dx.lastError}");
+                return hrc;
+            });
 
             if (rc == RC.Success)
                 outFiles.AddRange(dx.saOutFilesList.Select(f => new Tp_ConvertedFile { filepath = f.m_sFileName, fileType = dstf }));

@@ -73,16 +73,13 @@ namespace TaskLauncher
                 errorDetails = $"No helper gives {mode} of \"{dx.sFile}\"";
                 return RC.FileFormatNotSupported;
             }
-            foreach (var helperID in helpers)
+            var info = dx;
+            rc = this.tlc.Cfw.TryHelpers(helpers, info, helperID =>
             {
-                dx.helperID = helperID;
-                dx.bCanTryAnotherHelper = true;
-                this.tlc.log.ClearTPHelperLog();
-                rc = this.tlc.tpImpl.GetFileInfo(ref dx);
-                this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
-                if (rc == RC.Success || !dx.bCanTryAnotherHelper)
-                    break;
-            }
+                info.helperID = helperID;
+                return this.tlc.tpImpl.GetFileInfo(ref info);
+            });
+            dx = info;
             if (rc == RC.Success)
                 this.tlc.con.Ok(" Ok \n");
             else

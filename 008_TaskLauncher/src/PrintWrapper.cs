@@ -72,16 +72,11 @@ namespace TaskLauncher
                 errorDetails = $"No helper prints {ft}";
                 return RC.FileFormatNotSupported;
             }
-            foreach (var helperID in helpers)
+            rc = tlc.Cfw.TryHelpers(helpers, dx, helperID =>
             {
                 dx.helperID = helperID;
-                dx.bCanTryAnotherHelper = true;
-                tlc.log.ClearTPHelperLog();
-                rc = tlc.tpImpl.PrintFile(ref dx);
-                tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
-                if (rc == RC.Success || !dx.bCanTryAnotherHelper)
-                    break;
-            }
+                return tlc.tpImpl.PrintFile(ref dx);
+            });
             if (rc == RC.Success)
             {
                 tlc.con.Ok($"Printed {dx.nPrintedPages} page(s)\n");

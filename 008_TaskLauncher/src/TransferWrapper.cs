@@ -40,6 +40,12 @@ namespace TaskLauncher
                 : m == ExistingFileMode.Skip ? ITaskProc.ExistingFileActions.Skip : ITaskProc.ExistingFileActions.CreateNewFile;
         }
 
+        /// <summary> The FTP security mode; Auto is implicit TLS on port 990, else explicit. </summary>
+        static ITaskProc.SslMode ToEngine(Tp_FtpSettings ftp)
+        {
+            return (ITaskProc.SslMode)(ftp.sslMode == SslMode.Auto ? (ftp.port == 990 ? SslMode.Implicit : SslMode.Explicit) : ftp.sslMode);
+        }
+
         /// <summary> Items to download: each include mask (all files when none) in the start folder. </summary>
         static List<ITaskProc.CFTPItem> DownloadItems(Tp_FtpSettings ftp, string outFolder)
         {
@@ -80,7 +86,7 @@ namespace TaskLauncher
                 var dx = new ITaskProc.FTP_Items_DataExchange
                 {
                     sHostName = ftp.hostName, nServerPort = ftp.port, sUserName = ftp.userName, sPassword = ftp.password,
-                    ssl = (ITaskProc.SslMode)(ftp.sslMode == SslMode.Auto ? (ftp.port == 990 ? SslMode.Implicit : SslMode.Explicit) : ftp.sslMode),
+                    ssl = ToEngine(ftp),
                     sOutFolder = outFolder, itemsList = DownloadItems(ftp, outFolder), deleteEmptySubfolders = ftp.deleteEmptySubfolders,
                 };
                 rc = this.tlc.tpImpl.GetFTPItems(ref dx);
@@ -130,7 +136,7 @@ namespace TaskLauncher
                 var dx = new ITaskProc.FTP_UploadItems_DataExchange
                 {
                     sHostName = ftp.hostName, nServerPort = ftp.port, sUserName = ftp.userName, sPassword = ftp.password,
-                    ssl = (ITaskProc.SslMode)(ftp.sslMode == SslMode.Auto ? (ftp.port == 990 ? SslMode.Implicit : SslMode.Explicit) : ftp.sslMode),
+                    ssl = ToEngine(ftp),
                     itemsList = items,
                 };
                 rc = this.tlc.tpImpl.UploadFTPItems(ref dx);

@@ -105,6 +105,18 @@ namespace CaldaZa
             }
         }
 
+        /// <summary>Starts Inventor and opens sFile; on failure another helper may try.</summary>
+        RC StartAndOpen(CDataExchange dataExchange, string sFile, out dynamic doc)
+        {
+            doc = null;
+            RC rc = CreateCOMServer();
+            if (rc == RC.Success && (doc = OpenDocument(sFile)) == null)
+                rc = RC.FileOpenUnableOpen;
+            if (rc != RC.Success)
+                dataExchange.bCanTryAnotherHelper = true;
+            return rc;
+        }
+
         public override RC PrintFile(ref Print_DataExchange dataExchange, CLoadingSettings ls)
         {
             LogMethodEntry(dataExchange.sFile);
@@ -112,18 +124,9 @@ namespace CaldaZa
             if (dataExchange.PrintSettings == null || dataExchange.PrintSettings.sPrinterName.IsNullOrEmpty() || dataExchange.PrintSettings.nCopies < 1)
                 return RC.InvalidParameter;
 
-            RC rc = CreateCOMServer();
+            RC rc = StartAndOpen(dataExchange, dataExchange.sFile, out dynamic doc);
             if (rc != RC.Success)
-            {
-                dataExchange.bCanTryAnotherHelper = true;
                 return rc;
-            }
-            dynamic doc = OpenDocument(dataExchange.sFile);
-            if (doc == null)
-            {
-                dataExchange.bCanTryAnotherHelper = true;
-                return RC.FileOpenUnableOpen;
-            }
             try
             {
                 dynamic pm = doc.PrintManager;
@@ -163,18 +166,9 @@ namespace CaldaZa
                 return RC.Success;
             }
 
-            RC rc = CreateCOMServer();
+            RC rc = StartAndOpen(dataExchange, dataExchange.sFile, out dynamic doc);
             if (rc != RC.Success)
-            {
-                dataExchange.bCanTryAnotherHelper = true;
                 return rc;
-            }
-            dynamic doc = OpenDocument(dataExchange.sFile);
-            if (doc == null)
-            {
-                dataExchange.bCanTryAnotherHelper = true;
-                return RC.FileOpenUnableOpen;
-            }
             try
             {
                 dynamic translator = m_COMSrv.ApplicationAddIns.ItemById(sPdfTranslatorID);

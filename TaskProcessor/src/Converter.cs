@@ -196,23 +196,25 @@ namespace TaskProcessor.Communicator
 		/// <summary> Number of pages. readFromCache: TaskLauncher may answer from its cache; setCache: it keeps the answer. </summary>
 		public RC GetPagesCount(string filepath, IniFile additionalIni, out int pagesCount, bool readFromCache, bool setCache, List<string> srcPwd)
 		{
-			var ini = NewFileRequest(Tags.Verb.GetPagesCount, filepath, additionalIni, null, srcPwd);
-			ini.SetBool(Tags.Ini.Query, "ReadFromCache", readFromCache);
-			ini.SetBool(Tags.Ini.Query, "SetCache", setCache);
-			RC rc = Execute(ini);
-			pagesCount = rc == RC.Success ? ini.GetInt(Tags.Ini.Result, "PagesCount") : 0;
-			return rc;
+			return RequestPagesCount(filepath, additionalIni, null, readFromCache, setCache, srcPwd, out pagesCount);
 		}
 
 		/// <summary> As GetPagesCount, counting the pages of pageRange (null: all); pagesCount is set on success only. </summary>
 		public RC GetPagesCount(string filepath, string pageRange, ref int pagesCount, bool readFromCache, bool setCache, List<string> srcPwd)
 		{
-			var ini = NewFileRequest(Tags.Verb.GetPagesCount, filepath, null, pageRange, srcPwd);
+			RC rc = RequestPagesCount(filepath, null, pageRange, readFromCache, setCache, srcPwd, out int count);
+			if (rc == RC.Success)
+				pagesCount = count;
+			return rc;
+		}
+
+		RC RequestPagesCount(string filepath, IniFile additionalIni, string pageRange, bool readFromCache, bool setCache, List<string> srcPwd, out int pagesCount)
+		{
+			var ini = NewFileRequest(Tags.Verb.GetPagesCount, filepath, additionalIni, pageRange, srcPwd);
 			ini.SetBool(Tags.Ini.Query, "ReadFromCache", readFromCache);
 			ini.SetBool(Tags.Ini.Query, "SetCache", setCache);
 			RC rc = Execute(ini);
-			if (rc == RC.Success)
-				pagesCount = ini.GetInt(Tags.Ini.Result, "PagesCount");
+			pagesCount = rc == RC.Success ? ini.GetInt(Tags.Ini.Result, "PagesCount") : 0;
 			return rc;
 		}
 
@@ -300,13 +302,7 @@ namespace TaskProcessor.Communicator
 			ini.SetBool(Tags.Ini.Query, "ExpandBinaryToReadable", expandBinaryToReadable);
 			RC rc = Execute(ini);
 			if (rc == RC.Success)
-			{
-				badNames = ini.GetStringList(Tags.Ini.Result, "BadNames", new List<string>());
-				metadata = new Dictionary<string, string>();
-				if (ini.SectionExists("Metadata"))
-					foreach (var key in ini.EnumNames("Metadata"))
-						metadata[key] = ini.GetString("Metadata", key);
-			}
+				ReadMetadata(ini, out badNames, out metadata);
 			return rc;
 		}
 

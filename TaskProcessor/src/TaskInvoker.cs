@@ -357,14 +357,18 @@ namespace TaskProcessor.Communicator
 			ini.SetString(Tags.Ini.Query, "MetadataType", kind);
 			RC rc = this.Execute(ini);
 			if (rc == RC.Success)
-			{
-				badNames = ini.GetStringList(Tags.Ini.Result, "BadNames", new List<string>());
-				metadata = new Dictionary<string, string>();
-				if (ini.SectionExists("Metadata"))
-					foreach (var key in ini.EnumNames("Metadata"))
-						metadata[key] = ini.GetString("Metadata", key);
-			}
+				ReadMetadata(ini, out badNames, out metadata);
 			return rc;
+		}
+
+		/// <summary> The metadata of a GetFileMetadata reply: unreadable names and name → value. </summary>
+		protected static void ReadMetadata(IniFile ini, out List<string> badNames, out Dictionary<string, string> metadata)
+		{
+			badNames = ini.GetStringList(Tags.Ini.Result, "BadNames", new List<string>());
+			metadata = new Dictionary<string, string>();
+			if (ini.SectionExists("Metadata"))
+				foreach (var key in ini.EnumNames("Metadata"))
+					metadata[key] = ini.GetString("Metadata", key);
 		}
 
 		/// <summary> Sends a mail; attachments may come back changed (renamed/converted by the engine). </summary>
