@@ -60,16 +60,3 @@ namespace Utils.Compression
 		}
 	}
 }
-
-namespace Utils
-{
-	/// <summary>
-	/// Utils.CRC for callers in namespace Utils (ZlibHelper); the work is done by Utils.Compression.CRC.
-	/// </summary>
-	public static class CRC
-	{
-		public static uint CRCByte(uint crc, byte b) => Compression.CRC.CRCByte(crc, b);
-		public static uint CRCUpdate(uint crc, byte[] data) => Compression.CRC.CRCUpdate(crc, data);
-		public static uint Adler32(uint adler, byte[] data, int offset, int length) => Compression.CRC.Adler32(adler, data, offset, length);
-	}
-}
