@@ -19,24 +19,9 @@ namespace Rebex.Net
         public Enum MultiFileMoveMode { get; set; }
     }
 
-    public class FtpItem
+    public class FtpItem : RemoteItem
     {
-        internal FtpItem(RemoteEntry e)
-        {
-            Name = e.Name;
-            IsDirectory = e.IsDirectory;
-            IsFile = e.IsFile;
-            IsLink = e.IsLink;
-            Length = e.Length;
-            LastWriteTime = e.Modified;
-        }
-
-        public string Name { get; }
-        public bool IsDirectory { get; }
-        public bool IsFile { get; }
-        public bool IsLink { get; }
-        public long Length { get; }
-        public DateTime? LastWriteTime { get; }
+        internal FtpItem(RemoteEntry e) : base(e) { }
     }
 
     public class FtpItemCollection : ReadOnlyCollection<FtpItem>
@@ -44,32 +29,14 @@ namespace Rebex.Net
         internal FtpItemCollection(IList<FtpItem> items) : base(items) { }
     }
 
-    public class FtpTransferProgressChangedEventArgs : EventArgs
+    public class FtpTransferProgressChangedEventArgs : TransferProgressEventArgs
     {
-        internal FtpTransferProgressChangedEventArgs(string targetPath, long bytes, TransferProgressState state)
-        {
-            TargetPath = targetPath;
-            CurrentFileBytesTransferred = bytes;
-            TransferState = state;
-        }
-
-        public string TargetPath { get; }
-        public long CurrentFileBytesTransferred { get; }
-        public TransferProgressState TransferState { get; }
+        internal FtpTransferProgressChangedEventArgs(string targetPath, long bytes, TransferProgressState state) : base(targetPath, bytes, state) { }
     }
 
-    public class FtpProblemDetectedEventArgs : EventArgs
+    public class FtpProblemDetectedEventArgs : ProblemEventArgs
     {
-        internal FtpProblemDetectedEventArgs(string remotePath, string localPath, Exception exception)
-        {
-            RemotePath = remotePath;
-            LocalPath = localPath;
-            Exception = exception;
-        }
-
-        public string RemotePath { get; }
-        public string LocalPath { get; }
-        public Exception Exception { get; }
+        internal FtpProblemDetectedEventArgs(string remotePath, string localPath, Exception exception) : base(remotePath, localPath, exception) { }
     }
 
     public class Ftp : IDisposable

@@ -31,24 +31,9 @@ namespace Rebex.Net
         public Enum MultiFileMoveMode { get; set; }
     }
 
-    public class SftpItem
+    public class SftpItem : RemoteItem
     {
-        internal SftpItem(RemoteEntry e)
-        {
-            Name = e.Name;
-            IsDirectory = e.IsDirectory;
-            IsFile = e.IsFile;
-            IsLink = e.IsLink;
-            Length = e.Length;
-            LastWriteTime = e.Modified;
-        }
-
-        public string Name { get; }
-        public bool IsDirectory { get; }
-        public bool IsFile { get; }
-        public bool IsLink { get; }
-        public long Length { get; }
-        public DateTime? LastWriteTime { get; }
+        internal SftpItem(RemoteEntry e) : base(e) { }
     }
 
     public class SftpItemCollection : ReadOnlyCollection<SftpItem>
@@ -56,32 +41,14 @@ namespace Rebex.Net
         internal SftpItemCollection(IList<SftpItem> items) : base(items) { }
     }
 
-    public class SftpTransferProgressChangedEventArgs : EventArgs
+    public class SftpTransferProgressChangedEventArgs : TransferProgressEventArgs
     {
-        internal SftpTransferProgressChangedEventArgs(string targetPath, long bytes, TransferProgressState state)
-        {
-            TargetPath = targetPath;
-            CurrentFileBytesTransferred = bytes;
-            TransferState = state;
-        }
-
-        public string TargetPath { get; }
-        public long CurrentFileBytesTransferred { get; }
-        public TransferProgressState TransferState { get; }
+        internal SftpTransferProgressChangedEventArgs(string targetPath, long bytes, TransferProgressState state) : base(targetPath, bytes, state) { }
     }
 
-    public class SftpProblemDetectedEventArgs : EventArgs
+    public class SftpProblemDetectedEventArgs : ProblemEventArgs
     {
-        internal SftpProblemDetectedEventArgs(string remotePath, string localPath, Exception exception)
-        {
-            RemotePath = remotePath;
-            LocalPath = localPath;
-            Exception = exception;
-        }
-
-        public string RemotePath { get; }
-        public string LocalPath { get; }
-        public Exception Exception { get; }
+        internal SftpProblemDetectedEventArgs(string remotePath, string localPath, Exception exception) : base(remotePath, localPath, exception) { }
     }
 
     public class Sftp : IDisposable

@@ -38,6 +38,57 @@ namespace Rebex.Net
         internal abstract void DeleteDirectory(string path);
     }
 
+    /// <summary>A file or folder on the server (FtpItem, SftpItem).</summary>
+    public abstract class RemoteItem
+    {
+        internal RemoteItem(RemoteEntry e)
+        {
+            Name = e.Name;
+            IsDirectory = e.IsDirectory;
+            IsFile = e.IsFile;
+            IsLink = e.IsLink;
+            Length = e.Length;
+            LastWriteTime = e.Modified;
+        }
+
+        public string Name { get; }
+        public bool IsDirectory { get; }
+        public bool IsFile { get; }
+        public bool IsLink { get; }
+        public long Length { get; }
+        public DateTime? LastWriteTime { get; }
+    }
+
+    /// <summary>Progress of one file of a transfer (Ftp and Sftp).</summary>
+    public abstract class TransferProgressEventArgs : EventArgs
+    {
+        internal TransferProgressEventArgs(string targetPath, long bytes, TransferProgressState state)
+        {
+            TargetPath = targetPath;
+            CurrentFileBytesTransferred = bytes;
+            TransferState = state;
+        }
+
+        public string TargetPath { get; }
+        public long CurrentFileBytesTransferred { get; }
+        public TransferProgressState TransferState { get; }
+    }
+
+    /// <summary>A file of a transfer that failed (Ftp and Sftp).</summary>
+    public abstract class ProblemEventArgs : EventArgs
+    {
+        internal ProblemEventArgs(string remotePath, string localPath, Exception exception)
+        {
+            RemotePath = remotePath;
+            LocalPath = localPath;
+            Exception = exception;
+        }
+
+        public string RemotePath { get; }
+        public string LocalPath { get; }
+        public Exception Exception { get; }
+    }
+
     internal sealed class Transfer
     {
         readonly RemoteFs _fs;
