@@ -6,12 +6,9 @@ using System.Threading;
 using System.Runtime.ExceptionServices;
 using TorlaRia;
 using Utils;
-using Utils.Win32;
-using FCUtils;
+using static Utils.Win32;
 using NamedPipeWrapper;
 
-using static Utils.Assertion;
-using static Utils.NanUtils;
 using static Utils.Logger;
 using Utils.Localization;
 using T = Utils.Localization.T;
