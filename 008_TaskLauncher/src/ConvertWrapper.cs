@@ -185,6 +185,10 @@ namespace TaskLauncher
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
             // no template: the engine's own names
             dx.mw.outFileNameTemplate = ini.GetString(Tags.Ini.Query, "OutFileNameTemplate");
+            // the pages go into the file CombineFile of the out folder
+            var combineFile = ini.GetString($"{Converter.IniSection_OutFormat}_{FormatName(dstf)}", "CombineFile");
+            if (!combineFile.IsNullOrEmpty())
+                dx.mw.outFileNameTemplate = combineFile;
             var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");
             if (pwd != null)
                 dx.saPassword.UnionWith(pwd);
@@ -262,6 +266,13 @@ namespace TaskLauncher
                     ms.nMultipageMode = (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
                 else if (dstf == FileType.Png || dstf == FileType.Jpeg || dstf == FileType.Bmp || dstf == FileType.Gif)
                     ms.nMultipageMode = ITaskProc.EMultipageMode.Split;
+                // inserted into (or appended to) the existing file CombineFile at InsertTo (-1: at the end)
+                if (!ini.GetString(section, "CombineFile").IsNullOrEmpty())
+                {
+                    ms.nMultipageMode = ITaskProc.EMultipageMode.Append;
+                    ms.insertTo = ini.GetInt(section, "InsertTo", -1);
+                    ms.nOverwriteExistingFile = ITaskProc.ExistingFileActions.CreateNewFile;
+                }
             }
             if (ss is ITaskProc.CRasterSaveSettings rs)
             {
@@ -310,6 +321,30 @@ namespace TaskLauncher
                         break;
                     case Tp_RotatePages r:
                         list.Add(new ITaskProc.CPageRotate { sPageRange = r.pageRange, angle = r.angle, bClockwiseRotation = r.rotationClockwise });
+                        break;
+                    case Tp_CropSizeto c:
+                        list.Add(c.To_CPageCrop());
+                        break;
+                    case Tp_Scale sc:
+                        list.Add(new ITaskProc.CPageResize { sPageRange = sc.pageRange, units = (ITaskProc.EUnitMeasure)(int)sc.units, width = sc.width, height = sc.height, nFitMode = sc.fitMode, nResolution = (int)sc.dpi, tpobj = sc });
+                        break;
+                    case Tp_InsertBlankPages b:
+                        // the size of the page of existingPageIndex (-1: of the last page)
+                        list.Add(new ITaskProc.CInsertBlankPages
+                        {
+                            inserAfter = b.insertAfter,
+                            tpobj = b,
+                            pagesToInsert = b.pagesToInsert.ToDictionary(p => p.Key, p => p.Value.Select(x => new ITaskProc.CPageSizeToInsert { bUseExistingPageSize = true, nExistingPageIndex = x.existingPageIndex }).ToList()),
+                        });
+                        break;
+                    case Tp_InsertPageFromFile f:
+                        list.Add(new ITaskProc.CInsertPageFromFile { tpobj = f });
+                        break;
+                    case Tp_RemoveText t:
+                        list.Add(new ITaskProc.CPageTextRemove { sTextTemplate = t.text, tpobj = t });
+                        break;
+                    case Tp_ReplaceColor rc:
+                        list.Add(new ITaskProc.CPageReplaceColor { tpobj = rc });
                         break;
                     default:
                         this.tlc.log.Warning($"Edit operation \"{section}\" is not supported here; skipped");

@@ -83,6 +83,19 @@ namespace TaskLauncher
             return pw;
         }
 
+        /// <summary> The engine's crop of a client crop: by margins, or to a rectangle; lengths in points unless in percent. </summary>
+        internal static ITaskProc.CPerPageAction To_CPageCrop(this Tp_CropSizeto c)
+        {
+            var units = c.units == Measurement.Unit.Percent ? c.units : Measurement.Unit.Point;
+            decimal U(decimal v) => Measurement.Convert(c.dpi, c.units, v, units);
+            ITaskProc.CPerPageAction a = c.marginsMode
+                ? (ITaskProc.CPerPageAction)new ITaskProc.CPageCropMargins { units = (ITaskProc.EUnitMeasure)(int)units, left = U(c.left), top = U(c.top), right = U(c.right), bottom = U(c.bottom) }
+                : new ITaskProc.CPageCanvasRectangle { units = (ITaskProc.EUnitMeasure)(int)units, rect = new RectangleF((float)U(c.left), (float)U(c.top), (float)U(c.width), (float)U(c.height)) };
+            a.sPageRange = c.pageRange;
+            a.tpobj = c;
+            return a;
+        }
+
         /// <summary> Puts the sheet layout of the client into ps.PagesCollage. </summary>
         internal static void To_CPagesCollage(this Tp_PagesCollage pc, ITaskProc.CPrintSettings ps)
         {

@@ -69,6 +69,10 @@ namespace TaskProcessor.Communicator
 				case (int)ProcId.AddBarcode: data = new Tp_BarcodeWatermark(); break;
 				case (int)ProcId.Rotate: data = new Tp_RotatePages(); break;
 				case (int)ProcId.InsertBlankPages: data = new Tp_InsertBlankPages(); break;
+				case (int)ProcId.PageResize: data = new Tp_Scale(); break;
+				case (int)ProcId.PageReplaceColor: data = new Tp_ReplaceColor(); break;
+				case (int)ProcId.PageTextRemove: data = new Tp_RemoveText(); break;
+				case (int)ProcId.InsertPageFromFile: data = new Tp_InsertPageFromFile(); break;
 				case Tp_CropSizeto.GlobalId:
 				case Tp_CropMarginsto.GlobalId: data = new Tp_CropSizeto(); break;
 				default:

@@ -149,7 +149,12 @@ namespace Utils
 		AddImageWatermark = 103,
 		AddBarcode = 120,
 		InsertBlankPages = 123,
+		PageResize = 105,
+		PageReplaceColor = 125,
+		PageTextRemove = 126,
+		InsertPageFromFile = 127,
 
+		fmExec_scale = PageResize,
 		wmrTxt = AddTextWatermark,
 		T_AddTextWatermark = AddTextWatermark,
 		wmrImg = AddImageWatermark,

@@ -1,0 +1,71 @@
+using System.Drawing;
+using System.IO;
+using TaskProcessor.Communicator;
+using Utils;
+using Xunit;
+
+namespace TaskLauncher.Tests
+{
+	/// <summary> Conversions with the edit operations the actions send (EditOper_n_… sections, [OutFormat_Pdf] CombineFile). </summary>
+	public class EditOperationsTests : TaskLauncherTestBase
+	{
+		/// <summary> Converts pdf to PDF with the request's edit operations; the pages' sizes of the file made. </summary>
+		(double w, double h)[] ConvertPdf(string pdf)
+		{
+			RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+			{
+				var sizes = new (double, double)[doc.NumberOfPages];
+				for (int i = 0; i < sizes.Length; i++)
+					sizes[i] = (doc.GetPage(i + 1).Width, doc.GetPage(i + 1).Height);
+				return sizes;
+			}
+		}
+
+		[Fact]
+		public void Convert_CropsMargins()
+		{
+			var pdf = MakePdf("crop.pdf", Color.Red);
+			new Tp_CropSizeto { marginsMode = true, left = 10, top = 20, right = 30, bottom = 40 }
+				.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, (ProcId)Tp_CropMarginsto.GlobalId));
+			Assert.Equal(new[] { (160.0, 240.0) }, ConvertPdf(pdf));
+		}
+
+		[Fact]
+		public void Convert_ResizesPages()
+		{
+			var pdf = MakePdf("resize.pdf", Color.Red);
+			new Tp_Scale { units = Measurement.Unit.Percent, width = 50, height = 50 }.Set(tp.EditOperSettings, "EditOper_100_PageResize");
+			var size = ConvertPdf(pdf)[0];
+			Assert.Equal((100.0, 150.0), (System.Math.Round(size.w), System.Math.Round(size.h)));
+		}
+
+		[Fact]
+		public void Convert_InsertsBlankPages()
+		{
+			var pdf = MakePdf("blank.pdf", Color.Red, Color.Blue);
+			var b = new Tp_InsertBlankPages { insertAfter = true };
+			b.pagesToInsert["1"] = new System.Collections.Generic.List<Tp_InsertBlankPages.PageToInsert> { new Tp_InsertBlankPages.PageToInsert(), new Tp_InsertBlankPages.PageToInsert() };
+			b.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.InsertBlankPages));
+			Assert.Equal(4, ConvertPdf(pdf).Length);
+		}
+
+		[Fact]
+		public void Convert_InsertsIntoCombineFile()
+		{
+			var outFolder = Path.Combine(dir, "out");
+			Directory.CreateDirectory(outFolder);
+			File.Copy(MakePdf("target.pdf", Color.Red, Color.Red), Path.Combine(outFolder, "target.pdf"));
+			var pdf = MakePdf("insert.pdf", Color.Blue);
+			tp.S_Pdf.CombineFile = "target.pdf";
+			tp.S_Pdf.MultipageType = MultipageType.AppendToSpecifiedPage;
+			tp.S_Pdf.InsertTo = 1;
+			RC rc = tp.ConvertFile(new FileSource(pdf), outFolder, FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			Assert.Equal(Path.Combine(outFolder, "target.pdf"), result.GetString("Result", "F_0"));
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(outFolder, "target.pdf")))
+				Assert.Equal(3, doc.NumberOfPages);
+		}
+	}
+}
