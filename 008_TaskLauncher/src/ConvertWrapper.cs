@@ -329,12 +329,12 @@ namespace TaskLauncher
                         list.Add(new ITaskProc.CPageResize { sPageRange = sc.pageRange, units = (ITaskProc.EUnitMeasure)(int)sc.units, width = sc.width, height = sc.height, nFitMode = sc.fitMode, nResolution = (int)sc.dpi, tpobj = sc });
                         break;
                     case Tp_InsertBlankPages b:
-                        // the size of the page of existingPageIndex (-1: of the last page)
+                        // the size of the page of existingPageIndex (-1: of the last page); at "-1": after the last page
                         list.Add(new ITaskProc.CInsertBlankPages
                         {
-                            inserAfter = b.insertAfter,
+                            inserAfter = b.insertAfter || b.pagesToInsert.ContainsKey("-1"),
                             tpobj = b,
-                            pagesToInsert = b.pagesToInsert.ToDictionary(p => p.Key, p => p.Value.Select(x => new ITaskProc.CPageSizeToInsert { bUseExistingPageSize = true, nExistingPageIndex = x.existingPageIndex }).ToList()),
+                            pagesToInsert = b.pagesToInsert.ToDictionary(p => p.Key == "-1" ? "last" : p.Key, p => p.Value.Select(x => new ITaskProc.CPageSizeToInsert { bUseExistingPageSize = true, nExistingPageIndex = x.existingPageIndex }).ToList()),
                         });
                         break;
                     case Tp_InsertPageFromFile f:
@@ -387,16 +387,41 @@ namespace TaskLauncher
             return rc;
         }
 
-        /// <summary> Converts the pages of a PDF to CMYK into [Query] OutFilepath. </summary>
+        /// <summary> Converts the pages of a PDF to CMYK into [Query] OutFilepath (with Ghostscript when UseGhostScript). </summary>
         internal RC Convert2CMYK(IniFile ini, ref string errorDetails)
         {
             var outFilepath = ini.GetString(Tags.Ini.Query, "OutFilepath");
-            RC rc = ABCCMYKHelper.PDFToCMYK(ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath), outFilepath,
+            RC rc = ini.GetBool(Tags.Ini.Query, "UseGhostScript") ? Convert2CMYKViaGhostScript(ini, outFilepath, ref errorDetails) : ABCCMYKHelper.PDFToCMYK(ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath), outFilepath,
                 ini.GetString(Tags.Ini.Query, "PageRange", "all"), ini.GetInt(Tags.Ini.Query, "Resolution", 300),
                 ini.GetBool(Tags.Ini.Query, "SaveAlpha"), ini.GetString(Tags.Ini.Query, "IccProfile"), this.tlc.log, this.tlc.tempFolderPath);
             if (rc == RC.Success)
                 TLCore.SetResultFiles(ini, new[] { outFilepath });
             return rc;
+        }
+
+        /// <summary> The pages with Ghostscript's CMYK devices: tiff32nc (a multipage TIFF) or jpegcmyk. </summary>
+        RC Convert2CMYKViaGhostScript(IniFile ini, string outFilepath, ref string errorDetails)
+        {
+            var gsPath = GhostScriptHelper.GetGhostScriptExePath();
+            if (gsPath == null)
+            {
+                errorDetails = "Ghostscript is not installed";
+                return RC.eEC_ExternalApplicationNotSupported;
+            }
+            var ext = LongPath.GetExtension(outFilepath).ToLowerInvariant();
+            var pageRange = ini.GetString(Tags.Ini.Query, "PageRange", "all");
+            var icc = ini.GetString(Tags.Ini.Query, "IccProfile");
+            var args = $"-dNOPAUSE -dBATCH -dSAFER -sDEVICE={(ext == ".jpg" || ext == ".jpeg" ? "jpegcmyk" : "tiff32nc")} -r{ini.GetInt(Tags.Ini.Query, "Resolution", 300)}"
+                + (pageRange == "all" ? "" : $" -sPageList={pageRange}") + (icc.IsNullOrEmpty() ? "" : $" -sOutputICCProfile=\"{icc}\"")
+                + $" -sOutputFile=\"{outFilepath}\" \"{ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath)}\"";
+            LongPath.GetDirectoryName(outFilepath).CreateFolder();
+            this.tlc.log.Info($"{gsPath} {args}");
+            if (Common.CallExecutable(gsPath, args, true, 10 * 60 * 1000) != 0 || !outFilepath.FileExists())
+            {
+                errorDetails = "Ghostscript failed";
+                return RC.eEC_ConversionFailed;
+            }
+            return RC.Success;
         }
     }
 }

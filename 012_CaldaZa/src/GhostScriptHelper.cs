@@ -55,6 +55,9 @@ namespace CaldaZa
 				// Falls back to the 32-bit console build only when no 64-bit executable was found.
 				gsPath = UninstallString2GSPrintPath(Common.GetAppUninstallString("GPL Ghostscript", false), @"bin\gswin32c.exe");
 			}
+			// elsewhere: the executable on PATH
+			if (gsPath == null)
+				gsPath = new AppsInfo().GetAppInfo(AppId.GhostScript)?.path;
 			// no GhostScript installed -> EXIT
 
 			if (gsPath.IsNullOrEmpty())
