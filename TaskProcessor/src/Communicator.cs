@@ -5,7 +5,7 @@ namespace TaskProcessor.Communicator
 	/// <summary>
 	/// Root of the TaskLauncher clients: the settings sections they send with each request.
 	/// </summary>
-	public class Communicator
+	public partial class Communicator
 	{
 		/// <summary> Settings sent with every request: [General], [Convert], [FileInfo], [Print], … </summary>
 		protected IniFile settings = new IniFile();

@@ -9,7 +9,7 @@ namespace TaskProcessor.Communicator
 	/// Client of TaskLauncher's document jobs: conversion (with edit operations), page and file information,
 	/// extraction, FTP and mailbox sources.
 	/// </summary>
-	public class Converter : TaskInvoker
+	public partial class Converter : TaskInvoker
 	{
 		public const string IniSection_Convert = "Convert";
 		public const string IniSection_FileInfo = "FileInfo";

@@ -9,7 +9,7 @@ namespace TaskProcessor.Communicator
 	/// Output format settings: the [OutFormat_&lt;Name&gt;] section of a request (Converter.S_Pdf, S_Tiff …) and
 	/// the engine's save settings of that format.
 	/// </summary>
-	public class FormatSaveSettings
+	public partial class FormatSaveSettings
 	{
 		/// <summary> The engine may use ABCpdf-based helpers. </summary>
 		public static bool useABC;
@@ -57,7 +57,7 @@ namespace TaskProcessor.Communicator
 		}
 	}
 
-	public class Pdf_SaveSettings : FormatSaveSettings
+	public partial class Pdf_SaveSettings : FormatSaveSettings
 	{
 		/// <summary> Text recognition of raster pages. </summary>
 		public bool? Ocr;
@@ -96,7 +96,7 @@ namespace TaskProcessor.Communicator
 		}
 	}
 
-	public class Tiff_SaveSettings : FormatSaveSettings
+	public partial class Tiff_SaveSettings : FormatSaveSettings
 	{
 		public TiffCompression Compression = TiffCompression.LZW;
 		public int? FlateCompressionLevel;
@@ -126,7 +126,7 @@ namespace TaskProcessor.Communicator
 		}
 	}
 
-	public class Jpeg_SaveSettings : FormatSaveSettings
+	public partial class Jpeg_SaveSettings : FormatSaveSettings
 	{
 		public int Quality = 75;
 		public int Mode;
@@ -163,7 +163,7 @@ namespace TaskProcessor.Communicator
 		public bool NearbyFramesInterpolation;
 	}
 
-	public class Text_SaveSettings : FormatSaveSettings
+	public partial class Text_SaveSettings : FormatSaveSettings
 	{
 		/// <summary> 1200 UTF-16 LE, 65001 UTF-8 … </summary>
 		public int CodePage = 65001;

@@ -11,7 +11,7 @@ namespace TaskProcessor.Communicator
 	/// <summary>
 	/// Printer settings of a print request ([Print] section).
 	/// </summary>
-	public class Tp_PrintSettings
+	public partial class Tp_PrintSettings
 	{
 		public string PrinterName = "";
 		/// <summary> DEVMODE of the printer (PrinterRawDevmode). </summary>

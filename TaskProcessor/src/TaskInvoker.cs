@@ -12,7 +12,7 @@ namespace TaskProcessor.Communicator
 	/// written into the temp folder given to Setup; TaskLauncher.exe (beside the calling program's exe) is
 	/// started with that file's path and writes [Result] (Retcode, F_n, ErrorDetails…) back into the same file.
 	/// </summary>
-	public class TaskInvoker : Communicator
+	public partial class TaskInvoker : Communicator
 	{
 		/// <summary> CAD drawings: what is printed/converted (engine key CAD.PrintModelView). </summary>
 		public enum CadPrintModelView

@@ -18,6 +18,14 @@ namespace TaskProcessor.Communicator
 		protected abstract void Read(Io io);
 		protected abstract void Write(Io io);
 
+		/// <summary> The settings editor rows of this object's keys (default values from def, or from a new object). </summary>
+		public void Set(Utils.Controls.PropertyItemList lst, string group, string section, string name = "", Tp_Base def = null)
+			=> Tp_DataStructExtender.Set(this, lst, group, section, name, def);
+
+		/// <summary> Each value Write writes under section/name: (full key, value, is a secret). </summary>
+		internal void EnumValues(string section, string name, Action<string, object, bool> seen)
+			=> Write(new Io(new IniFile(), section, name) { Seen = seen });
+
 		/// <summary> A new object of type T read from the section; the defaults where a key is missing. </summary>
 		protected static T FromIni<T>(IniFile ini, string section, string name = "") where T : Tp_Base, new()
 		{
@@ -55,28 +63,32 @@ namespace TaskProcessor.Communicator
 				this.prefix = name.IsNullOrEmpty() ? "" : name + ".";
 			}
 
+			/// <summary> Told of each value written (full key, value, is a secret): Tp_DataStructExtender lists them. </summary>
+			public Action<string, object, bool> Seen;
+			void Note(string key, object v, bool secret = false) => this.Seen?.Invoke(K(key), v, secret);
+
 			public string K(string key) => this.prefix + key;
 			public bool Has(string key) => this.ini.EntryExists(this.section, K(key));
 
 			public string Str(string key, string def) => this.ini.GetString(this.section, K(key), def);
-			public void Set(string key, string v) => this.ini.SetString(this.section, K(key), v ?? "");
+			public void Set(string key, string v) { Note(key, v ?? ""); this.ini.SetString(this.section, K(key), v ?? ""); }
 			public int Int(string key, int def) => this.ini.GetInt(this.section, K(key), def);
-			public void Set(string key, int v) => this.ini.SetInt(this.section, K(key), v);
+			public void Set(string key, int v) { Note(key, v); this.ini.SetInt(this.section, K(key), v); }
 			public long Long(string key, long def) => this.ini.GetLong(this.section, K(key), def);
-			public void Set(string key, long v) => this.ini.SetLong(this.section, K(key), v);
+			public void Set(string key, long v) { Note(key, v); this.ini.SetLong(this.section, K(key), v); }
 			public decimal Dec(string key, decimal def) => this.ini.GetFloat(this.section, K(key), def);
-			public void Set(string key, decimal v) => this.ini.SetFloat(this.section, K(key), v);
+			public void Set(string key, decimal v) { Note(key, v); this.ini.SetFloat(this.section, K(key), v); }
 			public bool Bool(string key, bool def) => this.ini.GetBool(this.section, K(key), def);
-			public void Set(string key, bool v) => this.ini.SetBool(this.section, K(key), v);
+			public void Set(string key, bool v) { Note(key, v); this.ini.SetBool(this.section, K(key), v); }
 			public uint UInt(string key, uint def) => this.ini.GetUInt(this.section, K(key), def);
 			public void Set(string key, uint v) => this.ini.SetUInt(this.section, K(key), v, 0, "{0:X8}");
 			public T En<T>(string key, T def) where T : struct, Enum => (T)Enum.ToObject(typeof(T), this.ini.GetInt(this.section, K(key), Convert.ToInt32(def)));
-			public void SetEn<T>(string key, T v) where T : struct, Enum => this.ini.SetInt(this.section, K(key), Convert.ToInt32(v));
+			public void SetEn<T>(string key, T v) where T : struct, Enum { Note(key, v); this.ini.SetInt(this.section, K(key), Convert.ToInt32(v)); }
 			public List<string> List(string key) => this.ini.GetStringList(this.section, K(key), new List<string>());
-			public void Set(string key, List<string> v) => this.ini.SetStringList(this.section, K(key), v ?? new List<string>());
+			public void Set(string key, List<string> v) { Note(key, v ?? new List<string>()); this.ini.SetStringList(this.section, K(key), v ?? new List<string>()); }
 			/// <summary> A secret (password …): stored encrypted. </summary>
 			public string Secret(string key, string def) => this.ini.GetEncryptedString(this.section, K(key), def);
-			public void SetSecret(string key, string v) => this.ini.SetEncryptedString(this.section, K(key), v ?? "");
+			public void SetSecret(string key, string v) { Note(key, v ?? "", true); this.ini.SetEncryptedString(this.section, K(key), v ?? ""); }
 		}
 	}
 
@@ -135,7 +147,7 @@ namespace TaskProcessor.Communicator
 	}
 
 	/// <summary> Two lists of a picker: the items offered and those chosen, each (text, user data). </summary>
-	public class Tp_Sublist
+	public class Tp_Sublist : ISublistData
 	{
 		public List<Tuple<string, object>> available = new List<Tuple<string, object>>();
 		public List<Tuple<string, object>> selected = new List<Tuple<string, object>>();
@@ -148,6 +160,9 @@ namespace TaskProcessor.Communicator
 			if (selected != null)
 				this.selected = new List<Tuple<string, object>>(selected);
 		}
+
+		List<Tuple<string, object>> ISublistData.Available => this.available;
+		List<Tuple<string, object>> ISublistData.Selected => this.selected;
 	}
 
 	/// <summary> A file of a conversion result. </summary>

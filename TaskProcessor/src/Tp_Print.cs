@@ -5,7 +5,7 @@ using Utils;
 namespace TaskProcessor.Communicator
 {
 	/// <summary> Several pages printed on one sheet (section "&lt;item&gt;.PagesCollage" of a print list). </summary>
-	public class Tp_PagesCollage : Tp_Base
+	public partial class Tp_PagesCollage : Tp_Base
 	{
 		public enum PageOrder
 		{
