@@ -18,35 +18,37 @@ namespace TaskProcessor.Communicator
 		/// <summary>
 		/// A row for each value data writes into section (keys prefixed with "name."), with the value of def
 		/// (or of a new object of data's type) as default. A disabled object (bool field "enabled") lists
-		/// the rows it has when enabled, so they can be set before it is switched on.
+		/// the rows it has when enabled, so they can be set before it is switched on. The type name an
+		/// object writes of itself ("Type") is no setting and gets no row.
 		/// </summary>
 		public static void Set(Tp_Base data, PropertyItemList lst, string group, string section, string name = "", Tp_Base def = null)
 		{
-			var defaults = new Dictionary<string, object>();
 			if (def == null && data.GetType().GetConstructor(Type.EmptyTypes) != null)
 				def = (Tp_Base)Activator.CreateInstance(data.GetType());
-			Enabled(def)?.EnumValues(section, name, (k, v, secret) => defaults[k] = v);
-			var values = new List<Tuple<string, object, bool>>();
-			Enabled(data).EnumValues(section, name, (k, v, secret) => values.Add(Tuple.Create(k, v, secret)));
-			var enabled = data.GetType().GetField("enabled");
-			foreach (var v in values)
-			{
-				var value = enabled != null && v.Item1 == Key(name, "Enabled") ? enabled.GetValue(data) : v.Item2;
-				AddItem(lst, group, section, v.Item1, T._(TitleOf(v.Item1)), value, defaults.TryGetValue(v.Item1, out var d) ? d : value, v.Item3);
-			}
+			var defaults = ValuesOf(def, section, name).ToDictionary(v => v.Item1, v => v.Item2);
+			foreach (var v in ValuesOf(data, section, name))
+				if (!(v.Item1 == Key(name, "Type") && v.Item2 as string == data.GetType().Name))
+					AddItem(lst, group, section, v.Item1, T._(TitleOf(v.Item1)), v.Item2, defaults.TryGetValue(v.Item1, out var d) ? d : v.Item2, v.Item3);
 		}
 
 		static string Key(string name, string key) => name.IsNullOrEmpty() ? key : name + "." + key;
 
-		/// <summary> obj, or a copy of it switched on when it has a bool field "enabled". </summary>
-		static Tp_Base Enabled(Tp_Base obj)
+		/// <summary> (key, value, is a secret) of what obj writes; written as when switched on, with its own Enabled. </summary>
+		static List<Tuple<string, object, bool>> ValuesOf(Tp_Base obj, string section, string name)
 		{
-			var f = obj?.GetType().GetField("enabled");
-			if (f == null || f.FieldType != typeof(bool) || (bool)f.GetValue(obj))
-				return obj;
-			var copy = (Tp_Base)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(obj, null);
-			f.SetValue(copy, true);
-			return copy;
+			var values = new List<Tuple<string, object, bool>>();
+			if (obj == null)
+				return values;
+			var f = obj.GetType().GetField("enabled");
+			bool switchOn = f != null && f.FieldType == typeof(bool) && !(bool)f.GetValue(obj);
+			var src = obj;
+			if (switchOn)
+			{
+				src = (Tp_Base)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(obj, null);
+				f.SetValue(src, true);
+			}
+			src.EnumValues(section, name, (k, v, secret) => values.Add(Tuple.Create(k, switchOn && k == Key(name, "Enabled") ? (object)false : v, secret)));
+			return values;
 		}
 
 		/// <summary> "Rect.HorPages" → "Hor pages". </summary>
@@ -65,7 +67,7 @@ namespace TaskProcessor.Communicator
 			case int i: return lst.AddInt(group, section, key, title, i, (int)def);
 			case long l: return lst.AddLongUpDown(group, section, key, title, l, (long)def);
 			case decimal m: return lst.AddFloatUpDown(group, section, key, title, m, (decimal)def, decimal.MinValue, decimal.MaxValue, 1);
-			case Enum e: return lst.AddListBox(group, section, key, title, Convert.ToInt32(e), Convert.ToInt32(def), NamesOf(e.GetType()));
+			case Enum e: return lst.AddListBox(group, section, key, title, IntOf(e), IntOf(def), NamesOf(e.GetType()));
 			case List<string> list: return lst.AddTextEditorPicker(group, section, key, title, list, string.Join("\n", (List<string>)def), true);
 			case string s when secret: return lst.AddPasswordEdit(group, section, key, title, s);
 			case string s: return lst.AddString(group, section, key, title, s, (string)def);
@@ -75,8 +77,11 @@ namespace TaskProcessor.Communicator
 
 		/// <summary> (name, value) of each value of an enum type. </summary>
 		internal static List<Tuple<string, int>> NamesOf(Type enumType)
-			=> Enum.GetValues(enumType).Cast<object>().Select(Convert.ToInt32).Distinct()
-				.Select(v => Tuple.Create(Enum.GetName(enumType, v), v)).ToList();
+			=> Enum.GetValues(enumType).Cast<object>().Select(v => Tuple.Create(Enum.GetName(enumType, v), IntOf(v)))
+				.GroupBy(t => t.Item2).Select(g => g.First()).ToList();
+
+		/// <summary> The stored int of an enum value (uint-based values such as PixelType as their bits). </summary>
+		static int IntOf(object enumValue) => unchecked((int)Convert.ToInt64(enumValue));
 
 		internal static List<Tuple<string, int>> NamesOf<E>() where E : struct, Enum => NamesOf(typeof(E));
 	}

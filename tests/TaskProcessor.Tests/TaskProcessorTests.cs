@@ -81,6 +81,25 @@ namespace TaskProcessor.Tests
 			Assert.Equal("/c.pfx", sd.certFilepath);
 			Assert.Equal("x", sd.password);
 		}
+
+		/// <summary> The settings editor rows of an object write back what the object reads, also when it is off. </summary>
+		[Fact]
+		public void SettingsEditorRows_WriteWhatTheObjectReads()
+		{
+			var lst = new Utils.Controls.PropertyItemList();
+			new Tp_PagesCollage { enabled = false, horPages = 3, pageOrder = Tp_PagesCollage.PageOrder.RightTop }.Set(lst, "g", "PagesCollage");
+			new Tp_TextWatermark { template = "T" }.Set(lst, "g", "W", "", null);
+			var ini = new IniFile();
+			foreach (var item in lst)
+				item.ToIni(ini);
+			var back = Tp_PagesCollage.FromIni(ini, "PagesCollage");
+			Assert.False(back.enabled);
+			Assert.Equal(3, back.horPages);
+			Assert.Equal(Tp_PagesCollage.PageOrder.RightTop, back.pageOrder);
+			Assert.False(lst.TryGetItem("PagesCollage", "HorPages").IsDefault);
+			Assert.Null(lst.TryGetItem("W", "Type"));
+			Assert.Equal("T", ini.GetString("W", "Template"));
+		}
 	}
 
 	public class TransportTests : IDisposable

@@ -120,8 +120,6 @@ namespace Utils.Controls
 	public class CoverPageTemplateItem : StringItem
 	{
 		public List<string> Templates { get; internal set; }
-		/// <summary> The settings window (owner of the file dialog). </summary>
-		public object Owner { get; internal set; }
 	}
 
 	/// <summary> A list of strings, one a line. </summary>
@@ -261,10 +259,10 @@ namespace Utils.Controls
 			=> AddValue(new FilePickerItem { Filter = filter }, group, section, name, title, value, defaultValue);
 
 		/// <param name="templates"> template names offered; any name may be typed in. </param>
-		/// <param name="owner"> the settings window. </param>
+		/// <param name="owner"> the settings window (the grid's editors find their window themselves). </param>
 		public CoverPageTemplateItem AddCoverPageTemplate(string group, string section, string name, string title, string value, string defaultValue,
 			List<string> templates, object owner)
-			=> AddValue(new CoverPageTemplateItem { Templates = templates ?? new List<string>(), Owner = owner }, group, section, name, title, value, defaultValue);
+			=> AddValue(new CoverPageTemplateItem { Templates = templates ?? new List<string>() }, group, section, name, title, value, defaultValue);
 
 		/// <param name="allowEmpty"> false: an emptied list is saved as the default. </param>
 		public TextEditorItem AddTextEditorPicker(string group, string section, string name, string title, List<string> value, string defaultValue, bool allowEmpty)
