@@ -313,11 +313,11 @@ namespace TaskProcessor.Communicator
 			this.authentication = io.En("SFtpAuthentication", this.authentication);
 			this.keyFile = io.Str("KeyFile", this.keyFile);
 			this.keyFilePassword = io.Secret("KeyFilePassword", this.keyFilePassword);
-			this.recurseSubFolders = io.Bool("RecurseSubFolders", this.recurseSubFolders);
+			this.recurseSubFolders = io.Bool("RecurseSubfolders", this.recurseSubFolders);
 			this.keepOriginalSubfolders = io.Bool("KeepOriginalSubfolders", this.keepOriginalSubfolders);
 			this.deleteEmptySubfolders = io.Bool("DeleteEmptySubfolders", this.deleteEmptySubfolders);
-			this.includeMasks = io.List("IncludeMasks");
-			this.excludeMasks = io.List("ExcludeMasks");
+			this.includeMasks = io.List("IncludeMask");
+			this.excludeMasks = io.List("ExcludeMask");
 		}
 
 		protected override void Write(Io io)
@@ -344,11 +344,11 @@ namespace TaskProcessor.Communicator
 					io.SetSecret("KeyFilePassword", this.keyFilePassword);
 				}
 			}
-			io.Set("RecurseSubFolders", this.recurseSubFolders);
+			io.Set("RecurseSubfolders", this.recurseSubFolders);
 			io.Set("KeepOriginalSubfolders", this.keepOriginalSubfolders);
 			io.Set("DeleteEmptySubfolders", this.deleteEmptySubfolders);
-			io.Set("IncludeMasks", this.includeMasks);
-			io.Set("ExcludeMasks", this.excludeMasks);
+			io.Set("IncludeMask", this.includeMasks);
+			io.Set("ExcludeMask", this.excludeMasks);
 		}
 	}
 
