@@ -9,8 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Utils;
 using Utils.Localization;
-using Utils.WPF;
-using Utils.WPF.Dialogs;
 
 namespace HotFolders
 {

@@ -9,7 +9,7 @@ using Utils.Controls;
 using Utils.Localization;
 using TaskProcessor.Communicator;
 
-namespace HotFolders
+namespace HotFolders.Action
 {
     public abstract class PluginAction_Base
     {
@@ -151,8 +151,8 @@ namespace HotFolders
             tpc.Def_ResponseTimeout_minutes = ss.responseTimeout_minutes;
             tpc.Def_TaskProcessingTimeout_minutes = ss.taskProcessingTimeout_minutes;
             tpc.Def_UseInternalEnginesWheneverPossible = true;
-            tpc.responseTimeout = TimeSpan.FromMinutes(ss.responseTimeout_minutes);
-            tpc.taskProcessingTimeout = TimeSpan.FromMinutes(ss.taskProcessingTimeout_minutes);
+            tpc.responseTimeout = TimeSpan.FromMinutes((double)ss.responseTimeout_minutes);
+            tpc.taskProcessingTimeout = TimeSpan.FromMinutes((double)ss.taskProcessingTimeout_minutes);
             tpc.enableCallback = false;
             if (tpc is Printer p)
                 p.ps.Def_PaperSourceForDocument = p.ps.paperSourceForDocument = SourceTrayId.None;
@@ -437,7 +437,7 @@ namespace HotFolders
             MaxHeight = SystemParameters.MaximizedPrimaryScreenHeight;
         }
 
-        protected void On_Ok_btn_Clicked(Action applyDialogData)
+        protected void On_Ok_btn_Clicked(System.Action applyDialogData)
         {
             // Only the view being shown is written to currentSettings. The hidden one was synced
             // when the views last switched.
@@ -566,8 +566,8 @@ namespace HotFolders
         {
             if (rule != null)
             {
-                Core.FolderValidation fv = Core.IsOutputFolderValid(outfolder, rule.HotFolder);
-                if (fv != Core.FolderValidation.Ok)
+                Core.FolderValidation fv = Core.IsOutputFolderValid(outfolder, rule.HotFolder, true);
+                if (fv != Core.FolderValidation.Valid)
                 {
                     Core.ShowInvalidOutputFolderMessage(rule.Name, fv);
                     return false;
@@ -575,8 +575,8 @@ namespace HotFolders
             }
             else
             {
-                Core.FolderValidation fv = Core.IsFolderValid(outfolder);
-                if (fv != Core.FolderValidation.Ok)
+                Core.FolderValidation fv = Core.IsFolderValid(outfolder, true);
+                if (fv != Core.FolderValidation.Valid)
                 {
                     RichMsgBox.Show(Core.GetInvalidFolderMessage(T._("\"Output\" folder"), outfolder, fv), T._("Invalid \"Output\" folder"), RichMsgBox.ButtonKind.OK, MessageBoxImage.Information);
                     return false;

@@ -751,7 +751,7 @@ namespace HotFolders
 						}
 
 						// What happens after a failing action depends on errorHandlingMode; any
-						// mode not handled below, NextHolder included, ends this chain and moves
+						// mode not handled below ends this chain and moves
 						// on to the next root chain.
 						if( rc == RC.OK )
 							continue; // actions
@@ -824,16 +824,16 @@ namespace HotFolders
 			{
 				// The original file is always placed in the processed or unable-to-process folder,
 				// even on an early return or an exception, using the result as it was before the
-				// NextHolder adjustment below.
+				// BreakActionsChainOnError adjustment below.
 				DoMoveFilesTo_UnableProcessedOrProcessedFolder( rc, ref filepath, srcSubfolder, flog );
 
 				// continue on error if set so
-				if( hf.ss.errorHandlingMode == ErrorHandlingMode.NextHolder &&
+				if( hf.ss.errorHandlingMode == ErrorHandlingMode.BreakActionsChainOnError &&
 					rc != RC.IMAGING_ERR_CANCELLED &&
 					rc != RC.IMAGING_ERR_ABORTED &&
 					rc != RC.HotFolders_RulePaused )
 				{
-					// With NextHolder, the overall result is recomputed from the chain counts: all
+					// With BreakActionsChainOnError, the overall result is recomputed from the chain counts: all
 					// failed, partly failed, or OK.
 					if( failedRootChains > 0 )
 					{

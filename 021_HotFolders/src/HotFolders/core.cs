@@ -83,8 +83,8 @@ namespace HotFolders
 		public Action<Rule> OnRuleStatusChanged;
 		public Action<Rule, string, uint, Rule.FileProcessingStage, RC, RC?[][]> OnRuleFileProcessing;
 		public Action<bool> OnWatchingChanged;
-		public Action OnIdleHook;
-		public Action OnBeginReloadSettings;
+		public System.Action OnIdleHook;
+		public System.Action OnBeginReloadSettings;
 
 		public XmlLogger log;
 		public string settingsFile;
@@ -486,11 +486,11 @@ namespace HotFolders
 
 								priorityRule = rule;
 
-								if (ss.multitaskMode == MultitaskMode.Normal)
+								if (ss.multitaskMode == MultitaskMode.SingleTaskForAllRules)
 								{
 									rule.GoNext();
 
-									// In Normal mode the file runs synchronously on this thread; a
+									// In single-task mode the file runs synchronously on this thread; a
 									// failure that also deactivated the rule ends the pass.
 									if (rule.Run(filepath, docUid, hasQueue) != RC.OK && !rule.Active) break;
 									if (hasQueue) runFileCount++;
@@ -545,7 +545,7 @@ namespace HotFolders
 						{
 							// When files were started and more may run, the loop repeats without
 							// the one-second delay.
-							if (runFileCount > 0 && (ss.multitaskMode == MultitaskMode.Normal || CheckCpuLoadAndTaskLimit()))
+							if (runFileCount > 0 && (ss.multitaskMode == MultitaskMode.SingleTaskForAllRules || CheckCpuLoadAndTaskLimit()))
 							{
 								continue;
 							}
@@ -963,7 +963,7 @@ namespace HotFolders
 		public FolderValidation IsHotFolderValid(string hotFolder, Rule except, ref Rule conflictRule, bool tryCreate)
 		{
 			// Only local-folder sources have a hot folder to validate.
-			if (except.Source != Rule.InputFilesSource.LocalFolder)
+			if (except.Source != Rule.RuleSource.Folder)
 			{
 				return FolderValidation.Valid;
 			}
@@ -974,7 +974,7 @@ namespace HotFolders
 				hotFolder = hotFolder.NormalizePath();
 				foreach (var r in rules)
 				{
-					if ((r.Id != except.Id) && (r.Source == Rule.InputFilesSource.LocalFolder) &&
+					if ((r.Id != except.Id) && (r.Source == Rule.RuleSource.Folder) &&
 						r.Active && hotFolder.Equals(r.HotFolder.NormalizePath()))
 					{
 						conflictRule = r;
@@ -1137,7 +1137,7 @@ namespace HotFolders
 					var ruleValidationFail = false;
 					var errorMessages = "";
 
-					if (r.Source == Rule.InputFilesSource.LocalFolder)
+					if (r.Source == Rule.RuleSource.Folder)
 					{
 						Rule conflictRule = null;
 						var rc = IsHotFolderValid(r.HotFolder, r, ref conflictRule, true);
