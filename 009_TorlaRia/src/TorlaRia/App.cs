@@ -100,7 +100,7 @@ public partial class App : Application
 
 	internal static string GetEditionString(int trialDaysLeft)
 	{
-		var edition = GetEdition(out _);
+		var edition = GetEdition(out var _);
 		switch (edition)
 		{
 			case FMEdition.Free:

@@ -1,4 +1,3 @@
-using FCUtils;
 using HotFolders;
 using NamedPipeWrapper;
 using System;
@@ -185,7 +184,7 @@ namespace TorlaRia
 
                 case IpcCmd.CP2Pr_SettingsChanged:
                     if (hfCore.Watching)
-                        hfCore.waitForIdleFor = Core.WaitForIdleFor.OnIdleReloadSettings;
+                        hfCore.waitForIdleFor = Core.WaitForIdleFor.SettingsChanged;
                     else
                         OnReloadSettings();
                     break;
@@ -226,7 +225,7 @@ namespace TorlaRia
                     if (hfCore.Watching)
                     {
                         ipcMsg = new Tuple<IpcCmd, string>((IpcCmd)(message.Id), message.Text);
-                        hfCore.waitForIdleFor = Core.WaitForIdleFor.OnIdleGetSnapshot;
+                        hfCore.waitForIdleFor = Core.WaitForIdleFor.ExternalRequest;
                     }
                     break;
             }

@@ -1,4 +1,3 @@
-using FCUtils;
 using HotFolders;
 using System;
 using System.Collections.Generic;
@@ -24,8 +23,8 @@ namespace TorlaRia
         internal HFCore hfCore;
         internal LogEx dbgLog;
         internal LogEx log = new LogEx("TorlaRia");
-        internal FMSettings appSettings = new FMSettings((Application.Current as App).ihlp.OneSettingForAllUsers);
-        internal PRInstantSettings instantAppSettings = new PRInstantSettings((Application.Current as App).ihlp.OneSettingForAllUsers);
+        internal FMSettings appSettings = new FMSettings((Application.Current as App).InstallHelper.OneSettingForAllUsers);
+        internal PRInstantSettings instantAppSettings = new PRInstantSettings((Application.Current as App).InstallHelper.OneSettingForAllUsers);
 
         bool isTerminating;
         DispatcherTimer _timerIdle;
@@ -152,7 +151,7 @@ namespace TorlaRia
         {
             log.Info("MainWindow loaded");
 
-            Title = "TorlaRia 6.0 Processor (" + App.GetEditionString(app.ihlp.TrialDaysLeft) + ")";
+            Title = "TorlaRia 6.0 Processor (" + App.GetEditionString(app.InstallHelper.TrialDaysLeft) + ")";
 
             HwndSource.FromHwnd(this.GetWindowHandle()).AddHook(WindowProc);
             new Win32.SingleAppInstance_HWND(4232393295u).SetSingleInstanceUID(this.GetWindowHandle());

@@ -1,4 +1,3 @@
-using FCUtils;
 using TaskProcessor.Communicator;
 using HotFolders;
 using NamedPipeWrapper;
@@ -60,7 +59,7 @@ namespace TorlaRia
             // HotFolders
             {
                 var settingsIni = ini;
-                var rc = hfCore.LoadSettings(ref settingsIni, out var errMsg_, out var hfCore_pdf_invoke_args);
+                var rc = hfCore.LoadSettings(in settingsIni, out var errMsg_, out var hfCore_pdf_invoke_args);
 
                 if (rc != RC.Success)
                 {
@@ -144,12 +143,12 @@ namespace TorlaRia
 
             var invalidRules = new List<Tuple<Rule, object>>();
 
-            hfCore.ValidateAllRulesFolder(false, null, onUnequal : (rule, strErrObj) =>
+            hfCore.ValidateAllRulesFolder(false, null, OnInvalidRule : (rule, strErrObj) =>
             {
                 if (rule.Active)
                 {
                     rule.Active = false;
-                    rule.pauseRuleReason.Set(PauseRuleReason.ErrorType.InvalidSettings, strErrObj as string ?? "Invalid rule settings");
+                    rule.pauseRuleReason.Set(PauseRuleReason.ErrorType.InvalidFolders, strErrObj as string ?? "Invalid rule settings");
                     IpcWaitConnectionWithCP(4);
                     hfCore.OnRuleStatusChanged?.Invoke(rule);
                     invalidRules.Add(new Tuple<Rule, object>(rule, strErrObj));
@@ -240,9 +239,9 @@ namespace TorlaRia
 
             if (rc != RC.Success)
             {
-                if (stage == Rule.FileProcessingStage.FileSuccessfullyCompleted ||
-                    stage == Rule.FileProcessingStage.ActionError ||
-                    stage == Rule.FileProcessingStage.ToProcessingFolder_Move)
+                if (stage == Rule.FileProcessingStage.Finished ||
+                    stage == Rule.FileProcessingStage.RootActionsChainEndedWithError ||
+                    stage == Rule.FileProcessingStage.Queued)
                 {
                     if (appSettings.sendErrorNotification)
                     {
@@ -253,7 +252,7 @@ namespace TorlaRia
                 }
             }
 
-            if (stage == Rule.FileProcessingStage.FileSuccessfullyCompleted)
+            if (stage == Rule.FileProcessingStage.Finished)
                 return;                                       // do not present successfully processed data
 
             var task = new TaskItem()
@@ -265,7 +264,7 @@ namespace TorlaRia
                 rc = rc
             };
 
-            if (stage == Rule.FileProcessingStage.ProcessingStart)
+            if (stage == Rule.FileProcessingStage.Started)
                 task.startedAt = DateTime.Now;
 
             var ini = new IniFile();
@@ -285,7 +284,7 @@ namespace TorlaRia
                         KnownAppsCleaner.KillAll(log, "FM.TaskProcessor");
                     break;
 
-                case Core.WaitForIdleFor.OnIdleGetSnapshot:
+                case Core.WaitForIdleFor.ExternalRequest:
                     {
                         switch (ipcMsg?.Item1 ?? IpcCmd.Unknown)
                         {
@@ -314,7 +313,7 @@ namespace TorlaRia
             if (!appSettings.sendErrorNotification)
                 return RC.Success;
 
-            var a = appSettings.smtp.Clone();
+            var a = appSettings.SmtpSettings.Clone();
 
             if (!rule.Smtp_ToAddress.IsNullOrEmpty())
                 a.toAddress = rule.Smtp_ToAddress;
@@ -330,7 +329,7 @@ namespace TorlaRia
             var fullBody = a.body;
             a.body = "";
 
-            if (stage == Rule.FileProcessingStage.ToProcessingFolder_Move)
+            if (stage == Rule.FileProcessingStage.Queued)
             {
                 a.body = @"Moving file to Processing folder failed";
             } else if (actionRc != null)
@@ -348,14 +347,15 @@ namespace TorlaRia
 
             var rc = RC.Success;
             Rule_TP tp = null;
+            List<string> attachments = null;
 
             try
             {
                 tp = Rule_TP.CreateNewInst(hfCore);
 
-                if ((rc = tp.SendEMail(a, out var _)) == RC.Success)
+                if ((rc = tp.SendEMail(a, ref attachments)) == RC.Success)
                 {
-                    tp.AddLogToMainLog($"An error message has been sent to \"{a.toAddress}\"");
+                    tp.AddLogToMainLog($"An error message has been sent to \"{a.toAddress}\"", "i");
                 }
                 else
                 {

@@ -62,12 +62,12 @@ namespace TorlaRia
                 this.DupFilenameMode = FileLogger.DuplicateFilenameMode.AddTail;
                 return base.OpenAppLog(out errorDetails, out errorFilepath);
             }
-            string editionString = App.GetEditionString(this.app.ihlp.TrialDaysLeft);
-            this.AppComment = string.Format("{0}, Settings: {1}, Built on: {2}", editionString, this.app.ihlp.SettingsMode, Func.GetBuildTimeAsString(null));
+            string editionString = App.GetEditionString(this.app.InstallHelper.TrialDaysLeft);
+            this.AppComment = string.Format("{0}, Settings: {1}, Built on: {2}", editionString, this.app.InstallHelper.SettingsMode, Func.GetBuildTimeAsString(null));
             this.DupFilenameMode = FileLogger.DuplicateFilenameMode.Rename;
             // The default folder follows the settings scope: all-users data when one setting
             // serves all users, otherwise per-user roaming data.
-            AppLogger.Def_LogFolderTemplate = this.app.ihlp.OneSettingForAllUsers ? "%ALLUSERSPROFILE%\\%APPNAME%\\Logs" : "%APPDATA%\\%APPNAME%\\Logs";
+            AppLogger.Def_LogFolderTemplate = this.app.InstallHelper.OneSettingForAllUsers ? "%ALLUSERSPROFILE%\\%APPNAME%\\Logs" : "%APPDATA%\\%APPNAME%\\Logs";
             if (defaultLocaton)
             {
                 this.LogFolderTemplate = AppLogger.Def_LogFolderTemplate;
@@ -176,7 +176,7 @@ namespace TorlaRia
             disk = null;
             try
             {
-                if (Utils.FSExtensions.TryGetDriveCapacity(path, ref total, ref free))
+                if (Utils.FSExtensions.TryGetDriveCapacity(path, out total, out free))
                 {
                     // The trailing backslash is trimmed from the root: "C:\\" becomes "C:".
                     disk = System.IO.Path.GetPathRoot(path).TrimEnd(new char[] { '\\' });
