@@ -192,6 +192,7 @@ namespace TorlaRia
 
             Closing += Window_Closing;
 
+            hfCore.Watching = false;                // Core starts out watching: the toggle below turns watching on
             StartStopWatch();
 
             log.Info("FMProcessor waiting for work");
