@@ -21,19 +21,25 @@ namespace HotFolders.Tests
 
 		public void Dispose() { try { Directory.Delete(root, true); } catch (Exception) { } }
 
-		/// <summary>Writes the settings file and one rule file "R(…).rule" naming the action, and loads them through Core.LoadSettings.</summary>
-		TestCore LoadCore(string actionName, int newFilesTimeout, out RC rc)
+		/// <summary>
+		/// Writes the settings file and a rule file "R(…).rule" with one root chain per action (name, Settings.ini), and
+		/// loads them through Core.LoadSettings.
+		/// </summary>
+		TestCore LoadCore(out RC rc, string hotFoldersSettings, params (string name, string settings)[] rootChains)
 		{
 			string settings = Dir("settings");
 			File.WriteAllText(Path.Combine(settings, "TorlaRia.settings"),
 				$"[HotFolders]\nDefaultFolder={Dir("default")}\nProcessingFolder={Path.Combine(root, "prc")}\n" +
-				$"UnableToProcessFolder={Path.Combine(root, "utp")}\nNewFilesTimeout={newFilesTimeout}\nLockedFilesTimeout=50\n");
+				$"UnableToProcessFolder={Path.Combine(root, "utp")}\nLockedFilesTimeout=50\nNewFilesTimeout=0\n{hotFoldersSettings}");
 			var entries = new Dictionary<string, string>
 			{
 				["Content.ini"] = $"[Rule]\nName=Invoices\nId=1234\nActive=1\n[FilesAndFolders]\nSource=0\nHotFolder={Dir("hot")}\nProcessedFolder={Dir("done")}\n",
-				["A(1,1)/Action.ini"] = $"[Action]\nName={actionName}\n",
-				["A(1,1)/Settings.ini"] = "",
 			};
+			for (int i = 0; i < rootChains.Length; i++)
+			{
+				entries[$"A({i + 1},1)/Action.ini"] = $"[Action]\nName={rootChains[i].name}\n";
+				entries[$"A({i + 1},1)/Settings.ini"] = rootChains[i].settings;
+			}
 			using (var zip = ZipFile.Open(Path.Combine(settings, "R(test).rule"), ZipArchiveMode.Create))
 				foreach (var e in entries)
 					using (var w = new StreamWriter(zip.CreateEntry(e.Key).Open(), new UTF8Encoding(false)))
@@ -48,10 +54,24 @@ namespace HotFolders.Tests
 			return core;
 		}
 
+		TestCore LoadCore(string actionName, int newFilesTimeout = 0) => LoadCore(out _, $"NewFilesTimeout={newFilesTimeout}\n", (actionName, ""));
+
+		/// <summary>Drops a file into the rule's hot folder, queues it and runs it; gives the job's result (stage Finished).</summary>
+		static RC? DropAndRun(TestCore core, string root)
+		{
+			var rule = core.Rules[0];
+			RC? finished = null;
+			core.OnRuleFileProcessing = (r, name, docUid, stage, rc, results) => { if (stage == Rule.FileProcessingStage.Finished) finished = rc; };
+			File.WriteAllText(Path.Combine(rule.HotFolder, "a.txt"), "a");
+			Assert.Equal(RC.OK, rule.CheckSource());
+			rule.Run(Directory.GetFiles(Path.Combine(root, "prc"), "a.txt", SearchOption.AllDirectories)[0], 0, false);
+			return finished;
+		}
+
 		[Fact]
 		public void LoadSettings_ReadsTheSettingsFileAndTheRuleWithItsAction()
 		{
-			var core = LoadCore("testNoop", 0, out RC rc);
+			var core = LoadCore(out RC rc, "", ("testNoop", ""));
 
 			Assert.Equal(RC.OK, rc);
 			Assert.Equal(Path.Combine(root, "utp"), core.ss.unableToProcessFolder);
@@ -64,7 +84,7 @@ namespace HotFolders.Tests
 		[Fact]
 		public void DroppedFile_IsMovedToTheProcessingFolderWithItsFileinfo_ButALockedOneStays()
 		{
-			var rule = LoadCore("testNoop", 0, out _).Rules[0];
+			var rule = LoadCore("testNoop").Rules[0];
 			File.WriteAllText(Path.Combine(rule.HotFolder, "a.txt"), "a");
 			string locked = Path.Combine(rule.HotFolder, "b.txt");
 
@@ -82,7 +102,7 @@ namespace HotFolders.Tests
 		[Fact]
 		public void FileNewerThanTheNewFilesTimeout_StaysInTheHotFolder()
 		{
-			var rule = LoadCore("testNoop", 3600, out _).Rules[0];
+			var rule = LoadCore("testNoop", 3600).Rules[0];
 			File.WriteAllText(Path.Combine(rule.HotFolder, "a.txt"), "a");
 
 			Assert.Equal(RC.OK, rule.CheckSource());
@@ -94,19 +114,23 @@ namespace HotFolders.Tests
 		[Fact]
 		public void RuleNamingAnActionNoPluginProvides_RefusesItsDocument()
 		{
-			var core = LoadCore("noSuchAction", 0, out RC loaded);
-			var rule = core.Rules[0];
-			RC? finished = null;
-			core.OnRuleFileProcessing = (r, name, docUid, stage, rc, results) => { if (stage == Rule.FileProcessingStage.Finished) finished = rc; };
-			File.WriteAllText(Path.Combine(rule.HotFolder, "a.txt"), "a");
-			Assert.Equal(RC.OK, rule.CheckSource());
+			var core = LoadCore(out RC loaded, "", ("noSuchAction", ""));
 
-			rule.Run(Directory.GetFiles(Path.Combine(root, "prc"), "a.txt", SearchOption.AllDirectories)[0], 0, false);
+			Assert.Equal(RC.IMAGING_ERR_UNEXPECTED, DropAndRun(core, root));
 
 			Assert.Equal(RC.OK, loaded);
-			Assert.Empty(rule.actions);
-			Assert.Equal(RC.IMAGING_ERR_UNEXPECTED, finished);
+			Assert.Empty(core.Rules[0].actions);
 			Assert.True(File.Exists(Path.Combine(root, "utp", "a.txt")));
+		}
+
+		[Fact]
+		public void BreakActionsChainOnError_GoesOnWithTheNextRootChain_AndTellsOfTheFailedOne()
+		{
+			var core = LoadCore(out _, "ErrorHandlingMode=0\n", ("testNoop", "[Test]\nFail=1\n"), ("testNoop", ""));
+
+			Assert.Equal(RC.HotFolders_ActionsChainCompletedWithErrors, DropAndRun(core, root));
+
+			Assert.True(File.Exists(Path.Combine(root, "done", "a.txt")));
 		}
 	}
 }

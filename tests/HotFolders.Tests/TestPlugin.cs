@@ -17,6 +17,7 @@ namespace HotFolders.Action
 		public override object Image => null;
 		public override void GetSettings(ActionSettings settings, out List<string> descriptions) => descriptions = new List<string> { "", "", "" };
 		public override bool EditSettings(EditSettingsData esdata) => false;
-		public override RC Run(RunData rdata) => RC.OK;
+		// Fails when its Settings.ini says [Test] Fail=1.
+		public override RC Run(RunData rdata) => IniFile.FromString(rdata.jobSettings.settings)?.GetBool("Test", "Fail") == true ? RC.WrongParameters : RC.OK;
 	}
 }

@@ -649,7 +649,7 @@ namespace HotFolders
 					// Each root chain starts from a fresh copy of the original in the document
 					// folder, so changes made by one chain never reach the next.
 					string newPath = LongPath.Combine( fileProcessingFolder, filename );
-					if( !FSExtensions.CopyFile_Logged( filepath, newPath, FSExtensions.CopyFileMode.NoOverwrite, flog,
+					if( !FSExtensions.CopyFile_Logged( filepath, newPath, FSExtensions.CopyFileMode.Overwrite, flog,
 						"Recreate original file. Root action number: " + holderIdx ) )
 						return RC.IMAGING_ERR_COPY_FAILED;
 
