@@ -62,18 +62,20 @@ namespace Utils.Controls
 
 		/// <summary>
 		/// The macro with its "*LocalDate*", "*LocalTime*" and "*LocalDateTime*" placeholders
-		/// replaced by the current culture's date/time patterns as the macro's parameter:
-		/// "*Date*LocalDate*" gives e.g. "*Date(dd.MM.yyyy)". Other macros are returned as they are.
+		/// replaced by the current culture's date/time patterns as the macro's parameter, made fit
+		/// for a file name ('/', ':' and '\' become '-'): "*Date*LocalDate*" gives e.g.
+		/// "*Date(dd.MM.yyyy)", "*Date(M-d-yyyy)". Other macros are returned as they are.
 		/// </summary>
 		public static string ReplaceToLocalPattern(string macro)
 		{
 			if (string.IsNullOrEmpty(macro))
 				return macro;
 			var dtf = CultureInfo.CurrentCulture.DateTimeFormat;
+			string Fit(string pattern) => "(" + pattern.Replace('/', '-').Replace(':', '-').Replace('\\', '-') + ")";
 			return macro
-				.Replace("*LocalDateTime*", "(" + dtf.ShortDatePattern + " " + dtf.LongTimePattern + ")")
-				.Replace("*LocalDate*", "(" + dtf.ShortDatePattern + ")")
-				.Replace("*LocalTime*", "(" + dtf.LongTimePattern + ")");
+				.Replace("*LocalDateTime*", Fit(dtf.ShortDatePattern + " " + dtf.LongTimePattern))
+				.Replace("*LocalDate*", Fit(dtf.ShortDatePattern))
+				.Replace("*LocalTime*", Fit(dtf.LongTimePattern));
 		}
 
 		/// <summary>The macro as it stands in a template: in braces ("{*SrcFileName}").</summary>

@@ -18,7 +18,6 @@ namespace Utils.Controls
 
 		public RichTextBoxWithMacros()
 		{
-			AcceptsReturn = true;
 			VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
 			Document.PagePadding = new Thickness(0);
 			SetText("");
