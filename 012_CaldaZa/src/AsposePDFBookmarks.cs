@@ -481,6 +481,15 @@ namespace CaldaZa
             case FileFormat.PDF.Format.PDF_X_1A_2001:
             case FileFormat.PDF.Format.PDF_X_1A:
                return RC.NOT_IMPLEMENTED;
+            case FileFormat.PDF.Format.v_1_0:
+            case FileFormat.PDF.Format.v_1_1:
+            case FileFormat.PDF.Format.v_1_2:
+            case FileFormat.PDF.Format.v_1_3:
+            case FileFormat.PDF.Format.v_1_4:
+            case FileFormat.PDF.Format.v_1_5:
+            case FileFormat.PDF.Format.v_1_6:
+            case FileFormat.PDF.Format.v_1_7:
+            case FileFormat.PDF.Format.v_2_0:
             case FileFormat.PDF.Format.PDF_X_3:
             case FileFormat.PDF.Format.PDF_X_4:
                using (var pRes = new System.IO.MemoryStream())

@@ -62,7 +62,7 @@ namespace CaldaZa
                 {
                     // The thumbnail is stretched to 104x104 whatever the page's aspect ratio. The
                     // percentage thresholds therefore apply to 10816 sampled pixels.
-                    using (Bitmap bmp = (Bitmap)gdiImg.GetThumbnailImage(104, 104, null, IntPtr.Zero))
+                    using (Bitmap bmp = ((Bitmap)gdiImg.GetThumbnailImage(104, 104, null, IntPtr.Zero)).WithWindowsDpi())
                     {
 						bIsColor = GDICommon.IsColorBitmap(bmp, minColorPixelsQtyPercentThresold, minColorChannelsDifferencePercentThresold);
                     }
@@ -108,7 +108,7 @@ namespace CaldaZa
                 decimal dImgW = (decimal)gdiImg.Width / dCoefX;
                 decimal dImgH = (decimal)gdiImg.Height / dCoefY;
 
-                using (Bitmap bmp = (Bitmap)gdiImg.GetThumbnailImage((int) Math.Round(dImgW), (int) Math.Round(dImgH), null, (System.IntPtr)0))
+                using (Bitmap bmp = ((Bitmap)gdiImg.GetThumbnailImage((int) Math.Round(dImgW), (int) Math.Round(dImgH), null, (System.IntPtr)0)).WithWindowsDpi())
                 {
                     bRes = GDICommon.IsNotEmptyBitmap(bmp, minEmptyPagePixelsQtyPercentThreshold, minColorChannelsDifferencePercentThresold);
                 }

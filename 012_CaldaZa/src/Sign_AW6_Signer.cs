@@ -381,8 +381,48 @@ namespace CaldaZa
         {
             
             Logging.SpannedMsgToLog(sLogFilePath, "AsposePDFSigner.DoSignPDF() entry point");
-            // Succeed
-            return global::Utils.RC.SignFile_OK;
+            // Each signature is a pass of its own over the file the previous one wrote.
+            string current = sSrcPDF;
+            var temps = new List<string>();
+            try
+            {
+                foreach (var pageSigners in lstPagesToSign)
+                {
+                    foreach (var std in pageSigners.Item2)
+                    {
+                        var signature = CreateExternalSignature(std, dataExchange, ts, sLogFilePath);
+                        if (signature == null)
+                            return global::Utils.RC.SignFile_Error;
+                        // The external signature holds the public certificate only: its signed data is signed with the signer's key.
+                        signature.CustomSignHash = (signable, algorithm) =>
+                        {
+                            using (RSA rsa = std.m_cert.GetRSAPrivateKey())
+                                return rsa.SignData(signable, algorithm == AsposeLib.DigestHashAlgorithm.Sha512 ? HashAlgorithmName.SHA512 : algorithm == AsposeLib.DigestHashAlgorithm.Sha1 ? HashAlgorithmName.SHA1 : HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                        };
+                        string next = FSExtensions.GetUniqueFilepath(helperFolder, "sgn", "pdf");
+                        temps.Add(next);
+                        using (var pdf = new AsposeLib.Document(current))
+                        {
+                            var fileSignature = new AsposeLib.Facades.PdfFileSignature(pdf);
+                            // The signature's box stands at the lower left corner of its page.
+                            fileSignature.Sign(pageSigners.Item1, signature.ShowProperties, new System.Drawing.Rectangle(36, 36, 216, 72), signature);
+                            fileSignature.Save(next);
+                        }
+                        current = next;
+                    }
+                }
+                File.Copy(current, sDstPdf, true);
+                return global::Utils.RC.SignFile_OK;
+            }
+            catch (Exception ex)
+            {
+                Logging.ErrorMsgToLog(sLogFilePath, "AsposePDFSigner.DoSignPDF() throws an exception: '" + ex.Message + "'");
+                return global::Utils.RC.SignFile_Error;
+            }
+            finally
+            {
+                temps.ForEach(f => FSExtensions.DeleteFile(f));
+            }
         
         }// !DoSignPDF
 

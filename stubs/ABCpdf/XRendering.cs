@@ -1,7 +1,7 @@
 // Replaces ABCpdf 10's XRendering (Doc.Rendering), written from the engine's callers, not from the maker's
 // code. The current page is rendered by PDFium through ../Patagames.Pdf (bblanchon.PDFium.Linux) and
-// encoded with System.Drawing (BMP, PNG, JPEG, GIF) or StubSupport/TiffWriter (TIFF, with appending). CMYK and ICC output are not
-// available there: such renders are written as RGB.
+// encoded with System.Drawing (BMP, PNG, JPEG, GIF) or StubSupport/TiffWriter (TIFF, with appending; CMYK
+// as separated CMYK samples). ICC output is not available there: other formats are written as RGB.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -109,7 +109,7 @@ namespace WebSupergoo.ABCpdf10
                     // With SaveAppend the page becomes one more frame of the existing file.
                     var frames = SaveAppend && File.Exists(path) ? StubSupport.TiffWriter.ReadFrames(File.ReadAllBytes(path)) : new List<Bitmap>();
                     frames.Add(new Bitmap(bmp));
-                    using (var fs = File.Create(path)) StubSupport.TiffWriter.Write(fs, frames);
+                    using (var fs = File.Create(path)) StubSupport.TiffWriter.Write(fs, frames, ColorSpace == ColorSpaceType.CMYK);
                     frames.ForEach(f => f.Dispose());
                 }
                 else

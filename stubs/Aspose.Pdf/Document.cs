@@ -238,7 +238,7 @@ namespace Aspose.Pdf
             return _snapshot;
         }
 
-        byte[] Output()
+        internal byte[] Output()
         {
             byte[] data = Snapshot();
             if (_encryption == null && _targetVersion == 0)

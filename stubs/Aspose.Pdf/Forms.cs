@@ -4,7 +4,7 @@
 // PdfFileEditor), written from the engine's callers (012_CaldaZa), not from the maker's code.
 // Form fields are read from the /AcroForm of PDFsharp 6.2.4; a signature is checked with
 // System.Security.Cryptography.Pkcs.SignedCms (net48 System.Security) over the /ByteRange of the file as
-// it was opened. PdfFileEditor.ResizeContents scales a page's content with a cm operator.
+// it was opened (signing: Signing.cs). PdfFileEditor.ResizeContents scales a page's content with a cm operator.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -173,8 +173,8 @@ namespace Aspose.Pdf.Forms
         public string ReasonLabel { get; set; } = "Reason";
     }
 
-    /// <summary>The data of a signature made with a certificate (the engine's signing path is a stand-in).</summary>
-    public sealed class ExternalSignature
+    /// <summary>The data of a signature made with a certificate (signed by PdfFileSignature.Save, Signing.cs).</summary>
+    public sealed partial class ExternalSignature
     {
         public ExternalSignature(X509Certificate2 certificate) { Certificate = certificate; }
         public X509Certificate2 Certificate { get; }
@@ -221,7 +221,7 @@ namespace Aspose.Pdf.Facades
     }
 
     /// <summary>Lists and checks the signatures of a document opened from a file or stream.</summary>
-    public sealed class PdfFileSignature
+    public sealed partial class PdfFileSignature
     {
         readonly Document _doc;
         public PdfFileSignature(Document document) { _doc = document; }

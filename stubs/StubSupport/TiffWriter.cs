@@ -1,5 +1,5 @@
-// Part of the stand-ins in stubs/ (see README.md here): writes a multi-page TIFF (RGB, 8 bits per sample, one
-// Deflate-compressed strip per page), because libgdiplus under Mono cannot add frames to a TIFF
+// Part of the stand-ins in stubs/ (see README.md here): writes a multi-page TIFF (RGB or CMYK, 8 bits per
+// sample, one Deflate-compressed strip per page), because libgdiplus under Mono cannot add frames to a TIFF
 // (Image.SaveAdd is not implemented there). Written for these stubs.
 using System;
 using System.Collections.Generic;
@@ -30,8 +30,10 @@ namespace StubSupport
             return list;
         }
 
-        public static void Write(Stream output, IList<Bitmap> pages)
+        /// <summary>With cmyk the pages are written as separated CMYK samples (K = 255 - max(R, G, B), no ICC profile).</summary>
+        public static void Write(Stream output, IList<Bitmap> pages, bool cmyk = false)
         {
+            ushort spp = (ushort)(cmyk ? 4 : 3);
             var w = new BinaryWriter(output);
             long start = output.Position;
             w.Write((byte)'I'); w.Write((byte)'I'); w.Write((ushort)42);
@@ -39,11 +41,13 @@ namespace StubSupport
             foreach (var page in pages)
             {
                 int width = page.Width, height = page.Height;
-                byte[] strip = Deflate(Rgb(page));
+                byte[] rgb = Rgb(page);
+                byte[] strip = Deflate(cmyk ? Cmyk(rgb) : rgb);
                 long dataPos = output.Position - start;
                 w.Write(strip);
                 if ((output.Position - start) % 2 == 1) w.Write((byte)0);
-                long bpsPos = output.Position - start; w.Write((ushort)8); w.Write((ushort)8); w.Write((ushort)8);
+                long bpsPos = output.Position - start;
+                for (int i = 0; i < spp; i++) w.Write((ushort)8);
                 long resPos = output.Position - start;
                 uint dpiX = (uint)Math.Max(1, Math.Round(page.HorizontalResolution)), dpiY = (uint)Math.Max(1, Math.Round(page.VerticalResolution));
                 w.Write(dpiX); w.Write(1u); w.Write(dpiY); w.Write(1u);
@@ -52,10 +56,11 @@ namespace StubSupport
                 long here = output.Position; output.Position = nextIfdPtr; w.Write((uint)ifdPos); output.Position = here;
                 var entries = new List<(ushort tag, ushort type, uint count, uint value)>
                 {
-                    (256, 4, 1, (uint)width), (257, 4, 1, (uint)height), (258, 3, 3, (uint)bpsPos), (259, 3, 1, 8), (262, 3, 1, 2),
-                    (273, 4, 1, (uint)dataPos), (277, 3, 1, 3), (278, 4, 1, (uint)height), (279, 4, 1, (uint)strip.Length),
+                    (256, 4, 1, (uint)width), (257, 4, 1, (uint)height), (258, 3, spp, (uint)bpsPos), (259, 3, 1, 8), (262, 3, 1, cmyk ? 5u : 2u),
+                    (273, 4, 1, (uint)dataPos), (277, 3, 1, spp), (278, 4, 1, (uint)height), (279, 4, 1, (uint)strip.Length),
                     (282, 5, 1, (uint)resPos), (283, 5, 1, (uint)(resPos + 8)), (284, 3, 1, 1), (296, 3, 1, 2),
                 };
+                if (cmyk) entries.Add((332, 3, 1, 1));   // InkSet: CMYK
                 w.Write((ushort)entries.Count);
                 foreach (var e in entries)
                 {
@@ -83,6 +88,19 @@ namespace StubSupport
                 b.UnlockBits(d);
                 return all;
             }
+        }
+
+        static byte[] Cmyk(byte[] rgb)
+        {
+            var all = new byte[rgb.Length / 3 * 4];
+            for (int i = 0, o = 0; i + 2 < rgb.Length; i += 3, o += 4)
+            {
+                int k = 255 - Math.Max(rgb[i], Math.Max(rgb[i + 1], rgb[i + 2]));
+                int d = 255 - k;
+                for (int c = 0; c < 3; c++) all[o + c] = (byte)(d == 0 ? 0 : (d - rgb[i + c]) * 255 / d);
+                all[o + 3] = (byte)k;
+            }
+            return all;
         }
 
         /// <summary>zlib stream (header, deflate data, Adler-32), as TIFF compression 8 wants.</summary>

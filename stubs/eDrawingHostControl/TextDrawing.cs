@@ -86,7 +86,11 @@ namespace CadStandIn
             float scale = 1;
             if (fit)
                 scale = (float)Math.Min(area.Width / SheetWidth(n), area.Height / SheetHeight(n));
-            using (Font font = new Font(FontFamily.GenericMonospace, FontSize * scale, GraphicsUnit.Point))
+            // The machine's monospace face need not be 6 pt a column at 10 pt: its size is set so that a column is.
+            float column;
+            using (Font probe = new Font(FontFamily.GenericMonospace, FontSize, GraphicsUnit.Point))
+                column = g.MeasureString(new string('0', 10), probe, PointF.Empty, StringFormat.GenericTypographic).Width / 10;
+            using (Font font = new Font(FontFamily.GenericMonospace, FontSize * scale * CellWidth / column, GraphicsUnit.Point))
             using (Pen frame = new Pen(color ? Color.Blue : Color.Black, 0.5f))
             {
                 g.DrawRectangle(frame, area.Left, area.Top, (float)SheetWidth(n) * scale, (float)SheetHeight(n) * scale);

@@ -13,7 +13,7 @@ namespace Utils
 		/// <summary>A bitmap of the given size and pixel format filled from raw rows (row stride = data.Length / height).</summary>
 		public static Bitmap CreateBitmap(byte[] data, int width, int height, PixelFormat pf)
 		{
-			var bmp = new Bitmap(width, height, pf);
+			var bmp = new Bitmap(width, height, pf).WithWindowsDpi();
 			var bd = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, pf);
 			try
 			{
@@ -26,6 +26,14 @@ namespace Utils
 			{
 				bmp.UnlockBits(bd);
 			}
+			return bmp;
+		}
+
+		/// <summary>Windows gives a new bitmap and a thumbnail the screen's 96 dpi where libgdiplus gives 0: such a bitmap gets 96.</summary>
+		public static Bitmap WithWindowsDpi(this Bitmap bmp)
+		{
+			if (bmp.HorizontalResolution == 0 || bmp.VerticalResolution == 0)
+				bmp.SetResolution(96, 96);
 			return bmp;
 		}
 

@@ -8,6 +8,7 @@ namespace Utils
     public static class FileTools
     {
         public const int m_nMaxPathLen = 218;
+        static readonly char[] Separators = { '\\', System.IO.Path.DirectorySeparatorChar };
 
         public static string CombinePath(string sPath1, string sPath2)
         {
@@ -196,7 +197,7 @@ namespace Utils
             {
                 return null;
             }
-            return sSrcPath.Substring(sSrcPath.LastIndexOf(@"\") + 1);
+            return sSrcPath.Substring(sSrcPath.LastIndexOfAny(Separators) + 1);
         }
 
         /// <summary>
@@ -210,7 +211,7 @@ namespace Utils
             {
                 return "";
             }
-            int nFinalSlashItemLocation = (sSrcPath.LastIndexOf(@"\"));
+            int nFinalSlashItemLocation = (sSrcPath.LastIndexOfAny(Separators));
             if (0 > nFinalSlashItemLocation)
             {
                 return "";
@@ -229,7 +230,7 @@ namespace Utils
             {
                 return "";
             }
-            int nFinalSlashItemLocation = (sSrcPath.LastIndexOf(@"\"));
+            int nFinalSlashItemLocation = (sSrcPath.LastIndexOfAny(Separators));
             if ((0 <= nFinalSlashItemLocation))
             {
                 sSrcPath = sSrcPath.Substring(nFinalSlashItemLocation + 1);
@@ -276,7 +277,7 @@ namespace Utils
 
         public static string CreateUnicueFileName(ref string sSrcPath, bool bCreateFile = true, int nMaxPathLen = m_nMaxPathLen)
         {
-            sSrcPath = sSrcPath.Replace("/", "\\");
+            sSrcPath = sSrcPath.Replace(System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar);
             string sFolder = FileTools.GetFileDirectory(sSrcPath);
             string sFileExt = FileTools.GetFileExt(sSrcPath);
             string sFileName = FileTools.GetFileName(sSrcPath);
