@@ -207,11 +207,44 @@ namespace TaskLauncher
                 return hrc;
             });
 
+            if (rc == RC.Success && dstf == FileType.Pdf && ini.GetBool($"{Converter.IniSection_OutFormat}_Pdf", "Ocr", false))
+                rc = Ocr(ini, dx.saOutFilesList);
             if (rc == RC.Success)
                 outFiles.AddRange(dx.saOutFilesList.Select(f => new Tp_ConvertedFile { filepath = f.m_sFileName, fileType = dstf }));
             else if (!dx.lastError.IsNullOrEmpty())
                 errorDetails = dx.lastError;
             return rc;
+        }
+
+        /// <summary>
+        /// [OutFormat_Pdf] Ocr: each PDF made gets the text layer of the engine's OCR (helper "OcrHelperId", by
+        /// default TesseractOCR, which [General] UseOCR enables; languages of [Convert] OcrLanguages).
+        /// </summary>
+        RC Ocr(IniFile ini, List<ITaskProc.CFileData> files)
+        {
+            var languages = ini.GetIntList(Converter.IniSection_Convert, "OcrLanguages") ?? new List<int>();
+            foreach (var f in files)
+            {
+                var ss = MakeSaveSettings(ini, FileType.Pdf);
+                ss.sOutFolder = FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "ocr_");
+                ss.sPageRange = "all";
+                var ox = new ITaskProc.OCR_DataExchange
+                {
+                    helperID = (this.tlc.tpImpl.LoadingSettings.GetValue("OcrHelperId") as ITaskProc.EHelperID?) ?? ITaskProc.EHelperID.TesseractOCR,
+                    sFile = f.m_sFileName,
+                    jobIniFile = ini,
+                    SaveSettings = ss,
+                    OCRLanguages = new HashSet<OCRLanguage>(languages.Select(l => (OCRLanguage)l)),
+                };
+                ox.mw.srcFilepath = f.m_sFileName;
+                this.tlc.log.ClearTPHelperLog();
+                RC rc = this.tlc.tpImpl.OCRFile(ref ox);
+                this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);
+                if (rc != RC.Success)
+                    return rc;
+                System.IO.File.Copy(ox.saOutFilesList[0].m_sFileName, f.m_sFileName, true);
+            }
+            return RC.Success;
         }
 
         /// <summary> The first declared name of a helper id (EHelperID has other spellings as aliases). </summary>

@@ -34,6 +34,110 @@ namespace TaskLauncher.Tests
 			return pfx;
 		}
 
+		/// <summary> A white page of text at 150 dpi, as a scanner would give it. </summary>
+		string MakeScan(string name, string text)
+		{
+			var path = Path.Combine(dir, name);
+			using (var bmp = new Bitmap(1240, 600))
+			{
+				bmp.SetResolution(150, 150);
+				using (var g = Graphics.FromImage(bmp))
+				using (var font = new Font(FontFamily.GenericSansSerif, 28, FontStyle.Bold))
+				{
+					g.Clear(Color.White);
+					g.DrawString(text, font, Brushes.Black, 60, 200);
+				}
+				bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			return path;
+		}
+
+		static string PageText(string pdf, int page = 1)
+		{
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
+				return string.Join(" ", doc.GetPage(page).GetWords().Select(w => w.Text));
+		}
+
+		[Fact]
+		public void Convert_EmlToPdf()
+		{
+			var eml = Path.Combine(dir, "mail.eml");
+			File.WriteAllText(eml, "From: Alice <alice@example.org>\r\nTo: Bob <bob@example.org>\r\nSubject: Quarterly report\r\n" +
+				"Date: Sun, 13 Dec 2026 10:00:00 +0000\r\nMIME-Version: 1.0\r\nContent-Type: text/plain; charset=utf-8\r\n\r\nHello Bob\r\n");
+			RC rc = tp.ConvertFile(new FileSource(eml), Path.Combine(dir, "eml"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			Assert.Contains("Quarterly report", PageText(result.GetString("Result", "F_0")));
+		}
+
+		[Fact]
+		public void Convert_ImageWatermarkLandsOnPage()
+		{
+			var pdf = MakePdf("plain.pdf", Color.White);
+			var png = Path.Combine(dir, "stamp.png");
+			using (var bmp = new Bitmap(40, 40))
+			{
+				using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Red);
+				bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			tp.EditOperSettings = new IniFile();
+			new Tp_ImageWatermark { imagePath = png, pageRange = "all" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddImageWatermark));
+			RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "wm"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.NotEmpty(doc.GetPage(1).GetImages());
+		}
+
+		[Fact]
+		public void PngPages_ColourAndBlankChecks()
+		{
+			var scan = MakeScan("page.png", "NOT BLANK");
+			Assert.Equal(RC.Success, tp.GetNotEmptyPages(scan, null, "all", out string notEmpty, out int pages, null));
+			Assert.Equal("1", notEmpty);
+			var red = Path.Combine(dir, "red.png");
+			using (var bmp = new Bitmap(300, 300))
+			{
+				using (var g = Graphics.FromImage(bmp)) { g.Clear(Color.White); g.FillRectangle(Brushes.Red, 0, 0, 150, 300); }
+				bmp.Save(red, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			Assert.Equal(RC.Success, tp.GetColorInfoPageList(red, null, "all", null, out var colour));
+			Assert.Equal(new[] { Tuple.Create(1, true) }, colour);
+		}
+
+		[Fact]
+		public void Convert_OcrGivesTheScansWords()
+		{
+			var scan = MakeScan("scan.png", "INVOICE NUMBER 4711");
+			tp.useOCR = true;
+			tp.S_Pdf.Ocr = true;
+			RC rc = tp.ConvertFile(new FileSource(scan), Path.Combine(dir, "ocr"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			var text = PageText(result.GetString("Result", "F_0"));
+			Assert.Contains("INVOICE", text);
+			Assert.Contains("4711", text);
+		}
+
+		[Fact]
+		public void Convert2CMYK_WritesCmykTiff()
+		{
+			var pdf = MakePdf("red.pdf", Color.Red);
+			var tif = Path.Combine(dir, "red.tif");
+			var printer = new Printer();
+			Assert.True(printer.Setup(dir, "cmyk_", null, out string message), message);
+			RC rc = printer.Convert2CMYK(pdf, tif, "all", 72, false, null, false, null);
+			printer.Cleanup();
+			Assert.Equal(RC.Success, rc);
+			byte[] b = File.ReadAllBytes(tif);
+			int ifd = BitConverter.ToInt32(b, 4), count = BitConverter.ToUInt16(b, ifd);
+			Func<int, int> tag = t => Enumerable.Range(0, count).Select(i => ifd + 2 + 12 * i).Where(e => BitConverter.ToUInt16(b, e) == t).Select(e => (int)BitConverter.ToUInt16(b, e + 8)).Single();
+			Assert.Equal(5, tag(262));   // separated (CMYK)
+			Assert.Equal(4, tag(277));
+			using (var bmp = new Bitmap(tif))
+			{
+				var px = bmp.GetPixel(bmp.Width / 2, bmp.Height / 2);
+				Assert.True(px.R > 200 && px.G < 60 && px.B < 60, px.ToString());
+			}
+		}
+
 		[Fact]
 		public void SignFile_SignatureVerifies()
 		{
