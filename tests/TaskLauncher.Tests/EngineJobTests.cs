@@ -139,6 +139,34 @@ namespace TaskLauncher.Tests
 		}
 
 		[Fact]
+		public void UploadFilesToHttp_SendsTheFilesName()
+		{
+			var file = Path.Combine(dir, "upload.txt");
+			File.WriteAllText(file, "uploaded by http");
+			var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			port.Start();
+			string url = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
+			port.Stop();
+			using (var listener = new System.Net.HttpListener())
+			{
+				listener.Prefixes.Add(url);
+				listener.Start();
+				var received = System.Threading.Tasks.Task.Run(() =>
+				{
+					var ctx = listener.GetContext();
+					string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+					ctx.Response.Close(Encoding.ASCII.GetBytes("stored"), false);
+					return body;
+				});
+				var http = new Tp_UploadToHttpSettings { url = url };
+				http.AddFile("document", "text/plain", file);
+				Assert.Equal(RC.Success, tp.UploadFilesToHttp(http, out byte[] serverReturn));
+				Assert.Equal("stored", Encoding.ASCII.GetString(serverReturn));
+				Assert.Contains("name=\"document\"; filename=\"upload.txt\"", received.Result);
+			}
+		}
+
+		[Fact]
 		public void SignFile_SignatureVerifies()
 		{
 			var pdf = MakePdf("tosign.pdf", Color.White, Color.White);
