@@ -53,13 +53,11 @@ namespace Aspose.Pdf.Facades
         {
             var pdf = PdfReader.Open(new MemoryStream(_doc.Output()), PdfDocumentOpenMode.Modify);
             if (_signature == null) { pdf.Save(outputFile); return; }
-            var page = pdf.Pages[_page - 1];
             var options = new DigitalSignatureOptions
             {
                 ContactInfo = _signature.ContactInfo, Location = _signature.Location, Reason = _signature.Reason, AppName = "Aspose.Pdf",
                 PageIndex = _page - 1,
-                // PDFsharp places the box from the page's top left corner.
-                Rectangle = _visible ? new XRect(_rect.X, page.Height.Point - _rect.Y - _rect.Height, _rect.Width, _rect.Height) : new XRect(0, 0, 0, 0),
+                Rectangle = _visible ? new XRect(_rect.X, _rect.Y, _rect.Width, _rect.Height) : new XRect(0, 0, 0, 0),
                 AppearanceHandler = new Appearance(_signature),
             };
             StubSupport.SystemFontResolver.Install();
@@ -88,7 +86,7 @@ namespace Aspose.Pdf.Facades
                 }.Where(l => l != null).ToList();
                 double h = font.GetHeight();
                 for (int i = 0; i < lines.Count; i++)
-                    gfx.DrawString(lines[i], font, XBrushes.Black, rect.X + 2, rect.Y + (i + 1) * h);
+                    gfx.DrawString(lines[i], font, XBrushes.Black, 2, (i + 1) * h);   // the box's own form: origin at its top left
             }
         }
     }
