@@ -122,6 +122,7 @@ namespace TaskLauncher.Tests
 			Assert.Equal(RC.Success, rc);
 			var note = files.SingleOrDefault(f => Path.GetFileName(f).StartsWith("note"));
 			Assert.NotNull(note);
+			Assert.StartsWith(outFolder, note);
 			Assert.Equal("attached text", File.ReadAllText(note));
 		}
 
