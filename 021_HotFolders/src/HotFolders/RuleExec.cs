@@ -833,7 +833,7 @@ namespace HotFolders
 					rc != RC.IMAGING_ERR_ABORTED &&
 					rc != RC.HotFolders_RulePaused )
 				{
-					// With BreakActionsChainOnError, the overall result is recomputed from the chain counts: all
+					// In this mode the overall result is recomputed from the chain counts: all
 					// failed, partly failed, or OK.
 					if( failedRootChains > 0 )
 					{
