@@ -7,7 +7,7 @@ namespace System.Common
   {
     internal ProcessValue m_AnnotationWrapper = new ProcessValue();
 
-    public override void Setup(string def)
+    public void Setup(string def)
     {
     }
 

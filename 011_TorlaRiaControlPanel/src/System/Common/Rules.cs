@@ -13,7 +13,7 @@ namespace System.Common
             /// The subject includes CandidateNumber, so each startup message names its folder
             /// instance.
             /// </summary>
-            public override string Def_Subject => $"Folder {CandidateNumber} mill startup notification";
+            public override string Def_Subject => "Folder {CandidateNumber} mill startup notification";
             public override string Def_Body => "Mill Service was started up. No devices registered as busy.";
             #endregion
 

@@ -6,7 +6,7 @@ using Utils;
 
 namespace TorlaRiaControlPanel.Authentication
 {
-    public class WatcherIdentifierAuth : Rules
+    public partial class WatcherIdentifierAuth : System.Common.Rules
     {
         public class AccountSystemSpec : WrapperRoleModel
         {

@@ -6,7 +6,7 @@ using Utils;
 
 namespace TorlaRiaControlPanel.Authentication
 {
-    public partial class WatcherIdentifierAuth : Rules
+    public partial class WatcherIdentifierAuth : System.Common.Rules
     {
         /// <summary>
         /// AccountValue is a struct, so copies made outside a ref parameter do not share the
@@ -42,7 +42,7 @@ namespace TorlaRiaControlPanel.Authentication
             return default(RC);
         }
 
-        public override void Setup(string name)
+        public void Setup(string name)
         {
         }
         public IniFile ViewRecord()

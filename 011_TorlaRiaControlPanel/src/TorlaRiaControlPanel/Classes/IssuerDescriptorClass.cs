@@ -7,6 +7,11 @@ namespace TorlaRiaControlPanel.Classes
 {
     public class IssuerDescriptorClass : WrapperRoleModel
     {
+        /// <summary>
+        /// Settings saved by CustomizeRecord; set by the owner.
+        /// </summary>
+        public AppSettings config;
+
         #region derived methods
 
         #region rule list

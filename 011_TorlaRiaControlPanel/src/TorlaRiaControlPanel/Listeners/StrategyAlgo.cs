@@ -6,7 +6,7 @@ namespace TorlaRiaControlPanel.Listeners
     {
         internal SerializerGetterSerializer _DescriptorAlgo;
 
-        public override void Setup(string i)
+        public void Setup(string i)
         {
         }
 

@@ -6,7 +6,7 @@ using HotFolders;
 
 namespace TorlaRiaControlPanel.Listeners
 {
-    public class TestsExporterListener : RepositoryHelperException
+    public partial class TestsExporterListener : RepositoryHelperException
     {
         public class InfoMethod : TorlaRiaControlPanel.Rules.QueuePublisherRule
         {

@@ -19,12 +19,12 @@ namespace TorlaRiaControlPanel.Listeners
         }
 
         /// <summary>
-        /// Returns null, so callers must treat a null result code as a possible outcome.
+        /// Returns the default result code.
         /// </summary>
         private static RC GetValue(AppLogger res, string result, string field, int cont2, int cust3size)
         {
             // Done
-            return null;
+            return default(RC);
         }
 
         /// <summary>
@@ -36,16 +36,16 @@ namespace TorlaRiaControlPanel.Listeners
             param4 = null;
 
             // Done
-            return null;
+            return default(RC);
         }
 
         private static RC ManageValue(AppLogger i, string second, string rule)
         {
             // Done
-            return null;
+            return default(RC);
         }
 
-        public override void Setup(string asset)
+        public void Setup(string asset)
         {
         }
 

@@ -113,6 +113,8 @@ namespace TorlaRiaControlPanel.Maps
         [Serializable]
         private sealed partial class StrategyWrapper
         {
+            public static readonly StrategyWrapper classWrapper;
+
             /// <summary>
             /// The initialization order matters. Both initializer calls and the field-list patch
             /// run before the single shared instance is created.

@@ -1,0 +1,9 @@
+namespace TorlaRiaControlPanel.Authentication
+{
+    /// <summary>
+    /// Passed by ref to WatcherIdentifierAuth.CalculateRecord with a rule.
+    /// </summary>
+    struct TaskFieldList
+    {
+    }
+}
