@@ -4,9 +4,9 @@ using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
 
-using FC.Utils;
-using FC.HotFolders;
-using FC.TaskProcessor.Communicator;
+using Utils;
+using HotFolders;
+using TaskProcessor.Communicator;
 
 namespace TorlaRia
 {
