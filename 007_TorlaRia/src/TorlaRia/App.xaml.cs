@@ -229,7 +229,7 @@ namespace TorlaRia {
       hfCore.AppName= Name;
       hfCore.defaultProcessingFolder= allUsers_defaultProcessingFolder;
       hfCore.log= log;
-      hfCore.LoadSettings(out var action, out var settingsMd5, fmSettings);
+      hfCore.LoadSettings(fmSettings, out var action, out var settingsMd5);
     }
 
     internal void CLeanup() {

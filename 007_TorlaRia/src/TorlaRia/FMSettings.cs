@@ -299,7 +299,7 @@ namespace TorlaRia
             Setup();
         }
 
-        public override void Setup(XmlLogger log)
+        public override void Setup(XmlLogger log = null)
         {
             base.Setup(log);
         }
