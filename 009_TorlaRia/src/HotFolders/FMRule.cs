@@ -195,9 +195,9 @@ public class FMRule : Rule
 			// the hot folder path.
 			switch (Source)
 			{
-				case RuleSource.HotFolder:	return HotFolder;
-                case RuleSource.FTP:		return Ftp_Source.hostName;
-                case RuleSource.MailBox:	return MailBox_Source.address;
+				case RuleSource.Folder:	return HotFolder;
+                case RuleSource.Ftp:		return Ftp_Source.hostName;
+                case RuleSource.MailBox:	return MailBox_Source.userName;
 				default:					return HotFolder;
 			}
 		}
