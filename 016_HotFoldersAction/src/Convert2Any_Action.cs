@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using TaskProcessor.Communicator;
+using static TaskProcessor.Communicator.Converter;
+using static TaskProcessor.Communicator.TaskInvoker;
 // ReSharper disable MemberCanBePrivate.Global
 // ReSharper disable UnusedAutoPropertyAccessor.Global
 // ReSharper disable UnusedMember.Global
@@ -20,6 +22,8 @@ namespace HotFolders.Action
 		internal const string var2Xps = "2Xps";
 
 		internal const string var2Xlsx = "2Xlsx";
+
+		internal const string IniSection_Settings = "Settings", IniSection_Dialog = "Dialog", IniEntry_OutFolder = "OutFolder", IniEntry_ExistingFileActions = "ExistingFileActions";
 
 		private readonly System.Windows.ResourceDictionary resources = new System.Windows.ResourceDictionary();
 
@@ -550,7 +554,7 @@ namespace HotFolders.Action
 			{
 				this.action = action;
 				this.ss = ss;
-				TP_Ctor(ss, "TP_Cnv2Any", useOCR);
+				TP_Ctor(this, ss, "TP_Cnv2Any", useOCR);
 			}
 
 			protected override bool IsCancelling()
@@ -1176,7 +1180,7 @@ namespace HotFolders.Action
 				LoadConvertSetting(ini, IniSection_Convert);
 				LoadAdditionalSettings(ini);
 				LoadFileInfoSetting(ini, IniSection_FileInfo, fileInfo);
-				AddFMCoreSettings(ss);
+				AddFMCoreSettings(this, ss);
 
 				// The PDF split settings live in their own "<section>.Split" section next to the
 				// PDF format section. SaveSettings uses the same names, so the two methods must

@@ -8,7 +8,7 @@ using System.Windows.Media;
 using TaskProcessor.Communicator;
 using Utils;
 using Utils.Localization;
-using Utils.Measurement;
+using static Utils.Measurement;
 using Utils.Gfx;
 using Utils.Controls;
 

@@ -4,12 +4,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TaskProcessor.Communicator;
-using TaskProcessor.Imaging;
 using Utils;
 using Utils.Controls;
 using Utils.Localization;
 using Action = HotFolders.Action;
-using Convert2Any_Action;
 
 namespace HotFolders.Action
 {

@@ -6,7 +6,6 @@ using TaskProcessor.Communicator;
 using Utils;
 using Utils.Controls;
 using Utils.Localization;
-using Convert2Any_Action;
 
 namespace HotFolders.Action
 {

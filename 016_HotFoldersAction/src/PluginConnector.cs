@@ -1,7 +1,5 @@
 using System;
-using HotFolders.Core;
 using TaskProcessor;
-using Convert2Any_Action;
 using Utils;
 using System.Windows.Controls;
 using Utils.Controls;

@@ -10,7 +10,7 @@ using System.Windows.Media;
 using TaskProcessor.Communicator;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
-using Utils.Paper;
+using static Utils.Paper;
 
 namespace HotFolders.Action
 {

@@ -1143,6 +1143,7 @@ internal class CoverMacros: MacrosWrapper
 	{
 		this.tpp = tpp;
 		this.rdata = rdata;
+		srcFilepath = rdata.srcDocPath;
 
 		OnCustomProcessMacro = (macro, parameters) =>
 		{

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using TaskProcessor.Communicator;
 using Utils;
+using Localization = Utils.Localization;
 
 namespace HotFolders.Action
 {
@@ -312,8 +313,8 @@ namespace HotFolders.Action
                 Def_ResponseTimeout_minutes = ss.responseTimeout_minutes;
                 Def_TaskProcessingTimeout_minutes = ss.taskProcessingTimeout_minutes;
 
-                responseTimeout = TimeSpan.FromMinutes(ss.responseTimeout_minutes);
-                taskProcessingTimeout = TimeSpan.FromMinutes(ss.taskProcessingTimeout_minutes);
+                responseTimeout = TimeSpan.FromMinutes((double)ss.responseTimeout_minutes);
+                taskProcessingTimeout = TimeSpan.FromMinutes((double)ss.taskProcessingTimeout_minutes);
             }
 
             protected override bool IsCancelling()

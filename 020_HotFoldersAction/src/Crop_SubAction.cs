@@ -453,7 +453,7 @@ namespace HotFolders.Action
 
                     string pgrange = null;
                     string compact = null;
-                    if (PageRangeWrapper.ToCompactForm(lstpages, pageSizes.Count, ref compact))
+                    if (PageRangeWrapper.ToCompactForm(lstpages, pageSizes.Count, out compact))
                         pgrange = compact;
 
                     if (!pgrange.IsNullOrEmpty())
@@ -468,7 +468,7 @@ namespace HotFolders.Action
                     string rpgrange = null;
                     string rcompact = null;
 
-					if (PageRangeWrapper.ToCompactForm(lstpages_r, pageSizes.Count, ref rcompact))
+					if (PageRangeWrapper.ToCompactForm(lstpages_r, pageSizes.Count, out rcompact))
 						rpgrange = rcompact;
 
 					if (!rpgrange.IsNullOrEmpty())

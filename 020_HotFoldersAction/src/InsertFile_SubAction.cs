@@ -107,7 +107,7 @@ namespace HotFolders.Action
 				lst.AddLongUpDown(groupName, "Settings", en_EmptyPagesNumber, T._("Number of pages to add"), data.emptyPagesNumber);
 			}
 		}
-		public class Data : Utils.PluginAction_SettingsHelper
+		public class Data : PluginAction_SettingsHelper
 		{
 			internal TP_Converter tpc = null;
 			internal InsertFileData data = new InsertFileData();

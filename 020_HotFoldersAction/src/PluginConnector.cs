@@ -5,8 +5,6 @@ using System.Linq;
 using HotFolders;
 using TaskProcessor.Communicator;
 using Utils.Localization;
-using TaskProcessor.Automation;
-using TaskProcessor.Recognize;
 using Utils;
 
 namespace HotFolders.Action
@@ -111,8 +109,8 @@ namespace HotFolders.Action
 
         public override void GetSettings(ActionSettings settings, out List<string> descriptions)
         {
-            descriptions = null;
-            // For an unknown variant descriptions stays null.
+            // For an unknown variant every description is "?", as in GetVariantDescription.
+            descriptions = new List<string>() { "?", "?", "?" };
             SubAction(settings)?.GetSettings(settings, out descriptions);
         }
         public override bool EditSettings(EditSettingsData esdata)

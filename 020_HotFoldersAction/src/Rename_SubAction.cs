@@ -1,11 +1,11 @@
 using Utils;
-using HotFolders.TaskProcessor.Communicator;
+using TaskProcessor.Communicator;
 using System;
 using System.Collections.Generic;
 using System.Windows.Documents;
 using FM = HotFolders.FMCompatibility;
 using static Utils.BaseExtensions;
-using static Utils.Localization;
+using Utils.Localization;
 using static Utils.StringExtensions;
 using static Utils.LongPath;
 using static Utils.FSExtensions;
@@ -156,8 +156,8 @@ namespace HotFolders.Action
 				useOCR = false;
 				Def_ResponseTimeout_minutes = ss.responseTimeout_minutes;
 				Def_TaskProcessingTimeout_minutes = ss.taskProcessingTimeout_minutes;
-				responseTimeout = TimeSpan.FromMinutes(ss.responseTimeout_minutes);
-				taskProcessingTimeout = TimeSpan.FromMinutes(ss.taskProcessingTimeout_minutes);
+				responseTimeout = TimeSpan.FromMinutes((double)ss.responseTimeout_minutes);
+				taskProcessingTimeout = TimeSpan.FromMinutes((double)ss.taskProcessingTimeout_minutes);
 			}
 
 			protected override bool IsCancelling()
@@ -201,7 +201,7 @@ namespace HotFolders.Action
 
 				bool isEmail = isPDF || isMime;
 
-				if (!isEmail && !isEmail)
+				if (!isPDF && !isEmail)
 					return RC.Ok;
 
 				Dictionary<string, string> md;
@@ -298,7 +298,7 @@ namespace HotFolders.Action
 							default:
 								if (macro.StartsWith("Exif_"))
 								{
-									switch (macroName.Substring(5))
+									switch (macro.Substring(5))
 									{
 										case "ImageDescription":
 										case "Make":
@@ -307,7 +307,7 @@ namespace HotFolders.Action
 										case "DateTimeOriginal":
 										case "GPSLatitude":
 										case "GPSLongitude":
-											return GetTPM(macroName.Substring(5));
+											return GetTPM(macro.Substring(5));
 										default:
 											break;
 									}
@@ -413,8 +413,8 @@ namespace HotFolders.Action
 					tpm = new TP_GetMetadata(rdata.ss)
 					{
 						rdata = rdata,
-						responseTimeout = TimeSpan.FromMinutes(rdata.ss.responseTimeout_minutes),
-						taskProcessingTimeout = TimeSpan.FromMinutes(rdata.ss.taskProcessingTimeout_minutes)
+						responseTimeout = TimeSpan.FromMinutes((double)rdata.ss.responseTimeout_minutes),
+						taskProcessingTimeout = TimeSpan.FromMinutes((double)rdata.ss.taskProcessingTimeout_minutes)
 					};
 
 					if (!tpm.Setup(rdata.tempFolder, Name, rdata.log, out string err))

@@ -4,10 +4,9 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 
-using HotFolders.Utils.Localization;
-using HotFolders.Utils;
+using Utils.Localization;
+using Utils;
 using TaskProcessor.Communicator;
-using HotFolders.Abstraction.Plugin;
 namespace HotFolders.Action
 {
   public class Resize_SubAction : PluginAction_Base
@@ -249,7 +248,7 @@ namespace HotFolders.Action
           }
         }
         outputFolder = rdata.tempFolder.GetUniqueFolder("rsz", create: true);
-        new FilesInfo().GetFileType(rdata.filepath, out FileType fs);
+        FilesInfo.TryGetFileType(rdata.filepath, out FileType fs);
         // Raster input comes out as TIFF and anything else as PDF.
         FileType fd = FilesInfo.IsRaster(fs) ? FileType.TIFF : FileType.PDF;
         rc = tpc.ConvertFileTo(rdata.filepath, fd, outputFolder, out String outFile);
@@ -320,7 +319,7 @@ namespace HotFolders.Action
         }
         // The stored range is checked against the actual page count. An invalid range rejects the
         // file as invalid data.
-        if (!PageRangeWrapper.FromString(data.scale.pageRange, pageSizes.Count, out ranges))
+        if (!PageRangeWrapper.FromString(data.scale.pageRange, pageSizes.Count, ref ranges))
         {
           rdata.log.Info(@"Invalid page range: " + data.scale.pageRange);
           return RC.JOB_RC_INVDATA;
