@@ -7,6 +7,7 @@ using System.Windows.Media;
 using HotFolders;
 using Utils;
 using Utils.Localization;
+using FileFormat = Utils.FileFormat;
 
 using TaskProcessor.Communicator;
 using Utils.Controls;
