@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using TaskProcessor.Communicator;
+using Utils;
+using Utils.Gfx;
 using static TaskProcessor.Communicator.Converter;
 using static TaskProcessor.Communicator.TaskInvoker;
 // ReSharper disable MemberCanBePrivate.Global

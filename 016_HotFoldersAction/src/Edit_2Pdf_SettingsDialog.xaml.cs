@@ -189,7 +189,7 @@ namespace HotFolders.Action
         (new Tp_PostProcessCombinedFile()).Set(defaultSettings, "Settings.PostProcessCombinedFile");
 
         // Must run after all default keys are written, so it sees the full default set.
-        ReplaceTPDefaultsToFMDefaults(defaultSettings, settings.ss);
+        PluginAction_Base.ReplaceTPDefaultsToFMDefaults(defaultSettings, settings.ss);
       }
 
       // Fills the controls only after both setting sets exist.
@@ -274,20 +274,20 @@ namespace HotFolders.Action
         case "pdfa":
           // Keeps a more specific PDF/A, PDF/E or PDF/X subformat already loaded when the chosen
           // family matches.
-          ini.SetInt(section, "FileFormat", KeepSelectedSubFormat(FileFormat.PDF.A));
+          ini.SetInt(section, "FileFormat", KeepSelectedSubFormat(FileFormat.PDF.Format.PDF_A_1B));
           break;
 
         case "pdfe":
-          ini.SetInt(section, "FileFormat", KeepSelectedSubFormat(FileFormat.PDF.E));
+          ini.SetInt(section, "FileFormat", KeepSelectedSubFormat(FileFormat.PDF.Format.PDF_E_1));
           break;
 
         case "pdfx":
-          ini.SetInt(section, "FileFormat", KeepSelectedSubFormat(FileFormat.PDF.X_1A));
+          ini.SetInt(section, "FileFormat", KeepSelectedSubFormat(FileFormat.PDF.Format.PDF_X_1A));
           break;
         default:
           // Both "reg" and "pwd" are stored as Unspecified; the password alone tells them apart on
           // reload.
-          ini.SetInt(section, "FileFormat", KeepSelectedSubFormat(FileFormat.PDF.Unspecified));
+          ini.SetInt(section, "FileFormat", KeepSelectedSubFormat(FileFormat.PDF.Format.PDF_Regular));
           break;
       }
 
@@ -370,12 +370,12 @@ namespace HotFolders.Action
       // tag, and leaves the Tag used by KeepSelectedSubFormat unset.
       if (ini.GetBool(section, "PdfA"))
       {
-        PdfStandard_cbx.SelectedValue = FileFormat.PDF.A;
+        PdfStandard_cbx.SelectedValue = FileFormat.PDF.Format.PDF_A_1B;
       }
       else
       {
-        FileFormat.PDF.Format output_format = (FileFormat.PDF.Format)ini.GetInt(section, "FileFormat", (int)FileFormat.PDF.Unspecified);
-        if (output_format == FileFormat.PDF.Unspecified)
+        FileFormat.PDF.Format output_format = (FileFormat.PDF.Format)ini.GetInt(section, "FileFormat", (int)FileFormat.PDF.Format.PDF_Regular);
+        if (output_format == FileFormat.PDF.Format.PDF_Regular)
         {
           // With no specific standard, a stored password means the user chose the password option.
           if (!Password_edt.Text.IsNullOrEmpty())
@@ -451,7 +451,7 @@ namespace HotFolders.Action
           ini.GetString("Settings", "OutFolder"),
           settings.GetDefaultOutputFolder());
 
-      var item = list.AddBool(baseSection,
+      ItemBase item = list.AddBool(baseSection,
         "Settings",
         "SettingsFromName",
         T._("Get conversion settings from filename"),

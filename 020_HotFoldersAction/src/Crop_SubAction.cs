@@ -111,6 +111,12 @@ namespace HotFolders.Action
                 ini.SetFloat("Settings", "Dpi", paperDpi);
                 ini.SetFloat("Settings", "Tolerance", paperTolerance);
             }
+
+            internal void SetToPIL(Utils.Controls.PropertyItemList lst, IniFile from)
+            {
+                crop.Get(from, "Crop", "");
+                Tp_DataStructExtender.Set(crop, lst, T._("Crop"), "Crop");
+            }
         }
 
         public class TP_Converter : Converter

@@ -388,6 +388,12 @@ namespace HotFolders.Action
         ini.SetFloat("Settings", "Tolerance", paperTolerance);
       }
 
+      internal void SetToPIL(Utils.Controls.PropertyItemList lst, IniFile from)
+      {
+        scale.Get(from, "Scale");
+        Tp_DataStructExtender.Set(scale, lst, T._("Resize"), "Scale");
+      }
+
 
       internal Paper.Format[] paperFormats = new Paper.Format[]
       {

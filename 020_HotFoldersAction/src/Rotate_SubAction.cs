@@ -16,7 +16,6 @@ using System;
 using Path = System.IO.Path;
 using Action = System.Action;
 using TP = TaskProcessor;
-using static HotFolders.Settings;
 using TaskProcessor.Communicator;
 
 namespace HotFolders.Action

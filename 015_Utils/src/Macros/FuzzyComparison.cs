@@ -29,7 +29,7 @@ namespace Utils
 		/// value compared with reference, values closer than tolerance counting as equal:
 		/// GT needs value &gt; reference + tolerance, LT value &lt; reference - tolerance.
 		/// </summary>
-		public static bool ConditionIsTrue(Condition condition, decimal value, decimal reference, decimal tolerance)
+		public static bool ConditionIsTrue(this Condition condition, decimal value, decimal reference, decimal tolerance)
 		{
 			decimal diff = value - reference;
 			tolerance = Math.Abs(tolerance);
