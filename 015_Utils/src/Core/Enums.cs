@@ -145,8 +145,6 @@ namespace Utils
 		/// <summary>Operation given by its section only.</summary>
 		Arbitrary = -2,
 		Rotate = 106,
-		/// <summary>Page resize (Tp_Scale) of the Edit action's resize.</summary>
-		fmExec_scale = 105,
 		AddTextWatermark = 102,
 		AddImageWatermark = 103,
 		AddBarcode = 120,
