@@ -111,6 +111,12 @@ namespace HotFolders.Action
                 ini.SetFloat("Settings", "Dpi", paperDpi);
                 ini.SetFloat("Settings", "Tolerance", paperTolerance);
             }
+
+            internal void SetToPIL(Utils.Controls.PropertyItemList lst, IniFile from)
+            {
+                crop.Get(from, "Crop", "");
+                Tp_DataStructExtender.Set(crop, lst, T._("Crop"), "Crop");
+            }
         }
 
         public class TP_Converter : Converter
@@ -453,7 +459,7 @@ namespace HotFolders.Action
 
                     string pgrange = null;
                     string compact = null;
-                    if (PageRangeWrapper.ToCompactForm(lstpages, pageSizes.Count, ref compact))
+                    if (PageRangeWrapper.ToCompactForm(lstpages, pageSizes.Count, out compact))
                         pgrange = compact;
 
                     if (!pgrange.IsNullOrEmpty())
@@ -468,7 +474,7 @@ namespace HotFolders.Action
                     string rpgrange = null;
                     string rcompact = null;
 
-					if (PageRangeWrapper.ToCompactForm(lstpages_r, pageSizes.Count, ref rcompact))
+					if (PageRangeWrapper.ToCompactForm(lstpages_r, pageSizes.Count, out rcompact))
 						rpgrange = rcompact;
 
 					if (!rpgrange.IsNullOrEmpty())
