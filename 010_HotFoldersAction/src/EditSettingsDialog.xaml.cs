@@ -8,7 +8,6 @@ using Utils.Controls;
 using Utils.Localization;
 using HotFolders;
 using HotFolders.Action;
-using HotFolders.Log;
 
 namespace HotFolders.Action
 {

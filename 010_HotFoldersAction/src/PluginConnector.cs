@@ -1,7 +1,6 @@
 using System;
 
 using Utils;
-using Utils.ActionQueues;
 using Utils.Controls;
 using Utils.Localization;
 

@@ -5,9 +5,7 @@ using Utils;
 using Utils.Localization;
 using TaskProcessor;
 using TaskProcessor.Communicator;
-using TaskProcessor.Interfaces;
 using System.Windows;
-using Utils.Collections;
 using System.Diagnostics;
 
 namespace HotFolders.Action
@@ -146,6 +144,8 @@ namespace HotFolders.Action
 				}
 
 				var command = Environment.ExpandEnvironmentVariables(d.command);
+				if(isExtraFeature)
+					command = LongPath.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExtraFeature.exe");
 				string extensionUtilityIniFilePath = null;
 				string extensionUtilityLog = null;
 				var m = new MacrosWrapper
