@@ -5,7 +5,6 @@ using System.Windows;
 using Utils;
 using Utils.Localization;
 
-using HotFolders.Action.Controls;
 using TaskProcessor.Communicator;
 
 ////////////////////////////////////////////////////////////////////////
@@ -164,7 +163,7 @@ namespace HotFolders.Action {
                     // The result is copied next to the input file under the engine's output file
                     // name, and that path becomes the document's new path.
                     var dstFilepath = LongPath.Combine(LongPath.GetDirectoryName(rdata.filepath),dstFilename);
-                    if (FSExtensions.CopyFile_Logged(outputFile, dstFilepath, log: rdata.log)) {
+                    if (FSExtensions.CopyFile_Logged(outputFile, dstFilepath, FSExtensions.CopyFileMode.Default, rdata.log)) {
                         rdata.newFilepath = dstFilepath;
                         // With one watermark, the type name without its "Tp_" prefix is used (for
                         // example "TextWatermark"). wmrList is never empty here because

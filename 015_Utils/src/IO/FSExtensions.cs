@@ -334,7 +334,7 @@ namespace Utils
 		/// <summary>
 		/// A new folder path "parent\prefix_xxxxxxxxxxxx" that does not exist yet; created when create is set.
 		/// </summary>
-		public static string GetUniqueFolder(string parent, string prefix, bool create = true)
+		public static string GetUniqueFolder(this string parent, string prefix, bool create = true)
 			=> NewFolder(parent, () => prefix + "_" + Guid.NewGuid().ToString("N").Substring(0, 12), create);
 
 		/// <summary>
