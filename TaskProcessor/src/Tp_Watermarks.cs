@@ -114,7 +114,7 @@ namespace TaskProcessor.Communicator
 		public bool embedImage;
 		public byte[] embeddedImageData;
 		/// <summary> Size in percent of the page; -1: as is. </summary>
-		public int imageSizePercent = -1;
+		public decimal imageSizePercent = -1;
 		public bool setOpacity;
 		public int opacity = 100;
 
@@ -126,7 +126,7 @@ namespace TaskProcessor.Communicator
 			this.imagePath = io.Str("ImagePath", this.imagePath);
 			this.embedImage = io.Bool("EmbedImage", this.embedImage);
 			this.embeddedImageData = this.embedImage ? io.ini.GetBlobRef(io.section, io.K("EmbeddedImageData")) : null;
-			this.imageSizePercent = io.Int("ImageSizePercent", this.imageSizePercent);
+			this.imageSizePercent = io.Dec("ImageSizePercent", this.imageSizePercent);
 			this.setOpacity = io.Bool("SetOpacity", this.setOpacity);
 			this.opacity = io.Int("Opacity", this.opacity);
 		}
