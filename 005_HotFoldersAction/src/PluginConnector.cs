@@ -108,7 +108,7 @@ namespace HotFolders.Action
                         if (!ftp.hostName.IsNullOrEmpty())
                             return string.Format(T._("Upload to \"{0}\""), ftp.hostName);
                         else if (ftp.type == Tp_FtpSettings.ProtocolType.FTP)
-                            return ftp.sslMode == SslMode.none ? T._("Upload to FTP") : T._("Upload to FTPS");
+                            return ftp.sslMode == SslMode.None ? T._("Upload to FTP") : T._("Upload to FTPS");
                         else
                             return T._("Upload to SFTP");
                     case varHttp:
@@ -306,7 +306,7 @@ namespace HotFolders.Action
             internal TP_Upload(RunData rdata)
             {
                 this.rdata = rdata;
-                TP_Ctor(this, rdata.ss, "TP_Upload", addBlockInAndOut: false);
+                TP_Ctor(this, rdata.ss, "TP_Upload");
             }
 
             protected override bool IsCancelling()
@@ -438,7 +438,7 @@ namespace HotFolders.Action
                 if (fileReaden) return RC.OK;
                 fileReaden = true;
                 FileType type = default;
-                var ok = FilesInfo.TryGetFileType(filepath, ref type);
+                var ok = FilesInfo.TryGetFileType(filepath, out type);
                 // Files whose type is unknown or cannot hold metadata are skipped and count as
                 // success, leaving metadata null.
                 if (!ok || !FilesInfo.CanHasMetadata(type)) return RC.OK;

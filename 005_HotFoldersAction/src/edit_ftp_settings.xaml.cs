@@ -81,7 +81,7 @@ namespace HotFolders.Action {
 			// Edits go to ftpdata. d is written only on OK, through FromIni of currentSettings.
 			ftpdata.Assign(d.ftp);
 
-			_ = data.GetVariantDescription(d.variant, out string toolTip, out string shellFolderName, out object icon);
+			data.GetVariantDescription(d.variant, out string toolTip, out string shellFolderName, out object icon);
 			Icon = icon as ImageSource;
 
 			InitializeComponent();
@@ -157,7 +157,7 @@ namespace HotFolders.Action {
 
 		protected override void ExtendedViewFromIni( IniFile ini ) {
 			PropertyItemList pl = new PropertyItemList();
-			Tp_DataStructExtender.Set( TaskProcessor.Communicator.Tp_FtpSettings.FromIni( ini, "Settings" ), pl, "FTP".T(), "Settings" );
+			TaskProcessor.Communicator.Tp_DataStructExtender.Set( TaskProcessor.Communicator.Tp_FtpSettings.FromIni( ini, "Settings" ), pl, "FTP".T(), "Settings" );
 
 
 			// These folder-scan keys are hidden from the property grid for this upload step.

@@ -284,6 +284,7 @@ namespace TaskProcessor.Communicator
 				else if (!details.IsNullOrEmpty())
 					this.log?.Error(details);
 			}
+			this.ErrorDetails = details;
 			return rc;
 		}
 

@@ -14,8 +14,6 @@ namespace Utils
 		Explicit = 2,
 		/// <summary> Implicit on the SSL ports (465, 990, 993, 995), else explicit (STARTTLS). </summary>
 		Auto = 3,
-		/// <summary> The name 005 uses. </summary>
-		none = None,
 	}
 
 	public enum Authentication
