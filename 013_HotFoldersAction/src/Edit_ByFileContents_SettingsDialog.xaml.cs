@@ -71,7 +71,7 @@ namespace HotFolders.Action
       new Filter_Action.Data_ByFileContents().ToIni(defaultSettings);
 
       // custom. TP.Defaults == FM.Defaults
-      HotFolders.PluginAction_Base.ReplaceTPDefaultsToFMDefaults(defaultSettings, d.ss);
+      PluginAction_Base.ReplaceTPDefaultsToFMDefaults(defaultSettings, d.ss);
 
       // Both INI sets must be filled before this call, because the views are built from
       // currentSettings.
@@ -155,14 +155,14 @@ namespace HotFolders.Action
         category_settings,
         "Settings", "IncludeMode",
         T._("Process files containing specific text", "Context: Filter by file contents: extended view"),
-        ini.GetBool("Settings", "IncludeMode", true)
+        ini.GetBool("Settings", "IncludeMode", true), true
         );
 
       prl.AddBool(
         category_settings,
         "Settings", "ProcessWholeDocument",
         T._("Process the whole document", "Context: Filter by file contents: extended view"),
-        ini.GetBool("Settings", "ProcessWholeDocument", true)
+        ini.GetBool("Settings", "ProcessWholeDocument", true), true
         );
 
       Extended_pg.FromList(prl);
@@ -219,7 +219,7 @@ namespace HotFolders.Action
       new Filter_Action.Data_ByFilename().ToIni(defaultSettings);
 
       // custom. TP.Defaults == FM.Defaults
-      HotFolders.PluginAction_Base.ReplaceTPDefaultsToFMDefaults(defaultSettings, d.ss);
+      PluginAction_Base.ReplaceTPDefaultsToFMDefaults(defaultSettings, d.ss);
 
       FillCurrentView();
 
@@ -279,7 +279,7 @@ namespace HotFolders.Action
         category_settings,
         "Settings", "IncludeMode",
         T._("Process files by mask", "Context: Filter by filename: extended view"),
-        ini.GetBool("Settings", "IncludeMode", true)
+        ini.GetBool("Settings", "IncludeMode", true), true
         );
 
       Extended_pg.FromList(prl);

@@ -109,7 +109,7 @@ namespace HotFolders.Action
       new Filter_Action.Data_ByNumberOfPages().ToIni(defaultSettings);
 
       // custom. TP.Defaults == FM.Defaults
-      HotFolders.PluginAction_Base.ReplaceTPDefaultsToFMDefaults(defaultSettings, d.ss);
+      PluginAction_Base.ReplaceTPDefaultsToFMDefaults(defaultSettings, d.ss);
 
       FillCurrentView();
 
@@ -232,7 +232,7 @@ namespace HotFolders.Action
         category_settings,
         "Settings", "IncludeMode",
         T._("Process files by number of pages", "Context: Filter by number of pages: extended view"),
-        ini.GetBool("Settings", "IncludeMode", true)
+        ini.GetBool("Settings", "IncludeMode", true), true
         );
 
       Extended_pg.FromList(prl);

@@ -1,11 +1,8 @@
 using System;
 
 using Utils;
-using Utils.Log;
 using Utils.Localization;
 using TaskProcessor;
-using TaskProcessor.Plugin;
-using PDF;
 
 namespace HotFolders.Action
 {

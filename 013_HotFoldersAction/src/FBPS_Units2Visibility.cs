@@ -2,15 +2,11 @@ using System;
 using System.Windows.Controls;
 using System.Windows.Data;
 using HotFolders.Controls;
-using MessageBox = AutosizeMessageBox.MessageBox;
 
 using Utils;
 using Utils.Controls;
-using Utils.Log;
 using Utils.Localization;
-using Utils.Measurement;
-using PDF;
-using TaskProcessor.Plugin;
+using static Utils.Measurement;
 
 namespace HotFolders.Action
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using Utils;
+using UnitType = Utils.Measurement.Unit;
 
 namespace HotFolders.Action
 {
@@ -490,8 +491,8 @@ namespace HotFolders.Action
                 {
                     rdata.Info2(string.Format("Only {0} page(s) passed through the filter", matched_count));
                 }
-                FileType ft;
-                new FilesInfo().GetFileType(rdata.filepath, out ft, false);
+                FileType ft = FileType.UNKNOWN;
+                new FilesInfo().GetFileType(rdata.filepath, ref ft, false);
                 // Raster inputs are rebuilt as TIFF and everything else as PDF, so the trimmed
                 // file keeps a format that can hold the source pages.
                 FileType dstf = (FilesInfo.IsRaster(ft) ? FileType.TIFF : FileType.PDF);
@@ -685,8 +686,8 @@ namespace HotFolders.Action
                 {
                     rdata.Info2(string.Format("Only {0} page(s) passed through the filter", matched_count));
                 }
-                FileType ft;
-                new FilesInfo().GetFileType(rdata.filepath, out ft, false);
+                FileType ft = FileType.UNKNOWN;
+                new FilesInfo().GetFileType(rdata.filepath, ref ft, false);
                 FileType dstf = (FilesInfo.IsRaster(ft) ? FileType.TIFF : FileType.PDF);
 
                 rdata.log.Info("Trying to apply page range: " + tpc_GetFileInfo.pageRange.Quotate('\"'));
@@ -980,8 +981,8 @@ namespace HotFolders.Action
                     rdata.Info2(string.Format("Only {0} page(s) passed through the filter", matched_count));
                 }
 
-                FileType ft;
-                new FilesInfo().GetFileType(rdata.filepath, out ft, false);
+                FileType ft = FileType.UNKNOWN;
+                new FilesInfo().GetFileType(rdata.filepath, ref ft, false);
                 FileType dstf = (FilesInfo.IsRaster(ft) ? FileType.TIFF : FileType.PDF);
 
                 rdata.log.Info("Trying to apply page range: " + tpc.pageRange.Quotate('\"'));
@@ -1226,7 +1227,7 @@ namespace HotFolders.Action
             switch (unitType)
             {
                 case (int)UnitType.MM: unit = Utils.Measurement.Unit.MM; break;
-                case (int)UnitType.IN: unit = Utils.Measurement.Unit.Inch  ;  break;
+                case (int)UnitType.Inch: unit = Utils.Measurement.Unit.Inch  ;  break;
                 case (int)UnitType.PT: unit = Utils.Measurement.Unit.PT  ;  break;
                 case (int)UnitType.PX: unit = Utils.Measurement.Unit.PX;  break;
                 default:               unit = Utils.Measurement.Unit.MM;  break;

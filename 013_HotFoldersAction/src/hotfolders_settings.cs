@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Controls;
 using Utils;
+using Localization = Utils.Localization;
 
 namespace HotFolders.Action
 {
