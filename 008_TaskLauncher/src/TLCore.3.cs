@@ -127,6 +127,7 @@ namespace TaskLauncher
                 case Tags.Verb.GetPagesWithBarcodes: return this.Fiwr.GetPagesWithBarcodes(ini, ref errorDetails);
                 case Tags.Verb.GetFileMetadata: return this.Fiwr.GetFileMetadata(ini, ref errorDetails);
                 case Tags.Verb.ExtractFiles: return new ExtractContentWrapper(this, ini).ExtractFiles(ref errorDetails);
+                case Tags.Verb.CheckFtpSettings:
                 case Tags.Verb.GetFtpFiles: return new TransferWrapper(this).GetFtpFiles(ini, ref errorDetails);
                 case Tags.Verb.UploadFilesToFtp: return new TransferWrapper(this).UploadFilesToFtp(ini, ref errorDetails);
                 case Tags.Verb.UploadFilesToHttp: return new TransferWrapper(this).UploadFilesToHttp(ini, ref errorDetails);

@@ -61,11 +61,15 @@ namespace TaskLauncher
             }).ToList();
         }
 
-        /// <summary> Downloads the files of [Ftp] into [Query] OutFolder; [Result] F_n = the files. </summary>
+        /// <summary>
+        /// Downloads the files of [Ftp] into [Query] OutFolder; [Result] F_n = the files. CheckFtpSettings downloads
+        /// none: it only connects and logs in.
+        /// </summary>
         internal RC GetFtpFiles(IniFile ini, ref string errorDetails)
         {
             var ftp = Tp_FtpSettings.FromIni(ini, "Ftp");
             var outFolder = ini.GetString(Tags.Ini.Query, Tags.Ini.OutFolder);
+            var items = ini.GetString(Tags.Ini.Query, Tags.Ini.Verb) == Tags.Verb.CheckFtpSettings ? new List<ITaskProc.CFTPItem>() : DownloadItems(ftp, outFolder);
             RC rc;
             List<ITaskProc.CFileData> files;
             string details;
@@ -75,7 +79,7 @@ namespace TaskLauncher
                 var dx = new ITaskProc.SFTP_Items_DataExchange
                 {
                     sHostName = ftp.hostName, nServerPort = ftp.port, sUserName = ftp.userName, sPassword = ftp.password, fts = ftp,
-                    sOutFolder = outFolder, itemsList = DownloadItems(ftp, outFolder),
+                    sOutFolder = outFolder, itemsList = items,
                 };
                 rc = this.tlc.tpImpl.GetSFTPItems(ref dx);
                 files = dx.saOutFilesList;
@@ -87,7 +91,7 @@ namespace TaskLauncher
                 {
                     sHostName = ftp.hostName, nServerPort = ftp.port, sUserName = ftp.userName, sPassword = ftp.password,
                     ssl = ToEngine(ftp),
-                    sOutFolder = outFolder, itemsList = DownloadItems(ftp, outFolder), deleteEmptySubfolders = ftp.deleteEmptySubfolders,
+                    sOutFolder = outFolder, itemsList = items, deleteEmptySubfolders = ftp.deleteEmptySubfolders,
                 };
                 rc = this.tlc.tpImpl.GetFTPItems(ref dx);
                 files = dx.saOutFilesList;

@@ -49,6 +49,7 @@ namespace TaskProcessor.Communicator
 			public const string GetFileMetadata = "GetFileMetadata";
 			public const string ExtractFiles = "ExtractFiles";
 			public const string GetFtpFiles = "GetFtpFiles";
+			public const string CheckFtpSettings = "CheckFtpSettings";
 			public const string GetEMailMessages = "GetEMailMessages";
 			public const string DoEMailMessagesAction = "DoEMailMessagesAction";
 			public const string UploadFilesToFtp = "UploadFilesToFtp";

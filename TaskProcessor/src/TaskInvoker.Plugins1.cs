@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Utils;
 
 namespace TaskProcessor.Communicator
@@ -9,11 +8,15 @@ namespace TaskProcessor.Communicator
 		/// <summary> [Result] ErrorDetails of the last job (null when it succeeded). </summary>
 		public string ErrorDetails { get; private set; }
 
-		/// <summary> Connects and logs in to the FTP/SFTP server of the settings (an upload of no files). </summary>
+		/// <summary> Connects and logs in to the FTP/SFTP server of the settings; no file is moved. </summary>
 		public RC CheckFtpSettings(Tp_FtpSettings ftp)
 		{
-			var files = new List<FtpFileSource>();
-			return this.UploadFilesToFtp(ftp, ref files);
+			var ini = this.NewRequest(Tags.Verb.CheckFtpSettings);
+			var check = ftp.Clone();
+			check.deleteEmptySubfolders = false;
+			check.Set(ini, "Ftp");
+			ini.SetString(Tags.Ini.Query, Tags.Ini.OutFolder, this.TempFolderPath);
+			return this.Execute(ini);
 		}
 
 		/// <summary> Posts the settings' name/value pairs and files to the URL; serverReturn is the response body. </summary>
