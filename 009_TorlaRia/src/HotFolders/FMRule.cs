@@ -197,7 +197,7 @@ public class FMRule : Rule
 			{
 				case RuleSource.Folder:	return HotFolder;
                 case RuleSource.Ftp:		return Ftp_Source.hostName;
-                case RuleSource.MailBox:	return MailBox_Source.server;
+                case RuleSource.MailBox:	return MailBox_Source.userName;
 				default:					return HotFolder;
 			}
 		}
