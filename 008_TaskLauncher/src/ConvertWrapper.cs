@@ -30,13 +30,13 @@ namespace TaskLauncher
         readonly TLCore tlc;
         readonly Dictionary<(ITaskProc.EProcID, ITaskProc.EHelperID), ITaskProc.CHelperInfo> helperInfos = new Dictionary<(ITaskProc.EProcID, ITaskProc.EHelperID), ITaskProc.CHelperInfo>();
 
-        /// <summary> Helpers tried first, in this order (internal engines before the Office/CAD hosts); the others follow. </summary>
+        /// <summary> Helpers tried first, in this order (internal engines before the Office/CAD hosts; AsposeWords lays out HTML, which AsposePDF here does not load); the others follow. </summary>
         static readonly ITaskProc.EHelperID[] Preferred =
         {
             ITaskProc.EHelperID.PatagamesPdfium, ITaskProc.EHelperID.GDIImage, ITaskProc.EHelperID.GPHelper,
             ITaskProc.EHelperID.TEXT, ITaskProc.EHelperID.XML, ITaskProc.EHelperID.PdfSharpHelper, ITaskProc.EHelperID.XPSHelper,
             ITaskProc.EHelperID.ComicBookHelper, ITaskProc.EHelperID.CADHelper, ITaskProc.EHelperID.ImageMagickHelper,
-            ITaskProc.EHelperID.AsposePDF, ITaskProc.EHelperID.AsposeWords, ITaskProc.EHelperID.AsposeCells,
+            ITaskProc.EHelperID.AsposeWords, ITaskProc.EHelperID.AsposePDF, ITaskProc.EHelperID.AsposeCells,
             ITaskProc.EHelperID.ABCPDF, ITaskProc.EHelperID.ABCImageHelper, ITaskProc.EHelperID.EOPdf,
             ITaskProc.EHelperID.Rebex, ITaskProc.EHelperID.VCardHelper, ITaskProc.EHelperID.VCalHelper,
             ITaskProc.EHelperID.ZplHelper, ITaskProc.EHelperID.ZebraHelper, ITaskProc.EHelperID.GhostScript,
@@ -340,8 +340,8 @@ namespace TaskLauncher
             }
         }
 
-        /// <summary> The per-page operations of the EditOper_&lt;n&gt;_&lt;ProcId&gt; sections, in the order of n. </summary>
-        internal List<ITaskProc.CPerPageAction> GetEditOperations(IniFile ini)
+        /// <summary> The per-page operations of the EditOper_&lt;n&gt;_&lt;ProcId&gt; sections, in the order of n (with the watermarks "for printing" when printing). </summary>
+        internal List<ITaskProc.CPerPageAction> GetEditOperations(IniFile ini, bool printing = false)
         {
             var list = new List<ITaskProc.CPerPageAction>();
             EditOperationsHelper.EnumAllEditOperations(ini, (pid, section, n, data) =>
@@ -349,7 +349,7 @@ namespace TaskLauncher
                 switch (data)
                 {
                     case Tp_WatermarkBase w:
-                        if (w.enabled && !w.forPrinting)
+                        if (w.enabled && (printing || !w.forPrinting))
                             list.Add(w.To_CPerPageWatermark((iw, mw) => this.tlc.PrepareImageWatermark(iw, mw)));
                         break;
                     case Tp_RotatePages r:

@@ -42,11 +42,14 @@ namespace TaskLauncher
             return ps;
         }
 
-        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it). </summary>
+        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it), after its cover page. </summary>
         internal RC PrintFile(IniFile ini, ref string errorDetails)
         {
+            RC rc = PrintCoverPage(ini, ref errorDetails);
+            if (rc != RC.Success)
+                return rc;
             var filepath = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
-            RC rc = tlc.GetFileType(filepath, out FileType ft, out _);
+            rc = tlc.GetFileType(filepath, out FileType ft, out _);
             if (rc != RC.Success)
             {
                 errorDetails = $"Unknown type of \"{filepath}\"";
@@ -59,7 +62,7 @@ namespace TaskLauncher
                 PrintSettings = GetPrintSettingsFromIni(ini),
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
-            dx.PrintSettings.printInWatermarks = tlc.Cfw.GetEditOperations(ini).OfType<ITaskProc.CPerPageWatermark>().ToList();
+            dx.PrintSettings.printInWatermarks = tlc.Cfw.GetEditOperations(ini, true).OfType<ITaskProc.CPerPageWatermark>().ToList();
             if (string.IsNullOrEmpty(dx.PrintSettings.sPrinterName))
             {
                 errorDetails = "No printer given";
@@ -84,6 +87,41 @@ namespace TaskLauncher
             }
             tlc.tlapp.ForceRefreshUI();
             return rc;
+        }
+
+        /// <summary>
+        /// [Query] CoverPageTemplate (UTF-16 text of 018 Print): HTML with its macros expanded, or a ".cover" ini ([General]
+        /// CoverPage=1) whose EditOper_ sections (text watermarks) go on a blank page. The engine makes a PDF page of it,
+        /// printed with the request's printer settings before the document.
+        /// </summary>
+        RC PrintCoverPage(IniFile ini, ref string errorDetails)
+        {
+            var blob = ini.GetBlobRef(Tags.Ini.Query, "CoverPageTemplate");
+            if (blob == null || blob.Length == 0)
+                return RC.Success;
+            var template = System.Text.Encoding.Unicode.GetString(blob);
+            var cover = IniFile.FromString(template);
+            var isCoverIni = cover != null && cover.GetBool(TaskInvoker.IniSection_General, "CoverPage");
+            // HTML becomes a PDF page; the blank page of a ".cover" gets its edit operations in a second conversion
+            var file = LongPath.Combine(tlc.tempFolderPath.GetUniqueFolder("cover_"), "cover.html");
+            LongFile.WriteAllText(file, isCoverIni ? "<html><body></body></html>" : template, System.Text.Encoding.UTF8);
+            foreach (var request in isCoverIni ? new[] { new IniFile(), cover } : new[] { new IniFile() })
+            {
+                request.SetFileType(Tags.Ini.Query, Tags.Ini.OutFormat, tlc.fileInfo, FileType.Pdf);
+                request.SetString(Tags.Ini.Query, Tags.Ini.OutFolder, LongPath.GetDirectoryName(file).GetUniqueFolder("pdf_"));
+                var pages = new List<Tp_ConvertedFile>();
+                RC rc = tlc.Cfw.Convert(request, file, ref errorDetails, pages, out _);
+                if (rc != RC.Success)
+                    return rc;
+                file = pages[0].filepath;
+            }
+
+            var job = (IniFile)ini.Clone();
+            job.RemoveEntry(Tags.Ini.Query, "CoverPageTemplate");
+            job.RemoveEntry(TaskInvoker.IniSection_General, "PageRange");
+            job.EnumSections("EditOper_")?.ForEach(job.RemoveSection);
+            job.SetString(Tags.Ini.Query, Tags.Ini.Filepath, file);
+            return PrintFile(job, ref errorDetails);
         }
 
         /// <summary> [Result] HelperId that would print [Query] Filepath, HelperFlag: another helper may follow. </summary>

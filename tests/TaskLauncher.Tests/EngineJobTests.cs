@@ -69,6 +69,17 @@ namespace TaskLauncher.Tests
 			Assert.Contains("Quarterly report", PageText(result.GetString("Result", "F_0")));
 		}
 
+		/// <summary> HTML, as Print's cover page reaches TaskLauncher's PrintFile, becomes a PDF page with its text. </summary>
+		[Fact]
+		public void Convert_HtmlToPdfKeepsItsText()
+		{
+			var html = Path.Combine(dir, "cover.html");
+			File.WriteAllText(html, "<html><body><h1>Cover of document.pdf</h1></body></html>");
+			RC rc = tp.ConvertFile(new FileSource(html), Path.Combine(dir, "html"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			Assert.Contains("Cover of document.pdf", PageText(result.GetString("Result", "F_0")));
+		}
+
 		[Fact]
 		public void Convert_ImageWatermarkLandsOnPage()
 		{
