@@ -3,7 +3,7 @@
 // dictionary, its /ByteRange and the placeholder for /Contents are written by PDFsharp 6.2.4's own digital
 // signature support (PdfSharp.Pdf.Signatures); the detached CMS (PKCS #7) signature that goes into /Contents is
 // built here: signed attributes (content type, signing time, message digest, SHA-256), signed by the signature's
-// CustomSignHash, or else by the certificate's own RSA key; with TimestampSettings, an RFC 3161 time stamp of the
+// CustomSignHash; with TimestampSettings, an RFC 3161 time stamp of the
 // signature value is fetched from the server and added as an unsigned attribute. Each Save writes the whole file
 // again, so a document that is signed again keeps only its last signature valid.
 using System;
@@ -131,7 +131,7 @@ namespace Aspose.Pdf.Facades
                 Seq(Oid(MessageDigest), Set(Der(0x04, digest))),
             };
             byte[] signedAttrs = Set(attrs);
-            byte[] value = _sig.CustomSignHash != null ? _sig.CustomSignHash(signedAttrs, DigestHashAlgorithm.Sha256) : OwnKey(cert, signedAttrs);
+            byte[] value = _sig.CustomSignHash(signedAttrs, DigestHashAlgorithm.Sha256);
             var serial = Enumerable.Reverse(cert.GetSerialNumber()).ToArray();
             var signerInfo = new List<byte[]>
             {
@@ -142,15 +142,6 @@ namespace Aspose.Pdf.Facades
                 signerInfo.Add(Der(0xA1, Seq(Oid(TimeStampToken), Set(TimeStamp(_sig.TimestampSettings, value)))));
             byte[] signedData = Seq(Der(0x02, new byte[] { 1 }), Set(Seq(Oid(Sha256), Null)), Seq(Oid(Data)), Der(0xA0, cert.RawData), Set(Seq(signerInfo.ToArray())));
             return Seq(Oid(SignedData), Der(0xA0, signedData));
-        }
-
-        static byte[] OwnKey(X509Certificate2 cert, byte[] data)
-        {
-            using (var rsa = cert.GetRSAPrivateKey())
-            {
-                if (rsa == null) throw new CryptographicException("The certificate has no private key to sign with.");
-                return rsa.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            }
         }
 
         /// <summary>The time stamp token (a CMS ContentInfo) of the server for the signature value.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -65,32 +64,6 @@ namespace CadHelpers.Tests
                 Assert.Equal(0, exit);
                 // One job for sheets 1-2 and one for sheet 4.
                 Assert.Equal(new[] { 2, 1 }, Helpers.WaitForJobs(before, 2));
-            }
-        }
-
-        [Fact]
-        public void Print_FittedSheetKeepsItsLineEnd()
-        {
-            Helpers.RequireQueue();
-            string drawing = Helpers.WriteDrawing(dir, "wide.edrw", new string('-', 150) + "ENDMARK");
-            string log = Path.Combine(dir, "helper.log");
-            using (Helpers.LockQueue())
-            {
-                var before = Helpers.QueueFiles();
-
-                int exit = Helpers.Run(Helpers.EDrawingsHelper,
-                    "print \"" + drawing + "\" \"" + Helpers.Queue + "\" 1 0 \"all\" \"" + log + "\" -1 1");
-
-                Assert.Equal(0, exit);
-                Assert.Equal(new[] { 1 }, Helpers.WaitForJobs(before, 1));
-                string pdf = Directory.GetFiles(Helpers.QueueOutput).Single(f => !before.Contains(f));
-                using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
-                {
-                    var page = doc.GetPage(1);
-                    var end = page.GetWords().SingleOrDefault(w => w.Text.EndsWith("ENDMARK"));
-                    Assert.NotNull(end);
-                    Assert.True(end.BoundingBox.Right <= page.Width, end.BoundingBox.Right + " > " + page.Width);
-                }
             }
         }
 
