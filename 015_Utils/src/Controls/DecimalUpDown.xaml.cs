@@ -40,9 +40,6 @@ namespace Utils.Controls
 
 		public decimal Increment { get; set; } = 1m;
 
-		/// <summary>Decimal places shown and kept; -1 (the default) keeps the value as it is.</summary>
-		public int DecimalPlaces { get; set; } = -1;
-
 		public DecimalUpDown()
 		{
 			InitializeComponent();
@@ -51,17 +48,13 @@ namespace Utils.Controls
 
 		decimal Clamp(decimal v)
 		{
-			if (DecimalPlaces >= 0)
-				v = Math.Round(v, DecimalPlaces, MidpointRounding.AwayFromZero);
 			return Math.Max(minimum, Math.Min(maximum, v));
 		}
 
 		void ShowValue()
 		{
 			var v = Value;
-			Value_edt.Text = DecimalPlaces >= 0
-				? v.ToString("F" + DecimalPlaces, CultureInfo.CurrentCulture)
-				: v.ToString("0.############################", CultureInfo.CurrentCulture);
+			Value_edt.Text = v.ToString("0.############################", CultureInfo.CurrentCulture);
 		}
 
 		void TakeText()

@@ -15,10 +15,8 @@ namespace Utils.Controls
 		public enum ButtonKind
 		{
 			OK,
-			OKCancel,
 			YesNo,
 			Yes_No = YesNo,
-			YesNoCancel,
 			/// <summary>The custom button (RichMsgBoxWindow.customButtonText) and OK.</summary>
 			CustomAndOk,
 		}
@@ -36,7 +34,6 @@ namespace Utils.Controls
 		{
 			None,
 			OK,
-			Cancel,
 			Yes,
 			No,
 			CustomButton,

@@ -53,11 +53,7 @@ namespace Utils.Controls
 			switch (buttons)
 			{
 				case ButtonKind.OK: AddButton(T._("OK"), Result.OK, true, true); break;
-				case ButtonKind.OKCancel: AddButton(T._("OK"), Result.OK, true, false); AddButton(T._("Cancel"), Result.Cancel, false, true); break;
 				case ButtonKind.YesNo: AddButton(T._("Yes"), Result.Yes, true, false); AddButton(T._("No"), Result.No, false, true); break;
-				case ButtonKind.YesNoCancel:
-					AddButton(T._("Yes"), Result.Yes, true, false); AddButton(T._("No"), Result.No, false, false); AddButton(T._("Cancel"), Result.Cancel, false, true);
-					break;
 				case ButtonKind.CustomAndOk: AddButton(customButtonText ?? "", Result.CustomButton, false, false); AddButton(T._("OK"), Result.OK, true, true); break;
 			}
 		}
