@@ -32,6 +32,9 @@ namespace TaskLauncher
                 jobIniFile = ini,
                 nMode = mode,
                 sPageRange = ini.GetString(Tags.Ini.Query, "PageRange", "all"),
+                // the colour-page thresholds of the Filter action's [FileInfo] settings (its defaults when unset)
+                minColorPixelsQtyPercentThreshold = ini.GetFloat(Converter.IniSection_FileInfo, "ColorPage_PixelThreshold", 0.3m),
+                minColorChannelsDifferencePercentThreshold = ini.GetFloat(Converter.IniSection_FileInfo, "ColorPage_ChannelThreshold", 6),
             };
             dx.mw.srcFilepath = filepath;
             var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");

@@ -112,6 +112,12 @@ namespace TaskLauncher.Tests
 			}
 			Assert.Equal(RC.Success, tp.GetColorInfoPageList(red, null, "all", null, out var colour));
 			Assert.Equal(new[] { Tuple.Create(1, true) }, colour);
+			// the Filter action's threshold: a page with less colour than it counts as grey
+			var fileInfo = new IniFile();
+			fileInfo.SetFloat("FileInfo", "ColorPage_PixelThreshold", 60);
+			tp.LoadFileInfoSetting(fileInfo, "FileInfo", null);
+			Assert.Equal(RC.Success, tp.GetColorInfoPageList(red, null, "all", null, out colour));
+			Assert.Equal(new[] { Tuple.Create(1, false) }, colour);
 		}
 
 		[Fact]
