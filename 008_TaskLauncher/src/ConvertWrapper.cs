@@ -184,7 +184,7 @@ namespace TaskLauncher
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
             // no template: the engine's own names
-            dx.mw.outFileNameTemplate = ini.GetString(Tags.Ini.Query, "OutFileNameTemplate");
+            dx.mw.outFileNameTemplate = ini.GetString(Tags.Ini.Query, "OutFileNameTemplate", ini.GetString(Converter.IniSection_Convert, "OutFileNameTemplate"));
             // the pages go into the file CombineFile of the out folder
             var combineFile = ini.GetString($"{Converter.IniSection_OutFormat}_{FormatName(dstf)}", "CombineFile");
             if (!combineFile.IsNullOrEmpty())
@@ -299,6 +299,7 @@ namespace TaskLauncher
                     ms.nMultipageMode = (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
                 else if (dstf == FileType.Png || dstf == FileType.Jpeg || dstf == FileType.Bmp || dstf == FileType.Gif)
                     ms.nMultipageMode = ITaskProc.EMultipageMode.Split;
+                ms.splitStep = ini.GetInt(section, "SplitStep", ms.splitStep);
                 // inserted into (or appended to) the existing file CombineFile at InsertTo (-1: at the end)
                 if (!ini.GetString(section, "CombineFile").IsNullOrEmpty())
                 {
@@ -315,7 +316,7 @@ namespace TaskLauncher
             }
             switch (ss)
             {
-                case ITaskProc.CPDFSaveSettings p: p.ps.Get(ini, section); p.sDstPassword = ini.GetEncryptedString(Converter.IniSection_Convert, "DstPwd", null); break;
+                case ITaskProc.CPDFSaveSettings p: p.ps.Get(ini, section); p.bRasterize = p.ps.Rasterize; p.sDstPassword = ini.GetEncryptedString(Converter.IniSection_Convert, "DstPwd", null); break;
                 case ITaskProc.CPNGSaveSettings p: p.ps.Get(ini, section); break;
                 case ITaskProc.CJPEGSaveSettings j: j.js.Get(ini, section); break;
                 case ITaskProc.CTIFFSaveSettings t: t.ts.Get(ini, section); break;

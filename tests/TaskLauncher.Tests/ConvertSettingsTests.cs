@@ -1,0 +1,57 @@
+using System.Drawing;
+using System.IO;
+using TaskProcessor.Communicator;
+using Utils;
+using Xunit;
+
+namespace TaskLauncher.Tests
+{
+	/// <summary> Conversions with the output settings the Convert2Any action sends ([Convert], [OutFormat_Pdf]). </summary>
+	public class ConvertSettingsTests : TaskLauncherTestBase
+	{
+		IniFile ConvertToPdf(string pdf)
+		{
+			RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			return result;
+		}
+
+		static int Pages(string pdf)
+		{
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
+				return doc.NumberOfPages;
+		}
+
+		[Fact]
+		public void Convert_SplitsByPageInterval()
+		{
+			var pdf = MakePdf("four.pdf", Color.Red, Color.Red, Color.Blue, Color.Blue);
+			tp.S_Pdf.MultipageType = MultipageType.SplittedMultipage;
+			tp.S_Pdf.SplitMode = SplitMode.ByPageInterval;
+			tp.S_Pdf.SplitStep = 2;
+			var result = ConvertToPdf(pdf);
+			Assert.Null(result.GetString("Result", "F_2"));
+			Assert.Equal(2, Pages(result.GetString("Result", "F_0")));
+			Assert.Equal(2, Pages(result.GetString("Result", "F_1")));
+		}
+
+		[Fact]
+		public void Convert_RasterizesPdfPages()
+		{
+			var pdf = MakePdf("vector.pdf", Color.Red);
+			tp.S_Pdf.Rasterize = true;
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(ConvertToPdf(pdf).GetString("Result", "F_0")))
+				Assert.NotEmpty(doc.GetPage(1).GetImages());
+		}
+
+		[Fact]
+		public void Convert_NamesFilesByConvertTemplate()
+		{
+			var cfg = new IniFile();
+			cfg.SetString("Convert", "OutFileNameTemplate", "{*SrcFileName}_converted.{*DstFileExt}");
+			tp.LoadConvertSetting(cfg, "Convert");
+			var result = ConvertToPdf(MakePdf("doc.pdf", Color.Red));
+			Assert.Equal("doc_converted.pdf", Path.GetFileName(result.GetString("Result", "F_0")));
+		}
+	}
+}
