@@ -295,8 +295,9 @@ namespace TaskLauncher
             if (ss is ITaskProc.CMultipageSaveSettings ms)
             {
                 // PNG, JPEG, BMP and GIF hold one page: one file per page unless the request says otherwise.
+                // the client's CombineToSinglePage (each input to one file of its own, combined afterwards) is the engine's AsIs
                 if (ini.EntryExists(section, "MultipageType"))
-                    ms.nMultipageMode = (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
+                    ms.nMultipageMode = ini.GetInt(section, "MultipageType") == (int)MultipageType.CombineToSinglePage ? ITaskProc.EMultipageMode.AsIs : (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
                 else if (dstf == FileType.Png || dstf == FileType.Jpeg || dstf == FileType.Bmp || dstf == FileType.Gif)
                     ms.nMultipageMode = ITaskProc.EMultipageMode.Split;
                 ms.splitStep = ini.GetInt(section, "SplitStep", ms.splitStep);

@@ -35,6 +35,16 @@ namespace TaskLauncher.Tests
 			Assert.Equal(2, Pages(result.GetString("Result", "F_1")));
 		}
 
+		/// <summary> Convert2Any's first step of "combine into one multipage PDF": each input to one file of its own. </summary>
+		[Fact]
+		public void Convert_CombineToSinglePageKeepsPagesTogether()
+		{
+			tp.S_Pdf.MultipageType = MultipageType.CombineToSinglePage;
+			var result = ConvertToPdf(MakePdf("two.pdf", Color.Red, Color.Blue));
+			Assert.Null(result.GetString("Result", "F_1"));
+			Assert.Equal(2, Pages(result.GetString("Result", "F_0")));
+		}
+
 		[Fact]
 		public void Convert_RasterizesPdfPages()
 		{
