@@ -312,6 +312,9 @@ namespace TaskLauncher
             if (ss is ITaskProc.CRasterSaveSettings rs)
             {
                 var dpi = ini.GetInt(section, "HorResolution", -1);
+                // else the rasterization resolution of the 2Img settings
+                if (dpi <= 0)
+                    dpi = ini.GetInt(TaskInvoker.IniSection_General, "RasterizationResolution", -1);
                 if (dpi > 0)
                     rs.nResolution = dpi;
             }

@@ -45,6 +45,19 @@ namespace TaskLauncher.Tests
 			Assert.Equal(2, Pages(result.GetString("Result", "F_0")));
 		}
 
+		/// <summary> The 2Img dialog's rasterization resolution ([General] RasterizationResolution): a 200 pt wide page at 72 dpi. </summary>
+		[Fact]
+		public void Convert_RendersAtRasterizationResolution()
+		{
+			var cfg = new IniFile();
+			cfg.SetInt("General", "RasterizationResolution", 72);
+			tp.LoadCommunicatorSetting(cfg, "General", true);
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("page.pdf", Color.Red)), Path.Combine(dir, "png"), FileType.Png, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.Equal(200, bmp.Width);
+		}
+
 		[Fact]
 		public void Convert_RasterizesPdfPages()
 		{
