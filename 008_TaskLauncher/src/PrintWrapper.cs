@@ -69,7 +69,7 @@ namespace TaskLauncher
                 return RC.EPP_BadPrinterNameParam;
             }
 
-            var helpers = tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, ft, FileType.Unknown, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            var helpers = GetPrintHelpers(ini, ft, out _);
             if (helpers.Count == 0)
             {
                 errorDetails = $"No helper prints {ft}";
@@ -131,10 +131,23 @@ namespace TaskLauncher
             RC rc = tlc.GetFileType(filepath, out FileType ft, out _);
             if (rc != RC.Success)
                 return rc;
-            var helpers = tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, ft, FileType.Unknown, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            var helpers = GetPrintHelpers(ini, ft, out var preference);
             ini.SetInt(Tags.Ini.Result, "HelperId", helpers.Count > 0 ? (int)helpers[0] : (int)HelperId.Unknown);
-            ini.SetBool(Tags.Ini.Result, "HelperFlag", helpers.Count > 1);
+            ini.SetBool(Tags.Ini.Result, "HelperFlag", preference?.Item2 ?? helpers.Count > 1);
             return helpers.Count > 0 ? RC.Success : RC.FileFormatNotSupported;
+        }
+
+        /// <summary> The helpers that print ft, the one [Print] HelperPreference_n names for ft first (preference: that entry, when it prints ft). </summary>
+        List<ITaskProc.EHelperID> GetPrintHelpers(IniFile ini, FileType ft, out Tuple<HelperId, bool> preference)
+        {
+            var helpers = tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, ft, FileType.Unknown, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            var ps = new Tp_PrintSettings();
+            ps.Get(ini, Printer.IniSection_Print);
+            if (!ps.helperPreferences.TryGetValue(ft, out preference) || !helpers.Remove((ITaskProc.EHelperID)(int)preference.Item1))
+                preference = null;
+            else
+                helpers.Insert(0, (ITaskProc.EHelperID)(int)preference.Item1);
+            return helpers;
         }
 
         /// <summary> [Result] F_n = the file types some helper prints. </summary>

@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using TaskProcessor.Communicator;
+using Utils;
+using Xunit;
+
+namespace TaskLauncher.Tests
+{
+	/// <summary> The print settings the client's Printer sends, as TaskLauncher's print verbs read them (printing itself cannot run under Mono). </summary>
+	public class PrintJobTests : TaskLauncherTestBase
+	{
+		readonly Printer printer = new Printer();
+
+		public PrintJobTests()
+		{
+			Assert.True(printer.Setup(dir, "prn_", null, out string message), message);
+		}
+
+		string MakeText()
+		{
+			var txt = Path.Combine(dir, "a.txt");
+			File.WriteAllText(txt, "hello");
+			return txt;
+		}
+
+		/// <summary> The engine preferred for a type (as Print's first-use default for text files) is the one resolved, with its flag. </summary>
+		[Fact]
+		public void GetResolvedPrintSettings_FollowsTheHelperPreference()
+		{
+			var preferred = (HelperId)102;   // AsposePDF: prints text, after AsposeWords
+			printer.ps.helperPreferences[FileType.TextFile] = Tuple.Create(preferred, false);
+			Assert.Equal(RC.Success, printer.GetResolvedPrintSettingsForFile(MakeText(), out var hid, out var flag));
+			Assert.Equal(preferred, hid);
+			Assert.False(flag);
+		}
+	}
+}
