@@ -42,11 +42,11 @@ namespace TaskLauncher
             return ps;
         }
 
-        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it), after its cover page. </summary>
+        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it), after its cover page; only the cover with [Print] PrintServicePagesOnly. </summary>
         internal RC PrintFile(IniFile ini, ref string errorDetails)
         {
             RC rc = PrintCoverPage(ini, ref errorDetails);
-            if (rc != RC.Success)
+            if (rc != RC.Success || ini.GetBool(Printer.IniSection_Print, "PrintServicePagesOnly"))
                 return rc;
             var filepath = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
             rc = tlc.GetFileType(filepath, out FileType ft, out _);
@@ -118,6 +118,7 @@ namespace TaskLauncher
 
             var job = (IniFile)ini.Clone();
             job.RemoveEntry(Tags.Ini.Query, "CoverPageTemplate");
+            job.RemoveEntry(Printer.IniSection_Print, "PrintServicePagesOnly");
             job.RemoveEntry(TaskInvoker.IniSection_General, "PageRange");
             job.EnumSections("EditOper_")?.ForEach(job.RemoveSection);
             job.SetString(Tags.Ini.Query, Tags.Ini.Filepath, file);

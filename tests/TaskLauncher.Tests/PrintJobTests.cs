@@ -33,5 +33,14 @@ namespace TaskLauncher.Tests
 			Assert.Equal(preferred, hid);
 			Assert.False(flag);
 		}
+
+		/// <summary> With "print service pages only" and no cover page, the document is not printed and the job succeeds. </summary>
+		[Fact]
+		public void PrintFile_ServicePagesOnlyLeavesTheDocument()
+		{
+			printer.ps.PrinterName = "No such printer";
+			printer.PrintServicePagesOnly.enabled = true;
+			Assert.Equal(RC.Success, printer.PrintFile(new FileSource(MakeText())));
+		}
 	}
 }
