@@ -420,7 +420,7 @@ namespace TaskLauncher {
     /// Starts from the shared settings on every call, so each file gets its own copy to override.
     /// The result does not depend on other files.
     /// </summary>
-    private static ITaskProc.CPrintSettings AddItemPrintSettingsFromIni(IniFile ini, string section) {
+    internal static ITaskProc.CPrintSettings AddItemPrintSettingsFromIni(IniFile ini, string section) {
       var printSettings = PrintWrapper.GetPrintSettingsFromIni(ini);
       //temp decision for cascaded cover pages
       if (ini.GetBool(section, "ThisIsAdditionalPage") && ini.EntryExists(section, "CoverPageType")) {

@@ -13,7 +13,7 @@ namespace TaskLauncher
     {
         readonly TLCore tlc = TLCore.Instance;
 
-        /// <summary> The engine's print settings of the request: [Print] (printer, copies, duplex…) and [General] PageRange. </summary>
+        /// <summary> The engine's print settings of the request: [Print] (printer, copies, collation, duplex…) and [General] PageRange. </summary>
         internal static ITaskProc.CPrintSettings GetPrintSettingsFromIni(IniFile ini)
         {
             const string section = Printer.IniSection_Print;
@@ -23,6 +23,8 @@ namespace TaskLauncher
                 nCopies = ini.GetInt(section, "Copies", 1),
                 sPageRange = ini.GetString(TaskInvoker.IniSection_General, "PageRange", "all"),
             };
+            if (ini.EntryExists(section, "Collate"))
+                ps.nCollate = (ITaskProc.ECollationMode)ini.GetInt(section, "Collate");
             if (ini.EntryExists(section, "DuplexMode"))
                 ps.nDuplexMode = (ITaskProc.EDuplexMode)ini.GetInt(section, "DuplexMode");
             if (ini.EntryExists(section, "ColorMode"))
@@ -59,7 +61,7 @@ namespace TaskLauncher
             {
                 sFile = filepath,
                 jobIniFile = ini,
-                PrintSettings = GetPrintSettingsFromIni(ini),
+                PrintSettings = PrintListWrapper.AddItemPrintSettingsFromIni(ini, Printer.IniSection_Print),
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
             dx.PrintSettings.printInWatermarks = tlc.Cfw.GetEditOperations(ini, true).OfType<ITaskProc.CPerPageWatermark>().ToList();
