@@ -107,6 +107,8 @@ namespace TaskProcessor.Communicator
 
 		public const string IniSection_Print = "Print";
 		public const string IniSection_Interface = "Interface";
+		/// <summary> The collage of the request ([PagesCollage] of the settings), read as the [Print] item's one. </summary>
+		const string IniSection_PrintPagesCollage = IniSection_Print + ".PagesCollage";
 
 		public Tp_PrintSettings ps = new Tp_PrintSettings();
 		public string CoverPageTemplate;
@@ -159,11 +161,13 @@ namespace TaskProcessor.Communicator
 		}
 
 		#region settings
-		/// <summary> [Print] (printer settings) and [Interface] (cover pages, placeholders). </summary>
+		/// <summary> [Print] (printer settings), [PagesCollage] and [Interface] (cover pages, placeholders). </summary>
 		public void LoadPrintSetting(IniFile ini, string section)
 		{
 			this.settings.RemoveSection(IniSection_Print);
 			CopySection(ini, section, this.settings, IniSection_Print);
+			this.settings.RemoveSection(IniSection_PrintPagesCollage);
+			CopySection(ini, "PagesCollage", this.settings, IniSection_PrintPagesCollage);
 			this.ps.Get(ini, section);
 			this.CoverPageTemplate = ini.GetString(IniSection_Interface, "CoverPageTemplate", this.Def_CoverPageTemplate);
 			this.PrintCoverPage = ini.GetBool(IniSection_Interface, "PrintCoverPage", this.PrintCoverPage);
@@ -181,6 +185,7 @@ namespace TaskProcessor.Communicator
 		public void SavePrintSetting(IniFile ini, string section)
 		{
 			CopySection(this.settings, IniSection_Print, ini, section);
+			CopySection(this.settings, IniSection_PrintPagesCollage, ini, "PagesCollage");
 			this.ps.Set(ini, section);
 			if (this.CoverPageTemplate != null)
 				ini.SetString(IniSection_Interface, "CoverPageTemplate", this.CoverPageTemplate);

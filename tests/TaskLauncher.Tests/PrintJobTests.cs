@@ -42,5 +42,20 @@ namespace TaskLauncher.Tests
 			printer.PrintServicePagesOnly.enabled = true;
 			Assert.Equal(RC.Success, printer.PrintFile(new FileSource(MakeText())));
 		}
+
+		/// <summary> Print's collage ([PagesCollage] of its settings) goes into the request as the [Print] item's collage, which PrintFile reads. </summary>
+		[Fact]
+		public void PrintFile_RequestCarriesThePagesCollage()
+		{
+			var settings = new IniFile();
+			new Tp_PagesCollage { enabled = true, horPages = 3 }.Set(settings, "PagesCollage");
+			printer.LoadPrintSetting(settings, Printer.IniSection_Print);
+			printer.ps.PrinterName = "No such printer";
+			printer.PrintServicePagesOnly.enabled = true;
+			printer.DbgDumpScript();
+			Assert.Equal(RC.Success, printer.PrintFile(new FileSource(MakeText())));
+			var request = IniFile.FromFile(Path.Combine(printer.TempFolderPath, "tl_1.ini"));
+			Assert.Equal(3, Tp_PagesCollage.FromIni(request, Printer.IniSection_Print + ".PagesCollage").horPages);
+		}
 	}
 }
