@@ -121,6 +121,7 @@ namespace TaskLauncher
             var job = (IniFile)ini.Clone();
             job.RemoveEntry(Tags.Ini.Query, "CoverPageTemplate");
             job.RemoveEntry(Printer.IniSection_Print, "PrintServicePagesOnly");
+            job.RemoveSection(Printer.IniSection_PrintPagesCollage);   // as the print list's additional pages: one page on the sheet
             job.RemoveEntry(TaskInvoker.IniSection_General, "PageRange");
             job.EnumSections("EditOper_")?.ForEach(job.RemoveSection);
             job.SetString(Tags.Ini.Query, Tags.Ini.Filepath, file);

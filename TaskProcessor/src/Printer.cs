@@ -108,7 +108,7 @@ namespace TaskProcessor.Communicator
 		public const string IniSection_Print = "Print";
 		public const string IniSection_Interface = "Interface";
 		/// <summary> The collage of the request ([PagesCollage] of the settings), read as the [Print] item's one. </summary>
-		const string IniSection_PrintPagesCollage = IniSection_Print + ".PagesCollage";
+		public const string IniSection_PrintPagesCollage = IniSection_Print + ".PagesCollage";
 
 		public Tp_PrintSettings ps = new Tp_PrintSettings();
 		public string CoverPageTemplate;

@@ -55,7 +55,7 @@ namespace TaskLauncher.Tests
 			printer.DbgDumpScript();
 			Assert.Equal(RC.Success, printer.PrintFile(new FileSource(MakeText())));
 			var request = IniFile.FromFile(Path.Combine(printer.TempFolderPath, "tl_1.ini"));
-			Assert.Equal(3, Tp_PagesCollage.FromIni(request, Printer.IniSection_Print + ".PagesCollage").horPages);
+			Assert.Equal(3, Tp_PagesCollage.FromIni(request, Printer.IniSection_PrintPagesCollage).horPages);
 		}
 	}
 }
