@@ -13,7 +13,7 @@ namespace TaskLauncher
     {
         readonly TLCore tlc = TLCore.Instance;
 
-        /// <summary> The engine's print settings of the request: [Print] (printer, copies, collation, duplex…) and [General] PageRange. </summary>
+        /// <summary> The engine's print settings of the request: [Print] (printer, copies, collation, duplex…), [General] PageRange and RasterizationResolution. </summary>
         internal static ITaskProc.CPrintSettings GetPrintSettingsFromIni(IniFile ini)
         {
             const string section = Printer.IniSection_Print;
@@ -22,6 +22,8 @@ namespace TaskLauncher
                 sPrinterName = ini.GetString(section, "PrinterName", ""),
                 nCopies = ini.GetInt(section, "Copies", 1),
                 sPageRange = ini.GetString(TaskInvoker.IniSection_General, "PageRange", "all"),
+                nPageRangeSelection = (ITaskProc.EPageRangeSelection)ini.GetInt(section, "PageRangeSelection", 0),
+                rasterizationResolution = ini.GetInt(TaskInvoker.IniSection_General, "RasterizationResolution", 300),
             };
             if (ini.EntryExists(section, "Collate"))
                 ps.nCollate = (ITaskProc.ECollationMode)ini.GetInt(section, "Collate");
