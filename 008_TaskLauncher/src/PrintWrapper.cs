@@ -13,7 +13,7 @@ namespace TaskLauncher
     {
         readonly TLCore tlc = TLCore.Instance;
 
-        /// <summary> The engine's print settings of the request: [Print] (printer, copies, duplex…) and [General] PageRange. </summary>
+        /// <summary> The engine's print settings of the request: [Print] (printer, copies, collation, duplex…), [General] PageRange and RasterizationResolution. </summary>
         internal static ITaskProc.CPrintSettings GetPrintSettingsFromIni(IniFile ini)
         {
             const string section = Printer.IniSection_Print;
@@ -22,7 +22,11 @@ namespace TaskLauncher
                 sPrinterName = ini.GetString(section, "PrinterName", ""),
                 nCopies = ini.GetInt(section, "Copies", 1),
                 sPageRange = ini.GetString(TaskInvoker.IniSection_General, "PageRange", "all"),
+                nPageRangeSelection = (ITaskProc.EPageRangeSelection)ini.GetInt(section, "PageRangeSelection", 0),
+                rasterizationResolution = ini.GetInt(TaskInvoker.IniSection_General, "RasterizationResolution", 300),
             };
+            if (ini.EntryExists(section, "Collate"))
+                ps.nCollate = (ITaskProc.ECollationMode)ini.GetInt(section, "Collate");
             if (ini.EntryExists(section, "DuplexMode"))
                 ps.nDuplexMode = (ITaskProc.EDuplexMode)ini.GetInt(section, "DuplexMode");
             if (ini.EntryExists(section, "ColorMode"))
@@ -42,11 +46,11 @@ namespace TaskLauncher
             return ps;
         }
 
-        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it), after its cover page. </summary>
+        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it), after its cover page; only the cover with [Print] PrintServicePagesOnly. </summary>
         internal RC PrintFile(IniFile ini, ref string errorDetails)
         {
             RC rc = PrintCoverPage(ini, ref errorDetails);
-            if (rc != RC.Success)
+            if (rc != RC.Success || ini.GetBool(Printer.IniSection_Print, "PrintServicePagesOnly"))
                 return rc;
             var filepath = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
             rc = tlc.GetFileType(filepath, out FileType ft, out _);
@@ -59,7 +63,7 @@ namespace TaskLauncher
             {
                 sFile = filepath,
                 jobIniFile = ini,
-                PrintSettings = GetPrintSettingsFromIni(ini),
+                PrintSettings = PrintListWrapper.AddItemPrintSettingsFromIni(ini, Printer.IniSection_Print),
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
             dx.PrintSettings.printInWatermarks = tlc.Cfw.GetEditOperations(ini, true).OfType<ITaskProc.CPerPageWatermark>().ToList();
@@ -69,7 +73,7 @@ namespace TaskLauncher
                 return RC.EPP_BadPrinterNameParam;
             }
 
-            var helpers = tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, ft, FileType.Unknown, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            var helpers = GetPrintHelpers(ini, ft, out _);
             if (helpers.Count == 0)
             {
                 errorDetails = $"No helper prints {ft}";
@@ -118,6 +122,8 @@ namespace TaskLauncher
 
             var job = (IniFile)ini.Clone();
             job.RemoveEntry(Tags.Ini.Query, "CoverPageTemplate");
+            job.RemoveEntry(Printer.IniSection_Print, "PrintServicePagesOnly");
+            job.RemoveSection(Printer.IniSection_PrintPagesCollage);   // as the print list's additional pages: one page on the sheet
             job.RemoveEntry(TaskInvoker.IniSection_General, "PageRange");
             job.EnumSections("EditOper_")?.ForEach(job.RemoveSection);
             job.SetString(Tags.Ini.Query, Tags.Ini.Filepath, file);
@@ -131,10 +137,23 @@ namespace TaskLauncher
             RC rc = tlc.GetFileType(filepath, out FileType ft, out _);
             if (rc != RC.Success)
                 return rc;
-            var helpers = tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, ft, FileType.Unknown, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            var helpers = GetPrintHelpers(ini, ft, out var preference);
             ini.SetInt(Tags.Ini.Result, "HelperId", helpers.Count > 0 ? (int)helpers[0] : (int)HelperId.Unknown);
-            ini.SetBool(Tags.Ini.Result, "HelperFlag", helpers.Count > 1);
+            ini.SetBool(Tags.Ini.Result, "HelperFlag", preference?.Item2 ?? helpers.Count > 1);
             return helpers.Count > 0 ? RC.Success : RC.FileFormatNotSupported;
+        }
+
+        /// <summary> The helpers that print ft, the one [Print] HelperPreference_n names for ft first (preference: that entry, when it prints ft). </summary>
+        List<ITaskProc.EHelperID> GetPrintHelpers(IniFile ini, FileType ft, out Tuple<HelperId, bool> preference)
+        {
+            var helpers = tlc.Cfw.GetHelpers(ITaskProc.EProcID.Print, ft, FileType.Unknown, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
+            var ps = new Tp_PrintSettings();
+            ps.Get(ini, Printer.IniSection_Print);
+            if (!ps.helperPreferences.TryGetValue(ft, out preference) || !helpers.Remove((ITaskProc.EHelperID)(int)preference.Item1))
+                preference = null;
+            else
+                helpers.Insert(0, (ITaskProc.EHelperID)(int)preference.Item1);
+            return helpers;
         }
 
         /// <summary> [Result] F_n = the file types some helper prints. </summary>
