@@ -69,11 +69,11 @@ namespace HotFolders.Action
             d.WmrListToIni(currentSettings);
 
             // defaultSettings is built from a fresh TP_AddWmrk. It then gets one default text
-            // watermark in section "EditOper_1_AddTextWatermark", so defaults hold exactly one
+            // watermark in section "EditOper_1_" + ProcId.wmrTxt (the name RegularViewFromIni reads), so defaults hold exactly one
             // tab.
             new Watermark_Action.TP_AddWmrk(settings.ss).SaveSettings(defaultSettings); //defaults
 
-            Watermark_Action.Data.Def_Tp_TextWatermark().Set(defaultSettings, "EditOper_1_AddTextWatermark", "");
+            Watermark_Action.Data.Def_Tp_TextWatermark().Set(defaultSettings, "EditOper_1_" + ProcId.wmrTxt, "");
             
             PluginAction_Base.ReplaceTPDefaultsToFMDefaults(defaultSettings, settings.ss);
 

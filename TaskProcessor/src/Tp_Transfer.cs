@@ -377,7 +377,7 @@ namespace TaskProcessor.Communicator
 		protected override void Read(Io io)
 		{
 			this.url = io.Str("Url", this.url);
-			this.basicAuthentication = io.Bool("BasicAuthentication", this.basicAuthentication);
+			this.basicAuthentication = io.Bool("Authentication", this.basicAuthentication);
 			this.userName = io.Str("UserName", this.userName);
 			this.password = io.Secret("Password", this.password);
 			this.nameValuePairs = new List<Tuple<string, string>>();
@@ -391,7 +391,7 @@ namespace TaskProcessor.Communicator
 		protected override void Write(Io io)
 		{
 			io.Set("Url", this.url);
-			io.Set("BasicAuthentication", this.basicAuthentication);
+			io.Set("Authentication", this.basicAuthentication);
 			if (this.basicAuthentication)
 			{
 				io.Set("UserName", this.userName);

@@ -69,6 +69,11 @@ namespace TaskProcessor.Tests
 			http.nameValuePairs.Add(Tuple.Create("a", "1"));
 			http.AddFile("file", "application/pdf", "/tmp/x.pdf");
 			Assert.True(RoundTrip(http).Equals(http));
+			var dlg = new IniFile(); // Upload's HTTP dialog writes the flag as [Settings] Authentication
+			dlg.SetBool("S", "Authentication", true);
+			var fromDlg = new Tp_UploadToHttpSettings();
+			fromDlg.Get(dlg, "S");
+			Assert.True(fromDlg.basicAuthentication);
 
 			var split = RoundTrip(new Tp_SplitFileByPages { mode = SplitMode.ByBarcode, enabledBarcodeIds = { 16, 2048 } });
 			Assert.Equal(new List<int> { 16, 2048 }, split.enabledBarcodeIds);
