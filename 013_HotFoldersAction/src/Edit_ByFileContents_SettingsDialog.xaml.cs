@@ -149,23 +149,33 @@ namespace HotFolders.Action
         ini.GetString("Settings", "SearchText", "*")
         );
 
-      // This view stores the mode as the two flags IncludeMode and ProcessWholeDocument, while the
-      // regular view saves a single FilterMode integer.
+      // This view shows the mode as the two flags IncludeMode and ProcessWholeDocument;
+      // ExtendedViewToIni folds them back into the FilterMode integer the action reads.
+      var mode = (Filter_Action.Data.FilterMode)ini.GetInt("Settings", "FilterMode", 0);
       prl.AddBool(
         category_settings,
         "Settings", "IncludeMode",
         T._("Process files containing specific text", "Context: Filter by file contents: extended view"),
-        ini.GetBool("Settings", "IncludeMode", true), true
+        mode < Filter_Action.Data.FilterMode.ProcessAllDocumentsExceptThose, true
         );
 
       prl.AddBool(
         category_settings,
         "Settings", "ProcessWholeDocument",
         T._("Process the whole document", "Context: Filter by file contents: extended view"),
-        ini.GetBool("Settings", "ProcessWholeDocument", true), true
+        ((int)mode & 1) == 0, true
         );
 
       Extended_pg.FromList(prl);
+    }
+
+    protected override void ExtendedViewToIni(IniFile ini)
+    {
+      base.ExtendedViewToIni(ini);
+      bool include = ini.GetBool("Settings", "IncludeMode", true), whole = ini.GetBool("Settings", "ProcessWholeDocument", true);
+      ini.RemoveEntry("Settings", "IncludeMode");
+      ini.RemoveEntry("Settings", "ProcessWholeDocument");
+      ini.SetInt("Settings", "FilterMode", (include ? 0 : 2) + (whole ? 0 : 1));
     }
   }
 

@@ -237,5 +237,16 @@ namespace HotFolders.Action
 
       Extended_pg.FromList(prl);
     }
+
+    protected override void ExtendedViewToIni(IniFile ini)
+    {
+      base.ExtendedViewToIni(ini);
+      // The combined "Condition" list (1000 odd, 1001 even) goes back to the keys the action reads.
+      int c = ini.GetInt("Settings", "Condition", (int)FuzzyComparison.Condition.EqualTo);
+      ini.RemoveEntry("Settings", "Condition");
+      ini.SetInt("Settings", "NumberOfPagesCondition", c == 1000 ? 1 : c == 1001 ? 2 : 0);
+      if (c < 1000)
+        ini.SetInt("Settings", "ArithmeticCondition", c);
+    }
   }
 }
