@@ -25,18 +25,24 @@ namespace TaskProcessor.Communicator
 		{
 			if (def == null && data.GetType().GetConstructor(Type.EmptyTypes) != null)
 				def = (Tp_Base)Activator.CreateInstance(data.GetType());
-			var defaults = ValuesOf(def, section, name).ToDictionary(v => v.Item1, v => v.Item2);
+			var defaults = ValuesOf(def, section, name).ToDictionary(v => (v.Item1, v.Item4), v => v.Item2);
 			foreach (var v in ValuesOf(data, section, name))
 				if (!(v.Item1 == Key(name, "Type") && v.Item2 as string == data.GetType().Name))
-					AddItem(lst, group, section, v.Item1, T._(TitleOf(v.Item1)), v.Item2, defaults.TryGetValue(v.Item1, out var d) ? d : v.Item2, v.Item3);
+				{
+					// a further value of a multi-value entry ("Size=w,h") gets a row of its own, saved at its index
+					var title = T._(TitleOf(v.Item1)) + (v.Item4 > 0 ? " " + (v.Item4 + 1) : "");
+					var item = AddItem(lst, group, section, v.Item1, title, v.Item2, defaults.TryGetValue((v.Item1, v.Item4), out var d) ? d : v.Item2, v.Item3);
+					if (item != null && v.Item4 > 0)
+						item.SaveIndex = v.Item4;
+				}
 		}
 
 		static string Key(string name, string key) => name.IsNullOrEmpty() ? key : name + "." + key;
 
-		/// <summary> (key, value, is a secret) of what obj writes; written as when switched on, with its own Enabled. </summary>
-		static List<Tuple<string, object, bool>> ValuesOf(Tp_Base obj, string section, string name)
+		/// <summary> (key, value, is a secret, index in the entry) of what obj writes; written as when switched on, with its own Enabled. </summary>
+		static List<Tuple<string, object, bool, int>> ValuesOf(Tp_Base obj, string section, string name)
 		{
-			var values = new List<Tuple<string, object, bool>>();
+			var values = new List<Tuple<string, object, bool, int>>();
 			if (obj == null)
 				return values;
 			var f = obj.GetType().GetField("enabled");
@@ -47,7 +53,7 @@ namespace TaskProcessor.Communicator
 				src = (Tp_Base)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(obj, null);
 				f.SetValue(src, true);
 			}
-			src.EnumValues(section, name, (k, v, secret) => values.Add(Tuple.Create(k, switchOn && k == Key(name, "Enabled") ? (object)false : v, secret)));
+			src.EnumValues(section, name, (k, v, secret, index) => values.Add(Tuple.Create(k, switchOn && k == Key(name, "Enabled") ? (object)false : v, secret, index)));
 			return values;
 		}
 

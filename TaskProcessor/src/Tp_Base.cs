@@ -22,8 +22,8 @@ namespace TaskProcessor.Communicator
 		public void Set(Utils.Controls.PropertyItemList lst, string group, string section, string name = "", Tp_Base def = null)
 			=> Tp_DataStructExtender.Set(this, lst, group, section, name, def);
 
-		/// <summary> Each value Write writes under section/name: (full key, value, is a secret). </summary>
-		internal void EnumValues(string section, string name, Action<string, object, bool> seen)
+		/// <summary> Each value Write writes under section/name: (full key, value, is a secret, index in the entry). </summary>
+		internal void EnumValues(string section, string name, Action<string, object, bool, int> seen)
 			=> Write(new Io(new IniFile(), section, name) { Seen = seen });
 
 		/// <summary> A new object of type T read from the section; the defaults where a key is missing. </summary>
@@ -64,8 +64,8 @@ namespace TaskProcessor.Communicator
 			}
 
 			/// <summary> Told of each value written (full key, value, is a secret): Tp_DataStructExtender lists them. </summary>
-			public Action<string, object, bool> Seen;
-			void Note(string key, object v, bool secret = false) => this.Seen?.Invoke(K(key), v, secret);
+			public Action<string, object, bool, int> Seen;
+			void Note(string key, object v, bool secret = false, int index = 0) => this.Seen?.Invoke(K(key), v, secret, index);
 
 			public string K(string key) => this.prefix + key;
 			public bool Has(string key) => this.ini.EntryExists(this.section, K(key));
@@ -78,6 +78,8 @@ namespace TaskProcessor.Communicator
 			public void Set(string key, long v) { Note(key, v); this.ini.SetLong(this.section, K(key), v); }
 			public decimal Dec(string key, decimal def) => this.ini.GetFloat(this.section, K(key), def);
 			public void Set(string key, decimal v) { Note(key, v); this.ini.SetFloat(this.section, K(key), v); }
+			public decimal Dec(string key, decimal def, int index) => this.ini.GetFloat(this.section, K(key), def, index);
+			public void Set(string key, decimal v, int index) { Note(key, v, false, index); this.ini.SetFloat(this.section, K(key), v, index); }
 			public bool Bool(string key, bool def) => this.ini.GetBool(this.section, K(key), def);
 			public void Set(string key, bool v) { Note(key, v); this.ini.SetBool(this.section, K(key), v); }
 			public uint UInt(string key, uint def) => this.ini.GetUInt(this.section, K(key), def);

@@ -35,9 +35,9 @@ namespace TaskProcessor.Communicator
 		{
 			this.units = io.En("Units", this.def_units);
 			this.fitMode = io.En("FitMode", this.def_fitMode);
-			// width and height share the "Size" entry, at index 0 and 1 (as 016 writes an old rule's resize)
+			// width and height share the "Size" entry, at index 0 and 1 (as Convert2Any writes an old rule's resize)
 			this.width = io.Dec("Size", this.width);
-			this.height = io.ini.GetFloat(io.section, io.K("Size"), this.height, 1);
+			this.height = io.Dec("Size", this.height, 1);
 			this.dpi = io.Dec("Dpi", this.dpi);
 			this.pageRange = io.Str("PageRange", this.pageRange);
 			this.fillColor = io.UInt("FillColor", this.fillColor);
@@ -51,7 +51,7 @@ namespace TaskProcessor.Communicator
 			io.SetEn("Units", this.units);
 			io.SetEn("FitMode", this.fitMode);
 			io.Set("Size", this.width);
-			io.ini.SetFloat(io.section, io.K("Size"), this.height, 1);
+			io.Set("Size", this.height, 1);
 			if (this.units != Measurement.Unit.Pixel && this.units != Measurement.Unit.Percent)
 				io.Set("Dpi", this.dpi);
 			io.Set("PageRange", this.pageRange);

@@ -94,6 +94,7 @@ namespace TaskProcessor.Tests
 			var lst = new Utils.Controls.PropertyItemList();
 			new Tp_PagesCollage { enabled = false, horPages = 3, pageOrder = Tp_PagesCollage.PageOrder.RightTop }.Set(lst, "g", "PagesCollage");
 			new Tp_TextWatermark { template = "T" }.Set(lst, "g", "W", "", null);
+			new Tp_Scale { width = 50, height = 70 }.Set(lst, "g", "EditOper_100_PageResize");
 			var ini = new IniFile();
 			foreach (var item in lst)
 				item.ToIni(ini);
@@ -104,6 +105,8 @@ namespace TaskProcessor.Tests
 			Assert.False(lst.TryGetItem("PagesCollage", "HorPages").IsDefault);
 			Assert.Null(lst.TryGetItem("W", "Type"));
 			Assert.Equal("T", ini.GetString("W", "Template"));
+			var scale = Tp_Scale.FromIni(ini, "EditOper_100_PageResize");
+			Assert.Equal((50m, 70m), (scale.width, scale.height));
 		}
 	}
 
