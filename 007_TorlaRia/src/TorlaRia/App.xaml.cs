@@ -388,6 +388,7 @@ namespace TorlaRia {
             ruleNames.Add(rule.Name);
           }
         }
+        GetDirectoryName(path).CreateFolder();
         // Encoding.Unicode writes UTF-16 little-endian with a byte order mark.
         using(var reportFile= new StreamWriter(path, false, System.Text.Encoding.Unicode)) {
           var totalRecords= 0;
@@ -421,8 +422,8 @@ namespace TorlaRia {
                     totalRecords++;
                     reportFile.WriteLine($"{rxr.GetDateTimeAttribute().ToString()} [OK] {rxr.Value}");
                   }
-                } else
-                  if(report.errorJobs &&
+                }
+                if(report.errorJobs &&
                   a.StartsWith("ed", StringComparison.Ordinal) && preCheck()) {
                   totalRecords++;
                   reportFile.WriteLine($"{rxr.GetDateTimeAttribute().ToString()} [ERR] {rxr.Value}");
