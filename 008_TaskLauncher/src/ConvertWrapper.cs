@@ -320,7 +320,10 @@ namespace TaskLauncher
             }
             switch (ss)
             {
-                case ITaskProc.CPDFSaveSettings p: p.ps.Get(ini, section); p.bRasterize = p.ps.Rasterize; p.sDstPassword = ini.GetEncryptedString(Converter.IniSection_Convert, "DstPwd", null); break;
+                case ITaskProc.CPDFSaveSettings p: p.ps.Get(ini, section); p.bRasterize = p.ps.Rasterize; p.sDstPassword = ini.GetEncryptedString(Converter.IniSection_Convert, "DstPwd", null);
+                    // PDFium saves a PDF/A, /E or /X through the helper of the loading setting "PDF.PdfAInsidePDFiumHelperId"
+                    if (p.ps.FileFormat.HasValue) { p.pdfFormat = p.ps.FileFormat.Value; p.cnv2PDFA_InsidePatagamesPDFium = !Utils.FileFormat.PDF.IsRegular(p.pdfFormat); }
+                    p.bText2Curves = p.ps.Text2Curves; p.bMinimumFileSize = p.ps.MinSize; p.sNewFileBookmarksTitleTemplate = p.ps.NewFileBookmarksTitleTemplate; break;
                 case ITaskProc.CPNGSaveSettings p: p.ps.Get(ini, section); break;
                 case ITaskProc.CJPEGSaveSettings j: j.js.Get(ini, section); break;
                 case ITaskProc.CTIFFSaveSettings t: t.ts.Get(ini, section); break;

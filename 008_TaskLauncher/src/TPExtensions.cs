@@ -25,7 +25,7 @@ namespace TaskLauncher
                     {
                         sTemplate = t.template,
                         sFontName = t.font.family,
-                        lFont = new CLogFont { sFaceName = t.font.family, nWeight = t.font.IsBold ? CLogFont.FontWeight.FW_BOLD : CLogFont.FontWeight.FW_NORMAL },
+                        lFont = new CLogFont { sFaceName = t.font.family, nWeight = t.font.IsBold ? CLogFont.FontWeight.FW_BOLD : CLogFont.FontWeight.FW_NORMAL, nFlags = t.font.italic ? CLogFont.FontFlags.PDFFONT_ITALIC : CLogFont.FontFlags.None },
                         fontSize = t.font.size,
                         fontSizeUnit = (ITaskProc.EUnitMeasure)(int)t.font.sizeUnit,
                         fontColor = t.font.color.ToSystemDrawingColor(),

@@ -72,6 +72,12 @@ namespace TaskProcessor.Communicator
 		public int RasterImageEncoding;
 		/// <summary> Document properties written into the PDF (name, value). </summary>
 		public List<Tuple<string, string>> Metadata = new List<Tuple<string, string>>();
+		/// <summary> PDF/A, PDF/E, PDF/X… of the file made; null: the engine's default. </summary>
+		public Utils.FileFormat.PDF.Format? FileFormat;
+		public bool Text2Curves;
+		public bool MinSize;
+		/// <summary> Title template of the bookmarks of a new PDF. </summary>
+		public string NewFileBookmarksTitleTemplate;
 
 		public override void Get(IniFile ini, string section)
 		{
@@ -82,6 +88,11 @@ namespace TaskProcessor.Communicator
 			this.SplitStep = ini.GetInt(section, "SplitStep", this.SplitStep);
 			this.Rasterize = ini.GetBool(section, "Rasterize", this.Rasterize);
 			this.RemoveUnusedObjects = ini.GetBool(section, "RemoveUnusedObjects", this.RemoveUnusedObjects);
+			if (ini.EntryExists(section, "FileFormat"))
+				this.FileFormat = (Utils.FileFormat.PDF.Format)ini.GetInt(section, "FileFormat");
+			this.Text2Curves = ini.GetBool(section, "Text2Curves", this.Text2Curves);
+			this.MinSize = ini.GetBool(section, "MinSize", this.MinSize);
+			this.NewFileBookmarksTitleTemplate = ini.GetString(section, "NewFileBookmarksTitleTemplate", this.NewFileBookmarksTitleTemplate);
 		}
 
 		public override void Set(IniFile ini, string section)
@@ -93,6 +104,12 @@ namespace TaskProcessor.Communicator
 			ini.SetInt(section, "SplitStep", this.SplitStep);
 			ini.SetBool(section, "Rasterize", this.Rasterize);
 			ini.SetBool(section, "RemoveUnusedObjects", this.RemoveUnusedObjects);
+			if (this.FileFormat.HasValue)
+				ini.SetInt(section, "FileFormat", (int)this.FileFormat.Value);
+			ini.SetBool(section, "Text2Curves", this.Text2Curves);
+			ini.SetBool(section, "MinSize", this.MinSize);
+			if (!this.NewFileBookmarksTitleTemplate.IsNullOrEmpty())
+				ini.SetString(section, "NewFileBookmarksTitleTemplate", this.NewFileBookmarksTitleTemplate);
 		}
 	}
 

@@ -67,6 +67,15 @@ namespace TaskLauncher.Tests
 				Assert.NotEmpty(doc.GetPage(1).GetImages());
 		}
 
+		/// <summary> The 2Pdf dialog's PDF/A ([OutFormat_Pdf] FileFormat): the file made claims PDF/A-1b in its XMP metadata. </summary>
+		[Fact]
+		public void Convert_WritesPdfAFileFormat()
+		{
+			tp.S_Pdf.FileFormat = Utils.FileFormat.PDF.Format.PDF_A_1B;
+			var pdf = File.ReadAllText(ConvertToPdf(MakePdf("a.pdf", Color.Red)).GetString("Result", "F_0"), System.Text.Encoding.GetEncoding(28591));
+			Assert.Contains("<pdfaid:part>1</pdfaid:part><pdfaid:conformance>B<", pdf);
+		}
+
 		[Fact]
 		public void Convert_NamesFilesByConvertTemplate()
 		{

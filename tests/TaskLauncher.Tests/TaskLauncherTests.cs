@@ -107,6 +107,19 @@ namespace TaskLauncher.Tests
 		}
 
 		[Fact]
+		public void Convert_TextWatermarkInItalic()
+		{
+			tp.EditOperSettings = new IniFile();
+			var w = new Tp_TextWatermark { template = "X", pageRange = "all" };
+			w.font.italic = true;
+			w.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("italic.pdf", Color.White)), Path.Combine(dir, "wm"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.Matches("Italic|Oblique", doc.GetPage(1).Letters[0].FontName);
+		}
+
+		[Fact]
 		public void ExtractFiles_PdfAttachment()
 		{
 			var pdf = Path.Combine(dir, "withattachment.pdf");
