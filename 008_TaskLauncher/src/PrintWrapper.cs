@@ -46,9 +46,12 @@ namespace TaskLauncher
             return ps;
         }
 
-        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it), after its cover page; only the cover with [Print] PrintServicePagesOnly. </summary>
+        /// <summary> Prints [Query] Filepath with the first helper that prints its type (the next one while the engine allows it), after its cover page, with its attachments by [Print] PrintAttachments; only the cover with [Print] PrintServicePagesOnly. </summary>
         internal RC PrintFile(IniFile ini, ref string errorDetails)
         {
+            var attachments = (PrintAttachments)ini.GetInt(Printer.IniSection_Print, "PrintAttachments");
+            if (attachments != PrintAttachments.DocumentOnly && !ini.GetBool(Printer.IniSection_Print, "PrintServicePagesOnly"))
+                return PrintWithAttachments(ini, attachments, ref errorDetails);
             RC rc = PrintCoverPage(ini, ref errorDetails);
             if (rc != RC.Success || ini.GetBool(Printer.IniSection_Print, "PrintServicePagesOnly"))
                 return rc;
@@ -94,9 +97,53 @@ namespace TaskLauncher
         }
 
         /// <summary>
+        /// [Print] PrintAttachments: the document (not with AttachmentsOnly), then the attachments the engine extracts from it
+        /// (ExtractFiles), with All also those of the attachments, each printed with the request's settings, the cover before
+        /// the first; NoAttachmentToPrint when AttachmentsOnly or All finds none.
+        /// </summary>
+        RC PrintWithAttachments(IniFile ini, PrintAttachments mode, ref string errorDetails)
+        {
+            var files = new List<string>();
+            RC rc = GetAttachments(ini, ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath), mode == PrintAttachments.All, files, ref errorDetails);
+            var none = files.Count == 0 && mode != PrintAttachments.DocumentAndAttachments;
+            if (rc != RC.Success || (none && mode == PrintAttachments.AttachmentsOnly))
+                return rc != RC.Success ? rc : RC.NoAttachmentToPrint;
+            if (mode != PrintAttachments.AttachmentsOnly)
+                files.Insert(0, ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath));
+            foreach (var file in files)
+            {
+                var job = (IniFile)ini.Clone();
+                job.RemoveEntry(Printer.IniSection_Print, "PrintAttachments");
+                job.SetString(Tags.Ini.Query, Tags.Ini.Filepath, file);
+                if ((rc = PrintFile(job, ref errorDetails)) != RC.Success)
+                    return rc;
+                ini.RemoveEntry(Tags.Ini.Query, "CoverPageTemplate");   // the cover goes before the first file only
+            }
+            return none ? RC.NoAttachmentToPrint : RC.Success;   // for All, Print's "consider missing attachments as error" decides
+        }
+
+        /// <summary> The attachments of filepath extracted as the ExtractFiles verb does (with theirs when nested); none for a type that has none. </summary>
+        RC GetAttachments(IniFile ini, string filepath, bool nested, List<string> files, ref string errorDetails)
+        {
+            var request = (IniFile)ini.Clone();
+            request.SetString(Tags.Ini.Query, Tags.Ini.Filepath, filepath);
+            request.SetString(Tags.Ini.Query, Tags.Ini.OutFolder, tlc.tempFolderPath.GetUniqueFolder("att_"));
+            RC rc = new TLCore.ExtractContentWrapper(tlc, request).ExtractFiles(ref errorDetails);
+            for (int i = 0; rc == RC.Success && request.EntryExists(Tags.Ini.Result, $"F_{i}"); i++)
+            {
+                files.Add(request.GetString(Tags.Ini.Result, $"F_{i}"));
+                if (nested)
+                    rc = GetAttachments(ini, files[files.Count - 1], true, files, ref errorDetails);
+            }
+            return rc == RC.Extraction_FileTypeNotSuppored ? RC.Success : rc;
+        }
+
+        /// <summary>
         /// [Query] CoverPageTemplate (UTF-16 text of 018 Print): HTML with its macros expanded, or a ".cover" ini ([General]
-        /// CoverPage=1) whose EditOper_ sections (text watermarks) go on a blank page. The engine makes a PDF page of it,
-        /// printed with the request's printer settings before the document.
+        /// CoverPage=1) whose EditOper_ sections (text watermarks) go on a blank page. The engine makes a PDF page of it (on
+        /// [Print] AdditionalPaperSize, the service pages' paper, when given), printed with the request's printer settings
+        /// before the document; with [Print] CoverInTheSamePrintJob the document's pages are appended to it (the engine's
+        /// combine) and [Query] Filepath becomes that file, which the caller prints as the document.
         /// </summary>
         RC PrintCoverPage(IniFile ini, ref string errorDetails)
         {
@@ -109,6 +156,10 @@ namespace TaskLauncher
             // HTML becomes a PDF page; the blank page of a ".cover" gets its edit operations in a second conversion
             var file = LongPath.Combine(tlc.tempFolderPath.GetUniqueFolder("cover_"), "cover.html");
             LongFile.WriteAllText(file, isCoverIni ? "<html><body></body></html>" : template, System.Text.Encoding.UTF8);
+            var paper = Paper.PDFromString(ini.GetString(Printer.IniSection_Print, "AdditionalPaperSize"));
+            var htmlPageSize = tlc.tpImpl.LoadingSettings.GetValue(ITaskProc.CLoadingSettings.PDF_FromHtmlPageSize);
+            if (paper.inchX > 0)
+                tlc.tpImpl.LoadingSettings.SetValue(ITaskProc.CLoadingSettings.PDF_FromHtmlPageSize, new ITaskProc.CPageSize { width = paper.inchX, height = paper.inchY });
             foreach (var request in isCoverIni ? new[] { new IniFile(), cover } : new[] { new IniFile() })
             {
                 request.SetFileType(Tags.Ini.Query, Tags.Ini.OutFormat, tlc.fileInfo, FileType.Pdf);
@@ -119,6 +170,20 @@ namespace TaskLauncher
                     return rc;
                 file = pages[0].filepath;
             }
+            tlc.tpImpl.LoadingSettings.SetValue(ITaskProc.CLoadingSettings.PDF_FromHtmlPageSize, htmlPageSize);
+            if (ini.GetBool(Printer.IniSection_Print, "CoverInTheSamePrintJob") && !ini.GetBool(Printer.IniSection_Print, "PrintServicePagesOnly"))
+            {
+                var combine = new IniFile();
+                combine.SetFileType(Tags.Ini.Query, Tags.Ini.OutFormat, tlc.fileInfo, FileType.Pdf);
+                combine.SetString(Tags.Ini.Query, Tags.Ini.OutFolder, LongPath.GetDirectoryName(file));
+                combine.SetString($"{Converter.IniSection_OutFormat}_Pdf", "CombineFile", LongPath.GetFileName(file));
+                combine.CopyEntryFrom(ini, TaskInvoker.IniSection_General, TaskInvoker.IniSection_General, "PageRange");
+                combine.CopyEntryFrom(ini, TaskInvoker.IniSection_General, TaskInvoker.IniSection_General, "SrcPwd");
+                RC rc = tlc.Cfw.Convert(combine, ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath), ref errorDetails, new List<Tp_ConvertedFile>(), out _);
+                ini.SetString(Tags.Ini.Query, Tags.Ini.Filepath, file);
+                ini.RemoveEntry(TaskInvoker.IniSection_General, "PageRange");   // applied in the combine
+                return rc;
+            }
 
             var job = (IniFile)ini.Clone();
             job.RemoveEntry(Tags.Ini.Query, "CoverPageTemplate");
@@ -127,6 +192,8 @@ namespace TaskLauncher
             job.RemoveEntry(TaskInvoker.IniSection_General, "PageRange");
             job.EnumSections("EditOper_")?.ForEach(job.RemoveSection);
             job.SetString(Tags.Ini.Query, Tags.Ini.Filepath, file);
+            if (paper.inchX > 0)
+                job.SetInt(Printer.IniSection_Print, "PaperSizeID", (int)PaperSizeId.PageSizeBased);   // the paper of the cover page's size
             return PrintFile(job, ref errorDetails);
         }
 

@@ -43,6 +43,15 @@ namespace TaskLauncher.Tests
 			Assert.Equal(RC.Success, printer.PrintFile(new FileSource(MakeText())));
 		}
 
+		/// <summary> "Print attachments only" of a PDF without attachments: the engine's extraction finds none, nothing is printed. </summary>
+		[Fact]
+		public void PrintFile_AttachmentsOnlyOfADocumentWithout()
+		{
+			printer.ps.PrinterName = "No such printer";
+			printer.ps.printAttachments = PrintAttachments.AttachmentsOnly;
+			Assert.Equal(RC.NoAttachmentToPrint, printer.PrintFile(new FileSource(MakePdf("plain.pdf", System.Drawing.Color.White))));
+		}
+
 		/// <summary> Print's collage ([PagesCollage] of its settings) goes into the request as the [Print] item's collage, which PrintFile reads. </summary>
 		[Fact]
 		public void PrintFile_RequestCarriesThePagesCollage()
