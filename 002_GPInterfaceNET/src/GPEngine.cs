@@ -473,7 +473,7 @@ namespace GPInterfaceNET
 				case PictureFormat.PF_TIFF:
 					return pt;
 				case PictureFormat.PF_JPEG:
-					return PixelType.PT_RGB;
+					return pt == PixelType.PT_32BPP_CMYK || pt == PixelType.CMYK64 ? PixelType.PT_32BPP_CMYK : PixelType.PT_RGB;
 				case PictureFormat.PF_GIF:
 					return GPPage.IsIndexed (pt) || pt == PixelType.PT_8BPP_GRAY ? pt : PixelType.PT_8BPP_INDEXED;
 			}
@@ -487,6 +487,36 @@ namespace GPInterfaceNET
 				case PixelType.PT_32BPP_RGB: return PixelType.PT_RGB;
 			}
 			return pt;
+		}
+
+		/// <summary>
+		/// A CMYK page as a 4-component JPEG (libgdiplus' encoder writes RGB only) with the Adobe marker; the samples are
+		/// stored inverted, as Adobe's CMYK JPEGs hold them and readers expect.
+		/// </summary>
+		static void CmykJpeg (String path, GPPage p, Int32 quality)
+		{
+			var c = new BitMiracle.LibJpeg.Classic.jpeg_compress_struct ();
+			using(FileStream fs = File.Create (path)) {
+				c.jpeg_stdio_dest (fs);
+				c.Image_width = p.Width;
+				c.Image_height = p.Height;
+				c.Input_components = 4;
+				c.In_color_space = BitMiracle.LibJpeg.Classic.J_COLOR_SPACE.JCS_CMYK;
+				c.jpeg_set_defaults ();
+				c.jpeg_set_quality (quality, true);
+				c.Write_JFIF_header = p.XRes > 0 && p.YRes > 0;
+				c.Density_unit = BitMiracle.LibJpeg.Classic.DensityUnit.DotsInch;
+				c.X_density = (Int16)Math.Round (p.XRes);
+				c.Y_density = (Int16)Math.Round (p.YRes);
+				c.jpeg_start_compress (true);
+				var row = new Byte[4 * p.Width];
+				for(Int32 y = 0; y < p.Height; y++) {
+					for(Int32 i = 0; i < row.Length; i++)
+						row[i] = (Byte)(255 - p.Data[y * p.Stride + i]);
+					c.jpeg_write_scanlines (new[] { row }, 1);
+				}
+				c.jpeg_finish_compress ();
+			}
 		}
 
 		static ImageCodecInfo Encoder (ImageFormat fmt) => ImageCodecInfo.GetImageEncoders ().First (e => e.FormatID == fmt.Guid);
@@ -541,6 +571,10 @@ namespace GPInterfaceNET
 						}
 					case PictureFormat.PF_JPEG: {
 							Int64 quality = s.formatDetails != IntPtr.Zero ? Marshal.ReadInt32 (s.formatDetails, 4) : 85;
+							if(pt == PixelType.PT_32BPP_CMYK) {
+								CmykJpeg (path, outPages[0], (Int32)Math.Max (0, Math.Min (100, quality)));
+								break;
+							}
 							var ep = new EncoderParameters (1);
 							ep.Param[0] = new EncoderParameter (System.Drawing.Imaging.Encoder.Quality, Math.Max (0, Math.Min (100, quality)));
 							using(Bitmap bmp = outPages[0].ToBitmap ())

@@ -367,12 +367,13 @@ namespace TaskLauncher
                         list.Add(new ITaskProc.CPageResize { sPageRange = sc.pageRange, units = (ITaskProc.EUnitMeasure)(int)sc.units, width = sc.width, height = sc.height, nFitMode = sc.fitMode, nResolution = (int)sc.dpi, tpobj = sc });
                         break;
                     case Tp_InsertBlankPages b:
-                        // the size of the page of existingPageIndex (-1: of the last page); at "-1": after the last page
+                        // the size of the page of existingPageIndex (-1: of the last page); at "-1": after the last page; after "0": before page 1
+                        bool first = b.insertAfter && b.pagesToInsert.ContainsKey("0");
                         list.Add(new ITaskProc.CInsertBlankPages
                         {
-                            inserAfter = b.insertAfter || b.pagesToInsert.ContainsKey("-1"),
+                            inserAfter = !first && (b.insertAfter || b.pagesToInsert.ContainsKey("-1")),
                             tpobj = b,
-                            pagesToInsert = b.pagesToInsert.ToDictionary(p => p.Key == "-1" ? "last" : p.Key, p => p.Value.Select(x => new ITaskProc.CPageSizeToInsert { bUseExistingPageSize = true, nExistingPageIndex = x.existingPageIndex }).ToList()),
+                            pagesToInsert = b.pagesToInsert.ToDictionary(p => p.Key == "-1" ? "last" : p.Key == "0" ? "1" : p.Key, p => p.Value.Select(x => new ITaskProc.CPageSizeToInsert { bUseExistingPageSize = true, nExistingPageIndex = x.existingPageIndex }).ToList()),
                         });
                         break;
                     case Tp_InsertPageFromFile f:

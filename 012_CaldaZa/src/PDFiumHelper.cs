@@ -198,8 +198,8 @@ public static RC ImageToPDF_GP(
 				using(PdfImageObject imgObj = PdfImageObject.Create(pdfiumDoc))
 				{
 					imgObj.SetBitmap(bmpTmp);
-					decimal wPDF = Common.Pixels2PDF((decimal)gpImg.Width,  (decimal)gpImg.Info.xres);
-					decimal hPDF = Common.Pixels2PDF((decimal)gpImg.Height, (decimal)gpImg.Info.yres);
+					decimal wPDF = Common.Pixels2PDF((decimal)gpImg.Width,  Common.DPItoValidValue((decimal)gpImg.Info.xres));
+					decimal hPDF = Common.Pixels2PDF((decimal)gpImg.Height, Common.DPItoValidValue((decimal)gpImg.Info.yres));
 					// The matrix is reset to identity first, so Transform scales the unit-square
 					// image to exactly the page size in points.
 					imgObj.Matrix=new FS_MATRIX(1, 0, 0, 1, 0, 0);

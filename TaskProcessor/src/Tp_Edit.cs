@@ -161,8 +161,8 @@ namespace TaskProcessor.Communicator
 			public int existingPageIndex = -1;
 		}
 
-		/// <summary> Inserted after the page of the key, else before it. </summary>
-		public bool insertAfter;
+		/// <summary> Inserted after the page of the key, else before it; by default after, so the key is an index ("0": first). </summary>
+		public bool insertAfter = true;
 		public Dictionary<string, List<PageToInsert>> pagesToInsert = new Dictionary<string, List<PageToInsert>>();
 
 		protected override void Read(Io io)

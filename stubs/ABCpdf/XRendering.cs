@@ -109,6 +109,7 @@ namespace WebSupergoo.ABCpdf10
                     // With SaveAppend the page becomes one more frame of the existing file.
                     var frames = SaveAppend && File.Exists(path) ? StubSupport.TiffWriter.ReadFrames(File.ReadAllBytes(path)) : new List<Bitmap>();
                     frames.Add(new Bitmap(bmp));
+                    frames[frames.Count - 1].SetResolution(bmp.HorizontalResolution, bmp.VerticalResolution);   // the copy keeps no resolution
                     using (var fs = File.Create(path)) StubSupport.TiffWriter.Write(fs, frames, ColorSpace == ColorSpaceType.CMYK);
                     frames.ForEach(f => f.Dispose());
                 }

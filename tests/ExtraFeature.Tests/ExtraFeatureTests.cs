@@ -97,6 +97,16 @@ namespace ExtraFeature.Tests
 			Assert.Equal(new[] { "one", "two", "" }, PageTexts(outFile));
 		}
 
+		/// <summary> insert_at is an index, as insertfile's: 0 puts the blank page first, 1 after page 1. </summary>
+		[Fact]
+		public void AddEmptyPage_InsertAtIndex()
+		{
+			Assert.Equal(RC.Success, Run(MakePdf("doc.pdf", "one", "two", "three"), "-action addemptypage insert_at:0"));
+			Assert.Equal(new[] { "", "one", "two", "three" }, PageTexts(Result.GetString("Result", "Filepath")));
+			Assert.Equal(RC.Success, Run(MakePdf("doc.pdf", "one", "two", "three"), "-action addemptypage insert_at:1"));
+			Assert.Equal(new[] { "one", "", "two", "three" }, PageTexts(Result.GetString("Result", "Filepath")));
+		}
+
 		[Fact]
 		public void InsertFile_InsertsPagesAtPosition()
 		{

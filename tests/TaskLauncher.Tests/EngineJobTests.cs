@@ -134,25 +134,62 @@ namespace TaskLauncher.Tests
 		}
 
 		[Fact]
-		public void Convert2CMYK_WritesCmykTiff()
+		public void Convert2CMYK_WritesCmykTiffAndJpeg()
 		{
 			var pdf = MakePdf("red.pdf", Color.Red);
-			var tif = Path.Combine(dir, "red.tif");
+			string tif = Path.Combine(dir, "red.tif"), jpg = Path.Combine(dir, "red.jpg");
 			var printer = new Printer();
 			Assert.True(printer.Setup(dir, "cmyk_", null, out string message), message);
 			RC rc = printer.Convert2CMYK(pdf, tif, "all", 72, false, null, false, null);
+			RC rcJpg = printer.Convert2CMYK(pdf, jpg, "all", 72, false, null, false, null);
 			printer.Cleanup();
 			Assert.Equal(RC.Success, rc);
+			Assert.Equal(RC.Success, rcJpg);
 			byte[] b = File.ReadAllBytes(tif);
 			int ifd = BitConverter.ToInt32(b, 4), count = BitConverter.ToUInt16(b, ifd);
 			Func<int, int> tag = t => Enumerable.Range(0, count).Select(i => ifd + 2 + 12 * i).Where(e => BitConverter.ToUInt16(b, e) == t).Select(e => (int)BitConverter.ToUInt16(b, e + 8)).Single();
 			Assert.Equal(5, tag(262));   // separated (CMYK)
 			Assert.Equal(4, tag(277));
+			Assert.Equal(72, BitConverter.ToInt32(b, tag(282)));   // the resolution asked for
 			using (var bmp = new Bitmap(tif))
 			{
 				var px = bmp.GetPixel(bmp.Width / 2, bmp.Height / 2);
 				Assert.True(px.R > 200 && px.G < 60 && px.B < 60, px.ToString());
 			}
+			b = File.ReadAllBytes(jpg);
+			int sof = Enumerable.Range(0, b.Length - 10).First(i => b[i] == 0xFF && b[i + 1] == 0xC0);
+			Assert.Equal(4, b[sof + 9]);   // components: C, M, Y, K
+			Assert.Contains("Adobe", Encoding.ASCII.GetString(b, 0, sof));
+		}
+
+		/// <summary> A 3-page TIFF without XResolution/YResolution tags (8x8 gray pages, uncompressed). </summary>
+		[Fact]
+		public void Convert_TiffWithoutResolutionToPdf()
+		{
+			var tif = Path.Combine(dir, "nores.tif");
+			using (var w = new BinaryWriter(File.Create(tif)))
+			{
+				w.Write(0x002A4949);
+				w.Write(8);
+				for (int p = 0, ifd = 8; p < 3; p++, ifd += 178)
+				{
+					w.Write((short)9);
+					// width, height, bits, compression, photometric, strip offset, samples, rows per strip, strip bytes
+					foreach (var e in new[] { (256, 8), (257, 8), (258, 8), (259, 1), (262, 1), (273, ifd + 114), (277, 1), (278, 8), (279, 64) })
+					{
+						w.Write((short)e.Item1);
+						w.Write((short)(e.Item1 == 273 || e.Item1 == 279 ? 4 : 3));
+						w.Write(1);
+						w.Write(e.Item2);
+					}
+					w.Write(p < 2 ? ifd + 178 : 0);
+					w.Write(Enumerable.Repeat((byte)(p * 100), 64).ToArray());
+				}
+			}
+			RC rc = tp.ConvertFile(new FileSource(tif), Path.Combine(dir, "tif"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.Equal(3, doc.NumberOfPages);
 		}
 
 		[Fact]
