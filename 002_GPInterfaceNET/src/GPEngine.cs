@@ -536,7 +536,7 @@ namespace GPInterfaceNET
 				switch(pf) {
 					case PictureFormat.PF_TIFF: {
 							Int32 compression = s.formatDetails != IntPtr.Zero ? Marshal.ReadInt32 (s.formatDetails) : 8;
-							TiffWriter.Write (path, outPages, compression, s.appendToFile != 0);
+							TiffWriter.Write (path, outPages, compression, s.appendToFile != 0, s.insertAtPos);
 							break;
 						}
 					case PictureFormat.PF_JPEG: {

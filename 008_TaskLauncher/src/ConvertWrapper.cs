@@ -199,6 +199,9 @@ namespace TaskLauncher
                 errorDetails = $"No helper converts {Name(srcf)} to {Name(dstf)}";
                 return RC.FileFormatNotSupported;
             }
+            // into an existing TIFF: the GP helper inserts at InsertTo (PDFium's TIFF saver writes a file of its own)
+            if (dstf == FileType.Tiff && !combineFile.IsNullOrEmpty() && helpers.Remove(ITaskProc.EHelperID.GPHelper))
+                helpers.Insert(0, ITaskProc.EHelperID.GPHelper);
 
             rc = TryHelpers(helpers, dx, helperID =>
             {
@@ -295,9 +298,11 @@ namespace TaskLauncher
             if (ss is ITaskProc.CMultipageSaveSettings ms)
             {
                 // PNG, JPEG, BMP and GIF hold one page: one file per page unless the request says otherwise.
-                // the client's CombineToSinglePage (each input to one file of its own, combined afterwards) is the engine's AsIs
+                // the client's CombineToSinglePage (each input to one file of its own, combined afterwards) is the engine's AsIs,
+                // its MultipageTIFF2JPG (2Img's TIFF "split into single pages") the engine's Split
                 if (ini.EntryExists(section, "MultipageType"))
-                    ms.nMultipageMode = ini.GetInt(section, "MultipageType") == (int)MultipageType.CombineToSinglePage ? ITaskProc.EMultipageMode.AsIs : (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
+                    ms.nMultipageMode = ini.GetInt(section, "MultipageType") == (int)MultipageType.CombineToSinglePage ? ITaskProc.EMultipageMode.AsIs
+                        : ini.GetInt(section, "MultipageType") == (int)MultipageType.MultipageTIFF2JPG ? ITaskProc.EMultipageMode.Split : (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
                 else if (dstf == FileType.Png || dstf == FileType.Jpeg || dstf == FileType.Bmp || dstf == FileType.Gif)
                     ms.nMultipageMode = ITaskProc.EMultipageMode.Split;
                 ms.splitStep = ini.GetInt(section, "SplitStep", ms.splitStep);

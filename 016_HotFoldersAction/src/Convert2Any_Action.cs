@@ -651,7 +651,8 @@ namespace HotFolders.Action
 					// The same two-step combining as in the PDF path. Pages are written as
 					// single-page TIFFs to the temp folder and then appended to the target TIFF
 					// one by one in the loop below.
-					if (d.outputFormat == Utils.FileType.Tiff && S_Tiff.MultipageType.GetValueOrDefault() == Utils.MultipageType.CombineToMultipage)
+					// The dialog's "append"/"prepend" (InsertOrAppendPages, at InsertTo) take the same path.
+					if (d.outputFormat == Utils.FileType.Tiff && (S_Tiff.MultipageType.GetValueOrDefault() == Utils.MultipageType.CombineToMultipage || S_Tiff.MultipageType == Utils.MultipageType.InsertOrAppendPages))
 					{
 						S_Tiff.MultipageType = Utils.MultipageType.CombineToSinglePage;
 						applyingMultipageType = true;

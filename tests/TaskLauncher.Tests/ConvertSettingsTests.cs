@@ -22,17 +22,55 @@ namespace TaskLauncher.Tests
 				return doc.NumberOfPages;
 		}
 
+		/// <summary> Convert2Any's "Number of pages" split as its action sends it: every SplitStep pages. </summary>
 		[Fact]
 		public void Convert_SplitsByPageInterval()
 		{
-			var pdf = MakePdf("four.pdf", Color.Red, Color.Red, Color.Blue, Color.Blue);
+			var pdf = MakePdf("seven.pdf", Color.Red, Color.Red, Color.Red, Color.Blue, Color.Blue, Color.Blue, Color.Red);
 			tp.S_Pdf.MultipageType = MultipageType.SplittedMultipage;
 			tp.S_Pdf.SplitMode = SplitMode.ByPageInterval;
-			tp.S_Pdf.SplitStep = 2;
+			tp.S_Pdf.SplitStep = 3;
 			var result = ConvertToPdf(pdf);
+			Assert.Null(result.GetString("Result", "F_3"));
+			Assert.Equal(3, Pages(result.GetString("Result", "F_0")));
+			Assert.Equal(3, Pages(result.GetString("Result", "F_1")));
+			Assert.Equal(1, Pages(result.GetString("Result", "F_2")));
+		}
+
+		/// <summary> 2Img's TIFF "split into single pages" (MultipageTIFF2JPG): one TIFF per page. </summary>
+		[Fact]
+		public void Convert_SplitsTiffIntoSinglePages()
+		{
+			tp.S_Tiff.MultipageType = MultipageType.MultipageTIFF2JPG;
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("two.pdf", Color.Red, Color.Blue)), Path.Combine(dir, "tif"), FileType.Tiff, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
 			Assert.Null(result.GetString("Result", "F_2"));
-			Assert.Equal(2, Pages(result.GetString("Result", "F_0")));
-			Assert.Equal(2, Pages(result.GetString("Result", "F_1")));
+			Assert.True(File.Exists(result.GetString("Result", "F_1")), result.ToString());
+		}
+
+		/// <summary> 2Img's TIFF "prepend" as Convert2Any's combining step sends it: the converted TIFF goes before the target's pages. </summary>
+		[Fact]
+		public void Convert_PrependsToExistingTiff()
+		{
+			var outFolder = Path.Combine(dir, "tif");
+			Directory.CreateDirectory(outFolder);
+			using (var bmp = new Bitmap(20, 30))
+			{
+				bmp.Save(Path.Combine(outFolder, "target.tif"), System.Drawing.Imaging.ImageFormat.Tiff);
+				using (var g = Graphics.FromImage(bmp))
+					g.Clear(Color.Red);
+				bmp.Save(Path.Combine(dir, "red.tif"), System.Drawing.Imaging.ImageFormat.Tiff);
+			}
+			tp.S_Tiff.MultipageType = MultipageType.CombineToMultipage;
+			tp.S_Tiff.CombineFile = "target.tif";
+			tp.S_Tiff.InsertTo = 0;
+			RC rc = tp.ConvertFile(new FileSource(Path.Combine(dir, "red.tif")), outFolder, FileType.Tiff, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var tif = new Bitmap(Path.Combine(outFolder, "target.tif")))
+			{
+				Assert.Equal(2, tif.GetFrameCount(System.Drawing.Imaging.FrameDimension.Page));
+				Assert.Equal(Color.Red.ToArgb(), tif.GetPixel(10, 15).ToArgb());
+			}
 		}
 
 		/// <summary> Convert2Any's first step of "combine into one multipage PDF": each input to one file of its own. </summary>

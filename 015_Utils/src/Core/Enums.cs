@@ -231,12 +231,12 @@ namespace Utils
 	}
 
 	/// <summary>
-	/// How a PDF is split; the content-based modes (from ByKeyword on) come last.
+	/// How a PDF is split; the page-based modes (up to ByPage) come first, the content-based ones (from ByKeyword on) last.
 	/// </summary>
 	public enum SplitMode
 	{
-		ByPage = 0,
-		ByPageInterval = 1,
+		ByPageInterval = 0,
+		ByPage = 1,
 		ByKeyword = 2,
 		ByBarcode = 3,
 		ByBlankPages = 4,
