@@ -1384,6 +1384,9 @@ namespace CaldaZa
 						stf.firstPage = (ulong)(pageNumber - 1);
 						stf.pagesNumber = 1;
 						rc = GPInterface.ProcessImage(image.Handle, GPInterface.TaskId.TID_SAVE_PAGE_TO_FILE, stf, out _);
+						// an inserted page's next page goes after it
+						if (stf.insertAtPos != ulong.MaxValue)
+							stf.insertAtPos++;
 						if(rc == RC.S_OK)
                         {
 							//---------whether file name was stored after previous operation

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using TaskProcessor.Communicator;
 using Utils;
@@ -48,28 +49,25 @@ namespace TaskLauncher.Tests
 			Assert.True(File.Exists(result.GetString("Result", "F_1")), result.ToString());
 		}
 
-		/// <summary> 2Img's TIFF "prepend" as Convert2Any's combining step sends it: the converted TIFF goes before the target's pages. </summary>
+		/// <summary> 2Img's TIFF "prepend" as Convert2Any sends it: the input to a TIFF of its own, then put before the pages of the TIFF at the target. </summary>
 		[Fact]
 		public void Convert_PrependsToExistingTiff()
 		{
 			var outFolder = Path.Combine(dir, "tif");
-			Directory.CreateDirectory(outFolder);
-			using (var bmp = new Bitmap(20, 30))
-			{
-				bmp.Save(Path.Combine(outFolder, "target.tif"), System.Drawing.Imaging.ImageFormat.Tiff);
-				using (var g = Graphics.FromImage(bmp))
-					g.Clear(Color.Red);
-				bmp.Save(Path.Combine(dir, "red.tif"), System.Drawing.Imaging.ImageFormat.Tiff);
-			}
+			tp.ConvertFile(new FileSource(MakePdf("target.pdf", Color.Blue)), outFolder, FileType.Tiff, out IniFile result);
+			tp.S_Tiff.MultipageType = MultipageType.CombineToSinglePage;
+			tp.S_Tiff.InsertTo = 0;
+			tp.ConvertFile(new FileSource(MakePdf("new.pdf", Color.Red, Color.Lime)), Path.Combine(dir, "tmp"), FileType.Tiff, out result);
 			tp.S_Tiff.MultipageType = MultipageType.CombineToMultipage;
 			tp.S_Tiff.CombineFile = "target.tif";
-			tp.S_Tiff.InsertTo = 0;
-			RC rc = tp.ConvertFile(new FileSource(Path.Combine(dir, "red.tif")), outFolder, FileType.Tiff, out IniFile result);
+			RC rc = tp.ConvertFile(new FileSource(result.GetString("Result", "F_0")), outFolder, FileType.Tiff, out result);
 			Assert.True(rc == RC.Success, result.ToString());
 			using (var tif = new Bitmap(Path.Combine(outFolder, "target.tif")))
 			{
-				Assert.Equal(2, tif.GetFrameCount(System.Drawing.Imaging.FrameDimension.Page));
-				Assert.Equal(Color.Red.ToArgb(), tif.GetPixel(10, 15).ToArgb());
+				Assert.Equal(3, tif.GetFrameCount(FrameDimension.Page));
+				Assert.Equal(Color.Red.ToArgb(), tif.GetPixel(5, 5).ToArgb());
+				tif.SelectActiveFrame(FrameDimension.Page, 1);
+				Assert.Equal(Color.Lime.ToArgb(), tif.GetPixel(5, 5).ToArgb());
 			}
 		}
 
