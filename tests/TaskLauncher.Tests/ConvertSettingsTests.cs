@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using TaskProcessor.Communicator;
 using Utils;
@@ -22,17 +23,52 @@ namespace TaskLauncher.Tests
 				return doc.NumberOfPages;
 		}
 
+		/// <summary> Convert2Any's "Number of pages" split as its action sends it: every SplitStep pages. </summary>
 		[Fact]
 		public void Convert_SplitsByPageInterval()
 		{
-			var pdf = MakePdf("four.pdf", Color.Red, Color.Red, Color.Blue, Color.Blue);
+			var pdf = MakePdf("seven.pdf", Color.Red, Color.Red, Color.Red, Color.Blue, Color.Blue, Color.Blue, Color.Red);
 			tp.S_Pdf.MultipageType = MultipageType.SplittedMultipage;
 			tp.S_Pdf.SplitMode = SplitMode.ByPageInterval;
-			tp.S_Pdf.SplitStep = 2;
+			tp.S_Pdf.SplitStep = 3;
 			var result = ConvertToPdf(pdf);
+			Assert.Null(result.GetString("Result", "F_3"));
+			Assert.Equal(3, Pages(result.GetString("Result", "F_0")));
+			Assert.Equal(3, Pages(result.GetString("Result", "F_1")));
+			Assert.Equal(1, Pages(result.GetString("Result", "F_2")));
+		}
+
+		/// <summary> 2Img's TIFF "split into single pages" (MultipageTIFF2JPG): one TIFF per page. </summary>
+		[Fact]
+		public void Convert_SplitsTiffIntoSinglePages()
+		{
+			tp.S_Tiff.MultipageType = MultipageType.MultipageTIFF2JPG;
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("two.pdf", Color.Red, Color.Blue)), Path.Combine(dir, "tif"), FileType.Tiff, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
 			Assert.Null(result.GetString("Result", "F_2"));
-			Assert.Equal(2, Pages(result.GetString("Result", "F_0")));
-			Assert.Equal(2, Pages(result.GetString("Result", "F_1")));
+			Assert.True(File.Exists(result.GetString("Result", "F_1")), result.ToString());
+		}
+
+		/// <summary> 2Img's TIFF "prepend" as Convert2Any sends it: the input to a TIFF of its own, then put before the pages of the TIFF at the target. </summary>
+		[Fact]
+		public void Convert_PrependsToExistingTiff()
+		{
+			var outFolder = Path.Combine(dir, "tif");
+			tp.ConvertFile(new FileSource(MakePdf("target.pdf", Color.Blue)), outFolder, FileType.Tiff, out IniFile result);
+			tp.S_Tiff.MultipageType = MultipageType.CombineToSinglePage;
+			tp.S_Tiff.InsertTo = 0;
+			tp.ConvertFile(new FileSource(MakePdf("new.pdf", Color.Red, Color.Lime)), Path.Combine(dir, "tmp"), FileType.Tiff, out result);
+			tp.S_Tiff.MultipageType = MultipageType.CombineToMultipage;
+			tp.S_Tiff.CombineFile = "target.tif";
+			RC rc = tp.ConvertFile(new FileSource(result.GetString("Result", "F_0")), outFolder, FileType.Tiff, out result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var tif = new Bitmap(Path.Combine(outFolder, "target.tif")))
+			{
+				Assert.Equal(3, tif.GetFrameCount(FrameDimension.Page));
+				Assert.Equal(Color.Red.ToArgb(), tif.GetPixel(5, 5).ToArgb());
+				tif.SelectActiveFrame(FrameDimension.Page, 1);
+				Assert.Equal(Color.Lime.ToArgb(), tif.GetPixel(5, 5).ToArgb());
+			}
 		}
 
 		/// <summary> Convert2Any's first step of "combine into one multipage PDF": each input to one file of its own. </summary>
