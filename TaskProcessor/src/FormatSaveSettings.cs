@@ -18,7 +18,7 @@ namespace TaskProcessor.Communicator
 		public virtual string Name => GetType().Name.Replace("_SaveSettings", "");
 
 		public PixelType PixelType = PixelType.RGB24;
-		public bool? Dithering;
+		public bool? Dithering = false;   // the engine reads it as set (PDFium's TIFF saver takes its Value)
 		public int HorResolution = -1;
 		public int VerResolution = -1;
 		/// <summary> null: as the job decides. </summary>
