@@ -124,7 +124,7 @@ namespace TaskLauncher
             return rc;
         }
 
-        /// <summary> [Result] Unit (the engine's: inches), Pages, P_i = page number, width, height. </summary>
+        /// <summary> [Result] Unit (the engine's: inches), Pages, P_i = page index (0-based, as the actions read it), width, height. </summary>
         internal RC GetPageSizes(IniFile ini, ref string errorDetails)
         {
             var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetPageSizes);
@@ -137,7 +137,7 @@ namespace TaskLauncher
                 for (int i = 0; i < sizes.Count; i++)
                 {
                     var key = $"P_{i}";
-                    ini.SetInt(Tags.Ini.Result, key, sizes[i].Item1, 0);
+                    ini.SetInt(Tags.Ini.Result, key, sizes[i].Item1 - 1, 0);
                     ini.SetFloat(Tags.Ini.Result, key, (decimal)sizes[i].Item2.Width, 1);
                     ini.SetFloat(Tags.Ini.Result, key, (decimal)sizes[i].Item2.Height, 2);
                 }
@@ -145,7 +145,7 @@ namespace TaskLauncher
             return rc;
         }
 
-        /// <summary> [Result] Pages, P_i = page number, is colour. </summary>
+        /// <summary> [Result] Pages, P_i = page index (0-based), is colour. </summary>
         internal RC GetColorInfoPageList(IniFile ini, ref string errorDetails)
         {
             var dx = NewRequest(ini, ITaskProc.EGetInfoMode.GetColorInfoPageList);
@@ -156,7 +156,7 @@ namespace TaskLauncher
                 ini.SetInt(Tags.Ini.Result, "Pages", list.Count);
                 for (int i = 0; i < list.Count; i++)
                 {
-                    ini.SetInt(Tags.Ini.Result, $"P_{i}", list[i].Item1, 0);
+                    ini.SetInt(Tags.Ini.Result, $"P_{i}", list[i].Item1 - 1, 0);
                     ini.SetBool(Tags.Ini.Result, $"P_{i}", list[i].Item2, 1);
                 }
             }

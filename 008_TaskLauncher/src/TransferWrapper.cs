@@ -54,7 +54,8 @@ namespace TaskLauncher
             return masks.Select(m => new ITaskProc.CFTPItem
             {
                 sMaskToFindItems = folder + m,
-                nTraversalMode = ftp.recurseSubFolders ? ITaskProc.ETraversalMode.Recursive : ITaskProc.ETraversalMode.NonRecursive,
+                // the mask picks files in the subfolders too (Recursive would take only the subfolders it matches)
+                nTraversalMode = ftp.recurseSubFolders ? ITaskProc.ETraversalMode.MatchFilesDeep : ITaskProc.ETraversalMode.NonRecursive,
                 sOutFolder = outFolder,
                 nTransferMethod = ITaskProc.ETransferMethod.Copy,
                 nOverwriteExistingFile = ToEngine(ftp.existingFileMode),
@@ -251,10 +252,10 @@ namespace TaskLauncher
             this.tlc.log.ClearTPHelperLog();
             if (ims.serverType == Tp_IncomingEMailSettings.ServerType.POP3)
             {
-                // POP3 has no folders or flags: a processed message is deleted when it is moved.
+                // POP3 has no folders or flags: a processed message is deleted when it is moved or deleted.
                 var dx = new ITaskProc.POP3_MessagesDelete_DataExchange();
                 FillPop3(dx, ims, token);
-                dx.saMessageUniqueIDs.UnionWith(actions.Where(a => a.action == Tp_IncomingEMailSettings.PostProcessAction.Move).Select(a => a.uid));
+                dx.saMessageUniqueIDs.UnionWith(actions.Where(a => a.action != Tp_IncomingEMailSettings.PostProcessAction.Bypass).Select(a => a.uid));
                 if (dx.saMessageUniqueIDs.Count > 0)
                     rc = this.tlc.tpImpl.DeletePOP3Messages(ref dx);
                 details = dx.errorDetails;
@@ -270,6 +271,8 @@ namespace TaskLauncher
                         acts[ITaskProc.EMessageAction.eMarkAsRead] = "";
                     if (a.action == Tp_IncomingEMailSettings.PostProcessAction.Move)
                         acts[ITaskProc.EMessageAction.eMoveToServersFolder] = a.folder;
+                    else if (a.action == Tp_IncomingEMailSettings.PostProcessAction.Delete)
+                        acts[ITaskProc.EMessageAction.eRemove] = "";
                     dx.msgsActions.Add(new ITaskProc.CMessageAction { sUniqueID = a.uid, acts = acts });
                 }
                 rc = this.tlc.tpImpl.DoIMAPMessageActions(ref dx);

@@ -239,7 +239,7 @@ namespace TaskProcessor.Communicator
 			return rc;
 		}
 
-		/// <summary> (page number, is colour) of the pages in pageRange. </summary>
+		/// <summary> (page index, is colour) of the pages in pageRange. </summary>
 		public RC GetColorInfoPageList(string filepath, IniFile additionalIni, string pageRange, List<string> srcPwd, out List<Tuple<int, bool>> list)
 		{
 			var ini = NewFileRequest(Tags.Verb.GetColorInfoPageList, filepath, additionalIni, pageRange, srcPwd);

@@ -111,13 +111,25 @@ namespace TaskLauncher.Tests
 				bmp.Save(red, System.Drawing.Imaging.ImageFormat.Png);
 			}
 			Assert.Equal(RC.Success, tp.GetColorInfoPageList(red, null, "all", null, out var colour));
-			Assert.Equal(new[] { Tuple.Create(1, true) }, colour);
+			Assert.Equal(new[] { Tuple.Create(0, true) }, colour);
 			// the Filter action's threshold: a page with less colour than it counts as grey
 			var fileInfo = new IniFile();
 			fileInfo.SetFloat("FileInfo", "ColorPage_PixelThreshold", 60);
 			tp.LoadFileInfoSetting(fileInfo, "FileInfo", null);
 			Assert.Equal(RC.Success, tp.GetColorInfoPageList(red, null, "all", null, out colour));
-			Assert.Equal(new[] { Tuple.Create(1, false) }, colour);
+			Assert.Equal(new[] { Tuple.Create(0, false) }, colour);
+		}
+
+		/// <summary> Page lists as the Filter action (and Crop, Resize) read them: Item1 is the page's 0-based index. </summary>
+		[Fact]
+		public void PageColoursAndSizes_GiveZeroBasedPageIndexes()
+		{
+			var pdf = MakePdf("mixed.pdf", Color.White, Color.Red, Color.White);
+			tp.useABC = true;
+			Assert.Equal(RC.Success, tp.GetColorInfoPageList(pdf, null, "all", null, out var colour));
+			Assert.Equal(new[] { Tuple.Create(0, false), Tuple.Create(1, true), Tuple.Create(2, false) }, colour);
+			Assert.Equal(RC.Success, tp.GetPageSizes(pdf, null, "2-3", false, null, out var sizes, out _));
+			Assert.Equal(new[] { 1, 2 }, sizes.Select(s => s.Item1));
 		}
 
 		[Fact]

@@ -244,6 +244,24 @@ namespace TaskLauncher.Tests
 			Assert.Equal("Hello from the test server.\n", File.ReadAllText(hello));
 		}
 
+		/// <summary> A hot folder's FTP source with "recurse subfolders" and an include mask: the matching files of its subfolders. </summary>
+		[Theory]
+		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
+		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
+		public void FtpAndSftp_DownloadMaskedFilesOfSubfolders(Tp_FtpSettings.ProtocolType type, int port)
+		{
+			var source = Path.Combine(Home, "masked_" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(source, "sub"));
+			File.WriteAllText(Path.Combine(source, "sub", "deep.txt"), "deep");
+			File.WriteAllText(Path.Combine(source, "sub", "other.pdf"), "other");
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = source, sslMode = SslMode.None,
+				recurseSubFolders = true, includeMasks = new List<string> { "*.txt" } };
+			RC rc = tp.GetFtpFiles(ftp, Path.Combine(dir, "masked"), out var files);
+			Directory.Delete(source, true);
+			Assert.Equal(RC.Success, rc);
+			Assert.Equal(new[] { "deep.txt" }, files.Select(Path.GetFileName).ToArray());
+		}
+
 		[Fact]
 		public void Smtp_SendsMessage()
 		{
@@ -295,6 +313,22 @@ namespace TaskLauncher.Tests
 			mailbox.getOnlyUnreadMessages = true;
 			Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "imap2"), out var unread));
 			Assert.Empty(unread);
+		}
+
+		/// <summary> The mailbox source's "delete" of a processed message. </summary>
+		[Theory]
+		[InlineData(Tp_IncomingEMailSettings.ServerType.IMAP, 1143)]
+		[InlineData(Tp_IncomingEMailSettings.ServerType.POP3, 1110)]
+		public void Mailbox_DeletesMessage(Tp_IncomingEMailSettings.ServerType type, int port)
+		{
+			var subject = "Delete me " + Guid.NewGuid().ToString("N");
+			File.WriteAllText(Path.Combine(Home, "Maildir", "new", subject.Replace(' ', '_')), $"From: a@example.org\r\nTo: {User}@example.org\r\nSubject: {subject}\r\n\r\nbody\r\n");
+			var mailbox = Mailbox(type, port);
+			Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m1"), out var files));
+			var delete = new Tp_EMailPostProcess { uid = files.Single(f => File.ReadAllText(f.Item1).Contains(subject)).Item2, action = Tp_IncomingEMailSettings.PostProcessAction.Delete };
+			Assert.Equal(RC.Success, tp.DoEMailMessagesAction(mailbox, new List<Tp_EMailPostProcess> { delete }));
+			Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m2"), out files));
+			Assert.DoesNotContain(files, f => File.ReadAllText(f.Item1).Contains(subject));
 		}
 
 		[Fact]
