@@ -63,7 +63,7 @@ namespace TaskLauncher
         }
 
         /// <summary>
-        /// Downloads the files of [Ftp] into [Query] OutFolder; [Result] F_n = the files. CheckFtpSettings downloads
+        /// Downloads the files of [Ftp] into [Query] OutFolder; [Result] F_n = the files not excluded. CheckFtpSettings downloads
         /// none: it only connects and logs in.
         /// </summary>
         internal RC GetFtpFiles(IniFile ini, ref string errorDetails)
@@ -98,8 +98,9 @@ namespace TaskLauncher
                 files = dx.saOutFilesList;
                 details = dx.loginErrorDetails;
             }
+            // the files of the exclude masks (the hot folder's) are not handed on
             if (rc == RC.Success)
-                TLCore.SetResultFiles(ini, files.Select(f => f.m_sFileName));
+                TLCore.SetResultFiles(ini, files.Select(f => f.m_sFileName).Where(f => !ftp.excludeMasks.Any(m => !m.IsNullOrWhiteSpace() && LongPath.GetFileName(f).IsMatchFilenameWithWildCards(m))));
             return Done(rc, details, ref errorDetails);
         }
 

@@ -244,7 +244,7 @@ namespace TaskLauncher.Tests
 			Assert.Equal("Hello from the test server.\n", File.ReadAllText(hello));
 		}
 
-		/// <summary> A hot folder's FTP source with "recurse subfolders" and an include mask: the matching files of its subfolders. </summary>
+		/// <summary> A hot folder's FTP source with "recurse subfolders", an include and an exclude mask: the matching files of its subfolders. </summary>
 		[Theory]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
@@ -254,8 +254,9 @@ namespace TaskLauncher.Tests
 			Directory.CreateDirectory(Path.Combine(source, "sub"));
 			File.WriteAllText(Path.Combine(source, "sub", "deep.txt"), "deep");
 			File.WriteAllText(Path.Combine(source, "sub", "other.pdf"), "other");
+			File.WriteAllText(Path.Combine(source, "~$deep.txt"), "excluded");
 			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = source, sslMode = SslMode.None,
-				recurseSubFolders = true, includeMasks = new List<string> { "*.txt" } };
+				recurseSubFolders = true, includeMasks = new List<string> { "*.txt" }, excludeMasks = new List<string> { "~$*.*" } };
 			RC rc = tp.GetFtpFiles(ftp, Path.Combine(dir, "masked"), out var files);
 			Directory.Delete(source, true);
 			Assert.Equal(RC.Success, rc);
