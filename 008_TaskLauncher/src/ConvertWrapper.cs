@@ -457,6 +457,9 @@ namespace TaskLauncher
             }
             var ext = LongPath.GetExtension(outFilepath).ToLowerInvariant();
             var pageRange = ini.GetString(Tags.Ini.Query, "PageRange", "all");
+            // Ghostscript's PageList takes ascending pages only: the range ("2-last", "3,1", "1;3") as its sorted runs
+            if (pageRange != "all" && PageRangeWrapper.ToCompactForm(pageRange, this.tlc.Fiwr.FastGetPagesCount(ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath)), out var compact))
+                pageRange = compact;
             var icc = ini.GetString(Tags.Ini.Query, "IccProfile");
             var args = $"-dNOPAUSE -dBATCH -dSAFER -sDEVICE={(ext == ".jpg" || ext == ".jpeg" ? "jpegcmyk" : "tiff32nc")} -r{ini.GetInt(Tags.Ini.Query, "Resolution", 300)}"
                 + (pageRange == "all" ? "" : $" -sPageList={pageRange}") + (icc.IsNullOrEmpty() ? "" : $" -sOutputICCProfile=\"{icc}\"")

@@ -402,10 +402,10 @@ namespace CaldaZa
             return indexes != null && indexes.Contains(nPage - nStartValue);
         }
 
-        /// <summary>1-based pages of sRange1 that are also in sRange2, in the order of sRange1.</summary>
+        /// <summary>1-based pages of sRange1 that are also in sRange2, in the order of sRange1 (an empty sRange1: none).</summary>
         public static List<int> GetPageRangesIntersectionList(string sRange1, string sRange2, int nTotalPages)
         {
-            List<int> first = GetPagesIndexes(sRange1, nTotalPages, false) ?? new List<int>();
+            List<int> first = (sRange1.IsNullOrEmpty() ? null : GetPagesIndexes(sRange1, nTotalPages, false)) ?? new List<int>();
             List<int> second = GetPagesIndexes(sRange2, nTotalPages, false) ?? new List<int>();
             return first.Where(second.Contains).Select(i => i + 1).ToList();
         }

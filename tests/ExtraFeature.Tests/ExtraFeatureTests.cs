@@ -107,6 +107,14 @@ namespace ExtraFeature.Tests
 			Assert.Equal(new[] { "one", "", "two", "three" }, PageTexts(Result.GetString("Result", "Filepath")));
 		}
 
+		/// <summary> insert_at past the last page adds no blank page after every page: the engine skips it. </summary>
+		[Fact]
+		public void AddEmptyPage_InsertAtPastLastPage_AddsNoPages()
+		{
+			Assert.Equal(RC.Success, Run(MakePdf("doc.pdf", "one", "two"), "-action addemptypage insert_at:5"));
+			Assert.Equal(new[] { "one", "two" }, PageTexts(Result.GetString("Result", "Filepath")));
+		}
+
 		[Fact]
 		public void InsertFile_InsertsPagesAtPosition()
 		{
@@ -172,6 +180,28 @@ namespace ExtraFeature.Tests
 			int ifd = b[0] == 'I' ? BitConverter.ToInt32(b, 4) : b[4] << 24 | b[5] << 16 | b[6] << 8 | b[7];
 			var tags = Enumerable.Range(0, u16(ifd)).Select(i => ifd + 2 + 12 * i);
 			Assert.Equal(5, u16(tags.Single(t => u16(t) == 262) + 8));
+		}
+
+		/// <summary> The product's page ranges reach Ghostscript as its ascending PageList: "2-last" of three pages, two TIFF pages. </summary>
+		[Fact]
+		public void Pdf2Cmyk_WithGhostScript_TakesPageRange()
+		{
+			Assert.Equal(RC.Success, Run(MakePdf("doc.pdf", "one", "two", "three"), "-action pdf2cmyk ghostscript:1 res:72 pages:2-last"));
+			var b = File.ReadAllBytes(Result.GetString("Result", "Filepath"));
+			int pages = 0;
+			for (int ifd = BitConverter.ToInt32(b, 4); ifd != 0; ifd = BitConverter.ToInt32(b, ifd + 2 + 12 * BitConverter.ToUInt16(b, ifd)))
+				pages++;
+			Assert.Equal(2, pages);
+		}
+
+		/// <summary> The log's footer holds the time the run ended, not the time it started. </summary>
+		[Fact]
+		public void Log_FooterHoldsEndTime()
+		{
+			Run(MakePdf("doc.pdf", "one"), "-action break");
+			var log = File.ReadAllText(param.GetString("General", "Log"));
+			Func<string, DateTime> time = a => DateTime.Parse(System.Text.RegularExpressions.Regex.Match(log, a + "=\"([^\"]+)\"").Groups[1].Value);
+			Assert.True(time("LoggingEndTime") > time("LoggingStartTime"));
 		}
 	}
 }

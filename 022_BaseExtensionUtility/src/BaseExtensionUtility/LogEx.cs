@@ -44,7 +44,7 @@ namespace BaseExtensionUtility
 			if (IsOpened)
 			{
 				RawPrint(string.Format("<Footer LoggingEndTime=\"{0}\">\nEnd of log</Footer>\n",
-										startTime.ToString("o", CultureInfo.InvariantCulture)));
+										DateTime.Now.ToString("o", CultureInfo.InvariantCulture)));
 			}
 		}
 
