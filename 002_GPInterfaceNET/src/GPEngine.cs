@@ -473,7 +473,8 @@ namespace GPInterfaceNET
 				case PictureFormat.PF_TIFF:
 					return pt;
 				case PictureFormat.PF_JPEG:
-					return pt == PixelType.PT_32BPP_CMYK || pt == PixelType.CMYK64 ? PixelType.PT_32BPP_CMYK : PixelType.PT_RGB;
+					return pt == PixelType.PT_32BPP_CMYK || pt == PixelType.CMYK64 ? PixelType.PT_32BPP_CMYK
+						: pt == PixelType.PT_8BPP_GRAY || pt == PixelType.PT_16BPP_GRAY || pt == PixelType.PT_1BPP_GRAY ? PixelType.PT_8BPP_GRAY : PixelType.PT_RGB;
 				case PictureFormat.PF_GIF:
 					return GPPage.IsIndexed (pt) || pt == PixelType.PT_8BPP_GRAY ? pt : PixelType.PT_8BPP_INDEXED;
 			}
@@ -490,18 +491,21 @@ namespace GPInterfaceNET
 		}
 
 		/// <summary>
-		/// A CMYK page as a 4-component JPEG (libgdiplus' encoder writes RGB only) with the Adobe marker; the samples are
-		/// stored inverted, as Adobe's CMYK JPEGs hold them and readers expect.
+		/// A CMYK, gray or RGB page as a JPEG of 4, 1 or 3 components with the page's resolution (libgdiplus' encoder
+		/// writes RGB only, with no density); CMYK gets the Adobe marker and is stored inverted, as Adobe's CMYK JPEGs
+		/// hold it and readers expect.
 		/// </summary>
-		static void CmykJpeg (String path, GPPage p, Int32 quality)
+		static void Jpeg (String path, GPPage p, Int32 quality)
 		{
+			Boolean cmyk = p.Type == PixelType.PT_32BPP_CMYK;
+			Int32 n = cmyk ? 4 : p.Type == PixelType.PT_8BPP_GRAY ? 1 : 3;
 			var c = new BitMiracle.LibJpeg.Classic.jpeg_compress_struct ();
 			using(FileStream fs = File.Create (path)) {
 				c.jpeg_stdio_dest (fs);
 				c.Image_width = p.Width;
 				c.Image_height = p.Height;
-				c.Input_components = 4;
-				c.In_color_space = BitMiracle.LibJpeg.Classic.J_COLOR_SPACE.JCS_CMYK;
+				c.Input_components = n;
+				c.In_color_space = cmyk ? BitMiracle.LibJpeg.Classic.J_COLOR_SPACE.JCS_CMYK : n == 1 ? BitMiracle.LibJpeg.Classic.J_COLOR_SPACE.JCS_GRAYSCALE : BitMiracle.LibJpeg.Classic.J_COLOR_SPACE.JCS_RGB;
 				c.jpeg_set_defaults ();
 				c.jpeg_set_quality (quality, true);
 				c.Write_JFIF_header = p.XRes > 0 && p.YRes > 0;
@@ -509,17 +513,30 @@ namespace GPInterfaceNET
 				c.X_density = (Int16)Math.Round (p.XRes);
 				c.Y_density = (Int16)Math.Round (p.YRes);
 				c.jpeg_start_compress (true);
-				var row = new Byte[4 * p.Width];
+				var row = new Byte[n * p.Width];
 				for(Int32 y = 0; y < p.Height; y++) {
+					// RGB pages hold B, G, R
 					for(Int32 i = 0; i < row.Length; i++)
-						row[i] = (Byte)(255 - p.Data[y * p.Stride + i]);
+						row[i] = cmyk ? (Byte)(255 - p.Data[y * p.Stride + i]) : p.Data[y * p.Stride + (n == 3 ? i + 2 - 2 * (i % 3) : i)];
 					c.jpeg_write_scanlines (new[] { row }, 1);
 				}
 				c.jpeg_finish_compress ();
 			}
 		}
 
-		static ImageCodecInfo Encoder (ImageFormat fmt) => ImageCodecInfo.GetImageEncoders ().First (e => e.FormatID == fmt.Guid);
+		/// <summary>The page's resolution as the pHYs chunk (pixels per metre) after IHDR of a PNG libgdiplus wrote without one.</summary>
+		static void PngRes (String path, GPPage p)
+		{
+			Byte[] BE (UInt32 v) => new[] { (Byte)(v >> 24), (Byte)(v >> 16), (Byte)(v >> 8), (Byte)v };
+			var b = new List<Byte> (File.ReadAllBytes (path));
+			var chunk = new List<Byte> { 0, 0, 0, 9, (Byte)'p', (Byte)'H', (Byte)'Y', (Byte)'s' };
+			foreach(Single res in new[] { p.XRes, p.YRes })
+				chunk.AddRange (BE ((UInt32)Math.Round (res / 0.0254)));
+			chunk.Add (1);
+			chunk.AddRange (BE (Utils.Compression.CRC.CRCUpdate (0, chunk.ToArray (), 4, 13)));
+			b.InsertRange (33, chunk);
+			File.WriteAllBytes (path, b.ToArray ());
+		}
 
 		/// <summary>
 		/// Writes pages firstPage.. (pagesNumber of them; the current page with its changes, the others as in the
@@ -571,14 +588,7 @@ namespace GPInterfaceNET
 						}
 					case PictureFormat.PF_JPEG: {
 							Int64 quality = s.formatDetails != IntPtr.Zero ? Marshal.ReadInt32 (s.formatDetails, 4) : 85;
-							if(pt == PixelType.PT_32BPP_CMYK) {
-								CmykJpeg (path, outPages[0], (Int32)Math.Max (0, Math.Min (100, quality)));
-								break;
-							}
-							var ep = new EncoderParameters (1);
-							ep.Param[0] = new EncoderParameter (System.Drawing.Imaging.Encoder.Quality, Math.Max (0, Math.Min (100, quality)));
-							using(Bitmap bmp = outPages[0].ToBitmap ())
-								bmp.Save (path, Encoder (ImageFormat.Jpeg), ep);
+							Jpeg (path, outPages[0], (Int32)Math.Max (0, Math.Min (100, quality)));
 							break;
 						}
 					case PictureFormat.PF_GIF:
@@ -588,6 +598,8 @@ namespace GPInterfaceNET
 					case PictureFormat.PF_BMP:
 						using(Bitmap bmp = outPages[0].ToBitmap ())
 							bmp.Save (path, pf == PictureFormat.PF_PNG ? ImageFormat.Png : ImageFormat.Bmp);
+						if(pf == PictureFormat.PF_PNG && outPages[0].XRes > 0 && outPages[0].YRes > 0)
+							PngRes (path, outPages[0]);
 						break;
 					default:
 						return RC.FileFormatNotSupported;

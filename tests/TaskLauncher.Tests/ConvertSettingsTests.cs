@@ -94,6 +94,24 @@ namespace TaskLauncher.Tests
 				Assert.Equal(200, bmp.Width);
 		}
 
+		/// <summary> PNG and JPEG pages record the render resolution (pHYs, JFIF density); a gray JPEG is gray. </summary>
+		[Fact]
+		public void Convert_RasterPagesRecordResolution()
+		{
+			var pdf = MakePdf("page.pdf", Color.Red);
+			tp.S_Jpeg.PixelType = Utils.Gfx.PixelType.Gray8;
+			foreach (var ft in new[] { FileType.Png, FileType.Jpeg })
+			{
+				RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "out"), ft, out IniFile result);
+				Assert.True(rc == RC.Success, result.ToString());
+				using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+				{
+					Assert.Equal(300, bmp.HorizontalResolution, 0);
+					Assert.Equal(ft == FileType.Png ? PixelFormat.Format24bppRgb : PixelFormat.Format8bppIndexed, bmp.PixelFormat);
+				}
+			}
+		}
+
 		[Fact]
 		public void Convert_RasterizesPdfPages()
 		{
