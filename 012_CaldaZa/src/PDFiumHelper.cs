@@ -757,6 +757,8 @@ private RC RenderPagesGP(PdfDocument pdfiumDoc, Convert_DataExchange dataExchang
 
 								return RC.Success;
 							}
+							// the pages are appended to a new file: the one Overwrite keeps is replaced
+							sTargetFile.DeleteFile();
 							gpcSS.SetString("Image", "OutFilepath", sTargetFile, 0);
 							gpcSS.SetBool("Image", "Append", true, 0);
 						}

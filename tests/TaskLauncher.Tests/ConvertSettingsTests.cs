@@ -71,6 +71,19 @@ namespace TaskLauncher.Tests
 			}
 		}
 
+		/// <summary> A two-page PDF to TIFF twice with "overwrite": the second TIFF replaces the first (its pages were appended to it). </summary>
+		[Fact]
+		public void Convert_TiffOverwritesExistingFile()
+		{
+			tp.existingFileActions = ExistingFileMode.Overwrite;
+			var pdf = MakePdf("two.pdf", Color.Red, Color.Blue);
+			IniFile result = null;
+			for (int i = 0; i < 2; i++)
+				Assert.True(tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "tif"), FileType.Tiff, out result) == RC.Success, result.ToString());
+			using (var tif = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.Equal(2, tif.GetFrameCount(FrameDimension.Page));
+		}
+
 		/// <summary> Convert2Any's first step of "combine into one multipage PDF": each input to one file of its own. </summary>
 		[Fact]
 		public void Convert_CombineToSinglePageKeepsPagesTogether()
