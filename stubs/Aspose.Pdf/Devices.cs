@@ -161,38 +161,10 @@ namespace Aspose.Pdf.Devices
                 case ColorDepth.Format8bpp: img = Gray(bmp, false); break;
                 default: img = To24(bmp); break;
             }
+            // libgdiplus (Mono) writes TIFF with its own compression only, no 1- or 8-bit indexed TIFF
+            // and no resolution: the (already reduced) image is written as 24-bit with its resolution.
             using (img)
-            {
-                var comp = EncoderValue.CompressionLZW;
-                switch (_settings.Compression)
-                {
-                    case CompressionType.None: comp = EncoderValue.CompressionNone; break;
-                    case CompressionType.RLE: comp = EncoderValue.CompressionRle; break;
-                    case CompressionType.CCITT3: comp = EncoderValue.CompressionCCITT3; break;
-                    case CompressionType.CCITT4: comp = EncoderValue.CompressionCCITT4; break;
-                }
-                // CCITT needs a 1-bit image.
-                if ((comp == EncoderValue.CompressionCCITT3 || comp == EncoderValue.CompressionCCITT4) && img.PixelFormat != PixelFormat.Format1bppIndexed)
-                    comp = EncoderValue.CompressionLZW;
-                var ep = new EncoderParameters(1);
-                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)comp);
-                long start = output.CanSeek ? output.Position : 0;
-                try { img.Save(output, Codec(ImageFormat.Tiff), ep); }
-                catch (NotImplementedException) when (output.CanSeek)
-                {
-                    // libgdiplus (Mono) writes TIFF with its own compression only, and no 1- or
-                    // 8-bit indexed TIFF: the (already reduced) image is then written as 24-bit.
-                    output.Position = start;
-                    output.SetLength(start);
-                    try { img.Save(output, ImageFormat.Tiff); }
-                    catch (NotImplementedException)
-                    {
-                        output.Position = start;
-                        output.SetLength(start);
-                        using (var b24 = To24(img)) b24.Save(output, ImageFormat.Tiff);
-                    }
-                }
-            }
+                StubSupport.TiffWriter.Write(output, new[] { img });
         }
 
         /// <summary>8-bit grey, or 1-bit black and white (threshold at half grey).</summary>

@@ -107,20 +107,22 @@ namespace TaskLauncher.Tests
 				Assert.Equal(200, bmp.Width);
 		}
 
-		/// <summary> PNG and JPEG pages record the render resolution (pHYs, JFIF density); a gray JPEG is gray. </summary>
+		/// <summary> PNG and JPEG pages record the render resolution (pHYs, JFIF density); a gray JPEG is gray; so does AsposePDF's TIFF (PDFium disabled). </summary>
 		[Fact]
 		public void Convert_RasterPagesRecordResolution()
 		{
 			var pdf = MakePdf("page.pdf", Color.Red);
 			tp.S_Jpeg.PixelType = Utils.Gfx.PixelType.Gray8;
-			foreach (var ft in new[] { FileType.Png, FileType.Jpeg })
+			foreach (var ft in new[] { FileType.Png, FileType.Jpeg, FileType.Tiff })
 			{
+				if (ft == FileType.Tiff)
+					tp.disabledHelpers.Add((HelperId)30);   // PatagamesPdfium
 				RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "out"), ft, out IniFile result);
 				Assert.True(rc == RC.Success, result.ToString());
 				using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
 				{
 					Assert.Equal(300, bmp.HorizontalResolution, 0);
-					Assert.Equal(ft == FileType.Png ? PixelFormat.Format24bppRgb : PixelFormat.Format8bppIndexed, bmp.PixelFormat);
+					Assert.Equal(ft == FileType.Jpeg ? PixelFormat.Format8bppIndexed : PixelFormat.Format24bppRgb, bmp.PixelFormat);
 				}
 			}
 		}
