@@ -159,7 +159,8 @@ namespace Utils
 				case "srcfilepageno":
 					return srcFilePage > 0 ? srcFilePage.ToString() : "";
 				case "srcfilempageno":
-					return srcFilePage > 0 ? "-" + srcFilePage : "";
+					// only a multipage source's pages are numbered
+					return srcFilePage > 0 && srcFilePages != 1 ? "-" + srcFilePage : "";
 				case "papersheetsnumber":
 					if (srcFilePages <= 0)
 						return "";
