@@ -524,17 +524,23 @@ namespace GPInterfaceNET
 			}
 		}
 
-		/// <summary>The page's resolution as the pHYs chunk (pixels per metre) after IHDR of a PNG libgdiplus wrote without one.</summary>
-		static void PngRes (String path, GPPage p)
+		/// <summary>The page's resolution (pixels per metre) into the PNG (a pHYs chunk after IHDR) or BMP (its header) libgdiplus wrote without it.</summary>
+		static void WriteRes (String path, PictureFormat pf, GPPage p)
 		{
 			Byte[] BE (UInt32 v) => new[] { (Byte)(v >> 24), (Byte)(v >> 16), (Byte)(v >> 8), (Byte)v };
+			UInt32 x = (UInt32)Math.Round (p.XRes / 0.0254), y = (UInt32)Math.Round (p.YRes / 0.0254);
 			var b = new List<Byte> (File.ReadAllBytes (path));
-			var chunk = new List<Byte> { 0, 0, 0, 9, (Byte)'p', (Byte)'H', (Byte)'Y', (Byte)'s' };
-			foreach(Single res in new[] { p.XRes, p.YRes })
-				chunk.AddRange (BE ((UInt32)Math.Round (res / 0.0254)));
-			chunk.Add (1);
-			chunk.AddRange (BE (Utils.Compression.CRC.CRCUpdate (0, chunk.ToArray (), 4, 13)));
-			b.InsertRange (33, chunk);
+			if(pf == PictureFormat.PF_BMP) {
+				b.RemoveRange (38, 8);
+				b.InsertRange (38, BitConverter.GetBytes (x).Concat (BitConverter.GetBytes (y)));
+			}
+			else {
+				var chunk = new List<Byte> { 0, 0, 0, 9, (Byte)'p', (Byte)'H', (Byte)'Y', (Byte)'s' };
+				chunk.AddRange (BE (x).Concat (BE (y)));
+				chunk.Add (1);
+				chunk.AddRange (BE (Utils.Compression.CRC.CRCUpdate (0, chunk.ToArray (), 4, 13)));
+				b.InsertRange (33, chunk);
+			}
 			File.WriteAllBytes (path, b.ToArray ());
 		}
 
@@ -598,8 +604,8 @@ namespace GPInterfaceNET
 					case PictureFormat.PF_BMP:
 						using(Bitmap bmp = outPages[0].ToBitmap ())
 							bmp.Save (path, pf == PictureFormat.PF_PNG ? ImageFormat.Png : ImageFormat.Bmp);
-						if(pf == PictureFormat.PF_PNG && outPages[0].XRes > 0 && outPages[0].YRes > 0)
-							PngRes (path, outPages[0]);
+						if(outPages[0].XRes > 0 && outPages[0].YRes > 0)
+							WriteRes (path, pf, outPages[0]);
 						break;
 					default:
 						return RC.FileFormatNotSupported;

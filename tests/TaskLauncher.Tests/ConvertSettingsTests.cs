@@ -107,12 +107,16 @@ namespace TaskLauncher.Tests
 				Assert.Equal(200, bmp.Width);
 		}
 
-		/// <summary> PNG and JPEG pages record the render resolution (pHYs, JFIF density); a gray JPEG is gray; so does AsposePDF's TIFF (PDFium disabled). </summary>
+		/// <summary>
+		/// PNG and JPEG pages record the render resolution (pHYs, JFIF density); a gray JPEG is gray; so does AsposePDF's TIFF
+		/// (PDFium disabled), and a BMP made of the PNG (11811 pixels per metre).
+		/// </summary>
 		[Fact]
 		public void Convert_RasterPagesRecordResolution()
 		{
 			var pdf = MakePdf("page.pdf", Color.Red);
 			tp.S_Jpeg.PixelType = Utils.Gfx.PixelType.Gray8;
+			IniFile png = null;
 			foreach (var ft in new[] { FileType.Png, FileType.Jpeg, FileType.Tiff })
 			{
 				if (ft == FileType.Tiff)
@@ -124,7 +128,10 @@ namespace TaskLauncher.Tests
 					Assert.Equal(300, bmp.HorizontalResolution, 0);
 					Assert.Equal(ft == FileType.Jpeg ? PixelFormat.Format8bppIndexed : PixelFormat.Format24bppRgb, bmp.PixelFormat);
 				}
+				png = png ?? result;
 			}
+			tp.ConvertFile(new FileSource(png.GetString("Result", "F_0")), Path.Combine(dir, "bmp"), FileType.Bmp, out IniFile bmpResult);
+			Assert.Equal(11811, System.BitConverter.ToInt32(File.ReadAllBytes(bmpResult.GetString("Result", "F_0")), 38));
 		}
 
 		[Fact]
