@@ -72,6 +72,19 @@ namespace TaskLauncher.Tests
 			}
 		}
 
+		/// <summary> A two-page PDF to TIFF twice with "overwrite": the second TIFF replaces the first (its pages were appended to it). </summary>
+		[Fact]
+		public void Convert_TiffOverwritesExistingFile()
+		{
+			tp.existingFileActions = ExistingFileMode.Overwrite;
+			var pdf = MakePdf("two.pdf", Color.Red, Color.Blue);
+			IniFile result = null;
+			for (int i = 0; i < 2; i++)
+				Assert.True(tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "tif"), FileType.Tiff, out result) == RC.Success, result.ToString());
+			using (var tif = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.Equal(2, tif.GetFrameCount(FrameDimension.Page));
+		}
+
 		/// <summary> Convert2Any's first step of "combine into one multipage PDF": each input to one file of its own. </summary>
 		[Fact]
 		public void Convert_CombineToSinglePageKeepsPagesTogether()
@@ -93,6 +106,33 @@ namespace TaskLauncher.Tests
 			Assert.True(rc == RC.Success, result.ToString());
 			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
 				Assert.Equal(200, bmp.Width);
+		}
+
+		/// <summary>
+		/// PNG and JPEG pages record the render resolution (pHYs, JFIF density); a gray JPEG is gray; so does AsposePDF's TIFF
+		/// (PDFium disabled), and a BMP made of the PNG (11811 pixels per metre).
+		/// </summary>
+		[Fact]
+		public void Convert_RasterPagesRecordResolution()
+		{
+			var pdf = MakePdf("page.pdf", Color.Red);
+			tp.S_Jpeg.PixelType = Utils.Gfx.PixelType.Gray8;
+			IniFile png = null;
+			foreach (var ft in new[] { FileType.Png, FileType.Jpeg, FileType.Tiff })
+			{
+				if (ft == FileType.Tiff)
+					tp.disabledHelpers.Add((HelperId)30);   // PatagamesPdfium
+				RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "out"), ft, out IniFile result);
+				Assert.True(rc == RC.Success, result.ToString());
+				using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+				{
+					Assert.Equal(300, bmp.HorizontalResolution, 0);
+					Assert.Equal(ft == FileType.Jpeg ? PixelFormat.Format8bppIndexed : PixelFormat.Format24bppRgb, bmp.PixelFormat);
+				}
+				png = png ?? result;
+			}
+			tp.ConvertFile(new FileSource(png.GetString("Result", "F_0")), Path.Combine(dir, "bmp"), FileType.Bmp, out IniFile bmpResult);
+			Assert.Equal(11811, System.BitConverter.ToInt32(File.ReadAllBytes(bmpResult.GetString("Result", "F_0")), 38));
 		}
 
 		[Fact]
