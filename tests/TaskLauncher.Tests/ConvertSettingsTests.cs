@@ -55,15 +55,14 @@ namespace TaskLauncher.Tests
 		{
 			var outFolder = Path.Combine(dir, "tif");
 			tp.ConvertFile(new FileSource(MakePdf("target.pdf", Color.Blue)), outFolder, FileType.Tiff, out IniFile result);
-			var target = result.GetString("Result", "F_0");
 			tp.S_Tiff.MultipageType = MultipageType.CombineToSinglePage;
 			tp.S_Tiff.InsertTo = 0;
 			tp.ConvertFile(new FileSource(MakePdf("new.pdf", Color.Red, Color.Lime)), Path.Combine(dir, "tmp"), FileType.Tiff, out result);
 			tp.S_Tiff.MultipageType = MultipageType.CombineToMultipage;
-			tp.S_Tiff.CombineFile = Path.GetFileName(target);
+			tp.S_Tiff.CombineFile = "target.tif";
 			RC rc = tp.ConvertFile(new FileSource(result.GetString("Result", "F_0")), outFolder, FileType.Tiff, out result);
 			Assert.True(rc == RC.Success, result.ToString());
-			using (var tif = new Bitmap(target))
+			using (var tif = new Bitmap(Path.Combine(outFolder, "target.tif")))
 			{
 				Assert.Equal(3, tif.GetFrameCount(FrameDimension.Page));
 				Assert.Equal(Color.Red.ToArgb(), tif.GetPixel(5, 5).ToArgb());
