@@ -372,7 +372,7 @@ namespace TaskLauncher
                         list.Add(c.To_CPageCrop());
                         break;
                     case Tp_Scale sc:
-                        list.Add(new ITaskProc.CPageResize { sPageRange = sc.pageRange, units = (ITaskProc.EUnitMeasure)(int)sc.units, width = sc.width, height = sc.height, nFitMode = sc.fitMode, nResolution = (int)sc.dpi, tpobj = sc });
+                        list.Add(new ITaskProc.CPageResize { sPageRange = sc.pageRange, units = (ITaskProc.EUnitMeasure)(int)sc.units, width = sc.width, height = sc.height, nFitMode = sc.fitMode, nResolution = (int)sc.dpi, bConsiderPageOrientation = false, tpobj = sc });
                         break;
                     case Tp_InsertBlankPages b:
                         // the size of the page of existingPageIndex (-1: of the last page); at "-1": after the last page; after "0": before page 1

@@ -786,10 +786,10 @@ namespace CaldaZa
         public static RC RotatePage(PdfPage pg, double angle, bool bClockwiseRotation)
         {
             double prevAngle = Enum2RotAngle(pg.Rotation);
-            // The sum is not normalized. 270 + 180 = 450 falls outside the mapped values and
-            // resets the page to Normal, and so does any angle that is not a multiple of 90.
+            // The sum is taken modulo 360 (270 + 180 gives 90); an angle that is not a multiple of 90
+            // resets the page to Normal.
             double targetAngle = prevAngle + (bClockwiseRotation ? angle : -angle);
-            pg.Rotation = RotAngle2Enum((int)Math.Round(targetAngle));
+            pg.Rotation = RotAngle2Enum((int)Math.Round(targetAngle) % 360);
             return RC.OK;
         } // RotatePage()
 

@@ -56,7 +56,7 @@ namespace CaldaZa
 						return RC.eUserInterrupt;
 					// The range holds 1-based page numbers, so the 0-based counter is shifted by
 					// one.
-					if (range.IsItemInCollection((current_page) + 1) == false)
+					if (range.IsItemInCollection((current_page) + 1) == false || !pages_to_adopt.Contains(current_page + 1))
 						continue;
 					Type actionType = page_action.GetType();
 					// Matching is on the exact runtime type, so a subclass of a listed operation

@@ -445,7 +445,7 @@ namespace CaldaZa
                 return Utils.RC.FileHasZeroLength;
             }
 
-            // Paper size arrives in inches and margins in points. Both are converted to PDF units
+            // Paper size arrives in millimetres and margins in points. Both are converted to PDF units
             // before layout.
             decimal decFontSize = (decimal)(double)ls.GetValue("TEXT.FontSize");
             ITaskProc.CPageSize atalasPgSize = (ITaskProc.CPageSize)ls.GetValue("TEXT.PaperSize");
@@ -453,8 +453,8 @@ namespace CaldaZa
             
             ITaskProc.CPageSize pg = atalasPgSize != null
                 ? new ITaskProc.CPageSize(){
-                    height = Common.Inches2PDF(atalasPgSize.height),
-                    width = Common.Inches2PDF(atalasPgSize.width)}
+                    height = Common.MM2PDF(atalasPgSize.height),
+                    width = Common.MM2PDF(atalasPgSize.width)}
                 : null;
             ITaskProc.CPageMargins mg = atalasMargin != null
                 ? new ITaskProc.CPageMargins(Common.Points2PDF(atalasMargin.left),

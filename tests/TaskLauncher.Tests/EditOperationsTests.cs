@@ -41,6 +41,32 @@ namespace TaskLauncher.Tests
 			Assert.Equal((100.0, 150.0), (System.Math.Round(size.w), System.Math.Round(size.h)));
 		}
 
+		/// <summary> A size of the other orientation is the size made (the engine turned it to the page's orientation). </summary>
+		[Fact]
+		public void Convert_ResizesToOtherOrientation()
+		{
+			new Tp_Scale { units = Measurement.Unit.Point, width = 300, height = 200 }.Set(tp.EditOperSettings, "EditOper_0_PageResize");
+			var size = ConvertPdf(MakePdf("landscape.pdf", Color.Red))[0];
+			Assert.Equal((300.0, 200.0), (System.Math.Round(size.w), System.Math.Round(size.h)));
+		}
+
+		/// <summary> Rotations add up past 360 (270 + 180 gave an unrotated page); a watermark on even pages leaves the odd ones. </summary>
+		[Fact]
+		public void Convert_RotatesAndWatermarksEvenPages()
+		{
+			new Tp_RotatePages { angle = 270 }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.Rotate));
+			new Tp_RotatePages { angle = 180 }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(1, ProcId.Rotate));
+			new Tp_TextWatermark { template = "EVEN", pageRangeSelection = PageRangeSelection.Even }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(2, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("evenodd.pdf", Color.White, Color.White)), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+			{
+				Assert.Equal(90, doc.GetPage(1).Rotation.Value);
+				Assert.Equal("", doc.GetPage(1).Text);
+				Assert.Equal("EVEN", doc.GetPage(2).Text);
+			}
+		}
+
 		[Fact]
 		public void Convert_InsertsBlankPages()
 		{

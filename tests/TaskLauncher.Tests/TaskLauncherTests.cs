@@ -119,6 +119,21 @@ namespace TaskLauncher.Tests
 				Assert.Matches("Italic|Oblique", doc.GetPage(1).Letters[0].FontName);
 		}
 
+		/// <summary> Plain text is laid out on the TEXT helper's A4 paper (its size in millimetres was taken as inches). </summary>
+		[Fact]
+		public void Convert_TextToA4Pages()
+		{
+			var txt = Path.Combine(dir, "lines.txt");
+			File.WriteAllLines(txt, Enumerable.Range(1, 100).Select(i => $"line {i}"));
+			RC rc = tp.ConvertFile(new FileSource(txt), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+			{
+				Assert.Equal(2, doc.NumberOfPages);
+				Assert.Equal((595.0, 842.0), (Math.Round(doc.GetPage(1).Width), Math.Round(doc.GetPage(1).Height)));
+			}
+		}
+
 		[Fact]
 		public void ExtractFiles_PdfAttachment()
 		{
