@@ -45,7 +45,7 @@ namespace TaskLauncher
                         opacity = i.opacity,
                         PrepareWatermark = prepare,
                     };
-                    if (i.imageSizePercent > 0)
+                    if (i.imageSizePercent > 0 || i.imageSizePercent == -1)   // -1: as is (the engine's default: 10 % of the page)
                         iw.imageSizePercentOfPageSize = i.imageSizePercent;
                     pw = iw;
                     break;

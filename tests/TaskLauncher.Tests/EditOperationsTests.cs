@@ -67,6 +67,23 @@ namespace TaskLauncher.Tests
 			}
 		}
 
+		/// <summary> An image watermark "as is" (-1) keeps the image's size: 96 pixels at 96 dpi are 72 pt (was the engine's 10 % of the page). </summary>
+		[Fact]
+		public void Convert_ImageWatermarkAsIs()
+		{
+			var png = Path.Combine(dir, "logo.png");
+			using (var bmp = new Bitmap(96, 48))
+			{
+				bmp.SetResolution(96, 96);
+				bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			new Tp_ImageWatermark { imagePath = png }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddImageWatermark));
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("img.pdf", Color.White)), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.Equal(72, System.Math.Round(System.Linq.Enumerable.Single(doc.GetPage(1).GetImages()).Bounds.Width));
+		}
+
 		[Fact]
 		public void Convert_InsertsBlankPages()
 		{
