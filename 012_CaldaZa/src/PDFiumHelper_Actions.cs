@@ -521,8 +521,9 @@ namespace CaldaZa
             decimal newHeightBeforeRotation = 0;
             decimal pageWidthAfterRotation = 0;
             decimal pageHeightAfterRotation = 0;
-            // eNoEffect means the size does not change, so the page is left untouched.
-            if (RC.eNoEffect == Common.GetScaledPageSize(action, pageWidthPDF, pageHeightPDF, nRotationAngle,
+            // eNoEffect means the size does not change, so the page is left untouched. Width and Height are
+            // the page as shown (rotation included), so no rotation is passed.
+            if (RC.eNoEffect == Common.GetScaledPageSize(action, pageWidthPDF, pageHeightPDF, 0,
             ref pageWidthAfterRotation,
             ref pageHeightAfterRotation,
             ref newWidthBeforeRotation,

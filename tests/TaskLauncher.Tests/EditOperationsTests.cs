@@ -41,13 +41,14 @@ namespace TaskLauncher.Tests
 			Assert.Equal((100.0, 150.0), (System.Math.Round(size.w), System.Math.Round(size.h)));
 		}
 
-		/// <summary> A size of the other orientation is the size made (the engine turned it to the page's orientation). </summary>
+		/// <summary> The size asked is the size made, as the page is shown: on a portrait page (was turned to its orientation) and on a page rotated to landscape (its rotation was counted twice). </summary>
 		[Fact]
 		public void Convert_ResizesToOtherOrientation()
 		{
-			new Tp_Scale { units = Measurement.Unit.Point, width = 300, height = 200 }.Set(tp.EditOperSettings, "EditOper_0_PageResize");
-			var size = ConvertPdf(MakePdf("landscape.pdf", Color.Red))[0];
-			Assert.Equal((300.0, 200.0), (System.Math.Round(size.w), System.Math.Round(size.h)));
+			new Tp_RotatePages { angle = 90, pageRange = "2" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.Rotate));
+			new Tp_Scale { units = Measurement.Unit.Point, width = 150, height = 100, fitMode = FitMode.Stretch }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(1, ProcId.PageResize));
+			var sizes = ConvertPdf(MakePdf("landscape.pdf", Color.Red, Color.Red));
+			Assert.Equal(new[] { (150.0, 100.0), (150.0, 100.0) }, System.Linq.Enumerable.Select(sizes, s => (System.Math.Round(s.w), System.Math.Round(s.h))));
 		}
 
 		/// <summary> Rotations add up past 360 (270 + 180 gave an unrotated page); a watermark on even pages leaves the odd ones. </summary>
