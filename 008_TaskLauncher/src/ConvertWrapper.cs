@@ -214,6 +214,9 @@ namespace TaskLauncher
                 return hrc;
             });
 
+            // the Office, HTML and mail helpers make the PDF without the edit operations: PDFium puts them on it (not into a CombineFile's other pages)
+            if (rc == RC.Success && dstf == FileType.Pdf && dx.EditOperationsList.Count > 0 && !EditingHelpers.Contains(dx.helperID) && combineFile.IsNullOrEmpty())
+                rc = EditPdfs(ini, dx);
             if (rc == RC.Success && dstf == FileType.Pdf && ini.GetBool($"{Converter.IniSection_OutFormat}_Pdf", "Ocr", false))
                 rc = Ocr(ini, dx.saOutFilesList);
             if (rc == RC.Success)
@@ -221,6 +224,29 @@ namespace TaskLauncher
             else if (!dx.lastError.IsNullOrEmpty())
                 errorDetails = dx.lastError;
             return rc;
+        }
+
+        /// <summary> The helpers that apply the edit operations while they convert. </summary>
+        static readonly ITaskProc.EHelperID[] EditingHelpers = { ITaskProc.EHelperID.PatagamesPdfium, ITaskProc.EHelperID.AsposePDF, ITaskProc.EHelperID.ABCPDF,
+            ITaskProc.EHelperID.GDIImage, ITaskProc.EHelperID.GPHelper, ITaskProc.EHelperID.TEXT };
+
+        /// <summary> Each PDF the conversion made gets the edit operations of made from PDFium (its macros name the source). </summary>
+        RC EditPdfs(IniFile ini, ITaskProc.Convert_DataExchange made)
+        {
+            foreach (var f in made.saOutFilesList)
+            {
+                // from a copy: PDFium keeps its source open
+                var src = LongPath.Combine(FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "edit_"), LongPath.GetFileName(f.m_sFileName));
+                System.IO.File.Copy(f.m_sFileName, src);
+                var ex = new ITaskProc.Convert_DataExchange { helperID = ITaskProc.EHelperID.PatagamesPdfium, sFile = src, jobIniFile = ini, EditOperationsList = made.EditOperationsList,
+                    SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = LongPath.Combine(LongPath.GetDirectoryName(src), "out"), sPageRange = "all" } };
+                ex.mw.srcFilepath = made.mw.srcFilepath;
+                RC rc = this.tlc.tpImpl.ConvertFile(ref ex);
+                if (rc != RC.Success)
+                    return rc;
+                System.IO.File.Copy(ex.saOutFilesList[0].m_sFileName, f.m_sFileName, true);
+            }
+            return RC.Success;
         }
 
         /// <summary>

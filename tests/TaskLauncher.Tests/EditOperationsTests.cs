@@ -85,6 +85,19 @@ namespace TaskLauncher.Tests
 				Assert.Equal(72, System.Math.Round(System.Linq.Enumerable.Single(doc.GetPage(1).GetImages()).Bounds.Width));
 		}
 
+		/// <summary> A file whose helper makes the PDF without the edit operations (HTML: AsposeWords) gets them on the PDF made (they were dropped). </summary>
+		[Fact]
+		public void Convert_WatermarksHtmlToPdf()
+		{
+			var html = Path.Combine(dir, "page.html");
+			File.WriteAllText(html, "<html><body><p>Body</p></body></html>");
+			new Tp_TextWatermark { template = "STAMP" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(html), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.Contains("STAMP", doc.GetPage(1).Text);
+		}
+
 		[Fact]
 		public void Convert_InsertsBlankPages()
 		{
