@@ -41,6 +41,63 @@ namespace TaskLauncher.Tests
 			Assert.Equal((100.0, 150.0), (System.Math.Round(size.w), System.Math.Round(size.h)));
 		}
 
+		/// <summary> The size asked is the size made, as the page is shown: on a portrait page (was turned to its orientation) and on a page rotated to landscape (its rotation was counted twice). </summary>
+		[Fact]
+		public void Convert_ResizesToOtherOrientation()
+		{
+			new Tp_RotatePages { angle = 90, pageRange = "2" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.Rotate));
+			new Tp_Scale { units = Measurement.Unit.Point, width = 150, height = 100, fitMode = FitMode.Stretch }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(1, ProcId.PageResize));
+			var sizes = ConvertPdf(MakePdf("landscape.pdf", Color.Red, Color.Red));
+			Assert.Equal(new[] { (150.0, 100.0), (150.0, 100.0) }, System.Linq.Enumerable.Select(sizes, s => (System.Math.Round(s.w), System.Math.Round(s.h))));
+		}
+
+		/// <summary> Rotations add up past 360 (270 + 180 gave an unrotated page); a watermark on even pages leaves the odd ones. </summary>
+		[Fact]
+		public void Convert_RotatesAndWatermarksEvenPages()
+		{
+			new Tp_RotatePages { angle = 270 }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.Rotate));
+			new Tp_RotatePages { angle = 180 }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(1, ProcId.Rotate));
+			new Tp_TextWatermark { template = "EVEN", pageRangeSelection = PageRangeSelection.Even }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(2, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("evenodd.pdf", Color.White, Color.White)), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+			{
+				Assert.Equal(90, doc.GetPage(1).Rotation.Value);
+				Assert.Equal("", doc.GetPage(1).Text);
+				Assert.Equal("EVEN", doc.GetPage(2).Text);
+			}
+		}
+
+		/// <summary> An image watermark "as is" (-1) keeps the image's size: 96 pixels at 96 dpi are 72 pt (was the engine's 10 % of the page). </summary>
+		[Fact]
+		public void Convert_ImageWatermarkAsIs()
+		{
+			var png = Path.Combine(dir, "logo.png");
+			using (var bmp = new Bitmap(96, 48))
+			{
+				bmp.SetResolution(96, 96);
+				bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			new Tp_ImageWatermark { imagePath = png }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddImageWatermark));
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("img.pdf", Color.White)), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.Equal(72, System.Math.Round(System.Linq.Enumerable.Single(doc.GetPage(1).GetImages()).Bounds.Width));
+		}
+
+		/// <summary> A file whose helper makes the PDF without the edit operations (HTML: AsposeWords) gets them on the PDF made (they were dropped). </summary>
+		[Fact]
+		public void Convert_WatermarksHtmlToPdf()
+		{
+			var html = Path.Combine(dir, "page.html");
+			File.WriteAllText(html, "<html><body><p>Body</p></body></html>");
+			new Tp_TextWatermark { template = "STAMP" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(html), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.Contains("STAMP", doc.GetPage(1).Text);
+		}
+
 		[Fact]
 		public void Convert_InsertsBlankPages()
 		{
