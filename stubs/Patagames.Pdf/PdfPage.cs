@@ -139,7 +139,9 @@ namespace Patagames.Pdf.Net
                 {
                     int i = PageIndex;
                     if (i < 0) throw new InvalidOperationException("The page is no longer in its document");
-                    Adopt(Native.FPDF_LoadPage(Document.Handle, i));
+                    var h = Native.FPDF_LoadPage(Document.Handle, i);
+                    if (h == IntPtr.Zero) throw new Exceptions.PdfiumException("Page " + (i + 1) + " cannot be loaded");
+                    Adopt(h);
                 }
                 return _handle;
             }

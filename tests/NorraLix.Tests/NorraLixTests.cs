@@ -57,19 +57,25 @@ namespace NorraLix.Tests
         }
 
         [Fact]
-        public void CheckPdfRender_CorruptPdf_GivesTheRenderError()
+        public void CheckPdfRender_CorruptPdfOrPage_GivesTheRenderError()
         {
-            string pdf = Path.Combine(dir, "corrupt.pdf");
-            File.WriteAllBytes(pdf, Encoding.ASCII.GetBytes("%PDF-1.4\nthis is no PDF at all\n\0\x01\x02"));
-            var request = Query("CheckPdfRender");
-            request.SetString("Query", "Filepath", pdf);
-            string path = WriteRequest(request);
+            string corrupt = Path.Combine(dir, "corrupt.pdf");
+            File.WriteAllBytes(corrupt, Encoding.ASCII.GetBytes("%PDF-1.4\nthis is no PDF at all\n\0\x01\x02"));
+            // The page tree's only kid names an object the file lacks: PDFium counts the page but cannot load it.
+            string badPage = Helpers.WritePdf(Path.Combine(dir, "badpage.pdf"));
+            File.WriteAllText(badPage, File.ReadAllText(badPage).Replace("/Kids [3 0 R]", "/Kids [9 0 R]"), Encoding.ASCII);
+            foreach (var (pdf, error) in new[] { (corrupt, "PdfDocument.Load"), (badPage, "Page 1 cannot be loaded") })
+            {
+                var request = Query("CheckPdfRender");
+                request.SetString("Query", "Filepath", pdf);
+                string path = WriteRequest(request);
 
-            int exit = Helpers.Run(path, out string output);
+                int exit = Helpers.Run(path, out string output);
 
-            var result = IniFile.FromFile(path);
-            AssertResult(RC.JpgImageProcessingFailed, exit, output, result);
-            Assert.Contains("PdfDocument.Load", result.GetString("Result", "ErrorDetails"));
+                var result = IniFile.FromFile(path);
+                AssertResult(RC.JpgImageProcessingFailed, exit, output, result);
+                Assert.Contains(error, result.GetString("Result", "ErrorDetails"));
+            }
         }
 
         IniFile ReportRequest(string serverUrl, string zip)
