@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Utils;
 using Xunit;
 
@@ -67,6 +68,27 @@ namespace FCUtils.Tests
 			Assert.True(PageRangeWrapper.TryParseWordPageRange("p2s1-s2", sections, out var word, out string err));
 			Assert.Equal(Tuple.Create(2, 5), word[0]);
 			Assert.False(PageRangeWrapper.TryParseWordPageRange("p3s2", sections, out word, out err));
+		}
+
+		/// <summary> Print's page range help: "last1" is the penultimate page, "9-last5" ends 5 pages before the last (both were rejected). </summary>
+		[Fact]
+		public void PageRanges_CountBackFromTheLastPage()
+		{
+			List<int> idx = null;
+			Assert.True(PageRangeWrapper.FromStringToIndexes("1,9-last5,last1,last", 20, ref idx));
+			Assert.Equal(new[] { 1, 9, 10, 11, 12, 13, 14, 15, 19, 20 }, idx.Select(i => i + 1));
+			Assert.True(PageRangeWrapper.ToCompactForm("last2-last", 5, out string compact));
+			Assert.Equal("3-5", compact);
+		}
+
+		/// <summary> The engine gives an e-mail's MSG.MessageDeliveryTime as DateTime.ToBinary of the UTC time: the menu's macro formats that time. </summary>
+		[Fact]
+		public void MsgDeliveryTime_FromEngineMetadata()
+		{
+			var utc = new DateTime(2021, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+			var mw = new MacrosWrapper();
+			mw.FillEMailMacrosFromDict(new Dictionary<string, string> { { "MSG.MessageDeliveryTime", utc.ToBinary().ToString() } });
+			Assert.Equal(utc.ToLocalTime().ToString("dd.MM.yyyy HH-mm"), mw.Expand("{*MsgDeliveryTime(dd.MM.yyyy HH-mm)}"));
 		}
 
 		[Fact]

@@ -82,7 +82,11 @@ namespace Utils
 					key = key.Substring(4);
 				if (key.StartsWith("Message", StringComparison.OrdinalIgnoreCase))
 					key = key.Substring(7);
-				values["Msg" + key] = kv.Value;
+				string value = kv.Value;
+				// the engine gives the delivery time as DateTime.ToBinary of the UTC time: it becomes the local time
+				if (key.Equals("DeliveryTime", StringComparison.OrdinalIgnoreCase) && long.TryParse(value, out long bin))
+					value = DateTime.FromBinary(bin).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+				values["Msg" + key] = value;
 			}
 		}
 

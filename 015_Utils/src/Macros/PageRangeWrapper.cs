@@ -6,8 +6,8 @@ using System.Text;
 namespace Utils
 {
 	/// <summary>
-	/// Page ranges such as "1-3,5", "4-", "-2", "7-last", "last" or "all" (empty = all), with ','
-	/// or ';' between the parts; pages are 1-based. Also Word ranges by section ("p2s1-s3") and
+	/// Page ranges such as "1-3,5", "4-", "-2", "7-last", "last", "9-last5", "last1" or "all" (empty = all),
+	/// with ',' or ';' between the parts; pages are 1-based. Also Word ranges by section ("p2s1-s3") and
 	/// ranges holding macros ("{bookmarks}").
 	/// </summary>
 	public static class PageRangeWrapper
@@ -233,11 +233,12 @@ namespace Utils
 			return true;
 		}
 
+		/// <summary>A page number, "last", or "lastN" for the N-th page before the last ("last1": the penultimate).</summary>
 		static bool TryPage(string s, int totalPages, out int page)
 		{
-			if (s == "last")
+			if (s.StartsWith("last") && int.TryParse(s.Length == 4 ? "0" : s.Substring(4), out page))
 			{
-				page = totalPages;
+				page = totalPages - page;
 				return true;
 			}
 			return int.TryParse(s, out page);
