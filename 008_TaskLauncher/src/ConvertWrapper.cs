@@ -185,6 +185,9 @@ namespace TaskLauncher
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
             // no template: the engine's own names
             dx.mw.outFileNameTemplate = ini.GetString(Tags.Ini.Query, "OutFileNameTemplate", ini.GetString(Converter.IniSection_Convert, "OutFileNameTemplate"));
+            // {*SrcFilePages} is the source's page count (the helpers give none, or the count of the pages they write)
+            if (dx.mw.outFileNameTemplate?.IndexOf("SrcFilePages", StringComparison.OrdinalIgnoreCase) >= 0)
+                dx.mw.srcFilePages = this.tlc.Fiwr.FastGetPagesCount(filepath);
             // the pages go into the file CombineFile of the out folder
             var combineFile = ini.GetString($"{Converter.IniSection_OutFormat}_{FormatName(dstf)}", "CombineFile");
             if (!combineFile.IsNullOrEmpty())

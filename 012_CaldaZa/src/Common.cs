@@ -90,8 +90,8 @@ namespace CaldaZa
         }
 
         /// <summary>
-        /// A copy of mw (or a new one) holding the source path, page, page count, worksheet,
-        /// bookmark and destination extension of pgi.
+        /// A copy of mw (or a new one) holding the source path, page, page count (unless mw has
+        /// the source's), worksheet, bookmark and destination extension of pgi.
         /// </summary>
         static MacrosWrapper PrepareMacros(PathGeneratorInfo pgi, MacrosWrapper mw)
         {
@@ -103,7 +103,7 @@ namespace CaldaZa
             if (!string.IsNullOrEmpty(pgi.m_sDstFileExt))
                 mwCopy.dstFileExt = pgi.m_sDstFileExt;
             mwCopy.srcFilePage = pgi.m_nSrcPageNumber;
-            if (pgi.m_nSrcPagesQty > 0)
+            if (pgi.m_nSrcPagesQty > 0 && mwCopy.srcFilePages <= 0)
                 mwCopy.srcFilePages = pgi.m_nSrcPagesQty;
             if (!string.IsNullOrEmpty(pgi.m_sWorksheetName))
                 mwCopy.worksheetName = pgi.m_sWorksheetName;

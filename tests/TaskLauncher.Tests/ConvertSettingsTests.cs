@@ -23,6 +23,21 @@ namespace TaskLauncher.Tests
 				return doc.NumberOfPages;
 		}
 
+		/// <summary> {*SrcFilePages} of an output name template ("Source file pages") is the source's page count: it was empty for one PDF made, the written pages' count for PNG pages. </summary>
+		[Fact]
+		public void Convert_NameTemplateGivesSourcePages()
+		{
+			var pdf = MakePdf("five.pdf", Color.Red, Color.Red, Color.Red, Color.Red, Color.Red);
+			var s = new IniFile();
+			s.SetString(Converter.IniSection_Convert, "OutFileNameTemplate", "{*SrcFileName} of {*SrcFilePages}{*SrcFileMPageNo}.{*DstFileExt}");
+			tp.LoadConvertSetting(s, Converter.IniSection_Convert);
+			Assert.Equal("five of 5.pdf", Path.GetFileName(ConvertToPdf(pdf).GetString("Result", "F_0")));
+			tp.pageRange = "2-3";
+			RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "png"), FileType.Png, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			Assert.Equal("five of 5-3.png", Path.GetFileName(result.GetString("Result", "F_1")));
+		}
+
 		/// <summary> Convert2Any's "Number of pages" split as its action sends it: every SplitStep pages. </summary>
 		[Fact]
 		public void Convert_SplitsByPageInterval()
