@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using CaldaZa;
 using TaskProcessor.Communicator;
@@ -188,6 +189,17 @@ namespace TaskLauncher
             // {*SrcFilePages} is the source's page count (the helpers give none, or the count of the pages they write)
             if (dx.mw.outFileNameTemplate?.IndexOf("SrcFilePages", StringComparison.OrdinalIgnoreCase) >= 0)
                 dx.mw.srcFilePages = this.tlc.Fiwr.FastGetPagesCount(filepath);
+            // {*Author} and {*Creator} of the texts put on the pages are the source PDF's (nothing else gives them)
+            if (srcf == FileType.Pdf && dx.EditOperationsList.OfType<ITaskProc.CTextOnPageWatermarkBase>().Any(t => Regex.IsMatch(t.sTemplate ?? "", @"\{\*?(author|creator)\}", RegexOptions.IgnoreCase)))
+            {
+                var md = new ITaskProc.GetInfo_DataExchange { sFile = filepath, nMode = ITaskProc.EGetInfoMode.GetFileMetadata, sPageRange = "all" };
+                var info = this.tlc.tpImpl.GetDocInfo(ref md) == RC.Success ? md.metadataList?.OfType<ITaskProc.FileMetadataPdf>().FirstOrDefault()?.info : null;
+                if (info != null)
+                {
+                    info.TryGetValue(ITaskProc.FileMetadataPdf.PDF_Author, out dx.mw.author);
+                    info.TryGetValue(ITaskProc.FileMetadataPdf.PDF_Creator, out dx.mw.creator);
+                }
+            }
             // the pages go into the file CombineFile of the out folder
             var combineFile = ini.GetString($"{Converter.IniSection_OutFormat}_{FormatName(dstf)}", "CombineFile");
             if (!combineFile.IsNullOrEmpty())

@@ -106,6 +106,26 @@ namespace TaskLauncher.Tests
 				Assert.Contains("CONFIDENTIAL", doc.GetPage(1).Text.Replace(" ", ""));
 		}
 
+		/// <summary> The watermark menu's "Source file author" and "Source file creator" are the source PDF's (they gave nothing). </summary>
+		[Fact]
+		public void Convert_TextWatermarkWithAuthorAndCreator()
+		{
+			var pdf = Path.Combine(dir, "authored.pdf");
+			using (var doc = new PdfDocument())
+			{
+				doc.AddPage();
+				doc.Info.Author = "Alice";
+				doc.Info.Creator = "Writer";
+				doc.Save(pdf);
+			}
+			tp.EditOperSettings = new IniFile();
+			new Tp_TextWatermark { template = "by {*Author} with {*Creator}", pageRange = "all" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "wm"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.Contains("byAlicewithWriter", doc.GetPage(1).Text.Replace(" ", ""));
+		}
+
 		[Fact]
 		public void Convert_TextWatermarkInItalic()
 		{
