@@ -339,10 +339,10 @@ namespace HotFolders.Action
                     return UploadToHttp(rdata, data);
                 }
 
-                // Metadata is read only when subject or body asks for author or creator, so files
+                // Metadata is read only when subject or body asks for author or creator ({*Author}, as the menu inserts it), so files
                 // are not opened for nothing.
-                if (data.email.subject.Contains("{author}", StringComparison.InvariantCultureIgnoreCase) || data.email.subject.Contains("{creator}", StringComparison.InvariantCultureIgnoreCase) ||
-                    data.email.body.Contains("{author}", StringComparison.InvariantCultureIgnoreCase) || data.email.body.Contains("{creator}", StringComparison.InvariantCultureIgnoreCase))
+                if (data.email.subject.Contains("author}", StringComparison.InvariantCultureIgnoreCase) || data.email.subject.Contains("creator}", StringComparison.InvariantCultureIgnoreCase) ||
+                    data.email.body.Contains("author}", StringComparison.InvariantCultureIgnoreCase) || data.email.body.Contains("creator}", StringComparison.InvariantCultureIgnoreCase))
                 {
                     TryGetMetadataInfo(rdata.filepath);
                 }
