@@ -46,10 +46,12 @@ namespace TaskLauncher
             return (ITaskProc.SslMode)(ftp.sslMode == SslMode.Auto ? (ftp.port == 990 ? SslMode.Implicit : SslMode.Explicit) : ftp.sslMode);
         }
 
+        static string Folder(Tp_FtpSettings ftp) => ftp.startFolder.IsNullOrEmpty() ? "/" : ftp.startFolder.TrimEnd('/') + "/";
+
         /// <summary> Items to download: each include mask (all files when none) in the start folder. </summary>
         static List<ITaskProc.CFTPItem> DownloadItems(Tp_FtpSettings ftp, string outFolder)
         {
-            var folder = ftp.startFolder.IsNullOrEmpty() ? "/" : ftp.startFolder.TrimEnd('/') + "/";
+            var folder = Folder(ftp);
             var masks = ftp.includeMasks.IsNullOrEmpty() ? new List<string> { "*" } : ftp.includeMasks;
             return masks.Select(m => new ITaskProc.CFTPItem
             {
@@ -71,10 +73,23 @@ namespace TaskLauncher
             var ftp = Tp_FtpSettings.FromIni(ini, "Ftp");
             var outFolder = ini.GetString(Tags.Ini.Query, Tags.Ini.OutFolder);
             var items = ini.GetString(Tags.Ini.Query, Tags.Ini.Verb) == Tags.Verb.CheckFtpSettings ? new List<ITaskProc.CFTPItem>() : DownloadItems(ftp, outFolder);
-            RC rc;
-            List<ITaskProc.CFileData> files;
-            string details;
             this.tlc.log.ClearTPHelperLog();
+            RC rc = Download(ftp, outFolder, items, out var files, out string details);
+            // the files of the exclude masks (the hot folder's) are not handed on
+            var kept = rc == RC.Success ? files.Select(f => f.m_sFileName).Where(f => !ftp.excludeMasks.Any(m => !m.IsNullOrWhiteSpace() && LongPath.GetFileName(f).IsMatchFilenameWithWildCards(m))).ToList() : null;
+            // the files handed on are taken off the server (moved, downloaded again over their copies), as a hot folder's are:
+            // the next scan took them again; the excluded ones stay there
+            if (kept?.Count > 0)
+                rc = Download(ftp, outFolder, kept.Select(f => new ITaskProc.CFTPItem { sMaskToFindItems = Folder(ftp) + f.Substring(outFolder.Length).Trim('/', '\\').Replace('\\', '/'),
+                    sOutFolder = LongPath.GetDirectoryName(f), nTransferMethod = ITaskProc.ETransferMethod.Move, nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite }).ToList(), out _, out details);
+            if (rc == RC.Success)
+                TLCore.SetResultFiles(ini, kept);
+            return Done(rc, details, ref errorDetails);
+        }
+
+        RC Download(Tp_FtpSettings ftp, string outFolder, List<ITaskProc.CFTPItem> items, out List<ITaskProc.CFileData> files, out string details)
+        {
+            RC rc;
             if (ftp.type == Tp_FtpSettings.ProtocolType.Tp_SFtp)
             {
                 var dx = new ITaskProc.SFTP_Items_DataExchange
@@ -98,10 +113,7 @@ namespace TaskLauncher
                 files = dx.saOutFilesList;
                 details = dx.loginErrorDetails;
             }
-            // the files of the exclude masks (the hot folder's) are not handed on
-            if (rc == RC.Success)
-                TLCore.SetResultFiles(ini, files.Select(f => f.m_sFileName).Where(f => !ftp.excludeMasks.Any(m => !m.IsNullOrWhiteSpace() && LongPath.GetFileName(f).IsMatchFilenameWithWildCards(m))));
-            return Done(rc, details, ref errorDetails);
+            return rc;
         }
 
         /// <summary> Uploads the files of sections F_n (Path, Subfolder under the start folder) to [Ftp]. </summary>
@@ -198,7 +210,14 @@ namespace TaskLauncher
                 dx.saMessageUniqueIDs.UnionWith(list.messageInfoList.Select(m => m.sUniqueID));
                 if (rc == RC.Success && dx.saMessageUniqueIDs.Count > 0)
                     rc = this.tlc.tpImpl.GetPOP3Messages(ref dx);
-                details = list.errorDetails ?? dx.errorDetails;
+                // POP3 takes a message off the server as it is downloaded when processed ones are moved or deleted: the rule
+                // sends no later action for them (it was taken again at every scan)
+                var del = new ITaskProc.POP3_MessagesDelete_DataExchange();
+                FillPop3(del, ims, token);
+                del.saMessageUniqueIDs.UnionWith(dx.saOutFilesList.Select(f => f.m_sMessageUniqueID));
+                if (rc == RC.Success && ims.processedFilesAction != Tp_IncomingEMailSettings.PostProcessAction.Bypass && del.saMessageUniqueIDs.Count > 0)
+                    rc = this.tlc.tpImpl.DeletePOP3Messages(ref del);
+                details = list.errorDetails ?? dx.errorDetails ?? del.errorDetails;
                 files = dx.saOutFilesList;
             }
             else

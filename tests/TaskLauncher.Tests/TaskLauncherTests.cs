@@ -250,6 +250,7 @@ namespace TaskLauncher.Tests
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
 		public void FtpAndSftp_DownloadFiles(Tp_FtpSettings.ProtocolType type, int port)
 		{
+			File.WriteAllText(Path.Combine(Home, "download", "hello.txt"), "Hello from the test server.\n"); // the download takes it off the server
 			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.Combine(Home, "download"), sslMode = SslMode.None };
 			var outFolder = Path.Combine(dir, "download");
 			RC rc = tp.GetFtpFiles(ftp, outFolder, out var files);
@@ -259,7 +260,8 @@ namespace TaskLauncher.Tests
 			Assert.Equal("Hello from the test server.\n", File.ReadAllText(hello));
 		}
 
-		/// <summary> A hot folder's FTP source with "recurse subfolders", an include and an exclude mask: the matching files of its subfolders. </summary>
+		/// <summary> A hot folder's FTP source with "recurse subfolders", an include and an exclude mask: the matching files of its subfolders,
+		/// taken off the server (the others stay). </summary>
 		[Theory]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
@@ -272,10 +274,13 @@ namespace TaskLauncher.Tests
 			File.WriteAllText(Path.Combine(source, "~$deep.txt"), "excluded");
 			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = source, sslMode = SslMode.None,
 				recurseSubFolders = true, includeMasks = new List<string> { "*.txt" }, excludeMasks = new List<string> { "~$*.*" } };
+			System.Diagnostics.Process.Start("chown", $"-R {User}: {source}").WaitForExit();
 			RC rc = tp.GetFtpFiles(ftp, Path.Combine(dir, "masked"), out var files);
+			var left = Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 			Directory.Delete(source, true);
 			Assert.Equal(RC.Success, rc);
 			Assert.Equal(new[] { "deep.txt" }, files.Select(Path.GetFileName).ToArray());
+			Assert.Equal(new[] { "other.pdf", "~$deep.txt" }, left);
 		}
 
 		[Fact]
@@ -345,6 +350,31 @@ namespace TaskLauncher.Tests
 			Assert.Equal(RC.Success, tp.DoEMailMessagesAction(mailbox, new List<Tp_EMailPostProcess> { delete }));
 			Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m2"), out files));
 			Assert.DoesNotContain(files, f => File.ReadAllText(f.Item1).Contains(subject));
+		}
+
+		/// <summary> POP3 with processed messages deleted: the download takes them off the server (the rule sends no later action). </summary>
+		[Fact]
+		public void Pop3_DeletingProcessed_TakesMessageOnce()
+		{
+			var maildir = Path.Combine(Home, "Maildir");
+			// the mailbox's other messages go too: put back afterwards for the other tests
+			var others = new[] { "new", "cur" }.SelectMany(d => Directory.GetFiles(Path.Combine(maildir, d))).ToDictionary(f => Path.GetFileName(f).Split(':')[0], File.ReadAllBytes);
+			var subject = "Take me once " + Guid.NewGuid().ToString("N");
+			File.WriteAllText(Path.Combine(maildir, "new", subject.Replace(' ', '_')), $"From: a@example.org\r\nSubject: {subject}\r\n\r\nbody\r\n");
+			var mailbox = Mailbox(Tp_IncomingEMailSettings.ServerType.POP3, 1110);
+			mailbox.processedFilesAction = Tp_IncomingEMailSettings.PostProcessAction.Delete;
+			try
+			{
+				Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m1"), out var files));
+				Assert.Contains(files, f => File.ReadAllText(f.Item1).Contains(subject));
+				Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m2"), out files));
+				Assert.DoesNotContain(files, f => File.ReadAllText(f.Item1).Contains(subject));
+			}
+			finally
+			{
+				foreach (var m in others.Where(m => !Directory.GetFiles(maildir, m.Key + "*", SearchOption.AllDirectories).Any()))
+					File.WriteAllBytes(Path.Combine(maildir, "new", m.Key), m.Value);
+			}
 		}
 
 		[Fact]
