@@ -74,14 +74,24 @@ namespace TaskLauncher
             var outFolder = ini.GetString(Tags.Ini.Query, Tags.Ini.OutFolder);
             var items = ini.GetString(Tags.Ini.Query, Tags.Ini.Verb) == Tags.Verb.CheckFtpSettings ? new List<ITaskProc.CFTPItem>() : DownloadItems(ftp, outFolder);
             this.tlc.log.ClearTPHelperLog();
+            // the engine removes the folder of each item when it is empty ("delete empty subfolders"): so only the moves of the
+            // subfolders' files ask for it (the start folder, the hot folder itself, was removed with them)
+            bool deleteEmptySubfolders = ftp.deleteEmptySubfolders;
+            ftp.deleteEmptySubfolders = false;
             RC rc = Download(ftp, outFolder, items, out var files, out string details);
             // the files of the exclude masks (the hot folder's) are not handed on
             var kept = rc == RC.Success ? files.Select(f => f.m_sFileName).Where(f => !ftp.excludeMasks.Any(m => !m.IsNullOrWhiteSpace() && LongPath.GetFileName(f).IsMatchFilenameWithWildCards(m))).ToList() : null;
             // the files handed on are taken off the server (moved, downloaded again over their copies), as a hot folder's are:
             // the next scan took them again; the excluded ones stay there
-            if (kept?.Count > 0)
-                rc = Download(ftp, outFolder, kept.Select(f => new ITaskProc.CFTPItem { sMaskToFindItems = Folder(ftp) + f.Substring(outFolder.Length).Trim('/', '\\').Replace('\\', '/'),
-                    sOutFolder = LongPath.GetDirectoryName(f), nTransferMethod = ITaskProc.ETransferMethod.Move, nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite }).ToList(), out _, out details);
+            foreach (bool inSubfolder in new[] { false, true })
+            {
+                ftp.deleteEmptySubfolders = inSubfolder && deleteEmptySubfolders;
+                var moves = (kept ?? new List<string>()).Where(f => LongPath.GetDirectoryName(f).Length > outFolder.TrimEnd('/', '\\').Length == inSubfolder)
+                    .Select(f => new ITaskProc.CFTPItem { sMaskToFindItems = Folder(ftp) + f.Substring(outFolder.Length).Trim('/', '\\').Replace('\\', '/'),
+                    sOutFolder = LongPath.GetDirectoryName(f), nTransferMethod = ITaskProc.ETransferMethod.Move, nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite }).ToList();
+                if (rc == RC.Success && moves.Count > 0)
+                    rc = Download(ftp, outFolder, moves, out _, out details);
+            }
             if (rc == RC.Success)
                 TLCore.SetResultFiles(ini, kept);
             return Done(rc, details, ref errorDetails);

@@ -260,27 +260,50 @@ namespace TaskLauncher.Tests
 			Assert.Equal("Hello from the test server.\n", File.ReadAllText(hello));
 		}
 
-		/// <summary> A hot folder's FTP source with "recurse subfolders", an include and an exclude mask: the matching files of its subfolders,
-		/// taken off the server (the others stay). </summary>
+		string MakeSourceFolder(params string[] files)
+		{
+			var source = Path.Combine(Home, "source_" + Guid.NewGuid().ToString("N"));
+			foreach (var f in files)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, f)));
+				File.WriteAllText(Path.Combine(source, f), f);
+			}
+			System.Diagnostics.Process.Start("chown", $"-R {User}: {source}").WaitForExit();
+			return source;
+		}
+
+		/// <summary> A hot folder's FTP source with "recurse subfolders", "delete empty subfolders", an include and an exclude mask: the
+		/// matching files of its subfolders, taken off the server (the others stay). </summary>
 		[Theory]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
 		public void FtpAndSftp_DownloadMaskedFilesOfSubfolders(Tp_FtpSettings.ProtocolType type, int port)
 		{
-			var source = Path.Combine(Home, "masked_" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Path.Combine(source, "sub"));
-			File.WriteAllText(Path.Combine(source, "sub", "deep.txt"), "deep");
-			File.WriteAllText(Path.Combine(source, "sub", "other.pdf"), "other");
-			File.WriteAllText(Path.Combine(source, "~$deep.txt"), "excluded");
-			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = source, sslMode = SslMode.None,
-				recurseSubFolders = true, includeMasks = new List<string> { "*.txt" }, excludeMasks = new List<string> { "~$*.*" } };
-			System.Diagnostics.Process.Start("chown", $"-R {User}: {source}").WaitForExit();
+			var source = MakeSourceFolder("sub/deep.txt", "sub/other.pdf", "~$deep.txt");
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.GetFileName(source), sslMode = SslMode.None,
+				recurseSubFolders = true, deleteEmptySubfolders = true, includeMasks = new List<string> { "*.txt" }, excludeMasks = new List<string> { "~$*.*" } };
 			RC rc = tp.GetFtpFiles(ftp, Path.Combine(dir, "masked"), out var files);
 			var left = Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 			Directory.Delete(source, true);
 			Assert.Equal(RC.Success, rc);
 			Assert.Equal(new[] { "deep.txt" }, files.Select(Path.GetFileName).ToArray());
 			Assert.Equal(new[] { "other.pdf", "~$deep.txt" }, left);
+		}
+
+		/// <summary> "Delete empty subfolders" keeps the hot folder (the start folder) when its files are taken. </summary>
+		[Theory]
+		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
+		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
+		public void FtpAndSftp_DeleteEmptySubfolders_KeepsTheStartFolder(Tp_FtpSettings.ProtocolType type, int port)
+		{
+			var source = MakeSourceFolder("a.txt", "sub/b.txt");
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.GetFileName(source), sslMode = SslMode.None,
+				recurseSubFolders = true, deleteEmptySubfolders = true };
+			Assert.Equal(RC.Success, tp.GetFtpFiles(ftp, Path.Combine(dir, "hot"), out var files));
+			Assert.Equal(2, files.Count);
+			Assert.True(Directory.Exists(source));
+			Assert.Empty(Directory.GetFileSystemEntries(source));
+			Directory.Delete(source);
 		}
 
 		[Fact]

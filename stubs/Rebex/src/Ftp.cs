@@ -81,7 +81,13 @@ namespace Rebex.Net
             internal override bool DirectoryExists(string path) => _c.DirectoryExists(path);
             internal override void CreateDirectory(string path) => _c.CreateDirectory(path);
             internal override void DeleteFile(string path) => _c.DeleteFile(path);
-            internal override void DeleteDirectory(string path) => _c.DeleteDirectory(path);
+            // Rebex removes an empty folder only (RMD); FluentFTP's DeleteDirectory removes its files and subfolders first
+            internal override void DeleteDirectory(string path)
+            {
+                FtpReply reply = _c.Execute("RMD " + path);
+                if (!reply.Success)
+                    throw new System.IO.IOException("Remove of '" + path + "' failed: " + reply.Message);
+            }
         }
 
         FtpClient _client;
@@ -128,7 +134,7 @@ namespace Rebex.Net
 
         public void CreateDirectory(string path) => _client.CreateDirectory(path);
 
-        public void RemoveDirectory(string path) => _client.DeleteDirectory(path);
+        public void RemoveDirectory(string path) => new Fs(_client).DeleteDirectory(path);
 
         Transfer NewTransfer(Enum traversalMode, Enum transferMethod, ActionOnExistingFiles action) =>
             new Transfer(new Fs(_client), traversalMode, transferMethod, action, Settings.MultiFileMoveMode,
