@@ -212,7 +212,9 @@ namespace TaskLauncher
             this.tlc.log.ClearTPHelperLog();
             if (ims.serverType == Tp_IncomingEMailSettings.ServerType.POP3)
             {
-                var list = new ITaskProc.POP3_MessageInfoList_DataExchange();
+                // arrivedSince as for IMAP below (it was not applied: POP3 took older messages too)
+                var list = new ITaskProc.POP3_MessageInfoList_DataExchange { filters = ims.arrivedSince <= 0 ? null : new ITaskProc.MailInputFilters
+                    { arrivedSince = DateTime.Now - TimeSpan.FromTicks(ims.arrivedSince) - TimeSpan.FromDays(1), arrivedBefore = DateTime.Now.AddDays(1) } };
                 FillPop3(list, ims, token);
                 rc = this.tlc.tpImpl.GetPOP3MessageInfoList(ref list);
                 var dx = new ITaskProc.POP3_Messages_DataExchange { sOutFolder = outFolder, nOverwriteExistingFile = ITaskProc.ExistingFileActions.CreateNewFile };

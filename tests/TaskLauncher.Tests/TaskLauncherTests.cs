@@ -401,6 +401,17 @@ namespace TaskLauncher.Tests
 		}
 
 		[Fact]
+		public void Pop3_TakesOnlyMessagesArrivedSince()
+		{
+			var subject = "Old " + Guid.NewGuid().ToString("N");
+			File.WriteAllText(Path.Combine(Home, "Maildir", "new", subject.Replace(' ', '_')), $"From: a@example.org\r\nSubject: {subject}\r\nDate: Mon, 6 Jan 2020 10:00:00 +0000\r\n\r\nbody\r\n");
+			var mailbox = Mailbox(Tp_IncomingEMailSettings.ServerType.POP3, 1110);
+			mailbox.arrivedSince = TimeSpan.FromDays(7).Ticks;
+			Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m"), out var files));
+			Assert.DoesNotContain(files, f => File.ReadAllText(f.Item1).Contains(subject));
+		}
+
+		[Fact]
 		public void Pop3_ListsAndGetsMessages()
 		{
 			var outFolder = Path.Combine(dir, "pop3");
