@@ -80,7 +80,7 @@ namespace TaskLauncher
             ftp.deleteEmptySubfolders = false;
             RC rc = Download(ftp, outFolder, items, out var files, out string details);
             // the files of the exclude masks (the hot folder's) are not handed on
-            var kept = rc == RC.Success ? files.Select(f => f.m_sFileName).Where(f => !ftp.excludeMasks.Any(m => !m.IsNullOrWhiteSpace() && LongPath.GetFileName(f).IsMatchFilenameWithWildCards(m))).ToList() : null;
+            var kept = rc == RC.Success ? files.Select(f => f.m_sFileName).Where(f => !ftp.excludeMasks.Any(m => !m.IsNullOrWhiteSpace() && LongPath.GetFileName(f).IsMatchFilenameWithWildCards(m))).Distinct().ToList() : null;
             // the files handed on are taken off the server (moved, downloaded again over their copies), as a hot folder's are:
             // the next scan took them again; the excluded ones stay there
             foreach (bool inSubfolder in new[] { false, true })

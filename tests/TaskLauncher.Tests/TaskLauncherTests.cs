@@ -281,7 +281,7 @@ namespace TaskLauncher.Tests
 		{
 			var source = MakeSourceFolder("sub/deep.txt", "sub/other.pdf", "~$deep.txt");
 			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.GetFileName(source), sslMode = SslMode.None,
-				recurseSubFolders = true, deleteEmptySubfolders = true, includeMasks = new List<string> { "*.txt" }, excludeMasks = new List<string> { "~$*.*" } };
+				recurseSubFolders = true, deleteEmptySubfolders = true, includeMasks = new List<string> { "*.txt", "deep*" }, excludeMasks = new List<string> { "~$*.*" } };
 			RC rc = tp.GetFtpFiles(ftp, Path.Combine(dir, "masked"), out var files);
 			var left = Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 			Directory.Delete(source, true);
