@@ -270,6 +270,7 @@ namespace TaskLauncher.Tests
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
 		public void FtpAndSftp_DownloadFiles(Tp_FtpSettings.ProtocolType type, int port)
 		{
+			File.WriteAllText(Path.Combine(Home, "download", "hello.txt"), "Hello from the test server.\n"); // the download takes it off the server
 			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.Combine(Home, "download"), sslMode = SslMode.None };
 			var outFolder = Path.Combine(dir, "download");
 			RC rc = tp.GetFtpFiles(ftp, outFolder, out var files);
@@ -279,23 +280,50 @@ namespace TaskLauncher.Tests
 			Assert.Equal("Hello from the test server.\n", File.ReadAllText(hello));
 		}
 
-		/// <summary> A hot folder's FTP source with "recurse subfolders", an include and an exclude mask: the matching files of its subfolders. </summary>
+		string MakeSourceFolder(params string[] files)
+		{
+			var source = Path.Combine(Home, "source_" + Guid.NewGuid().ToString("N"));
+			foreach (var f in files)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, f)));
+				File.WriteAllText(Path.Combine(source, f), f);
+			}
+			System.Diagnostics.Process.Start("chown", $"-R {User}: {source}").WaitForExit();
+			return source;
+		}
+
+		/// <summary> A hot folder's FTP source with "recurse subfolders", "delete empty subfolders", an include and an exclude mask: the
+		/// matching files of its subfolders, taken off the server (the others stay). </summary>
 		[Theory]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
 		public void FtpAndSftp_DownloadMaskedFilesOfSubfolders(Tp_FtpSettings.ProtocolType type, int port)
 		{
-			var source = Path.Combine(Home, "masked_" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Path.Combine(source, "sub"));
-			File.WriteAllText(Path.Combine(source, "sub", "deep.txt"), "deep");
-			File.WriteAllText(Path.Combine(source, "sub", "other.pdf"), "other");
-			File.WriteAllText(Path.Combine(source, "~$deep.txt"), "excluded");
-			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = source, sslMode = SslMode.None,
-				recurseSubFolders = true, includeMasks = new List<string> { "*.txt" }, excludeMasks = new List<string> { "~$*.*" } };
+			var source = MakeSourceFolder("sub/deep.txt", "sub/other.pdf", "~$deep.txt");
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.GetFileName(source), sslMode = SslMode.None,
+				recurseSubFolders = true, deleteEmptySubfolders = true, includeMasks = new List<string> { "*.txt", "deep*" }, excludeMasks = new List<string> { "~$*.*" } };
 			RC rc = tp.GetFtpFiles(ftp, Path.Combine(dir, "masked"), out var files);
+			var left = Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 			Directory.Delete(source, true);
 			Assert.Equal(RC.Success, rc);
 			Assert.Equal(new[] { "deep.txt" }, files.Select(Path.GetFileName).ToArray());
+			Assert.Equal(new[] { "other.pdf", "~$deep.txt" }, left);
+		}
+
+		/// <summary> "Delete empty subfolders" keeps the hot folder (the start folder) when its files are taken. </summary>
+		[Theory]
+		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
+		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
+		public void FtpAndSftp_DeleteEmptySubfolders_KeepsTheStartFolder(Tp_FtpSettings.ProtocolType type, int port)
+		{
+			var source = MakeSourceFolder("a.txt", "sub/b.txt");
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.GetFileName(source), sslMode = SslMode.None,
+				recurseSubFolders = true, deleteEmptySubfolders = true };
+			Assert.Equal(RC.Success, tp.GetFtpFiles(ftp, Path.Combine(dir, "hot"), out var files));
+			Assert.Equal(2, files.Count);
+			Assert.True(Directory.Exists(source));
+			Assert.Empty(Directory.GetFileSystemEntries(source));
+			Directory.Delete(source);
 		}
 
 		[Fact]
@@ -364,6 +392,42 @@ namespace TaskLauncher.Tests
 			var delete = new Tp_EMailPostProcess { uid = files.Single(f => File.ReadAllText(f.Item1).Contains(subject)).Item2, action = Tp_IncomingEMailSettings.PostProcessAction.Delete };
 			Assert.Equal(RC.Success, tp.DoEMailMessagesAction(mailbox, new List<Tp_EMailPostProcess> { delete }));
 			Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m2"), out files));
+			Assert.DoesNotContain(files, f => File.ReadAllText(f.Item1).Contains(subject));
+		}
+
+		/// <summary> POP3 with processed messages deleted: the download takes them off the server (the rule sends no later action). </summary>
+		[Fact]
+		public void Pop3_DeletingProcessed_TakesMessageOnce()
+		{
+			var maildir = Path.Combine(Home, "Maildir");
+			// the mailbox's other messages go too: put back afterwards for the other tests
+			var others = new[] { "new", "cur" }.SelectMany(d => Directory.GetFiles(Path.Combine(maildir, d))).ToDictionary(f => Path.GetFileName(f).Split(':')[0], File.ReadAllBytes);
+			var subject = "Take me once " + Guid.NewGuid().ToString("N");
+			File.WriteAllText(Path.Combine(maildir, "new", subject.Replace(' ', '_')), $"From: a@example.org\r\nSubject: {subject}\r\n\r\nbody\r\n");
+			var mailbox = Mailbox(Tp_IncomingEMailSettings.ServerType.POP3, 1110);
+			mailbox.processedFilesAction = Tp_IncomingEMailSettings.PostProcessAction.Delete;
+			try
+			{
+				Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m1"), out var files));
+				Assert.Contains(files, f => File.ReadAllText(f.Item1).Contains(subject));
+				Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m2"), out files));
+				Assert.DoesNotContain(files, f => File.ReadAllText(f.Item1).Contains(subject));
+			}
+			finally
+			{
+				foreach (var m in others.Where(m => !Directory.GetFiles(maildir, m.Key + "*", SearchOption.AllDirectories).Any()))
+					File.WriteAllBytes(Path.Combine(maildir, "new", m.Key), m.Value);
+			}
+		}
+
+		[Fact]
+		public void Pop3_TakesOnlyMessagesArrivedSince()
+		{
+			var subject = "Old " + Guid.NewGuid().ToString("N");
+			File.WriteAllText(Path.Combine(Home, "Maildir", "new", subject.Replace(' ', '_')), $"From: a@example.org\r\nSubject: {subject}\r\nDate: Mon, 6 Jan 2020 10:00:00 +0000\r\n\r\nbody\r\n");
+			var mailbox = Mailbox(Tp_IncomingEMailSettings.ServerType.POP3, 1110);
+			mailbox.arrivedSince = TimeSpan.FromDays(7).Ticks;
+			Assert.Equal(RC.Success, tp.GetEMailMessages(mailbox, Path.Combine(dir, "m"), out var files));
 			Assert.DoesNotContain(files, f => File.ReadAllText(f.Item1).Contains(subject));
 		}
 
