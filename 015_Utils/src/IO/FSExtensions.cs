@@ -591,6 +591,8 @@ namespace Utils
 				error = "the source file does not exist";
 				return false;
 			}
+			// AutoRename: the existing target moves aside to a free name, so the file lands at dst (Edit's Rename goes on with dst)
+			if (mode == CopyFileMode.AddUnique && dst.FileExists() && !TryMoveFile(dst, MakeFilenameUnique(dst), mode, out error)) return false;
 			if (!PrepareTarget(ref dst, mode, out bool done, out error)) return false;
 			if (done) return true;
 			return Try(() => File.Move(P(src), P(dst)), out error);
@@ -610,7 +612,7 @@ namespace Utils
 
 		/// <summary>
 		/// Renames (moves) the file; mode says what happens to an existing target (see ExistingFileMode2CopyFileMode;
-		/// AutoRename gives a free name). Without a mode an existing target is replaced. Not an extension method, so that
+		/// AutoRename gives the existing target a free name). Without a mode an existing target is replaced. Not an extension method, so that
 		/// "using static Utils.FSExtensions" callers reach it by its name; the extension form is FileExtensions.RenameFile.
 		/// </summary>
 		public static bool RenameFile(string src, string dst, ExistingFileMode mode = ExistingFileMode.Overwrite)
