@@ -884,9 +884,9 @@ namespace HotFolders.Action
                 d_bpc = new Data(rdata.jobSettings, rdata.variant).data_ByPageColor;
 
                 List<Tuple<int, bool>> list;
-                // The page range is passed to the colour query and also applied again below. Its
-                // page numbering then follows the returned list, not the source document.
-                rc = tpc.GetColorInfoPageList(rdata.filepath, null, d_bpc.pageRange, tpc.srcPwd, out list);
+                // The colours of all pages are asked for: the page range is applied below, where
+                // the list's position is the page number.
+                rc = tpc.GetColorInfoPageList(rdata.filepath, null, null, tpc.srcPwd, out list);
                 if (rc != RC.OK)
                 {
                     rdata.log.Error("Get page colors failed: " + rc.GetDescription());
