@@ -231,7 +231,10 @@ namespace TaskLauncher
 
             // the Office, HTML and mail helpers make the PDF without the edit operations: PDFium puts them on it (not into a CombineFile's other pages)
             if (rc == RC.Success && dstf == FileType.Pdf && dx.EditOperationsList.Count > 0 && !EditingHelpers.Contains(dx.helperID) && combineFile.IsNullOrEmpty())
-                rc = EditPdfs(ini, dx);
+                rc = EditPdfs(ini, dx, dx.EditOperationsList, "all");
+            // the TEXT helper lays out every page of the text: PDFium keeps those of the page range
+            if (rc == RC.Success && dstf == FileType.Pdf && dx.helperID == ITaskProc.EHelperID.TEXT && saveSettings.sPageRange != "all" && combineFile.IsNullOrEmpty())
+                rc = EditPdfs(ini, dx, new List<ITaskProc.CPerPageAction>(), saveSettings.sPageRange);
             if (rc == RC.Success && dstf == FileType.Pdf && ini.GetBool($"{Converter.IniSection_OutFormat}_Pdf", "Ocr", false))
                 rc = Ocr(ini, dx.saOutFilesList);
             if (rc == RC.Success)
@@ -245,16 +248,16 @@ namespace TaskLauncher
         static readonly ITaskProc.EHelperID[] EditingHelpers = { ITaskProc.EHelperID.PatagamesPdfium, ITaskProc.EHelperID.AsposePDF, ITaskProc.EHelperID.ABCPDF,
             ITaskProc.EHelperID.GDIImage, ITaskProc.EHelperID.GPHelper, ITaskProc.EHelperID.TEXT };
 
-        /// <summary> Each PDF the conversion made gets the edit operations of made from PDFium (its macros name the source). </summary>
-        RC EditPdfs(IniFile ini, ITaskProc.Convert_DataExchange made)
+        /// <summary> Each PDF the conversion made gets the edit operations ops of made (pages of pageRange) from PDFium (its macros name the source). </summary>
+        RC EditPdfs(IniFile ini, ITaskProc.Convert_DataExchange made, List<ITaskProc.CPerPageAction> ops, string pageRange)
         {
             foreach (var f in made.saOutFilesList)
             {
                 // from a copy: PDFium keeps its source open
                 var src = LongPath.Combine(FSExtensions.GetUniqueFolder(this.tlc.tempFolderPath, "edit_"), LongPath.GetFileName(f.m_sFileName));
                 System.IO.File.Copy(f.m_sFileName, src);
-                var ex = new ITaskProc.Convert_DataExchange { helperID = ITaskProc.EHelperID.PatagamesPdfium, sFile = src, jobIniFile = ini, EditOperationsList = made.EditOperationsList,
-                    SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = LongPath.Combine(LongPath.GetDirectoryName(src), "out"), sPageRange = "all" } };
+                var ex = new ITaskProc.Convert_DataExchange { helperID = ITaskProc.EHelperID.PatagamesPdfium, sFile = src, jobIniFile = ini, EditOperationsList = ops,
+                    SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = LongPath.Combine(LongPath.GetDirectoryName(src), "out"), sPageRange = pageRange } };
                 ex.mw.srcFilepath = made.mw.srcFilepath;
                 RC rc = this.tlc.tpImpl.ConvertFile(ref ex);
                 if (rc != RC.Success)

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using TaskProcessor.Communicator;
 using Utils;
 using Xunit;
@@ -36,6 +37,20 @@ namespace TaskLauncher.Tests
 			RC rc = tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "png"), FileType.Png, out IniFile result);
 			Assert.True(rc == RC.Success, result.ToString());
 			Assert.Equal("five of 5-3.png", Path.GetFileName(result.GetString("Result", "F_1")));
+		}
+
+		/// <summary> A page range of a text file, as the Filter by file contents sends the pages with its text: only those pages. </summary>
+		[Fact]
+		public void Convert_TextKeepsPageRange()
+		{
+			var txt = Path.Combine(dir, "lines.txt");
+			File.WriteAllLines(txt, Enumerable.Range(1, 100).Select(i => $"line {i}"));
+			tp.pageRange = "2";
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(ConvertToPdf(txt).GetString("Result", "F_0")))
+			{
+				Assert.Equal(1, doc.NumberOfPages);
+				Assert.StartsWith("line 67", doc.GetPage(1).Text);
+			}
 		}
 
 		/// <summary> Convert2Any's "Number of pages" split as its action sends it: every SplitStep pages. </summary>
