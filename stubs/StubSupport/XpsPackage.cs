@@ -40,7 +40,7 @@ namespace StubSupport
                     var e = zip.CreateEntry("Documents/1/Resources/Images/" + i + ".png");
                     using (var s = e.Open()) s.Write(p.png, 0, p.png.Length);
                     Put(zip, "Documents/1/Pages/" + i + ".fpage", "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"" + w + "\" Height=\"" + h + "\" xml:lang=\"und\">" +
-                        "<Path Data=\"M 0,0 L " + w + ",0 " + w + "," + h + " 0," + h + " z\"><Path.Fill><ImageBrush ImageSource=\"/Documents/1/Resources/Images/" + i + ".png\" Viewbox=\"0,0," + w + "," + h +
+                        "<Path Data=\"M 0,0 L " + w + ",0 " + w + "," + h + " 0," + h + " z\"><Path.Fill><ImageBrush ImageSource=\"/Documents/1/Resources/Images/" + i + ".png\" Viewbox=\"0,0," + Px(p.png, 16) + "," + Px(p.png, 20) +
                         "\" ViewboxUnits=\"Absolute\" Viewport=\"0,0," + w + "," + h + "\" ViewportUnits=\"Absolute\"/></Path.Fill></Path></FixedPage>");
                     fdoc.Append("<PageContent Source=\"/Documents/1/Pages/" + i + ".fpage\" Width=\"" + w + "\" Height=\"" + h + "\"/>");
                 }
@@ -48,6 +48,9 @@ namespace StubSupport
                 Put(zip, "Documents/1/FixedDoc.fdoc", fdoc.ToString());
             }
         }
+
+        /// <summary>The PNG's width (offset 16) or height (20): a Viewbox is in the image's units, its pixels when it records no resolution.</summary>
+        static int Px(byte[] png, int o) => png[o] << 24 | png[o + 1] << 16 | png[o + 2] << 8 | png[o + 3];
 
         static void Put(ZipArchive zip, string name, string text)
         {

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.IO.Compression;
 using TaskProcessor.Communicator;
 using Utils;
 using Xunit;
@@ -165,6 +166,22 @@ namespace TaskLauncher.Tests
 			tp.S_Pdf.FileFormat = Utils.FileFormat.PDF.Format.PDF_A_1B;
 			var pdf = File.ReadAllText(ConvertToPdf(MakePdf("a.pdf", Color.Red)).GetString("Result", "F_0"), System.Text.Encoding.GetEncoding(28591));
 			Assert.Contains("<pdfaid:part>1</pdfaid:part><pdfaid:conformance>B<", pdf);
+		}
+
+		/// <summary> convert2Xps (ABCpdf's XPS here): the page's ImageBrush shows the whole page image (Viewbox in the PNG's pixels); it took the page size, which showed the top-left part enlarged. </summary>
+		[Fact]
+		public void Convert_XpsPageShowsWholePageImage()
+		{
+			tp.useABC = true;
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("page.pdf", Color.Red)), Path.Combine(dir, "xps"), FileType.Xps, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var zip = ZipFile.OpenRead(result.GetString("Result", "F_0")))
+			using (var ms = new MemoryStream())
+			{
+				zip.GetEntry("Documents/1/Resources/Images/1.png").Open().CopyTo(ms);
+				using (var png = new Bitmap(ms))
+					Assert.Contains($"Viewbox=\"0,0,{png.Width},{png.Height}\"", new StreamReader(zip.GetEntry("Documents/1/Pages/1.fpage").Open()).ReadToEnd());
+			}
 		}
 
 		[Fact]
