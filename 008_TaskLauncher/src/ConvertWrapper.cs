@@ -175,6 +175,16 @@ namespace TaskLauncher
                 errorDetails = $"Cannot convert to {Name(dstf)}";
                 return RC.FileFormatNotSupported;
             }
+            // [Convert] RemoveBlankPages (the Convert dialogs' "Remove blank pages"): only the range's pages that are not blank
+            if (ini.GetBool(Converter.IniSection_Convert, "RemoveBlankPages"))
+            {
+                var q = (IniFile)ini.Clone();
+                q.SetString(Tags.Ini.Query, Tags.Ini.Filepath, filepath);
+                q.SetString(Tags.Ini.Query, "PageRange", saveSettings.sPageRange);
+                string details = null;
+                if (this.tlc.Fiwr.GetNotEmptyPages(q, ref details) == RC.Success && !q.GetString(Tags.Ini.Result, "PageRange").IsNullOrEmpty())
+                    saveSettings.sPageRange = q.GetString(Tags.Ini.Result, "PageRange");
+            }
 
             var dx = new ITaskProc.Convert_DataExchange
             {

@@ -35,6 +35,8 @@ namespace TaskLauncher
                 // the colour-page thresholds of the Filter action's [FileInfo] settings (its defaults when unset)
                 minColorPixelsQtyPercentThreshold = ini.GetFloat(Converter.IniSection_FileInfo, "ColorPage_PixelThreshold", 0.3m),
                 minColorChannelsDifferencePercentThreshold = ini.GetFloat(Converter.IniSection_FileInfo, "ColorPage_ChannelThreshold", 6),
+                // the share of non-white pixels under which a page is blank ([FileInfo] of the Convert dialogs' "Blank pages")
+                minEmptyPagePixelsQtyPercentThreshold = ini.GetFloat(Converter.IniSection_FileInfo, "BlankPage_PixelThreshold", 0.1m),
             };
             dx.mw.srcFilepath = filepath;
             var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");

@@ -199,6 +199,16 @@ namespace TaskLauncher.Tests
 			}
 		}
 
+		/// <summary> The Convert dialogs' "Remove blank pages" ([Convert] RemoveBlankPages): the white page is left out. </summary>
+		[Fact]
+		public void Convert_RemovesBlankPages()
+		{
+			var cfg = new IniFile();
+			cfg.SetBool("Convert", "RemoveBlankPages", true);
+			tp.LoadConvertSetting(cfg, "Convert");
+			Assert.Equal(2, Pages(ConvertToPdf(MakePdf("blank.pdf", Color.Red, Color.White, Color.Blue)).GetString("Result", "F_0")));
+		}
+
 		[Fact]
 		public void Convert_NamesFilesByConvertTemplate()
 		{
