@@ -103,16 +103,18 @@ namespace CaldaZa
 						}
 						case Type _ when actionType == typeof(CInsertBlankPages):
 						{
-							// The whole adopted page list is passed as a comma-separated string,
-							// and this return ends ApplyChanges without running the remaining
-							// operations.
-							return DoBlankPagesInsert(pdfiumDoc, (CInsertBlankPages)page_action, cbData, String.Join(",", pages_to_adopt));
+							// The whole adopted page list is passed as a comma-separated string, so
+							// the page loop ends here and the remaining operations still run.
+							rc = DoBlankPagesInsert(pdfiumDoc, (CInsertBlankPages)page_action, cbData, String.Join(",", pages_to_adopt));
+							current_page_ind = pdfiumDoc.Pages.Count;
+							break;
 						}
 						case Type _ when actionType == typeof(CInsertPageFromFile):
 						{
-							// This also returns at once with the result of the insert, and no
-							// later operation in the list is applied.
-							return DoInsertPageFromFile(pdfiumDoc, dataExchange, (CInsertPageFromFile)page_action, cbData, string.Join<int>(",", pages_to_adopt));
+							// This also takes all pages at once and ends the page loop.
+							rc = DoInsertPageFromFile(pdfiumDoc, dataExchange, (CInsertPageFromFile)page_action, cbData, string.Join<int>(",", pages_to_adopt));
+							current_page_ind = pdfiumDoc.Pages.Count;
+							break;
 						}
 						case Type _ when actionType == typeof(CPagePainter):
 						{

@@ -161,6 +161,15 @@ namespace ExtraFeature.Tests
 			Assert.Equal(new[] { "one" }, PageTexts(pdf));
 		}
 
+		/// <summary> The demo text of param.ini goes on every page, the inserted blank one too (the engine ended the edits at the insert). </summary>
+		[Fact]
+		public void AddEmptyPage_InDemoMode_PutsDemoTextOnPages()
+		{
+			param.SetString("General", "DemoVersionText", "DEMO");
+			Assert.Equal(RC.Success, Run(MakePdf("doc.pdf", "one"), "-action addemptypage"));
+			Assert.Equal(new[] { "oneDEMO", "DEMO" }, PageTexts(Result.GetString("Result", "Filepath")));
+		}
+
 		[Fact]
 		public void UnknownAction_IsBadCommandLine()
 		{
