@@ -572,10 +572,7 @@ namespace CaldaZa
             nPageHeight = h;
             switch (action.nFitMode)
             {
-                case FitMode.DoNotResize:
-                    nContentWidth = nSrcWidth;
-                    nContentHeight = nSrcHeight;
-                    break;
+                case FitMode.None: // Edit's Resize without "Keep aspect ratio"
                 case FitMode.Stretch:
                     nContentWidth = w;
                     nContentHeight = h;

@@ -553,11 +553,10 @@ namespace CaldaZa
                     PageRotate.Normal, renderFlags);
 
                 pdfiumDoc.Pages.DeleteAt(pageIndex);
-                using (var rotatedimage = ((System.Drawing.Bitmap)bitmap.Image.GetThumbnailImage(
+                // Mono's GetThumbnailImage keeps the aspect ratio (a stretch left part of the page black)
+                using (var rotatedimage = new System.Drawing.Bitmap(bitmap.Image,
                     intNewWidthBeforeRotation,
-                    intNewHeightBeforeRotation,
-                    null,
-                    IntPtr.Zero)))
+                    intNewHeightBeforeRotation))
                 {
                     rotatedimage.SetResolution(nRasterisationResolution, nRasterisationResolution);
 

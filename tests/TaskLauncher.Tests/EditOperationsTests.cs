@@ -41,6 +41,17 @@ namespace TaskLauncher.Tests
 			Assert.Equal((100.0, 150.0), (System.Math.Round(size.w), System.Math.Round(size.h)));
 		}
 
+		/// <summary> Edit's Resize with "Keep aspect ratio" off (fit mode -1) stretches the page's content to the size (it kept the content's size). </summary>
+		[Fact]
+		public void Convert_ResizeWithoutAspectStretches()
+		{
+			new Tp_Scale { units = Measurement.Unit.Point, width = 400, height = 300, fitMode = FitMode.None }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.fmExec_scale));
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("stretch.pdf", Color.Red)), Path.Combine(dir, "png"), FileType.Png, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.True(bmp.GetPixel(bmp.Width - 5, 5).R > 200 && bmp.GetPixel(bmp.Width - 5, 5).G < 50);
+		}
+
 		/// <summary> The size asked is the size made, as the page is shown: on a portrait page (was turned to its orientation) and on a page rotated to landscape (its rotation was counted twice). </summary>
 		[Fact]
 		public void Convert_ResizesToOtherOrientation()
