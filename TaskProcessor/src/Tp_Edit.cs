@@ -73,7 +73,10 @@ namespace TaskProcessor.Communicator
 		Measurement.Unit _def_units = Measurement.Unit.Point;
 		public Measurement.Unit units = Measurement.Unit.Point;
 		public bool marginsMode;
-		public decimal left, top, width, height, right, bottom;
+		public decimal left, top, right, bottom;
+		/// <summary> The rectangle's width and height are right and bottom (the Edit's crop dialog gives the margins as width and height). </summary>
+		public decimal width { get => this.right; set => this.right = value; }
+		public decimal height { get => this.bottom; set => this.bottom = value; }
 		public decimal dpi = 300;
 		public string pageRange = "all";
 		/// <summary> ARGB of the area outside the page. </summary>

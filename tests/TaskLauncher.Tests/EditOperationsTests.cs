@@ -32,6 +32,14 @@ namespace TaskLauncher.Tests
 			Assert.Equal(new[] { (160.0, 240.0) }, ConvertPdf(pdf));
 		}
 
+		/// <summary> Edit's crop dialog gives the right and bottom margins as width and height (they were dropped: 190 x 280). </summary>
+		[Fact]
+		public void Convert_CropsMarginsAsTheDialogSets()
+		{
+			new Tp_CropSizeto { marginsMode = true, left = 10, top = 20, width = 30, height = 40 }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, (ProcId)Tp_CropMarginsto.GlobalId));
+			Assert.Equal(new[] { (160.0, 240.0) }, ConvertPdf(MakePdf("margins.pdf", Color.Red)));
+		}
+
 		[Fact]
 		public void Convert_ResizesPages()
 		{
