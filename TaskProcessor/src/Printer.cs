@@ -19,7 +19,7 @@ namespace TaskProcessor.Communicator
 		public int copies = 1;
 		public DuplexMode duplexMode = DuplexMode.AsInPrinter;
 		public PrinterColorMode colorMode = PrinterColorMode.AsInPrinter;
-		public PageOrientation pageOrientation;
+		public PageOrientation pageOrientation = PageOrientation.AsInDocument;
 		public PaperSizeId paperSizeID = PaperSizeId.AsInPrinter;
 		public SourceTrayId Def_PaperSourceForDocument = SourceTrayId.AsInPrinter;
 		public SourceTrayId paperSourceForDocument = SourceTrayId.AsInPrinter;
