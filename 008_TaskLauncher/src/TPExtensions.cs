@@ -64,6 +64,7 @@ namespace TaskLauncher
                             bGS1Format = b.GS1Format,
                             fontSize = b.font.size,
                             sFontName = b.font.family,
+                            fontStyle = (b.font.IsBold ? FontStyle.Bold : 0) | (b.font.italic ? FontStyle.Italic : 0) | (b.font.underline ? FontStyle.Underline : 0),
                             clrForeground = b.font.color.ToSystemDrawingColor(),
                             clrBackground = b.backgroundColor.ToSystemDrawingColor(),
                         },

@@ -117,6 +117,28 @@ namespace TaskLauncher.Tests
 				Assert.Contains("STAMP", doc.GetPage(1).Text);
 		}
 
+		/// <summary> A barcode's text in bold (Watermark's barcode dialog) is drawn bold (its font style was not passed). </summary>
+		[Fact]
+		public void Convert_BarcodeTextBold()
+		{
+			int Dark(bool bold)
+			{
+				var b = new Tp_BarcodeWatermark { format = BarcodeFormat.CODE_128, contents = "12345", pureBarcode = false, imageSizePercent = 90 };
+				b.font.size = 30;
+				b.font.SetBold(bold);
+				b.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.T_AddBarcodeWatermark));
+				RC rc = tp.ConvertFile(new FileSource(MakePdf($"bc{bold}.pdf", Color.White)), Path.Combine(dir, $"png{bold}"), FileType.Png, out IniFile result);
+				Assert.True(rc == RC.Success, result.ToString());
+				int n = 0;
+				using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+					for (int y = 0; y < bmp.Height; y++)
+						for (int x = 0; x < bmp.Width; x++)
+							n += bmp.GetPixel(x, y).R < 128 ? 1 : 0;
+				return n;
+			}
+			Assert.True(Dark(true) > Dark(false));
+		}
+
 		[Fact]
 		public void Convert_InsertsBlankPages()
 		{
