@@ -26,7 +26,8 @@ namespace Utils
 		/// </summary>
 		OAuth20 = 2,
 		ExchangeOnlineModernAuthentication = OAuth20,
-		OAuthWeb = 3,
+		/// <summary> The OAuth20 choice of the e-mail dialogs (Upload's "Send to Email"): the same token path. </summary>
+		OAuthWeb = OAuth20,
 	}
 }
 

@@ -207,6 +207,14 @@ namespace TaskLauncher.Tests
 		}
 
 		[Fact]
+		public void SendEMail_WithTheDialogsOAuth20Choice_AsksForAToken()
+		{
+			var mail = new Tp_SMTPServerSettings { server = "127.0.0.1", port = 1, authentication = Authentication.OAuthWeb, fromAddress = "a@example.org", toAddress = "b@example.org" };
+			List<string> attachments = null;
+			Assert.Equal(RC.TPERR_UNAUTHORIZED, tp.SendEMail(mail, ref attachments));
+		}
+
+		[Fact]
 		public void UnknownVerb_GivesItsRcInResult()
 		{
 			var query = new IniFile();
