@@ -217,6 +217,9 @@ namespace TaskLauncher
             var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");
             if (pwd != null)
                 dx.saPassword.UnionWith(pwd);
+            // the files made are opened again with their own password (Convert2Any's combining converts its encrypted temp files into CombineFile)
+            if (saveSettings is ITaskProc.CPDFSaveSettings ps && !ps.sDstPassword.IsNullOrEmpty())
+                dx.saPassword.Add(ps.sDstPassword);
 
             var helpers = GetHelpers(srcf, dstf, ini.GetIntList(TaskInvoker.IniSection_General, "DisabledHelpers"));
             if (helpers.Count == 0)

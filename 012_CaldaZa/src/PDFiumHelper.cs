@@ -344,7 +344,7 @@ public static RC OpenFileViaStream(
 		//229	2016-10-19
 		if(eType==typeof(InvalidPasswordException))
 		{
-			return RC.WrongPassword;
+			return RC.EncriptedFile;
 		}
 		if(eType==typeof(BadFormatException))
 		{

@@ -268,6 +268,8 @@ namespace Patagames.Pdf.Net
                 var fw = new Native.FileWrite { version = 1, WriteBlock = Marshal.GetFunctionPointerForDelegate(write) };
                 uint nativeFlags = (uint)flags & 3;
                 if (nativeFlags == 0) nativeFlags = 2;
+                // a loaded encrypted file keeps its old security in PDFium's output, which PdfSave cannot open: PdfSave sets the new one
+                if (!string.IsNullOrEmpty(_userPassword) || !string.IsNullOrEmpty(_ownerPassword)) nativeFlags = 3;
                 if (!Native.FPDF_SaveWithVersion(Handle, ref fw, nativeFlags, version))
                     throw new IOException("PDFium could not save the document");
                 GC.KeepAlive(write);

@@ -218,5 +218,24 @@ namespace TaskLauncher.Tests
 			var result = ConvertToPdf(MakePdf("doc.pdf", Color.Red));
 			Assert.Equal("doc_converted.pdf", Path.GetFileName(result.GetString("Result", "F_0")));
 		}
+
+		/// <summary> Convert2Any's "combine into one file" with an output password: each input is made in a temp folder with DstPwd, then appended to CombineFile (it failed with WrongPassword). </summary>
+		[Fact]
+		public void Convert_CombinesWithPassword()
+		{
+			tp.dstPwd = "pw";
+			foreach (var n in new[] { "a", "b" })
+			{
+				tp.S_Pdf.MultipageType = MultipageType.CombineToSinglePage;
+				tp.S_Pdf.CombineFile = null;
+				RC rc = tp.ConvertFile(new FileSource(MakePdf(n + ".pdf", Color.Red, Color.Blue)), Path.Combine(dir, "tmp"), FileType.Pdf, out IniFile result);
+				Assert.True(rc == RC.Success, result.ToString());
+				tp.S_Pdf.MultipageType = MultipageType.CombineToMultipage;
+				tp.S_Pdf.CombineFile = "all.pdf";
+				ConvertToPdf(result.GetString("Result", "F_0"));
+			}
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, "out", "all.pdf"), new UglyToad.PdfPig.ParsingOptions { Password = "pw" }))
+				Assert.Equal(4, doc.NumberOfPages);
+		}
 	}
 }
