@@ -181,9 +181,9 @@ namespace TaskLauncher
                 var q = (IniFile)ini.Clone();
                 q.SetString(Tags.Ini.Query, Tags.Ini.Filepath, filepath);
                 q.SetString(Tags.Ini.Query, "PageRange", saveSettings.sPageRange);
-                string details = null;
-                if (this.tlc.Fiwr.GetNotEmptyPages(q, ref details) == RC.Success && !q.GetString(Tags.Ini.Result, "PageRange").IsNullOrEmpty())
-                    saveSettings.sPageRange = q.GetString(Tags.Ini.Result, "PageRange");
+                string details = null, notEmpty = this.tlc.Fiwr.GetNotEmptyPages(q, ref details) == RC.Success ? q.GetString(Tags.Ini.Result, "PageRange") : null;
+                if (!notEmpty.IsNullOrEmpty())
+                    saveSettings.sPageRange = notEmpty;
             }
 
             var dx = new ITaskProc.Convert_DataExchange
@@ -357,9 +357,10 @@ namespace TaskLauncher
                 // PNG, JPEG, BMP and GIF hold one page: one file per page unless the request says otherwise.
                 // the client's CombineToSinglePage (each input to one file of its own, combined afterwards) is the engine's AsIs,
                 // its MultipageTIFF2JPG (2Img's TIFF "split into single pages") the engine's Split
+                int multipageType = ini.GetInt(section, "MultipageType");
                 if (ini.EntryExists(section, "MultipageType"))
-                    ms.nMultipageMode = ini.GetInt(section, "MultipageType") == (int)MultipageType.CombineToSinglePage ? ITaskProc.EMultipageMode.AsIs
-                        : ini.GetInt(section, "MultipageType") == (int)MultipageType.MultipageTIFF2JPG ? ITaskProc.EMultipageMode.Split : (ITaskProc.EMultipageMode)ini.GetInt(section, "MultipageType");
+                    ms.nMultipageMode = multipageType == (int)MultipageType.CombineToSinglePage ? ITaskProc.EMultipageMode.AsIs
+                        : multipageType == (int)MultipageType.MultipageTIFF2JPG ? ITaskProc.EMultipageMode.Split : (ITaskProc.EMultipageMode)multipageType;
                 else if (dstf == FileType.Png || dstf == FileType.Jpeg || dstf == FileType.Bmp || dstf == FileType.Gif)
                     ms.nMultipageMode = ITaskProc.EMultipageMode.Split;
                 ms.splitStep = ini.GetInt(section, "SplitStep", ms.splitStep);
