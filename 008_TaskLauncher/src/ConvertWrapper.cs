@@ -188,7 +188,7 @@ namespace TaskLauncher
 
             var dx = new ITaskProc.Convert_DataExchange
             {
-                sFile = filepath,
+                sFile = this.tlc.AliasedFile(filepath),
                 jobIniFile = ini,
                 SaveSettings = saveSettings,
                 EditOperationsList = GetEditOperations(ini),
@@ -301,6 +301,9 @@ namespace TaskLauncher
                     OCRLanguages = new HashSet<OCRLanguage>(languages.Select(l => (OCRLanguage)l)),
                 };
                 ox.mw.srcFilepath = f.m_sFileName;
+                // the PDF made is already protected with the output password (the OCR pass keeps its security)
+                if (ss is ITaskProc.CPDFSaveSettings ps && !ps.sDstPassword.IsNullOrEmpty())
+                    ox.saPassword.Add(ps.sDstPassword);
                 this.tlc.log.ClearTPHelperLog();
                 RC rc = this.tlc.tpImpl.OCRFile(ref ox);
                 this.tlc.log.TryAppendFromTPHelperLog_IfVerbose(rc, false);

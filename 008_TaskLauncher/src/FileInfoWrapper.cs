@@ -28,7 +28,7 @@ namespace TaskLauncher
             var filepath = ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath);
             var dx = new ITaskProc.GetInfo_DataExchange
             {
-                sFile = filepath,
+                sFile = this.tlc.AliasedFile(filepath),
                 jobIniFile = ini,
                 nMode = mode,
                 sPageRange = ini.GetString(Tags.Ini.Query, "PageRange", "all"),

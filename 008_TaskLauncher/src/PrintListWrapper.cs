@@ -516,6 +516,8 @@ namespace TaskLauncher {
 
           case "ScaleMode":
             printSettings.nScaleMode = (ITaskProc.EScaleMode)ini.GetInt(section, entry);
+            // the engine lays out a booklet (bound on the left, the binding's default) only in booklet mode
+            printSettings.bBookletMode = printSettings.nScaleMode == ITaskProc.EScaleMode.Booklet;
             break;
 
           case "ZoomLevel":

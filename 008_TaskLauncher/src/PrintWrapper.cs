@@ -64,7 +64,7 @@ namespace TaskLauncher
             }
             var dx = new ITaskProc.Print_DataExchange
             {
-                sFile = filepath,
+                sFile = tlc.AliasedFile(filepath),
                 jobIniFile = ini,
                 PrintSettings = PrintListWrapper.AddItemPrintSettingsFromIni(ini, Printer.IniSection_Print),
             };

@@ -68,6 +68,7 @@ namespace TaskLauncher
             var timeout = ini.GetFloat(TaskInvoker.IniSection_General, "Timeout", 0, 1);
             if (timeout > 0)
                 gs.nTimeoutInMilliseconds = (int)(timeout * 60 * 1000);
+            this.fileInfo.SetExtAliases(ini.GetStringList(Converter.IniSection_FileInfo, "FileExtAliases", null));
             this.tpImpl = EngineNG.Init(new CTaskProc(), gs);
             this.Cfw = new ConvertWrapper(this);
             this.Fiwr = new FileInfoWrapper(this);
@@ -171,6 +172,17 @@ namespace TaskLauncher
                 isFileTypeCorrect = this.fileInfo.GetFileType(filepath, ref byExt, false) == RC.Success && byExt == fileType;
             }
             return rc;
+        }
+
+        /// <summary> The file under the extension of its [FileInfo] FileExtAliases alias, for the helpers that go by the extension (a copy in the temp folder); else the file itself. </summary>
+        internal string AliasedFile(string filepath)
+        {
+            var ext = this.fileInfo.GetExtension(filepath);
+            if (ext == LongPath.GetExtension(filepath))
+                return filepath;
+            var copy = LongPath.Combine(FSExtensions.GetUniqueFolder(this.tempFolderPath, "alias_"), LongPath.GetFileNameWithoutExtension(filepath) + ext);
+            File.Copy(filepath, copy);
+            return copy;
         }
 
         /// <summary>

@@ -904,7 +904,7 @@ namespace CaldaZa
             try
             {
                 pagesList2OCR = new List<CTempPageFilesCeeper>();
-                var srcDoc = OpenFile(srcFile);
+                var srcDoc = OpenFile(srcFile, dataExchange.saPassword);
                 InfoLog("PDFFile opened");
                 List<int> pagesList = Common.GetPagesListFromRanges(
                     srcDoc.Pages.Count(),
@@ -1414,7 +1414,7 @@ namespace CaldaZa
                 }
                 // The source is opened a second time, so the transparent-text edits made for
                 // rendering in PDF2OCR are not in the merged output.
-                using (var doc = OpenFile(dataExchange.sFile))
+                using (var doc = OpenFile(dataExchange.sFile, dataExchange.saPassword))
                 {
                     rc = PDFplusOCR(doc, tempFileWithExt, pagesList2OCR, GetSaveFlags(dataExchange.SaveSettings));
                     if (rc != RC.cSUCCESS)

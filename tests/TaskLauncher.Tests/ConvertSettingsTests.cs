@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -217,6 +218,28 @@ namespace TaskLauncher.Tests
 			tp.LoadConvertSetting(cfg, "Convert");
 			var result = ConvertToPdf(MakePdf("doc.pdf", Color.Red));
 			Assert.Equal("doc_converted.pdf", Path.GetFileName(result.GetString("Result", "F_0")));
+		}
+
+		/// <summary> [FileInfo] FileExtAliases ("dat=csv" of the Convert dialogs): the file converts as the aliased type and keeps its name. </summary>
+		[Fact]
+		public void Convert_FileExtAliasReadsTheFileAsThatType()
+		{
+			var dat = Path.Combine(dir, "data.dat");
+			File.WriteAllText(dat, "Name;Qty\r\nBolt;12\r\nNut;40\r\n");
+			var fileInfo = new IniFile();
+			fileInfo.SetStringList("FileInfo", "FileExtAliases", new List<string> { "dat=csv" });
+			tp.LoadFileInfoSetting(fileInfo, "FileInfo", null);
+			RC rc = tp.ConvertFile(new FileSource(dat), Path.Combine(dir, "out"), FileType.XlsX, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			var xlsx = result.GetString("Result", "F_0");
+			Assert.Equal("data.xlsx", Path.GetFileName(xlsx));
+			using (var zip = ZipFile.OpenRead(xlsx))
+			{
+				var xml = string.Concat(zip.Entries.Where(e => e.FullName.StartsWith("xl/")).Select(e => new StreamReader(e.Open()).ReadToEnd()));
+				// the CSV helper splits the columns (read as text, "Bolt;12" stays one cell)
+				Assert.Contains(">Bolt<", xml);
+				Assert.Contains("<v>40</v>", xml);
+			}
 		}
 
 		/// <summary> Convert2Any's "combine into one file" with an output password: each input is made in a temp folder with DstPwd, then appended to CombineFile (it failed with WrongPassword). </summary>

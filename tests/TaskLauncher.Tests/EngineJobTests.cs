@@ -52,9 +52,9 @@ namespace TaskLauncher.Tests
 			return path;
 		}
 
-		static string PageText(string pdf, int page = 1)
+		static string PageText(string pdf, int page = 1, string password = null)
 		{
-			using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf, new UglyToad.PdfPig.ParsingOptions { Password = password }))
 				return string.Join(" ", doc.GetPage(page).GetWords().Select(w => w.Text));
 		}
 
@@ -132,15 +132,18 @@ namespace TaskLauncher.Tests
 			Assert.Equal(new[] { 1, 2 }, sizes.Select(s => s.Item1));
 		}
 
+		/// <summary> A searchable PDF with an output password: the OCR pass opens the protected PDF the first step made, and keeps its protection. </summary>
 		[Fact]
-		public void Convert_OcrGivesTheScansWords()
+		public void Convert_OcrWithPasswordGivesTheScansWords()
 		{
 			var scan = MakeScan("scan.png", "INVOICE NUMBER 4711");
 			tp.useOCR = true;
 			tp.S_Pdf.Ocr = true;
+			tp.dstPwd = "secret";
 			RC rc = tp.ConvertFile(new FileSource(scan), Path.Combine(dir, "ocr"), FileType.Pdf, out IniFile result);
 			Assert.True(rc == RC.Success, result.ToString());
-			var text = PageText(result.GetString("Result", "F_0"));
+			Assert.ThrowsAny<Exception>(() => PageText(result.GetString("Result", "F_0")));
+			var text = PageText(result.GetString("Result", "F_0"), 1, "secret");
 			Assert.Contains("INVOICE", text);
 			Assert.Contains("4711", text);
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -13,6 +14,23 @@ namespace Utils
 	{
 		const int HeaderSize = 1024;
 
+		/// <summary>Extensions (without the dot) read as another one: [FileInfo] FileExtAliases.</summary>
+		readonly Dictionary<string, string> extAliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+		/// <summary>Takes the aliases of [FileInfo] FileExtAliases, one "ext=ext" a line ("prn=pdf").</summary>
+		public void SetExtAliases(IEnumerable<string> lines)
+		{
+			foreach (var pair in (lines ?? Enumerable.Empty<string>()).Select(l => l.Split('=')).Where(p => p.Length == 2))
+				extAliases[pair[0].Trim().TrimStart('.')] = pair[1].Trim().TrimStart('.');
+		}
+
+		/// <summary>Extension (with its dot) the file is read as: its alias, else its own.</summary>
+		public string GetExtension(string filepath)
+		{
+			string ext = LongPath.GetExtension(filepath);
+			return ext != null && extAliases.TryGetValue(ext.TrimStart('.'), out string alias) ? "." + alias : ext;
+		}
+
 		/// <summary>
 		/// Type of the file. byContent: from the signature, the extension deciding between the
 		/// formats of one container (ZIP: docx, odt, epub ...; OLE: doc, xls, msg ...) and for
@@ -26,7 +44,7 @@ namespace Utils
 			if (string.IsNullOrEmpty(filepath))
 				return RC.FileNotFound;
 
-			FileTypeExtensions.TryGetFileTypeByExtension(LongPath.GetExtension(filepath), out FileType byExt);
+			FileTypeExtensions.TryGetFileTypeByExtension(GetExtension(filepath), out FileType byExt);
 			if (byContent)
 			{
 				byte[] header;
