@@ -4,6 +4,7 @@ using Utils.Localization;
 
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -112,7 +113,7 @@ namespace HotFolders.Action {
 			ProtocolType_cbx.Items.Add( new ComboBoxItem() { Content = "FTPS - FTP with TLS/SSL".T(), Tag = 2 } );
 			ProtocolType_cbx.Items.Add( new ComboBoxItem() { Content = "SFTP - SSH File Transfer Protocol".T(), Tag = 3 } );
 
-			foreach( ExistingFileMode m in Enum.GetValues( typeof( ExistingFileMode ) ) ) {
+			foreach( ExistingFileMode m in Enum.GetValues( typeof( ExistingFileMode ) ).Cast<ExistingFileMode>().Distinct() ) {
 				_ = ExistingFileMode_cbx.Items.Add( new ComboBoxItem() { Content = LocalizedEnums.GetNameOf_ExistingFileMode( m ), Tag = m } );
 			}
 

@@ -521,8 +521,12 @@ namespace TaskLauncher
             // Ghostscript's PageList takes ascending pages only: the range ("2-last", "3,1", "1;3") as its sorted runs
             if (pageRange != "all" && PageRangeWrapper.ToCompactForm(pageRange, this.tlc.Fiwr.FastGetPagesCount(ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath)), out var compact))
                 pageRange = compact;
+            bool jpeg = ext == ".jpg" || ext == ".jpeg";
+            // a JPEG holds one image: the first page of the range, as the engine's CMYK renderer takes it
+            if (jpeg)
+                pageRange = pageRange == "all" ? "1" : pageRange.Split(',', '-')[0];
             var icc = ini.GetString(Tags.Ini.Query, "IccProfile");
-            var args = $"-dNOPAUSE -dBATCH -dSAFER -sDEVICE={(ext == ".jpg" || ext == ".jpeg" ? "jpegcmyk" : "tiff32nc")} -r{ini.GetInt(Tags.Ini.Query, "Resolution", 300)}"
+            var args = $"-dNOPAUSE -dBATCH -dSAFER -sDEVICE={(jpeg ? "jpegcmyk" : "tiff32nc")} -r{ini.GetInt(Tags.Ini.Query, "Resolution", 300)}"
                 + (pageRange == "all" ? "" : $" -sPageList={pageRange}") + (icc.IsNullOrEmpty() ? "" : $" -sOutputICCProfile=\"{icc}\"")
                 + $" -sOutputFile=\"{outFilepath}\" \"{ini.GetString(Tags.Ini.Query, Tags.Ini.Filepath)}\"";
             LongPath.GetDirectoryName(outFilepath).CreateFolder();

@@ -60,7 +60,8 @@ namespace TaskLauncher
                 nTraversalMode = ftp.recurseSubFolders ? ITaskProc.ETraversalMode.MatchFilesDeep : ITaskProc.ETraversalMode.NonRecursive,
                 sOutFolder = outFolder,
                 nTransferMethod = ITaskProc.ETransferMethod.Copy,
-                nOverwriteExistingFile = ToEngine(ftp.existingFileMode),
+                // into a fresh folder: a file two masks match lands once (a unique name made a second copy that is not on the server)
+                nOverwriteExistingFile = ITaskProc.ExistingFileActions.Overwrite,
             }).ToList();
         }
 

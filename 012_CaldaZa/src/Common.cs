@@ -265,7 +265,8 @@ namespace CaldaZa
             }
             if (bSkipRepeatedPages)
                 indexes = indexes.Distinct().ToList();
-            return indexes;
+            // a range wholly past the last page takes no page (callers take an empty range as all pages)
+            return indexes.Count > 0 || nTotalPages == 0 ? indexes : null;
         }
 
         /// <summary>

@@ -392,7 +392,7 @@ namespace CaldaZa
                             //не создает ThirdDir, выбрасывает Exception и затем выгружает файлы в папку 
                             //FirstDir/SecondDir вместо FirstDir/SecondDir/ThirdDir
                             string[] splitedDirs = item.sDirOnServer.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                            string currentDir = null;
+                            string currentDir = item.sDirOnServer.StartsWith("/") ? "/" : null;
                             for (int i = 0; i < splitedDirs.Length; i++)
                             {
                                 if (i > 0)

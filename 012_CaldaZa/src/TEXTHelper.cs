@@ -755,10 +755,10 @@ namespace CaldaZa
                 switch (a.GetType().Name)
                 {
                     case "CTextOnPageWatermark":
-                        // The watermark text goes before the body, followed by a blank line. Only
+                        // The watermark text (its macros expanded) goes before the body, followed by a blank line. Only
                         // the last operation's result is returned, so an unknown operation placed
                         // last fails the whole conversion.
-                        sBuff = ((ITaskProc.CTextOnPageWatermark)a).sTemplate + "\n\n" + sBuff;
+                        sBuff = dataExchange.mw.Expand(((ITaskProc.CTextOnPageWatermark)a).sTemplate) + "\n\n" + sBuff;
                         new_rc = Utils.RC.Success;
                         break;
                     default:

@@ -419,17 +419,19 @@ namespace HotFolders.Action
                     if (PageRangeWrapper.InRange(ref pages, ++pages_passed_page_range_cnt) == false) continue;
                     pages_passed_all_cnt++;
 
-                    // wa: check portrait & landscape
-                    if (
+                    // wa: check portrait & landscape ("different": the page equals the size neither way)
+                    bool different = d_bps.condition == FuzzyComparison.Condition.Different;
+                    var condition = different ? FuzzyComparison.Condition.EqualTo : d_bps.condition;
+                    if ((
                             (
-                                FuzzyComparison.ConditionIsTrue(d_bps.condition, ps.Item2, paperWidth , tolerance) &&
-                                FuzzyComparison.ConditionIsTrue(d_bps.condition, ps.Item3, paperHeight, tolerance)
+                                FuzzyComparison.ConditionIsTrue(condition, ps.Item2, paperWidth , tolerance) &&
+                                FuzzyComparison.ConditionIsTrue(condition, ps.Item3, paperHeight, tolerance)
                             ) ||
                             (
-                                FuzzyComparison.ConditionIsTrue(d_bps.condition, ps.Item3, paperWidth , tolerance) &&
-                                FuzzyComparison.ConditionIsTrue(d_bps.condition, ps.Item2, paperHeight, tolerance)
+                                FuzzyComparison.ConditionIsTrue(condition, ps.Item3, paperWidth , tolerance) &&
+                                FuzzyComparison.ConditionIsTrue(condition, ps.Item2, paperHeight, tolerance)
                             )
-                       )
+                       ) != different)
                     {
                         if (is_inputPages) AddPageToRange(ref tpc_GetFileInfo, ref matched_count, ps);
                     }

@@ -40,7 +40,7 @@ namespace HotFolders.Action
                 filterMode   = (Data.FilterMode)ini.GetInt("Settings", "FilterMode", (int)Data.FilterMode.ProcessOnlyDocuments);
                 sizeMode     = (SizeMode  )ini.GetInt("Settings", "SizeMode"  , (int)SizeMode.Size);
                 orientation  = (PageOrientation)ini.GetInt("Settings", "PageOrientation", (int)PageOrientation.Portrait   );
-                condition    = (FuzzyComparison.Condition)ini.GetInt("Settings", "Condition"  , (int)FuzzyComparison.Condition.EQUAL    );
+                condition    = (FuzzyComparison.Condition)ini.GetInt("Settings", "Condition"  , (int)FuzzyComparison.Condition.EqualTo  );
                 paperFormat  = (Paper.Format)ini.GetInt("Settings", "PaperFormat", (int)Paper.Format.A4);
                 paperUnit    = (Measurement.Unit)ini.GetInt("Settings", "Units", (int)Measurement.Unit.MM);
                 // The DPI only matters when sizes are stored in pixels; it is used to convert them

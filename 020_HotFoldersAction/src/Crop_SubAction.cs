@@ -418,14 +418,22 @@ namespace HotFolders.Action
 						// index is one-based, so it is incremented before the range test.
 						if (!PageRangeWrapper.InRange(ref pageRange, ++index))
 							continue;
-                        bool cond = data.condition.ConditionIsTrue(p.Item2, w, tolerance)
-                              && data.condition.ConditionIsTrue(p.Item3, h, tolerance);
+                        bool different = data.condition == FuzzyComparison.Condition.Different;
+                        var condition = different ? FuzzyComparison.Condition.EqualTo : data.condition;
+                        bool cond = condition.ConditionIsTrue(p.Item2, w, tolerance)
+                              && condition.ConditionIsTrue(p.Item3, h, tolerance);
 
                         // cond_r tests the page as landscape against a portrait target, or the
                         // reverse. This applies only when orientation is considered.
                         bool cond_r = (data.considerPageOrientation
-                             && data.condition.ConditionIsTrue(p.Item2, h, tolerance)
-                              && data.condition.ConditionIsTrue(p.Item3, w, tolerance));
+                             && condition.ConditionIsTrue(p.Item2, h, tolerance)
+                              && condition.ConditionIsTrue(p.Item3, w, tolerance));
+                        // "different": a page equal to the size neither way, cropped as it stands
+                        if (different)
+                        {
+                            cond = !cond && !cond_r;
+                            cond_r = false;
+                        }
 
                         // On a near-square page both orientations can match. The one whose aspect
                         // ratio is closer wins. For example, a page of 600x610 against a target of

@@ -206,7 +206,7 @@ namespace HotFolders.Action
             PageRange_edt.Text = (load.pageRange == "all") ? "" : load.pageRange;
 
             PagesCondition_cbx.IsChecked = ini.GetBool("Settings", "EnableCondition", false);
-            Condition_cbx.SelectedValue = (FuzzyComparison.Condition)ini.GetInt("Settings", "Condition", (int)FuzzyComparison.Condition.Equal);
+            Condition_cbx.SelectedValue = (FuzzyComparison.Condition)ini.GetInt("Settings", "Condition", (int)FuzzyComparison.Condition.EqualTo);
 
             decimal paperDpi = ini.GetFloat("Settings", "Dpi", 96m);
             Condition_PaperDpi_spn.Value = paperDpi;

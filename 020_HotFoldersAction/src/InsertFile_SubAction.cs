@@ -355,6 +355,8 @@ namespace HotFolders.Action
 					tpc.S_Pdf.CombineFile = LongPath.GetFileName(srcFile);
 					tpc.S_Pdf.MultipageType = MultipageType.AppendToSpecifiedPage;
 					tpc.S_Pdf.InsertTo = d.insertIdx;
+					// the pages of the inserted file (the settings' "Page range")
+					tpc.pageRange = d.data.pageRange;
 
 					if(tpc.S_Pdf.InsertTo == -1)
 						rdata.log.Info($"Try append file \"{LongPath.GetFileName(d.data.filepath)}\"");

@@ -52,8 +52,7 @@ namespace TaskProcessor.Communicator
 			io.SetEn("FitMode", this.fitMode);
 			io.Set("Size", this.width);
 			io.Set("Size", this.height, 1);
-			if (this.units != Measurement.Unit.Pixel && this.units != Measurement.Unit.Percent)
-				io.Set("Dpi", this.dpi);
+			io.Set("Dpi", this.dpi);
 			io.Set("PageRange", this.pageRange);
 			io.Set("FillColor", this.fillColor);
 			io.SetEn("FitAlign", this.fitAlign);

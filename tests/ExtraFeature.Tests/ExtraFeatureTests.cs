@@ -134,14 +134,15 @@ namespace ExtraFeature.Tests
 			Assert.Equal(new[] { "Invoice1,more", "Invoice2,end" }, parts);
 		}
 
+		/// <summary> The next action takes the renamed file; the user's own -options come before RunCustomApplication's ini:. </summary>
 		[Fact]
 		public void CountNumberOfCopies_RenamesFile()
 		{
 			var pdf = MakePdf("doc-copies=10x2.pdf", "one");
-			Assert.Equal(RC.Success, Run(pdf, "-action countnumberofcopies"));
+			Assert.Equal(RC.Success, Run(pdf, "-action countnumberofcopies -action addemptypage -options debug:1"));
 			Assert.False(File.Exists(pdf));
 			Assert.Equal(Path.Combine(dir, "doc-copies=5.pdf"), Result.GetString("Result", "Filepath"));
-			Assert.True(File.Exists(Path.Combine(dir, "doc-copies=5.pdf")));
+			Assert.Equal(new[] { "one", "" }, PageTexts(Path.Combine(dir, "doc-copies=5.pdf")));
 		}
 
 		[Fact]
@@ -201,6 +202,10 @@ namespace ExtraFeature.Tests
 			for (int ifd = BitConverter.ToInt32(b, 4); ifd != 0; ifd = BitConverter.ToInt32(b, ifd + 2 + 12 * BitConverter.ToUInt16(b, ifd)))
 				pages++;
 			Assert.Equal(2, pages);
+			// a JPEG holds the range's first page only (three JPEG streams went into one file)
+			Assert.Equal(RC.Success, Run(MakePdf("doc.pdf", "one", "two", "three"), "-action pdf2cmyk to:jpeg ghostscript:1 res:72 pages:2-last"));
+			var jpeg = File.ReadAllBytes(Result.GetString("Result", "Filepath"));
+			Assert.Equal(1, Enumerable.Range(0, jpeg.Length - 2).Count(i => jpeg[i] == 0xFF && jpeg[i + 1] == 0xD8 && jpeg[i + 2] == 0xFF));
 		}
 
 		/// <summary> The log's footer holds the time the run ended, not the time it started. </summary>

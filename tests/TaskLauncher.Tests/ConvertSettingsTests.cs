@@ -41,6 +41,15 @@ namespace TaskLauncher.Tests
 			Assert.Equal("five of 5-3.png", Path.GetFileName(result.GetString("Result", "F_1")));
 		}
 
+		/// <summary> A page range wholly past the last page is an error (the whole document came out). </summary>
+		[Fact]
+		public void Convert_RangePastTheEndFails()
+		{
+			tp.pageRange = "5";
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("three.pdf", Color.Red, Color.Red, Color.Red)), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.Equal(RC.IllegalPageRange, rc);
+		}
+
 		/// <summary> A page range of a text file, as the Filter by file contents sends the pages with its text: only those pages. </summary>
 		[Fact]
 		public void Convert_TextKeepsPageRange()

@@ -23,6 +23,18 @@ namespace TaskLauncher.Tests
 			}
 		}
 
+		/// <summary> A text watermark on a text file kept as text (Watermark's "keep the format"): its macros are expanded (they came out as written). </summary>
+		[Fact]
+		public void Convert_TextWatermarkOnTextFile()
+		{
+			var txt = Path.Combine(dir, "note.txt");
+			File.WriteAllText(txt, "body");
+			new Tp_TextWatermark { template = "from {*SrcFileName}", pageRange = "all" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(txt), Path.Combine(dir, "out"), FileType.SCRIPT_Common_File, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			Assert.StartsWith("from note", File.ReadAllText(result.GetString("Result", "F_0")));
+		}
+
 		[Fact]
 		public void Convert_CropsMargins()
 		{
@@ -40,13 +52,15 @@ namespace TaskLauncher.Tests
 			Assert.Equal(new[] { (160.0, 240.0) }, ConvertPdf(MakePdf("margins.pdf", Color.Red)));
 		}
 
+		/// <summary> By percent, and in pixels at the dialog's resolution (its Dpi was not sent for pixels). </summary>
 		[Fact]
 		public void Convert_ResizesPages()
 		{
-			var pdf = MakePdf("resize.pdf", Color.Red);
-			new Tp_Scale { units = Measurement.Unit.Percent, width = 50, height = 50 }.Set(tp.EditOperSettings, "EditOper_100_PageResize");
-			var size = ConvertPdf(pdf)[0];
-			Assert.Equal((100.0, 150.0), (System.Math.Round(size.w), System.Math.Round(size.h)));
+			var pdf = MakePdf("resize.pdf", Color.Red, Color.Red);
+			new Tp_Scale { units = Measurement.Unit.Percent, width = 50, height = 50, pageRange = "1" }.Set(tp.EditOperSettings, "EditOper_100_PageResize");
+			new Tp_Scale { units = Measurement.Unit.Pixel, width = 600, height = 800, dpi = 100, pageRange = "2" }.Set(tp.EditOperSettings, "EditOper_101_PageResize");
+			var sizes = ConvertPdf(pdf);
+			Assert.Equal(new[] { (100.0, 150.0), (432.0, 576.0) }, System.Linq.Enumerable.Select(sizes, s => (System.Math.Round(s.w), System.Math.Round(s.h))));
 		}
 
 		/// <summary> Edit's Resize with "Keep aspect ratio" off (fit mode -1) stretches the page's content to the size (it kept the content's size). </summary>

@@ -254,17 +254,15 @@ namespace TaskLauncher.Tests
 			return path;
 		}
 
+		/// <summary> Into new subfolders of the start folder (FTP made them under the login folder too). </summary>
 		void Upload(Tp_FtpSettings.ProtocolType type, int port)
 		{
 			var name = $"up_{Guid.NewGuid():N}.txt";
-			var upload = Path.Combine(Home, "upload");
-			var files = new List<FtpFileSource> { new FtpFileSource { filepath = MakeTextFile(name, "uploaded " + type), subfolder = "" } };
-			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = upload, sslMode = SslMode.None };
-			RC rc = tp.UploadFilesToFtp(ftp, ref files);
-			Assert.Equal(RC.Success, rc);
-			var uploaded = Path.Combine(upload, name);
-			Assert.True(File.Exists(uploaded), uploaded);
-			Assert.Equal("uploaded " + type, File.ReadAllText(uploaded));
+			var files = new List<FtpFileSource> { new FtpFileSource { filepath = MakeTextFile(name, "uploaded " + type), subfolder = "new/" + name } };
+			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.Combine(Home, "upload"), sslMode = SslMode.None };
+			Assert.Equal(RC.Success, tp.UploadFilesToFtp(ftp, ref files));
+			Assert.Equal("uploaded " + type, File.ReadAllText(Path.Combine(Home, "upload", "new", name, name)));
+			Assert.False(Directory.Exists(Path.Combine(Home, Home.TrimStart('/'))));
 		}
 
 		[Fact]
@@ -286,6 +284,9 @@ namespace TaskLauncher.Tests
 			var hello = files.SingleOrDefault(f => Path.GetFileName(f) == "hello.txt");
 			Assert.NotNull(hello);
 			Assert.Equal("Hello from the test server.\n", File.ReadAllText(hello));
+			// a start folder that is not there is an error (FTP gave no files and Success)
+			ftp.startFolder = Path.Combine(Home, "nosuch");
+			Assert.NotEqual(RC.Success, tp.GetFtpFiles(ftp, Path.Combine(dir, "none"), out _));
 		}
 
 		string MakeSourceFolder(params string[] files)
@@ -309,7 +310,7 @@ namespace TaskLauncher.Tests
 		{
 			var source = MakeSourceFolder("sub/deep.txt", "sub/other.pdf", "~$deep.txt");
 			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.GetFileName(source), sslMode = SslMode.None,
-				recurseSubFolders = true, deleteEmptySubfolders = true, includeMasks = new List<string> { "*.txt", "deep*" }, excludeMasks = new List<string> { "~$*.*" } };
+				recurseSubFolders = true, deleteEmptySubfolders = true, includeMasks = new List<string> { "*.txt", "deep*" }, excludeMasks = new List<string> { "~$*.*" }, existingFileMode = ExistingFileMode.AddUnique };
 			RC rc = tp.GetFtpFiles(ftp, Path.Combine(dir, "masked"), out var files);
 			var left = Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 			Directory.Delete(source, true);

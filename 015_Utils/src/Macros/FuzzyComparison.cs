@@ -20,9 +20,6 @@ namespace Utils
 			LT,
 			/// <summary>Number of conditions, not a condition.</summary>
 			Count,
-
-			EQUAL = EqualTo,
-			Equal = EqualTo,
 		}
 
 		/// <summary>

@@ -18,8 +18,9 @@ namespace BaseExtensionUtility
 			AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 
 			cmdLine = new CmdLineWrapper(args);
-			var optionsItem = ScriptItem.FromCmdLineItem(cmdLine.GetSwitch(options.Name));
-			if (optionsItem != null)
+			// each -options switch (RunCustomApplication adds its ini: to the user's arguments as one more)
+			ScriptItem optionsItem;
+			while ((optionsItem = ScriptItem.FromCmdLineItem(cmdLine.GetSwitch(options.Name))) != null)
 			{
 				if (!options.FromScriptItem(optionsItem, true, cmdLineWarning))
 					throw new CmdLineParameterException("Bad -" + options.Name + " parameters:\n" + cmdLineWarning);

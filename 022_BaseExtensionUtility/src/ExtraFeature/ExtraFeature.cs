@@ -78,8 +78,12 @@ namespace ExtraFeature
                 // becomes the exit code. Each action writes the Result INI itself, so the file
                 // holds the output of the last action that got far enough to write it.
                 foreach (var item in actions)
+                {
                     if ((rc_ = item.Run()) != Utils.RC.Success)
                         break;
+                    // the next action takes the document this one made (countnumberofcopies renames it)
+                    srcFilepath = Utils.IniFile.FromFile(options.Ini)?.GetString("Result", "Filepath", srcFilepath) ?? srcFilepath;
+                }
 
                 return rc_;
             }

@@ -47,8 +47,10 @@ namespace Rebex.Net
 
             internal Fs(FtpClient c) { _c = c; }
 
+            // a missing folder is an error, as on SFTP (FluentFTP lists it as empty)
             internal override List<RemoteEntry> List(string dir) =>
-                _c.GetListing(string.IsNullOrEmpty(dir) ? _c.GetWorkingDirectory() : dir)
+                (string.IsNullOrEmpty(dir) || _c.DirectoryExists(dir) ? _c.GetListing(string.IsNullOrEmpty(dir) ? _c.GetWorkingDirectory() : dir)
+                  : throw new System.IO.IOException("List of '" + dir + "' failed: no such folder"))
                   .Select(i => new RemoteEntry
                   {
                       Name = i.Name,
