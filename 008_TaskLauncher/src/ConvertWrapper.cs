@@ -169,7 +169,7 @@ namespace TaskLauncher
             if (dstf == FileType.SCRIPT_Common_File || dstf == FileType.SCRIPT_Common_Raster)
                 dstf = srcf;
 
-            var saveSettings = MakeSaveSettings(ini, dstf);
+            var saveSettings = MakeSaveSettings(ini, dstf, FilesInfo.IsRaster(srcf) ? filepath : null);
             if (saveSettings == null)
             {
                 errorDetails = $"Cannot convert to {Name(dstf)}";
@@ -194,6 +194,10 @@ namespace TaskLauncher
                 EditOperationsList = GetEditOperations(ini),
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
+            // a resize in pixels (2Img's "Resize output image") is the pixels of the image made: at its resolution
+            if (FilesInfo.IsRaster(dstf) && saveSettings is ITaskProc.CRasterSaveSettings raster)
+                foreach (var r in dx.EditOperationsList.OfType<ITaskProc.CPageResize>().Where(r => r.units == ITaskProc.EUnitMeasure.pixels))
+                    r.nResolution = raster.nResolution;
             // no template: the engine's own names
             dx.mw.outFileNameTemplate = ini.GetString(Tags.Ini.Query, "OutFileNameTemplate", ini.GetString(Converter.IniSection_Convert, "OutFileNameTemplate"));
             // {*SrcFilePages} is the source's page count (the helpers give none, or the count of the pages they write)
@@ -227,8 +231,10 @@ namespace TaskLauncher
                 errorDetails = $"No helper converts {Name(srcf)} to {Name(dstf)}";
                 return RC.FileFormatNotSupported;
             }
-            // into an existing TIFF: the GP helper inserts at InsertTo (PDFium's TIFF saver writes a file of its own)
-            if (dstf == FileType.Tiff && !combineFile.IsNullOrEmpty() && helpers.Remove(ITaskProc.EHelperID.GPHelper))
+            // into an existing TIFF: the GP helper inserts at InsertTo (PDFium's TIFF saver writes a file of its own);
+            // an image turned by an angle not a multiple of 90 (PDFium and GDI turn pages by right angles only): the GP helper turns it
+            if (((dstf == FileType.Tiff && !combineFile.IsNullOrEmpty()) || (FilesInfo.IsRaster(srcf) && dx.EditOperationsList.OfType<ITaskProc.CPageRotate>().Any(r => r.angle % 90 != 0)))
+                && helpers.Remove(ITaskProc.EHelperID.GPHelper))
                 helpers.Insert(0, ITaskProc.EHelperID.GPHelper);
 
             rc = TryHelpers(helpers, dx, helperID =>
@@ -325,8 +331,8 @@ namespace TaskLauncher
         /// <summary> The extension that names a file type in messages. </summary>
         string Name(FileType ft) => this.tlc.fileInfo.GetFileExtensionByType(ft, ft.ToString());
 
-        /// <summary> The engine's save settings of the target format; null when the engine makes no such files. </summary>
-        internal static ITaskProc.CSaveSettings MakeSaveSettings(IniFile ini, FileType dstf)
+        /// <summary> The engine's save settings of the target format (made of the image rasterSource); null when the engine makes no such files. </summary>
+        internal static ITaskProc.CSaveSettings MakeSaveSettings(IniFile ini, FileType dstf, string rasterSource = null)
         {
             ITaskProc.CSaveSettings ss;
             switch (dstf)
@@ -378,7 +384,17 @@ namespace TaskLauncher
             if (ss is ITaskProc.CRasterSaveSettings rs)
             {
                 var dpi = ini.GetInt(section, "HorResolution", -1);
-                // else the rasterization resolution of the 2Img settings
+                // else an image keeps its own (the helpers render its pages at 300 dpi), else the rasterization resolution of the 2Img settings
+                try
+                {
+                    if (dpi <= 0 && rasterSource != null)
+                        using (var img = System.Drawing.Image.FromFile(rasterSource))
+                            dpi = Common.DPItoValidValue((decimal)img.HorizontalResolution);
+                }
+                catch (Exception)
+                {
+                    // an image System.Drawing does not read
+                }
                 if (dpi <= 0)
                     dpi = ini.GetInt(TaskInvoker.IniSection_General, "RasterizationResolution", -1);
                 if (dpi > 0)

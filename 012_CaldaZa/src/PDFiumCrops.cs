@@ -26,16 +26,10 @@ namespace CaldaZa
 
 		static public RC			DoPageCanvasRectangle(ref PdfPage pdfiumPage, ITaskProc.CPageCanvasRectangle action, ITaskProc.CDataCallback cbData)
 		{
-			var dPageWidth = PDFiumCommon.GetPageWidth(pdfiumPage);
-			var dPageHeight = PDFiumCommon.GetPageHeight(pdfiumPage);
-			
-			// Rotation enum values 0..3 map to 0, 90, 180 and 270 degrees.
-			var rot = (int)pdfiumPage.Rotation * 90.0m;
-			var dRot = Common.Gradus2Radian(rot);
-			// Swaps width and height for 90 and 270 degree rotations, so the rectangle is measured
+			// PDFium's page size is the page as shown (its rotation counted): the rectangle is measured
 			// in the page's displayed orientation; e.g. a 612x792 page rotated 90 gives 792x612.
-			var dWidthRotated = (decimal)Math.Abs((double)dPageWidth * Math.Cos((double)dRot) + (double)dPageHeight * Math.Sin((double)dRot));
-			var dHeightRotated = (decimal)Math.Abs((double)dPageWidth * Math.Sin((double)dRot) + (double)dPageHeight * Math.Cos((double)dRot));
+			var dWidthRotated = PDFiumCommon.GetPageWidth(pdfiumPage);
+			var dHeightRotated = PDFiumCommon.GetPageHeight(pdfiumPage);
 						
 			
 			decimal l;
@@ -62,12 +56,25 @@ namespace CaldaZa
 				b = Units2PDF((decimal)action.rect.Bottom, action.units, 72);			
 			}
 
-			// The rectangle's top and bottom are measured from the top edge, while PDF boxes grow
-			// upward, so both are flipped against the rotated height.
-			Patagames.Pdf.Pdfium.FPDFPage_SetCropBox(pdfiumPage.Handle, (float)l, (float)(dHeightRotated - b), (float)rt, (float)(dHeightRotated - t));
+			// The rectangle's top and bottom are measured from the top edge of the page as shown, while
+			// PDF boxes grow upward in the page's own (unrotated) space from its box's corner: turned
+			// back by the page's rotation (clockwise) and moved to that corner.
+			float x0, y0, x1, y1;
+			if (!Patagames.Pdf.Pdfium.FPDFPage_GetCropBox(pdfiumPage.Handle, out x0, out y0, out x1, out y1))
+				Patagames.Pdf.Pdfium.FPDFPage_GetMediaBox(pdfiumPage.Handle, out x0, out y0, out x1, out y1);
+			decimal W = (decimal)(x1 - x0), H = (decimal)(y1 - y0);
+			decimal[] box;	// left, bottom, right, top
+			switch ((int)pdfiumPage.Rotation)
+			{
+				case 1: box = new[] { t, l, b, rt }; break;
+				case 2: box = new[] { W - rt, t, W - l, b }; break;
+				case 3: box = new[] { W - b, H - rt, W - t, H - l }; break;
+				default: box = new[] { l, H - b, rt, H - t }; break;
+			}
+			Patagames.Pdf.Pdfium.FPDFPage_SetCropBox(pdfiumPage.Handle, x0 + (float)box[0], y0 + (float)box[1], x0 + (float)box[2], y0 + (float)box[3]);
 			// Media box is set to the same rectangle so later output does not bring back the area
 			// outside the crop.
-			Patagames.Pdf.Pdfium.FPDFPage_SetMediaBox(pdfiumPage.Handle, (float)l, (float)(dHeightRotated - b), (float)rt, (float)(dHeightRotated - t));
+			Patagames.Pdf.Pdfium.FPDFPage_SetMediaBox(pdfiumPage.Handle, x0 + (float)box[0], y0 + (float)box[1], x0 + (float)box[2], y0 + (float)box[3]);
 			// Settings take effect only after the page is reloaded, which replaces the caller's
 			// page object.
 			PDFiumCommon.ReloadPageToApplyChanges(ref pdfiumPage);
@@ -78,13 +85,9 @@ namespace CaldaZa
 		
 		static public RC			DoPageCropMargins(ref PdfPage pdfiumPage, ITaskProc.CPageCropMargins action, ITaskProc.CDataCallback cbData)
 		{			
-			var dPageWidth = PDFiumCommon.GetPageWidth(pdfiumPage);
-			var dPageHeight = PDFiumCommon.GetPageHeight(pdfiumPage);
-			
-			var rot = (int)pdfiumPage.Rotation * 90.0m;
-			var dRot = Common.Gradus2Radian(rot);
-			var dWidthRotated = (decimal)Math.Abs((double)dPageWidth * Math.Cos((double)dRot) + (double)dPageHeight * Math.Sin((double)dRot));
-			var dHeightRotated = (decimal)Math.Abs((double)dPageWidth * Math.Sin((double)dRot) + (double)dPageHeight * Math.Cos((double)dRot));
+			// the page as shown (PDFium's page size counts its rotation)
+			var dWidthRotated = PDFiumCommon.GetPageWidth(pdfiumPage);
+			var dHeightRotated = PDFiumCommon.GetPageHeight(pdfiumPage);
 						
 			
 			decimal left;
@@ -116,6 +119,13 @@ namespace CaldaZa
 			if (!Patagames.Pdf.Pdfium.FPDFPage_GetCropBox(pdfiumPage.Handle, out curLeft, out curBottom, out curRight, out curTop))
 				Patagames.Pdf.Pdfium.FPDFPage_GetMediaBox(pdfiumPage.Handle, out curLeft, out curBottom, out curRight, out curTop);
 
+			// The margins of the page as shown are those of the sides of its own space it turns (clockwise) there.
+			switch ((int)pdfiumPage.Rotation)
+			{
+				case 1: (left, bottom, right, top) = (top, left, bottom, right); break;
+				case 2: (left, bottom, right, top) = (right, top, left, bottom); break;
+				case 3: (left, bottom, right, top) = (bottom, right, top, left); break;
+			}
 			// Left and bottom move inward by adding, right and top by subtracting; margins larger
 			// than the box produce an inverted rectangle.
 			Patagames.Pdf.Pdfium.FPDFPage_SetCropBox(pdfiumPage.Handle, curLeft        + (float)left, curBottom+(float)bottom, curRight        - (float)right, curTop        - (float)top);

@@ -782,7 +782,8 @@ private RC RenderPagesGP(PdfDocument pdfiumDoc, Convert_DataExchange dataExchang
 						{
 							dataExchange.saOutFilesList.Add(new CFileData(sTargetFile, 0, default(System.DateTime), dataExchange.mw.Clone()));
 
-							return RC.Success;
+							// this page's file is skipped: the next pages go on
+							continue;
 						}
 						gpcSS.SetString("Image", "OutFilepath", sTargetFile, 0);
 						gpcSS.SetBool("Image", "Append", false, 0);

@@ -808,7 +808,7 @@ namespace HotFolders.Action
 					// switched off and set to a step of 1 page.
 					if (S_Pdf.MultipageType.GetValueOrDefault() == Utils.MultipageType.SplittedMultipage && pdfSplit.mode >= Utils.SplitMode.ByKeyword)
 					{
-						S_Pdf.MultipageType = Utils.MultipageType.CombineToMultipage;
+						S_Pdf.MultipageType = Utils.MultipageType.AsIs;
 						S_Pdf.SplitMode = Utils.SplitMode.ByPageInterval;
 						List<string> outputPaths3 = null;
 						switch (pdfSplit.mode)
@@ -1296,6 +1296,8 @@ namespace HotFolders.Action
 				// for each part and restored in finally, so the main conversion still sees the
 				// user's range and the watermark text.
 				string oldPageRange = pageRange; string oldDemoVersionText = DemoVersionText;
+				// the parts bear the source's name: each gets a name of its own, whatever the existing-file mode
+				var oldExistingFileActions = existingFileActions; existingFileActions = Utils.ExistingFileMode.AddUnique;
 				// With the demo text cleared, the split parts carry no watermark. The watermark is
 				// then applied once, when the parts are converted again in ConvertFileToPDF.
 				DemoVersionText = null;
@@ -1321,6 +1323,7 @@ namespace HotFolders.Action
 				finally
 				{
 					pageRange = oldPageRange;
+					existingFileActions = oldExistingFileActions;
 					DemoVersionText = oldDemoVersionText;
 				}
 
@@ -1331,6 +1334,8 @@ namespace HotFolders.Action
 			{
 				splittedFiles = null;
 				string oldPageRange = pageRange; string oldDemoVersionText = DemoVersionText;
+				// the parts bear the source's name: each gets a name of its own, whatever the existing-file mode
+				var oldExistingFileActions = existingFileActions; existingFileActions = Utils.ExistingFileMode.AddUnique;
 				DemoVersionText = null;
 				try
 				{
@@ -1455,6 +1460,7 @@ namespace HotFolders.Action
 				finally
 				{
 					pageRange = oldPageRange;
+					existingFileActions = oldExistingFileActions;
 					DemoVersionText = oldDemoVersionText;
 				}
 
@@ -1465,6 +1471,8 @@ namespace HotFolders.Action
 			{
 				splittedFiles = null;
 				string oldPageRange = pageRange; string oldDemoVersionText = DemoVersionText;
+				// the parts bear the source's name: each gets a name of its own, whatever the existing-file mode
+				var oldExistingFileActions = existingFileActions; existingFileActions = Utils.ExistingFileMode.AddUnique;
 				DemoVersionText = null;
 				try
 				{
@@ -1518,6 +1526,7 @@ namespace HotFolders.Action
 				finally
 				{
 					pageRange = oldPageRange;
+					existingFileActions = oldExistingFileActions;
 					DemoVersionText = oldDemoVersionText;
 				}
 

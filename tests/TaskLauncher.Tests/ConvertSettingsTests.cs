@@ -41,6 +41,20 @@ namespace TaskLauncher.Tests
 			Assert.Equal("five of 5-3.png", Path.GetFileName(result.GetString("Result", "F_1")));
 		}
 
+		/// <summary> Pages to PNG with "skip existing files": a page whose file is there is skipped, the next ones are written (they were not). </summary>
+		[Fact]
+		public void Convert_SkipsExistingPageFilesOnly()
+		{
+			var outFolder = Path.Combine(dir, "png");
+			Directory.CreateDirectory(outFolder);
+			File.WriteAllText(Path.Combine(outFolder, "two-1.png"), "old");
+			tp.existingFileActions = ExistingFileMode.Skip;
+			RC rc = tp.ConvertFile(new FileSource(MakePdf("two.pdf", Color.Red, Color.Blue)), outFolder, FileType.Png, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			Assert.Equal("old", File.ReadAllText(Path.Combine(outFolder, "two-1.png")));
+			Assert.True(File.Exists(Path.Combine(outFolder, "two-2.png")));
+		}
+
 		/// <summary> A page range wholly past the last page is an error (the whole document came out). </summary>
 		[Fact]
 		public void Convert_RangePastTheEndFails()
@@ -146,6 +160,11 @@ namespace TaskLauncher.Tests
 			Assert.True(rc == RC.Success, result.ToString());
 			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
 				Assert.Equal(200, bmp.Width);
+			// its "Resize output image" in pixels makes that many pixels (they were taken at 300 dpi: 24 x 36)
+			new Tp_Scale { fitMode = FitMode.Stretch, width = 100, height = 150 }.Set(tp.EditOperSettings, "EditOper_100_PageResize");
+			Assert.Equal(RC.Success, tp.ConvertFile(new FileSource(MakePdf("small.pdf", Color.Red)), Path.Combine(dir, "resized"), FileType.Png, out result));
+			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.Equal((100, 150), (bmp.Width, bmp.Height));
 		}
 
 		/// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using TaskProcessor.Communicator;
@@ -35,6 +36,30 @@ namespace TaskLauncher.Tests
 			Assert.StartsWith("from note", File.ReadAllText(result.GetString("Result", "F_0")));
 		}
 
+		/// <summary> An image keeps its pixels through an edit (Watermark's "keep the format"; it was rendered at 300 dpi, 3 times as large), and turns by any angle. </summary>
+		[Fact]
+		public void Convert_ImageKeepsItsPixelsAndTurnsByAnyAngle()
+		{
+			var png = Path.Combine(dir, "scan.png");
+			using (var bmp = new Bitmap(400, 300))
+			{
+				bmp.SetResolution(100, 100);
+				using (var g = Graphics.FromImage(bmp)) g.Clear(Color.White);
+				bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			new Tp_TextWatermark { template = "X", pageRange = "all" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(png), Path.Combine(dir, "out"), FileType.SCRIPT_Common_Raster, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var img = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.Equal((400, 300), (img.Width, img.Height));
+			// turned by 30 degrees (Edit's Rotate of an image: it came out unturned): the bounds of the turned image
+			tp.EditOperSettings = new IniFile();
+			new Tp_RotatePages { angle = 30 }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.Rotate));
+			Assert.Equal(RC.Success, tp.ConvertFile(new FileSource(png), Path.Combine(dir, "turned"), FileType.SCRIPT_Common_Raster, out result));
+			using (var img = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.True(Math.Abs(img.Width - 496) <= 1 && Math.Abs(img.Height - 460) <= 1, $"{img.Width}x{img.Height}");
+		}
+
 		[Fact]
 		public void Convert_CropsMargins()
 		{
@@ -42,6 +67,16 @@ namespace TaskLauncher.Tests
 			new Tp_CropSizeto { marginsMode = true, left = 10, top = 20, right = 30, bottom = 40 }
 				.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, (ProcId)Tp_CropMarginsto.GlobalId));
 			Assert.Equal(new[] { (160.0, 240.0) }, ConvertPdf(pdf));
+		}
+
+		/// <summary> On a page turned by 90 degrees the margins and the rectangle are those of the page as shown (they were taken on the unturned page: 240 x 160, 50 x 100). </summary>
+		[Fact]
+		public void Convert_CropsTurnedPagesAsShown()
+		{
+			new Tp_RotatePages { angle = 90 }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.Rotate));
+			new Tp_CropSizeto { marginsMode = true, left = 10, top = 20, right = 30, bottom = 40, pageRange = "1" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(1, (ProcId)Tp_CropMarginsto.GlobalId));
+			new Tp_CropSizeto { left = 0, top = 0, width = 100, height = 50, pageRange = "2" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(2, (ProcId)Tp_CropSizeto.GlobalId));
+			Assert.Equal(new[] { (260.0, 140.0), (100.0, 50.0) }, System.Linq.Enumerable.Select(ConvertPdf(MakePdf("turned.pdf", Color.Red, Color.Red)), s => (System.Math.Round(s.w), System.Math.Round(s.h))));
 		}
 
 		/// <summary> Edit's crop dialog gives the right and bottom margins as width and height (they were dropped: 190 x 280). </summary>

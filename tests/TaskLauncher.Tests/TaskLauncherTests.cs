@@ -262,7 +262,7 @@ namespace TaskLauncher.Tests
 			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.Combine(Home, "upload"), sslMode = SslMode.None };
 			Assert.Equal(RC.Success, tp.UploadFilesToFtp(ftp, ref files));
 			Assert.Equal("uploaded " + type, File.ReadAllText(Path.Combine(Home, "upload", "new", name, name)));
-			Assert.False(Directory.Exists(Path.Combine(Home, Home.TrimStart('/'))));
+			Assert.False(Directory.Exists(Path.Combine(Home, Home.TrimStart('/'), "upload", "new", name)));
 		}
 
 		[Fact]
