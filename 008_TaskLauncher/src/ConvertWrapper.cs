@@ -194,6 +194,9 @@ namespace TaskLauncher
                 EditOperationsList = GetEditOperations(ini),
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
+            // [Convert] Grayscale (2Pdf's "Grayscale"): the pages in gray, rendered at the resolution of the file made
+            if (ini.GetBool(Converter.IniSection_Convert, "Grayscale") && saveSettings is ITaskProc.CRasterSaveSettings gray)
+                dx.EditOperationsList.Add(new ITaskProc.CPageGrayscale { sPageRange = "all", nResolution = gray.nResolution });
             // a resize in pixels (2Img's "Resize output image") is the pixels of the image made: at its resolution
             if (FilesInfo.IsRaster(dstf) && saveSettings is ITaskProc.CRasterSaveSettings raster)
                 foreach (var r in dx.EditOperationsList.OfType<ITaskProc.CPageResize>().Where(r => r.units == ITaskProc.EUnitMeasure.pixels))

@@ -516,8 +516,6 @@ namespace TaskLauncher {
 
           case "ScaleMode":
             printSettings.nScaleMode = (ITaskProc.EScaleMode)ini.GetInt(section, entry);
-            // the engine lays out a booklet (bound on the left, the binding's default) only in booklet mode
-            printSettings.bBookletMode = printSettings.nScaleMode == ITaskProc.EScaleMode.Booklet;
             break;
 
           case "ZoomLevel":
@@ -565,6 +563,8 @@ namespace TaskLauncher {
           pagesCollage.To_CPagesCollage(printSettings);
         }
       }
+      // the engine lays out a booklet (bound on the left, the binding's default) on the sheets of the collage in booklet mode
+      printSettings.bBookletMode = printSettings.nScaleMode == ITaskProc.EScaleMode.Booklet && Common.IsPagesCollageConfigured(printSettings);
 
       return printSettings;
     }

@@ -69,6 +69,10 @@ namespace TaskLauncher
                 PrintSettings = PrintListWrapper.AddItemPrintSettingsFromIni(ini, Printer.IniSection_Print),
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
+            // the passwords of Print's password list open a protected document
+            var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");
+            if (pwd != null)
+                dx.saPassword.UnionWith(pwd);
             dx.PrintSettings.printInWatermarks = tlc.Cfw.GetEditOperations(ini, true).OfType<ITaskProc.CPerPageWatermark>().ToList();
             if (string.IsNullOrEmpty(dx.PrintSettings.sPrinterName))
             {
@@ -87,6 +91,9 @@ namespace TaskLauncher
                 dx.helperID = helperID;
                 return tlc.tpImpl.PrintFile(ref dx);
             });
+            // a page range that takes none of the document's pages: the Print action's "missing print page range" (an error only when it asks)
+            if (rc == RC.ERR_PRINTING_NO_PAGES)
+                rc = RC.NoPagesInRange;
             if (rc == RC.Success)
             {
                 tlc.con.Ok($"Printed {dx.nPrintedPages} page(s)\n");
@@ -188,6 +195,7 @@ namespace TaskLauncher
             var job = (IniFile)ini.Clone();
             job.RemoveEntry(Tags.Ini.Query, "CoverPageTemplate");
             job.RemoveEntry(Printer.IniSection_Print, "PrintServicePagesOnly");
+            job.RemoveEntry(Printer.IniSection_Print, "PrintAttachments");   // the cover has none
             job.RemoveSection(Printer.IniSection_PrintPagesCollage);   // as the print list's additional pages: one page on the sheet
             job.RemoveEntry(TaskInvoker.IniSection_General, "PageRange");
             job.EnumSections("EditOper_")?.ForEach(job.RemoveSection);

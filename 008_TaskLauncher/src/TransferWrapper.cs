@@ -52,7 +52,10 @@ namespace TaskLauncher
         static List<ITaskProc.CFTPItem> DownloadItems(Tp_FtpSettings ftp, string outFolder)
         {
             var folder = Folder(ftp);
-            var masks = ftp.includeMasks.IsNullOrEmpty() ? new List<string> { "*" } : ftp.includeMasks;
+            // blank masks are left out, as a local hot folder's (a blank took every file, spaces failed the download)
+            var masks = ftp.includeMasks?.Where(m => !m.IsNullOrWhiteSpace()).Select(m => m.Trim()).ToList();
+            if (masks.IsNullOrEmpty())
+                masks = new List<string> { "*" };
             return masks.Select(m => new ITaskProc.CFTPItem
             {
                 sMaskToFindItems = folder + m,
@@ -353,8 +356,10 @@ namespace TaskLauncher
         /// <summary> "a@b; c@d" → addresses. </summary>
         static List<ITaskProc.CMailMSGAddress> Addresses(string list)
         {
+            // an address alone, or "Name <address>"
             return (list ?? "").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(a => a.Trim()).Where(a => a.Length > 0)
-                .Select(a => new ITaskProc.CMailMSGAddress { sEmail = a }).ToList();
+                .Select(a => (a, m: System.Text.RegularExpressions.Regex.Match(a, @"^(.*?)\s*<([^<>]+)>$")))
+                .Select(x => new ITaskProc.CMailMSGAddress { sEmail = x.m.Success ? x.m.Groups[2].Value : x.a, sPersonName = x.m.Success ? x.m.Groups[1].Value.Trim('"') : null }).ToList();
         }
 
         static void FillImap(ITaskProc.IMAP_DataExchange dx, Tp_IncomingEMailSettings ims, string token)

@@ -1447,8 +1447,11 @@ namespace CaldaZa
                             // The entries in PRNpagesList are one-based page numbers, so the
                             // source page index is n - 1.
                             int n = PRNpagesList[nCollageRangeItemIndex];
-                            using (PdfPage srcPage = pdfiumDoc.Pages[n - 1])
+                            // a booklet's blank page (0) leaves its cell empty
+                            using (PdfPage srcPage = n > 0 ? pdfiumDoc.Pages[n - 1] : null)
                             {
+                              if (srcPage != null)
+                              {
                                 // Getting thumbnail color mode
                                 EPrinterColorMode thmbColorMode = EPrinterColorMode.Color;
                                 EPrinterColorMode printColorMode = EPrinterColorMode.Color;
@@ -1540,6 +1543,7 @@ namespace CaldaZa
                                     (float)newWP, (float)newHP, n, pdfiumDoc, newPage, mw, frameRectColor, borderWeight, rect,
                                     sSrcFilePath,
                                     sOutFileExt);
+                              }
 
                                 nCollageRangeItemIndex++;
                                 if (nCollageRangeItemIndex >= nCollageRangeItemsQty)

@@ -385,7 +385,7 @@ namespace TaskProcessor.Communicator
 			return rc;
 		}
 
-		/// <summary> Uploads the files (filepath + remote subfolder) to the server; the list comes back with the remote paths. </summary>
+		/// <summary> Uploads the files (filepath + remote subfolder) to the server. </summary>
 		public RC UploadFilesToFtp(Tp_FtpSettings ftp, ref List<FtpFileSource> files)
 		{
 			var ini = this.NewRequest(Tags.Verb.UploadFilesToFtp);

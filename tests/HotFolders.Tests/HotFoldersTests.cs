@@ -25,7 +25,9 @@ namespace HotFolders.Tests
 		/// Writes the settings file and a rule file "R(…).rule" with one root chain per action (name, Settings.ini), and
 		/// loads them through Core.LoadSettings.
 		/// </summary>
-		TestCore LoadCore(out RC rc, string hotFoldersSettings, params (string name, string settings)[] rootChains)
+		TestCore LoadCore(out RC rc, string hotFoldersSettings, params (string name, string settings)[] rootChains) => LoadCore(out rc, hotFoldersSettings, "", rootChains);
+
+		TestCore LoadCore(out RC rc, string hotFoldersSettings, string filesAndFolders, params (string name, string settings)[] rootChains)
 		{
 			string settings = Dir("settings");
 			File.WriteAllText(Path.Combine(settings, "TorlaRia.settings"),
@@ -33,7 +35,7 @@ namespace HotFolders.Tests
 				$"UnableToProcessFolder={Path.Combine(root, "utp")}\nLockedFilesTimeout=50\nNewFilesTimeout=0\n{hotFoldersSettings}");
 			var entries = new Dictionary<string, string>
 			{
-				["Content.ini"] = $"[Rule]\nName=Invoices\nId=1234\nActive=1\n[FilesAndFolders]\nSource=0\nHotFolder={Dir("hot")}\nProcessedFolder={Dir("done")}\n",
+				["Content.ini"] = $"[Rule]\nName=Invoices\nId=1234\nActive=1\n[FilesAndFolders]\nSource=0\nHotFolder={Dir("hot")}\nProcessedFolder={Dir("done")}\n{filesAndFolders}",
 			};
 			for (int i = 0; i < rootChains.Length; i++)
 			{
@@ -71,9 +73,11 @@ namespace HotFolders.Tests
 		[Fact]
 		public void LoadSettings_ReadsTheSettingsFileAndTheRuleWithItsAction()
 		{
-			var core = LoadCore(out RC rc, "", ("testNoop", ""));
+			// an exclude list emptied in the rule's settings stays empty (the default masks came back)
+			var core = LoadCore(out RC rc, "", "HotFolderExcludeMasks=\n", ("testNoop", ""));
 
 			Assert.Equal(RC.OK, rc);
+			Assert.Empty(core.Rules[0].HotFolderExcludeMasks);
 			Assert.Equal(Path.Combine(root, "utp"), core.ss.unableToProcessFolder);
 			Assert.True(Directory.Exists(Path.Combine(root, "prc")));
 			var rule = Assert.Single(core.Rules);

@@ -41,6 +41,23 @@ namespace TaskLauncher.Tests
 			Assert.Equal("five of 5-3.png", Path.GetFileName(result.GetString("Result", "F_1")));
 		}
 
+		/// <summary> 2Pdf's "Grayscale" ([Convert] Grayscale, read by no code): a red page comes out gray. </summary>
+		[Fact]
+		public void Convert_GrayscalePdf()
+		{
+			var cfg = new IniFile();
+			cfg.SetBool("Convert", "Grayscale", true);
+			tp.LoadConvertSetting(cfg, "Convert");
+			var gray = ConvertToPdf(MakePdf("red.pdf", Color.Red)).GetString("Result", "F_0");
+			tp.LoadConvertSetting(new IniFile(), "Convert");
+			Assert.Equal(RC.Success, tp.ConvertFile(new FileSource(gray), Path.Combine(dir, "png"), FileType.Png, out IniFile result));
+			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+			{
+				var px = bmp.GetPixel(bmp.Width / 2, bmp.Height / 2);
+				Assert.True(px.R == px.G && px.G == px.B && px.R < 200, px.ToString());
+			}
+		}
+
 		/// <summary> Pages to PNG with "skip existing files": a page whose file is there is skipped, the next ones are written (they were not). </summary>
 		[Fact]
 		public void Convert_SkipsExistingPageFilesOnly()

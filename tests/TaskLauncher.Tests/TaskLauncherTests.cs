@@ -301,8 +301,8 @@ namespace TaskLauncher.Tests
 			return source;
 		}
 
-		/// <summary> A hot folder's FTP source with "recurse subfolders", "delete empty subfolders", an include and an exclude mask: the
-		/// matching files of its subfolders, taken off the server (the others stay). </summary>
+		/// <summary> A hot folder's FTP source with "recurse subfolders", "delete empty subfolders", include masks (two matching one file,
+		/// a blank one) and an exclude mask: the matching files of its subfolders, each once, taken off the server (the others stay). </summary>
 		[Theory]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_Ftp, 2121)]
 		[InlineData(Tp_FtpSettings.ProtocolType.Tp_SFtp, 2222)]
@@ -310,7 +310,7 @@ namespace TaskLauncher.Tests
 		{
 			var source = MakeSourceFolder("sub/deep.txt", "sub/other.pdf", "~$deep.txt");
 			var ftp = new Tp_FtpSettings { type = type, hostName = Host, port = port, userName = User, password = Pass, startFolder = Path.GetFileName(source), sslMode = SslMode.None,
-				recurseSubFolders = true, deleteEmptySubfolders = true, includeMasks = new List<string> { "*.txt", "deep*" }, excludeMasks = new List<string> { "~$*.*" }, existingFileMode = ExistingFileMode.AddUnique };
+				recurseSubFolders = true, deleteEmptySubfolders = true, includeMasks = new List<string> { "*.txt", "deep*", " " }, excludeMasks = new List<string> { "~$*.*" }, existingFileMode = ExistingFileMode.AddUnique };
 			RC rc = tp.GetFtpFiles(ftp, Path.Combine(dir, "masked"), out var files);
 			var left = Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 			Directory.Delete(source, true);
@@ -342,7 +342,7 @@ namespace TaskLauncher.Tests
 			var mail = new Tp_SMTPServerSettings
 			{
 				server = Host, port = 2525, sslMode = SslMode.None, authentication = Authentication.Basic, userName = User, password = Pass,
-				fromAddress = "sender@example.org", toAddress = User + "@example.org", subject = subject, body = "Hello from TaskLauncher",
+				fromAddress = "sender@example.org", toAddress = $"{User}@example.org; Bob Example <bob@example.org>", subject = subject, body = "Hello from TaskLauncher",
 			};
 			var attachments = new List<string> { MakeTextFile("attachment.txt", "attachment") };
 			RC rc = tp.SendEMail(mail, ref attachments);
@@ -350,6 +350,8 @@ namespace TaskLauncher.Tests
 			var sent = Directory.GetFiles(Path.Combine(State, "smtp-out"), "*.eml").Select(File.ReadAllText).FirstOrDefault(t => t.Contains(subject));
 			Assert.NotNull(sent);
 			Assert.Contains("attachment.txt", sent);
+			// a recipient written with its name (it failed with SMTP_UNKNOWN_EXCEPTION)
+			Assert.Contains("Bob Example <bob@example.org>", sent);
 		}
 
 		Tp_IncomingEMailSettings Mailbox(Tp_IncomingEMailSettings.ServerType type, int port) => new Tp_IncomingEMailSettings

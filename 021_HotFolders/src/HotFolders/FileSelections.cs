@@ -78,8 +78,8 @@ namespace HotFolders
                 firstTime = true;
             }
 
-            // Smallest multiple of RescanPeriod above 10: period 3 gives 12, period 5 gives 15.
-            // RescanPeriod must be positive for this loop to end.
+            // The checks (of RescanPeriod seconds) in the smallest multiple of RescanPeriod above 10 seconds:
+            // period 3 gives 4 (12 s), period 5 gives 3 (15 s). RescanPeriod must be positive for this loop to end.
             int GetIdlePeriods()
             {
                 int n = 0;
@@ -87,7 +87,7 @@ namespace HotFolders
                 {
                     n += rule.RescanPeriod;
                 } while (n <= waitBeforeGetError);
-                return n;
+                return n / rule.RescanPeriod;
             }
         }
         internal void SetFilePermanentError(string filepath)

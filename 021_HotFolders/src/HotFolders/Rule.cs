@@ -445,7 +445,7 @@ namespace HotFolders
 			List<string> excludeMasks = ini.GetStringList( sn_FilesAndFolders, en_HotFolderExcludeMasks, null);
 			// An empty but present exclude list is kept empty on purpose; only a missing key
 			// brings back the defaults.
-			if( !excludeMasks.IsNullOrEmpty() )
+			if( excludeMasks != null )
 			{
 				HotFolderExcludeMasks = excludeMasks;
 			}

@@ -18,6 +18,7 @@ namespace HotFolders
 			if( !ruleProcessingFolder.FolderExists() ) return true;
 			string unableToProcessFolder = GetUnableToProcessFolder();
 			List<string> files = LongDirectory.GetWildcardFiles( LongPath.Combine( ruleProcessingFolder, "*\\" + ORIG_FILE_SUBFOLDER ), "*.*", SearchOption.TopDirectoryOnly );
+			bool allMoved = true;
 			if( !files.IsNullOrEmpty() )
 			{
 				XmlLogger.Rec flog = hf.log.RedirectOutputTo( hf.log.NewRec_Warning( string.Format( "Rule \"{0}\": {1} unprocessed file(s) were found and will move to \"{2}\" folder", Name, files.Count, unableToProcessFolder ) ) );
@@ -30,15 +31,16 @@ namespace HotFolders
 					if( iniFile != null )
 					{
 						subfolder = iniFile.GetString( sn_File, en_Subfolder, "" );
-						if( !subfolder.IsEmpty() )
-							FSExtensions.CreateFolder_Logged( LongPath.Combine( unableToProcessFolder, subfolder ), hf.log );
 					}
+					FSExtensions.CreateFolder_Logged( LongPath.Combine( unableToProcessFolder, subfolder ), hf.log );
 					bool copyOk = FSExtensions.CopyFile_Logged( file, LongPath.Combine( unableToProcessFolder, subfolder, filename ), FSExtensions.CopyFileMode.Overwrite, hf.log, "Copy prev session to UnableToProcessFolder" );
-					bool deleteOk = FSExtensions.DeleteFile_Logged( file, hf.log );
+					// the original stays (with the processing folder) when it could not be copied
+					bool deleteOk = copyOk && FSExtensions.DeleteFile_Logged( file, hf.log );
 					if( copyOk && deleteOk )
 						hf.log.Info( filename );
 					else
 						flog.attr = "e";
+					allMoved &= copyOk;
 				}
 				hf.log.RestoreOutput( flog );
 			}
@@ -54,7 +56,7 @@ namespace HotFolders
 				}
 			}
 
-			return FSExtensions.DeleteFolder_Logged( ruleProcessingFolder, true, hf.log );
+			return allMoved && FSExtensions.DeleteFolder_Logged( ruleProcessingFolder, true, hf.log );
 		}
 
 		internal bool NextFileIsReadyForProcessing( out string filepath, out uint docUid, out bool hasQueue )

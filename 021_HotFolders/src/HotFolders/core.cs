@@ -137,14 +137,17 @@ namespace HotFolders
 
 		public void Start()
 		{
+			bool allMoved = true;
 			foreach (Rule j in rules)
 			{
 				// Files left in processing by the previous session are moved out before the
 				// processing folder is emptied below; reversing the order would lose them.
-				j.MoveFrom_Processing_To_UnableToProcessFolder_PrevSessionFiles();
+				allMoved &= j.MoveFrom_Processing_To_UnableToProcessFolder_PrevSessionFiles();
 			}
 
-			ss.processingFolder.EmptyFolder_Logged(true, log);
+			// a file that could not be moved out stays there for the next start
+			if (allMoved)
+				ss.processingFolder.EmptyFolder_Logged(true, log);
 			KillAllOrphaned_TaskLaunchers();
 
 				// CPU monitoring is started before the worker threads because task limiting reads
@@ -498,11 +501,14 @@ namespace HotFolders
 								else if (CheckCpuLoadAndTaskLimit())
 								{
 									// Rules with multitasking disabled or with sorted input run
-									// one file at a time, so their order is kept.
-									if (rule.DisableMultiTasking && rule.RunningCount > 0)
-										break;
-									if (rule.SortFiles != Rule.FilesSort.Unsorted && rule.RunningCount > 0)
-										break;
+									// one file at a time, so their order is kept (a task counts from
+									// its start, before it runs); the other rules go on.
+									bool ruleBusy;
+									lock (activeTaskList) ruleBusy = activeTaskList.Values.Any(t => t.rule == rule);
+									if (rule.DisableMultiTasking && ruleBusy)
+										continue;
+									if (rule.SortFiles != Rule.FilesSort.Unsorted && ruleBusy)
+										continue;
 									var key = GetActiveTaskKey(rule.Id, docUid);
 									var at = new ActiveTask(rule);
 									// The task is registered before it starts, so the continuation
