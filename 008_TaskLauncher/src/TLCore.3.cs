@@ -70,6 +70,15 @@ namespace TaskLauncher
                 gs.nTimeoutInMilliseconds = (int)(timeout * 60 * 1000);
             this.fileInfo.SetExtAliases(ini.GetStringList(Converter.IniSection_FileInfo, "FileExtAliases", null));
             this.tpImpl = EngineNG.Init(new CTaskProc(), gs);
+            // [Additional]: the engine's loading settings of the dialogs ("PDF: draw annotations"...), as the type of the engine's own
+            foreach (var key in ini.EnumNames(Converter.IniSection_Additional) ?? new List<string>())
+            {
+                var def = this.tpImpl.LoadingSettings.GetValue(key);
+                if (def is bool)
+                    this.tpImpl.LoadingSettings.SetValue(key, ini.GetBool(Converter.IniSection_Additional, key));
+                else if (def is Enum || def is int)
+                    this.tpImpl.LoadingSettings.SetValue(key, def is Enum ? Enum.ToObject(def.GetType(), ini.GetInt(Converter.IniSection_Additional, key)) : ini.GetInt(Converter.IniSection_Additional, key));
+            }
             this.Cfw = new ConvertWrapper(this);
             this.Fiwr = new FileInfoWrapper(this);
             return RC.Success;

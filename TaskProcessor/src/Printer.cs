@@ -48,7 +48,8 @@ namespace TaskProcessor.Communicator
 		public void Get(IniFile ini, string section)
 		{
 			this.PrinterName = ini.GetString(section, "PrinterName", this.PrinterName);
-			this.Devmode = ini.GetBlobRef(section, "PrinterRawDevmode") ?? this.Devmode;
+			// none with settings that have none (the dialog drops it when another printer is chosen)
+			this.Devmode = ini.GetBlobRef(section, "PrinterRawDevmode");
 			this.copies = ini.GetInt(section, "Copies", this.copies);
 			this.duplexMode = (DuplexMode)ini.GetInt(section, "DuplexMode", (int)this.duplexMode);
 			this.colorMode = (PrinterColorMode)ini.GetInt(section, "ColorMode", (int)this.colorMode);

@@ -85,6 +85,16 @@ namespace HotFolders.Tests
 			Assert.Equal("testNoop", Assert.Single(Assert.Single(rule.actions)).HFA.Name);
 		}
 
+		/// <summary> At the start, a document left in processing for a rule no longer there goes to "unable to process" (it was deleted with the folder). </summary>
+		[Fact]
+		public void Start_KeepsTheDocumentsOfARuleNoLongerThere()
+		{
+			var core = LoadCore("testNoop");
+			File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "prc", "R(gone)", "7", "O")).FullName, "left.txt"), "left");
+			try { core.Start(); } catch (Exception) { /* the orphaned-TaskLauncher search after it needs Windows */ }
+			Assert.True(File.Exists(Path.Combine(root, "utp", "left.txt")));
+		}
+
 		[Fact]
 		public void DroppedFile_IsMovedToTheProcessingFolderWithItsFileinfo_ButALockedOneStays()
 		{

@@ -41,6 +41,28 @@ namespace TaskLauncher.Tests
 			Assert.Equal("five of 5-3.png", Path.GetFileName(result.GetString("Result", "F_1")));
 		}
 
+		/// <summary> The loading settings of the dialogs ([Additional], read by no code): "PDF: draw annotations" off leaves a red square annotation out of the page image. </summary>
+		[Fact]
+		public void Convert_TakesLoadingSettings()
+		{
+			var objs = new[] { "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
+				"<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 200]/Annots[4 0 R]>>",
+				"<</Type/Annot/Subtype/Square/Rect[0 0 200 200]/C[1 0 0]/AP<</N 5 0 R>>>>",
+				"<</Type/XObject/Subtype/Form/BBox[0 0 200 200]/Length 27>>\nstream\n1 0 0 rg 0 0 200 200 re f\nendstream" };
+			var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+			var offsets = objs.Select((o, i) => { int at = pdf.Length; pdf.Append($"{i + 1} 0 obj\n{o}\nendobj\n"); return at; }).ToList();
+			int xref = pdf.Length;
+			pdf.Append($"xref\n0 {objs.Length + 1}\n0000000000 65535 f \n" + string.Concat(offsets.Select(o => $"{o:D10} 00000 n \n")) + $"trailer\n<</Size {objs.Length + 1}/Root 1 0 R>>\nstartxref\n{xref}\n%%EOF\n");
+			var path = Path.Combine(dir, "annot.pdf");
+			File.WriteAllText(path, pdf.ToString());
+			var cfg = new IniFile();
+			cfg.SetBool("Additional", "PDF.DrawAnnotations", false);
+			tp.LoadAdditionalSettings(cfg);
+			Assert.Equal(RC.Success, tp.ConvertFile(new FileSource(path), Path.Combine(dir, "png"), FileType.Png, out IniFile result));
+			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.Equal(255, bmp.GetPixel(bmp.Width / 2, bmp.Height / 2).G);
+		}
+
 		/// <summary> 2Pdf's "Grayscale" ([Convert] Grayscale, read by no code): a red page comes out gray. </summary>
 		[Fact]
 		public void Convert_GrayscalePdf()

@@ -23,6 +23,21 @@ namespace TaskProcessor.Tests
 			return back;
 		}
 
+		/// <summary> Print settings of another printer without a DEVMODE (the dialog drops it with the printer) keep none of the old printer's. </summary>
+		[Fact]
+		public void PrintSettings_OtherPrinterDropsTheOldDevmode()
+		{
+			var ps = new Tp_PrintSettings();
+			var ini = new IniFile();
+			ini.SetString("Print", "PrinterName", "A");
+			ini.SetBlob("Print", "PrinterRawDevmode", new byte[] { 1, 2 });
+			ps.Get(ini, "Print");
+			ini.SetString("Print", "PrinterName", "B");
+			ini.SetBlob("Print", "PrinterRawDevmode", null);
+			ps.Get(ini, "Print");
+			Assert.Null(ps.Devmode);
+		}
+
 		[Fact]
 		public void FtpSettings_FtpAndSftpKeysRoundTrip()
 		{

@@ -145,6 +145,11 @@ namespace HotFolders
 				allMoved &= j.MoveFrom_Processing_To_UnableToProcessFolder_PrevSessionFiles();
 			}
 
+			// the documents left for rules no longer loaded (deleted, or a rule file that failed to load) go to the
+			// "unable to process" folder too
+			if (allMoved && ss.processingFolder.FolderExists())
+				foreach (var file in LongDirectory.GetWildcardFiles(LongPath.Combine(ss.processingFolder, "*\\*\\O"), "*.*", System.IO.SearchOption.TopDirectoryOnly))
+					allMoved &= FSExtensions.CopyFile_Logged(file, LongPath.Combine(ss.unableToProcessFolder, LongPath.GetFileName(file)), FSExtensions.CopyFileMode.Overwrite, log, "Copy prev session to UnableToProcessFolder");
 			// a file that could not be moved out stays there for the next start
 			if (allMoved)
 				ss.processingFolder.EmptyFolder_Logged(true, log);
