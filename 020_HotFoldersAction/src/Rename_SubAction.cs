@@ -341,8 +341,10 @@ namespace HotFolders.Action
 				// Name and extension are expanded and escaped separately, so a dot inside the name
 				// template survives while the joining dot is always added. Example: name "a:b" and
 				// extension "pdf" give "a-b.pdf".
-				String newFileName = EscapeForbiddenChars(mw.Expand(ts.docNameTemplate))
-					+ '.' + EscapeForbiddenChars(mw.Expand(ts.docExtTemplate));
+				String newFileName = EscapeForbiddenChars(mw.Expand(ts.docNameTemplate));
+				// the extension's source is the file itself: a document converted earlier in the chain keeps its own ({*SrcFileExt} gave the original's)
+				mw.srcFilepath = rdata.filepath;
+				newFileName += '.' + EscapeForbiddenChars(mw.Expand(ts.docExtTemplate));
 				// A result starting with "." means the name part expanded to nothing, for example
 				// when every macro in the template was empty; the source file name is kept
 				// instead.
