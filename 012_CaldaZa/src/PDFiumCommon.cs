@@ -968,6 +968,13 @@ namespace CaldaZa
         } // InsertRoundRect()
 
         // ****************************************************************************************
+        /// <summary> All the text of the page: bounded by its own box (PDFium's page size is the page as shown, turned by its rotation). </summary>
+        public static string GetPageText(PdfPage pdfiumPage)
+        {
+            Patagames.Pdf.Pdfium.FPDFPage_GetMediaBox(pdfiumPage.Handle, out float left, out float bottom, out float right, out float top);
+            return pdfiumPage.Text.GetBoundedText((decimal)left, (decimal)top, (decimal)right, (decimal)bottom);
+        }
+
         public static decimal GetPageWidth(PdfPage pdfiumPage)
         {
             // A null page or a page whose Width cannot be read gives 0. Callers that divide by

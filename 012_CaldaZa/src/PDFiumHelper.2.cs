@@ -57,7 +57,7 @@ namespace CaldaZa
                                         // The text is bounded by the full page rectangle, so all
                                         // text on the page is taken. Each page ends with a line
                                         // break.
-                                        String sText = page.Text.GetBoundedText(0, 0, PDFiumCommon.GetPageWidth(page), PDFiumCommon.GetPageHeight(page));
+                                        String sText = PDFiumCommon.GetPageText(page);
                                         sw.WriteLine(sText);
                                     }
                                 }
@@ -101,7 +101,7 @@ namespace CaldaZa
 
                                     using (Patagames.Pdf.Net.PdfPage page = pdfiumDoc.Pages[nPageNumber - 1])
                                     {
-                                        String sText = page.Text.GetBoundedText(0, 0, PDFiumCommon.GetPageWidth(page), PDFiumCommon.GetPageHeight(page));
+                                        String sText = PDFiumCommon.GetPageText(page);
                                         sw.WriteLine(sText);
                                     }
                                 }
@@ -133,7 +133,7 @@ namespace CaldaZa
                             using (StreamWriter sw = this.CreateLongFileStream(sOutFile, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite, ss.GetEncoding()))
                             using (Patagames.Pdf.Net.PdfPage page = pdfiumDoc.Pages[nPageNumber - 1])
                             {
-                                String sText = page.Text.GetBoundedText(0, 0, PDFiumCommon.GetPageWidth(page), PDFiumCommon.GetPageHeight(page));
+                                String sText = PDFiumCommon.GetPageText(page);
                                 sw.WriteLine(sText);
                             }
 

@@ -79,7 +79,7 @@ namespace HotFolders.Action
       {
         // EqualToIgnoreCase is skipped because it means the same as EqualTo. The extended view
         // still lists it.
-        if (item == FuzzyComparison.Condition.EqualToIgnoreCase) continue; // same as EqualTo
+        if (item == FuzzyComparison.Condition.EqualToIgnoreCase || item == FuzzyComparison.Condition.Count) continue; // same as EqualTo; no condition
         Condition_cbx.Items.Add(new ComboBoxItem { Content = FuzzyComparison.GetConditionText(item), Tag = (int)item });
       }
 
@@ -191,6 +191,7 @@ namespace HotFolders.Action
       var lII = new System.Collections.Generic.List<Tuple<string, int>>();
       foreach (var item in (FuzzyComparison.Condition[])Enum.GetValues(typeof(FuzzyComparison.Condition)))
       {
+        if (item == FuzzyComparison.Condition.Count) continue; // the number of conditions, no condition
         lII.Add(new Tuple<string, int>(FuzzyComparison.GetConditionText(item), (int)item));
       }
       lII.Add(new Tuple<string, int>(T._("odd"), 1000));

@@ -74,7 +74,7 @@ namespace HotFolders.Action
 			// IndistinctEqual is left out of the regular combo but is offered in the extended
 			// view's condition list.
 			foreach (FuzzyComparison.Condition e in Enum.GetValues(typeof(FuzzyComparison.Condition)))
-				if (e == FuzzyComparison.Condition.IndistinctEqual)
+				if (e == FuzzyComparison.Condition.IndistinctEqual || e == FuzzyComparison.Condition.Count)
 					continue;
 				else Condition_cbx.Items.Add(new ComboBoxItem() { Content = FuzzyComparison.GetConditionText(e), Tag = e });
 
@@ -196,6 +196,7 @@ namespace HotFolders.Action
 			var conditions = new List<Tuple<string, int>>();
 			foreach (FuzzyComparison.Condition e in Enum.GetValues(typeof(FuzzyComparison.Condition)))
 			{
+				if (e == FuzzyComparison.Condition.Count) continue; // the number of conditions, no condition
 				conditions.Add(new Tuple<string, int>(FuzzyComparison.GetConditionText(e), (int)e));
 			}
 			t.AddListBox(tabName, "Settings", "Condition", T._("Condition"), ini.GetInt("Settings", "Condition", (int)default(FuzzyComparison.Condition)), (int)default(FuzzyComparison.Condition), conditions);

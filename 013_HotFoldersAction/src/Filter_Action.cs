@@ -1080,15 +1080,17 @@ namespace HotFolders.Action
 
                 bool[]  foundTextMarks = new bool[outFiles.Count];
                 int     countFoundPages = 0;
+                // a text without wildcards (as the extended view saves it) is looked for anywhere in the page's text
+                string  pattern = d_fc.searchText.IndexOfAny(new[] { '*', '?' }) < 0 ? "*" + d_fc.searchText + "*" : d_fc.searchText;
 
                 for (int i=0; i<outFiles.Count; i++)
                 {
                     Encoding enc = DetectTextEncoding.GetFileEncoding(outFiles[i], Encoding.Default, 1024);
                     string html = LongFile.ReadAllText(outFiles[i], enc);
-                    // Line breaks are stripped so that a wildcard pattern can match text split
-                    // across lines.
-                    html = html.Replace("\r", "").Replace("\n", "");
-                    if (html.IsMatchTextWithWildCards(d_fc.searchText, false))
+                    // Line breaks become spaces so that a phrase can match text split across
+                    // lines.
+                    html = html.Replace("\r", "").Replace("\n", " ");
+                    if (html.IsMatchTextWithWildCards(pattern, false))
                     {
                         textFound = true;
                         countFoundPages++;

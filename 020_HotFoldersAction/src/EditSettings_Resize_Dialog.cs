@@ -31,6 +31,7 @@ namespace HotFolders.Action
             if (customizeDialog == null && d.dialogWidth > 0 && d.dialogHeight > 0) { BeginInit(); Width = d.dialogWidth; Height = d.dialogHeight; EndInit(); }
             
             foreach (FuzzyComparison.Condition condition in Enum.GetValues(typeof(FuzzyComparison.Condition)))
+                if (condition != FuzzyComparison.Condition.Count) // the number of conditions, no condition
                 Condition_cbx.Items.Add(new ComboBoxItem { Content = FuzzyComparison.GetConditionText(condition), Tag = condition });
             
             foreach (Paper.Format paper in d.data.paperFormats)

@@ -41,20 +41,37 @@ namespace TaskLauncher.Tests
 			Assert.Equal("five of 5-3.png", Path.GetFileName(result.GetString("Result", "F_1")));
 		}
 
-		/// <summary> The loading settings of the dialogs ([Additional], read by no code): "PDF: draw annotations" off leaves a red square annotation out of the page image. </summary>
-		[Fact]
-		public void Convert_TakesLoadingSettings()
+		/// <summary> A PDF of the objects given (object 1 the catalog), written by hand for what the test PDFs lack (annotations, text without font files). </summary>
+		string RawPdf(string name, params string[] objs)
 		{
-			var objs = new[] { "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
-				"<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 200]/Annots[4 0 R]>>",
-				"<</Type/Annot/Subtype/Square/Rect[0 0 200 200]/C[1 0 0]/AP<</N 5 0 R>>>>",
-				"<</Type/XObject/Subtype/Form/BBox[0 0 200 200]/Length 27>>\nstream\n1 0 0 rg 0 0 200 200 re f\nendstream" };
 			var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
 			var offsets = objs.Select((o, i) => { int at = pdf.Length; pdf.Append($"{i + 1} 0 obj\n{o}\nendobj\n"); return at; }).ToList();
 			int xref = pdf.Length;
 			pdf.Append($"xref\n0 {objs.Length + 1}\n0000000000 65535 f \n" + string.Concat(offsets.Select(o => $"{o:D10} 00000 n \n")) + $"trailer\n<</Size {objs.Length + 1}/Root 1 0 R>>\nstartxref\n{xref}\n%%EOF\n");
-			var path = Path.Combine(dir, "annot.pdf");
+			var path = Path.Combine(dir, name);
 			File.WriteAllText(path, pdf.ToString());
+			return path;
+		}
+
+		/// <summary> The text of a page turned by 90 degrees (Filter by file contents; it came out empty: the page was bounded as shown). </summary>
+		[Fact]
+		public void Convert_TextOfATurnedPage()
+		{
+			var pdf = RawPdf("turned.pdf", "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
+				"<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Rotate 90/Resources<</Font<</F1 5 0 R>>>>/Contents 4 0 R>>",
+				"<</Length 43>>\nstream\nBT /F1 24 Tf 50 750 Td (Turned words) Tj ET\nendstream", "<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>");
+			Assert.Equal(RC.Success, tp.ConvertFile(new FileSource(pdf), Path.Combine(dir, "txt"), FileType.Text, out IniFile result));
+			Assert.Contains("Turned words", File.ReadAllText(result.GetString("Result", "F_0")));
+		}
+
+		/// <summary> The loading settings of the dialogs ([Additional], read by no code): "PDF: draw annotations" off leaves a red square annotation out of the page image. </summary>
+		[Fact]
+		public void Convert_TakesLoadingSettings()
+		{
+			var path = RawPdf("annot.pdf", "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
+				"<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 200]/Annots[4 0 R]>>",
+				"<</Type/Annot/Subtype/Square/Rect[0 0 200 200]/C[1 0 0]/AP<</N 5 0 R>>>>",
+				"<</Type/XObject/Subtype/Form/BBox[0 0 200 200]/Length 27>>\nstream\n1 0 0 rg 0 0 200 200 re f\nendstream");
 			var cfg = new IniFile();
 			cfg.SetBool("Additional", "PDF.DrawAnnotations", false);
 			tp.LoadAdditionalSettings(cfg);
