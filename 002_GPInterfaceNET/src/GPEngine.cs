@@ -27,6 +27,31 @@ namespace GPInterfaceNET
 		public IntPtr CallbackParam;
 		/// <summary>The text Data_LoadFromFile.lastError points to (freed with the image).</summary>
 		public IntPtr LastError;
+		/// <summary>The EXIF block Data_GetInfo.meta.exif points to (freed with the image), and its size.</summary>
+		public IntPtr Exif;
+		public Int32 ExifSize;
+
+		/// <summary>
+		/// The file's EXIF block (TIFF-structured: a JPEG's APP1 "Exif" segment, a PNG's eXIf chunk, a TIFF's own
+		/// structure); null when it has none.
+		/// </summary>
+		public Byte[] ExifBlock ()
+		{
+			Byte[] b = Stream?.GetBuffer ();
+			if(b == null || Format == PictureFormat.PF_TIFF)
+				return b;
+			for(Int32 i = Format == PictureFormat.PF_JPEG ? 2 : 8; i + 8 < b.Length;) {
+				Int32 len = Format == PictureFormat.PF_JPEG ? b[i + 2] << 8 | b[i + 3] : b[i] << 24 | b[i + 1] << 16 | b[i + 2] << 8 | b[i + 3];
+				if(Format == PictureFormat.PF_JPEG && b[i] == 0xFF && b[i + 1] == 0xE1 && System.Text.Encoding.ASCII.GetString (b, i + 4, 4) == "Exif")
+					return b.Skip (i + 10).Take (len - 8).ToArray ();
+				if(Format == PictureFormat.PF_PNG && System.Text.Encoding.ASCII.GetString (b, i + 4, 4) == "eXIf")
+					return b.Skip (i + 8).Take (len).ToArray ();
+				if(Format == PictureFormat.PF_JPEG && (b[i] != 0xFF || b[i + 1] == 0xDA))
+					break;
+				i += Format == PictureFormat.PF_JPEG ? 2 + len : 12 + len;
+			}
+			return null;
+		}
 
 		public void Dispose ()
 		{
@@ -142,6 +167,8 @@ namespace GPInterfaceNET
 					img.Dispose ();
 					if(img.LastError != IntPtr.Zero)
 						Marshal.FreeCoTaskMem (img.LastError);
+					if(img.Exif != IntPtr.Zero)
+						Marshal.FreeCoTaskMem (img.Exif);
 					h.Free ();
 					return (Int32)RC.OK;
 				}
@@ -383,6 +410,14 @@ namespace GPInterfaceNET
 			}
 
 			FillInfo (ref gi, img, p, idx);
+			Byte[] exif = img.Exif == IntPtr.Zero ? img.ExifBlock () : null;
+			if(exif != null) {
+				img.Exif = Marshal.AllocCoTaskMem (exif.Length);
+				Marshal.Copy (exif, 0, img.Exif, exif.Length);
+				img.ExifSize = exif.Length;
+			}
+			gi.meta.exif = img.Exif;
+			gi.meta.exifSize = img.ExifSize;
 			Marshal.StructureToPtr (gi, data, false);
 			return RC.OK;
 		}

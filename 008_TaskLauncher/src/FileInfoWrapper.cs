@@ -198,6 +198,45 @@ namespace TaskLauncher
             return rc;
         }
 
+        /// <summary>
+        /// The values of the EXIF block (TIFF-structured: IFD0 with its EXIF and GPS IFDs) that Rename's Exif_ macros name; the
+        /// GPS coordinates as degrees, minutes and seconds with their N/S, E/W reference.
+        /// </summary>
+        static IDictionary ExifValues(byte[] b)
+        {
+            var values = new Dictionary<string, string>();
+            bool le = b.Length > 8 && b[0] == 'I';
+            int U16(int o) => le ? b[o] | b[o + 1] << 8 : b[o] << 8 | b[o + 1];
+            uint U32(int o) => le ? (uint)(U16(o) | U16(o + 2) << 16) : (uint)(U16(o) << 16 | U16(o + 2));
+            var names = new Dictionary<int, string> { [0x010E] = "ImageDescription", [0x010F] = "Make", [0x0110] = "Model", [0x0131] = "Software",
+                [0x9003] = "DateTimeOriginal", [0x10001] = "GPSLatitudeRef", [0x10002] = "GPSLatitude", [0x10003] = "GPSLongitudeRef", [0x10004] = "GPSLongitude" };
+            void Ifd(int at, int space)
+            {
+                for (int i = 0, n = U16(at); i < n && at + 14 + 12 * i <= b.Length; i++)
+                {
+                    int e = at + 2 + 12 * i, tag = U16(e) | space, type = U16(e + 2), count = (int)U32(e + 4);
+                    int size = count * (type == 5 || type == 10 ? 8 : type == 3 ? 2 : type == 4 ? 4 : 1), v = size > 4 ? (int)U32(e + 8) : e + 8;
+                    if (tag == 0x8769 || tag == 0x8825)
+                        Ifd((int)U32(e + 8), tag == 0x8825 ? 0x10000 : 0);
+                    else if (names.TryGetValue(tag, out var name) && v + size <= b.Length)
+                        values[name] = type == 5 ? string.Join(" ", Enumerable.Range(0, count).Select(k => $"{(double)U32(v + 8 * k) / U32(v + 8 * k + 4):0.######}"))
+                            : System.Text.Encoding.ASCII.GetString(b, v, count).TrimEnd('\0', ' ');
+                }
+            }
+            try
+            {
+                Ifd((int)U32(4), 0);
+            }
+            catch (Exception)
+            {
+                // a block cut short: the values read so far
+            }
+            foreach (var c in new[] { "GPSLatitude", "GPSLongitude" })
+                if (values.ContainsKey(c) && values.TryGetValue(c + "Ref", out var r))
+                    values[c] += " " + r;
+            return values;
+        }
+
         /// <summary> [Metadata] name = value of the metadata the engine reads; [Result] BadNames of those it cannot show. </summary>
         internal RC GetFileMetadata(IniFile ini, ref string errorDetails)
         {
@@ -211,7 +250,7 @@ namespace TaskLauncher
                 {
                     if (!kind.IsNullOrEmpty() && md.GetType().Name.IndexOf(kind, StringComparison.OrdinalIgnoreCase) < 0)
                         continue;
-                    var info = md.GetType().GetField("info")?.GetValue(md) as IDictionary;
+                    var info = md.GetType().GetField("info")?.GetValue(md) as IDictionary ?? (md is ITaskProc.FileMetadataExif && md.binaryData != null ? ExifValues(md.binaryData) : null);
                     if (info != null)
                         foreach (DictionaryEntry e in info)
                             ini.SetString("Metadata", e.Key.ToString(), e.Value?.ToString() ?? "");

@@ -189,9 +189,11 @@ namespace HotFolders.Action
 					return RC.Ok;
 
 				// The leading false only lets each condition sit on its own line.
-				bool isPDF = false
-					|| ft == FileType.PDF
-					|| ft == FileType.PDF_bad
+				// images hold the EXIF of the Exif_ macros (a PDF has none)
+				bool isImage = false
+					|| ft == FileType.ft_JFIF
+					|| ft == FileType.ft_TIFF
+					|| ft == FileType.ft_PNG
 					;
 
 				bool isMime = false
@@ -199,17 +201,17 @@ namespace HotFolders.Action
 					|| ft == FileType._TNEF
 					;
 
-				bool isEmail = isPDF || isMime;
+				bool isEmail = isImage || isMime;
 
-				if (!isPDF && !isEmail)
+				if (!isImage && !isEmail)
 					return RC.Ok;
 
 				Dictionary<string, string> md;
 				RC rc;
 				List<string> badMD;
-				// PDF files are read with the "Exif" metadata kind, EML and TNEF files with the
+				// Images are read with the "Exif" metadata kind, EML and TNEF files with the
 				// "MSG" kind.
-				rc = GetFileMetadata(filepath, out badMD, isPDF ? "Exif" : "MSG", out md);
+				rc = GetFileMetadata(filepath, out badMD, isImage ? "Exif" : "MSG", out md);
 				if (rc == RC.Ok)
 				{
 					metaData = md;

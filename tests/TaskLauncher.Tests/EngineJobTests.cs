@@ -148,6 +148,29 @@ namespace TaskLauncher.Tests
 			Assert.Contains("4711", text);
 		}
 
+		/// <summary> A photo's EXIF as Rename's Exif_ macros read it (the engine gave no metadata of images): Make, and the GPS latitude of the GPS IFD. </summary>
+		[Fact]
+		public void GetFileMetadata_GivesAPhotosExif()
+		{
+			var tiff = new MemoryStream();
+			using (var w = new BinaryWriter(tiff))
+			{
+				void Entry(ushort tag, ushort type, uint count, uint value) { w.Write(tag); w.Write(type); w.Write(count); w.Write(value); }
+				w.Write(Encoding.ASCII.GetBytes("II")); w.Write((ushort)42); w.Write(8u);
+				w.Write((ushort)2); Entry(0x010F, 2, 5, 38); Entry(0x8825, 4, 1, 44); w.Write(0u);
+				w.Write(Encoding.ASCII.GetBytes("Acme\0\0"));
+				w.Write((ushort)2); Entry(1, 2, 2, 'N'); Entry(2, 5, 3, 74); w.Write(0u);
+				foreach (var r in new uint[] { 48, 1, 51, 1, 2412, 100 }) w.Write(r);
+			}
+			var exif = Encoding.ASCII.GetBytes("Exif\0\0").Concat(tiff.ToArray()).ToArray();
+			var jpeg = new MemoryStream();
+			using (var bmp = new Bitmap(20, 20)) bmp.Save(jpeg, System.Drawing.Imaging.ImageFormat.Jpeg);
+			var path = Path.Combine(dir, "photo.jpg");
+			File.WriteAllBytes(path, jpeg.ToArray().Take(2).Concat(new byte[] { 0xFF, 0xE1, (byte)((exif.Length + 2) >> 8), (byte)(exif.Length + 2) }).Concat(exif).Concat(jpeg.ToArray().Skip(2)).ToArray());
+			Assert.Equal(RC.Success, tp.GetFileMetadata(path, out _, "Exif", out var md));
+			Assert.Equal(("Acme", "48 51 24.12 N"), (md["Make"], md["GPSLatitude"]));
+		}
+
 		[Fact]
 		public void Convert2CMYK_WritesCmykTiffAndJpeg()
 		{
