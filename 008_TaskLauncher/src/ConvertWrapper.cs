@@ -254,8 +254,8 @@ namespace TaskLauncher
             // the Office, HTML and mail helpers make the PDF without the edit operations: PDFium puts them on it (not into a CombineFile's other pages)
             if (rc == RC.Success && dstf == FileType.Pdf && dx.EditOperationsList.Count > 0 && !EditingHelpers.Contains(dx.helperID) && combineFile.IsNullOrEmpty())
                 rc = EditPdfs(ini, dx, dx.EditOperationsList, "all");
-            // the TEXT helper lays out every page of the text: PDFium keeps those of the page range
-            if (rc == RC.Success && dstf == FileType.Pdf && dx.helperID == ITaskProc.EHelperID.TEXT && saveSettings.sPageRange != "all" && combineFile.IsNullOrEmpty())
+            // the TEXT, comic book, vCard and vCalendar helpers lay out every page: PDFium keeps those of the page range
+            if (rc == RC.Success && dstf == FileType.Pdf && RangelessHelpers.Contains(dx.helperID) && saveSettings.sPageRange != "all" && combineFile.IsNullOrEmpty())
                 rc = EditPdfs(ini, dx, new List<ITaskProc.CPerPageAction>(), saveSettings.sPageRange);
             if (rc == RC.Success && dstf == FileType.Pdf && ini.GetBool($"{Converter.IniSection_OutFormat}_Pdf", "Ocr", false))
                 rc = Ocr(ini, dx.saOutFilesList);
@@ -265,6 +265,10 @@ namespace TaskLauncher
                 errorDetails = dx.lastError;
             return rc;
         }
+
+        /// <summary> The helpers that lay out every page, whatever the page range. </summary>
+        static readonly ITaskProc.EHelperID[] RangelessHelpers = { ITaskProc.EHelperID.TEXT, ITaskProc.EHelperID.ComicBookHelper,
+            ITaskProc.EHelperID.VCardHelper, ITaskProc.EHelperID.VCalHelper };
 
         /// <summary> The helpers that apply the edit operations while they convert. </summary>
         static readonly ITaskProc.EHelperID[] EditingHelpers = { ITaskProc.EHelperID.PatagamesPdfium, ITaskProc.EHelperID.AsposePDF, ITaskProc.EHelperID.ABCPDF,

@@ -194,7 +194,8 @@ namespace CaldaZa
                 // Undoes vCard line folding: a line break followed by a space or tab continues the
                 // previous line, so both are removed before splitting into items. Blank lines
                 // disappear because empty entries are removed.
-                string[] saCardItems = sVCard.Replace("\r\n ", "").Replace("\r\n\t", "").Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                // (lines may also end with a line feed alone)
+                string[] saCardItems = sVCard.Replace("\r\n", "\n").Replace("\n ", "").Replace("\n\t", "").Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
                 m_VCItems = new List<CVCardItem>();
                 foreach (string item in saCardItems)
                 {

@@ -51,7 +51,8 @@ namespace Aspose.Words
                 if (ext == ".mht" || ext == ".mhtml" || Regex.IsMatch(head, @"^(MIME-Version|Content-Type|From|Subject|Date):", RegexOptions.Multiline | RegexOptions.IgnoreCase) && head.IndexOf("multipart/related", StringComparison.OrdinalIgnoreCase) >= 0)
                 { ReadHtml(doc, MhtHtml(data), null); return; }
                 string text = Decode(data);
-                if (ext == ".htm" || ext == ".html" || ext == ".xhtml" || ext == ".xml" || Regex.IsMatch(head, @"<\s*(html|body|!doctype)", RegexOptions.IgnoreCase)) { ReadHtml(doc, text, null); return; }
+                // images and links of a file relative to its folder
+                if (ext == ".htm" || ext == ".html" || ext == ".xhtml" || ext == ".xml" || Regex.IsMatch(head, @"<\s*(html|body|!doctype)", RegexOptions.IgnoreCase)) { ReadHtml(doc, text, doc.OriginalFileName == null ? null : Path.GetDirectoryName(doc.OriginalFileName)); return; }
                 ReadText(doc, text, options);
             }
             catch (InvalidDataException e) { throw new FileCorruptedException(e.Message); }
@@ -111,7 +112,7 @@ namespace Aspose.Words
         static string RtfText(string rtf)
         {
             var sb = new StringBuilder();
-            var skip = new Stack<bool>(); bool skipping = false; int uc = 1, pendingSkip = 0;
+            var skip = new Stack<bool>(); bool skipping = false; int uc = 1, pendingSkip = 0, codePage = 1252;
             for (int i = 0; i < rtf.Length; i++)
             {
                 char c = rtf[i];
@@ -122,7 +123,7 @@ namespace Aspose.Words
                     if (i + 1 >= rtf.Length) break;
                     char n = rtf[i + 1];
                     if (n == '\\' || n == '{' || n == '}') { if (!skipping) sb.Append(n); i++; continue; }
-                    if (n == '\'') { if (!skipping && pendingSkip == 0 && i + 3 < rtf.Length) sb.Append(Encoding.GetEncoding(1252).GetString(new[] { Convert.ToByte(rtf.Substring(i + 2, 2), 16) })); else if (pendingSkip > 0) pendingSkip--; i += 3; continue; }
+                    if (n == '\'') { if (!skipping && pendingSkip == 0 && i + 3 < rtf.Length) sb.Append(Encoding.GetEncoding(codePage).GetString(new[] { Convert.ToByte(rtf.Substring(i + 2, 2), 16) })); else if (pendingSkip > 0) pendingSkip--; i += 3; continue; }
                     if (n == '*') { skipping = true; i++; continue; }
                     var m = Regex.Match(rtf.Substring(i + 1, Math.Min(40, rtf.Length - i - 1)), @"^([a-zA-Z]+)(-?\d+)? ?");
                     if (!m.Success) { i++; continue; }
@@ -133,6 +134,7 @@ namespace Aspose.Words
                         case "fonttbl": case "colortbl": case "stylesheet": case "info": case "pict": case "header": case "footer": case "object": case "themedata": case "datastore": case "latentstyles": case "xmlnstbl": case "listtable": case "listoverridetable": case "rsidtbl": case "generator":
                             skipping = true; break;
                         case "par": case "line": case "row": if (!skipping) sb.Append('\n'); break;
+                        case "ansicpg": int.TryParse(m.Groups[2].Value, out codePage); break;   // the code page of the \'xx bytes
                         case "page": if (!skipping) sb.Append('\f'); break;
                         case "tab": case "cell": if (!skipping) sb.Append('\t'); break;
                         case "uc": uc = int.Parse(m.Groups[2].Value); break;

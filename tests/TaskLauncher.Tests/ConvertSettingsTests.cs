@@ -111,6 +111,20 @@ namespace TaskLauncher.Tests
 			Assert.True(File.Exists(Path.Combine(outFolder, "two-2.png")));
 		}
 
+		/// <summary> A vCard file with line feeds alone (the pages came out blank), with a page range (the helper laid out every card). </summary>
+		[Fact]
+		public void Convert_VCardsOfAPageRange()
+		{
+			var vcf = Path.Combine(dir, "cards.vcf");
+			File.WriteAllText(vcf, "BEGIN:VCARD\nVERSION:3.0\nFN:Alice Example\nEND:VCARD\nBEGIN:VCARD\nVERSION:3.0\nFN:Bob Example\nEND:VCARD\n");
+			tp.pageRange = "2";
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(ConvertToPdf(vcf).GetString("Result", "F_0")))
+			{
+				Assert.Equal(1, doc.NumberOfPages);
+				Assert.Contains("Bob", doc.GetPage(1).Text);
+			}
+		}
+
 		/// <summary> A page range wholly past the last page is an error (the whole document came out). </summary>
 		[Fact]
 		public void Convert_RangePastTheEndFails()

@@ -174,6 +174,19 @@ namespace TaskLauncher.Tests
 			Assert.Equal("attached text", File.ReadAllText(note));
 		}
 
+		/// <summary> The attachments of an e-mail, one of them without a name, which the engine leaves (the whole extraction failed). </summary>
+		[Fact]
+		public void ExtractFiles_EMailAttachmentWithoutAName()
+		{
+			var eml = Path.Combine(dir, "mail.eml");
+			File.WriteAllText(eml, "From: a@example.org\r\nTo: b@example.org\r\nSubject: parts\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b\"\r\n\r\n" +
+				"--b\r\nContent-Type: text/plain\r\n\r\nbody\r\n--b\r\nContent-Type: text/plain; name=\"named.txt\"\r\nContent-Disposition: attachment; filename=\"named.txt\"\r\n\r\nnamed\r\n" +
+				"--b\r\nContent-Type: application/octet-stream\r\nContent-Disposition: attachment\r\n\r\nnameless\r\n--b--\r\n");
+			var files = new List<string>();
+			Assert.Equal(RC.Success, tp.ExtractFiles(eml, Path.Combine(dir, "att"), files));
+			Assert.Equal(new[] { "named" }, files.Select(f => File.ReadAllText(f).Trim()).ToArray());
+		}
+
 		[Fact]
 		public void ExtractFiles_UnpacksZip()
 		{

@@ -358,9 +358,10 @@ namespace Rebex.Mail
             };
         }
 
+        // "" for a part without a name, as the engine expects of a nameless attachment
         public string DisplayName =>
-            Entity is MessagePart mp ? (Entity.ContentDisposition?.FileName ?? Entity.ContentType.Name ?? mp.Message?.Subject)
-                                     : ((MimePart)Entity).FileName;
+            (Entity is MessagePart mp ? (Entity.ContentDisposition?.FileName ?? Entity.ContentType.Name ?? mp.Message?.Subject)
+                                      : ((MimePart)Entity).FileName) ?? "";
 
         public string MediaType => Entity.ContentType.MimeType;
 
