@@ -79,6 +79,9 @@ namespace TaskLauncher
                 else if (def is Enum || def is int)
                     this.tpImpl.LoadingSettings.SetValue(key, def is Enum ? Enum.ToObject(def.GetType(), ini.GetInt(Converter.IniSection_Additional, key)) : ini.GetInt(Converter.IniSection_Additional, key));
             }
+            // the CAD helpers beside TaskLauncher, which the engine's eDrawings and Inventor View helpers start
+            this.tpImpl.LoadingSettings.SetValue("CAD.eDrawingsHelperPath", LongPath.Combine(AppContext.BaseDirectory, "eDrawingsX64Helper.exe"));
+            this.tpImpl.LoadingSettings.SetValue("CAD.IVHelperPath", LongPath.Combine(AppContext.BaseDirectory, "CIVProcessor.exe"));
             this.Cfw = new ConvertWrapper(this);
             this.Fiwr = new FileInfoWrapper(this);
             return RC.Success;

@@ -395,12 +395,9 @@ namespace TorlaRia {
           void reportFileTodhm_R(RewindableXmlReader rxr) {
             if(rxr.Name == "R") {
               var time= rxr.GetDateTimeAttribute();
-              if(time < start)
+              // a job's record bears its start and is written when it ends: the records are not in time order
+              if(time < start || time > end)
                 return;
-              else
-                if(time > end) {
-                rxr.EOF= true; return;
-              }
               var a= rxr.GetAttribute("A");
               if(a != null) {
                 // Takes the rule name from a value like `Hot Folder "Invoices" ...` ("Invoices").
