@@ -257,7 +257,8 @@ namespace TaskLauncher
             // the TEXT, comic book, vCard and vCalendar helpers lay out every page: PDFium keeps those of the page range
             if (rc == RC.Success && dstf == FileType.Pdf && RangelessHelpers.Contains(dx.helperID) && saveSettings.sPageRange != "all" && combineFile.IsNullOrEmpty())
                 rc = EditPdfs(ini, dx, new List<ITaskProc.CPerPageAction>(), saveSettings.sPageRange);
-            if (rc == RC.Success && dstf == FileType.Pdf && ini.GetBool($"{Converter.IniSection_OutFormat}_Pdf", "Ocr", false))
+            // (not the pages put into a CombineFile: they got their text layer when they were made)
+            if (rc == RC.Success && dstf == FileType.Pdf && ini.GetBool($"{Converter.IniSection_OutFormat}_Pdf", "Ocr", false) && combineFile.IsNullOrEmpty())
                 rc = Ocr(ini, dx.saOutFilesList);
             if (rc == RC.Success)
                 outFiles.AddRange(dx.saOutFilesList.Select(f => new Tp_ConvertedFile { filepath = f.m_sFileName, fileType = dstf }));

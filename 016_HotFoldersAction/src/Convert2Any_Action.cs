@@ -714,7 +714,10 @@ namespace HotFolders.Action
 								rc = rdata.Amf.Execute(Utils.LongPath.Combine(d.outputFolder, S_Tiff.CombineFile),
 									() =>
 									{
-										Utils.RC rc2 = ConvertFile(new Utils.FileSource(file), d.outputFolder, Utils.FileType.Tiff, out Utils.IniFile _);
+										// the converted file holds the page range's pages already: all of them are appended
+										var allPages = new Utils.IniFile();
+										allPages.SetString(IniSection_Query, "PageRange", "all");
+										Utils.RC rc2 = ConvertFile(new Utils.FileSource(file), d.outputFolder, Utils.FileType.Tiff, out Utils.IniFile _, allPages);
 										return rc2;
 									});
 								if (rc != Utils.RC.OK)
@@ -860,7 +863,8 @@ namespace HotFolders.Action
 					// First each input is converted to separate files in the temp folder, then
 					// each of them is appended to the target through rdata.Amf in the loop below,
 					// which restores CombineToMultipage for that call.
-					if (S_Pdf.MultipageType.GetValueOrDefault() == Utils.MultipageType.CombineToMultipage)
+					// Append/insert into the existing file (InsertOrAppendPages, at InsertTo) takes the same path, as for TIFF.
+					if (S_Pdf.MultipageType.GetValueOrDefault() == Utils.MultipageType.CombineToMultipage || S_Pdf.MultipageType == Utils.MultipageType.InsertOrAppendPages)
 					{
 						S_Pdf.MultipageType = Utils.MultipageType.CombineToSinglePage;
 						applyingMultipageType = true;
@@ -953,6 +957,8 @@ namespace HotFolders.Action
 										// combined file's templates can resolve against the source
 										// document rather than the temp copy.
 										mergeData2.SetString(IniSection_Query, IniEntry_OriginalFilepath, rdata.srcDocPath);
+										// the converted file holds the page range's pages already: all of them are appended
+										mergeData2.SetString(IniSection_Query, "PageRange", "all");
 										Utils.RC rc2 = ConvertFile(new Utils.FileSource(file), d.outputFolder, Utils.FileType.Pdf, out Utils.IniFile resultData, mergeData2);
 
 										// Post-processing
@@ -996,7 +1002,9 @@ namespace HotFolders.Action
 											if (shouldBeMoved)
 											{
 												log.Warning(moveFileMessage);
-												string destPath = Utils.LongPath.Combine(d.ppcf.folder, Utils.LongPath.GetFileName(s));
+												// into the folder (made when missing) under a free name: an earlier combined file moved there stays
+												Utils.FSExtensions.CreateFolder_Logged(d.ppcf.folder, log);
+												string destPath = Utils.FSExtensions.MakeFilenameUnique(Utils.LongPath.Combine(d.ppcf.folder, Utils.LongPath.GetFileName(s)));
 												if (Utils.FSExtensions.MoveFile_Logged(s, destPath, log))
 												{
 													log.Ok("\"" + s + "\" -> \"" + destPath + "\"");

@@ -148,6 +148,19 @@ namespace TaskLauncher.Tests
 			Assert.Contains("4711", text);
 		}
 
+		/// <summary> Convert2Any's combining with OCR: a page put into the combined file has its text from when it was made (each append OCR'd the whole file again). </summary>
+		[Fact]
+		public void Convert_CombiningKeepsOneTextLayer()
+		{
+			tp.useOCR = true;
+			tp.S_Pdf.Ocr = true;
+			Assert.Equal(RC.Success, tp.ConvertFile(new FileSource(MakeScan("scan.png", "INVOICE NUMBER 4711")), Path.Combine(dir, "tmp"), FileType.Pdf, out IniFile made));
+			tp.S_Pdf.MultipageType = MultipageType.CombineToMultipage;
+			tp.S_Pdf.CombineFile = "all.pdf";
+			Assert.Equal(RC.Success, tp.ConvertFile(new FileSource(made.GetString("Result", "F_0")), Path.Combine(dir, "out"), FileType.Pdf, out _));
+			Assert.Single(Regex.Matches(PageText(Path.Combine(dir, "out", "all.pdf")), "INVOICE").Cast<Match>());
+		}
+
 		/// <summary> A photo's EXIF as Rename's Exif_ macros read it (the engine gave no metadata of images): Make, and the GPS latitude of the GPS IFD. </summary>
 		[Fact]
 		public void GetFileMetadata_GivesAPhotosExif()
