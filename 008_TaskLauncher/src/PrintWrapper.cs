@@ -70,9 +70,7 @@ namespace TaskLauncher
             };
             dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
             // the passwords of Print's password list open a protected document
-            var pwd = ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd");
-            if (pwd != null)
-                dx.saPassword.UnionWith(pwd);
+            dx.saPassword.UnionWithCheckNull(ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd"));
             dx.PrintSettings.printInWatermarks = tlc.Cfw.GetEditOperations(ini, true).OfType<ITaskProc.CPerPageWatermark>().ToList();
             if (string.IsNullOrEmpty(dx.PrintSettings.sPrinterName))
             {

@@ -111,20 +111,6 @@ namespace TaskLauncher.Tests
 			Assert.True(File.Exists(Path.Combine(outFolder, "two-2.png")));
 		}
 
-		/// <summary> A vCard file with line feeds alone (the pages came out blank), with a page range (the helper laid out every card). </summary>
-		[Fact]
-		public void Convert_VCardsOfAPageRange()
-		{
-			var vcf = Path.Combine(dir, "cards.vcf");
-			File.WriteAllText(vcf, "BEGIN:VCARD\nVERSION:3.0\nFN:Alice Example\nEND:VCARD\nBEGIN:VCARD\nVERSION:3.0\nFN:Bob Example\nEND:VCARD\n");
-			tp.pageRange = "2";
-			using (var doc = UglyToad.PdfPig.PdfDocument.Open(ConvertToPdf(vcf).GetString("Result", "F_0")))
-			{
-				Assert.Equal(1, doc.NumberOfPages);
-				Assert.Contains("Bob", doc.GetPage(1).Text);
-			}
-		}
-
 		/// <summary> A page range wholly past the last page is an error (the whole document came out). </summary>
 		[Fact]
 		public void Convert_RangePastTheEndFails()
@@ -134,7 +120,10 @@ namespace TaskLauncher.Tests
 			Assert.Equal(RC.IllegalPageRange, rc);
 		}
 
-		/// <summary> A page range of a text file, as the Filter by file contents sends the pages with its text: only those pages. </summary>
+		/// <summary>
+		/// A page range of the helpers that lay out every page: of a text file, as the Filter by file contents sends the pages with its
+		/// text, and of a vCard file (with line feeds alone: its pages came out blank): only those pages.
+		/// </summary>
 		[Fact]
 		public void Convert_TextKeepsPageRange()
 		{
@@ -145,6 +134,13 @@ namespace TaskLauncher.Tests
 			{
 				Assert.Equal(1, doc.NumberOfPages);
 				Assert.StartsWith("line 67", doc.GetPage(1).Text);
+			}
+			var vcf = Path.Combine(dir, "cards.vcf");
+			File.WriteAllText(vcf, "BEGIN:VCARD\nVERSION:3.0\nFN:Alice Example\nEND:VCARD\nBEGIN:VCARD\nVERSION:3.0\nFN:Bob Example\nEND:VCARD\n");
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(ConvertToPdf(vcf).GetString("Result", "F_0")))
+			{
+				Assert.Equal(1, doc.NumberOfPages);
+				Assert.Contains("Bob", doc.GetPage(1).Text);
 			}
 		}
 
