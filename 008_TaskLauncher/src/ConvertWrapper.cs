@@ -193,7 +193,7 @@ namespace TaskLauncher
                 SaveSettings = saveSettings,
                 EditOperationsList = GetEditOperations(ini),
             };
-            dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
+            dx.mw.srcDocPath = dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
             // [Convert] Grayscale (2Pdf's "Grayscale"): the pages in gray, rendered at the resolution of the file made
             if (ini.GetBool(Converter.IniSection_Convert, "Grayscale") && saveSettings is ITaskProc.CRasterSaveSettings gray)
                 dx.EditOperationsList.Add(new ITaskProc.CPageGrayscale { sPageRange = "all", nResolution = gray.nResolution });
@@ -286,6 +286,7 @@ namespace TaskLauncher
                 var ex = new ITaskProc.Convert_DataExchange { helperID = ITaskProc.EHelperID.PatagamesPdfium, sFile = src, jobIniFile = ini, EditOperationsList = ops,
                     SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = LongPath.Combine(LongPath.GetDirectoryName(src), "out"), sPageRange = pageRange } };
                 ex.mw.srcFilepath = made.mw.srcFilepath;
+                ex.mw.srcDocPath = made.mw.srcDocPath;
                 RC rc = this.tlc.tpImpl.ConvertFile(ref ex);
                 if (rc != RC.Success)
                     return rc;

@@ -68,7 +68,7 @@ namespace TaskLauncher
                 jobIniFile = ini,
                 PrintSettings = PrintListWrapper.AddItemPrintSettingsFromIni(ini, Printer.IniSection_Print),
             };
-            dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
+            dx.mw.srcDocPath = dx.mw.srcFilepath = ini.GetString(Tags.Ini.Query, Converter.IniEntry_OriginalFilepath, filepath);
             // the passwords of Print's password list open a protected document
             dx.saPassword.UnionWithCheckNull(ini.GetEncryptedStringList(TaskInvoker.IniSection_General, "SrcPwd"));
             dx.PrintSettings.printInWatermarks = tlc.Cfw.GetEditOperations(ini, true).OfType<ITaskProc.CPerPageWatermark>().ToList();

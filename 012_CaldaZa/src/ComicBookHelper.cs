@@ -4,13 +4,14 @@ using Utils;
 
 using static CaldaZa.ITaskProc;
 using GPInterfaceNET;
+using TaskProcessor.Communicator;
 using System.Linq;
 
 namespace CaldaZa
 {
     /// <summary>
     /// Converts CBR/CBZ archives by extracting them to a temporary folder and joining every raster
-    /// image, in sorted path order, into one TIFF or PDF.
+    /// image, in sorted path order, into one TIFF or PDF, or writing one PNG or JPEG file a page.
     /// </summary>
     class ComicBookHelper : CHelperBase
     {
@@ -163,6 +164,43 @@ namespace CaldaZa
                         if (rc == RC.Ok)
                             dataExchange.saOutFilesList.Add(new CFileData(sOutFilepath,
                                 FileTools.GetFileLength(sOutFilepath), new DateTime(), dataExchange.mw.Clone()));
+                    }
+                }
+                else if (exchType == typeof(CPNGSaveSettings) || exchType == typeof(CJPEGSaveSettings))
+                {
+                    // One image file a page of the page range, named as the other per-page image outputs.
+                    var pages = Common.GetPagesListFromRanges(files.Count, settings.sPageRange, settings.bReverseOrder, settings.nPageRangeSelection);
+                    if (pages.IsNullOrEmpty())
+                        return RC.IllegalPageRange;
+                    FormatSaveSettings fs = settings is CPNGSaveSettings png ? png.ps : ((CJPEGSaveSettings)settings).js;
+                    foreach (int nPage in pages)
+                    {
+                        string sPageFilepath = null;
+                        if (!Common.GenerateFilePath(new PathGeneratorInfo(settings.nOverwriteExistingFile, dataExchange.sFile, sOutExt, nPage, settings.sOutFolder, files.Count),
+                            m_logFilepath, dataExchange.mw, ref sPageFilepath))
+                        {
+                            dataExchange.saOutFilesList.Add(new CFileData(sPageFilepath, 0, new DateTime(), dataExchange.mw.Clone()));
+                            continue;
+                        }
+                        using var gimg = new GPImageWrapper();
+                        gimg.Create();
+                        rc = gimg.LoadFromFile(files[nPage - 1]);
+                        if (rc == RC.Ok)
+                        {
+                            IniFile iniFile = new IniFile();
+                            iniFile.SetString("Image", "OutFilepath", sPageFilepath);
+                            iniFile.SetInt("Image", "PictureFormat", exchType == typeof(CPNGSaveSettings) ? 902 : 900);
+                            iniFile.SetInt("Image", "PixelType", (int)fs.PixelType);
+                            if (fs is Jpeg_SaveSettings js)
+                                iniFile.SetInt("Image", "JpegQuality", js.Quality);
+                            rc = gimg.SaveToFile(iniFile);
+                        }
+                        if (rc != RC.Ok)
+                        {
+                            ErrorLog("Page \"" + files[nPage - 1] + "\" to \"" + sPageFilepath + "\" failed: " + rc.GetDescription());
+                            return rc;
+                        }
+                        dataExchange.saOutFilesList.Add(new CFileData(sPageFilepath, FileTools.GetFileLength(sPageFilepath), new DateTime(), dataExchange.mw.Clone()));
                     }
                 }
                 else

@@ -593,6 +593,11 @@ namespace CaldaZa
                     nContentHeight = h;
                     nPageWidth = nContentWidth;
                     break;
+                case FitMode.FitToRectangle: // inside the rectangle, keeping the aspect ratio: no padding
+                    s = Math.Min(sx, sy);
+                    nPageWidth = nContentWidth = nSrcWidth * s;
+                    nPageHeight = nContentHeight = nSrcHeight * s;
+                    break;
                 default:
                     s = Math.Min(sx, sy);
                     nContentWidth = nSrcWidth * s;

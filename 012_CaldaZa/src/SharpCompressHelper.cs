@@ -133,6 +133,10 @@ namespace CaldaZa
         /// <param name="dataExchange"></param>
         private RC ExtractEmbeddedFilesInternal(IReader zReader, Extract_DataExchange dataExchange)
         {
+            // the file being written, removed when its entry cannot be read; after a password error
+            // the files of this try go too (the next password writes them again)
+            string sWriting = null;
+            int nFirst = dataExchange.saExtractedFilesList.Count;
             try
             {
                 while (zReader.MoveToNextEntry())
@@ -162,9 +166,11 @@ namespace CaldaZa
                                 WarningLog($"Archive entry '{zReader.Entry.Key}' points outside of the output folder and is skipped");
                                 continue;
                             }
+                            sWriting = sCreatedFile;
                             using (var fileStream = File.Create(sCreatedFile))
                             {
                                 zReader.WriteEntryTo(fileStream);
+                                sWriting = null;
                                 // Добавили характеристики в список файлов
                                 dataExchange.saExtractedFilesList.Add(new 
                                     CFileData(
@@ -182,7 +188,12 @@ namespace CaldaZa
                 // Only an exact CryptographicException maps to a password error; subclasses and
                 // other exceptions count as extraction failures.
                 if (ex.GetType() == typeof(CryptographicException))
-                { rc1 = RC.AttachmentPasswordRequired; }
+                {
+                    rc1 = RC.AttachmentPasswordRequired;
+                    dataExchange.saExtractedFilesList.GetRange(nFirst, dataExchange.saExtractedFilesList.Count - nFirst).ForEach(f => f.m_sFileName.DeleteFile());
+                    dataExchange.saExtractedFilesList.RemoveRange(nFirst, dataExchange.saExtractedFilesList.Count - nFirst);
+                }
+                sWriting?.DeleteFile();
                 LogException(ex, dataExchange.sFile);
                 return rc1;
             }
@@ -217,32 +228,27 @@ namespace CaldaZa
 
                 using (FileStream fStrm = File.OpenRead(dataExchange.sFile))
                 {
-                    if (dataExchange.saPassword.IsNullOrEmpty())
+                    // Opening checks no password: each one is tried by reading the archive from its
+                    // start, and the first result that is not a password error ends the loop.
+                    foreach (var arcpwd in dataExchange.saPassword.IsNullOrEmpty() ? new HashSet<string> { "" } : dataExchange.saPassword)
                     {
-                        ret = OpenArcReader(fStrm, "", ref zFile, ref zReader);
-                    }
-                    else
-                    {
-                        // Passwords are tried in order on the same stream, and the first result
-                        // that is not a password error ends the loop.
-                        foreach (var arcpwd in dataExchange.saPassword)
+                        zReader?.Dispose();
+                        zFile?.Dispose();
+                        fStrm.Position = 0;
+                        ret = OpenArcReader(fStrm, arcpwd, ref zFile, ref zReader);
+                        if (RC.Ok != ret)
                         {
-                            ret = OpenArcReader(fStrm, arcpwd, ref zFile, ref zReader);
-                            if ((RC.AttachmentPasswordRequired) != ret)
-                            {
-                                break;
-                            }
-                            // ret == RC.AttachmentPasswordRequired случается, в частности, при перебоько паролей на дырявых рарках
+                            return ret;
                         }
+                        // The stream must stay open while fpf reads, so the callback runs inside the
+                        // using block.
+                        ret = fpf(zReader, dataExchange);
+                        if ((RC.AttachmentPasswordRequired) != ret)
+                        {
+                            break;
+                        }
+                        // ret == RC.AttachmentPasswordRequired случается, в частности, при перебоько паролей на дырявых рарках
                     }
-
-                    if (RC.Ok != ret)
-                    {
-                        return ret;
-                    }
-                    // The stream must stay open while fpf reads, so the callback runs inside the
-                    // using block.
-                    ret = fpf(zReader, dataExchange);
                 }
             }
             catch (Exception ex)

@@ -689,7 +689,7 @@ namespace HotFolders.Action
 					{
 						// Macros in the folder path are resolved with rdata.filepath. This runs
 						// before the file is deleted in finally.
-						TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, this, null, rdata.log);
+						TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, this, null, rdata.log, rdata.srcDocPath);
 
 						// This keeps the file's position under the watched folder inside the
 						// output folder.
@@ -928,7 +928,7 @@ namespace HotFolders.Action
 					// Move to output folder if all is ok
 					if (d.saveToUserSpecifiedFolder)
 					{
-						TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, this, null, rdata.log);
+						TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, this, null, rdata.log, rdata.srcDocPath);
 
 						if (restoreSubfolders && rdata.subfolder != null)
 						{
@@ -1079,7 +1079,7 @@ namespace HotFolders.Action
 					// Move to output folder if all is ok
 					if (d.saveToUserSpecifiedFolder)
 					{
-						TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, this, null, rdata.log);
+						TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, this, null, rdata.log, rdata.srcDocPath);
 
 						if (restoreSubfolders && rdata.subfolder != null)
 						{
@@ -1144,7 +1144,7 @@ namespace HotFolders.Action
 					// Move to output folder if all is ok
 					if (d.saveToUserSpecifiedFolder)
 					{
-						TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, this, null, rdata.log);
+						TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, this, null, rdata.log, rdata.srcDocPath);
 
 						if (restoreSubfolders && rdata.subfolder != null)
 						{

@@ -83,7 +83,7 @@ namespace HotFolders.Action
             TP_Extractor tpc = null;
             // The extractor is created lazily, only if resolving macros needs it, and the same tpc
             // instance is then reused below.
-            TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, null, () => { InitCommunicator(); return tpc; }, rdata.log);
+            TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, null, () => { InitCommunicator(); return tpc; }, rdata.log, rdata.srcDocPath);
 
             // A restored subfolder is appended after macro resolution, e.g. "D:\Out" + "a\b" gives
             // "D:\Out\a\b".

@@ -144,6 +144,30 @@ namespace TaskLauncher.Tests
 			}
 		}
 
+		/// <summary> A comic book to PNG (offered, but only TIFF and PDF were written): a file a page of the page range, named as other pages are. </summary>
+		[Fact]
+		public void Convert_ComicBookToPngPages()
+		{
+			var cbz = Path.Combine(dir, "comic.cbz");
+			var colors = new[] { Color.Red, Color.Blue };
+			using (var z = ZipFile.Open(cbz, ZipArchiveMode.Create))
+				for (int i = 0; i < colors.Length; i++)
+					using (var bmp = new Bitmap(40, 60))
+					using (var ms = new MemoryStream())
+					{
+						using (var g = Graphics.FromImage(bmp)) g.Clear(colors[i]);
+						bmp.Save(ms, ImageFormat.Png);
+						using (var entry = z.CreateEntry($"{i + 1}.png").Open()) ms.WriteTo(entry);
+					}
+			tp.pageRange = "2";
+			RC rc = tp.ConvertFile(new FileSource(cbz), Path.Combine(dir, "png"), FileType.Png, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			Assert.Null(result.GetString("Result", "F_1"));
+			Assert.EndsWith("comic-2.png", result.GetString("Result", "F_0"));
+			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.Equal(Color.Blue.ToArgb(), bmp.GetPixel(20, 30).ToArgb());
+		}
+
 		/// <summary> Convert2Any's "Number of pages" split as its action sends it: every SplitStep pages. </summary>
 		[Fact]
 		public void Convert_SplitsByPageInterval()

@@ -87,7 +87,7 @@ namespace TaskLauncher.Tests
 			Assert.Equal(new[] { (160.0, 240.0) }, ConvertPdf(MakePdf("margins.pdf", Color.Red)));
 		}
 
-		/// <summary> By percent, and in pixels at the dialog's resolution (its Dpi was not sent for pixels). </summary>
+		/// <summary> By percent, and in pixels at the dialog's resolution (its Dpi was not sent for pixels), keeping the aspect ratio. </summary>
 		[Fact]
 		public void Convert_ResizesPages()
 		{
@@ -95,7 +95,33 @@ namespace TaskLauncher.Tests
 			new Tp_Scale { units = Measurement.Unit.Percent, width = 50, height = 50, pageRange = "1" }.Set(tp.EditOperSettings, "EditOper_100_PageResize");
 			new Tp_Scale { units = Measurement.Unit.Pixel, width = 600, height = 800, dpi = 100, pageRange = "2" }.Set(tp.EditOperSettings, "EditOper_101_PageResize");
 			var sizes = ConvertPdf(pdf);
-			Assert.Equal(new[] { (100.0, 150.0), (432.0, 576.0) }, System.Linq.Enumerable.Select(sizes, s => (System.Math.Round(s.w), System.Math.Round(s.h))));
+			Assert.Equal(new[] { (100.0, 150.0), (384.0, 576.0) }, System.Linq.Enumerable.Select(sizes, s => (System.Math.Round(s.w), System.Math.Round(s.h))));
+		}
+
+		/// <summary> 2Img's "Fit rectangle" keeps the image inside the rectangle (it was padded as "Thumbnail" is): 400 x 200 into 100 x 100. </summary>
+		[Fact]
+		public void Convert_FitsImageToRectangle()
+		{
+			var png = Path.Combine(dir, "wide.png");
+			using (var bmp = new Bitmap(400, 200))
+				bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			new Tp_Scale { units = Measurement.Unit.Pixel, width = 100, height = 100, fitMode = FitMode.FitToRectangle }.Set(tp.EditOperSettings, "EditOper_100_PageResize");
+			Assert.Equal(RC.Success, tp.ConvertFile(new FileSource(png), Path.Combine(dir, "out"), FileType.Png, out IniFile result));
+			using (var img = new Bitmap(result.GetString("Result", "F_0")))
+				Assert.Equal((100, 50), (img.Width, img.Height));
+		}
+
+		/// <summary> {*SrcFileFolderName} of a working copy names the folder the document came from ([Query] OriginalFilepath; it named the copy's). </summary>
+		[Fact]
+		public void Convert_WatermarkNamesTheSourceFolder()
+		{
+			Directory.CreateDirectory(Path.Combine(dir, "prc", "7"));
+			var copy = MakePdf(Path.Combine("prc", "7", "doc.pdf"), Color.White);
+			new Tp_TextWatermark { template = "N={*SrcFileFolderName}", pageRange = "all" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			RC rc = tp.ConvertFile(new FileSource(copy, Path.Combine(dir, "hot", "sub", "doc.pdf")), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+				Assert.Equal("N=sub", doc.GetPage(1).Text.Replace(" ", ""));
 		}
 
 		/// <summary> Edit's Resize with "Keep aspect ratio" off (fit mode -1) stretches the page's content to the size (it kept the content's size). </summary>

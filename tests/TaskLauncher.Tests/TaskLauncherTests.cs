@@ -203,6 +203,22 @@ namespace TaskLauncher.Tests
 			Assert.Equal(new[] { "first", "second" }, files.Select(File.ReadAllText).OrderBy(s => s).ToArray());
 		}
 
+		/// <summary> A zip locked with the second password of the list: each is tried (only the first was, leaving an empty file). </summary>
+		[Fact]
+		public void ExtractFiles_TriesEachPassword()
+		{
+			File.WriteAllText(Path.Combine(dir, "a.txt"), "secret");
+			using (var zip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("zip", "-q -P second locked.zip a.txt") { WorkingDirectory = dir, UseShellExecute = false }))
+				zip.WaitForExit();
+			var files = new List<string>();
+			tp.srcPwd = new List<string> { "first" };
+			Assert.Equal(RC.AttachmentPasswordRequired, tp.ExtractFiles(Path.Combine(dir, "locked.zip"), Path.Combine(dir, "none"), files));
+			Assert.False(File.Exists(Path.Combine(dir, "none", "a.txt")));
+			tp.srcPwd.Add("second");
+			Assert.Equal(RC.Success, tp.ExtractFiles(Path.Combine(dir, "locked.zip"), Path.Combine(dir, "unzip"), files));
+			Assert.Equal(new[] { "secret" }, files.Select(File.ReadAllText).ToArray());
+		}
+
 		[Fact]
 		public void CsScript_RunsAndReturnsVariables()
 		{

@@ -23,6 +23,8 @@ namespace Utils
 			window.WindowStartupLocation = WindowStartupLocation.Manual;
 			window.Left = window.Top = -32000;
 			window.Show();
+			// WPF raises Loaded through the dispatcher after Show: the operations before this one run first
+			window.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Background);
 			window.Hide();
 			(window.WindowStartupLocation, window.Left, window.Top) = (location, left, top);
 		}

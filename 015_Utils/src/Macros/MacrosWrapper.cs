@@ -19,6 +19,8 @@ namespace Utils
 	public class MacrosWrapper : MacrosExpander
 	{
 		public string srcFilepath;
+		/// <summary>The path the document came from (srcFilepath may be its working copy): {*SrcFileFolder} and {*SrcFileFolderName} name its folder. Null: srcFilepath's.</summary>
+		public string srcDocPath;
 		/// <summary>Page count of the source; 0 = unknown ({*SrcFilePages} gives "").</summary>
 		public int srcFilePages;
 		/// <summary>1-based page number of the current page or output part; 0 = none.</summary>
@@ -149,9 +151,9 @@ namespace Utils
 				case "srcfiletype":
 					return LongPath.GetExtension(path).TrimStart('.').ToUpperInvariant();
 				case "srcfilefolder":
-					return LongPath.GetDirectoryName(path) ?? "";
+					return LongPath.GetDirectoryName(srcDocPath ?? path) ?? "";
 				case "srcfilefoldername":
-					return LongPath.GetFileName(LongPath.GetDirectoryName(path) ?? "");
+					return LongPath.GetFileName(LongPath.GetDirectoryName(srcDocPath ?? path) ?? "");
 				case "srcfilefullpath":
 					return param.Length == 0 ? path : PathPart(path, param);
 				case "srcfiledate":

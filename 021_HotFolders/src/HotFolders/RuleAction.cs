@@ -208,13 +208,14 @@ namespace HotFolders.Action
         /// Expands macros in outputFolder only when it contains '{'. The page count and metadata
         /// are fetched lazily, at most once per call, and only when a macro asks for them. The
         /// converter is obtained through GetTpc only at that point. Returns true if the folder text
-        /// changed.
+        /// changed. The folder macros name the folder of srcDocPath, the document's own path (filepath
+        /// is its working copy).
         /// </summary>
-        protected static bool TryResolveOutputFolderMacros(string filepath, ref string outputFolder, Converter tpc, Func<Converter> GetTpc, XmlLogger log)
+        protected static bool TryResolveOutputFolderMacros(string filepath, ref string outputFolder, Converter tpc, Func<Converter> GetTpc, XmlLogger log, string srcDocPath = null)
         {
             if (outputFolder.Contains("{"))
             {
-                var mexp = new MacrosWrapper() { srcFilepath = filepath };
+                var mexp = new MacrosWrapper() { srcFilepath = filepath, srcDocPath = srcDocPath };
                 Dictionary<string, string> metaData = null;
                 bool metadataWasRead = false;
                 bool pagesWasRead = false;
