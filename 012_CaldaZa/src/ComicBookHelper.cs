@@ -53,8 +53,10 @@ namespace CaldaZa
 
             PathGeneratorInfo i = new PathGeneratorInfo(settings.nOverwriteExistingFile, dataExchange.sFile, sOutExt, 0, settings.sOutFolder);
 
+            // PNG and JPEG files are named a page each (below): this name is the TIFF's or the PDF's
+            bool bFilePerPage = settings is CPNGSaveSettings || settings is CJPEGSaveSettings;
             string sOutFilepath = null;
-            if (!Common.GenerateFilePath(i, m_logFilepath, dataExchange.mw, ref sOutFilepath))
+            if (!bFilePerPage && !Common.GenerateFilePath(i, m_logFilepath, dataExchange.mw, ref sOutFilepath))
             {
                 dataExchange.saOutFilesList.Add(new CFileData(sOutFilepath, 0, new DateTime(), dataExchange.mw.Clone()));
                 return RC.Ok;
@@ -166,7 +168,7 @@ namespace CaldaZa
                                 FileTools.GetFileLength(sOutFilepath), new DateTime(), dataExchange.mw.Clone()));
                     }
                 }
-                else if (exchType == typeof(CPNGSaveSettings) || exchType == typeof(CJPEGSaveSettings))
+                else if (bFilePerPage)
                 {
                     // One image file a page of the page range, named as the other per-page image outputs.
                     var pages = Common.GetPagesListFromRanges(files.Count, settings.sPageRange, settings.bReverseOrder, settings.nPageRangeSelection);
