@@ -86,10 +86,14 @@ namespace CaldaZa
                 files.Sort();
 
                 Type exchType = dataExchange.SaveSettings.GetType();
+                // The pages of the page range, for the TIFF and the per-page images (TaskLauncher applies it to a PDF)
+                var pages = Common.GetPagesListFromRanges(files.Count, settings.sPageRange, settings.bReverseOrder, settings.nPageRangeSelection);
 
                 if (exchType == typeof(CTIFFSaveSettings))
                 {
-                    foreach (string sFilename in files)
+                    if (pages.IsNullOrEmpty())
+                        return RC.IllegalPageRange;
+                    foreach (string sFilename in pages.Select(nPage => files[nPage - 1]))
                     {
                         // A fresh wrapper per page keeps only one decoded image in memory at a
                         // time.
@@ -171,7 +175,6 @@ namespace CaldaZa
                 else if (bFilePerPage)
                 {
                     // One image file a page of the page range, named as the other per-page image outputs.
-                    var pages = Common.GetPagesListFromRanges(files.Count, settings.sPageRange, settings.bReverseOrder, settings.nPageRangeSelection);
                     if (pages.IsNullOrEmpty())
                         return RC.IllegalPageRange;
                     FormatSaveSettings fs = settings is CPNGSaveSettings png ? png.ps : ((CJPEGSaveSettings)settings).js;

@@ -755,10 +755,10 @@ namespace CaldaZa
                 switch (a.GetType().Name)
                 {
                     case "CTextOnPageWatermark":
-                        // The watermark text (its macros expanded) goes before the body, followed by a blank line. Only
-                        // the last operation's result is returned, so an unknown operation placed
-                        // last fails the whole conversion.
-                        sBuff = dataExchange.mw.Expand(((ITaskProc.CTextOnPageWatermark)a).sTemplate) + "\n\n" + sBuff;
+                        // The watermark text (its macros expanded for this file, as the other helpers do) goes before the
+                        // body, followed by a blank line. Only the last operation's result is returned, so an unknown
+                        // operation placed last fails the whole conversion.
+                        sBuff = Common.RenderWatermarkString(((ITaskProc.CTextOnPageWatermark)a).sTemplate, new PathGeneratorInfo(sSrcFilePath: dataExchange.sFile), m_logFilepath, dataExchange.mw) + "\n\n" + sBuff;
                         new_rc = Utils.RC.Success;
                         break;
                     default:

@@ -144,7 +144,8 @@ namespace TaskLauncher.Tests
 			}
 		}
 
-		/// <summary> A comic book to PNG (offered, but only TIFF and PDF were written): a file a page of the page range, named as other pages are. </summary>
+		/// <summary> A comic book to PNG (offered, but only TIFF and PDF were written): a file a page of the page range, named as other pages are;
+		/// to TIFF, the range's pages (all were written). </summary>
 		[Fact]
 		public void Convert_ComicBookToPngPages()
 		{
@@ -166,6 +167,13 @@ namespace TaskLauncher.Tests
 			Assert.EndsWith("comic-2.png", result.GetString("Result", "F_0"));
 			using (var bmp = new Bitmap(result.GetString("Result", "F_0")))
 				Assert.Equal(Color.Blue.ToArgb(), bmp.GetPixel(20, 30).ToArgb());
+			rc = tp.ConvertFile(new FileSource(cbz), Path.Combine(dir, "tif"), FileType.Tiff, out result);
+			Assert.True(rc == RC.Success, result.ToString());
+			using (var tif = new Bitmap(result.GetString("Result", "F_0")))
+			{
+				Assert.Equal(1, tif.GetFrameCount(FrameDimension.Page));
+				Assert.Equal(Color.Blue.ToArgb(), tif.GetPixel(20, 30).ToArgb());
+			}
 		}
 
 		/// <summary> Convert2Any's "Number of pages" split as its action sends it: every SplitStep pages. </summary>

@@ -111,17 +111,23 @@ namespace TaskLauncher.Tests
 				Assert.Equal((100, 50), (img.Width, img.Height));
 		}
 
-		/// <summary> {*SrcFileFolderName} of a working copy names the folder the document came from ([Query] OriginalFilepath; it named the copy's). </summary>
+		/// <summary> {*SrcFileFolderName} of a working copy names the folder the document came from ([Query] OriginalFilepath; it named the copy's),
+		/// while {*SrcFileDate} reads the copy, a text file's too (its helper read the moved original: no date). </summary>
 		[Fact]
 		public void Convert_WatermarkNamesTheSourceFolder()
 		{
 			Directory.CreateDirectory(Path.Combine(dir, "prc", "7"));
-			var copy = MakePdf(Path.Combine("prc", "7", "doc.pdf"), Color.White);
-			new Tp_TextWatermark { template = "N={*SrcFileFolderName}", pageRange = "all" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
-			RC rc = tp.ConvertFile(new FileSource(copy, Path.Combine(dir, "hot", "sub", "doc.pdf")), Path.Combine(dir, "out"), FileType.Pdf, out IniFile result);
-			Assert.True(rc == RC.Success, result.ToString());
-			using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
-				Assert.Equal("N=sub", doc.GetPage(1).Text.Replace(" ", ""));
+			new Tp_TextWatermark { template = "N={*SrcFileFolderName} D={*SrcFileDate}", pageRange = "all" }.Set(tp.EditOperSettings, EditOperationsHelper.MakeSectionName(0, ProcId.AddTextWatermark));
+			foreach (var ext in new[] { "pdf", "txt" })
+			{
+				var copy = ext == "pdf" ? MakePdf(Path.Combine("prc", "7", "doc.pdf"), Color.White) : Path.Combine(dir, "prc", "7", "doc.txt");
+				if (ext == "txt")
+					File.WriteAllText(copy, "body");
+				RC rc = tp.ConvertFile(new FileSource(copy, Path.Combine(dir, "hot", "sub", "doc." + ext)), Path.Combine(dir, ext), FileType.Pdf, out IniFile result);
+				Assert.True(rc == RC.Success, result.ToString());
+				using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
+					Assert.StartsWith("N=subD=" + File.GetLastWriteTime(copy).ToString("yyyy-MM-dd"), doc.GetPage(1).Text.Replace(" ", ""));
+			}
 		}
 
 		/// <summary> Edit's Resize with "Keep aspect ratio" off (fit mode -1) stretches the page's content to the size (it kept the content's size). </summary>
