@@ -126,7 +126,7 @@ namespace TaskLauncher.Tests
 				RC rc = tp.ConvertFile(new FileSource(copy, Path.Combine(dir, "hot", "sub", "doc." + ext)), Path.Combine(dir, ext), FileType.Pdf, out IniFile result);
 				Assert.True(rc == RC.Success, result.ToString());
 				using (var doc = UglyToad.PdfPig.PdfDocument.Open(result.GetString("Result", "F_0")))
-					Assert.StartsWith("N=subD=" + File.GetLastWriteTime(copy).ToString("yyyy-MM-dd"), doc.GetPage(1).Text.Replace(" ", ""));
+					Assert.Equal("N=subD=" + File.GetLastWriteTime(copy).ToString("yyyy-MM-dd") + (ext == "txt" ? "body" : ""), doc.GetPage(1).Text.Replace(" ", ""));
 			}
 		}
 
