@@ -102,6 +102,8 @@ class CFileTools
     {
         if (!IsFileExists(sSrcPath))
             return false;
+        if (IsSamePath(sSrcPath, sDstPath))
+            return true;
         // The destination is removed first because File.Copy with two arguments does not
         // overwrite.
         if (!DeleteFile(sDstPath))
@@ -117,7 +119,19 @@ class CFileTools
     // -----------------------
     public bool MoveFile(string sSrcPath, string sDstPath)
     {
+        if (IsSamePath(sSrcPath, sDstPath))
+            return IsFileExists(sSrcPath);
         // The source is deleted only after the copy succeeded.
         return CopyFile(sSrcPath, sDstPath) && DeleteFile(sSrcPath);
+    }
+    // -----------------------
+    private bool IsSamePath(string sPathA, string sPathB)
+    {
+        try
+        {
+            return string.Equals(Path.GetFullPath(sPathA), Path.GetFullPath(sPathB), StringComparison.OrdinalIgnoreCase);
+        }
+        catch { }
+        return false;
     }
 }
