@@ -911,7 +911,7 @@ namespace GPInterfaceNET
 		}
 
 		/// <summary>
-		/// Writes a PAM (P7) file. Every row is trimmed to width times samples-per-pixel bytes,
+		/// Writes a PAM (P7) file. Every row is trimmed to its packed width in bytes,
 		/// which drops the stride padding.
 		/// </summary>
 		public static RC Mpx_SaveToFile (String filepath, Data_MemoryPixmap mpx)
@@ -967,7 +967,7 @@ namespace GPInterfaceNET
 					Int32 p = 0;
 
 					for(Int32 h = 0; h < mpx.height; h++) {
-						fs.Write (arr, p, mpx.width * pt.PT_SamplesPerPixel ());
+						fs.Write (arr, p, (Int32)GetLineBytes (mpx.width, pt, false));
 						p += mpx.stride;
 					}
 				}
@@ -1115,10 +1115,13 @@ namespace GPInterfaceNET
 				if(rc != RC.OK)
 					return null;
 
-				// This Bitmap wraps the pinned managed array without copying it, and the array is
-				// unpinned in finally. The returned bitmap therefore points at memory that the GC
-				// can move once the handle is freed.
-				rawbmp = new Bitmap (getRawData.mpx.width, getRawData.mpx.height, getRawData.mpx.stride, pf, getRawData.mpx.scan0);
+				// The pixels are copied into a bitmap that owns its memory, so the array can be
+				// unpinned in finally.
+				rawbmp = new Bitmap (getRawData.mpx.width, getRawData.mpx.height, pf);
+				BitmapData rawdata = rawbmp.LockBits (new Rectangle (0, 0, rawbmp.Width, rawbmp.Height), ImageLockMode.WriteOnly, pf);
+				for(Int32 h = 0; h < rawdata.Height; h++)
+					Marshal.Copy (arr, h * getRawData.mpx.stride, rawdata.Scan0 + h * rawdata.Stride, Math.Min (getRawData.mpx.stride, rawdata.Stride));
+				rawbmp.UnlockBits (rawdata);
 				rawbmp.SetResolution (image.HorizontalResolution, image.VerticalResolution);
 
 				if(getRawObj is Data_GetRawTile) {
@@ -1191,8 +1194,9 @@ namespace GPInterfaceNET
 
 			try {
 				// GIF frames are counted along the time dimension and other images along pages.
-				// However, the loop below always selects frames by FrameDimension.Page.
-				Int32 framecount = image.GetFrameCount (image.RawFormat.Guid == ImageFormat.Gif.Guid ? FrameDimension.Time : FrameDimension.Page);
+				// The loop below selects frames along the same dimension.
+				FrameDimension framedim = image.RawFormat.Guid == ImageFormat.Gif.Guid ? FrameDimension.Time : FrameDimension.Page;
+				Int32 framecount = image.GetFrameCount (framedim);
 
 				if(framecount == 0)
 					return RC.EC_FILE_PARAMS_INVALID;
@@ -1229,7 +1233,7 @@ namespace GPInterfaceNET
 				for(Int32 frameIdx0 = 0; frameIdx0 < framecount; frameIdx0++)
 				{
 					if(frameIdx == -1 || frameIdx0 == frameIdx) {
-						image.SelectActiveFrame (FrameDimension.Page, frameIdx0);
+						image.SelectActiveFrame (framedim, frameIdx0);
 
 						if(image is Bitmap) {
 							Bitmap img = (Bitmap)image;
@@ -1351,10 +1355,10 @@ namespace GPInterfaceNET
 
 			// Adding 0.5 rounds a decimal size to the nearest whole pixel. A value of -3 stands
 			// for the larger side of the current image, so -3 on a 640x480 image becomes 640.
-			Int32 opt_width = (Int32)(scale.width + 0.5M),
+			Int32 opt_width = scale.width == -3 ? -3 : (Int32)(scale.width + 0.5M),
 				o_width0 = opt_width != -3 ? opt_width : Math.Max (i_width, i_height);
 
-			Int32 opt_height = (Int32)(scale.height + 0.5M),
+			Int32 opt_height = scale.height == -3 ? -3 : (Int32)(scale.height + 0.5M),
 				o_height0 = opt_height != -3 ? opt_height : Math.Max (i_width, i_height);
 
 			FitMode fitmode = scale.fitMode;
@@ -1382,10 +1386,14 @@ namespace GPInterfaceNET
 				o_height = (Int32)((Double)i_height * perY + 0.5);
 			}
 
-			// The zoom guard lets the image keep its size when either the target width is not
-			// smaller or the target height is not smaller; with nozoom set, 300x200 asked to
-			// become 400x100 still counts as no zoom.
-			Boolean noZoom = scale.nozoom && ((o_width >= i_width) || !(o_height < i_height));
+			// With nozoom the image keeps its size where the mode would enlarge it: fit (and fit-and-pad)
+			// when neither side is smaller, fill by the width, crop-by-height by the height, the other
+			// modes when either side is not smaller; 300x200 fitted to 400x100 is still scaled.
+			Boolean noZoom = scale.nozoom && (
+				(fitmode == FitMode.PRESERVE_ASPECT_FIT || fitmode == FitMode.PRESERVE_ASPECT_FIT_PAD) ? (o_width >= i_width && o_height >= i_height) :
+				fitmode == FitMode.PRESERVE_ASPECT_FILL ? o_width >= i_width :
+				fitmode == FitMode.PRESERVE_ASPECT_CROP_BY_HEIGHT ? o_height >= i_height :
+				(o_width >= i_width || !(o_height < i_height)));
 
 			// With no zoom, every mode except fit-and-pad returns without touching the image,
 			// while fit-and-pad skips only the scale and still pads up to the target size.
