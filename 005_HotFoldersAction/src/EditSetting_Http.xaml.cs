@@ -72,6 +72,8 @@ namespace HotFolders.Action
 
         readonly Upload_Action.Data d;
         readonly EditSettingsData esdata;
+        private int testRunId;
+        private string urlBeforeTest;
 
 
         public Edit_Http_SettingsDialog(Upload_Action data, Upload_Action.Data d, EditSettingsData esdata)
@@ -204,6 +206,8 @@ namespace HotFolders.Action
             if (inTPTestingMode)
             {
                 isCancellingDuringTheTestingOperation = true;
+                testRunId++;
+                httpdata.url = urlBeforeTest;
                 ExitFromTestMode();
                 Result_edt.Foreground = Brushes.Red;
                 Result_edt.Text = T._("Test canceled");
@@ -215,12 +219,15 @@ namespace HotFolders.Action
             if (tpc == null) return;
 
             EnterToTestMode();
+            isCancellingDuringTheTestingOperation = false;
+            var runId = ++testRunId;
 
             byte[] serverReturn = null;
 
             // The URL is saved and restored around the test so that macro expansion with a sample
             // file path never reaches the stored setting; the dialog keeps the unexpanded text.
             var savUrl = httpdata.url;
+            urlBeforeTest = savUrl;
 
             // Macros are expanded against a made-up source path only so that a URL with
             // placeholders can be probed; the real path is supplied at run time.
@@ -232,6 +239,8 @@ namespace HotFolders.Action
             // The check runs on a worker thread so the window stays responsive and the Cancel
             // button on the busy overlay can still be clicked.
             var rc = await Task.Run(() => tpc.CheckHttpConnection(httpdata, ref serverReturn));
+            // A canceled check, or one superseded by a newer test, leaves the dialog as it is.
+            if (runId != testRunId) return;
             httpdata.url = savUrl;
             if (rc == RC.OK)
             {
@@ -252,8 +261,8 @@ namespace HotFolders.Action
                 Result_edt.Text += "\nServer return:\n";
                 Result_edt.Text += serverReturn.FromUtf8ToUnicodeString();
             }
-            // The flag is cleared only after the await returns, so a cancel clicked during the
-            // check is still marked while the result text is written.
+            // The flag is cleared when a check finishes normally; a canceled check returns
+            // before the result text is written.
             ExitFromTestMode();
             isCancellingDuringTheTestingOperation = false;
         }
