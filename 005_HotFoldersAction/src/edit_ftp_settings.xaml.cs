@@ -196,9 +196,15 @@ namespace HotFolders.Action {
 			}
 
 			EnterToTestMode();
-			// The check runs on the thread pool so the window stays responsive. The input grid is
-			// disabled meanwhile, so ftpdata is not edited during the check.
-			RC rc = await Task.Run( () => tpc.CheckFtpSettings( ftpdata ) );
+			// The check runs on the thread pool so the window stays responsive. It works on a copy
+			// of ftpdata, so edits made after a cancel do not reach the running check.
+			var checkData = new TaskProcessor.Communicator.Tp_FtpSettings();
+			checkData.Assign( ftpdata );
+			RC rc = await Task.Run( () => tpc.CheckFtpSettings( checkData ) );
+			if( isCancellingDuringTheTestingOperation ) {
+				isCancellingDuringTheTestingOperation = false;
+				return;
+			}
 			if( rc == RC.OK ) {
 				Result_edt.Foreground = Brushes.Green;
 				Result_edt.Text = "Connection successful".T();
