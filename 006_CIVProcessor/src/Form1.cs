@@ -158,7 +158,7 @@ namespace CIVProcessor
 		catch (System.SystemException e)
 		{
 			MsgToLog("Failed to create an instance of ApprenticeServerComponent. Exception message:" + e.Message);
-			return;
+			CloseApp(0, "Failed to create an instance of ApprenticeServerComponent. Exception message:" + e.Message);
 		}
 		m_odocument = null;
 
