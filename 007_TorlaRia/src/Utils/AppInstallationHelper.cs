@@ -30,8 +30,8 @@ namespace Utils
         }
 
         /// <summary>
-        /// Always returns RC.Success, even when OnInstallImpl fails or throws, because its result
-        /// is only returned from inside try. Exceptions are only logged. The footer and close run
+        /// Returns the result of OnInstallImpl, or RC.COULD_NOT_CREATE_ENTRY when an exception is
+        /// thrown. Exceptions are logged. The footer and close run
         /// even when the log failed to open.
         /// </summary>
         public RC OnInstall(bool doSilentActivation, bool checkForUpdates, string versionInfoTextLink, UserResourceShareMode def_activationMode, UserResourceShareMode def_settingsMode, bool newRegkeyFormat)
@@ -58,7 +58,7 @@ namespace Utils
                 log?.Close();
             }
 
-            return RC.Success;
+            return RC.COULD_NOT_CREATE_ENTRY;
         }
 
         public string InstallLogPath
