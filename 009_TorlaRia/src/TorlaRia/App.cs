@@ -168,12 +168,12 @@ public partial class App : Application
 		log = new LogEx(Name);
 
 		string error, logFilepath;
-		// If the log cannot be set up, startup returns here without creating a window or calling
-		// Shutdown.
+		// If the log cannot be set up, startup shuts down here without creating a window.
 		if (!log.Setup(null, true, out error, out logFilepath))
 		{
 			if (!IsServiceMode)
 				MsgBox(string.Format(_("Can't create {0} log file.\nPlease, check write access for folder: \"{1}\"\n\n"), Name, LongPath.GetDirectoryName(logFilepath)), "Alert", 0x10u /* MB_ICONERROR */);
+			Shutdown();
 			return;
 		}
 		log.Info("Version built on " + Func.GetBuildTimeAsString() + " launched");
