@@ -91,7 +91,7 @@ namespace Utils
 
         /// <summary>
         /// Wraps the install in a log opened both in the app folder and in local app data.
-        /// Exceptions are logged and swallowed, so this returns SUCCESS after an exception; a
+        /// Exceptions are logged and reported as E_OPERAION_UNSUCCESSFUL; a
         /// failing RC from OnInstallImpl is passed through.
         /// </summary>
         public RC OnInstall(bool doSilentActivation, bool checkForUpdates, string versionInfoTextLink,
@@ -120,7 +120,7 @@ namespace Utils
                 log?.PrintFooter();
                 log?.Close();
             }
-            return RC.SUCCESS;
+            return RC.E_OPERAION_UNSUCCESSFUL;
         }
 
         /// <summary>
