@@ -40,12 +40,14 @@ namespace TorlaRiaControlPanel.Maps
         }
 
         /// <summary>
-        /// Only the base fields are saved, so UseFileMask and FileMaskMode are loaded here but
-        /// never written back by this method.
+        /// The base fields are saved first, then UseFileMask and FileMaskMode are written back
+        /// in the same integer form that LoadDataFromIni reads.
         /// </summary>
         public override void SaveDataToIni(IniFile res)
         {
             base.SaveDataToIni(res);
+            res.SetInt("System", "UseFileMask", Convert.ToInt32(UseFileMask));
+            res.SetInt("System", "FileMaskMode", FileMaskMode);
         }
 
         /// <summary>
