@@ -43,6 +43,7 @@ namespace CaldaZa
             }
 
             GPImageWrapper gpiw = null;
+            ABCpdf10.Doc doc = null;
             try
             {
                 // The license is installed only if none is valid yet, then checked again, so a
@@ -60,7 +61,7 @@ namespace CaldaZa
                     return Utils.RC.eFailedToCreateHelper;
                 }
 
-                ABCpdf10.Doc doc = new ABCpdf10.Doc();
+                doc = new ABCpdf10.Doc();
                 doc.Read(fromPdf);
                 List<Tuple<int, int>> pages = null;
                 // A page range that cannot be parsed against the document's page count is reported
@@ -162,6 +163,10 @@ namespace CaldaZa
                 if (gpiw != null)
                 {
                     gpiw.Dispose();
+                }
+                if (doc != null)
+                {
+                    doc.Dispose();
                 }
             }
             // Reached only after an exception, which has been logged.
