@@ -260,7 +260,8 @@ namespace CaldaZa
 				m_PRN_minColorPixelsQtyPercentThreshold = dataExchange.PrintSettings.minColorPixelsQtyPercentThreshold;
 				m_PRN_minColorChannelsDifferencePercentThreshold = dataExchange.PrintSettings.minColorChannelsDifferencePercentThreshold;
 				// Convert document to collage
-				ABCDocumentToCollage(ref abcDoc, dataExchange);
+				RetCode = ABCDocumentToCollage(ref abcDoc, dataExchange);
+				if (RetCode != Utils.RC.S_OK) return RetCode;
 				// The collage is saved and handed to the PDFium helper. The document is disposed
 				// first, so nothing below may use abcDoc on this path.
 				if ((bool)loadingSettings.GetValue("ABCPDF.PrintUsingPatagames"))
