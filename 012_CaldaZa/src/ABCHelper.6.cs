@@ -63,10 +63,10 @@ namespace CaldaZa
                         // remainder, e.g. 612 wide with origin 18 and extent 576 leaves 18.
                         m_fPrnPageWidth = Common.RF2Points((decimal)prnTicket.PageMediaSize.Height.Value);
                         m_fPrnPageHeight = Common.RF2Points((decimal)prnTicket.PageMediaSize.Width.Value);
-                        m_fHardMarginXRight = Common.RF2Points((decimal)pgImageableArea.OriginWidth);
-                        m_fHardMarginXLeft = m_fPrnPageWidth - Common.RF2Points((decimal)pgImageableArea.ExtentWidth) - m_fHardMarginXRight;
-                        m_fHardMarginYBottom = Common.RF2Points((decimal)pgImageableArea.OriginHeight);
-                        m_fHardMarginYTop = m_fPrnPageHeight - Common.RF2Points((decimal)pgImageableArea.ExtentHeight) - m_fHardMarginYBottom;
+                        m_fHardMarginXRight = Common.RF2Points((decimal)pgImageableArea.OriginHeight);
+                        m_fHardMarginXLeft = m_fPrnPageWidth - Common.RF2Points((decimal)pgImageableArea.ExtentHeight) - m_fHardMarginXRight;
+                        m_fHardMarginYBottom = Common.RF2Points((decimal)pgImageableArea.OriginWidth);
+                        m_fHardMarginYTop = m_fPrnPageHeight - Common.RF2Points((decimal)pgImageableArea.ExtentWidth) - m_fHardMarginYBottom;
                     }
                     else
                     {
