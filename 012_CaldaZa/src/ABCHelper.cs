@@ -133,10 +133,12 @@ namespace CaldaZa
             {
                case "pdf password is incorrect.":
                   ErrorLog("ABCHelper.LoadDoc('" + sFile + "') throws an exception: '" + ex.Message + "'");
+                  CloseDoc(ref abcDoc);
                   return RC.E_PASSWORD;
 
                case "application did not respond within timeout.":
                   ErrorLog("ABCHelper.LoadDoc('" + sFile + "') throws an exception: '" + ex.Message + "'");
+                  CloseDoc(ref abcDoc);
                   return RC.E_TIMEOUT;
 
                default:
