@@ -228,12 +228,13 @@ namespace CaldaZa
                     X509Chain chain = new X509Chain();
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                     chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
-                    // Each Build replaces the chain's contents, so ChainElements reflects only the
-                    // last certificate in allCerts.
+                    // The signature's certificates are offered as extra chain material and the
+                    // chain is built for the first one, the signer.
                     foreach (var cert in allCerts)
                     {
-                        chain.Build(cert);
+                        chain.ChainPolicy.ExtraStore.Add(cert);
                     }
+                    chain.Build(allCerts[0]);
 
                     X509Certificate2 rootCert = null;
                     // Element 0 of an X509Chain is the certificate the chain was built for. When
