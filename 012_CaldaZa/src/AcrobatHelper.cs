@@ -401,7 +401,7 @@ namespace CaldaZa {
           }
           // To append, the existing output is moved into the helper folder, opened there, given
           // the new pages, and saved back to the original path. The temporary copy is then
-          // removed, whether or not the save succeeded.
+          // removed if the save succeeded, or moved back to the original path otherwise.
           if (FileTools.IsFileExists(sOutFile)) {
             string sTmpFile = FileTools.CombinePath(m_helperFolder, FileTools.GetFileNameExt(sOutFile));
             string sTmpFilepath = FileTools.CreateUnicueFileName(ref sTmpFile, false, 218);
@@ -428,7 +428,14 @@ namespace CaldaZa {
                 CloseDoc(ref jsoOut);
               }
             }
-            FileTools.RemoveFile(ref sTmpFilepath);
+            if (rc == RC.kNoError) {
+              FileTools.RemoveFile(ref sTmpFilepath);
+            } else {
+              FileTools.RemoveFile(ref sOutFile);
+              if (!FileTools.MoveFile(ref sTmpFilepath, ref sOutFile)) {
+                ErrorLog("AcrobatHelper.ConvertFileInternalViaCOM() is unable to move file: '" + sTmpFilepath + "' to '" + sOutFile + "'.");
+              }
+            }
           } else {
             rc = CreateFile(out AcrobatDocument jsoOut);
             if (rc == RC.kNoError) {
