@@ -269,8 +269,8 @@ namespace CaldaZa
                 so.PageIndex = nFirstPage - 1;
                 so.PageCount = nLastPage - nFirstPage + 1;
             }
-            // An export failure is only logged, and Success is still returned. Callers then record
-            // the output with whatever length the file has.
+            // An export failure is logged and reported as ConvertFile_Failed, so callers do not
+            // record the output.
             try
             {
                 MyExportAsFixedFormat(ws, sOutFile, so);
@@ -278,6 +278,7 @@ namespace CaldaZa
             catch (Exception exc)
             {
                 LogException(exc);
+                return RC.ConvertFile_Failed;
             }
             return RC.Success;
         }
@@ -705,9 +706,9 @@ namespace CaldaZa
                     catch (Exception exc)
                     {
                         LogException(exc, dataExchange.sFile);
+                        return RC.ConvertFile_Failed;
                     }
-                    // Success is returned even if the save threw, because the exception is only
-                    // logged.
+                    // Success is returned only when the save did not throw.
                     return RC.Success;
                 }
             }
@@ -807,13 +808,13 @@ namespace CaldaZa
                 else
                 {
                     //  WSs per list
+                    dataExchange.nPages = 0;
                     foreach (Worksheet ws in excelDoc.Worksheets)
                     {
                         if (ExcelHelper.FindStringInList(saWorksheets, ws.Name, true))
                         {
                             SheetRender excelRenderer = new SheetRender(ws, imageOptions);
-                            dataExchange.nPages = Common.CalculateTotalPagesQuantity(excelRenderer.PageCount, dataExchange.sPageRange, 1);
-                            break;
+                            dataExchange.nPages += Common.CalculateTotalPagesQuantity(excelRenderer.PageCount, dataExchange.sPageRange, 1);
                         }
                     }
                     return RC.Success;
@@ -923,7 +924,7 @@ namespace CaldaZa
                     excelRenderer.ToPrinter(ps, FileTools.GetFileNameExt(dataExchange.sFile));
                     // nCopies is the same value that FillPrinterSettings stores in ps.Copies as a
                     // short.
-                    dataExchange.nPrintedPages = nPagesCount * dataExchange.PrintSettings.nCopies;
+                    dataExchange.nPrintedPages += nPagesCount * dataExchange.PrintSettings.nCopies;
                     return RC.Success;
                 }
                 //  Create the list of pages which are to be printed.
@@ -950,7 +951,7 @@ namespace CaldaZa
                 }
                 List<int> paGetPages = Common.GetPagesListFromRanges(nPagesCount, newPageRange, (dataExchange.PrintSettings.nReverseOrder) != 0, dataExchange.PrintSettings.nPageRangeSelection, 1, (bool)loadingSettings.GetValue("SkipRepeatedPages"));
                 // A null page list is counted as one page per copy.
-                dataExchange.nPrintedPages = (paGetPages == null ? 1 : paGetPages.Count) * dataExchange.PrintSettings.nCopies;
+                dataExchange.nPrintedPages += (paGetPages == null ? 1 : paGetPages.Count) * dataExchange.PrintSettings.nCopies;
             }
             catch (Exception exc)
             {
@@ -1034,6 +1035,7 @@ namespace CaldaZa
             List<string> saWorksheets = (List<string>)loadingSettings.GetValue("XLS.WorksheetNames");
             RC retCode = RC.SomethingInternal;
             var ps = FillPrinterSettings(dataExchange);
+            dataExchange.nPrintedPages = 0;
             //
             if (ExcelHelper.FindStringInList(saWorksheets, "*all*", true))
             {
