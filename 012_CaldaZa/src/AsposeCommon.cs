@@ -652,10 +652,9 @@ namespace CaldaZa
         public static Utils.RC RotatePage(Aspose.Pdf.Page pdfPage, double angle, bool bClockwiseRotation)
         {
             // Angles combine as whole quarter turns. RotAngle2Enum handles -270..270. For example,
-            // 270+180=450 is not a case there and falls to None, so sums of 360 or more lose the
-            // rotation.
+            // 270+180=450 is reduced modulo 360 to 90 before the lookup, so the rotation is kept.
             double totalAngle = Enum2RotAngle(pdfPage.Rotate) + (bClockwiseRotation ? angle : -angle);
-            pdfPage.Rotate = RotAngle2Enum((int)Math.Round(totalAngle));
+            pdfPage.Rotate = RotAngle2Enum((int)Math.Round(totalAngle) % 360);
             return (Utils.RC)(uint)RCInner.Ok;
         }
 
