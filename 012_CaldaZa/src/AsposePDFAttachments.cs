@@ -86,9 +86,17 @@ namespace CaldaZa
 
             // Extract stream buffer explicitly to byte arrays
             byte[] contents = new byte[fs.Contents.Length];
-            // A single Read is assumed to fill the buffer; if the stream returns fewer bytes, the
-            // rest of the buffer stays zero.
-            fs.Contents.Read(contents, 0, contents.Length);
+            // Read is repeated until the buffer is full or the stream ends.
+            int nRead = 0;
+            while (nRead < contents.Length)
+            {
+                int n = fs.Contents.Read(contents, nRead, contents.Length - nRead);
+                if (n <= 0)
+                {
+                    break;
+                }
+                nRead += n;
+            }
 
             File.WriteAllBytes(uniqueFilePath, contents);
 
