@@ -185,15 +185,16 @@ namespace CaldaZa
          if (nPageIdx < 0 && bm.Count == 0) return;
          // Shifts the range position into the new document. For example, position 2 with
          // nStartPageNo 3 gives page 4.
-         nPageIdx += nStartPageNo - 1;
+         if (nPageIdx >= 0)
+            nPageIdx += nStartPageNo - 1;
          // Clamped so the page indexer, which is 1-based, always gets a valid index.
          int nPageIdxFixed = (nPageIdx < 1) ? 1 : nPageIdx;
 
          bmList.Add(new CBookmarkItem() 
          { 
             sTitle = bm.Title,
-            nDstPage = nPageIdxFixed,
-            pdfDestination = ChaneTargetPage(bm.Destination, nPageIdxFixed, newPDFPages[nPageIdxFixed]),
+            nDstPage = (nPageIdx < 0) ? -1 : nPageIdxFixed,
+            pdfDestination = (nPageIdx < 0) ? null : ChaneTargetPage(bm.Destination, nPageIdxFixed, newPDFPages[nPageIdxFixed]),
          });
 
          foreach (var bmSubitem in bm)
