@@ -197,6 +197,7 @@ namespace CaldaZa
                 var device = new Aspose.Pdf.Devices.BmpDevice(new Aspose.Pdf.Devices.Resolution(nUsedPrintToImageResolution));
 
                 device.Process(pdfPage, memStream);
+                memStream.Position = 0;
 
                 // The Bitmap created by Image.FromStream needs its stream to stay open while it is
                 // in use, so the barcode read must happen inside the MemoryStream block.
