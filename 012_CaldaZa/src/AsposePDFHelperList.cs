@@ -207,7 +207,7 @@ namespace CaldaZa
                         return ret;
                     }
                     else if(ret != RC.Ok)
-                        m_itemsList[m_PRN_sActualFilePositionInList].printRetcode = ret;
+                        m_itemsList[i].printRetcode = ret;
 
                     // A file that could not be opened still starts a grain with 0 pages, so
                     // progress keeps moving. The user can cancel here as well.
@@ -438,10 +438,12 @@ namespace CaldaZa
 
             // With PDF.LoadImageAsJPEG off, the progress weight is split evenly across files: each
             // of the nFilesCount+1 CombineList grains gets 1/nFilesCount. For example, 4 files
-            // give 5 grains of 0.25 each. An empty list would divide by zero here.
+            // give 5 grains of 0.25 each. An empty list returns the no-files code here.
             if(!(bool)ls.GetValue("PDF.LoadImageAsJPEG"))
             {
                 int nFilesCount = dataExchange.itemsList.Count;
+                if(nFilesCount == 0)
+                    return ret;
                 decimal duration = (Decimal.One / nFilesCount);
                 for(int i = 0; i <= nFilesCount; i++)
                 {
