@@ -687,7 +687,7 @@ namespace CaldaZa
                         Background = ctwd.bZOrderForeground ? false : true,
                         Width = (double)(width * scale),
                         Height = (double)(height * scale),
-                        Opacity = (ctwd.opacity / 100d),
+                        Opacity = 1d,
                         RotateAngle = 0
                     };
                     newObjects.Add(new CPageObject(imageStamp, pdfPage));
