@@ -103,7 +103,11 @@ namespace CaldaZa
     /// </summary>
     public static bool Reconnect(ref Rebex.Net.Imap imapClient, IMAPServer srv, string sLogFilePath)
     {
-      imapClient.Disconnect();
+      try
+      {
+        imapClient.Disconnect();
+      }
+      catch { }
       
       string errorDetails = "";
       imapClient = ConnectToIMAP(srv, sLogFilePath, ref errorDetails);
