@@ -169,9 +169,9 @@ namespace CaldaZa
 			{
 				foreach (System.Drawing.Printing.PaperSize ps in m_PrintDocument.PrinterSettings.PaperSizes)
 				{
-					// Add throws on a repeated RawKind, which ends the fill early and returns
-					// false with only the earlier sizes kept.
-					m_PaperSizeIDsDict.Add(ps.RawKind, ps);
+					// A repeated RawKind keeps the first size reported for it.
+					if (!m_PaperSizeIDsDict.ContainsKey(ps.RawKind))
+						m_PaperSizeIDsDict.Add(ps.RawKind, ps);
 				} // foreach
 
 				return true;
