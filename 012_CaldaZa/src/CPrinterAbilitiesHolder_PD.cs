@@ -79,9 +79,13 @@ namespace CaldaZa
 			if (!CreatePrintDocument())
 				return null;
 
-			// Defaults are taken from the document as it stands when first asked, so later changes
-			// to it are not seen as defaults.
-			return new CPrinterDefaults(m_PrintDocument);
+			// Defaults are taken from a fresh document for the same printer, so changes made to
+			// the session document are not seen as defaults.
+			using (PrintDocument pd = new PrintDocument())
+			{
+				pd.PrinterSettings.PrinterName = m_PrintDocument.PrinterSettings.PrinterName;
+				return new CPrinterDefaults(pd);
+			}
 		}
 
 		public override PaperSize GetDefaultPaperSize()
