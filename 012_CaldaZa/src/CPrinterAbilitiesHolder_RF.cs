@@ -123,9 +123,9 @@ namespace CaldaZa
                     else
                         m_PrintServer = new PrintServer(sServerName);
 
-                    // The full name, server part included, is passed to GetPrintQueue, not the
-                    // trimmed queue name.
-                    m_PrintQueue = m_PrintServer.GetPrintQueue(m_sPrinterName);
+                    // The trimmed queue name is passed to GetPrintQueue when a server part was
+                    // split off; otherwise the full name is used.
+                    m_PrintQueue = m_PrintServer.GetPrintQueue(sQueryString ?? m_sPrinterName);
 
                     if (m_PrintQueue == null)
                         return false;
@@ -354,7 +354,8 @@ namespace CaldaZa
             {
                 //fill the dictionary
                 foreach (PageMediaSize pms in m_prnCap.PageMediaSizeCapability)
-                    m_PageMediaSizesDict.Add((decimal)(pms.Width * pms.Height), pms);
+                    if (!m_PageMediaSizesDict.ContainsKey((decimal)(pms.Width * pms.Height)))
+                        m_PageMediaSizesDict.Add((decimal)(pms.Width * pms.Height), pms);
                 return true;
             }
             catch (Exception)
@@ -410,9 +411,9 @@ namespace CaldaZa
         /// <returns>Paper Size (MS points) or <b>null</b> if an error occures</returns>
         public override PageMediaSize FindPageMediaSize(SizeF size)
         {
-            // The fill result is ignored. With an empty dictionary the search still returns the
-            // first capability format.
-            FillDeterminatePageMediaSizesDict();
+            // Without a connected printer or any listed size there is nothing to search.
+            if (!FillDeterminatePageMediaSizesDict() || !ConnectToPrinter() || GetDefaultPageMediaSize() == null)
+                return null;
             return DeterminatePageMediaSize(size);
         }
         /// <summary>This method is not applicabe to RenderForFacilities version
@@ -597,8 +598,9 @@ namespace CaldaZa
             if (!FileTools.IsFileExists((string)sTempXpsFile))
                 return Utils.RC.CTP_eTemporalFileNA;
 
-            // Needs a connected queue; m_PrintQueue is null unless ConnectToPrinter has already
-            // succeeded. Only XPS-driver queues can take the file as is.
+            // Needs a connected queue. Only XPS-driver queues can take the file as is.
+            if (!ConnectToPrinter())
+                return Utils.RC.CTP_eInvalidJobData;
             if (!m_PrintQueue.IsXpsDevice)
             {
                 Logging.ErrorMsgToLog(m_sLogFilePath, @"PrinterAbilitiesHolder_RF.Print() failed. This method can be used to print on XPS-based printer driver only!");
