@@ -19,6 +19,8 @@ namespace CaldaZa
         private static extern bool OpenPrinter(string pPrinterName, ref IntPtr phPrinter, IntPtr pDefault);
         [DllImport("winspool.drv", EntryPoint = "ClosePrinter", ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         private static extern bool ClosePrinter(Int32 hPrinter);
+        [DllImport("winspool.drv", EntryPoint = "ClosePrinter", ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool ClosePrinter(IntPtr hPrinter);
 
         [DllImport("winspool.drv", EntryPoint = "SetDefaultPrinterA")]
         private static extern bool winspool_SetDefaultPrinter(string pszPrinter);
@@ -71,12 +73,11 @@ namespace CaldaZa
             IntPtr pInfo;
             int cbNeeded = 0;
             int cByteNeeded = 0;
-            Int32 pcwProcessed = 0;
-            // The handle goes through an int, so it is truncated on 64-bit processes, and
-            // ClosePrinter takes Int32.
-            IntPtr hPrinter = (IntPtr)pcwProcessed;
+            IntPtr pcwProcessed = IntPtr.Zero;
+            // The handle is kept pointer-sized throughout, and ClosePrinter receives it as IntPtr.
+            IntPtr hPrinter = pcwProcessed;
             bool bSuccess = OpenPrinter(sPrinterName, ref hPrinter, (IntPtr)0);
-            pcwProcessed = (int)hPrinter;
+            pcwProcessed = hPrinter;
             if (!bSuccess)
             {
                 throw new Win32Exception(OsError.GetLastError());
