@@ -150,7 +150,7 @@ namespace CaldaZa
                         {
                             // Each image becomes its own single-page document, then its pages are
                             // copied to the end of pdfDoc.
-                            var imageDoc = Patagames.Pdf.Net.PdfDocument.CreateNew(new Patagames.Pdf.Net.PdfForms());
+                            Patagames.Pdf.Net.PdfDocument imageDoc = null;
                             FileType ft = default;
                             m_FileInfo.GetFileType(sFilename, ref ft);
                             if (ft == FileType.JPEG)
@@ -165,6 +165,7 @@ namespace CaldaZa
                             // result.
                             if (rc == RC.Ok)
                                 pdfDoc.Pages.ImportPages(imageDoc, null, pdfDoc.Pages.Count);
+                            imageDoc?.Dispose();
                         }
                         rc = PDFiumHelper.SavePDFFile(pdfDoc, sOutFilepath, settings2, m_helperFolder, password, m_logFilepath);
                         if (rc == RC.Ok)
