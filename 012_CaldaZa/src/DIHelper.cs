@@ -311,7 +311,7 @@ namespace CaldaZa
         public DIHelper(ITaskProc.CGlobalSettings gs)
         {
             m_gs = gs ?? new ITaskProc.CGlobalSettings();
-            Logging.SpannedMsgToLog(m_gs?.m_sLogFilePath, "DIHelper entry point. gs.m_bUseABC = " + gs.m_bUseABC);
+            Logging.SpannedMsgToLog(m_gs?.m_sLogFilePath, "DIHelper entry point. gs.m_bUseABC = " + m_gs.m_bUseABC);
         }
 
         public void ClearHelperFolder()
