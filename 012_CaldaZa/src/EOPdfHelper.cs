@@ -167,7 +167,7 @@ namespace CaldaZa
                 return null;
 
             int nPageCount = srcDoc.Pages.Count;
-            PdfDocument dstDoc = new PdfDocument();
+            PdfDocument dstDoc = new PdfDocument() { Standard = srcDoc.Standard };
 
             using (EO.Pdf.PdfRender rendering = EO.Pdf.PdfRender.Create())
             {
