@@ -56,8 +56,8 @@ namespace CaldaZa
                     return RC.kRCUnsupportedFile;
 
                 retVal = ActivateDocument( excelDoc );
-                // After CloseDoc excelDoc may no longer be usable, so the auto-fit below can throw
-                // and fall into the outer catch.
+                // After CloseDoc excelDoc may no longer be usable, so the bad-password code is
+                // returned before the auto-fit below.
                 if ( retVal == RC.kRCBadPassword )
                 {
                     try
@@ -68,6 +68,7 @@ namespace CaldaZa
                     {
                         LogException( err );
                     }
+                    return retVal;
                 }
 
                 // The flag is read separately for comma files and for other files, and it stays
