@@ -72,7 +72,8 @@ namespace CaldaZa
 			dynamic excelDoc;
 			rc = OpenFile(dataExchange.sFile, dataExchange.saPassword, out excelDoc);
 			if(rc != RC.kNoError)
-			{	dataExchange.bCanTryAnotherHelper = true;
+			{	CloseDoc(ref excelDoc);
+				dataExchange.bCanTryAnotherHelper = true;
 				return rc;
 			}
 
