@@ -35,8 +35,8 @@ namespace CaldaZa
         /// <returns>Utils.RC</returns>
         private Utils.RC DoExportWorkSheet(dynamic excelDoc, dynamic ws, int outFileType, string sOutFile, int nQual, string sPageRange)
         {
-            // Exports one worksheet through MyExportAsFixedFormat. Any export failure is logged
-            // but never returned, so the caller gets 0 whenever the inputs are present.
+            // Exports one worksheet through MyExportAsFixedFormat. An export failure is logged
+            // and returned as a nonzero code, so the caller gets 0 only when the export succeeds.
             LogMethodEntry();
             if (excelDoc == null || ws == null || string.IsNullOrEmpty(sOutFile))
             {
@@ -68,14 +68,15 @@ namespace CaldaZa
                 }
                 try
                 {
-                    // This fallback runs only after the copy path threw. Any failure here is also
-                    // only logged.
+                    // This fallback runs only after the copy path threw. Any failure here is
+                    // logged and returned as a nonzero code.
                     InfoLog("ExcelHelper.DoExportWorkSheet() - attempt to export without copying worksheet");
                     MyExportAsFixedFormat(ws, outFileType, sOutFile, nQual, sPageRange);
                 }
                 catch (System.Exception excep1)
                 {
                     LogException(excep1, null);
+                    return (Utils.RC)0x42616444;
                 }
             }
             else
@@ -89,6 +90,7 @@ namespace CaldaZa
                 catch (System.Exception excep2)
                 {
                     LogException(excep2, null);
+                    return (Utils.RC)0x42616444;
                 }
             }
             return (Utils.RC)0;
