@@ -21,6 +21,8 @@ namespace CaldaZa
             LogMethodEntry();   //sample of calling the debug log method
             RC result = RC.eInvalidParametersError;
             string outFilepath = null;
+            RC sheetsError = RC.eOK;
+            List<string> skippedFiles = new List<string>();
 
             List<string>    listWorksheetNames  = (List<string>)    this.loadingSettings.GetValue("XLS.WorksheetNames");
             bool            mergeSeparateSheets = (bool)            this.loadingSettings.GetValue("XLS.SplitWorksheets");
@@ -105,9 +107,10 @@ namespace CaldaZa
                             )
                         {
                             dataExchange.saOutFilesList.Add (new CFileData (outFilepath, 0, new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
-                            // A skipped sheet sets result to OK, which can hide an earlier sheet's
-                            // failure. Only the last sheet processed decides the returned code.
+                            // A skipped sheet sets result to OK; an earlier sheet's failure is
+                            // kept separately and returned instead.
                             result = Utils.RC.eOK;
+                            skippedFiles.Add (outFilepath);
                         }
                         else
                         {
@@ -119,11 +122,16 @@ namespace CaldaZa
                                 { // no error...
                                     dataExchange.saOutFilesList.Add (new CFileData (outFilepath, FileTools.GetFileLength (outFilepath), new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
                                 }
+                                else
+                                {
+                                    sheetsError = result;
+                                }
 
                             }
                             catch( Exception e )
                             {
                                 LogException( e, dataExchange.sFile );
+                                sheetsError = RC.eInvalidParametersError;
                             }
                         }
                     }
@@ -163,9 +171,10 @@ namespace CaldaZa
                         // Remove all intermediate files
                         foreach (Combine_DataExchange.InputFileInfo entry in combineDataExchange.saFilesList)
                         {
-                            // Skipped entries are in the list too, so pre-existing files they
-                            // point to are deleted as well once the merge succeeds.
-                            Utils.FSExtensions.DeleteFile (entry.filepath);
+                            // Skipped entries are in the list too; pre-existing files they
+                            // point to are kept.
+                            if (!skippedFiles.Contains (entry.filepath))
+                                Utils.FSExtensions.DeleteFile (entry.filepath);
                         }
 
                         dataExchange.saOutFilesList.Clear ();
@@ -175,7 +184,7 @@ namespace CaldaZa
                     }    
                 }
 
-                return result;
+                return sheetsError != RC.eOK ? sheetsError : result;
             }
             if ( mergeSeparateSheets )
             {
@@ -207,16 +216,21 @@ namespace CaldaZa
                                 { // no error...
                                     dataExchange.saOutFilesList.Add (new CFileData (outFilepath, FileTools.GetFileLength (outFilepath), new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
                                 }
+                                else
+                                {
+                                    sheetsError = result;
+                                }
                             }
                             catch( Exception e )
                             {
                                 LogException( e, dataExchange.sFile );
+                                sheetsError = RC.eInvalidParametersError;
                             }
                         }
                     }
                 };
                 // If no visible sheet exists, result stays at the invalid-parameters code.
-                return result;
+                return sheetsError != RC.eOK ? sheetsError : result;
             }
             else
             {
