@@ -154,9 +154,9 @@ namespace CaldaZa
             m_cbData = new CDataCallback();
             using (CDocumentCallbackHolder dh = new CDocumentCallbackHolder(m_Callback, m_cbData))
             {
+                Ftp ftpClient = null;
                 try
                 {
-                    Ftp ftpClient = null;
                     RC uRes = Connect(dataExchange, ref ftpClient);
                     if (RC.S_OK != uRes)
                     {
@@ -181,6 +181,10 @@ namespace CaldaZa
                 {
                     LogException(e);
                     return RC.FCE_LogInFailed;
+                }
+                finally
+                {
+                    ftpClient?.Dispose();
                 }
             }
 
@@ -367,6 +371,7 @@ namespace CaldaZa
 
 
                         ActionOnExistingFiles afef = ActionOnExistingFiles.Ask;
+                        uRes = RC.FCE_UnableToUploadFile;
 
                         switch (item.nOverwriteExistingFile)
                         {
