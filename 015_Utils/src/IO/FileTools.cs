@@ -449,6 +449,10 @@ namespace Utils
         {
             if (CopyFile(ref sSrc, ref sDst))
             {
+                if (String.Compare(sSrc, sDst, true) == 0)
+                {
+                    return true;
+                }
                 return RemoveFile(ref sSrc);
             }
             return false;
