@@ -1005,6 +1005,7 @@ namespace CaldaZa
 			if(pagesList == null)
 				return Utils.RC.SEE_LOG_FOR_DETAILS;
 			// Runs before any saving so that every output format receives the edited pages.
+			Image srcImg = gdiImg;
 			Utils.RC rc = ApplyChanges(ref gdiImg, dataExchange, cbData, dataExchange.mw);
 			if(Utils.RC.SUCCESS != rc)
 				return rc;
@@ -1050,6 +1051,8 @@ namespace CaldaZa
 							rc = GPInterface.SaveToFileViaGP(gdiImg, sOutFile, savingParams, m_gch.Callback, this);
 							if(Utils.RC.SUCCESS == rc)
 								dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(sOutFile, FileTools.GetFileLength(sOutFile), new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
+							else
+								return rc;
 						}
 					}//foreach(int iCount in pagesList)
 				}
@@ -1084,6 +1087,8 @@ namespace CaldaZa
 							rc = GPInterface.SaveToFileViaGP(gdiImg, sOutFile, savingParams, m_gch.Callback, this);
 							if(Utils.RC.SUCCESS == rc)
 								dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(sOutFile, FileTools.GetFileLength(sOutFile), new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
+							else
+								return rc;
 						}
 					}//foreach(int iCount in pagesList)
 				}
@@ -1121,6 +1126,8 @@ namespace CaldaZa
 									rc = GPInterface.SaveToFileViaGP(gdiImg, sOutFile, savingParams, m_gch.Callback, this);
 									if(Utils.RC.SUCCESS == rc)
 										dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(sOutFile, FileTools.GetFileLength(sOutFile), new DateTime(), dataExchange.mw.Clone(), 0, new DateTime(), -1));
+									else
+										return rc;
 								}
 							}//foreach(int iCount in pagesList)
 							break;
@@ -1196,6 +1203,11 @@ namespace CaldaZa
 			{
 				LogException(ex, dataExchange.sFile);
 				return Utils.RC.GENERAL_ERROR;
+			}
+			finally
+			{
+				if(!ReferenceEquals(gdiImg, srcImg))
+					CloseDoc(ref gdiImg);
 			}
 			return rc;
 		}
@@ -1416,7 +1428,8 @@ namespace CaldaZa
 				}
 				else
 				{
-					using (Bitmap mono = GDICommon.ConvertToGrayscale((Bitmap)m_PRN_gdiImg))
+					using (Bitmap src = (m_PRN_gdiImg is Bitmap) ? null : new Bitmap(m_PRN_gdiImg))
+					using (Bitmap mono = GDICommon.ConvertToGrayscale(src ?? (Bitmap)m_PRN_gdiImg))
 					{
 						g.DrawImage(mono, printAreaRect);
 					}
