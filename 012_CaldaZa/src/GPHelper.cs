@@ -1281,6 +1281,7 @@ namespace CaldaZa
 				if (pagesList == null)
 					return RC.S_PageListIsIncorrect;
 
+				bool bFirstPage = true;
 				foreach (int pageNumber in pagesList)
 				{
 					// This repeats the range check on numbers already produced from the same
@@ -1290,16 +1291,16 @@ namespace CaldaZa
 					{
 						pgi.m_nSrcPageNumber = pageNumber;
 
-						// Page 1 is already current after loading, so only later pages need a
-						// seek. The seek and the re-pathing for split output happen only here.
-						if (pageNumber > 1)
-						{
-							//---------------
-							sd.pageIndex = pageNumber - 1;
-							rc = GPInterface.ProcessImage(image.Handle, GPInterface.TaskId.TID_WORK_PAGE, sd, out _);
-							if (rc != RC.S_OK)
-								return rc;
+						// Every listed page is sought, since the list need not start at page 1.
+						// The re-pathing for split output happens only here.
+						//---------------
+						sd.pageIndex = pageNumber - 1;
+						rc = GPInterface.ProcessImage(image.Handle, GPInterface.TaskId.TID_WORK_PAGE, sd, out _);
+						if (rc != RC.S_OK)
+							return rc;
 
+						if (!bFirstPage || pageNumber > 1)
+						{
 							//---------------
 							if (bMultipleOutputFiles)
 							{
@@ -1313,13 +1314,14 @@ namespace CaldaZa
 								stf.io.filepath = dstFilepath;
 								stf.appendToFile = 0;
 							}
-							else
+							else if (!bFirstPage)
 							{
 								// In single-file mode every page after the first is appended to
 								// the file the first page created.
 								stf.appendToFile = 1;
 							}
 						}
+						bFirstPage = false;
 
 						// Edits run in list order, and each one sees the result of the previous
 						// one. The first failing edit aborts the whole conversion.
@@ -1394,6 +1396,8 @@ namespace CaldaZa
 							if (dataExchange.saOutFilesList.Count == 0 || dataExchange.saOutFilesList.Last().m_sFileName != dstFilepath) 
 								dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(dstFilepath, FileTools.GetFileLength(dstFilepath), DateTime.MinValue, dataExchange.mw.Clone()));
 						}
+						else
+							return rc;
 					}
 				}//end foreach
 
