@@ -32,9 +32,10 @@ namespace CaldaZa
 
 				var rangeString = "";
 				// Bookmark page indexes are zero-based, so each is shifted by one; duplicates and
-				// outline order are kept as-is.
+				// outline order are kept as-is; a bookmark without a destination adds no page.
 				foreach (var bookmark in pdfiumDoc.Bookmarks)
-					rangeString += $"{bookmark.Destination.PageIndex + 1},";
+					if (bookmark.Destination != null)
+						rangeString += $"{bookmark.Destination.PageIndex + 1},";
 				return rangeString.TrimEnd(',');
 			}
 
