@@ -462,6 +462,7 @@ namespace CaldaZa
 				if (!CIMAP.SelectIMAPFolder(imapClient, dataExchange.sImapStartFolder))
 				{
 					imapClient.Disconnect();
+					imapClient = null;
 					return Utils.RC.eFCNR_IMAPMessageAction;
 				}
 
