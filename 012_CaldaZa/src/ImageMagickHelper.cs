@@ -129,9 +129,13 @@ namespace CaldaZa
 
         process.Start();
         process.BeginErrorReadLine();
-        // On timeout the process is not killed, and reading ExitCode of a still running process
-        // throws, so the catch returns 1.
-        process.WaitForExit(timeoutInMilliseconds);
+        // On timeout the process is killed and 1 is returned.
+        if (!process.WaitForExit(timeoutInMilliseconds))
+        {
+          process.Kill();
+          process.WaitForExit();
+          return 1;
+        }
         return process.ExitCode;
       }
       catch (Exception ex)
