@@ -90,6 +90,9 @@ namespace CaldaZa
         {
             Utils.RC nRes = Utils.RC.UNKNOWN_ERROR;
             string sPdfConverterDllPath = null;
+            // A converter belongs to the server that created it, so it is dropped with a server that no longer answers.
+            if (!Ping(m_COMSrv))
+                m_Converter = null;
             if (m_Converter == null)
             {
                 string sKompasPath = (string)ls.GetValue("KOMPAS.ExecutablePath");
