@@ -178,6 +178,7 @@ namespace CaldaZa
             case ".tif":
             case ".tiff":
             case ".jpg":
+            case ".jpeg":
             case ".svg":
             case ".pcx":
             case ".tga":
@@ -473,7 +474,7 @@ namespace CaldaZa
             else
                 nRetCode = ErrorCodes.ERROR_HELPER_UNSUPPORTED_PROCEDURE;
 
-            if(nRetCode == ErrorCodes.ERR_NONE)
+            if(nRetCode == ErrorCodes.ERR_NONE && type != typeof(ITaskProc.CTEXTSaveSettings))
                 dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(
                     sOutFile,
                     FileTools.GetFileLength(sOutFile),
