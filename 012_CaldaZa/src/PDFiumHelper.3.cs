@@ -245,7 +245,7 @@ namespace CaldaZa
                             break;
                         }
                         InfoLog("sOutFile = " + sOutFile);
-                        if ("all" == settings.sPageRange)
+                        if ("all" == settings.sPageRange && saPagesIndices.SequenceEqual(Enumerable.Range(1, nPagesCount)))
                         {
                             nMethRet = SavePDFFile(
                                 pdfiumDoc,
@@ -365,9 +365,17 @@ namespace CaldaZa
                                     m_logFilepath);
                                 pdfiumExistingDoc.Dispose();
 
-                                FileTools.RemoveFile(ref sUnicueFileName);
+                                if (nMethRet == Utils.RC.OP_RC_OK)
+                                {
+                                    FileTools.RemoveFile(ref sUnicueFileName);
 
-                                dataExchange.saOutFilesList.Add(new CFileData(sOutFile, FileTools.GetFileLength(sOutFile), default(DateTime), dataExchange.mw.Clone()));
+                                    dataExchange.saOutFilesList.Add(new CFileData(sOutFile, FileTools.GetFileLength(sOutFile), default(DateTime), dataExchange.mw.Clone()));
+                                }
+                            }
+                            if (nMethRet != Utils.RC.OP_RC_OK)
+                            {
+                                FileTools.RemoveFile(ref sOutFile);
+                                FileTools.MoveFile(ref sUnicueFileName, ref sOutFile);
                             }
                         }
                         else
