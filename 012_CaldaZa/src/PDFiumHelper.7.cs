@@ -348,7 +348,7 @@ namespace CaldaZa
 			{
 				foreach (PdfBookmark item in a.pdfiumDoc.Bookmarks)
 				{
-					if (pageIndex == item.Destination.PageIndex)
+					if (item.Destination != null && pageIndex == item.Destination.PageIndex)
 					{
 						title = item.Title;
 						return true;
