@@ -110,9 +110,14 @@ public static RC ImageToPDF(
 					tpcbData				: tpcbData,
 					sHelperFolder			: sHelperFolder,
 					mw						: mw);
-				// Only a GDI+ success returns here; any other result falls through to the GP
+				// A GDI+ success or cancel returns here; any other result falls through to the GP
 				// loader, whose result replaces rc.
 				if(RC.Success==rc)
+				{
+					return rc;
+				}
+				CloseDoc(ref pdfiumDoc, sLogFilePath);
+				if(RC.Cancelled==rc)
 				{
 					return rc;
 				}
