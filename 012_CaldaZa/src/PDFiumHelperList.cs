@@ -60,6 +60,7 @@ namespace CaldaZa
         private void CloseDoc(PdfDocument pdfiumDoc, string m_sLogFilePath)
         {
             PDFiumHelper.CloseDoc(ref pdfiumDoc, m_sLogFilePath);
+            m_PRN_pdfiumDoc = null;
             m_cbHolder?.Dispose();
             m_cbHolder = null;
         }
@@ -271,8 +272,9 @@ namespace CaldaZa
             {
                 int listItemsCount = dataExchange.itemsList.Count;
                 // One grain per list item is added, plus one extra because the loop runs up to and
-                // including the item count. An empty list leads to division by zero here.
-                decimal grainDuration = 1m / (decimal)listItemsCount;
+                // including the item count. An empty list gets zero-length grains and is
+                // rejected when the first file is opened.
+                decimal grainDuration = listItemsCount > 0 ? 1m / (decimal)listItemsCount : 0m;
                 for (int i = 0; i <= listItemsCount; i++)
                 {
                     m_cbData.grains.Add(new CDataCallback.CGrain
