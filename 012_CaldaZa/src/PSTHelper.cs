@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Independentsoft.Pst;
@@ -232,15 +233,14 @@ namespace CaldaZa
                 AddLineToVCard("TEL;WORK;VOICE:", oContact.BusinessPhone, ref sVCard);
                 AddLineToVCard("TITLE:", oContact.Title, ref sVCard);
                 AddLineToVCard("URL;HOME:", oContact.PersonalHomePage, ref sVCard);
-                AddLineToVCard("URL;WORK:", oContact.PersonalHomePage, ref sVCard);
-                AddLineToVCard("NOTE:", oContact.Body, ref sVCard);
+                AddLineToVCard("URL;WORK:", oContact.BusinessHomePage, ref sVCard);
+                AddLineToVCard("NOTE:", (oContact.Body ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "=0D=0A"), ref sVCard);
 
-                // The format "yyyymmdd" uses lowercase mm, which is minutes, not months. The
-                // result is an unseparated digit string that DateTime.TryParse usually rejects, so
-                // the BDAY line is normally left out.
-                string sBDay = oContact.Birthday.ToString("yyyymmdd");
+                // The birthday is written as "yyyyMMdd"; an unset birthday (default DateTime)
+                // leaves the BDAY line out.
+                string sBDay = oContact.Birthday.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 DateTime dt;
-                if (DateTime.TryParse(sBDay, out dt))
+                if (oContact.Birthday != default(DateTime) && DateTime.TryParseExact(sBDay, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                     AddLineToVCard("BDAY:", sBDay, ref sVCard);
 
                 sVCard += "End:VCARD\r\n";
@@ -263,12 +263,12 @@ namespace CaldaZa
             if (srcTime == default(DateTime))
                 return;
 
-            // Without a time zone, the time is written with the current culture's ToString format
-            // instead of the compact "yyyyMMddTHHmmss" form used below.
+            // Without a time zone, the time is written in the compact "yyyyMMddTHHmmss" form
+            // with no TZID parameter.
             if (strTZ.IsNullOrEmpty())
-                sVCal += sSignature + ":" + srcTime.ToString() + "\r\n";
+                sVCal += sSignature + ":" + srcTime.ToString("yyyyMMddTHHmmss", CultureInfo.InvariantCulture) + "\r\n";
             else
-                sVCal += sSignature + ";TZID=\"" + strTZ + "\":" + srcTime.ToString("yyyyMMddTHHmmss") + "\r\n";
+                sVCal += sSignature + ";TZID=\"" + strTZ + "\":" + srcTime.ToString("yyyyMMddTHHmmss", CultureInfo.InvariantCulture) + "\r\n";
         }
 
         private bool SaveAsICS(Appointment oCalendar, string sFilePath)

@@ -192,6 +192,7 @@ namespace Independentsoft.Pst
             BusinessPhone = Props(text, "TEL").Where(p => p.param.Contains("WORK") && !p.param.Contains("FAX")).Select(p => p.value).FirstOrDefault();
             Title = Prop(text, "TITLE");
             PersonalHomePage = Prop(text, "URL");
+            BusinessHomePage = Prop(text, "URL", "WORK");
             Body = Prop(text, "NOTE");
             var bday = Prop(text, "BDAY");
             if (bday != null && DateTime.TryParseExact(bday.Replace("-", "").Substring(0, Math.Min(8, bday.Replace("-", "").Length)), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var b)) Birthday = b;
@@ -224,6 +225,7 @@ namespace Independentsoft.Pst
         public string BusinessPhone { get; }
         public string Title { get; }
         public string PersonalHomePage { get; }
+        public string BusinessHomePage { get; }
         public string Body { get; }
         public DateTime Birthday { get; }
     }
