@@ -301,11 +301,11 @@ namespace CaldaZa
                 // Save the file
                 if (dataExchange.SaveSettings.GetType() == typeof(CPPTXSaveSettings))
                 {
-                    // SaveAs has no format argument here, so the saved format is left to
-                    // PowerPoint's handling of the path.
+                    // 24 = ppSaveAsOpenXMLPresentation, so the file is saved in the Open XML
+                    // presentation format whatever the source format was.
                     nRes = Common.LongPathWrite(this, path =>
                         {
-                            pptDoc.SaveAs(path);
+                            pptDoc.SaveAs(path, 24);
                         }, sOutFilePath);
                 }
                 else if (dataExchange.SaveSettings.GetType() == typeof(CPDFSaveSettings))
