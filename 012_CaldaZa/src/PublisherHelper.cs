@@ -231,11 +231,10 @@ namespace CaldaZa
                     {
                         string sFileContents = Utils.LongFile.ReadAllText(sNewFilepath, System.Text.Encoding.Unicode);
 
-                        // Publisher writes UTF-16 with a leading signature; two characters are
-                        // dropped before re-encoding, and files of two characters or fewer are
-                        // rewritten unchanged.
-                        if (sFileContents.Length > 2)
-                            sFileContents = sFileContents.Substring(2);
+                        // Publisher writes UTF-16 with a leading signature; the signature character,
+                        // if the reader has not already removed it, is dropped before re-encoding.
+                        if (sFileContents.Length > 0 && sFileContents[0] == '\uFEFF')
+                            sFileContents = sFileContents.Substring(1);
 
                         // The file is rewritten in place at the same path, so its length is
                         // measured only after this step.
