@@ -58,10 +58,10 @@ namespace CaldaZa
             int n1_last = (m_nLast < 0) ?
                 (n2_last - (-1 - m_nLast)) : m_nLast;
 
-            r.m_nLast = Math.Min(n2_last, n1_last);
+            r.m_nLast = (n2_last < 0) ? n1_last : Math.Min(n2_last, n1_last);
 
             // Returns null when the ranges do not overlap, so callers must check for null.
-            if (r.m_nFirst > r.m_nLast)
+            if ((n2_last >= 0 || r.m_nLast >= 0) && r.m_nFirst > r.m_nLast)
             {
                 return null;
             }
