@@ -197,7 +197,8 @@ namespace CaldaZa
                         senderAddress = ExToSmtp(senderAddress);
                     }
 
-                    rebexMailDoc.From.Add(new MailAddress(senderAddress, senderName));
+                    if (!string.IsNullOrEmpty(senderAddress))
+                        rebexMailDoc.From.Add(new MailAddress(senderAddress, senderName));
                 }
 
                 // Sender is filled the same way from the X-Outlook-Sender headers, independently
@@ -215,7 +216,8 @@ namespace CaldaZa
                         senderAddress = ExToSmtp(senderAddress);
                     }
 
-                    rebexMailDoc.Sender = new MailAddress(senderAddress, senderName);
+                    if (!string.IsNullOrEmpty(senderAddress))
+                        rebexMailDoc.Sender = new MailAddress(senderAddress, senderName);
                 }
             }
             catch (Exception e)
