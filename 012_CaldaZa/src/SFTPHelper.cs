@@ -225,9 +225,10 @@ namespace CaldaZa
             m_cbData = new CDataCallback();
             using (new CHelperCallbackBase.CDocumentCallbackHolder(m_Callback, m_cbData))
             {
+                Sftp sftpClient = null;
                 try
                 {
-                    RC rc = Connect(dataExchange, out Sftp sftpClient);
+                    RC rc = Connect(dataExchange, out sftpClient);
                     if (rc != RC.Ok)
                         return rc;
                     if (dataExchange.sActualDir.IsNullOrEmpty())
@@ -239,13 +240,22 @@ namespace CaldaZa
                     rc = GetItems(sftpClient, dataExchange.sActualDir, dataExchange.itemsList, dataExchange.bRecurseSubFolders);
                     if (rc != RC.Ok)
                         return rc;
-                    sftpClient.Disconnect();
-                    sftpClient.Dispose();
                 }
                 catch (Exception ex)
                 {
                     LogException(ex, null);
                     return RC.FtpDownloadFailed;
+                }
+                finally
+                {
+                    if (sftpClient != null)
+                    {
+                        if (sftpClient.IsConnected)
+                        {
+                            sftpClient.Disconnect();
+                        }
+                        sftpClient.Dispose();
+                    }
                 }
             }
             return RC.Ok;
@@ -457,9 +467,9 @@ namespace CaldaZa
                         string folder = null;
                         for (int i = 0; i < subdirs.Length; i++)
                         {
-                            // Each step builds an absolute path starting with "/", so "a/b"
-                            // creates "/a" and then "/a/b", even when the input was relative.
-                            folder = folder + "/" + subdirs[i];
+                            // Each step extends the path, which starts with "/" only when the
+                            // input did, so "a/b" creates "a" and then "a/b".
+                            folder = folder == null ? (dirpath.StartsWith("/") ? "/" : "") + subdirs[i] : folder + "/" + subdirs[i];
                             // A "." segment is appended to the path but never checked or created.
                             if (subdirs[i] != ".")
                             {
@@ -499,6 +509,7 @@ namespace CaldaZa
                     rc = RC.InOutResourceNotSaved;
                     foreach (CFTPUploadItem item in dataExchange.itemsList)
                     {
+                        rc = RC.InOutResourceNotSaved;
                         // Callback - прогресс по перебору имённых файлов
                         if (!CHelperCallbackBase.StartPageCallback(m_Callback, m_cbData, 1))
                         { return RC.CallbackCancel; }
