@@ -208,6 +208,7 @@ namespace CaldaZa
                         element_width = (double) Common.Pixels2PDF(image.Width, (decimal) image.HorizontalResolution);
                         element_height = (double) Common.Pixels2PDF(image.Height, (decimal) image.VerticalResolution);
                     }
+                    reader.Position = 0;
 
                     var fOffset = 9.0f;
                     var nLogoShift = 3;
@@ -227,8 +228,8 @@ namespace CaldaZa
                     if (field.Appearance.ContainsKey("N"))
                     {
                         var form = field.Appearance["N"];
-                        // The same stream that was read by Image.FromStream is reused here. The
-                        // image embedded here depends on that stream's read position.
+                        // The same stream that was read by Image.FromStream is reused here; it was
+                        // rewound to the start above, so the whole image is embedded.
                         var imgName = form.Resources.Images.Add(reader);
                         // GSave and GRestore keep the scaling matrix from affecting any content
                         // drawn after the icon in the appearance stream.
