@@ -99,14 +99,14 @@ namespace CaldaZa
                     i += 2; good = true;
                     continue;
                 }                
-                else if (lb[i] >= 0xE0 && lb[i] <= 0xF0
+                else if (lb[i] >= 0xE0 && lb[i] <= 0xEF && i + 2 < lb.Length
                     && lb[i + 1] >= 0x80 && lb[i + 1] < 0xC0
                     && lb[i + 2] >= 0x80 && lb[i + 2] < 0xC0)
                 {
                     i += 3; good = true;
                     continue;
                 }
-                else if (lb[i] >= 0xF0 && lb[i] <= 0xF4
+                else if (lb[i] >= 0xF0 && lb[i] <= 0xF4 && i + 3 < lb.Length
                     && lb[i + 1] >= 0x80 && lb[i + 1] < 0xC0
                     && lb[i + 2] >= 0x80 && lb[i + 2] < 0xC0
                     && lb[i + 3] >= 0x80 && lb[i + 3] < 0xC0)
