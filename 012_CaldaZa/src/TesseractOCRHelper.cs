@@ -188,9 +188,9 @@ namespace CaldaZa
                         break;
 
                     int next = pagesList2OCR[j].m_nPageNo;
-                    // A gap in the numbering ends the run, so one batch only covers pages that sit
-                    // next to each other in the source.
-                    if (next - end > 1)
+                    // Any step other than +1 (a gap, a repeated page or a step back) ends the run,
+                    // so one batch only covers pages that follow each other in the source.
+                    if (next - end != 1)
                         break;
 
                     end = next;
@@ -329,20 +329,29 @@ namespace CaldaZa
             LogMethodEntry();
 
             string tempFile = System.IO.Path.Combine(m_helperFolder, System.IO.Path.GetRandomFileName());
-            string tempFileWithExt = tempFile + ".txt";
+            string tempFileWithExt = tempFile + ".pdf";
 
             try
             {
                 using (System.Drawing.Image imgWithText = System.Drawing.Image.FromFile(dataExchange.sFile))
                 {
-                    RC rc = Image2OCR(imgWithText, tempFile, dataExchange);
+                    RC rc = Image2OCR(imgWithText, tempFileWithExt, dataExchange);
                     if (rc != RC.cSUCCESS)
                     {
                         ErrorLog(rc.ToString());
                         return null;
                     }
                 }
-                return System.IO.File.ReadAllBytes(tempFileWithExt);
+                StringBuilder sb = new StringBuilder();
+                using (var doc2TXT = PdfDocument.Load(tempFileWithExt))
+                {
+                    foreach (PdfPage page in doc2TXT.Pages)
+                    {
+                        sb.Append(PDFiumCommon.GetPageText(page));
+                        page.Dispose();
+                    }
+                }
+                return System.Text.Encoding.UTF8.GetBytes(sb.ToString());
             }
             catch (Exception ex)
             {
@@ -1051,6 +1060,7 @@ namespace CaldaZa
                                     break;
                                 case TaskStatus.Canceled:
                                 case TaskStatus.Faulted:
+                                    pagesList2OCR.RemoveAt(GetListPosByPageNo(pagesList2OCR, pageRange.Item1 + pagesPDFCastTaskList.IndexOf(task) + 1));
                                     continue;
                             }
                             ocredPagesInRange.Add(task.Result);
@@ -1345,7 +1355,7 @@ namespace CaldaZa
                                     ErrorLog("Canceled by user");
                                     return null;
                                 }
-                                writer.Write(page.Text.ToString());
+                                writer.Write(PDFiumCommon.GetPageText(page));
                                 page.Dispose();
                             }
                         }
@@ -1386,7 +1396,10 @@ namespace CaldaZa
                 newDoc.Pages.ImportPages(doc, Common.ListToString(validPageList), 0);
                 doc.Dispose();
                 string newfile = System.IO.Path.Combine(m_helperFolder, System.IO.Path.GetRandomFileName()) + ".pdf";
-                newDoc.Save(newfile, sf, (int)ss.nPDFFileVersion);
+                if (ss != null)
+                    newDoc.Save(newfile, sf, (int)ss.nPDFFileVersion);
+                else
+                    newDoc.Save(newfile, sf);
                 tempFileWithExt = newfile;
             }
             InfoLog("Done");
@@ -1423,7 +1436,7 @@ namespace CaldaZa
                         return null;
                     }
                 }
-                if (!RemoveCorruptedPages(ref tempFileWithExt, corruptedPageList, (ITaskProc.CPDFSaveSettings)dataExchange.SaveSettings))
+                if (!RemoveCorruptedPages(ref tempFileWithExt, corruptedPageList, dataExchange.SaveSettings as ITaskProc.CPDFSaveSettings))
                     return null;
 
                 return File.ReadAllBytes(tempFileWithExt);
