@@ -50,7 +50,7 @@ namespace CaldaZa
 			// The helper writes an old-style log; it is copied into this helper's log after the
 			// run, and the last argument tells the copy whether the run failed.
 			string oldStyleLogPath = CLogging.GetOldStyleLogPath(m_helperFolder);
-			string parameters = "print \"" + dataExchange.sFile + "\" \"" + dataExchange.PrintSettings.sPrinterName + "\" " + dataExchange.PrintSettings.nCopies + " \"" + m_logFilepath + "\"";
+			string parameters = "print \"" + dataExchange.sFile + "\" \"" + dataExchange.PrintSettings.sPrinterName + "\" " + dataExchange.PrintSettings.nCopies + " \"" + oldStyleLogPath + "\"";
 			int num = CCommon.CallExecutable(text, parameters, useShellExecute: true, globalSettings.nTimeoutInMilliseconds);
 			CLogging.CopyOldLog2New(oldStyleLogPath, m_logFilepath, num != 0);
 			if (num == 0)
