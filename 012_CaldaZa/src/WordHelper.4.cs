@@ -100,9 +100,9 @@ namespace CaldaZa
 
                 if ((bool)loadingSettings.GetValue("DOC.SkipComments"))
                 {
-                    foreach (var mark in wordDoc.Comments)
+                    for (int i = wordDoc.Comments.Count; i >= 1; i--)
                     {
-                        mark.Delete();
+                        wordDoc.Comments.Item(i).Delete();
                     }
                 }
 
@@ -148,7 +148,7 @@ namespace CaldaZa
                     // the plain-text file.
                     wordDoc.Application.Selection.WholeStory();
                     wordDoc.Application.Selection.Font.Size = fTextFontSize;
-                    wordDoc.Application.Selection.Font.Color = cTextColor;
+                    wordDoc.Application.Selection.Font.Color = ColorTranslator.ToOle(cTextColor);
                     wordDoc.Application.Selection.Font.Bold = isBold;
 
                     if (!string.IsNullOrEmpty(logFont?.sFaceName))
