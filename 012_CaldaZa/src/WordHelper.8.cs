@@ -123,6 +123,7 @@ namespace CaldaZa
                     catch (Exception exception)
                     {
                         LogException(exception);
+                        return RC.ConversionFailed;
                     }
 
                     switch (multipageSaveSettings.nMultipageMode)
