@@ -114,7 +114,8 @@ namespace CaldaZa
                 {
                     // Relative includes and imports in the stylesheet resolve against this folder.
                     // new Uri needs an absolute path, or it throws UriFormatException.
-                    compiler.BaseUri = new Uri(sXSLSFolderPath);
+                    compiler.BaseUri = new Uri(sXSLSFolderPath.EndsWith(Path.DirectorySeparatorChar.ToString()) || sXSLSFolderPath.EndsWith(Path.AltDirectorySeparatorChar.ToString())
+                        ? sXSLSFolderPath : sXSLSFolderPath + Path.DirectorySeparatorChar);
                     Xslt30Transformer transformer = compiler.Compile(xslReader).Load30();
                     using (System.IO.MemoryStream xmlStream = new System.IO.MemoryStream(xml, false))
                     {
