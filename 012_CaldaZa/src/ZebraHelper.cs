@@ -152,7 +152,11 @@ namespace CaldaZa
                     // A failed pack stops the loop; packs already converted are kept and still
                     // merged.
                     if (!LabelsPackToPDF(sCurLabelaryPack, sUniquePDF))
+                    {
+                        if (sLabeledpdfslist.Count == 0)
+                            throw new InvalidOperationException("ZebraHelper.ConvertZPL2PDF('" + sZPLFile + "'): the first labels pack was not converted");
                         break;
+                    }
                     sLabeledpdfslist.Add(sUniquePDF);
                     dtLabelaryUrlPageConvertedLastTime = DateTime.Now.ToLocalTime();
                     // The next pack starts right after this one: the pack length is added to the
@@ -160,8 +164,7 @@ namespace CaldaZa
                     nLabelsOnPrevLabelaryPageQty = nLabelsOnPrevLabelaryPageQty + sCurLabelaryPack.Length;
                 } while (true);
             }
-            // A single PDF is returned as-is. Several are merged, and after a failed merge the
-            // list is empty.
+            // A single PDF is returned as-is. Several are merged, and a failed merge throws.
             if (sLabeledpdfslist.Count > 1)
             {
                 string sOutCombinedPDF = FileTools.CombinePath(sOutFolder, FileTools.GetFileName(sZPLFile) + ".pdf");
@@ -179,7 +182,7 @@ namespace CaldaZa
                     combineDataExchange.saFilesList.Add(new ITaskProc.Combine_DataExchange.InputFileInfo() { filepath = sFileToCombine });
                 }
                 // The list is cleared whatever the merge result, so callers receive either the
-                // merged file or nothing.
+                // merged file or an exception.
                 RC nCombinedRetCode = m_PDFHelper.CombineFilesList(ref combineDataExchange, loadingSettings);
                 sLabeledpdfslist.Clear();
                 if (nCombinedRetCode == RC.kSuccess)
@@ -189,6 +192,7 @@ namespace CaldaZa
                 else 
                 {
                     ErrorLog("ZebraHelper.ConvertZPL2PDF('" + sZPLFile + "') failed. Retcode = " + nCombinedRetCode.ToString());
+                    throw new InvalidOperationException("ZebraHelper.ConvertZPL2PDF('" + sZPLFile + "') failed. Retcode = " + nCombinedRetCode.ToString());
                 }
             }
             return sLabeledpdfslist;
