@@ -132,9 +132,14 @@ namespace CaldaZa
                 task.ErrorDataReceived += (sender, e) => {/* Liberally redirect your output to get no deadlock*/ };
                 task.Start();
                 task.BeginErrorReadLine();
-                // The return value of the timed wait is ignored, so ExitCode is read whether or
-                // not the process has exited.
-                task.WaitForExit(globalSettings.nTimeoutInMilliseconds);
+                // A process still running when the timed wait ends is killed and reported as
+                // TimeLimitExceeded.
+                if (!task.WaitForExit(globalSettings.nTimeoutInMilliseconds))
+                {
+                    task.Kill();
+                    task.WaitForExit();
+                    return (int)Retcode.TimeLimitExceeded;
+                }
                 return task.ExitCode;
             }
             catch (Exception e)
