@@ -371,21 +371,21 @@ namespace CaldaZa
    // The cache key joins every input as text, so the same inputs always return the same
    // CPageMetrix instance from the cache.
    string sHash = srcPageWidth.ToString()
-   + srcPageHeight.ToString()
-   + prnPageMarginXLeft.ToString()
-   + prnPageMarginYTop.ToString()
-   + prnPageMarginXRight.ToString()
-   + prnPageMarginYBottom.ToString()
-   + prnPageWidth.ToString()
-   + prnPageHeight.ToString()
-   + nAutoRotate.ToString()
-   + nScaleMode.ToString()
-   + nHorAlign.ToString()
-   + nVerAlign.ToString()
-   + rotAngle.ToString()
-   + horOffset.ToString()
-   + verOffset.ToString()
-   + nZoomPercent.ToString();
+   + "|" + srcPageHeight.ToString()
+   + "|" + prnPageMarginXLeft.ToString()
+   + "|" + prnPageMarginYTop.ToString()
+   + "|" + prnPageMarginXRight.ToString()
+   + "|" + prnPageMarginYBottom.ToString()
+   + "|" + prnPageWidth.ToString()
+   + "|" + prnPageHeight.ToString()
+   + "|" + nAutoRotate.ToString()
+   + "|" + nScaleMode.ToString()
+   + "|" + nHorAlign.ToString()
+   + "|" + nVerAlign.ToString()
+   + "|" + rotAngle.ToString()
+   + "|" + horOffset.ToString()
+   + "|" + verOffset.ToString()
+   + "|" + nZoomPercent.ToString();
    if(m_PrnPageMetrixDictionary.ContainsKey(sHash))
     return m_PrnPageMetrixDictionary[sHash];
    
