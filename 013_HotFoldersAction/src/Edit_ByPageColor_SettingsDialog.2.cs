@@ -88,8 +88,9 @@ namespace HotFolders.Action
         {
             On_Ok_btn_Clicked( () =>
             {
-                // FileInfo is read back before Settings_FromIni, the reverse of the save order in
-                // the constructor.
+                // Task processor settings, their FileInfo section and the filter data are read
+                // back in the order the constructor saved them.
+                d.tpc.LoadSettings( currentSettings, true );
                 d.tpc.LoadFileInfoSetting( currentSettings, "FileInfo", d.tpc.fileInfo );
                 Filter_Action.Data.Settings_FromIni( d, currentSettings );
             } );
