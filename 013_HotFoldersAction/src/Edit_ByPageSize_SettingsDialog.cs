@@ -129,7 +129,7 @@ namespace HotFolders.Action
 		/// Settings are read back into d only through this callback on OK, so cancelling leaves d
 		/// unchanged.
 		/// </summary>
-		private void Ok_btn_Click(object sender, RoutedEventArgs e) => On_Ok_btn_Clicked(() => { Filter_Action.Data.Settings_FromIni(d, currentSettings); });
+		private void Ok_btn_Click(object sender, RoutedEventArgs e) => On_Ok_btn_Clicked(() => { d.tpc.LoadSettings(currentSettings, true); Filter_Action.Data.Settings_FromIni(d, currentSettings); });
 
 		protected override void RegularViewToIni(IniFile ini)
 		{
@@ -138,7 +138,8 @@ namespace HotFolders.Action
 
 			ini.SetInt("Settings", "PageOrientation", (int)Orientation_cbx.SelectedValue);
 
-			ini.SetInt("Settings", "Condition", (int)Condition_cbx.SelectedValue);
+			if (Condition_cbx.SelectedValue != null)
+				ini.SetInt("Settings", "Condition", (int)Condition_cbx.SelectedValue);
 
 			ini.SetInt("Settings", "PaperFormat", (int)PaperFormat_cbx.SelectedValue);
 
@@ -166,7 +167,9 @@ namespace HotFolders.Action
 
 			PaperDpi_spn.Value = dpi;
 			PaperUnit_cbx.SelectedValue = unit;
+			PaperFormat_cbx.SelectionChanged -= PaperFormat_cbx_SelectionChanged;
 			PaperFormat_cbx.SelectedValue = (Paper.Format)ini.GetInt("Settings", "PaperFormat", (int)Paper.Format.A4);
+			PaperFormat_cbx.SelectionChanged += PaperFormat_cbx_SelectionChanged;
 
 			FilterMode_cbx.SelectedValue = (FilterMode)ini.GetInt("Settings", "FilterMode", (int)FilterMode.ProcessOnlyDocuments);
 
