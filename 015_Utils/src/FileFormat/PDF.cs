@@ -326,7 +326,7 @@ namespace Utils.FileFormat
 		/// </summary>
 		private static bool IsEnabled(this Format format)
 		{
-			if (!(format == Format.PDF_Regular || format >= Format.PDF_A_1A && format <= Format.PDF_A_2B ||
+			if (!(format == Format.PDF_Regular || format >= Format.PDF_A_1A && format <= Format.PDF_A_2B && format != Format.PDF_A_3A ||
 			    format is Format.PDF_A_3B or Format.PDF_X_3 ||
 			    format >= Format.PDF_A_4 && format <= Format.PDF_A_4F || format == Format.PDF_X_4 ||
 			    format == Format.PDF_E_1))
