@@ -173,6 +173,13 @@ namespace Utils.Scripting
 				// DllMain must return Task<RC>. Any other return type makes this cast throw, and
 				// that exception is caught below.
 				var taskInvoke = (Task<RC>)await Task.Run(() => (object)si.mainMethod.Invoke(si.dllClassInstance, new object[1] { contextData }));
+				try
+				{
+					await taskInvoke;
+				}
+				catch (Exception) when (taskInvoke.IsFaulted)
+				{
+				}
 				if (taskInvoke.IsFaulted)
 				{
 					var ae = taskInvoke.Exception;
@@ -191,7 +198,7 @@ namespace Utils.Scripting
 
 				if (si.dllClassInstance is ScriptRunDataBase rdata)
 				{
-					// Reading Result blocks until the script task finishes. The ScriptRunDataBase
+					// The script task has finished, so reading Result does not block. The ScriptRunDataBase
 					// instance's continueExecution flag decides whether the caller carries on.
 					return (continueProcessing: rdata.continueExecution, rc: taskInvoke.Result);
 				}
