@@ -353,7 +353,7 @@ namespace Utils.Scripting
 					var ss = cssw.Status(scriptName);
 					if (ss != null)
 					{
-						if (ss == CSharpScriptingWrapper.ScriptStatus.Undefined || ss == CSharpScriptingWrapper.ScriptStatus.CompileDebugError || ss == CSharpScriptingWrapper.ScriptStatus.CompileReleaseError)
+						if (ss == CSharpScriptingWrapper.ScriptStatus.Undefined || ss == CSharpScriptingWrapper.ScriptStatus.CompilationError || ss == CSharpScriptingWrapper.ScriptStatus.CompileDebugError || ss == CSharpScriptingWrapper.ScriptStatus.CompileReleaseError)
 						{
 							var s = $"Try to compile script \"{scriptName}\" failed: {ss}";
 							var s2 = cssw.GetErrorDetails(scriptName);

@@ -86,7 +86,13 @@ public class CSharpScriptingWrapper {
 				}
 				// Create Script Engine and compile the script
 				Microsoft.CodeAnalysis.Scripting.Script<object> compiledScript = CSharpScript.Create(LongFile.ReadAllText(scriptPath), scriptOptions, globalsType);
-				compiledScript.Compile();
+				foreach (var diagnostic in compiledScript.Compile()) {
+					if (diagnostic.Severity == Microsoft.CodeAnalysis.DiagnosticSeverity.Error) {
+						si.status = ScriptStatus.CompilationError;
+						si.errorDetails = diagnostic.ToString();
+						return false;
+					}
+				}
 				si.status = ScriptStatus.ReadyForExecution;
 				si.compiledScript = compiledScript;
 
