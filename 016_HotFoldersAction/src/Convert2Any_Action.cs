@@ -740,6 +740,7 @@ namespace HotFolders.Action
 				catch (Exception ex)
 				{
 					log.Error(ex.ToString());
+					rc = Utils.RC.Unexpected;
 				}
 				finally
 				{
@@ -1038,6 +1039,7 @@ namespace HotFolders.Action
 				catch (Exception ex)
 				{
 					log.Error(ex.ToString());
+					rc = Utils.RC.Unexpected;
 				}
 				finally
 				{
@@ -1104,6 +1106,7 @@ namespace HotFolders.Action
 				catch (Exception ex)
 				{
 					log.Error(ex.ToString());
+					rc = Utils.RC.Unexpected;
 				}
 				finally
 				{
@@ -1169,6 +1172,7 @@ namespace HotFolders.Action
 				catch (Exception ex)
 				{
 					log.Error(ex.ToString());
+					rc = Utils.RC.Unexpected;
 				}
 				finally
 				{
