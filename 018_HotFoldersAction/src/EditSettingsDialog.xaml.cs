@@ -252,8 +252,8 @@ namespace HotFolders.Action
             // The fallbacks used when nothing is selected (1, 0, 1, 3) match the defaults read
             // back in RegularViewFromIni, so an empty selection round-trips to the same value.
             ini.SetInt("Print", "Collate", (int)(( Collation_cbx.SelectedItem as ComboBoxItem )?.Tag ?? (CollationMode)1));
-            // devmode is null unless the properties dialog returned settings, or until a printer
-            // change clears it.
+            // devmode holds the stored devmode loaded with the view, unless the properties dialog
+            // returned settings or a printer change cleared it.
             ini.SetBlob("Print", "PrinterRawDevmode", devmode);
             ini.SetInt("Print", "ScaleMode", (int)((PageScaling_cbx.SelectedItem as ComboBoxItem)?.Tag ?? (ScaleMode)0));
             ini.SetInt("Print", "PrintAttachments", (int)((AttachmentsMode_cbx.SelectedItem as ComboBoxItem)?.Tag ?? (PrintAttachments)1));
@@ -279,6 +279,7 @@ namespace HotFolders.Action
 
             Copies_spn.Value = ini.GetInt("Print", "Copies", 1);
             FillCombobox_Collation(Collation_cbx, (CollationMode)ini.GetInt("Print", "Collate", 1));
+            devmode = ini.GetBlobRef("Print", "PrinterRawDevmode");
             PageScaling_cbx.SelectedValue = (ScaleMode)ini.GetInt("Print", "ScaleMode", 0);
             AttachmentsMode_cbx.SelectedValue = (PrintAttachments)ini.GetInt("Print", "PrintAttachments", 1);
             PageOrientation_cbx.SelectedValue = (PageOrientation)ini.GetInt("Print", "PageOrientation", 3);
