@@ -442,7 +442,8 @@ public override RC Run(RunData rdata)
 			{
 				// The queue wait runs only on this branch, before the remembered devmode is pushed
 				// as the printer default. If the wait fails or is cancelled, the job stops.
-				if (!tpp.WaitUntilPrinterQueueIsEmpty(tpp.ps.PrinterName, data.waitPrinterQueue.jobNumber, () => true))
+				if (!tpp.WaitUntilPrinterQueueIsEmpty(tpp.ps.PrinterName, data.waitPrinterQueue.jobNumber,
+					() => rdata.IsTerminating?.Invoke() != true && rdata.IsDocumentCancelling?.Invoke(rdata.docUid) != true))
 				{
 					return RC.FileProcessingIsCancelled;
 				}
