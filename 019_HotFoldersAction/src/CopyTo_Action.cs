@@ -81,6 +81,7 @@ namespace HotFolders.Action
             }
 
             TP_Extractor tpc = null;
+            RC tpcInitResult = (RC)JobResult.code.RC_NOERROR;
             // The extractor is created lazily, only if resolving macros needs it, and the same tpc
             // instance is then reused below.
             TryResolveOutputFolderMacros(rdata.filepath, ref d.outputFolder, null, () => { InitCommunicator(); return tpc; }, rdata.log, rdata.srcDocPath);
@@ -192,6 +193,7 @@ namespace HotFolders.Action
                 catch (Exception e)
                 {
                     rdata.log.Error(e.ToString());
+                    result = RC.FAILED;
                 }
                 finally
                 {
@@ -211,12 +213,13 @@ namespace HotFolders.Action
                 {
                     tpc = new TP_Extractor(rdata.ss) { rdata = rdata };
 
-                    // A failed setup leaves tpc set, so a second call returns success without
-                    // running setup again.
+                    // A failed setup leaves tpc set; the failure is remembered, so a second call
+                    // returns it again without running setup again.
                     if (!tpc.Setup(rdata.tempFolder, Name, rdata.log, out string err_msg))
                     {
                         rdata.log.Error(err_msg.IsNullOrEmpty() ? "TaskProc init failed" : err_msg);
-                        return (RC)JobResult.code.RC_PLUGIN_ACTION_FAIL_INIT_TP;
+                        tpcInitResult = (RC)JobResult.code.RC_PLUGIN_ACTION_FAIL_INIT_TP;
+                        return tpcInitResult;
                     }
 
                     if (rdata.debugDumpScript)
@@ -226,7 +229,7 @@ namespace HotFolders.Action
                     }
                 }
 
-                return (RC)JobResult.code.RC_NOERROR;
+                return tpcInitResult;
             }
         }
 
