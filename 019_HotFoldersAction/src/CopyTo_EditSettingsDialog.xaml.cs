@@ -160,9 +160,9 @@ namespace HotFolders.Action
             OverwriteExistingFile = (ini.GetInt("Settings", "ExistingFileActions") == 1);
             ExistingFileAction = (Utils.ExistingFileMode)ini.GetInt("Settings", "ExistingFileActions");
             OverwriteExistingFile = (ExistingFileAction == Utils.ExistingFileMode.Overwrite);
-            // The full combo box is shown only when the stored mode is Skip; other modes show the
-            // overwrite check box.
-            showAllExistingFileActions = (ExistingFileAction == Utils.ExistingFileMode.Skip);
+            // The full combo box is shown for any stored mode other than AddUnique or Overwrite;
+            // those two show the overwrite check box.
+            showAllExistingFileActions = (ExistingFileAction != Utils.ExistingFileMode.AddUnique && ExistingFileAction != Utils.ExistingFileMode.Overwrite);
 
             // Passing null raises a change for every bound property, including the computed
             // CheckBoxVisible and ComboBoxVisible.
