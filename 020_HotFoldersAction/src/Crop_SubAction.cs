@@ -528,10 +528,13 @@ namespace HotFolders.Action
                 // The output keeps the converter's file name, placed in the source file's folder.
                 string newfile = LongPath.Combine(LongPath.GetDirectoryName(rdata.filepath), LongPath.GetFileName(outFile));
 
-                // A failed copy still sets newFilepath and still lets the source be deleted. Only
-                // rc records the failure.
+                // A failed copy ends the action before newFilepath is set and before the source is
+                // deleted.
                 if (!FSExtensions.CopyFile_Logged(outFile, newfile, FSExtensions.CopyFileMode.CreateNewFile, rdata.log))
+                {
                     rc = RC.ACTION_FAILED;
+                    return rc;
+                }
 				rdata.newFilepath = newfile;
 
                 // The source is deleted only when the output name differs from it. A file with the
@@ -553,8 +556,8 @@ namespace HotFolders.Action
             }
             catch (Exception exc)
             {
-                // An exception is logged and rc keeps whatever value it had at that point. Before
-                // the first assignment, that value is ACTION_FAILED.
+                // Any exception ends the action as ACTION_FAILED.
+                rc = RC.ACTION_FAILED;
                 rdata.log.Error(exc.ToString());
             }
             finally
