@@ -65,6 +65,10 @@ namespace HotFolders.Action
             regular_grd = Regular_grd;
             extended_grd = Extended_grd;
             delim = Delim;
+            Crop_Left_edt.TextChanged += Crop_Size_TextChanged;
+            Crop_Top_edt.TextChanged += Crop_Size_TextChanged;
+            Crop_Width_edt.TextChanged += Crop_Size_TextChanged;
+            Crop_Height_edt.TextChanged += Crop_Size_TextChanged;
             // A saved size is applied only when both dimensions are positive and no customize
             // dialog is supplied; zero or negative leaves the XAML size.
             if ((customizeDialog == null) && (d.dialogWidth > 0) && (d.dialogHeight > 0))
@@ -246,6 +250,11 @@ namespace HotFolders.Action
             Crop_RedrawRect();
         }
 
+        private void Crop_Size_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            Crop_GetSizeValueInches();
+        }
+
         private void Crop_Dpi_spn_Changed(object sender, RoutedEventArgs e)
         {
             // DPI affects conversion only for pixels, so other units need no redraw.
@@ -260,10 +269,18 @@ namespace HotFolders.Action
         {
             if (Crop_Unit_cbx.SelectedValue is Unit unit)
             {
+                Crop_Left_edt.TextChanged -= Crop_Size_TextChanged;
+                Crop_Top_edt.TextChanged -= Crop_Size_TextChanged;
+                Crop_Width_edt.TextChanged -= Crop_Size_TextChanged;
+                Crop_Height_edt.TextChanged -= Crop_Size_TextChanged;
                 Crop_Left_edt.Text = Dec_GetFineView(unit, new Measurement() { ValueUnit = Unit.Inch, Value = cropLeftInches, DPI = Crop_Dpi_spn.Value }.ConvertTo(unit));
                 Crop_Top_edt.Text = Dec_GetFineView(unit, new Measurement() { ValueUnit = Unit.Inch, Value = cropTopInches, DPI = Crop_Dpi_spn.Value }.ConvertTo(unit));
                 Crop_Width_edt.Text = Dec_GetFineView(unit, new Measurement() { ValueUnit = Unit.Inch, Value = cropWidthInches, DPI = Crop_Dpi_spn.Value }.ConvertTo(unit));
                 Crop_Height_edt.Text = Dec_GetFineView(unit, new Measurement() { ValueUnit = Unit.Inch, Value = cropHeightInches, DPI = Crop_Dpi_spn.Value }.ConvertTo(unit));
+                Crop_Left_edt.TextChanged += Crop_Size_TextChanged;
+                Crop_Top_edt.TextChanged += Crop_Size_TextChanged;
+                Crop_Width_edt.TextChanged += Crop_Size_TextChanged;
+                Crop_Height_edt.TextChanged += Crop_Size_TextChanged;
             }
         }
 
