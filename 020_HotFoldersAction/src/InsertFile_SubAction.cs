@@ -152,6 +152,7 @@ namespace HotFolders.Action
 				Settings_ToIni(this, ini);
 				ini.SetFloat("Dialog", "Size", (decimal)this.dialogWidth, 0);
 				ini.SetFloat("Dialog", "Size", (decimal)this.dialogHeight, 1);
+				tpc?.SaveSettings(ini);
 				val.settings = ini.ToString();
 			}
 			public static void Settings_ToIni(Data d, IniFile ini)
