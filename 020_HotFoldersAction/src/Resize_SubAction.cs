@@ -143,7 +143,7 @@ namespace HotFolders.Action
                 }
 
                 // When the page qualifies both ways, this block keeps the layout whose proportions
-                // are farther from the page's own. The other conditions below keep the nearer one.
+                // are nearer to the page's own, as the other conditions below do.
                 if (cond_straight && data.considerPageOrientation && cond_rotated)
                 {
                   // A zero page height or a zero stored height makes these divisions throw, and
@@ -152,9 +152,9 @@ namespace HotFolders.Action
                   decimal etalonProportions_Straight = etalonWidth / etalonHeight;
                   decimal etalonProportions_Rotated = etalonHeight / etalonWidth;
                   if (Math.Abs(etalonProportions_Straight - etalonProportions) < Math.Abs(etalonProportions_Rotated - etalonProportions))
-                    cond_straight = false;
-                  else
                     cond_rotated = false;
+                  else
+                    cond_straight = false;
                 }
 
                 if (cond_straight)
@@ -264,10 +264,11 @@ namespace HotFolders.Action
         String outFilepath = LongPath.Combine(LongPath.GetDirectoryName(rdata.filepath), LongPath.GetFileName(outFile));
         if (!outFile.CopyFile_Logged(outFilepath, FSExtensions.CopyFileMode.Overwrite, rdata.log))
           rc = RC.JOB_RC_SKIPFILE;
-        rdata.newFilepath = outFilepath;
-        // The source is deleted only when the output name differs, since a same-name copy has
-        // already overwritten it.
-        if (!LongPath.GetFileName(outFile).Equals(filepath, StringComparison.InvariantCultureIgnoreCase))
+        else
+          rdata.newFilepath = outFilepath;
+        // The source is deleted only when the copy succeeded and the output name differs, since a
+        // same-name copy has already overwritten it.
+        if (rc == RC.JOB_RC_OK && !LongPath.GetFileName(outFile).Equals(filepath, StringComparison.InvariantCultureIgnoreCase))
         {
           if (!rdata.filepath.DeleteFile())
           {
@@ -283,8 +284,8 @@ namespace HotFolders.Action
       }
       catch (Exception ex)
       {
-        // Any exception leaves rc at the value it held last, which is UNSUCCESSFUL until
-        // processing succeeds.
+        // Any exception ends the run as UNSUCCESSFUL.
+        rc = RC.JOB_RC_UNSUCCESSFUL;
         rdata.log.Error(ex.ToString());
       }
       finally
