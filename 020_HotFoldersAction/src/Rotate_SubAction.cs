@@ -218,7 +218,7 @@ namespace HotFolders.Action
 				// The converter may return a file named differently from the input (e.g.
 				// "scan.tif" becomes "scan.jpg"); only then is the original deleted, because with
 				// an equal name the copy at line 194 has already overwritten it in place.
-				if (!LongPath.GetFileName(isoutalreadyprinted).Equals(outnamenoext, StringComparison.InvariantCultureIgnoreCase))
+				if (rc == RC.OK && !LongPath.GetFileName(isoutalreadyprinted).Equals(outnamenoext, StringComparison.InvariantCultureIgnoreCase))
 				{
 					if (!rdata.filepath.DeleteFile())
 					{
@@ -236,8 +236,8 @@ namespace HotFolders.Action
 			}
 			catch (Exception ex)
 			{
-				// An exception leaves rc at UnknownError unless it was set earlier, so a failure
-				// after a successful conversion still reports that earlier code.
+				// Any exception ends the action as UnknownError.
+				rc = RC.UnknownError;
 				rdata.log.Error(ex.ToString());
 			}
 			finally
