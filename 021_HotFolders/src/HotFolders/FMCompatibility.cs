@@ -155,6 +155,11 @@ namespace HotFolders
 		/// </summary>
 		public static string OldOutputFileTemplate2New(string old)
 		{
+			if (old.IsNullOrEmpty())
+			{
+				return old;
+			}
+
 			old = new MWOld
 			{
 				OnMacro = (macro, parameters) =>
