@@ -49,8 +49,7 @@ namespace HotFolders
 		public ActionSettings Settings { get; set; }
 
 		/// <summary>
-		/// The clone shares HFA but deep-copies Settings. Of the descriptions, only the details
-		/// text is carried over; the other two are rebuilt on first access.
+		/// The clone shares HFA but deep-copies Settings. All three descriptions are carried over.
 		/// </summary>
 		public RuleAction Clone()
 		{
@@ -62,7 +61,9 @@ namespace HotFolders
 		public void Assign(RuleAction rhs)
 		{
 			this.HFA = rhs.HFA;
+			this._fullDescription = rhs._fullDescription;
 			this._detailsDescription = rhs._detailsDescription;
+			this._mediumDescription = rhs._mediumDescription;
 			this.Settings = rhs.Settings?.Clone();
 		}
 
