@@ -339,12 +339,14 @@ namespace HotFolders
 				{
 					// In FIFO mode sources are not polled here; RulesProcessing checks each rule's
 					// source itself when it has no ready file.
+					// While this flag is set RulesProcessing does not enter the idle handler,
+					// so settings are never reloaded in the middle of a source scan. It is set
+					// before the idle request is tested.
+					inputFileChecking = true;
+					Thread.MemoryBarrier();
+
 					if (Watching && !WaitForIdle && !ss.fifo)
 					{
-						// While this flag is set RulesProcessing does not enter the idle handler,
-						// so settings are never reloaded in the middle of a source scan.
-						inputFileChecking = true;
-
 						foreach (var rule in rules)
 						{
 							// An InternalService idle wait still lets the current pass finish; any
@@ -353,9 +355,9 @@ namespace HotFolders
 								break;
 							rule.CheckSource();
 						}
-
-						inputFileChecking = false;
 					}
+
+					inputFileChecking = false;
 
 					if (IsTerminating()) break;
 					await Task.Delay(1000);
