@@ -35,8 +35,9 @@ namespace Utils
                         await Task.Delay(frequency);
                 });
                 // Task.Delay(-1) never completes, so with timeout -1 only the polling task can
-                // finish. Returns true only if the polling task finished before the timeout.
-                bool completed = taskFunc == await Task.WhenAny(taskFunc, Task.Delay(timeout));
+                // finish. Returns true only if the polling task finished successfully before the timeout.
+                bool completed = taskFunc == await Task.WhenAny(taskFunc, Task.Delay(timeout))
+                    && taskFunc.Status == TaskStatus.RanToCompletion;
                 // Stops the background loop after a timeout; it exits at its next check, up to one
                 // frequency later.
                 _cancel = true;
