@@ -176,8 +176,7 @@ namespace HotFolders.Action
       if (inTPTestingMode)
       {
         // The background send cannot be stopped, so the flag is set and the controls are unlocked
-        // at once. When the send finishes later, the branch below still writes its result and runs
-        // ExitFromTestMode again.
+        // at once. When the send finishes later, its result is dropped.
         isCancellingDuringTheTestingOperation = true;
 
         // Exit
@@ -206,6 +205,11 @@ namespace HotFolders.Action
             List<string> _ = null;
             return tpc.SendEMail(mail, ref _);
           }); // Execute process on background thread
+          if (isCancellingDuringTheTestingOperation)
+          {
+            isCancellingDuringTheTestingOperation = false;
+            return;
+          }
           if (rc == RC.OK)
           {
             Result_edt.Foreground = Brushes.Green;
