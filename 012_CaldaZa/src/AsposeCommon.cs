@@ -816,6 +816,7 @@ namespace CaldaZa
                 var resolution = new Aspose.Pdf.Devices.Resolution(nRasterResolution);
                 var bmpDevice = new Aspose.Pdf.Devices.BmpDevice(resolution);
                 bmpDevice.Process(pdfPage, pageImgStrm);
+                pageImgStrm.Position = 0;
                 using (System.Drawing.Image img = System.Drawing.Image.FromStream(pageImgStrm))
                 {
                     System.Drawing.Bitmap pageBmp = (System.Drawing.Bitmap)img;
@@ -845,6 +846,7 @@ namespace CaldaZa
                 var resolution = new Aspose.Pdf.Devices.Resolution(nRasterResolution);
                 var bmpDevice = new Aspose.Pdf.Devices.BmpDevice(resolution);
                 bmpDevice.Process(pdfPage, pageImgStrm);
+                pageImgStrm.Position = 0;
 
                 using (System.Drawing.Image img = System.Drawing.Image.FromStream(pageImgStrm))
                 {
