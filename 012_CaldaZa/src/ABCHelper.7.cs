@@ -50,7 +50,8 @@ namespace CaldaZa
 
             // The collage step may replace abcDoc, so the document used for printing and its page
             // count are taken only after this call.
-            ABCDocumentToCollage(ref abcDoc, dataExchange);
+            rc = ABCDocumentToCollage(ref abcDoc, dataExchange);
+            if (rc != RC.S_OK) return rc;
 
             // These counters are read and advanced by the per-page callbacks, so they must be
             // reset before Print starts calling them.

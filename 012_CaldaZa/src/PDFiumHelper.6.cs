@@ -320,9 +320,11 @@ public partial class PDFiumHelper : CPrintingBase
                     // rewrite it through the ref argument.
                     m_PRNpagesList = bunch;
                     PdfDocument newDoc = null;
-                    PDFiumCommon.DocumentToCollage(pdfiumDoc, dataExchange.PrintSettings, dataExchange.mw, m_logFilepath,
+                    rc = PDFiumCommon.DocumentToCollage(pdfiumDoc, dataExchange.PrintSettings, dataExchange.mw, m_logFilepath,
                           (bool)loadingSettings.GetValue("SkipRepeatedPages"), ref newDoc, ref m_PRNpagesList, m_PrintersAbilities, m_sSrcFilePath, m_sOutFileExt,
                           m_Callback, m_cbData, (int)loadingSettings.GetValue("PDF_DocumentToCollageRasterisationResolution"));
+                    if (rc != RC.OK)
+                        return rc;
                     // Before we start printing, we should set the iterators
                     m_PRN_nActualPagesListPos = 0;
                     m_PRN_nProcessedPagesCounter = 0;
