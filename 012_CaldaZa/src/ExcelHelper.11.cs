@@ -9,7 +9,7 @@ namespace CaldaZa
     {
         /// <summary>
         /// Prints one worksheet with the job's printer, page setup, range, copies and collation,
-        /// and stores the printed page count in dataExchange.nPrintedPages.
+        /// and adds the printed page count to dataExchange.nPrintedPages.
         /// </summary>
         private Utils.RC PrintWorkSheet(dynamic ws, ITaskProc.Print_DataExchange dataExchange)
         {
@@ -47,7 +47,7 @@ namespace CaldaZa
                             Copies: dataExchange.PrintSettings.nCopies, Collate: (int)dataExchange.PrintSettings.nCollate != 0);
                     }
                     // Counts every page of every copy, for example 4 pages and 3 copies give 12.
-                    dataExchange.nPrintedPages = nSheets * dataExchange.PrintSettings.nCopies;
+                    dataExchange.nPrintedPages += nSheets * dataExchange.PrintSettings.nCopies;
                     return Utils.RC.Success;
                 }
                 RangesCollection ranges = new RangesCollection();
@@ -83,8 +83,7 @@ namespace CaldaZa
                     bGetReversedOrder: (int)dataExchange.PrintSettings.nReverseOrder != 0,
                     nPageRangeSelection: dataExchange.PrintSettings.nPageRangeSelection, nStartValue: 1, bSkipRepeatedPages: (bool)this.loadingSettings.GetValue("SkipRepeatedPages"), bKeepEmptiesInTheList: false, nBookletBinding: ITaskProc.EBookletBinding.Left, Duplexing: Duplex.Simplex, nBookletImposition:0);
                 // When no page list comes back, one page is counted.
-                dataExchange.nPrintedPages = list == null ? 1 : list.Count;
-                dataExchange.nPrintedPages *= dataExchange.PrintSettings.nCopies;
+                dataExchange.nPrintedPages += (list == null ? 1 : list.Count) * dataExchange.PrintSettings.nCopies;
             }
             catch (Exception exc)
             {

@@ -32,6 +32,7 @@ namespace CaldaZa
 
             //Check if we need to print all workSheets
             RC rc = RC.NotImplemented;
+            dataExchange.nPrintedPages = 0;
             // The keywords are checked in this order, so "*all*" wins over "*default*" and
             // "*selected*", and any keyword wins over plain sheet names in the same list.
             if (FindStringInList(sWorkSheetNames, "*all*", true))

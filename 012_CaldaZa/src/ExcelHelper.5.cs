@@ -45,14 +45,13 @@ namespace CaldaZa
 					}
 					return Utils.RC.Success;
 				}
-				// Only the first worksheet whose name is listed counts; later matches are ignored,
-				// and no match leaves nPages unchanged.
+				// Every worksheet whose name is listed counts; no match gives 0 pages.
+				dataExchange.nPages = 0;
 				for (int j = 1; j <= num; j++)
 				{
 					if (FindStringInList(a, excelDoc.Worksheets(j).name))
 					{
-						dataExchange.nPages = Common.CalculateTotalPagesQuantity(excelDoc.Worksheets(j).PageSetup.Pages.Count, dataExchange.sPageRange);
-						break;
+						dataExchange.nPages += Common.CalculateTotalPagesQuantity(excelDoc.Worksheets(j).PageSetup.Pages.Count, dataExchange.sPageRange);
 					}
 				}
 				return Utils.RC.Success;
