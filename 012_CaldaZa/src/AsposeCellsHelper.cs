@@ -405,6 +405,8 @@ namespace CaldaZa
         {
             LogMethodEntry();
             RC RetCode = RC.UnknownError;
+            RC sheetsError = RC.Success;
+            List<string> skippedFiles = new List<string>();
             string sFullOutFilepath = null;
             //
             List<string> saWorksheets = (List<string>)loadingSettings.GetValue("XLS.WorksheetNames");
@@ -521,6 +523,7 @@ namespace CaldaZa
                         {
                             dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(sFullOutFilepath, 0, DateTime.MinValue, dataExchange.mw.Clone(), 0, DateTime.MinValue, -1));
                             RetCode = RC.Success;
+                            skippedFiles.Add(sFullOutFilepath);
                         }
                         else
                         {
@@ -532,10 +535,13 @@ namespace CaldaZa
                                 RetCode = DoExportWorkSheet(excelDoc, ws, sFullOutFilepath, pdfSaveOptions, saveSettings.sPageRange);
                                 if (RetCode == RC.Success)
                                     dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(sFullOutFilepath, FileTools.GetFileLength(sFullOutFilepath), DateTime.MinValue, dataExchange.mw.Clone(), 0, DateTime.MinValue, -1));
+                                else
+                                    sheetsError = RetCode;
                             }
                             catch (Exception exc)
                             {
                                 LogException(exc, dataExchange.sFile);
+                                sheetsError = RC.ConvertFile_Failed;
                             }
                         }
                     }
@@ -572,13 +578,14 @@ namespace CaldaZa
                     {
                         //  Delete intermediate files
                         foreach (var file in combineData.saFilesList)
-                            file.filepath.DeleteFile();
+                            if (!skippedFiles.Contains(file.filepath))
+                                file.filepath.DeleteFile();
                         dataExchange.saOutFilesList.Clear();
                         dataExchange.saOutFilesList = combineData.saOutFilesList;
                     }
                 }
                 // With no selected sheets, RetCode is still UnknownError.
-                return RetCode;
+                return sheetsError != RC.Success ? sheetsError : RetCode;
             }
             else if (!ExcelHelper.FindStringInList(saWorksheets, "*all*", true))
             {
@@ -593,6 +600,7 @@ namespace CaldaZa
                         {
                             dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(sFullOutFilepath, 0, DateTime.MinValue, dataExchange.mw.Clone(), 0, DateTime.MinValue, -1));
                             RetCode = RC.Success;
+                            skippedFiles.Add(sFullOutFilepath);
                         }
                         else
                         {
@@ -604,10 +612,13 @@ namespace CaldaZa
                                 RetCode = DoExportWorkSheet(excelDoc, ws, sFullOutFilepath, pdfSaveOptions, saveSettings.sPageRange);
                                 if (RetCode == RC.Success)
                                     dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(sFullOutFilepath, FileTools.GetFileLength(sFullOutFilepath), DateTime.MinValue, dataExchange.mw.Clone(), 0, DateTime.MinValue, -1));
+                                else
+                                    sheetsError = RetCode;
                             }
                             catch (Exception exc)
                             {
                                 LogException(exc, dataExchange.sFile);
+                                sheetsError = RC.ConvertFile_Failed;
                             }
                         }
                     }
@@ -641,13 +652,14 @@ namespace CaldaZa
                     {
                         //  Delete intermediate files
                         foreach (var file in combineData.saFilesList)
-                            file.filepath.DeleteFile();
+                            if (!skippedFiles.Contains(file.filepath))
+                                file.filepath.DeleteFile();
                         dataExchange.saOutFilesList.Clear();
                         dataExchange.saOutFilesList = combineData.saOutFilesList;
                     }
                 }
                 // If no name matched, UnknownError is returned with an empty output list.
-                return RetCode;
+                return sheetsError != RC.Success ? sheetsError : RetCode;
             }
             else
             {
@@ -676,16 +688,19 @@ namespace CaldaZa
                                     RetCode = DoExportWorkSheet(excelDoc, ws, sFullOutFilepath, pdfSaveOptions, saveSettings.sPageRange);
                                     if (RetCode == RC.Success)
                                         dataExchange.saOutFilesList.Add(new ITaskProc.CFileData(sFullOutFilepath, FileTools.GetFileLength(sFullOutFilepath), DateTime.MinValue, dataExchange.mw.Clone(), 0, DateTime.MinValue, -1));
+                                    else
+                                        sheetsError = RetCode;
                                 }
                                 catch (Exception exc)
                                 {
                                     LogException(exc, dataExchange.sFile);
+                                    sheetsError = RC.ConvertFile_Failed;
                                 }
                             }
                         }
                     }
-                    // The result reflects the last visible sheet processed, not every sheet.
-                    return RetCode;
+                    // A failed sheet's code is returned even when a later sheet succeeds.
+                    return sheetsError != RC.Success ? sheetsError : RetCode;
                 }
                 else
                 {
