@@ -2568,9 +2568,9 @@ namespace CaldaZa
 								LogMethodExit();
 								return ret;
 							}
-							// The range "all" saves the whole document as it is, without copying
-							// pages.
-							if("all" == ss.sPageRange)
+							// The range "all" in source order saves the whole document as it is,
+							// without copying pages.
+							if("all" == ss.sPageRange && m_PRNpagesList.SequenceEqual(Enumerable.Range(1, myDoc.m_PdfDoc.Pages.Count)))
 							{
 								PathGeneratorInfo pgi = new PathGeneratorInfo(
 									ss.nOverwriteExistingFile,
