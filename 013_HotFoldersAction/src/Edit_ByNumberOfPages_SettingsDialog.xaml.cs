@@ -149,8 +149,9 @@ namespace HotFolders.Action
           break;
         default:
           ini.SetInt("Settings", "NumberOfPagesCondition", 0);
-          // Throws if nothing is selected, because SelectedValue is then null.
-          ini.SetInt("Settings", "ArithmeticCondition", (int)Condition_cbx.SelectedValue); // FuzzyComparison.Condition
+          // Left unchanged when the stored condition has no item in the regular view (SelectedValue null).
+          if (Condition_cbx.SelectedValue != null)
+            ini.SetInt("Settings", "ArithmeticCondition", (int)Condition_cbx.SelectedValue); // FuzzyComparison.Condition
           break;
       }
 
