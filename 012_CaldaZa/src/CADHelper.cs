@@ -277,6 +277,7 @@ namespace CaldaZa {
                 if (!process.WaitForExit(timeoutInMilliseconds))
                 {
                     process.Kill();
+                    process.WaitForExit();
                     return (int)Retcode.TimeLimitExceeded;
                 }
                 return process.ExitCode;
