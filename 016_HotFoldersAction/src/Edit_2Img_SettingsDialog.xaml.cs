@@ -360,9 +360,9 @@ namespace HotFolders.Action
             // Set before the visibility flag so the checkbox reflects the stored mode when it is
             // shown.
             this.OverwriteExistingFile = this.ExistingFileAction == ExistingFileMode.Overwrite;
-            // The full combo box is shown only when the stored mode is Ask_user; every other mode
-            // gets the overwrite checkbox instead.
-            this.showAllExistingFileActions = this.ExistingFileAction == ExistingFileMode.Ask_user;
+            // The full combo box is shown for any stored mode the checkbox cannot keep (Skip,
+            // Ask_user); AddUnique and Overwrite get the overwrite checkbox instead.
+            this.showAllExistingFileActions = this.ExistingFileAction != ExistingFileMode.AddUnique && this.ExistingFileAction != ExistingFileMode.Overwrite;
             string OutFormat_Jpeg = "OutFormat_" + d.tpc.S_Jpeg.Name;
             PixelType pixelType1 = (PixelType)ini.GetInt(OutFormat_Jpeg, "PixelType", (int)GfxExtensions.YCbCr24);
             // Adds a stored pixel type that is not in the fixed list so the bound combo box can

@@ -337,7 +337,8 @@ namespace HotFolders.Action
       // mode.
       OverwriteExistingFile = ExistingFileAction == ExistingFileMode.Overwrite;
 
-      showAllExistingFileActions = (ExistingFileAction == ExistingFileMode.Add);
+      // The checkbox keeps only Overwrite and Skip; any other stored mode shows the full combo box.
+      showAllExistingFileActions = (ExistingFileAction != ExistingFileMode.Overwrite && ExistingFileAction != ExistingFileMode.Skip);
 
       var section = "OutFormat_" + d.tpc.S_Pdf.Name;
 

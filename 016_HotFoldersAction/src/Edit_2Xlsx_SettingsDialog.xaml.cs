@@ -222,9 +222,9 @@ namespace HotFolders.Action
 
 			ExistingFileAction = (ExistingFileMode)ini.GetInt("Convert", "ExistingFileActions", 0);
 			OverwriteExistingFile = ExistingFileAction == ExistingFileMode.File;
-			// Only a stored Ask keeps the full combo box; User or File switches to the overwrite
+			// A stored Skip or Ask keeps the full combo box; User or File switches to the overwrite
 			// checkbox.
-			showAllExistingFileActions = ExistingFileAction == ExistingFileMode.Ask;
+			showAllExistingFileActions = ExistingFileAction != ExistingFileMode.User && ExistingFileAction != ExistingFileMode.File;
 
 			OnPropertyChanged(null);
 		}

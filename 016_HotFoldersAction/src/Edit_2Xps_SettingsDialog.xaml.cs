@@ -195,9 +195,9 @@ namespace HotFolders.Action
 			OverwriteExistingFile = ini.GetInt("Convert", "ExistingFileActions", 0) == 1;
 		
 			ExistingFileAction = (ExistingFileMode)ini.GetInt("Convert", "ExistingFileActions", 0);
-			// Only a stored Ask keeps the full combo box; User or File switch to the checkbox.
+			// A stored Skip or Ask keeps the full combo box; User or File switch to the checkbox.
 			OverwriteExistingFile = ExistingFileAction == ExistingFileMode.File;
-			showAllExistingFileActions = ExistingFileAction == ExistingFileMode.Ask;
+			showAllExistingFileActions = ExistingFileAction != ExistingFileMode.User && ExistingFileAction != ExistingFileMode.File;
 
 			OnPropertyChanged(null);
 		}
