@@ -146,6 +146,11 @@ namespace CaldaZa.Tests
 			string text = File.ReadAllText(Assert.Single(back.saOutFilesList).m_sFileName);
 			Assert.Contains("Line number 1", text);
 			Assert.Contains("Line number 5", text);
+
+			// A file whose last UTF-8 character is cut off is converted too.
+			File.WriteAllBytes(txt, Encoding.UTF8.GetBytes("Price 5 ").Concat(new byte[] { 0xE2, 0x82 }).ToArray());
+			cd = new ITaskProc.Convert_DataExchange { sFile = txt, helperID = ITaskProc.EHelperID.TEXT, SaveSettings = back.SaveSettings };
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
 		}
 
 		[Fact]
@@ -202,6 +207,26 @@ namespace CaldaZa.Tests
 			// Page 1 is turned to landscape, page 2 stays portrait.
 			Assert.True(gi.pageSizesList[0].Item2.Width > gi.pageSizesList[0].Item2.Height);
 			Assert.True(gi.pageSizesList[1].Item2.Width < gi.pageSizesList[1].Item2.Height);
+
+			// Turns that add up to 450 degrees leave the page at 90.
+			cd.helperID = ITaskProc.EHelperID.AsposePDF;
+			cd.EditOperationsList = new List<ITaskProc.CPerPageAction> { new ITaskProc.CPageRotate { angle = 270, sPageRange = "1" }, new ITaskProc.CPageRotate { angle = 180, sPageRange = "1" } };
+			cd.saOutFilesList.Clear();
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+			gi = new ITaskProc.GetInfo_DataExchange { sFile = Assert.Single(cd.saOutFilesList).m_sFileName, sPageRange = "all", nMode = ITaskProc.EGetInfoMode.GetPageSizes };
+			Assert.Equal(RC.Success, tp.GetDocInfo(ref gi));
+			Assert.True(gi.pageSizesList[0].Item2.Width > gi.pageSizesList[0].Item2.Height);
+
+			// All pages in reverse order: the landscape last page comes first.
+			cd.sFile = MakePdf("mixed.pdf", (200, 300), (300, 200));
+			cd.helperID = ITaskProc.EHelperID.PatagamesPdfium;
+			cd.EditOperationsList.Clear();
+			((ITaskProc.CSaveSettings)cd.SaveSettings).bReverseOrder = true;
+			cd.saOutFilesList.Clear();
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+			gi = new ITaskProc.GetInfo_DataExchange { sFile = Assert.Single(cd.saOutFilesList).m_sFileName, sPageRange = "all", nMode = ITaskProc.EGetInfoMode.GetPageSizes };
+			Assert.Equal(RC.Success, tp.GetDocInfo(ref gi));
+			Assert.True(gi.pageSizesList[0].Item2.Width > gi.pageSizesList[0].Item2.Height);
 		}
 
 		[Fact]

@@ -145,6 +145,13 @@ namespace CaldaZa.Tests
 				using (var bmp = new Bitmap(files[i]))
 					Assert.Equal(expected[i].Item2.ToArgb(), bmp.GetPixel(10, 10).ToArgb());
 			}
+
+			// In reverse order every page still gets its own file, page 1 too.
+			cd = ToPng(tif, "reversed");
+			((ITaskProc.CSaveSettings)cd.SaveSettings).bReverseOrder = true;
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+			var colors = cd.saOutFilesList.Select(f => { using (var bmp = new Bitmap(f.m_sFileName)) return bmp.GetPixel(10, 10).ToArgb(); });
+			Assert.Equal(new[] { Color.Blue, Color.Green, Color.Red }.Select(c => c.ToArgb()), colors);
 		}
 
 		[Fact]
@@ -177,12 +184,16 @@ namespace CaldaZa.Tests
 		[InlineData(FitMode.PRESERVE_ASPECT_FIT, 120, 60)]
 		[InlineData(FitMode.PRESERVE_ASPECT_FIT_PAD, 120, 120)]
 		[InlineData(FitMode.PRESERVE_ASPECT_DONT_SCALE, 120, 120)]
-		public void Resize_GivesTheAskedSize(FitMode mode, int w, int h)
+		// With nozoom an image is still made smaller to fit, and a fill by the width is not enlarged.
+		[InlineData(FitMode.PRESERVE_ASPECT_FIT, 200, 100, true)]
+		[InlineData(FitMode.PRESERVE_ASPECT_FILL, 300, 150, true)]
+		public void Resize_GivesTheAskedSize(FitMode mode, int w, int h, bool nozoom = false)
 		{
 			string png = MakePng("wide.png", 300, 150);
 			var resize = new ITaskProc.CPageResize
 			{
-				tpobj = new Tp_Scale { units = Measurement.Unit.Pixel, width = 120, height = 120, fitMode = mode }
+				tpobj = nozoom ? new Tp_Scale { units = Measurement.Unit.Pixel, width = 400, height = 100, fitMode = mode, nozoom = true }
+					: new Tp_Scale { units = Measurement.Unit.Pixel, width = 120, height = 120, fitMode = mode }
 			};
 			var cd = ToPng(png, "resized", resize);
 

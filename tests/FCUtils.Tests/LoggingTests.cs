@@ -183,6 +183,11 @@ namespace FCUtils.Tests
 			var wrapper = new CSharpScriptingWrapper();
 			Assert.True(wrapper.TryCompileScript(script, "s", typeof(ScriptRunDataBase), ScriptOptions.Default));
 			Assert.Equal(42, (await wrapper.RunAsync("s", new ScriptRunDataBase(20))).ReturnValue);
+			// A script that does not compile is refused at compile time, with its error.
+			File.WriteAllText(script, "int x = \"a\"; x");
+			Assert.False(wrapper.TryCompileScript(script, "bad", typeof(ScriptRunDataBase), ScriptOptions.Default));
+			Assert.Equal(CSharpScriptingWrapper.ScriptStatus.CompilationError, wrapper.Status("bad"));
+			Assert.Contains("CS0029", wrapper.GetErrorDetails("bad"));
 		}
 	}
 }

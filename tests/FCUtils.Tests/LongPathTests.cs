@@ -51,6 +51,10 @@ namespace FCUtils.Tests
 			Assert.Equal(LongPath.Combine(root, "x (2).pdf"), FSExtensions.MakeFilenameUnique(dst));
 			Assert.True(src.CopyFile(dst, FSExtensions.CopyFileMode.Overwrite));
 			Assert.Equal("new", LongFile.ReadAllText(dst));
+			// A file moved onto itself stays.
+			string same = dst;
+			Assert.True(FileTools.MoveFile(ref dst, ref same));
+			Assert.Equal("new", LongFile.ReadAllText(dst));
 			// Edit's Rename goes on with the new path: AutoRename moves the existing target aside
 			LongFile.WriteAllText(src, "renamed", Encoding.UTF8);
 			Assert.True(FSExtensions.RenameFile(src, dst, ExistingFileMode.AutoRename));
