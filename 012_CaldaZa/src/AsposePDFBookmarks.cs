@@ -507,8 +507,7 @@ namespace CaldaZa
                return RC.NOT_IMPLEMENTED;
          }
 
-         // #12443
-         // #574 removing encryption:
+         // With a password the document is encrypted; without one its encryption is removed:
          if (!string.IsNullOrEmpty(sPassword))
             pdfDoc.Encrypt(sPassword, sPassword, Permissions.PrintDocument | Permissions.ModifyContent, CryptoAlgorithm.AESx128);
          else

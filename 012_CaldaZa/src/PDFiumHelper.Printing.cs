@@ -234,7 +234,8 @@ public partial class PDFiumHelper : CPrintingBase
         // The job keeps asking for pages until every entry in the current bunch of m_PRNpagesList
         // is used.
         ev.HasMorePages = m_PRN_nActualPagesListPos < m_PRNpagesList.Count;
-        // Issue 1046610
+        // Put back the color flag saved in m_DefaultPageSettingsColor, so this page's color
+        // choice does not carry over to the printer's default settings.
         ev.PageSettings.PrinterSettings.DefaultPageSettings.Color = m_DefaultPageSettingsColor;
        } // --- end PrintPage()
 

@@ -282,7 +282,7 @@ public override RC Run(RunData rdata)
 
 		rdata.log.Debug($"*1Run().Entry: \"{tpp.ps.PrinterName}\"");
 		// Keeps the printer name from before setup. Later steps log a debug line whenever the name
-		// has changed, and line 425 restores it unless the default-printer branch has updated it.
+		// has changed, and the check after the printer setup restores it unless the default-printer branch has updated it.
 		var zz1 = tpp.ps.PrinterName;
 
 		if (!tpp.Setup(rdata.tempFolder, Name, rdata.log, out var setupFailReason))
@@ -430,7 +430,7 @@ public override RC Run(RunData rdata)
 			if (tpp.ps.PrinterName != defaultPrinter)
 			{
 				tpp.ps.PrinterName = defaultPrinter;
-				// Updating the saved name here stops the restore step at line 425 from undoing the
+				// Updating the saved name here stops the restore step below from undoing the
 				// switch to the default printer.
 				zz1 = defaultPrinter;
 				rdata.log.Info($"The default printer was selected: \"{tpp.ps.PrinterName}\"");

@@ -155,8 +155,8 @@ namespace HotFolders.Action
         protected override void RegularViewFromIni(Utils.IniFile ini)
         {
             OutputFolder = ini.GetString("Settings", "OutFolder");
-            // The value is read as a plain integer and reinterpreted in the next lines; line 136
-            // replaces the result of this line.
+            // The value is read as a plain integer and reinterpreted in the next lines; the line after
+            // next replaces the result of this line.
             OverwriteExistingFile = (ini.GetInt("Settings", "ExistingFileActions") == 1);
             ExistingFileAction = (Utils.ExistingFileMode)ini.GetInt("Settings", "ExistingFileActions");
             OverwriteExistingFile = (ExistingFileAction == Utils.ExistingFileMode.Overwrite);

@@ -217,7 +217,7 @@ namespace HotFolders.Action
 
 				// The converter may return a file named differently from the input (e.g.
 				// "scan.tif" becomes "scan.jpg"); only then is the original deleted, because with
-				// an equal name the copy at line 194 has already overwritten it in place.
+				// an equal name the copy above has already overwritten it in place.
 				if (rc == RC.OK && !LongPath.GetFileName(isoutalreadyprinted).Equals(outnamenoext, StringComparison.InvariantCultureIgnoreCase))
 				{
 					if (!rdata.filepath.DeleteFile())
