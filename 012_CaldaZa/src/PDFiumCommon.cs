@@ -406,7 +406,7 @@ namespace CaldaZa
         } // RemovingLostReferences()
 
         // ****************************************************************************************
-        public static FontStockNames FontNameToPdfiulID(string sFontName)
+        public static FontStockNames FontNameToPdfiumID(string sFontName)
         {
             if (sFontName == null)
                 return FontStockNames.Arial;
@@ -434,7 +434,7 @@ namespace CaldaZa
                 case "zapfdingbats": return FontStockNames.ZapfDingbats;
                 default: return FontStockNames.Arial;
             }
-        } // FontNameToPdfiulID()
+        } // FontNameToPdfiumID()
 
         // ****************************************************************************************
         public static PdfTypeArray GetAnnotsArray(PdfPage pg)
@@ -1319,7 +1319,7 @@ namespace CaldaZa
             if (string.IsNullOrEmpty(renderedTxt))
                 return;
 
-            FontStockNames fsn = PDFiumCommon.FontNameToPdfiulID(font.Name);
+            FontStockNames fsn = PDFiumCommon.FontNameToPdfiumID(font.Name);
             PdfTextObject watermark = PdfTextObject.Create(
                 renderedTxt,
                 0,

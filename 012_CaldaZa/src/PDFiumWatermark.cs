@@ -92,7 +92,7 @@ namespace CaldaZa
             Logging.WarningMsgToLog(sLogFilePath, "fontSize value is less than 1. We changed it to 1.");
          }
          var sText = Common.RenderWatermarkString(sTemplate, pgi, sLogFilePath, mw); // String to show
-         var stockFont = PDFiumCommon.FontNameToPdfiulID(sFontName);
+         var stockFont = PDFiumCommon.FontNameToPdfiumID(sFontName);
          // Without a CLogFont the named stock font is used; otherwise the font is adapted to the
          // rendered text, which is why the text is rendered first.
          var pFont = lFont == null
