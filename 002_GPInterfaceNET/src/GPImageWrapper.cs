@@ -105,17 +105,17 @@ namespace GPInterfaceNET
       // Invalidated before loading so a failed load cannot leave the old page's size cached.
       InvalidateInfo();
 
-      var aa = new Data_LoadFromFile(filepath)
+      var loadArgs = new Data_LoadFromFile(filepath)
       { autoRotateByExifOrientationTag = (byte) (AutoRotateByExifOrientationTag ? 1 : 0),
         colorProfileAction = (int)ColorProfileAction
       };
       // Exactly one of the two flags is set, depending on LoadInNativeColorspace.
       if (LoadInNativeColorspace)
-        aa.makeRawOutput = 1;
+        loadArgs.makeRawOutput = 1;
       else
-        aa.sampleDepthBehavior = 2;
+        loadArgs.sampleDepthBehavior = 2;
 
-      return GPInterface.ProcessImage(image, GPInterface.TaskId.LoadFromFile, aa, out _);
+      return GPInterface.ProcessImage(image, GPInterface.TaskId.LoadFromFile, loadArgs, out _);
     }//func LoadFromFile
 
 
@@ -131,18 +131,18 @@ namespace GPInterfaceNET
         h = GCHandle.Alloc(filebuffer, GCHandleType.Pinned);
         IntPtr buf = h?.AddrOfPinnedObject() ?? IntPtr.Zero;
 
-        var aa = new GPInterface.Data_LoadFromFile((string) null)
+        var loadArgs = new GPInterface.Data_LoadFromFile((string) null)
         { autoRotateByExifOrientationTag = (byte) (AutoRotateByExifOrientationTag ? 1 : 0),
           colorProfileAction = (int)ColorProfileAction
         };
-        aa.io.buffer = buf;
-        aa.io.bufferSize = (UIntPtr) (ulong) filebuffer.Length;
+        loadArgs.io.buffer = buf;
+        loadArgs.io.bufferSize = (UIntPtr) (ulong) filebuffer.Length;
         if (LoadInNativeColorspace)
-          aa.makeRawOutput = 1;
+          loadArgs.makeRawOutput = 1;
         else
-          aa.sampleDepthBehavior = 2;
+          loadArgs.sampleDepthBehavior = 2;
 
-        return GPInterface.ProcessImage(image, GPInterface.TaskId.LoadFromFile, aa, out _);
+        return GPInterface.ProcessImage(image, GPInterface.TaskId.LoadFromFile, loadArgs, out _);
       }
       catch { return RC.OUTOFMEMORY; }
       finally { if (h?.IsAllocated == true) h?.Free(); }
@@ -197,10 +197,10 @@ namespace GPInterfaceNET
     /// An exception returns EXTERNALEXCEPTION.
     /// </summary>
     public Utils.RC SaveToFile(IniFile ini)
-    {IntPtr fks = IntPtr.Zero; RC rc = RC.EXTERNALEXCEPTION;
+    {IntPtr formatDetails = IntPtr.Zero; RC rc = RC.EXTERNALEXCEPTION;
       try
       {
-        var aa = new GPInterface.Data_SaveToFile(ini.GetString("Image", "OutFilepath", ""))
+        var saveArgs = new GPInterface.Data_SaveToFile(ini.GetString("Image", "OutFilepath", ""))
         { pictureFormat = (ulong) Utils.Func.ToPictureFormat((FileType) ini.GetInt("Image", "PictureFormat", 901)),
           pixelType = (uint) ini.GetInt("Image", "PixelType", 50397960),
           xres = (float) ini.GetFloat("Image", "XRes", 92.0m), yres = (float) ini.GetFloat("Image", "YRes", 92.0m),
@@ -211,35 +211,35 @@ namespace GPInterfaceNET
         // Only pointers and sizes are copied from this image's info. Each block is attached only
         // if the loaded image has it.
         if (ini.GetBool("Image", "SaveEXIF"))
-        { RefreshInfo(); if (iinfo.meta.exif != IntPtr.Zero) { aa.meta.exif = iinfo.meta.exif; aa.meta.exifSize = iinfo.meta.exifSize; } }
+        { RefreshInfo(); if (iinfo.meta.exif != IntPtr.Zero) { saveArgs.meta.exif = iinfo.meta.exif; saveArgs.meta.exifSize = iinfo.meta.exifSize; } }
         if (ini.GetBool("Image", "SaveICC"))
-        { RefreshInfo(); if (iinfo.meta.icc  != IntPtr.Zero) { aa.meta.icc  = iinfo.meta.icc;  aa.meta.iccSize  = iinfo.meta.iccSize;  } }
+        { RefreshInfo(); if (iinfo.meta.icc  != IntPtr.Zero) { saveArgs.meta.icc  = iinfo.meta.icc;  saveArgs.meta.iccSize  = iinfo.meta.iccSize;  } }
         if (ini.GetBool("Image", "SaveIPTC"))
-        { RefreshInfo(); if (iinfo.meta.iptc != IntPtr.Zero) { aa.meta.iptc = iinfo.meta.iptc; aa.meta.iptcSize = iinfo.meta.iptcSize; } }
+        { RefreshInfo(); if (iinfo.meta.iptc != IntPtr.Zero) { saveArgs.meta.iptc = iinfo.meta.iptc; saveArgs.meta.iptcSize = iinfo.meta.iptcSize; } }
         if (ini.GetBool("Image", "SaveXMP"))
-        { RefreshInfo(); if (iinfo.meta.xmp  != IntPtr.Zero) { aa.meta.xmp  = iinfo.meta.xmp;  aa.meta.xmpSize  = iinfo.meta.xmpSize;  } }
+        { RefreshInfo(); if (iinfo.meta.xmp  != IntPtr.Zero) { saveArgs.meta.xmp  = iinfo.meta.xmp;  saveArgs.meta.xmpSize  = iinfo.meta.xmpSize;  } }
 
         // Other formats leave formatDetails unset.
-        switch ((PictureFormat) aa.pictureFormat)
+        switch ((PictureFormat) saveArgs.pictureFormat)
         {
           case PictureFormat.JPEG:
-            aa.formatDetails = Utils.Func.StructToPtr(new GPInterface.JPEG_Details(192) { quality = ini.GetInt("Image", "JpegQuality", 85) });
+            saveArgs.formatDetails = Utils.Func.StructToPtr(new GPInterface.JPEG_Details(192) { quality = ini.GetInt("Image", "JpegQuality", 85) });
             break;
           case PictureFormat.PNG:
-            aa.formatDetails = Utils.Func.StructToPtr(new GPInterface.XNG_Details(5));
+            saveArgs.formatDetails = Utils.Func.StructToPtr(new GPInterface.XNG_Details(5));
             break;
           case PictureFormat.TIFF:
-            aa.formatDetails = Utils.Func.StructToPtr(new GPInterface.TIFF_Details(ini.GetInt("Image", "TiffCompression", 8)));
+            saveArgs.formatDetails = Utils.Func.StructToPtr(new GPInterface.TIFF_Details(ini.GetInt("Image", "TiffCompression", 8)));
             break;
         }
 
         // Remembered so finally frees the details after the native call, whether it succeeded or
         // failed.
-        fks = aa.formatDetails;
-        return GPInterface.ProcessImage(image, GPInterface.TaskId.SaveToFile, aa, out _);
+        formatDetails = saveArgs.formatDetails;
+        return GPInterface.ProcessImage(image, GPInterface.TaskId.SaveToFile, saveArgs, out _);
       }
       catch { }
-      finally { if (fks != IntPtr.Zero) Marshal.FreeHGlobal(fks); }
+      finally { if (formatDetails != IntPtr.Zero) Marshal.FreeHGlobal(formatDetails); }
 
       return rc;
     }//func SaveToFile

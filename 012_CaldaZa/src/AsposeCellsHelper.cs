@@ -295,15 +295,15 @@ namespace CaldaZa
                 //
                 if (nPaperSizeID >= 0 || nPaperSizeID == -1)
                 {
-                    var foo = m_PrintersAbilities.GetPageSize(sPrinterName, (ITaskProc.EPaperSizeId)nPaperSizeID);
-                    if (foo != null)
+                    var printerPaperSize = m_PrintersAbilities.GetPageSize(sPrinterName, (ITaskProc.EPaperSizeId)nPaperSizeID);
+                    if (printerPaperSize != null)
                     {
-                        InfoLog("New PageSize = " + foo.ToString());
+                        InfoLog("New PageSize = " + printerPaperSize.ToString());
                         //  Since Aspose.Cells 18.12 Standard and Aspose.Cells 18.10 Express then the member nPaperSize is obsolete, use PaperSizeType instead.
-                        if (foo.RawKind == 0)   //Custom
-                            ps.CustomPaperSize(foo.Width / 100.0, foo.Height / 100.0);
+                        if (printerPaperSize.RawKind == 0)   //Custom
+                            ps.CustomPaperSize(printerPaperSize.Width / 100.0, printerPaperSize.Height / 100.0);
                         else
-                            ps.PaperSize = (PaperSizeType)foo.RawKind;
+                            ps.PaperSize = (PaperSizeType)printerPaperSize.RawKind;
                     }
                 }
                 //

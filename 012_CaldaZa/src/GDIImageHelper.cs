@@ -344,7 +344,7 @@ namespace CaldaZa
 			{
 				if(!CHelperCallbackBase.StartGrainCallback(m_Callback, cbData, imagesList.Count))
 					return Utils.RC.OPERATION_ABORTED;
-				foreach(var aa in imagesList)
+				foreach(var bitmapData in imagesList)
 				{
 					if(!CHelperCallbackBase.StartPageCallback(m_Callback, cbData, 1))
 						return Utils.RC.OPERATION_ABORTED;
@@ -358,7 +358,7 @@ namespace CaldaZa
 					savingParams.SetInt("Image", "TiffCompression", (int)(tsss.ts.Compression));
 					savingParams.SetBool("Image", "Append", true);
 					
-					rc2 = GPInterface.SaveToFileViaGP(aa.bmpImage, sOutFile, savingParams, m_gch.Callback, this);
+					rc2 = GPInterface.SaveToFileViaGP(bitmapData.bmpImage, sOutFile, savingParams, m_gch.Callback, this);
 					if(Utils.RC.SUCCESS != rc2)
 						return rc2;
 				}
@@ -1142,9 +1142,9 @@ namespace CaldaZa
 							if(tsss.sPageRange != "all"
 							   && !RepaginateImage(ref gdiImg, nFrameDimensionID, pagesList, dataExchange.mw))
 								break;
-							var aa = new List<CBitmapData>();
-							aa.Add(new CBitmapData(gdiImg, sSrcFileExt));
-							rc = CombineToTIFFFile(aa, dataExchange, ref cbData);
+							var bitmaps = new List<CBitmapData>();
+							bitmaps.Add(new CBitmapData(gdiImg, sSrcFileExt));
+							rc = CombineToTIFFFile(bitmaps, dataExchange, ref cbData);
 							break;
 
 						case ITaskProc.EMultipageMode.Append: // as a source document
@@ -1165,7 +1165,7 @@ namespace CaldaZa
 								FileTools.RemoveFile(ref sOutFile);
 							if(tsss.sPageRange != "all" && !RepaginateImage(ref gdiImg, nFrameDimensionID, pagesList, dataExchange.mw))
 								break;
-							var aa1 = new List<CBitmapData>();
+							var combinedBitmaps = new List<CBitmapData>();
 							if(FileTools.IsFileExists(sOutFile))
 							{
 								// An existing target is moved aside first, because
@@ -1182,15 +1182,15 @@ namespace CaldaZa
 								// disposed, the file stays in the helper folder.
 								using (Image img = Image.FromFile(sUnique))
 								{
-									aa1.Add(new CBitmapData(img, sDstFileExt));
-									aa1.Add(new CBitmapData(gdiImg, sSrcFileExt));
-									rc = CombineToTIFFFile(aa1, dataExchange, ref cbData);
+									combinedBitmaps.Add(new CBitmapData(img, sDstFileExt));
+									combinedBitmaps.Add(new CBitmapData(gdiImg, sSrcFileExt));
+									rc = CombineToTIFFFile(combinedBitmaps, dataExchange, ref cbData);
 								}
 							}
 							else
 							{
-								aa1.Add(new CBitmapData(gdiImg, sSrcFileExt));
-								rc = CombineToTIFFFile(aa1, dataExchange, ref cbData);
+								combinedBitmaps.Add(new CBitmapData(gdiImg, sSrcFileExt));
+								rc = CombineToTIFFFile(combinedBitmaps, dataExchange, ref cbData);
 							}
 							break;
 						}

@@ -283,7 +283,7 @@ public override RC Run(RunData rdata)
 		rdata.log.Debug($"*1Run().Entry: \"{tpp.ps.PrinterName}\"");
 		// Keeps the printer name from before setup. Later steps log a debug line whenever the name
 		// has changed, and the check after the printer setup restores it unless the default-printer branch has updated it.
-		var zz1 = tpp.ps.PrinterName;
+		var printerNameBeforeSetup = tpp.ps.PrinterName;
 
 		if (!tpp.Setup(rdata.tempFolder, Name, rdata.log, out var setupFailReason))
 		{
@@ -291,13 +291,13 @@ public override RC Run(RunData rdata)
 			return RC.InitializationError;
 		}
 
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"1: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"1: \"{tpp.ps.PrinterName}\"");
 		if (rdata.debugDumpScript)
 		{
 			tpp.DbgDumpScript();
 			tpp.refreshExecutorSettings = true;
 		}
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"2: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"2: \"{tpp.ps.PrinterName}\"");
 
 		// File-name options are applied only when the setting is on and the path parses into a
 		// dictionary. Keys that are missing or fail to parse leave the stored setting unchanged.
@@ -419,7 +419,7 @@ public override RC Run(RunData rdata)
 				rdata.log.Warning("Found the following parameters from the filename: " + s);
 		}
 
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"3: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"3: \"{tpp.ps.PrinterName}\"");
 		if (data.printOnDefaultPrinter)
 		{
 			rdata.log.Debug("try set prn as default");
@@ -432,7 +432,7 @@ public override RC Run(RunData rdata)
 				tpp.ps.PrinterName = defaultPrinter;
 				// Updating the saved name here stops the restore step below from undoing the
 				// switch to the default printer.
-				zz1 = defaultPrinter;
+				printerNameBeforeSetup = defaultPrinter;
 				rdata.log.Info($"The default printer was selected: \"{tpp.ps.PrinterName}\"");
 			}
 		}
@@ -448,7 +448,7 @@ public override RC Run(RunData rdata)
 					return RC.FileProcessingIsCancelled;
 				}
 			}
-			if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"333: \"{tpp.ps.PrinterName}\"");
+			if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"333: \"{tpp.ps.PrinterName}\"");
 
 			var str = "";
 			// A failure here is logged but not returned, and printing goes on with whatever
@@ -457,15 +457,15 @@ public override RC Run(RunData rdata)
 			{
 				rdata.log.Error("Set PrinterSettingsAsDefault failed. " + str);
 			}
-			if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"3334: \"{tpp.ps.PrinterName}\"");
+			if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"3334: \"{tpp.ps.PrinterName}\"");
 		}
 
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"4: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"4: \"{tpp.ps.PrinterName}\"");
 		// If anything in the steps above changed the printer name without updating the saved copy,
 		// the name is put back.
-		if (zz1 != tpp.ps.PrinterName)
+		if (printerNameBeforeSetup != tpp.ps.PrinterName)
 		{
-			tpp.ps.PrinterName = zz1;
+			tpp.ps.PrinterName = printerNameBeforeSetup;
 			rdata.log.Debug($"The printer name has been restored after a problematic situation: \"{tpp.ps.PrinterName}\"");
 		}
 
@@ -530,14 +530,14 @@ public override RC Run(RunData rdata)
 			}
 		}
 
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"5: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"5: \"{tpp.ps.PrinterName}\"");
 		// When only service pages are printed, the cover always goes in a separate job.
 		if (tpp.PrintServicePagesOnly.enabled)
 		{
 			tpp.CoverInTheSamePrintJob = false;
 		}
 
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"6: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"6: \"{tpp.ps.PrinterName}\"");
 		// For files the direct print helper would hand to LibreOffice with the flag unset, the
 		// cover is printed as a separate job. If the file type or settings cannot be resolved, the
 		// existing choice is kept.
@@ -557,7 +557,7 @@ public override RC Run(RunData rdata)
 			}
 		}
 
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"7: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"7: \"{tpp.ps.PrinterName}\"");
 		// Runs before the original path is written, so the path entry always ends up in the ini
 		// handed to PrintFile.
 		tpp.CloseAfterJob(printerIni);
@@ -565,12 +565,12 @@ public override RC Run(RunData rdata)
 
 		LogNotDefaultSettingsOnly(rdata, data, "Print settings");
 
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"8: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"8: \"{tpp.ps.PrinterName}\"");
 		var pfp = new Printer.PrintFileParam()
 		{
 			additionalIni = printerIni
 		};
-		if (zz1 != tpp.ps.PrinterName) rdata.log.Debug($"9: \"{tpp.ps.PrinterName}\"");
+		if (printerNameBeforeSetup != tpp.ps.PrinterName) rdata.log.Debug($"9: \"{tpp.ps.PrinterName}\"");
 		rc = tpp.PrintFile(new FileSource(rdata.filepath), pfp);
 
 		if (rc == RC.Ok)
@@ -640,10 +640,10 @@ public override bool ConvertOldSettings(string variant, byte[] oldSettings, int 
 	}
 	ini.SetInt("Print", "PrintAttachments", PrintAttachments);
 
-	var vv = iniTemplate.GetString("General", "AdditionalPaperSize");
-	if (!vv.IsEmpty())
+	var additionalPaperSize = iniTemplate.GetString("General", "AdditionalPaperSize");
+	if (!additionalPaperSize.IsEmpty())
 	{
-		PD paperSize = PDFromString(vv);
+		PD paperSize = PDFromString(additionalPaperSize);
 		if (paperSize.format != PaperFormat.Unknown)
 		{
 			paperSize.SetToIni(ini, "Print", "AdditionalPaperSize");
@@ -977,8 +977,8 @@ internal class TP_Printer: Printer
 	RC TrySetLoadBalancedPrinter()
 	{
 		RC rc;
-		const string KK1 = "PLB_RoundRobinIndex";
-		const string KK2 = "PLB_LastSelectedPrinterList";
+		const string RoundRobinIndexKey = "PLB_RoundRobinIndex";
+		const string LastSelectedPrinterListKey = "PLB_LastSelectedPrinterList";
 		var printer = default(Tuple<string, byte[]>);
 
 		if (!data.plb.enabled)
@@ -997,33 +997,33 @@ internal class TP_Printer: Printer
 				int index;
 				// On the first use, the index from the settings seeds the shared state. After that
 				// the shared value takes over from the settings.
-				if (dataDict.TryGetValue(KK1, out var zz1) && zz1 is int)
+				if (dataDict.TryGetValue(RoundRobinIndexKey, out var storedIndex) && storedIndex is int)
 				{
-					index = (int)zz1;
+					index = (int)storedIndex;
 				}
 				else
 				{
 					index = data.plb.RoundRobinIndex;
-					dataDict[KK1] = index;
+					dataDict[RoundRobinIndexKey] = index;
 				}
 				data.plb.RoundRobinIndex = index;
 				if (!data.plb.TryGetNextPrinter(out printer))
 				{
 					return RC.BadJobSettings;
 				}
-				dataDict[KK1] = data.plb.RoundRobinIndex;
+				dataDict[RoundRobinIndexKey] = data.plb.RoundRobinIndex;
 			}
 			else
 			{
 				List<string> lpl;
-				if (dataDict.TryGetValue(KK2, out var zz2) && zz2 is List<string> zz3)
+				if (dataDict.TryGetValue(LastSelectedPrinterListKey, out var stored) && stored is List<string> storedList)
 				{
-					lpl = zz3;
+					lpl = storedList;
 				}
 				else
 				{
 					lpl = data.plb.LastSelectedPrinterList;
-					dataDict[KK2] = lpl;
+					dataDict[LastSelectedPrinterListKey] = lpl;
 				}
 				data.plb.LastSelectedPrinterList = lpl;
 				if (!data.plb.TryGetNextPrinter(out printer))

@@ -392,7 +392,7 @@ namespace TorlaRia {
         // Encoding.Unicode writes UTF-16 little-endian with a byte order mark.
         using(var reportFile= new StreamWriter(path, false, System.Text.Encoding.Unicode)) {
           var totalRecords= 0;
-          void reportFileTodhm_R(RewindableXmlReader rxr) {
+          void writeRecordToReport(RewindableXmlReader rxr) {
             if(rxr.Name == "R") {
               var time= rxr.GetDateTimeAttribute();
               // a job's record bears its start and is written when it ends: the records are not in time order
@@ -433,7 +433,7 @@ namespace TorlaRia {
             if(l.end < start) continue;
             if(l.start > end) continue;
             using(var fs= new FileStream(l.path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-              new RewindableXmlReader(fs) { OnRootNode= reportFileTodhm_R }.Parse();
+              new RewindableXmlReader(fs) { OnRootNode= writeRecordToReport }.Parse();
           }
           if(totalRecords == 0) {
             errorDetails= T._("No events found within the specified time period. Please select another period.");

@@ -223,7 +223,7 @@ namespace ExtraFeature
 
             internal override Utils.RC Run()
             {
-                var apOmat = new Utils.IniFile();
+                var editOperationsIni = new Utils.IniFile();
                 new TaskProcessor.Communicator.Tp_InsertBlankPages()
                 {
                     // The key is the target position as a string, so the default -1 becomes "-1".
@@ -236,12 +236,12 @@ namespace ExtraFeature
                             existingPageIndex = -1
                         }
                     }},
-                }.Set(apOmat, TaskProcessor.Communicator.EditOperationsHelper.MakeSectionName(0, Utils.ProcId.Arbitrary), ""); ;
+                }.Set(editOperationsIni, TaskProcessor.Communicator.EditOperationsHelper.MakeSectionName(0, Utils.ProcId.Arbitrary), ""); ;
 
                 core.log2.Info2("Try add empty page(s)");
-                // The insert instructions are passed in the apOmat INI, and the converter writes
+                // The insert instructions are passed in editOperationsIni, and the converter writes
                 // its results into profile. Only the first result entry, F_0, is used afterwards.
-                var rc = core.ConvertFile(new Utils.FileSource(core.srcFilepath), core.tempFolder, Utils.FileType.AdobePDF, out Utils.IniFile profile, apOmat);
+                var rc = core.ConvertFile(new Utils.FileSource(core.srcFilepath), core.tempFolder, Utils.FileType.AdobePDF, out Utils.IniFile profile, editOperationsIni);
                 if (rc != Utils.RC.Success)
                 {
                     core.log2.Error2("Add empty page(s) failed: \"" + rc.GetDescription() + "\"");
