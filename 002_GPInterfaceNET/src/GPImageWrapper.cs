@@ -395,14 +395,14 @@ namespace GPInterfaceNET
 
     //Note that allocates as GCHandle.Alloc
     public Utils.RC GetPageBitmapData(out GpBitmapData pageBd, bool lockBits)
-    { pageBd = null; bool gap = lockBits; //012 names it lockBits: rows aligned as in locked GDI bits
+    { pageBd = null; // lockBits: rows aligned as in locked GDI bits
       // On success the caller owns the returned pin and must Dispose pageBd. On failure the pin is
       // freed here and pageBd stays null. Example: stride 400 and height 100 allocate 40,000
       // bytes.
       var rt = new Data_GetRawTile();
       rt.mpx.width = Width;
       rt.mpx.height = Height;
-      rt.mpx.stride = (int) GetLineBytes(rt.mpx.width, (PixelType) Info.pixelType, gap);
+      rt.mpx.stride = (int) GetLineBytes(rt.mpx.width, (PixelType) Info.pixelType, lockBits);
       rt.mpx.pixelType = Info.pixelType;
       byte[] ba = new byte[rt.mpx.stride * rt.mpx.height];
       GCHandle ghs = GCHandle.Alloc(ba, GCHandleType.Pinned);

@@ -188,8 +188,7 @@ namespace WebSupergoo.ABCpdf10
 
         public void Read(string path, XReadOptions options)
         {
-            var data = File.ReadAllBytes(path);
-            Read(data, options);
+            Read(File.ReadAllBytes(path), options);
         }
 
         void Read(byte[] data, XReadOptions options)

@@ -28,7 +28,7 @@ namespace WebSupergoo.ABCpdf10.Objects
         readonly Doc _doc;
         internal ObjectSoup(Doc doc) { _doc = doc; }
         public Catalog Catalog => new Catalog(_doc);
-        public IndirectObject this[int id] => _doc.IndexOf(id) >= 0 ? new Page(_doc, id) : (IndirectObject)new IndirectObject(id);
+        public IndirectObject this[int id] => _doc.IndexOf(id) >= 0 ? new Page(_doc, id) : new IndirectObject(id);
         public void Remove(int id) => _doc.Delete(id);
 
         /// <summary>Removes a page, or a form field together with its widgets.</summary>

@@ -372,8 +372,7 @@ namespace Aspose.Pdf
                 src._importCache = PdfReader.Open(new MemoryStream(data), PdfDocumentOpenMode.Import);
                 src._importCacheData = data;
             }
-            var imported = Pdf.Pages.Insert(index0, src._importCache.Pages[source.Number - 1]);
-            return imported;
+            return Pdf.Pages.Insert(index0, src._importCache.Pages[source.Number - 1]);
         }
 
         PsDocument _importCache;

@@ -159,8 +159,7 @@ namespace Patagames.Pdf.Net
                     _attachmentNames = PdfTypeArray.Create();
                     for (int i = 0; i < n; i++)
                     {
-                        IntPtr att = Native.FPDFDoc_GetAttachment(Handle, i);
-                        var spec = AttachmentToFileSpec(att);
+                        var spec = AttachmentToFileSpec(Native.FPDFDoc_GetAttachment(Handle, i));
                         _nativeAttachments.Add(spec);
                         _attachmentNames.Add(PdfTypeString.Create(spec.GetString("UF")));
                         _attachmentNames.Add(spec);

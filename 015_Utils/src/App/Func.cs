@@ -88,8 +88,7 @@ namespace Utils
 		{
 			get
 			{
-				var asm = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-				return File.GetLastWriteTime(asm.Location);
+				return File.GetLastWriteTime((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
 			}
 		}
 
