@@ -623,7 +623,7 @@ namespace GPInterfaceNET
 
 				switch(pf) {
 					case PictureFormat.PF_TIFF: {
-							Int32 compression = s.formatDetails != IntPtr.Zero ? Marshal.ReadInt32 (s.formatDetails) : 8;
+							Int32 compression = s.formatDetails != IntPtr.Zero ? Marshal.ReadInt32 (s.formatDetails) : (Int32)TiffCompression.Flate;
 							TiffWriter.Write (path, outPages, compression, s.appendToFile != 0, s.insertAtPos);
 							break;
 						}

@@ -201,8 +201,8 @@ namespace GPInterfaceNET
       try
       {
         var saveArgs = new GPInterface.Data_SaveToFile(ini.GetString("Image", "OutFilepath", ""))
-        { pictureFormat = (ulong) Utils.Func.ToPictureFormat((FileType) ini.GetInt("Image", "PictureFormat", 901)),
-          pixelType = (uint) ini.GetInt("Image", "PixelType", 50397960),
+        { pictureFormat = (ulong) Utils.Func.ToPictureFormat((FileType) ini.GetInt("Image", "PictureFormat", (int)FileType.Tiff)),
+          pixelType = (uint) ini.GetInt("Image", "PixelType", (int)PixelType.PT_RGB),
           xres = (float) ini.GetFloat("Image", "XRes", 92.0m), yres = (float) ini.GetFloat("Image", "YRes", 92.0m),
           dither = (byte) (ini.GetBool("Image", "Dithering", true) ? 1 : 0),
           appendToFile = (byte) (ini.GetBool("Image", "Append") ? 1 : 0),
@@ -229,7 +229,7 @@ namespace GPInterfaceNET
             saveArgs.formatDetails = Utils.Func.StructToPtr(new GPInterface.XNG_Details(5));
             break;
           case PictureFormat.TIFF:
-            saveArgs.formatDetails = Utils.Func.StructToPtr(new GPInterface.TIFF_Details(ini.GetInt("Image", "TiffCompression", 8)));
+            saveArgs.formatDetails = Utils.Func.StructToPtr(new GPInterface.TIFF_Details(ini.GetInt("Image", "TiffCompression", (int)TiffCompression.Flate)));
             break;
         }
 

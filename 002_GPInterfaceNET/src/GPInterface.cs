@@ -1292,7 +1292,7 @@ namespace GPInterfaceNET
 										// The details struct is copied to unmanaged memory. Its
 										// pointer is kept in frees and released only in finally,
 										// after all SaveToFile calls are done.
-										TIFF_Details details = new TIFF_Details (ini.GetInt ("Image", "TiffCompression", 8));
+										TIFF_Details details = new TIFF_Details (ini.GetInt ("Image", "TiffCompression", (int)TiffCompression.Flate));
 										params0.formatDetails = details.StructToPtr ();
 										break;
 									}

@@ -17,7 +17,7 @@ namespace GPInterfaceNET
     public Utils.RC Create(IniFile ini)
     { this.ini = ini;
       // Canvas size and stripe pixel format come from ini, defaulting to 1×1, with background 0.
-      return Create(ini.GetInt("Image", "Width", 1), ini.GetInt("Image", "Height", 1), (PixelFormat) ini.GetInt("Image", "StripePixelFormat", (int)137224), 0); 
+      return Create(ini.GetInt("Image", "Width", 1), ini.GetInt("Image", "Height", 1), (PixelFormat) ini.GetInt("Image", "StripePixelFormat", (int)PixelFormat.Format24bppRgb), 0); 
     }//func Create
 
 
@@ -44,7 +44,7 @@ namespace GPInterfaceNET
             width = w,
             height = isLastStripe ? lastStripeHeight : stripeHeight,
             stride = -1,
-            pixelType = (uint)GPInterface.PixelFormat2PixelType((PixelFormat) ini.GetInt("Image", "StripePixelFormat", (int)137224)),
+            pixelType = (uint)GPInterface.PixelFormat2PixelType((PixelFormat) ini.GetInt("Image", "StripePixelFormat", (int)PixelFormat.Format24bppRgb)),
             scan0 = bd.Scan0
           },
           //Specifies where the tile should be stored in the canvas.
@@ -72,11 +72,11 @@ namespace GPInterfaceNET
       {
         bd = stripeBmp.LockBits(new Rectangle(0, 0, stripeBmp.Width, stripeBmp.Height), ImageLockMode.ReadOnly, stripeBmp.PixelFormat);
 
-        PixelType finalPT = PixelFormat2PixelType((PixelFormat) ini.GetInt("Image", "StripePixelFormat", (int)137224));
+        PixelType finalPT = PixelFormat2PixelType((PixelFormat) ini.GetInt("Image", "StripePixelFormat", (int)PixelFormat.Format24bppRgb));
         PixelType sPT = PixelFormat2PixelType(stripeBmp.PixelFormat);
-        // A bitmap reporting 0x43010408 is handled as 0x83010408, both for the comparison and as
-        // the conversion source.
-        if (sPT == (PixelType)0x43010408) sPT = unchecked((PixelType)0x83010408);
+        // A bitmap reporting PT_32BPP_RGB is handled as PT_32BPP_RGBA, both for the comparison and
+        // as the conversion source.
+        if (sPT == PixelType.PT_32BPP_RGB) sPT = PixelType.PT_32BPP_RGBA;
 
         if (finalPT != sPT)
         {

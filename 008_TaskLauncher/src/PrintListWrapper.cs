@@ -429,20 +429,20 @@ namespace TaskLauncher {
         switch (coverType) {
         case CoverPageType.Cover:
         case CoverPageType.CoverWithDate:
-          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "CoversTrayID", -3);
+          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "CoversTrayID", (int)ITaskProc.ESourceTrayId.DefaultFromSettings);
           break;
         case CoverPageType.AttachmentCover:
-          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "AllAttachmentCoverTrayID", -3);
+          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "AllAttachmentCoverTrayID", (int)ITaskProc.ESourceTrayId.DefaultFromSettings);
           break;
         case CoverPageType.Placeholder:
-          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "PlaceholdersTrayID", -3);
+          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "PlaceholdersTrayID", (int)ITaskProc.ESourceTrayId.DefaultFromSettings);
           break;
         case CoverPageType.AttachmentFirstPage:
         case CoverPageType.AttachmentFirstPageWithDate:
-          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "AttachmentCoverTrayID", -3);
+          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "AttachmentCoverTrayID", (int)ITaskProc.ESourceTrayId.DefaultFromSettings);
           break;
         case CoverPageType.FolderCover:
-          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "FolderCoverTrayID", -3);
+          trayId = (ITaskProc.ESourceTrayId)ini.GetInt("Query", "FolderCoverTrayID", (int)ITaskProc.ESourceTrayId.DefaultFromSettings);
           break;
         }
         if (trayId != ITaskProc.ESourceTrayId.DefaultFromSettings) {
@@ -483,19 +483,19 @@ namespace TaskLauncher {
           case "PageOrientation":
             // These defaults apply only when the entry exists but cannot be read as a number,
             // since the loop visits only names that are present.
-            printSettings.nPageOrientation = (ITaskProc.EPageOrientation)ini.GetInt(section, entry, 3);
+            printSettings.nPageOrientation = (ITaskProc.EPageOrientation)ini.GetInt(section, entry, (int)ITaskProc.EPageOrientation.AsInDocument);
             break;
 
           case "DuplexMode":
-            printSettings.nDuplexMode = (ITaskProc.EDuplexMode)ini.GetInt(section, entry, -1);
+            printSettings.nDuplexMode = (ITaskProc.EDuplexMode)ini.GetInt(section, entry, (int)ITaskProc.EDuplexMode.AsInPrinter);
             break;
 
           case "PaperSizeID":
-            printSettings.nPaperSizeID = ini.GetInt(section, entry, -2);
+            printSettings.nPaperSizeID = ini.GetInt(section, entry, (int)ITaskProc.EPaperSizeId.PageSizeBased);
             break;
 
           case "SourceTrayID":
-            printSettings.nSourceTrayID = ini.GetInt(section, entry, -2);
+            printSettings.nSourceTrayID = ini.GetInt(section, entry, (int)ITaskProc.ESourceTrayId.PageSizeBased);
             break;
 
           case "ResolutionID":
@@ -503,7 +503,7 @@ namespace TaskLauncher {
             break;
 
           case "AutoRotate":
-            printSettings.nAutoRotate = (ITaskProc.EAutoRotation)ini.GetInt(section, entry, 1);
+            printSettings.nAutoRotate = (ITaskProc.EAutoRotation)ini.GetInt(section, entry, (int)ITaskProc.EAutoRotation.Clockwise);
             break;
 
           case "HorAlign":

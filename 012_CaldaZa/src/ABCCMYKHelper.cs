@@ -135,8 +135,8 @@ namespace CaldaZa
 
                     IniFile attrs = new IniFile();
                     attrs.SetString("Image", "OutFilepath", to);
-                    attrs.SetInt("Image", "PictureFormat", 900);
-                    attrs.SetInt("Image", "PixelType", 83952648);
+                    attrs.SetInt("Image", "PictureFormat", (int)Utils.FileType.Jpeg);
+                    attrs.SetInt("Image", "PixelType", (int)Utils.Gfx.PixelType.PT_32BPP_CMYK);
                     attrs.SetFloat("Image", "XRes", (decimal)resolution);
                     attrs.SetFloat("Image", "YRes", (decimal)resolution);
                     attrs.SetBool("Image", "SaveICC", true);

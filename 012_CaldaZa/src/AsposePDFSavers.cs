@@ -205,7 +205,7 @@ namespace CaldaZa
                     {
                         var saveSettings = (ss as ITaskProc.CTIFFSaveSettings);
                         iniSaveParams.SetInt("Image", "PixelType", (int)saveSettings.ts.PixelType);
-                        iniSaveParams.SetInt("Image", "PictureFormat", 901);    // TIFF
+                        iniSaveParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Tiff);
                         iniSaveParams.SetInt("Image", "TiffCompression", (int)saveSettings.ts.Compression);
                         iniSaveParams.SetBool("Image", "Dithering", (bool)saveSettings.ts.Dithering);
                         fileBitness = saveSettings.ts.PixelType;
@@ -214,7 +214,7 @@ namespace CaldaZa
                 case ITaskProc.CPNGSaveSettings _:
                     {
                         var saveSettings = (ss as ITaskProc.CPNGSaveSettings);
-                        iniSaveParams.SetInt("Image", "PictureFormat", 902);    // PNG
+                        iniSaveParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Png);
                         iniSaveParams.SetInt("Image", "PixelType", (int)saveSettings.ps.PixelType);
                         fileBitness = saveSettings.ps.PixelType;
                         break;
@@ -222,7 +222,7 @@ namespace CaldaZa
                 case ITaskProc.CJPEGSaveSettings _:
                     {
                         var saveSettings = (ss as ITaskProc.CJPEGSaveSettings);
-                        iniSaveParams.SetInt("Image", "PictureFormat", 900);   // JPEG
+                        iniSaveParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Jpeg);
                         iniSaveParams.SetInt("Image", "PixelType", (int)saveSettings.js.PixelType);
                         iniSaveParams.SetInt("Image", "JpegQuality", saveSettings.js.Quality);
                         // JPEG has no alpha channel, so a 32bpp BGRA request is saved as 24bpp

@@ -114,14 +114,14 @@ namespace CaldaZa
 
                         IniFile iniFile = new IniFile();
                         iniFile.SetString("Image", "OutFilepath", sOutFilepath);
-                        iniFile.SetInt("Image", "PictureFormat", 901);
-                        iniFile.SetInt("Image", "PixelType", 50397960);
+                        iniFile.SetInt("Image", "PictureFormat", (int)Utils.FileType.Tiff);
+                        iniFile.SetInt("Image", "PixelType", (int)Utils.Gfx.PixelType.PT_RGB);
                         // JPEG sources keep JPEG-in-TIFF compression to avoid re-encoding to a
                         // lossless scheme; other rasters use the alternative value.
                         if (ft == FileType.JPEG)
-                            iniFile.SetInt("Image", "TiffCompression", 7);
+                            iniFile.SetInt("Image", "TiffCompression", (int)Utils.Gfx.TiffCompression.Jpeg);
                         else
-                            iniFile.SetInt("Image", "TiffCompression", 8);
+                            iniFile.SetInt("Image", "TiffCompression", (int)Utils.Gfx.TiffCompression.Flate);
                         // Each page is appended to the same output file, building the multi-page
                         // TIFF in loop order.
                         iniFile.SetBool("Image", "Append", true);
@@ -195,7 +195,7 @@ namespace CaldaZa
                         {
                             IniFile iniFile = new IniFile();
                             iniFile.SetString("Image", "OutFilepath", sPageFilepath);
-                            iniFile.SetInt("Image", "PictureFormat", exchType == typeof(CPNGSaveSettings) ? 902 : 900);
+                            iniFile.SetInt("Image", "PictureFormat", exchType == typeof(CPNGSaveSettings) ? (int)Utils.FileType.Png : (int)Utils.FileType.Jpeg);
                             iniFile.SetInt("Image", "PixelType", (int)fs.PixelType);
                             if (fs is Jpeg_SaveSettings js)
                                 iniFile.SetInt("Image", "JpegQuality", js.Quality);

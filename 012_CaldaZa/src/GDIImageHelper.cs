@@ -353,7 +353,7 @@ namespace CaldaZa
 					// FrameIndex -1 with Append true adds the image as a new page at the end of
 					// sOutFile, so call order sets the page order.
 					savingParams.SetInt("Image", "FrameIndex", -1);
-					savingParams.SetInt("Image", "PictureFormat", 901);
+					savingParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Tiff);
 					savingParams.SetInt("Image", "PixelType", (int)(((FormatSaveSettings)tsss.ts).PixelType));
 					savingParams.SetInt("Image", "TiffCompression", (int)(tsss.ts.Compression));
 					savingParams.SetBool("Image", "Append", true);
@@ -516,8 +516,8 @@ namespace CaldaZa
 					
 					Utils.IniFile savingParams = new Utils.IniFile();
 					savingParams.SetInt("Image", "FrameIndex", iCount - 1);
-					savingParams.SetInt("Image", "PictureFormat", 901);
-					savingParams.SetInt("Image", "TiffCompression", 5);
+					savingParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Tiff);
+					savingParams.SetInt("Image", "TiffCompression", (int)Utils.Gfx.TiffCompression.LZW);
 					savingParams.SetBool("Image", "Append", true);
 					
 					if(Utils.RC.SUCCESS != GPInterface.SaveToFileViaGP(gdiImg, sOutFile, savingParams, m_gch.Callback, this))
@@ -941,7 +941,7 @@ namespace CaldaZa
 				// FrameIndex -1 with Append adds each processed page after the previous one, which
 				// keeps the source page order.
 				savingParams.SetInt("Image", "FrameIndex", -1);
-				savingParams.SetInt("Image", "PictureFormat", 901);
+				savingParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Tiff);
 				savingParams.SetBool("Image", "Append", true);
 				
 				var dataExchangeType = dataExchange.SaveSettings.GetType();
@@ -1045,7 +1045,7 @@ namespace CaldaZa
 							savingParams.SetInt("Image", "FrameIndex", iCount - 1);
 							// PictureFormat selects the GP encoder: 900 for JPEG, 901 for TIFF,
 							// 902 for PNG.
-							savingParams.SetInt("Image", "PictureFormat", 902);
+							savingParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Png);
 							savingParams.SetInt("Image", "PixelType", (int)(((FormatSaveSettings)pngss.ps).PixelType));
 							
 							rc = GPInterface.SaveToFileViaGP(gdiImg, sOutFile, savingParams, m_gch.Callback, this);
@@ -1080,7 +1080,7 @@ namespace CaldaZa
 
 							Utils.IniFile savingParams = new Utils.IniFile();
 							savingParams.SetInt("Image", "FrameIndex", iCount - 1);
-							savingParams.SetInt("Image", "PictureFormat", 900);
+							savingParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Jpeg);
 							savingParams.SetInt("Image", "PixelType", (int)(((FormatSaveSettings)jpegss.js).PixelType));
 							savingParams.SetInt("Image", "JpegQuality", jpegss.js.Quality);
 							
@@ -1119,7 +1119,7 @@ namespace CaldaZa
 									
 									Utils.IniFile savingParams = new Utils.IniFile();
 									savingParams.SetInt("Image", "FrameIndex", iCount - 1);
-									savingParams.SetInt("Image", "PictureFormat", 901);
+									savingParams.SetInt("Image", "PictureFormat", (int)Utils.FileType.Tiff);
 									savingParams.SetInt("Image", "PixelType", (int)(((FormatSaveSettings)tsss.ts).PixelType));
 									savingParams.SetInt("Image", "TiffCompression", (int)(tsss.ts.Compression));
 									

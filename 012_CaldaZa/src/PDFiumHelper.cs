@@ -332,8 +332,8 @@ public static RC OpenFileViaStream(
 		// as RuntimeException.
 		if(eType==typeof(System.IO.IOException))
 		{
-			// The low 16 bits of HResult hold the Win32 error code; 32 is ERROR_SHARING_VIOLATION.
-			if((((System.IO.IOException)e).HResult&0xffff)==32)
+			// The low 16 bits of HResult hold the Win32 error code.
+			if((((System.IO.IOException)e).HResult&0xffff)==ProcessExtensions.ERROR_SHARING_VIOLATION)
 			{
 				//27	2014-10-01
 				//253	2016-12-27
@@ -594,7 +594,7 @@ private RC RenderPagesGP(PdfDocument pdfiumDoc, Convert_DataExchange dataExchang
 			}
 			//2.1
 			gpcSS.SetInt("Image", "PixelType", (int)((FormatSaveSettings)ssTmp.ts).PixelType, 0);
-			gpcSS.SetInt("Image", "PictureFormat", 901, 0);
+			gpcSS.SetInt("Image", "PictureFormat", (int)Utils.FileType.Tiff, 0);
 			gpcSS.SetInt("Image", "TiffCompression", (int)ssTmp.ts.Compression, 0);//216	getting the new property
 			gpcSS.SetBool("Image", "Dithering", ((FormatSaveSettings)ssTmp.ts).Dithering.Value, 0);
 		}
@@ -608,7 +608,7 @@ private RC RenderPagesGP(PdfDocument pdfiumDoc, Convert_DataExchange dataExchang
 			}
 			//2.1
 			gpcSS.SetInt("Image", "PixelType", (int)((FormatSaveSettings)ssTmp.js).PixelType, 0);
-			gpcSS.SetInt("Image", "PictureFormat", 900, 0);
+			gpcSS.SetInt("Image", "PictureFormat", (int)Utils.FileType.Jpeg, 0);
 			gpcSS.SetInt("Image", "JpegQuality", ssTmp.js.Quality, 0);
 		}
 		else if(ssType == typeof(CPNGSaveSettings))
@@ -621,7 +621,7 @@ private RC RenderPagesGP(PdfDocument pdfiumDoc, Convert_DataExchange dataExchang
 			}
 			//2.1
 			gpcSS.SetInt("Image", "PixelType", (int)((FormatSaveSettings)ssTmp.ps).PixelType, 0);
-			gpcSS.SetInt("Image", "PictureFormat", 902, 0);
+			gpcSS.SetInt("Image", "PictureFormat", (int)Utils.FileType.Png, 0);
 		}
 		else
 		{

@@ -210,8 +210,8 @@ namespace CaldaZa
 
               Utils.IniFile iniGPImageWrapper = new Utils.IniFile();
               iniGPImageWrapper.SetString("Image", "OutFilepath", sJPEGFile);
-              iniGPImageWrapper.SetInt("Image", "PictureFormat", 900);
-              iniGPImageWrapper.SetInt("Image", "PixelType", 100729608);
+              iniGPImageWrapper.SetInt("Image", "PictureFormat", (int)Utils.FileType.Jpeg);
+              iniGPImageWrapper.SetInt("Image", "PixelType", (int)Utils.Gfx.PixelType.YCbCr24);
               iniGPImageWrapper.SetFloat("Image", "XRes", (decimal)info.xres);
               iniGPImageWrapper.SetFloat("Image", "YRes", (decimal)info.yres);
               iniGPImageWrapper.SetInt("Image", "JpegQuality", nJPEGQuality);

@@ -274,7 +274,7 @@ namespace HotFolders.Action
 
 			// This old default colour space is kept as given and copied to whichever format's
 			// PixelType the old format names.
-			int pixelType = oldSettingsIni.GetInt(IniSection_Settings, "Colorspace", 50397960);
+			int pixelType = oldSettingsIni.GetInt(IniSection_Settings, "Colorspace", (int)PixelType.PT_RGB);
 			switch (oldSettingsIni.GetString(IniSection_Settings, "Format", ""))
 			{
 				case "jpeg":

@@ -354,7 +354,7 @@ namespace HotFolders.Action
             OutputFolder = ini.GetString("Convert", "OutFolder", "");
             SaveToUserSpecifiedFolder = ini.GetBool("Convert", "SaveToUserSpecifiedFolder", true);
             // The fallback 900 is used only when the key is absent.
-            OutputFormat = (FileType)ini.GetInt("Convert", "OutFormat", 900);
+            OutputFormat = (FileType)ini.GetInt("Convert", "OutFormat", (int)FileType.Jpeg);
             RasterizationResolution_spn.Value = ini.GetInt("General", "RasterizationResolution", 300);
             this.ExistingFileAction = (ExistingFileMode)ini.GetInt("Convert", "ExistingFileActions", (int)ExistingFileMode.Increment_filename);
             // Set before the visibility flag so the checkbox reflects the stored mode when it is

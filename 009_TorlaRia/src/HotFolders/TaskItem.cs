@@ -36,7 +36,7 @@ public class TaskItem
 		stage			= (Rule.FileProcessingStage)ini.GetInt	(section, "Stage", -1);
 		startedAt		=			ini.GetDateTime(section, "StartedAt", null);
 		// A missing Retcode reads as this fixed non-zero value rather than as zero.
-		rc				= (RC)		ini.GetInt	(section, "Retcode", 0x55457272		);
+		rc				= (RC)		ini.GetInt	(section, "Retcode", (int)RC.DEBUG_UNDEF);
 	}
 
 	/// <summary>

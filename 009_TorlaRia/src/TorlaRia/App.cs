@@ -172,7 +172,7 @@ public partial class App : Application
 		if (!log.Setup(null, true, out error, out logFilepath))
 		{
 			if (!IsServiceMode)
-				MsgBox(string.Format(_("Can't create {0} log file.\nPlease, check write access for folder: \"{1}\"\n\n"), Name, LongPath.GetDirectoryName(logFilepath)), "Alert", 0x10u /* MB_ICONERROR */);
+				MsgBox(string.Format(_("Can't create {0} log file.\nPlease, check write access for folder: \"{1}\"\n\n"), Name, LongPath.GetDirectoryName(logFilepath)), "Alert", MBIcon.MB_ICONERROR);
 			Shutdown();
 			return;
 		}

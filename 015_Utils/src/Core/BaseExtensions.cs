@@ -25,7 +25,7 @@ namespace Utils
 				return "Not enough memory to process \"" + filepath + "\": " + e.Message;
 			case IOException _:
 				int code = Marshal.GetHRForException(e) & 0xFFFF;
-				if (code == 32 || code == 33) // ERROR_SHARING_VIOLATION, ERROR_LOCK_VIOLATION
+				if (code == ProcessExtensions.ERROR_SHARING_VIOLATION || code == 33) // ERROR_LOCK_VIOLATION
 					return "The file \"" + filepath + "\" is used by another process: " + e.Message;
 				if (code == 39 || code == 112) // ERROR_HANDLE_DISK_FULL, ERROR_DISK_FULL
 					return "Not enough disk space for \"" + filepath + "\": " + e.Message;

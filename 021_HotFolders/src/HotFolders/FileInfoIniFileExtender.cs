@@ -28,9 +28,9 @@ namespace HotFolders
                 //https://stackoverflow.com/questions/1304/how-to-check-for-file-lock
                 //https://stackoverflow.com/questions/7008510/distinguishing-inner-exceptions-by-hresult-win32-error-code
                 ini.loadErrorDetails = e.Message;
-                // The low 16 bits of HResult hold the Win32 error code; 32 is
-                // ERROR_SHARING_VIOLATION, which means another process holds the file.
-                if (e is IOException ioe && (ioe.HResult & 0xFFFF) == 32)
+                // The low 16 bits of HResult hold the Win32 error code; ERROR_SHARING_VIOLATION
+                // means another process holds the file.
+                if (e is IOException ioe && (ioe.HResult & 0xFFFF) == ProcessExtensions.ERROR_SHARING_VIOLATION)
                 {
                     string locking = ProcessExtensions.WhoIsLockingAsString(filepath);
                     if (!locking.IsNullOrEmpty())
@@ -84,7 +84,7 @@ namespace HotFolders
                 //https://stackoverflow.com/questions/1304/how-to-check-for-file-lock
                 //https://stackoverflow.com/questions/7008510/distinguishing-inner-exceptions-by-hresult-win32-error-code
                 errorDetails = e.ToString();
-                if (e is IOException ioe && (ioe.HResult & 0xFFFF) == 32)
+                if (e is IOException ioe && (ioe.HResult & 0xFFFF) == ProcessExtensions.ERROR_SHARING_VIOLATION)
                 {
                     string locking = ProcessExtensions.WhoIsLockingAsString(filepath);
                     if (!locking.IsNullOrEmpty())
