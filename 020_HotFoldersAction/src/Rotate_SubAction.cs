@@ -191,7 +191,7 @@ namespace HotFolders.Action
 				// Raster inputs come back as JPEG and everything else as PDF, so a TIFF source
 				// changes extension while a PDF source keeps it.
 				FileType outTyp = FilesInfo.IsRaster(fileType) ? FileType.Jpeg : FileType.Pdf;
-				rc = tp.ConvertFileTo(rdata.filepath, outTyp, resultFolder, out var isoutalreadyprinted);
+				rc = tp.ConvertFileTo(rdata.filepath, outTyp, resultFolder, out var outFile);
 				if (rc == RC.OK)
 				{
 					rdata.log.Ok("Rotate applied");
@@ -204,9 +204,9 @@ namespace HotFolders.Action
                 
 				// The result is copied next to the original under the converter's output name, so
 				// the rotated file takes the original's place in the hot folder.
-				var tmpcopyfile = LongPath.Combine(LongPath.GetDirectoryName(rdata.filepath), LongPath.GetFileName(isoutalreadyprinted));
+				var tmpcopyfile = LongPath.Combine(LongPath.GetDirectoryName(rdata.filepath), LongPath.GetFileName(outFile));
 
-				if (!isoutalreadyprinted.CopyFile_Logged(tmpcopyfile, default(FSExtensions.CopyFileMode), rdata.log))
+				if (!outFile.CopyFile_Logged(tmpcopyfile, default(FSExtensions.CopyFileMode), rdata.log))
 				{
 					rc = RC.CantCopyOutFile;
 				}
@@ -218,7 +218,7 @@ namespace HotFolders.Action
 				// The converter may return a file named differently from the input (e.g.
 				// "scan.tif" becomes "scan.jpg"); only then is the original deleted, because with
 				// an equal name the copy above has already overwritten it in place.
-				if (rc == RC.OK && !LongPath.GetFileName(isoutalreadyprinted).Equals(outnamenoext, StringComparison.InvariantCultureIgnoreCase))
+				if (rc == RC.OK && !LongPath.GetFileName(outFile).Equals(outnamenoext, StringComparison.InvariantCultureIgnoreCase))
 				{
 					if (!rdata.filepath.DeleteFile())
 					{
