@@ -204,9 +204,9 @@ namespace CaldaZa
 			int nSrcPageRotateAngleDeg = abcDoc.GetInfoInt(abcDoc.Page, "/Rotate");
 			decimal nScaledImageWidth = 0, nScaledImageHeight = 0;
 			decimal nScaledPageWidth = 0, nScaledPageHeight = 0;
-			// S_FALSE means no resize is needed, which counts as success and leaves the page
+			// eNoEffect means no resize is needed, which counts as success and leaves the page
 			// untouched.
-			if (Utils.RC.S_FALSE == Common.GetScaledPageSize(action, nSrcPageWidth, nSrcPageHeight, nSrcPageRotateAngleDeg,
+			if (Utils.RC.eNoEffect == Common.GetScaledPageSize(action, nSrcPageWidth, nSrcPageHeight, nSrcPageRotateAngleDeg,
 				ref nScaledPageWidth, ref nScaledPageHeight, ref nScaledImageWidth, ref nScaledImageHeight))
 			{
 				return Utils.RC.S_OK;

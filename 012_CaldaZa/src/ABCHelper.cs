@@ -72,17 +72,19 @@ namespace CaldaZa
          }
       }
 
-      RC LoadHTML(out WebSupergoo.ABCpdf10.Doc abcDoc, string sFile, int nEngineType, WebSupergoo.ABCpdf10.XRect rcPage = null)
+      RC LoadHTML(out WebSupergoo.ABCpdf10.Doc abcDoc, string sFile, int nEngineType, WebSupergoo.ABCpdf10.XRect rcPage = null, CPageMargins margins = null)
       {
          abcDoc = null;
          try
          {
-            // Caller may pass a page rectangle (the text path does). The drawing rect is always
-            // set to the whole media box, so the HTML fills the page.
+            // Caller may pass a page rectangle and margins (the text path does). The drawing rect
+            // is the media box less the margins, so without margins the HTML fills the page.
             abcDoc = new Doc();
             if (rcPage != null)
                abcDoc.MediaBox.SetRect(rcPage);
             abcDoc.Rect.SetRect( abcDoc.MediaBox );
+            if (margins != null)
+               abcDoc.Rect.SetRect(abcDoc.MediaBox.Left + (double)margins.left, abcDoc.MediaBox.Bottom + (double)margins.bottom, abcDoc.MediaBox.Width - (double)(margins.left + margins.right), abcDoc.MediaBox.Height - (double)(margins.top + margins.bottom));
             Uri uri = new Uri(sFile);
             abcDoc.HtmlOptions.Engine = (EngineType)nEngineType;
             abcDoc.HtmlOptions.Timeout = globalSettings.nTimeoutInMilliseconds;
@@ -485,12 +487,11 @@ namespace CaldaZa
                   int nCodePage = (int)loadingSettings.GetValue("TEXT.CodePage");
                   CPageSize psPaperSize = (CPageSize)loadingSettings.GetValue("TEXT.PaperSize");
                   CPageMargins cpPageMargins = (CPageMargins)loadingSettings.GetValue("TEXT.PageMargins");
-                  CPageSize psPaperSize1 = new CPageSize() { height = Common.Inches2PDF(psPaperSize.height), width = Common.Inches2PDF(psPaperSize.width) };
+                  CPageSize psPaperSize1 = new CPageSize() { height = Common.MM2PDF(psPaperSize.height), width = Common.MM2PDF(psPaperSize.width) };
                   CPageMargins cpPageMargins1 = new CPageMargins(Common.Points2PDF(cpPageMargins.left), Common.Points2PDF(cpPageMargins.top), Common.Points2PDF(cpPageMargins.right), Common.Points2PDF(cpPageMargins.bottom));
-                  // Paper size is converted from inches and margins from points into PDF units.
-                  // The margins give the rectangle's left and top; the paper size gives its width
-                  // and height.
-                  XRect rcPage = psPaperSize1 == null ? null : new WebSupergoo.ABCpdf10.XRect() { Left = cpPageMargins1.left, Top = cpPageMargins1.top, Width = psPaperSize1.width, Height = psPaperSize1.height };
+                  // Paper size is converted from millimetres and margins from points into PDF units.
+                  // The paper size gives the page; the margins are kept clear of text inside it.
+                  XRect rcPage = psPaperSize1 == null ? null : new WebSupergoo.ABCpdf10.XRect() { Width = psPaperSize1.width, Height = psPaperSize1.height };
                   using (StreamReader sr = new StreamReader(sFile, TEXTHelper.GetPlainTextFileEncoding(sFile, nCodePage)))
                   {
                      string sContent = sr.ReadToEnd();
@@ -507,7 +508,7 @@ namespace CaldaZa
                      string sTempHtmlFileName = FileTools.CreateUnicueFileName(ref sTempHtmlFile, false);
                      using (StreamWriter sw = new StreamWriter(sTempHtmlFileName))
                         sw.Write(sBodyText);
-                     return LoadHTML(out abcDoc, sTempHtmlFileName, 0 /*WebSupergoo.ABCpdf10.EngineType.Chrome*/, rcPage);
+                     return LoadHTML(out abcDoc, sTempHtmlFileName, 0 /*WebSupergoo.ABCpdf10.EngineType.Chrome*/, rcPage, cpPageMargins1);
                   }
                }
 

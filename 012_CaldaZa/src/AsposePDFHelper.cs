@@ -29,6 +29,10 @@ namespace CaldaZa
 		private Utils.MacrosWrapper m_MacrosWrapper;
 
 		private CAsposePDFDOCHolder m_PRN_pdfDoc;
+		// The document bound to the viewer, and the m_PRN_pdfDoc page number of each of its pages
+		// (null when m_PRN_pdfDoc itself is bound).
+		private Aspose.Pdf.Document m_PRN_viewerDoc;
+		private List<int> m_PRN_viewerPagesList;
 
 		private dynamic m_PRN_pdfPage; // Aspose.Pdf.Page
 
@@ -602,10 +606,13 @@ namespace CaldaZa
 				return;
 			}
 
-			// In viewer mode the page number comes from the viewer, not from m_PRNpagesList.
-			m_PRN_nActualPageNum = currentPageInfo.PageNumber;
+			// In viewer mode the page number comes from the viewer and counts the pages of the
+			// document bound to it. The page is changed there, and its m_PRN_pdfDoc number is kept
+			// for the per-page settings and watermarks.
+			int nViewerPageNum = currentPageInfo.PageNumber;
+			m_PRN_nActualPageNum = m_PRN_viewerPagesList is null ? nViewerPageNum : m_PRN_viewerPagesList[nViewerPageNum - 1];
 
-			m_PRN_pdfPage = m_PRN_pdfDoc.m_PdfDoc.Pages[m_PRN_nActualPageNum];
+			m_PRN_pdfPage = m_PRN_viewerDoc.Pages[nViewerPageNum];
 			// Annotations that are not meant to be printed are removed before rendering.
 			AsposePDFAnnotations.RemoveNonPrintedAnnotations(m_PRN_pdfPage);
 
@@ -751,8 +758,8 @@ namespace CaldaZa
 					// Shrink only reduces pages. A zoom at or below 1 leaves the page as it is.
 					if(fZoomFactor > 1.0m)
 					{
-						pdfFacade.ResizeContents(m_PRN_pdfDoc.m_PdfDoc,
-							new int[] { m_PRN_nActualPageNum },
+						pdfFacade.ResizeContents(m_PRN_viewerDoc,
+							new int[] { nViewerPageNum },
 							ps100
 							);
 					}
@@ -761,8 +768,8 @@ namespace CaldaZa
 					// Fit resizes in both directions and skips only an exact 1:1 match.
 					if(1.0m != fZoomFactor)
 					{
-						pdfFacade.ResizeContents(m_PRN_pdfDoc.m_PdfDoc,
-							new int[] { m_PRN_nActualPageNum },
+						pdfFacade.ResizeContents(m_PRN_viewerDoc,
+							new int[] { nViewerPageNum },
 							ps100
 							);
 					}
@@ -778,8 +785,8 @@ namespace CaldaZa
 							(double)Common.Points2PDF((decimal)rectDst.Width),
 							(double)Common.Points2PDF((decimal)rectDst.Height)
 							);
-						pdfFacade.ResizeContents(m_PRN_pdfDoc.m_PdfDoc,
-							new int[] { m_PRN_nActualPageNum },
+						pdfFacade.ResizeContents(m_PRN_viewerDoc,
+							new int[] { nViewerPageNum },
 							ps100size
 							);
 					}
@@ -794,8 +801,8 @@ namespace CaldaZa
 							(double)Common.Points2PDF(m_fSrcPageWidth * m_PrintSettings.nZoomPercent / 100),
 							(double)Common.Points2PDF(m_fSrcPageHeight * m_PrintSettings.nZoomPercent / 100)
 							);
-						pdfFacade.ResizeContents(m_PRN_pdfDoc.m_PdfDoc,
-							new int[] { m_PRN_nActualPageNum },
+						pdfFacade.ResizeContents(m_PRN_viewerDoc,
+							new int[] { nViewerPageNum },
 							psZoomLevel
 							);
 					}
@@ -856,8 +863,8 @@ namespace CaldaZa
 
 			// This final resize keeps the content size and only adds the alignment margins around
 			// it.
-			pdfFacade.ResizeContents(m_PRN_pdfDoc.m_PdfDoc,
-				new int[] { m_PRN_nActualPageNum },
+			pdfFacade.ResizeContents(m_PRN_viewerDoc,
+				new int[] { nViewerPageNum },
 				psm
 				);
 			// ps.printInWatermarks
@@ -882,7 +889,7 @@ namespace CaldaZa
 								).Contains(m_PRN_nActualPageNum)
 							)
 						{
-							AsposePDFWatermark.DoPageWatermark(m_PRN_pdfDoc.m_PdfDoc.Pages[m_PRN_nActualPageNum],
+							AsposePDFWatermark.DoPageWatermark(m_PRN_viewerDoc.Pages[nViewerPageNum],
 								w,
 								m_cbData,
 								m_MacrosWrapper.Clone(),
@@ -1022,6 +1029,8 @@ namespace CaldaZa
 				if(1 == nItemsQuantity)
 				{
 					viewer.BindPdf(m_PRN_pdfDoc.m_PdfDoc);
+					m_PRN_viewerDoc = m_PRN_pdfDoc.m_PdfDoc;
+					m_PRN_viewerPagesList = null;
 					Range r = rc.GeItem(0);
 					printerSettings.PrintRange = Aspose.Pdf.Printing.PrintRange.SomePages;
 					printerSettings.FromPage = r.m_nFirst;
@@ -1047,6 +1056,9 @@ namespace CaldaZa
 						if(ret == RC.Ok)
 						{
 							viewer.BindPdf(pdfDocument);
+							m_PRN_viewerDoc = pdfDocument;
+							// The same pages, in the same order, as ImportPages copied.
+							m_PRN_viewerPagesList = Common.GetPagesListFromAdoptedRange(sPagesSetToPrint, m_PRN_pdfDoc.m_PdfDoc.Pages.Count, false, TP.EPageRangeSelection.All);
 							printerSettings.PrintRange = Aspose.Pdf.Printing.PrintRange.AllPages;
 							viewer.PrintDocumentWithSettings(pageSettings, printerSettings);
 						}
@@ -1288,11 +1300,11 @@ namespace CaldaZa
 
 					decimal cw, ch, nw, nh;
 					cw = 0; ch = 0; nw = 0; nh = 0;
-					// NoActionRequired returns Ok at once, so any later pages in the array are not
-					// resized.
-					if((RC)RCe.NoActionRequired == Common.GetScaledPageSize(op, (decimal)fPageWidth, (decimal)fPageHeight, nAngle, ref nw, ref nh, ref cw, ref ch))
+					// NoActionRequired leaves this page as it is and goes on with the next one. Width
+					// and Height are the page as shown (rotation included), so no rotation is passed.
+					if((RC)RCe.NoActionRequired == Common.GetScaledPageSize(op, (decimal)fPageWidth, (decimal)fPageHeight, 0, ref nw, ref nh, ref cw, ref ch))
 					{
-						return RC.Ok;
+						continue;
 					}
 					double fCurrentPageWidth = (double)cw;
 					double fCurrentPageHeight = (double)ch;
@@ -1303,7 +1315,7 @@ namespace CaldaZa
 					if((pdfPage.Rotate == Aspose.Pdf.Rotation.on90) || (pdfPage.Rotate == Aspose.Pdf.Rotation.on270))
 					{
 						fCurrentPageWidth = (double)ch;
-						fCurrentPageHeight = (double)nw;
+						fCurrentPageHeight = (double)cw;
 						fXMarg = (double)(nh - ch);
 						fYMarg = (double)(nw - cw);
 					}
@@ -1577,16 +1589,18 @@ namespace CaldaZa
 						insertAt++;
 					}
 
-					// Each source file is opened once and reused for later insertions.
+					// Each source file is opened once and reused for later insertions. Its password is
+					// kept apart, so m_sSrcPwdValue stays the password of the document being edited.
 					if(!cachePDFs.TryGetValue(filepath, out CAsposePDFDOCHolder fileHolder))
 					{
+						string sInsertedFilePwd = null;
 						ret = AsposePDFFileLoaders.OpenEncriptedPDF(
 						filepath,
 						loadingSettings,
 						dataExchange.saPassword,
 						ref fileHolder,
 						dataExchange.mw,
-						ref m_sSrcPwdValue,
+						ref sInsertedFilePwd,
 						m_logFilepath,
 						m_helperFolder);
 						if(ret != RC.Ok)

@@ -1537,7 +1537,7 @@ namespace CaldaZa
 		
 		/// <summary>
 		/// Appends the 1-based numbers of non-empty pages to sNotEmptyPages as a comma-separated
-		/// list in range order; a repeated page is listed again. A null range throws here.
+		/// list in range order; a repeated page is listed again. A null or empty range means every page.
 		/// </summary>
 		Utils.RC GetNotEmptyPagesInternal
 			(Image gdiImg
@@ -1553,7 +1553,7 @@ namespace CaldaZa
 			var nFrameDimensionID = GetFrameDimensionID(sFileExt);
 			int nTotalPages = gdiImg.GetFrameCount(nFrameDimensionID);
 			Range tmpRange = new Range(1, nTotalPages);
-			if(sPageRange.Length == 0) sPageRange = "all";
+			if(sPageRange.IsNullOrEmpty()) sPageRange = "all";
 			var pagesListOfRanges = new RangesCollection();
 			pagesListOfRanges.Add(Common.GetAdoptedPageRange(sPageRange, nTotalPages, 1, (bool)loadingSettings.GetValue("SkipRepeatedPages")));
 			int nRangesQuantity = pagesListOfRanges.GetItemsQuantity();

@@ -88,11 +88,12 @@ namespace CaldaZa
               var fileBytes = File.ReadAllBytes(fItem.sFilePath);
               sw.BaseStream.Write(fileBytes, 0, fileBytes.Length);
               sw.BaseStream.Flush();
+              // The file data ends with a line break, so the next boundary stands on its own line.
+              sw.WriteLine();
             }
             else
               WarningLog("Unsupported data type!");
           }
-          sw.WriteLine();
           sw.WriteLine(boundary + "--");
           sw.Flush();
 

@@ -250,9 +250,9 @@ namespace CaldaZa
             int[] pal = null;
 
             GetPdfFormat(gdiImg, ref pdfFormat, ref pal);
-            // When the format is unsupported, the image is converted to a 24bpp copy and that copy
-            // is wrapped. The copy is disposed when the using block ends, right after the
-            // PdfBitmap is built from its buffer.
+            // When the format is unsupported, the image is converted to a 24bpp copy. The copy is
+            // disposed when the using block ends, so the PdfBitmap built over its buffer is turned
+            // into one with a buffer of its own (Convert) before the copy goes.
             if (pdfFormat == BitmapFormats.FXDIB_Invalid)
             {
                 RC rc = RC.INVALID_PARAMS;
@@ -266,7 +266,8 @@ namespace CaldaZa
                     // The format is read again from the converted copy rather than assumed, so the
                     // palette and format come from the image actually wrapped.
                     GetPdfFormat(dbl, ref pdfFormat, ref pal);
-                    return GDIBitmap2PDFBitmap(dbl, pdfFormat, pal);
+                    using (PdfBitmap dblView = GDIBitmap2PDFBitmap(dbl, pdfFormat, pal))
+                        return dblView.Convert(pdfFormat);
                 }
             }
             else
@@ -856,14 +857,17 @@ namespace CaldaZa
             decimal nThmbPageHeight = Common.PDF2Pixels(thmbPageHeight, nResolution);
             decimal scale = Math.Max((decimal)nPageWidth / nThmbPageWidth, (decimal)nPageHeight / nThmbPageHeight);
             int bmpWidth = (int)((decimal)nPageWidth / scale), bmpHeight = (int)((decimal)nPageHeight / scale);
-            // This GDI bitmap is not disposed here; the PdfBitmap is built from its locked buffer.
+            // The PdfBitmap built over this GDI bitmap's buffer is turned into one with a buffer of
+            // its own (Convert), so the GDI bitmap can be disposed before the copy is returned.
             Bitmap gdibmp = new Bitmap(bmpWidth, bmpHeight, PixelFormat.Format24bppRgb);
 
             if (RengderPageGDI(pdfiumPage, rndFlags, gdibmp, rotate))
             {
                 gdibmp.SetResolution(nResolution, nResolution);
-                pdfiumCopyBmp = PDFiumCommon.CreateBitmap(gdibmp);
+                using (PdfBitmap gdiView = PDFiumCommon.CreateBitmap(gdibmp))
+                    pdfiumCopyBmp = gdiView.Convert(gdiView.Format);
             }
+            gdibmp.Dispose();
             return pdfiumCopyBmp;
         } // PDFPage2Image()
 
@@ -1507,7 +1511,7 @@ namespace CaldaZa
                                     pageRotateEnum))
                                 {
                                     using (
-                                        PdfImageObject imgObj = PdfImageObject.Create(pdfiumDoc))
+                                        PdfImageObject imgObj = PdfImageObject.Create(newPdfiumDoc))
                                     {
                                         imgObj.SetBitmap(pag);
                                         imgObj.Matrix = new FS_MATRIX(1, 0, 0, 1, 0, 0);

@@ -171,20 +171,38 @@ namespace CaldaZa
 				// Any detection failure is passed through and the page is left unchanged.
 				if (rc != 0) return rc;
 
-				//PDF rotation. This function doesn't support translated pdf's
+				//PDF rotation: the rectangle found on the page as shown is turned back (clockwise) into
+				// the page's own space and moved to the corner of its box, as in DoPageCanvasRectangle.
+				float x0, y0, x1, y1;
+				if (!Patagames.Pdf.Pdfium.FPDFPage_GetCropBox(pdfiumPage.Handle, out x0, out y0, out x1, out y1))
+					Patagames.Pdf.Pdfium.FPDFPage_GetMediaBox(pdfiumPage.Handle, out x0, out y0, out x1, out y1);
 				if (pdfiumPage.Rotation == Patagames.Pdf.Enums.PageRotate.Rotate270) 
 				{
 					// For a 270 degree page the detected rectangle's axes are swapped and mirrored
 					// back into unrotated page space.
-					PDFiumCommon.SetCropBox(pdfiumPage, (float)dHeight - crop.Height - crop.Top, (float)dWidth - crop.Left, (float)dHeight - crop.Top, (float)dWidth - crop.Left - crop.Width);
-					PDFiumCommon.SetMediaBox(pdfiumPage, (float)dHeight - crop.Height - crop.Top, (float)dWidth - crop.Left, (float)dHeight - crop.Top, (float)dWidth - crop.Left - crop.Width);
+					PDFiumCommon.SetCropBox(pdfiumPage, x0 + (float)dHeight - crop.Height - crop.Top, y0 + (float)dWidth - crop.Left, x0 + (float)dHeight - crop.Top, y0 + (float)dWidth - crop.Left - crop.Width);
+					PDFiumCommon.SetMediaBox(pdfiumPage, x0 + (float)dHeight - crop.Height - crop.Top, y0 + (float)dWidth - crop.Left, x0 + (float)dHeight - crop.Top, y0 + (float)dWidth - crop.Left - crop.Width);
+				}
+				else if (pdfiumPage.Rotation == Patagames.Pdf.Enums.PageRotate.Rotate90)
+				{
+					// For a 90 degree page the shown top is the page's own left and the shown left
+					// its own bottom.
+					PDFiumCommon.SetCropBox(pdfiumPage, x0 + crop.Top, y0 + crop.Right, x0 + crop.Bottom, y0 + crop.Left);
+					PDFiumCommon.SetMediaBox(pdfiumPage, x0 + crop.Top, y0 + crop.Right, x0 + crop.Bottom, y0 + crop.Left);
+				}
+				else if (pdfiumPage.Rotation == Patagames.Pdf.Enums.PageRotate.Rotate180)
+				{
+					// For a 180 degree page both axes are mirrored: the shown top is the page's own
+					// bottom.
+					PDFiumCommon.SetCropBox(pdfiumPage, x0 + (float)dWidth - crop.Right, y0 + crop.Bottom, x0 + (float)dWidth - crop.Left, y0 + crop.Top);
+					PDFiumCommon.SetMediaBox(pdfiumPage, x0 + (float)dWidth - crop.Right, y0 + crop.Bottom, x0 + (float)dWidth - crop.Left, y0 + crop.Top);
 				}
 				else
 				{
 					// Top-down bitmap coordinates are flipped to bottom-up PDF coordinates using
 					// the page height.
-					PDFiumCommon.SetCropBox(pdfiumPage, crop.Left, (float)dHeight - crop.Top, crop.Right, (float)dHeight - crop.Bottom);
-					PDFiumCommon.SetMediaBox(pdfiumPage, crop.Left, (float)dHeight - crop.Top, crop.Right, (float)dHeight - crop.Bottom);				
+					PDFiumCommon.SetCropBox(pdfiumPage, x0 + crop.Left, y0 + (float)dHeight - crop.Top, x0 + crop.Right, y0 + (float)dHeight - crop.Bottom);
+					PDFiumCommon.SetMediaBox(pdfiumPage, x0 + crop.Left, y0 + (float)dHeight - crop.Top, x0 + crop.Right, y0 + (float)dHeight - crop.Bottom);				
 				}
 				PDFiumCommon.ReloadPageToApplyChanges(ref pdfiumPage);
 			}

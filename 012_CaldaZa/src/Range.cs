@@ -181,9 +181,8 @@ namespace CaldaZa
             }
 
             sRange = sRange.Replace(";", ",");
-            // Leading and trailing commas and dashes are stripped so the first and last tokens are
-            // not empty.
-            sRange = sRange.Trim(new char[] { ',', '-' });
+            // Leading and trailing commas are stripped so the first and last tokens are not empty.
+            sRange = sRange.Trim(new char[] { ',' });
 
             while (nCurPos < sRange.Length)
             {
@@ -200,7 +199,7 @@ namespace CaldaZa
                 sToken = sToken.Substring(0, pos).ToLower();
 
                 // Only the first dash splits the token, and each side is passed to Str2Int
-                // separately.
+                // separately. An empty side is open: "-5" starts at page 1, "5-" runs to the last page.
                 int posDash = sToken.IndexOf("-");
                 if (posDash < 0)
                 {
@@ -212,8 +211,8 @@ namespace CaldaZa
                 {
                     String s1 = sToken.Substring(0, posDash);
                     String s2 = sToken.Substring(posDash + 1, sToken.Length - posDash - 1);
-                    int num1 = Str2Int(s1);
-                    int num2 = Str2Int(s2);
+                    int num1 = s1.Length == 0 ? 1 : Str2Int(s1);
+                    int num2 = s2.Length == 0 ? Range.nLAST : Str2Int(s2);
 
                     Add(num1, num2);
                 }

@@ -1189,6 +1189,7 @@ namespace HotFolders.Action
             catch (Exception e)
             {
                 rdata.log.Error(e.ToString());
+                rc = RC.GeneralError; // a failure after the split, which left rc OK, must not read as "text not found"
             }
             finally
             {

@@ -151,6 +151,17 @@ namespace CaldaZa.Tests
 			File.WriteAllBytes(txt, Encoding.UTF8.GetBytes("Price 5 ").Concat(new byte[] { 0xE2, 0x82 }).ToArray());
 			cd = new ITaskProc.Convert_DataExchange { sFile = txt, helperID = ITaskProc.EHelperID.TEXT, SaveSettings = back.SaveSettings };
 			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+
+			// The ABCpdf helper keeps the text margins clear: with only a strip of the page left,
+			// five lines take more than one page.
+			File.WriteAllLines(txt, Enumerable.Range(1, 5).Select(i => "Line number " + i), Encoding.UTF8);
+			var abcTp = CaldaZa.EngineNG.Init(new CTaskProc(), new ITaskProc.CGlobalSettings { m_sTempFolderPath = Path.Combine(dir, "temp"), m_bUseABC = true });
+			abcTp.LoadingSettings.SetValue("TEXT.PageMargins", new ITaskProc.CPageMargins(0, 400, 0, 400));
+			cd = new ITaskProc.Convert_DataExchange { sFile = txt, helperID = ITaskProc.EHelperID.ABCPDF, SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = OutFolder("abc"), sPageRange = "all" } };
+			Assert.Equal(RC.Success, abcTp.ConvertFile(ref cd));
+			abcTp.Release();
+			using (var doc = PdfReader.Open(Assert.Single(cd.saOutFilesList).m_sFileName, PdfDocumentOpenMode.Import))
+				Assert.True(doc.PageCount > 1, doc.PageCount + " page(s)");
 		}
 
 		[Fact]
@@ -227,6 +238,85 @@ namespace CaldaZa.Tests
 			gi = new ITaskProc.GetInfo_DataExchange { sFile = Assert.Single(cd.saOutFilesList).m_sFileName, sPageRange = "all", nMode = ITaskProc.EGetInfoMode.GetPageSizes };
 			Assert.Equal(RC.Success, tp.GetDocInfo(ref gi));
 			Assert.True(gi.pageSizesList[0].Item2.Width > gi.pageSizesList[0].Item2.Height);
+		}
+
+		/// <summary>Aspose's resize goes on past a page that already has the size, and sizes a turned page as shown.</summary>
+		[Fact]
+		public void ConvertFile_AsposeResizesEveryPage()
+		{
+			var cd = new ITaskProc.Convert_DataExchange
+			{
+				sFile = MakePdf("sizes.pdf", (200, 300), (100, 100), (300, 150)),
+				helperID = ITaskProc.EHelperID.AsposePDF,
+				SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = OutFolder("resized"), sPageRange = "all" },
+				EditOperationsList =
+				{
+					new ITaskProc.CPageRotate { angle = 90, sPageRange = "3" },
+					new ITaskProc.CPageResize { units = ITaskProc.EUnitMeasure.points72, width = 200, height = 300, nFitMode = Utils.FitMode.Stretch, bConsiderPageOrientation = false, sPageRange = "all" }
+				}
+			};
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+			var gi = new ITaskProc.GetInfo_DataExchange { sFile = Assert.Single(cd.saOutFilesList).m_sFileName, sPageRange = "all", nMode = ITaskProc.EGetInfoMode.GetPageSizes };
+			Assert.Equal(RC.Success, tp.GetDocInfo(ref gi));
+			Assert.All(gi.pageSizesList, p => Assert.Equal((200, 300), ((int)Math.Round(p.Item2.Width * 72), (int)Math.Round(p.Item2.Height * 72))));
+		}
+
+		/// <summary>Aspose's insert of another file's page keeps the edited document's password for {*SrcPwd}.</summary>
+		[Fact]
+		public void ConvertFile_AsposeInsertKeepsSourcePassword()
+		{
+			string src = MakePdf("locked.pdf", (200, 300));
+			using (var doc = PdfReader.Open(src, PdfDocumentOpenMode.Modify))
+			{
+				doc.SecuritySettings.UserPassword = "secret";
+				doc.Save(src);
+			}
+			var insert = new TaskProcessor.Communicator.Tp_InsertPageFromFile();
+			insert.pagesToInsert.Add(new TaskProcessor.Communicator.Tp_InsertPageFromFile.Item { pageRange = "1", filepath = MakePdf("plain.pdf", (100, 100)) });
+			var cd = new ITaskProc.Convert_DataExchange
+			{
+				sFile = src,
+				helperID = ITaskProc.EHelperID.AsposePDF,
+				saPassword = { "secret" },
+				SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = OutFolder("inserted"), sPageRange = "all", sDstPassword = "{*SrcPwd}" },
+				EditOperationsList = { new ITaskProc.CInsertPageFromFile { sPageRange = "1", tpobj = insert } }
+			};
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+			string outPdf = Assert.Single(cd.saOutFilesList).m_sFileName;
+			Assert.ThrowsAny<Exception>(() => PdfReader.Open(outPdf, PdfDocumentOpenMode.Import).Dispose());
+			using (var doc = PdfReader.Open(outPdf, "secret", PdfDocumentOpenMode.Import))
+				Assert.Equal(2, doc.PageCount);
+		}
+
+		/// <summary>PDFium's autocrop of a turned page keeps the page's content (the black square fills the cropped page).</summary>
+		[Fact]
+		public void ConvertFile_AutocropOfTurnedPagesKeepsTheContent()
+		{
+			var cd = new ITaskProc.Convert_DataExchange
+			{
+				sFile = MakePdf("turned.pdf", (200, 300), (200, 300), (200, 300)),
+				helperID = ITaskProc.EHelperID.PatagamesPdfium,
+				SaveSettings = new ITaskProc.CPDFSaveSettings { sOutFolder = OutFolder("autocrop"), sPageRange = "all" },
+				EditOperationsList =
+				{
+					new ITaskProc.CPageRotate { angle = 90, sPageRange = "1" },
+					new ITaskProc.CPageRotate { angle = 180, sPageRange = "2" },
+					new ITaskProc.CPageRotate { angle = 270, sPageRange = "3" },
+					new ITaskProc.CPageAutoCrop { sPageRange = "all", nPDFPageRenderResolution = 72 }
+				}
+			};
+			Assert.Equal(RC.Success, tp.ConvertFile(ref cd));
+			var png = new ITaskProc.Convert_DataExchange
+			{
+				sFile = Assert.Single(cd.saOutFilesList).m_sFileName,
+				helperID = ITaskProc.EHelperID.PatagamesPdfium,
+				SaveSettings = new ITaskProc.CPNGSaveSettings { sOutFolder = OutFolder("autocrop-png"), sPageRange = "all" }
+			};
+			Assert.Equal(RC.Success, tp.ConvertFile(ref png));
+			Assert.Equal(3, png.saOutFilesList.Count);
+			foreach (var page in png.saOutFilesList)
+				using (var bmp = new Bitmap(page.m_sFileName))
+					Assert.True(bmp.GetPixel(bmp.Width / 2, bmp.Height / 2).GetBrightness() < 0.2f, page.m_sFileName);
 		}
 
 		[Fact]

@@ -113,6 +113,21 @@ namespace HotFolders.Tests
 			Assert.Equal(new[] { locked }, Directory.GetFiles(rule.HotFolder));
 		}
 
+		/// <summary> An archive that can't be unpacked nor copied to "unable to process" stays in the hot folder (it was deleted). </summary>
+		[Fact]
+		public void BrokenArchive_ThatCannotBeSetAside_StaysInTheHotFolder()
+		{
+			var rule = LoadCore("testNoop").Rules[0];
+			Directory.Delete(Path.Combine(root, "utp"));
+			File.WriteAllText(Path.Combine(root, "utp"), "a file where the folder should be");
+			string zip = Path.Combine(rule.HotFolder, "bad.zip");
+			File.WriteAllText(zip, "not a zip");
+
+			rule.CheckSource();
+
+			Assert.True(File.Exists(zip));
+		}
+
 		[Fact]
 		public void FileNewerThanTheNewFilesTimeout_StaysInTheHotFolder()
 		{

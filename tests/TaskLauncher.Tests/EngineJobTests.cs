@@ -265,9 +265,12 @@ namespace TaskLauncher.Tests
 				});
 				var http = new Tp_UploadToHttpSettings { url = url };
 				http.AddFile("document", "text/plain", file);
+				http.AddFile("copy", "text/plain", file);
 				Assert.Equal(RC.Success, tp.UploadFilesToHttp(http, out byte[] serverReturn));
 				Assert.Equal("stored", Encoding.ASCII.GetString(serverReturn));
 				Assert.Contains("name=\"document\"; filename=\"upload.txt\"", received.Result);
+				// each file's data ends with a line break before the next boundary
+				Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(received.Result, "uploaded by http\r?\n--").Count);
 			}
 		}
 

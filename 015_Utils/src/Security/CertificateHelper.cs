@@ -362,28 +362,23 @@ namespace Utils.Security
           }
 
           // --- СЦЕНАРИЙ 2: Legacy CryptoAPI ---
+          // The key is the certificate's own cached PrivateKey object, so it is not disposed here:
+          // later PIN setting or signing with the same certificate still uses it.
           var legacyKey = cert.PrivateKey;
           if (legacyKey is ICspAsymmetricAlgorithm cspAlgo && cspAlgo.CspKeyContainerInfo != null)
           {
-            try
-            {
-              var keyInfo = cspAlgo.CspKeyContainerInfo;
-              isExportable = keyInfo.Exportable;
-              isHardware = keyInfo.HardwareDevice || keyInfo.Removable;
+            var keyInfo = cspAlgo.CspKeyContainerInfo;
+            isExportable = keyInfo.Exportable;
+            isHardware = keyInfo.HardwareDevice || keyInfo.Removable;
 
-              // Prefers the unique container name and falls back to the provider name when it is
-              // empty.
-              if (!keyInfo.UniqueKeyContainerName.IsNullOrEmpty())
-                readerName = keyInfo.UniqueKeyContainerName;
-              else
-                readerName = keyInfo.ProviderName;
+            // Prefers the unique container name and falls back to the provider name when it is
+            // empty.
+            if (!keyInfo.UniqueKeyContainerName.IsNullOrEmpty())
+              readerName = keyInfo.UniqueKeyContainerName;
+            else
+              readerName = keyInfo.ProviderName;
 
-              return true;
-            }
-            finally
-            {
-              (legacyKey as IDisposable)?.Dispose();
-            }
+            return true;
           }
         }
       }

@@ -956,6 +956,7 @@ namespace HotFolders
 			finally
 			{
 				FSExtensions.DeleteFolder_Logged( tempFolder, true, hf.log );
+				bool archiveMoved = rc == RC.OK;
 				if( rc == RC.OK )
 					hf.log.Info( string.Format( "Archive \"{0}\": {1} file(s) extracted and placed in the Processing folder", file.filepath, filecnt ) );
 				else
@@ -963,13 +964,14 @@ namespace HotFolders
 					// move this file to UnableToProcessFolder
 					string upf = GetUnableToProcessFolder();
 					string filename = LongPath.GetFileName( file.filepath );
-					if( FSExtensions.CopyFile_Logged( file.filepath, LongPath.Combine( upf, filename ), FSExtensions.CopyFileMode.Overwrite, hf.log, "Copy not processed archive to UnableToProcessFolder" ) )
+					if( archiveMoved = FSExtensions.CopyFile_Logged( file.filepath, LongPath.Combine( upf, filename ), FSExtensions.CopyFileMode.Overwrite, hf.log, "Copy not processed archive to UnableToProcessFolder" ) )
 						hf.log.Warning( "Archive file \"" + file.filepath + "\" moved to \"Unable to process folder\"" );
 					OnError( FileProcessingStage.Queued, rc, file.filepath, "Archive file \"" + LongPath.GetFileName( file.filepath ) + "\" will not be processed", hf.log, false );
 				}
-				// The archive is always deleted from its source at the end, on failure as well as
-				// on success, once the copy to the unable-to-process folder has been tried.
-				FSExtensions.DeleteFile_Logged( file.filepath, hf.log );
+				// The archive is deleted from its source once it is extracted or copied to the
+				// unable-to-process folder; a failed copy leaves it where it was.
+				if( archiveMoved )
+					FSExtensions.DeleteFile_Logged( file.filepath, hf.log );
 			}
 			return rc;
 		}
