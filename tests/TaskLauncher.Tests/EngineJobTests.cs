@@ -299,7 +299,7 @@ namespace TaskLauncher.Tests
 			string hex = text.Substring(r[0] + r[1], r[2] - r[0] - r[1]).Trim('<', '>');
 			byte[] cms = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
 			var signedCms = new SignedCms(new ContentInfo(data), true);
-			signedCms.Decode(cms.Take(cms.Length - Enumerable.Reverse(cms).TakeWhile(b => b == 0).Count()).ToArray());
+			signedCms.Decode(cms);
 			signedCms.CheckSignature(true);
 			Assert.Equal("CN=TL Signer", signedCms.SignerInfos[0].Certificate.Subject);
 			using (var doc = UglyToad.PdfPig.PdfDocument.Open(signed))
